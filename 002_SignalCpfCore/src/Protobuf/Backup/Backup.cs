@@ -1,0 +1,166 @@
+#pragma warning disable 1591, 0612, 3021, 8981
+#region Designer generated code
+
+using pb = global::Google.Protobuf;
+using pbc = global::Google.Protobuf.Collections;
+using pbr = global::Google.Protobuf.Reflection;
+using scg = global::System.Collections.Generic;
+namespace SignalCpf.Protobuf.Backup {
+
+  /// <summary>Holder for reflection information generated from Backup.proto</summary>
+  public static partial class BackupReflection {
+
+    #region Descriptor
+    public static pbr::FileDescriptor Descriptor {
+      get { return descriptor; }
+    }
+    private static pbr::FileDescriptor descriptor;
+
+    static BackupReflection() {
+      byte[] descriptorData = global::System.Convert.FromBase64String(
+          string.Concat(
+            "CgxCYWNrdXAucHJvdG8SDXNpZ25hbC5iYWNrdXAiTwoKQmFja3VwSW5mbxIP",
+            "Cgd2ZXJzaW9uGAEgASgEEhQKDGJhY2t1cFRpbWVNcxgCIAEoBBIaChJtZWRp",
+            "YVJvb3RCYWNrdXBLZXkYAyABKAwivwEKBUZyYW1lEi0KB2FjY291bnQYASAB",
+            "KAsyGi5zaWduYWwuYmFja3VwLkFjY291bnREYXRhSAASLQoJcmVjaXBpZW50",
+            "GAIgASgLMhguc2lnbmFsLmJhY2t1cC5SZWNpcGllbnRIABIjCgRjaGF0GAMg",
+            "ASgLMhMuc2lnbmFsLmJhY2t1cC5DaGF0SAASKwoIY2hhdEl0ZW0YBCABKAsy",
+            "Fy5zaWduYWwuYmFja3VwLkNoYXRJdGVtSABCBgoEaXRlbSINCgtBY2NvdW50",
+            "RGF0YSKdAQoJUmVjaXBpZW50EgoKAmlkGAEgASgEEikKB2NvbnRhY3QYAiAB",
+            "KAsyFi5zaWduYWwuYmFja3VwLkNvbnRhY3RIABIlCgVncm91cBgDIAEoCzIU",
+            "LnNpZ25hbC5iYWNrdXAuR3JvdXBIABIjCgRzZWxmGAUgASgLMhMuc2lnbmFs",
+            "LmJhY2t1cC5TZWxmSABCDQoLZGVzdGluYXRpb24ioQUKB0NvbnRhY3QSEAoD",
+            "YWNpGAEgASgMSACIAQESEAoDcG5pGAIgASgMSAGIAQESFQoIdXNlcm5hbWUY",
+            "AyABKAlIAogBARIRCgRlMTY0GAQgASgESAOIAQESDwoHYmxvY2tlZBgFIAEo",
+            "CBI1Cgp2aXNpYmlsaXR5GAYgASgOMiEuc2lnbmFsLmJhY2t1cC5Db250YWN0",
+            "LlZpc2liaWxpdHkSFwoKcHJvZmlsZUtleRgJIAEoDEgEiAEBEh0KEHByb2Zp",
+            "bGVHaXZlbk5hbWUYCyABKAlIBYgBARIeChFwcm9maWxlRmFtaWx5TmFtZRgM",
+            "IAEoCUgGiAEBEhgKC2lkZW50aXR5S2V5GA4gASgMSAeIAQESOwoNaWRlbnRp",
+            "dHlTdGF0ZRgPIAEoDjIkLnNpZ25hbC5iYWNrdXAuQ29udGFjdC5JZGVudGl0",
+            "eVN0YXRlEi0KCG5pY2tuYW1lGBAgASgLMhsuc2lnbmFsLmJhY2t1cC5Db250",
+            "YWN0Lk5hbWUSDAoEbm90ZRgRIAEoCRolCgROYW1lEg0KBWdpdmVuGAEgASgJ",
+            "Eg4KBmZhbWlseRgCIAEoCSJBCgpWaXNpYmlsaXR5EgsKB1ZJU0lCTEUQABIK",
+            "CgZISURERU4QARIaChZISURERU5fTUVTU0FHRV9SRVFVRVNUEAIiOgoNSWRl",
+            "bnRpdHlTdGF0ZRILCgdERUZBVUxUEAASDAoIVkVSSUZJRUQQARIOCgpVTlZF",
+            "UklGSUVEEAJCBgoEX2FjaUIGCgRfcG5pQgsKCV91c2VybmFtZUIHCgVfZTE2",
+            "NEINCgtfcHJvZmlsZUtleUITChFfcHJvZmlsZUdpdmVuTmFtZUIUChJfcHJv",
+            "ZmlsZUZhbWlseU5hbWVCDgoMX2lkZW50aXR5S2V5IpUGCgVHcm91cBIRCglt",
+            "YXN0ZXJLZXkYASABKAwSNAoIc25hcHNob3QYBSABKAsyIi5zaWduYWwuYmFj",
+            "a3VwLkdyb3VwLkdyb3VwU25hcHNob3Qa/wEKDUdyb3VwU25hcHNob3QSNgoF",
+            "dGl0bGUYAiABKAsyJy5zaWduYWwuYmFja3VwLkdyb3VwLkdyb3VwQXR0cmli",
+            "dXRlQmxvYhI8CgtkZXNjcmlwdGlvbhgLIAEoCzInLnNpZ25hbC5iYWNrdXAu",
+            "R3JvdXAuR3JvdXBBdHRyaWJ1dGVCbG9iEjkKDWFjY2Vzc0NvbnRyb2wYBSAB",
+            "KAsyIi5zaWduYWwuYmFja3VwLkdyb3VwLkFjY2Vzc0NvbnRyb2wSDwoHdmVy",
+            "c2lvbhgGIAEoDRIsCgdtZW1iZXJzGAcgAygLMhsuc2lnbmFsLmJhY2t1cC5H",
+            "cm91cC5NZW1iZXIaSwoSR3JvdXBBdHRyaWJ1dGVCbG9iEg8KBXRpdGxlGAEg",
+            "ASgJSAASGQoPZGVzY3JpcHRpb25UZXh0GAQgASgJSABCCQoHY29udGVudBr0",
+            "AQoNQWNjZXNzQ29udHJvbBJFCgphdHRyaWJ1dGVzGAEgASgOMjEuc2lnbmFs",
+            "LmJhY2t1cC5Hcm91cC5BY2Nlc3NDb250cm9sLkFjY2Vzc1JlcXVpcmVkEkIK",
+            "B21lbWJlcnMYAiABKA4yMS5zaWduYWwuYmFja3VwLkdyb3VwLkFjY2Vzc0Nv",
+            "bnRyb2wuQWNjZXNzUmVxdWlyZWQiWAoOQWNjZXNzUmVxdWlyZWQSCwoHVU5L",
+            "Tk9XThAAEgcKA0FOWRABEgoKBk1FTUJFUhACEhEKDUFETUlOSVNUUkFUT1IQ",
+            "AxIRCg1VTlNBVElTRklBQkxFEAQafQoGTWVtYmVyEg4KBnVzZXJJZBgBIAEo",
+            "DBIuCgRyb2xlGAIgASgOMiAuc2lnbmFsLmJhY2t1cC5Hcm91cC5NZW1iZXIu",
+            "Um9sZSIzCgRSb2xlEgsKB1VOS05PV04QABILCgdERUZBVUxUEAESEQoNQURN",
+            "SU5JU1RSQVRPUhACIgYKBFNlbGYi2QEKBENoYXQSCgoCaWQYASABKAQSEwoL",
+            "cmVjaXBpZW50SWQYAiABKAQSEAoIYXJjaGl2ZWQYAyABKAgSGAoLcGlubmVk",
+            "T3JkZXIYBCABKA1IAIgBARIeChFleHBpcmF0aW9uVGltZXJNcxgFIAEoBEgB",
+            "iAEBEhgKC211dGVVbnRpbE1zGAYgASgESAKIAQESFAoMbWFya2VkVW5yZWFk",
+            "GAcgASgIQg4KDF9waW5uZWRPcmRlckIUChJfZXhwaXJhdGlvblRpbWVyTXNC",
+            "DgoMX211dGVVbnRpbE1zIqkFCghDaGF0SXRlbRIOCgZjaGF0SWQYASABKAQS",
+            "EAoIYXV0aG9ySWQYAiABKAQSEAoIZGF0ZVNlbnQYAyABKAQSHAoPZXhwaXJl",
+            "U3RhcnREYXRlGAQgASgESAKIAQESGAoLZXhwaXJlc0luTXMYBSABKARIA4gB",
+            "ARIqCglyZXZpc2lvbnMYBiADKAsyFy5zaWduYWwuYmFja3VwLkNoYXRJdGVt",
+            "EkIKCGluY29taW5nGAggASgLMi4uc2lnbmFsLmJhY2t1cC5DaGF0SXRlbS5J",
+            "bmNvbWluZ01lc3NhZ2VEZXRhaWxzSAASQgoIb3V0Z29pbmcYCSABKAsyLi5z",
+            "aWduYWwuYmFja3VwLkNoYXRJdGVtLk91dGdvaW5nTWVzc2FnZURldGFpbHNI",
+            "ABI5Cg9zdGFuZGFyZE1lc3NhZ2UYCyABKAsyHi5zaWduYWwuYmFja3VwLlN0",
+            "YW5kYXJkTWVzc2FnZUgBEjcKDmNvbnRhY3RNZXNzYWdlGAwgASgLMh0uc2ln",
+            "bmFsLmJhY2t1cC5Db250YWN0TWVzc2FnZUgBEkMKFHJlbW90ZURlbGV0ZWRN",
+            "ZXNzYWdlGA4gASgLMiMuc2lnbmFsLmJhY2t1cC5SZW1vdGVEZWxldGVkTWVz",
+            "c2FnZUgBGlIKFkluY29taW5nTWVzc2FnZURldGFpbHMSFAoMZGF0ZVJlY2Vp",
+            "dmVkGAEgASgEEgwKBHJlYWQYAyABKAgSFAoMc2VhbGVkU2VuZGVyGAQgASgI",
+            "Gi4KFk91dGdvaW5nTWVzc2FnZURldGFpbHMSFAoMZGF0ZVJlY2VpdmVkGAIg",
+            "ASgEQhQKEmRpcmVjdGlvbmFsRGV0YWlsc0IGCgRpdGVtQhIKEF9leHBpcmVT",
+            "dGFydERhdGVCDgoMX2V4cGlyZXNJbk1zIooCCg9TdGFuZGFyZE1lc3NhZ2US",
+            "KAoFcXVvdGUYASABKAsyFC5zaWduYWwuYmFja3VwLlF1b3RlSACIAQESJgoE",
+            "dGV4dBgCIAEoCzITLnNpZ25hbC5iYWNrdXAuVGV4dEgBiAEBEjUKC2F0dGFj",
+            "aG1lbnRzGAMgAygLMiAuc2lnbmFsLmJhY2t1cC5NZXNzYWdlQXR0YWNobWVu",
+            "dBIvCgtsaW5rUHJldmlldxgEIAMoCzIaLnNpZ25hbC5iYWNrdXAuTGlua1By",
+            "ZXZpZXcSKgoJcmVhY3Rpb25zGAYgAygLMhcuc2lnbmFsLmJhY2t1cC5SZWFj",
+            "dGlvbkIICgZfcXVvdGVCBwoFX3RleHQiYgoLTGlua1ByZXZpZXcSCwoDdXJs",
+            "GAEgASgJEhIKBXRpdGxlGAIgASgJSACIAQESGAoLZGVzY3JpcHRpb24YBCAB",
+            "KAlIAYgBAUIICgZfdGl0bGVCDgoMX2Rlc2NyaXB0aW9uIm8KDkNvbnRhY3RN",
+            "ZXNzYWdlEjEKB2NvbnRhY3QYASABKAsyIC5zaWduYWwuYmFja3VwLkNvbnRh",
+            "Y3RBdHRhY2htZW50EioKCXJlYWN0aW9ucxgCIAMoCzIXLnNpZ25hbC5iYWNr",
+            "dXAuUmVhY3Rpb24i5wEKEUNvbnRhY3RBdHRhY2htZW50EjgKBG5hbWUYASAB",
+            "KAsyJS5zaWduYWwuYmFja3VwLkNvbnRhY3RBdHRhY2htZW50Lk5hbWVIAIgB",
+            "ARI2CgZudW1iZXIYAyADKAsyJi5zaWduYWwuYmFja3VwLkNvbnRhY3RBdHRh",
+            "Y2htZW50LlBob25lGj8KBE5hbWUSEQoJZ2l2ZW5OYW1lGAEgASgJEhIKCmZh",
+            "bWlseU5hbWUYAiABKAkSEAoIbmlja25hbWUYBiABKAkaFgoFUGhvbmUSDQoF",
+            "dmFsdWUYASABKAlCBwoFX25hbWUiVQoIUmVhY3Rpb24SDQoFZW1vamkYASAB",
+            "KAkSEAoIYXV0aG9ySWQYAiABKAQSFQoNc2VudFRpbWVzdGFtcBgDIAEoBBIR",
+            "Cglzb3J0T3JkZXIYBCABKAQiogIKBVF1b3RlEiAKE3RhcmdldFNlbnRUaW1l",
+            "c3RhbXAYASABKARIAIgBARIQCghhdXRob3JJZBgCIAEoBBImCgR0ZXh0GAMg",
+            "ASgLMhMuc2lnbmFsLmJhY2t1cC5UZXh0SAGIAQESOgoLYXR0YWNobWVudHMY",
+            "BCADKAsyJS5zaWduYWwuYmFja3VwLlF1b3RlLlF1b3RlZEF0dGFjaG1lbnQa",
+            "YAoQUXVvdGVkQXR0YWNobWVudBIYCgtjb250ZW50VHlwZRgBIAEoCUgAiAEB",
+            "EhUKCGZpbGVOYW1lGAIgASgJSAGIAQFCDgoMX2NvbnRlbnRUeXBlQgsKCV9m",
+            "aWxlTmFtZUIWChRfdGFyZ2V0U2VudFRpbWVzdGFtcEIHCgVfdGV4dCJCCgRU",
+            "ZXh0EgwKBGJvZHkYASABKAkSLAoKYm9keVJhbmdlcxgCIAMoCzIYLnNpZ25h",
+            "bC5iYWNrdXAuQm9keVJhbmdlItwBCglCb2R5UmFuZ2USDQoFc3RhcnQYASAB",
+            "KA0SDgoGbGVuZ3RoGAIgASgNEhQKCm1lbnRpb25BY2kYAyABKAxIABIvCgVz",
+            "dHlsZRgEIAEoDjIeLnNpZ25hbC5iYWNrdXAuQm9keVJhbmdlLlN0eWxlSAAi",
+            "VgoFU3R5bGUSCAoETk9ORRAAEggKBEJPTEQQARIKCgZJVEFMSUMQAhILCgdT",
+            "UE9JTEVSEAMSEQoNU1RSSUtFVEhST1VHSBAEEg0KCU1PTk9TUEFDRRAFQhEK",
+            "D2Fzc29jaWF0ZWRWYWx1ZSIWChRSZW1vdGVEZWxldGVkTWVzc2FnZSKzAQoR",
+            "TWVzc2FnZUF0dGFjaG1lbnQSKwoHcG9pbnRlchgBIAEoCzIaLnNpZ25hbC5i",
+            "YWNrdXAuRmlsZVBvaW50ZXISMwoEZmxhZxgCIAEoDjIlLnNpZ25hbC5iYWNr",
+            "dXAuTWVzc2FnZUF0dGFjaG1lbnQuRmxhZyI8CgRGbGFnEggKBE5PTkUQABIR",
+            "Cg1WT0lDRV9NRVNTQUdFEAESDgoKQk9SREVSTEVTUxACEgcKA0dJRhADIocD",
+            "CgtGaWxlUG9pbnRlchIYCgtjb250ZW50VHlwZRgEIAEoCUgAiAEBEhUKCGZp",
+            "bGVOYW1lGAcgASgJSAGIAQESOwoLbG9jYXRvckluZm8YDSABKAsyJi5zaWdu",
+            "YWwuYmFja3VwLkZpbGVQb2ludGVyLkxvY2F0b3JJbmZvGuwBCgtMb2NhdG9y",
+            "SW5mbxILCgNrZXkYASABKAwSFQoNcGxhaW50ZXh0SGFzaBgCIAEoDBIMCgRz",
+            "aXplGAMgASgNEhoKDXRyYW5zaXRDZG5LZXkYBCABKAlIAIgBARIdChB0cmFu",
+            "c2l0Q2RuTnVtYmVyGAUgASgNSAGIAQESHwoSbWVkaWFUaWVyQ2RuTnVtYmVy",
+            "GAYgASgNSAKIAQESEQoJbWVkaWFOYW1lGAcgASgJQhAKDl90cmFuc2l0Q2Ru",
+            "S2V5QhMKEV90cmFuc2l0Q2RuTnVtYmVyQhUKE19tZWRpYVRpZXJDZG5OdW1i",
+            "ZXJCDgoMX2NvbnRlbnRUeXBlQgsKCV9maWxlTmFtZUIcqgIZU2lnbmFsQ3Bm",
+            "LlByb3RvYnVmLkJhY2t1cGIGcHJvdG8z"));
+      descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
+          new pbr::FileDescriptor[] { },
+          new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.BackupInfo), global::SignalCpf.Protobuf.Backup.BackupInfo.Parser, new[]{ "Version", "BackupTimeMs", "MediaRootBackupKey" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Frame), global::SignalCpf.Protobuf.Backup.Frame.Parser, new[]{ "Account", "Recipient", "Chat", "ChatItem" }, new[]{ "Item" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.AccountData), global::SignalCpf.Protobuf.Backup.AccountData.Parser, null, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Recipient), global::SignalCpf.Protobuf.Backup.Recipient.Parser, new[]{ "Id", "Contact", "Group", "Self" }, new[]{ "Destination" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Contact), global::SignalCpf.Protobuf.Backup.Contact.Parser, new[]{ "Aci", "Pni", "Username", "E164", "Blocked", "Visibility", "ProfileKey", "ProfileGivenName", "ProfileFamilyName", "IdentityKey", "IdentityState", "Nickname", "Note" }, new[]{ "Aci", "Pni", "Username", "E164", "ProfileKey", "ProfileGivenName", "ProfileFamilyName", "IdentityKey" }, new[]{ typeof(global::SignalCpf.Protobuf.Backup.Contact.Types.Visibility), typeof(global::SignalCpf.Protobuf.Backup.Contact.Types.IdentityState) }, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Contact.Types.Name), global::SignalCpf.Protobuf.Backup.Contact.Types.Name.Parser, new[]{ "Given", "Family" }, null, null, null, null)}),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Group), global::SignalCpf.Protobuf.Backup.Group.Parser, new[]{ "MasterKey", "Snapshot" }, null, null, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Group.Types.GroupSnapshot), global::SignalCpf.Protobuf.Backup.Group.Types.GroupSnapshot.Parser, new[]{ "Title", "Description", "AccessControl", "Version", "Members" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Group.Types.GroupAttributeBlob), global::SignalCpf.Protobuf.Backup.Group.Types.GroupAttributeBlob.Parser, new[]{ "Title", "DescriptionText" }, new[]{ "Content" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Group.Types.AccessControl), global::SignalCpf.Protobuf.Backup.Group.Types.AccessControl.Parser, new[]{ "Attributes", "Members" }, null, new[]{ typeof(global::SignalCpf.Protobuf.Backup.Group.Types.AccessControl.Types.AccessRequired) }, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Group.Types.Member), global::SignalCpf.Protobuf.Backup.Group.Types.Member.Parser, new[]{ "UserId", "Role" }, null, new[]{ typeof(global::SignalCpf.Protobuf.Backup.Group.Types.Member.Types.Role) }, null, null)}),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Self), global::SignalCpf.Protobuf.Backup.Self.Parser, null, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Chat), global::SignalCpf.Protobuf.Backup.Chat.Parser, new[]{ "Id", "RecipientId", "Archived", "PinnedOrder", "ExpirationTimerMs", "MuteUntilMs", "MarkedUnread" }, new[]{ "PinnedOrder", "ExpirationTimerMs", "MuteUntilMs" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ChatItem), global::SignalCpf.Protobuf.Backup.ChatItem.Parser, new[]{ "ChatId", "AuthorId", "DateSent", "ExpireStartDate", "ExpiresInMs", "Revisions", "Incoming", "Outgoing", "StandardMessage", "ContactMessage", "RemoteDeletedMessage" }, new[]{ "DirectionalDetails", "Item", "ExpireStartDate", "ExpiresInMs" }, null, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ChatItem.Types.IncomingMessageDetails), global::SignalCpf.Protobuf.Backup.ChatItem.Types.IncomingMessageDetails.Parser, new[]{ "DateReceived", "Read", "SealedSender" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ChatItem.Types.OutgoingMessageDetails), global::SignalCpf.Protobuf.Backup.ChatItem.Types.OutgoingMessageDetails.Parser, new[]{ "DateReceived" }, null, null, null, null)}),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.StandardMessage), global::SignalCpf.Protobuf.Backup.StandardMessage.Parser, new[]{ "Quote", "Text", "Attachments", "LinkPreview", "Reactions" }, new[]{ "Quote", "Text" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.LinkPreview), global::SignalCpf.Protobuf.Backup.LinkPreview.Parser, new[]{ "Url", "Title", "Description" }, new[]{ "Title", "Description" }, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ContactMessage), global::SignalCpf.Protobuf.Backup.ContactMessage.Parser, new[]{ "Contact", "Reactions" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ContactAttachment), global::SignalCpf.Protobuf.Backup.ContactAttachment.Parser, new[]{ "Name", "Number" }, new[]{ "Name" }, null, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ContactAttachment.Types.Name), global::SignalCpf.Protobuf.Backup.ContactAttachment.Types.Name.Parser, new[]{ "GivenName", "FamilyName", "Nickname" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.ContactAttachment.Types.Phone), global::SignalCpf.Protobuf.Backup.ContactAttachment.Types.Phone.Parser, new[]{ "Value" }, null, null, null, null)}),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Reaction), global::SignalCpf.Protobuf.Backup.Reaction.Parser, new[]{ "Emoji", "AuthorId", "SentTimestamp", "SortOrder" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Quote), global::SignalCpf.Protobuf.Backup.Quote.Parser, new[]{ "TargetSentTimestamp", "AuthorId", "Text", "Attachments" }, new[]{ "TargetSentTimestamp", "Text" }, null, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Quote.Types.QuotedAttachment), global::SignalCpf.Protobuf.Backup.Quote.Types.QuotedAttachment.Parser, new[]{ "ContentType", "FileName" }, new[]{ "ContentType", "FileName" }, null, null, null)}),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.Text), global::SignalCpf.Protobuf.Backup.Text.Parser, new[]{ "Body", "BodyRanges" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.BodyRange), global::SignalCpf.Protobuf.Backup.BodyRange.Parser, new[]{ "Start", "Length", "MentionAci", "Style" }, new[]{ "AssociatedValue" }, new[]{ typeof(global::SignalCpf.Protobuf.Backup.BodyRange.Types.Style) }, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.RemoteDeletedMessage), global::SignalCpf.Protobuf.Backup.RemoteDeletedMessage.Parser, null, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.MessageAttachment), global::SignalCpf.Protobuf.Backup.MessageAttachment.Parser, new[]{ "Pointer", "Flag" }, null, new[]{ typeof(global::SignalCpf.Protobuf.Backup.MessageAttachment.Types.Flag) }, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.FilePointer), global::SignalCpf.Protobuf.Backup.FilePointer.Parser, new[]{ "ContentType", "FileName", "LocatorInfo" }, new[]{ "ContentType", "FileName" }, null, null, new pbr::GeneratedClrTypeInfo[] { new pbr::GeneratedClrTypeInfo(typeof(global::SignalCpf.Protobuf.Backup.FilePointer.Types.LocatorInfo), global::SignalCpf.Protobuf.Backup.FilePointer.Types.LocatorInfo.Parser, new[]{ "Key", "PlaintextHash", "Size", "TransitCdnKey", "TransitCdnNumber", "MediaTierCdnNumber", "MediaName" }, new[]{ "TransitCdnKey", "TransitCdnNumber", "MediaTierCdnNumber" }, null, null, null)})
+          }));
+    }
+    #endregion
+
+  }
+}
+
+#endregion Designer generated code

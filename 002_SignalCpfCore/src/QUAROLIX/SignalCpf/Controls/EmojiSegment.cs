@@ -1,0 +1,3 @@
+namespace SignalCpf.Controls;
+
+public readonly record struct EmojiSegment(EmojiSegmentKind Kind, string Value);

@@ -1,0 +1,23 @@
+#pragma warning disable 1591, 0612, 3021, 8981
+#region Designer generated code
+
+using pb = global::Google.Protobuf;
+using pbc = global::Google.Protobuf.Collections;
+using pbr = global::Google.Protobuf.Reflection;
+using scg = global::System.Collections.Generic;
+namespace Belvevio {
+
+  #region Enums
+  public enum OptionalBool {
+    [pbr::OriginalName("UNSET")] Unset = 0,
+    [pbr::OriginalName("ENABLED")] Enabled = 1,
+    [pbr::OriginalName("DISABLED")] Disabled = 2,
+  }
+  #endregion
+
+  #region Messages
+  #endregion
+
+}
+
+#endregion Designer generated code

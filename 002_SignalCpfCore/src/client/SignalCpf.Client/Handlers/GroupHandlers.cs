@@ -1,0 +1,8 @@
+using SignalCpf.Core.Models;
+using SignalCpf.Core.Models.Payloads;
+using SignalCpf.Core.Wire;
+
+namespace SignalCpf.Client.Handlers;
+
+/// <summary>Outcome of joining via link.</summary>
+internal sealed record GroupJoinOutcome(Conversation Conversation, GroupChangeResult Change, bool PendingAdminApproval);

@@ -1,0 +1,11 @@
+namespace SignalCpf.Core.Models;
+
+public enum ProvisioningProgressKind
+{
+    Unspecified,
+    QrReady,
+    WaitingForScan,
+    Linked,
+    Failed,
+    Timeout,
+}

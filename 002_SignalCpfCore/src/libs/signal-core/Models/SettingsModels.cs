@@ -1,0 +1,8 @@
+namespace SignalCpf.Core.Models;
+
+public enum NotificationPreview
+{
+    Message,
+    Name,
+    Count,
+}

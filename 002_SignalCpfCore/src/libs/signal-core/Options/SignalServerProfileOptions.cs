@@ -1,0 +1,8 @@
+namespace SignalCpf.Core.Options;
+
+public enum SignalServerProfile
+{
+    SelfHosted,
+    Official,
+    Staging,
+}

@@ -1,0 +1,14 @@
+using System;
+using TransApp.Core.Model;
+
+namespace TransApp.View
+{
+    public class AppChangedEventArgs : EventArgs
+    {
+        public AppChangedEventArgs(string id)
+        {
+            this.id = id;
+        }
+        public string id { get; set; }
+    }
+}
