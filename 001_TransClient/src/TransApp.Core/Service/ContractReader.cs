@@ -12,6 +12,7 @@ namespace TransApp.Core.Service.impl
         public List<string> WhatsAppReader(string path)
         {
             List<string> list = new List<string>();
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance); // ExcelDataReader 读 xls 需要代码页
 
             using (var stream = File.Open(path, FileMode.Open, FileAccess.Read))
             {

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using TransApp.Core.Hubs;
 using TransApp.Core.Models;
 using TransApp.Core.NoSQL;
-using TransApp.Core.Resx;
 
 namespace TransApp.Core.Service
 {

@@ -61,7 +61,7 @@ namespace TransApp.Core.NoSQL
             }
             else
             {
-                return collection.Delete(item.GetID());
+                return collection.Delete(BsonMapper.Global.ToDocument(item)["_id"]);
             }
         }
 
@@ -88,7 +88,7 @@ namespace TransApp.Core.NoSQL
                     var item = collection.FindOne(Query.All());
                     if (item != null)
                     {
-                        collection.Delete(item.GetID());
+                        collection.Delete(BsonMapper.Global.ToDocument(item)["_id"]);
                     }
                 }
             }

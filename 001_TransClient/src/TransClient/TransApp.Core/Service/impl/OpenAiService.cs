@@ -15,6 +15,9 @@ public class OpenAiService : IOpenAiService
 {
     private Repository<OpenAiChatModel> repository = new Repository<OpenAiChatModel>();
 
+    // AI 网关地址：环境变量 TRANSAPP_AI_GATEWAY 可指向本机的替身服务
+    public static readonly string AiGateway = Environment.GetEnvironmentVariable("TRANSAPP_AI_GATEWAY") ?? "https://ai-gateway.example";
+
     private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
 
     public void RemoveAllBuildIn()
@@ -98,6 +101,7 @@ public class OpenAiService : IOpenAiService
         {
             url = "https://ai-gateway.example/api/v1/youdao";
         }
+        url = url.Replace("https://ai-gateway.example", AiGateway);
         var req = new HttpRequestMessage(HttpMethod.Post, url);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         openaiData.stream = false;

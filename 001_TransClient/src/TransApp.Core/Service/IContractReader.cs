@@ -1,0 +1,8 @@
+
+namespace TransApp.Core.Service
+{
+    public interface IContractReader
+    {
+        List<string> WhatsAppReader(string path);
+    }
+}

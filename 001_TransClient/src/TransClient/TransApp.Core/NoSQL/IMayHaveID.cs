@@ -1,0 +1,6 @@
+namespace TransApp.Core.NoSQL;
+
+public interface IMayHaveID
+{
+    string GetID();
+}

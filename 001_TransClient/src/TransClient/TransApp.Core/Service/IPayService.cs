@@ -1,0 +1,7 @@
+namespace TransApp.Core.Service
+{
+    public interface IPayService
+    {
+
+    }
+}

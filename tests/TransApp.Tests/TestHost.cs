@@ -1,0 +1,42 @@
+using Microsoft.Extensions.DependencyInjection;
+using TransApp.Core.NoSQL;
+using TransApp.Core.Utils;
+
+namespace TransApp.Tests;
+
+// 按程序的方式注册服务：LiteDB 放在临时文件上，IocUtil 建一次容器，所有测试共用
+public static class TestHost
+{
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "transapp-tests-" + Guid.NewGuid().ToString("N"));
+
+    static TestHost()
+    {
+        Directory.CreateDirectory(Dir);
+        // AI 网关与线路服务器的替身，本机随机端口
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var portText = ((System.Net.IPEndPoint)port.LocalEndpoint).Port.ToString();
+        ServerUrl = "http://127.0.0.1:" + portText;
+        port.Stop();
+        Environment.SetEnvironmentVariable("TRANSAPP_AI_GATEWAY", ServerUrl);
+        var entry = System.Reflection.Assembly.Load("TransApp.Server").EntryPoint;
+        new Thread(() => entry.Invoke(null, new object[] { new[] { portText } })) { IsBackground = true }.Start();
+        WaitForServer();
+        var builder = IocUtil.Instance.Builder;
+        builder.AddLiteDb(Path.Combine(Dir, "TransApp.db"));
+        IocUtil.Instance.RegisterServices();
+    }
+
+    public static readonly string ServerUrl;
+
+    public static void Ensure() { }
+
+    private static void WaitForServer()
+    {
+        using var http = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try { http.GetAsync(ServerUrl).Wait(); return; } catch { Thread.Sleep(100); }
+        }
+    }
+}
