@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using TransApp.Core.NoSQL;
 using TransApp.Core.Utils;
+using TransApp.SupabaseClient;
 
 namespace TransApp.Tests;
 
@@ -24,6 +25,8 @@ public static class TestHost
         WaitForServer();
         var builder = IocUtil.Instance.Builder;
         builder.AddLiteDb(Path.Combine(Dir, "TransApp.db"));
+        Environment.SetEnvironmentVariable("SUPABASE_STORE_DIR", Path.Combine(Dir, "supabase"));
+        builder.AddSupabase();
         IocUtil.Instance.RegisterServices();
     }
 

@@ -27,6 +27,10 @@ namespace TransApp.SupabaseClient.Models
         public Guid auth_id { get; set; }
         [Column("email")]
         public string email { get; set; }
+        [Column("user_name")]
+        public string userName { get; set; }
+        [Column("full_name")]
+        public string fullName { get; set; }
         [Column("email_confirmed")]
         public bool email_confirmed { get; set; }
         [Column("role")]

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using TransApp.SupabaseClient.Models;
+
+namespace TransApp.SupabaseClient.Service
+{
+    public interface IChatHistoryService
+    {
+        void AddChatHistory(ChatHistoryModel model);
+        Task<List<UseTodayModel>> todayUse(string userId, string type);
+    }
+}
