@@ -1,20 +1,29 @@
 // 替身（stand-in）：AI 网关 https://ai-gateway.example 与线路服务器 {RouteUrl} 的本机替身。
 // 没有真正的 AI：回答由请求算出（翻译 = 原文加目标语言标记；对话 = 由提示拼出的回复）。
 // 用法：dotnet run --project stubs/TransApp.Server -- 5080   （只监听 127.0.0.1）
+// 启动时把自己登记为一条翻译线路（Supabase 替身的 TransRoute 表，同一个 SUPABASE_STORE_DIR）。
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Supabase.Postgrest.Constants;
+using TransApp.SupabaseClient.Models;
 
 var port = args.Length > 0 ? int.Parse(args[0]) : 5080;
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 var app = builder.Build();
+app.UseWebSockets();
+var routeUrl = $"http://127.0.0.1:{port}";
+var supabase = new Supabase.Client(routeUrl, "");
+if ((await supabase.From<TransRouteModel>().Filter("route_url", Operator.Equals, routeUrl).Get()).Models.Count == 0)
+    await supabase.From<TransRouteModel>().Insert(new TransRouteModel { RouteName = "本机线路 " + port, RouteUrl = routeUrl });
 
-// 没有 Bearer 令牌的请求一律拒绝
+// /api 下没有 Bearer 令牌的请求一律拒绝
 app.Use(async (ctx, next) =>
 {
     var auth = ctx.Request.Headers.Authorization.ToString();
-    if (!auth.StartsWith("Bearer ") || auth.Length <= 7)
+    if (ctx.Request.Path.StartsWithSegments("/api") && (!auth.StartsWith("Bearer ") || auth.Length <= 7))
     {
         ctx.Response.StatusCode = 401;
         await ctx.Response.WriteAsync("missing token");
@@ -23,8 +32,33 @@ app.Use(async (ctx, next) =>
     await next();
 });
 
+// 线路测速（无请求体）；带 OpenaiData 时是网关的默认模型
+app.MapPost("/", async (HttpRequest http) =>
+{
+    var body = await new StreamReader(http.Body).ReadToEndAsync();
+    return body.Length == 0 ? Results.Ok() : Results.Json(Reply.Whole("", JsonNode.Parse(body).AsObject()));
+});
+
+// 代理测试问的公网 IP：回答请求来自的地址
+app.MapGet("/ip", (HttpContext ctx) => ctx.Connection.RemoteIpAddress.MapToIPv4().ToString());
+
+// 实时连接：令牌有效才接受，保持到客户端关闭
+app.Map("/realtime", async (HttpContext ctx) =>
+{
+    if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+    try { await supabase.Auth.GetUser(ctx.Request.Query["token"]); }
+    catch { ctx.Response.StatusCode = 401; return; }
+    using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+    var buffer = new byte[4096];
+    while (ws.State == WebSocketState.Open)
+    {
+        var r = await ws.ReceiveAsync(buffer, CancellationToken.None);
+        if (r.MessageType == WebSocketMessageType.Close)
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+    }
+});
+
 // 一次性回答：OpenaiData -> 各模型的响应格式
-app.MapPost("/", (JsonObject req) => Results.Json(Reply.Whole("", req)));
 app.MapPost("/api/v1/audio", async (HttpRequest http) =>
 {
     using var ms = new MemoryStream();

@@ -20,12 +20,12 @@ public static class TestHost
         ServerUrl = "http://127.0.0.1:" + portText;
         port.Stop();
         Environment.SetEnvironmentVariable("TRANSAPP_AI_GATEWAY", ServerUrl);
+        Environment.SetEnvironmentVariable("SUPABASE_STORE_DIR", Path.Combine(Dir, "supabase"));
         var entry = System.Reflection.Assembly.Load("TransApp.Server").EntryPoint;
         new Thread(() => entry.Invoke(null, new object[] { new[] { portText } })) { IsBackground = true }.Start();
         WaitForServer();
         var builder = IocUtil.Instance.Builder;
         builder.AddLiteDb(Path.Combine(Dir, "TransApp.db"));
-        Environment.SetEnvironmentVariable("SUPABASE_STORE_DIR", Path.Combine(Dir, "supabase"));
         builder.AddSupabase();
         IocUtil.Instance.RegisterServices();
     }
