@@ -18,6 +18,7 @@ public class TranslateSettingModel : IMayHaveID
     public bool SendAfterConfirmation { get; set; }
     public bool GroupMultiFunctional { get; set; }
     public string SendLangTarget { get; set; }
+    public string Lang { get; set; }
     public string LangTarget { get; set; }
     public string FontColor { get; set; }
     public int FontSize { get; set; }

@@ -1,0 +1,298 @@
+// 替身（stand-in）：CPF 的绘图类型、图形、效果、SVG、图表与文档（只是值与数据，不绘制）。
+using System.Globalization;
+using CPF.Controls;
+using CPF.Drawing;
+
+namespace CPF.Drawing
+{
+    public struct Color : IEquatable<Color>
+    {
+        public Color(byte r, byte g, byte b, byte a = 255) { R = r; G = g; B = b; A = a; }
+        public byte R { get; }
+        public byte G { get; }
+        public byte B { get; }
+        public byte A { get; }
+        public static Color FromRgb(byte r, byte g, byte b) => new(r, g, b);
+        public static Color FromRgb(int rgb) => new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+        public static Color White => new(255, 255, 255);
+        public static Color AntiqueWhite => new(250, 235, 215);
+
+        /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"；其它文字（颜色名）为黑色</summary>
+        public static Color Parse(string s)
+        {
+            s = s?.Trim() ?? "";
+            if (s.Contains(','))
+            {
+                var p = s.Split(',').Select(x => byte.Parse(x.Trim())).ToArray();
+                return new Color(p[0], p[1], p[2], p.Length > 3 ? p[3] : (byte)255);
+            }
+            if (!s.StartsWith("#")) return s.Equals("white", StringComparison.OrdinalIgnoreCase) ? White : s.Equals("transparent", StringComparison.OrdinalIgnoreCase) ? new Color(255, 255, 255, 0) : new Color(0, 0, 0);
+            var h = s[1..];
+            if (h.Length == 3 || h.Length == 4) h = string.Concat(h.Select(c => $"{c}{c}"));
+            byte at(int i) => byte.Parse(h.Substring(i, 2), NumberStyles.HexNumber);
+            return new Color(at(0), at(2), at(4), h.Length >= 8 ? at(6) : (byte)255);
+        }
+
+        public static implicit operator Color(string s) => Parse(s);
+        public bool Equals(Color o) => R == o.R && G == o.G && B == o.B && A == o.A;
+        public override bool Equals(object obj) => obj is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(R, G, B, A);
+        public static bool operator ==(Color a, Color b) => a.Equals(b);
+        public static bool operator !=(Color a, Color b) => !a.Equals(b);
+        public override string ToString() => A == 255 ? $"#{R:X2}{G:X2}{B:X2}" : $"#{R:X2}{G:X2}{B:X2}{A:X2}";
+    }
+
+    public abstract class Brush
+    {
+        public static implicit operator Brush(string s) => s == null ? null : new SolidColorBrush(Color.Parse(s));
+        public static implicit operator Brush(Color c) => new SolidColorBrush(c);
+    }
+
+    public class SolidColorBrush : Brush
+    {
+        public SolidColorBrush(Color color) { Color = color; }
+        public Color Color { get; }
+        public override string ToString() => Color.ToString();
+    }
+
+    /// <summary>图片填充（图片地址或图片）</summary>
+    public class TextureFill : Brush
+    {
+        public TextureFill() { }
+        public TextureFill(Image image) { Image = image; }
+        public TextureFill(string source) { Source = source; }
+        public Image Image { get; set; }
+        public string Source { get; set; }
+        public Stretch Stretch { get; set; }
+        public WrapMode WrapMode { get; set; }
+        public override string ToString() => Source;
+    }
+
+    public enum WrapMode { Tile, Clamp }
+    public enum FontStyles { Regular, Bold, Italic, Underline, Strikeout }
+    public enum TextAlignment { Left, Center, Right }
+    public enum DashStyles { Solid, Dash, Dot, DashDot, DashDotDot, Custom }
+    public enum ImageFormat { Png, Jpeg, Bmp, Gif, Webp }
+
+    public struct Stroke
+    {
+        public Stroke(float width, DashStyles dashStyle = DashStyles.Solid) { Width = width; DashStyle = dashStyle; }
+        public float Width { get; }
+        public DashStyles DashStyle { get; }
+        public static implicit operator Stroke(string s) => new(float.Parse(s.Split(',')[0], CultureInfo.InvariantCulture));
+        public static implicit operator Stroke(float w) => new(w);
+    }
+
+    public struct Point
+    {
+        public Point(float x, float y) { X = x; Y = y; }
+        public float X { get; set; }
+        public float Y { get; set; }
+    }
+
+    public struct Size
+    {
+        public Size(float width, float height) { Width = width; Height = height; }
+        public float Width { get; set; }
+        public float Height { get; set; }
+    }
+
+    public struct Rect
+    {
+        public Rect(float x, float y, float width, float height) { X = x; Y = y; Width = width; Height = height; }
+        public float X { get; set; }
+        public float Y { get; set; }
+        public float Width { get; set; }
+        public float Height { get; set; }
+    }
+
+    /// <summary>图片：保存其编码字节；从字符串地址隐式转换（res:// 不在此时读取）</summary>
+    public class Image : IDisposable
+    {
+        public Image(Stream stream) { using var ms = new MemoryStream(); stream.CopyTo(ms); Data = ms.ToArray(); }
+        public Image(byte[] data) { Data = data; }
+        public Image(string source) { Source = source; }
+        protected Image() { }
+        public byte[] Data { get; protected set; }
+        public string Source { get; }
+        public int Width { get; protected set; }
+        public int Height { get; protected set; }
+        public static implicit operator Image(string source) => source == null ? null : new Image(source);
+        public void Save(Stream stream, ImageFormat format = ImageFormat.Png) { if (Data != null) stream.Write(Data, 0, Data.Length); }
+        public void Dispose() { }
+    }
+
+    public abstract class DrawingFactory { }
+}
+
+namespace CPF.Shapes
+{
+    using CPF.Drawing;
+
+    public class Shape : UIElement
+    {
+        public ViewFill Fill { get => GetValue<ViewFill>(); set => SetValue(value); }
+        public ViewFill StrokeFill { get => GetValue<ViewFill>(); set => SetValue(value); }
+        public Stroke StrokeStyle { get => GetValue<Stroke>(); set => SetValue(value); }
+    }
+
+    public class Line : Shape
+    {
+        public Point StartPoint { get => GetValue<Point>(); set => SetValue(value); }
+        public Point EndPoint { get => GetValue<Point>(); set => SetValue(value); }
+    }
+
+    public class Rectangle : Shape
+    {
+    }
+
+    public class Ellipse : Shape { }
+
+    public class Polyline : Shape
+    {
+        public Collection<Point> Points { get; } = new();
+    }
+
+}
+
+namespace CPF.Effects
+{
+    public abstract class Effect : CpfObject { }
+
+    public class OpacityEffect : Effect
+    {
+        [PropertyMetadata(1f)] public float Opacity { get => GetValue<float>(); set => SetValue(value); }
+    }
+}
+
+namespace CPF.Svg
+{
+    public class SVG : UIElement
+    {
+        public SVG() { }
+        public SVG(string source) { Source = source; }
+        public string Source { get => GetValue<string>(); set => SetValue(value); }
+        public ViewFill Fill { get => GetValue<ViewFill>(); set => SetValue(value); }
+        public Controls.Stretch Stretch { get => GetValue<Controls.Stretch>(); set => SetValue(value); }
+    }
+}
+
+namespace CPF.Charts
+{
+    public interface IChartData
+    {
+        string Name { get; set; }
+        ViewFill Fill { get; set; }
+        IList<double> Data { get; }
+    }
+
+    public abstract class ChartData : IChartData
+    {
+        public string Name { get; set; }
+        public ViewFill Fill { get; set; }
+        public Collection<double> Data { get; set; } = new();
+        IList<double> IChartData.Data => Data;
+    }
+
+    public class ChartBarData : ChartData { }
+
+    public class ChartLineData : ChartData
+    {
+        public ViewFill LineFill { get; set; }
+        public ViewFill BackgroundFill { get; set; }
+    }
+
+    public class Chart : Controls.Control
+    {
+        public Collection<IChartData> Data { get => GetValue<Collection<IChartData>>(); set => SetValue(value); }
+        public Collection<string> XAxis { get => GetValue<Collection<string>>(); set => SetValue(value); }
+        public bool ShowLegend { get => GetValue<bool>(); set => SetValue(value); }
+        [PropertyMetadata(true)] public bool CanScroll { get => GetValue<bool>(); set => SetValue(value); }
+        public ViewFill XAxisFill { get => GetValue<ViewFill>(); set => SetValue(value); }
+        public ViewFill YAxisFill { get => GetValue<ViewFill>(); set => SetValue(value); }
+    }
+}
+
+namespace CPF.Documents
+{
+    using CPF.Drawing;
+
+    public interface IDocumentElement
+    {
+        IDocumentContainer Parent { get; set; }
+    }
+
+    public interface IDocumentContainer : IDocumentElement
+    {
+        IList<IDocumentElement> Children { get; }
+    }
+
+    public class DocumentStyle
+    {
+        public ViewFill Foreground { get; set; }
+        public ViewFill Background { get; set; }
+        public float FontSize { get; set; }
+        public FontStyles FontStyle { get; set; }
+        public string FontFamily { get; set; }
+    }
+
+    public class DocumentChar : IDocumentElement
+    {
+        public DocumentChar(char c, short styleId = -1) { Char = c; StyleId = styleId; }
+        public char Char { get; }
+        public short StyleId { get; set; }
+        public IDocumentContainer Parent { get; set; }
+        public override string ToString() => Char.ToString();
+    }
+
+    /// <summary>代理对字符（表情等）</summary>
+    public class UTF32Text : IDocumentElement
+    {
+        public UTF32Text(string text, short styleId = -1) { Text = text; StyleId = styleId; }
+        public string Text { get; }
+        public short StyleId { get; set; }
+        public IDocumentContainer Parent { get; set; }
+        public override string ToString() => Text;
+    }
+
+    /// <summary>文本块：文字按字符存为子元素（DocumentChar / UTF32Text），也可含子块与控件</summary>
+    public class Block : IDocumentContainer
+    {
+        public Block() { }
+        public Block(string text, short styleId = -1) { Add(text, styleId); }
+        public IDocumentContainer Parent { get; set; }
+        public IList<IDocumentElement> Children { get; } = new List<IDocumentElement>();
+        public bool WordWarp { get; set; }
+        public FloatField Width { get; set; }
+        public FloatField MaxWidth { get; set; }
+        public Thickness Margin { get; set; }
+        public Thickness Padding { get; set; }
+        public ViewFill Background { get; set; }
+        public TextAlignment TextAlignment { get; set; }
+        public void Add(params IDocumentElement[] elements) { foreach (var e in elements) { e.Parent = this; Children.Add(e); } }
+        public void Add(string text, short styleId = -1)
+        {
+            for (int i = 0; i < (text?.Length ?? 0); i++)
+                Add(char.IsHighSurrogate(text[i]) && i + 1 < text.Length ? new UTF32Text(text.Substring(i++, 2), styleId) : new DocumentChar(text[i], styleId));
+        }
+        /// <summary>全部文字</summary>
+        public string Text => string.Concat(Children);
+        public override string ToString() => Text;
+    }
+
+    public class InlineUIContainer : IDocumentElement
+    {
+        public UIElement UIElement { get; set; }
+        public IDocumentContainer Parent { get; set; }
+    }
+
+    public class Document : IDocumentContainer
+    {
+        readonly TextBox owner;
+        internal Document(TextBox owner) { this.owner = owner; }
+        public IDocumentContainer Parent { get; set; }
+        public IList<IDocumentElement> Children { get; } = new List<IDocumentElement>();
+        public Collection<DocumentStyle> Styles { get; } = new();
+        public void Add(params IDocumentElement[] elements) { foreach (var e in elements) { e.Parent = this; Children.Add(e); } }
+    }
+}
