@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading.Tasks;
 using TransApp.Controls;
 using TransApp.Controls.MessageBox;
+using MessageBox = TransApp.Controls.MessageBox.MessageBox;
 using TransApp.Core.Service.impl;
 using TransApp.ViewModel;
 

@@ -7,7 +7,9 @@ using TransApp.Utils;
 using TransApp.Controls;
 using System;
 using System.Linq;
-using TransApp.Model;
+using TranslateHistory = TransApp.ViewModel.UserCenterTranslateHistoryItemVM;
+using UserProfile = TransApp.SupabaseClient.Models.UserProfilesModel;
+using QuickReply = TransApp.SupabaseClient.Models.QuickReplyModel;
 using TransApp.SupabaseClient;
 using TransApp.ViewModel;
 

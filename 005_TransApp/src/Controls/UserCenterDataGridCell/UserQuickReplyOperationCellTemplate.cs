@@ -4,6 +4,7 @@ using CPF.Drawing;
 using CPF.Shapes;
 using System;
 using TransApp.Controls.MessageBox;
+using MessageBox = TransApp.Controls.MessageBox.MessageBox;
 using TransApp.SupabaseClient.Models;
 using TransApp.ViewModel;
 

@@ -1,7 +1,6 @@
 using CPF;
 using TransApp.Core.Models;
 using TransApp.Core.Service;
-using TransApp.Model;
 using TransApp.Utils;
 
 namespace TransApp.ViewModel

@@ -592,3 +592,146 @@ namespace TransApp
         }
     }
 }
+
+namespace TransApp
+{
+    /// <summary>
+    /// 全局状态（可绑定单例）：界面语言、线路、图标、未读数、连接状态
+    /// </summary>
+    public class Globals : CPF.CpfObject
+    {
+        public static Globals Instance { get; } = new Globals();
+
+        public string GlobalCultureName { get => GetValue<string>(); set => SetValue(value); }
+
+        public CPF.Collection<KeyValuePair<string, string>> CultureNames { get; } = new CPF.Collection<KeyValuePair<string, string>>
+        {
+            new KeyValuePair<string, string>("简体中文", "zh-CN"),
+            new KeyValuePair<string, string>("English", "en-US"),
+            new KeyValuePair<string, string>("Español", "es-ES"),
+            new KeyValuePair<string, string>("日本語", "ja-JP"),
+        };
+
+        public IOverlayIcon OverlayIcon { get; set; }
+        public CPF.Drawing.Image Icon { get => GetValue<CPF.Drawing.Image>(); set => SetValue(value); }
+        public int UnreadAppCount { get => GetValue<int>(); set => SetValue(value); }
+        public bool IsConnected { get => GetValue<bool>(); set => SetValue(value); }
+        public CPF.Collection<ViewModel.WelcomeRouteVM> Routes { get => GetValue<CPF.Collection<ViewModel.WelcomeRouteVM>>(); set => SetValue(value); }
+        public ViewModel.WelcomeRouteVM CurrentRoute { get => GetValue<ViewModel.WelcomeRouteVM>(); set => SetValue(value); }
+
+        /// <summary>当前线路地址</summary>
+        public static string RouteUrl => Instance.CurrentRoute?.RouteUrl;
+
+        //切换语言后保存到当前用户的系统设置
+        [CPF.PropertyChanged(nameof(GlobalCultureName))]
+        void SaveCulture(object newValue, object oldValue, CPF.PropertyMetadataAttribute attribute)
+        {
+            var userId = Utils.CurrentUserUtil.Instance.CurrentUser?.userId;
+            if (userId == null)
+                return;
+            var service = new Core.Service.impl.SystemSettingService();
+            var model = service.GetSystemSetting(userId);
+            if (model != null && model.GlobalCultureName != (string)newValue)
+            {
+                model.GlobalCultureName = (string)newValue;
+                service.UpdateSystemSetting(model);
+            }
+        }
+
+        /// <summary>
+        /// 获取线路列表并测速，选中最快的线路
+        /// </summary>
+        public async Task getRootes()
+        {
+            try
+            {
+                var routes = await new SupabaseClient.Service.impl.AuthService(Core.Utils.IocUtil.Instance.Resolve<Supabase.Client>()).GetRouteList();
+                var accessTokenService = new Core.Service.impl.AccessTokenService();
+                var list = new List<ViewModel.WelcomeRouteVM>();
+                foreach (var route in routes)
+                {
+                    list.Add(new ViewModel.WelcomeRouteVM
+                    {
+                        RouteName = route.RouteName,
+                        RouteUrl = route.RouteUrl,
+                        millisecond = await accessTokenService.Ping(route.RouteUrl)
+                    });
+                }
+                //不通的线路（-1）排在最后
+                list = list.OrderBy(a => a.millisecond < 0 ? int.MaxValue : a.millisecond).ToList();
+                var current = list.FirstOrDefault(a => a.RouteUrl == CurrentRoute?.RouteUrl) ?? list.FirstOrDefault();
+                var items = new CPF.Collection<ViewModel.WelcomeRouteVM>();
+                foreach (var item in list)
+                    items.Add(item);
+                Routes = items;
+                CurrentRoute = current;
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("getRootes: " + e.Message);
+            }
+        }
+
+        static bool velopackStarted;
+
+        public static Velopack.UpdateManager CreateUpdateManager()
+        {
+            //启动时没有运行 VelopackApp 时在这里运行一次（定位安装目录）；未安装时检查更新抛 NotInstalledException
+            if (!velopackStarted)
+            {
+                Velopack.VelopackApp.Build().Run();
+                velopackStarted = true;
+            }
+            return new Velopack.UpdateManager(new Velopack.Sources.SimpleWebSource(RouteUrl + "/releases"));
+        }
+
+        /// <summary>
+        /// 有新版本时打开更新窗口
+        /// </summary>
+        public async Task AutoUpdate()
+        {
+            try
+            {
+                var updateManager = CreateUpdateManager();
+                var updateInfo = await updateManager.CheckForUpdatesAsync();
+                if (updateInfo == null)
+                    return;
+                var vm = new ViewModel.UpdateWindowVM(updateManager, updateInfo);
+                await new View.UpdateWindow { DataContext = vm, CommandContext = vm }.ShowDialog();
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("AutoUpdate: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// 可用字符不足时提示；messageBoxType 为 MessageBoxImpl 时不等待用户关闭
+        /// </summary>
+        public static async Task<bool> CheckAvailableCharAndShowWarning(int length, Type messageBoxType)
+        {
+            if (Utils.CurrentUserUtil.Instance.AvailableChar >= length)
+                return true;
+            var text = T.L("Globals", "可用字符不足，请购买套餐！");
+            if (messageBoxType == typeof(Controls.MessageBox.MessageBoxImpl))
+                CPF.Threading.Dispatcher.MainThread.BeginInvoke(() => new Controls.MessageBox.MessageBoxImpl(text, "提醒", Controls.MessageBox.MessageBoxButton.OK, Controls.MessageBox.MessageBoxImage.Hand).Show());
+            else
+                CPF.Threading.Dispatcher.MainThread.Invoke(() => Controls.MessageBox.MessageBox.Show(text, "提醒"));
+            return false;
+        }
+
+        public string GenerateHash(string text)
+        {
+            var bytes = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text ?? ""));
+            return Convert.ToHexString(bytes).ToLowerInvariant();
+        }
+
+        static readonly string[] langCodes = { "中文", "英语", "日语", "韩语", "法语", "德语", "西班牙语", "葡萄牙语", "意大利语", "俄语", "阿拉伯语", "波斯语", "越南语", "泰语", "印尼语", "马来语", "土耳其语", "印地语" };
+
+        /// <summary>翻译目标语言</summary>
+        public string[] GetLangCode() => (string[])langCodes.Clone();
+
+        /// <summary>源语言（含自动检测）</summary>
+        public string[] GetLangCodeWithAuto() => new[] { "自动检测" }.Concat(langCodes).ToArray();
+    }
+}

@@ -1,6 +1,5 @@
 using CPF;
 using CPF.Controls;
-using CPF.Animation;
 using CPF.Drawing;
 using CPF.Shapes;
 using System;
@@ -17,7 +16,6 @@ using System.IO;
 using CPF.Documents;
 using Color = CPF.Drawing.Color;
 using TextAlignment = CPF.Drawing.TextAlignment;
-using TransApp.Resources.I18n.Utils;
 using TransApp.Utils;
 using TransApp.Core.Service.impl;
 using TransApp.ViewModel;

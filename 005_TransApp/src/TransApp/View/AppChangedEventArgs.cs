@@ -1,5 +1,4 @@
 using System;
-using TransApp.Core.Model;
 
 namespace TransApp.View
 {

@@ -1,3 +1,4 @@
+using CPF;
 using CPF.Controls;
 using System;
 using System.Threading.Tasks;

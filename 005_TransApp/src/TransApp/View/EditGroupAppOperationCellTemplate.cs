@@ -1,4 +1,5 @@
 using System.Linq;
+using CPF;
 using CPF.Controls;
 
 namespace TransApp.View

@@ -10,8 +10,6 @@ namespace TransApp.View
     using System.Linq;
     using TransApp.Controls;
     using TransApp.Core.Utils;
-    using TransApp.Language;
-    using TransApp.Source;
     using TransApp.Utils;
     using TransApp.ViewModel;
 

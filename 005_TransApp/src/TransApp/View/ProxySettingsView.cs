@@ -208,7 +208,7 @@ namespace TransApp.View
 			base.OnInitialized();
 			var model = this.DataContext as BaseAppVM;
 			systemProxyVM.Init(model);
-			CultureHelper.InitCultureOnLoaded(this);
+			T.InitCultureOnLoaded(this);
 		}
 
 		SystemProxyVM systemProxyVM=(IocUtil.Instance.Resolve<SystemProxyVM>() as SystemProxyVM);

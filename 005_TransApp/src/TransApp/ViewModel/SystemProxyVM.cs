@@ -13,6 +13,7 @@ using CPF.Drawing;
 using CPF.Controls;
 using CPF.Charts;
 using TransApp.Controls.MessageBox;
+using MessageBox = TransApp.Controls.MessageBox.MessageBox;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.Http;

@@ -13,7 +13,6 @@ using TransApp.Utils;
 using CPF.Drawing;
 using CPF.Controls;
 using CPF.Charts;
-using TransApp.Model;
 using Supabase;
 
 using TransApp.Core.Utils;

@@ -3,7 +3,6 @@ using CPF.Controls;
 using CPF.Drawing;
 using System;
 using TransApp.Controls;
-using TransApp.Model;
 using TransApp.ViewModel;
 
 namespace TransApp.View
@@ -96,7 +95,7 @@ namespace TransApp.View
         protected override void OnInitialized()
         {
             base.OnInitialized();
-            Translate.InitCultureOnLoaded(this);
+            T.InitCultureOnLoaded(this);
         }
         async void editAppInfo(CPF.CpfObject s, object e)
         {

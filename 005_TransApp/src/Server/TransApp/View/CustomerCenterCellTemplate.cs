@@ -4,8 +4,8 @@ using CPF.Drawing;
 using System;
 using System.Dynamic;
 using TransApp.Controls.MessageBox;
+using MessageBox = TransApp.Controls.MessageBox.MessageBox;
 using TransApp.Core;
-using TransApp.Core.Common;
 using TransApp.Core.Models;
 using TransApp.ViewModel;
 

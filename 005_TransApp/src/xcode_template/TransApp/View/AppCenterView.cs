@@ -170,8 +170,8 @@ namespace TransApp.View
                 string sendtext = null;
                 foreach (var item in sw.Parse(sb.ToString()))
                 {
-                    string language = item.Lang;
-                    string output = item.Content;
+                    string language = item.label;
+                    string output = item.content;
                     var tag = language.Replace(" ", "");
                     if (tag == aITransVM.LangTarget)
                     {
@@ -1328,7 +1328,7 @@ namespace TransApp.View
         {
             ShowOrHide = !ShowOrHide;
         }
-        public void AddChat()
+        public void AddChat(CpfObject obj, RoutedEventArgs eventArgs)
         {
             var addChatVM = IocUtil.Instance.Resolve<AddChatWindowVM>();
             if (CurrentAppType.AppType == enumAppType.UserDefined)

@@ -82,7 +82,7 @@ namespace TransApp.ViewModel
             {
                 var userName = $"{prefix}{1000 + i}";
                 var password = GeneratePassword(10);
-                var (ok, error) = await _userCenterVm.TryCreateSubAccountAsync(userName, password);
+                var (ok, error) = await _userCenterVm.TryCreateSubAccountAsync(userName, password, showSuccessMessage: false, showErrorMessage: false);
                 list.Add(new BatchCreateSubAccountResult
                 {
                     UserName = userName,

@@ -1,0 +1,9 @@
+using CPF.Controls;
+
+namespace TransApp.Controls
+{
+    /// <summary>Element 风格下拉框</summary>
+    public class ElSelect : ComboBox
+    {
+    }
+}

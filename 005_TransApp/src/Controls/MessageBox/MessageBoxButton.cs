@@ -1,0 +1,9 @@
+namespace TransApp.Controls.MessageBox
+{
+    public enum MessageBoxButton
+    {
+        OK,
+        OKCancel,
+        YesNo
+    }
+}
