@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TransApp.Tests.AppTests;
 
-// 启动：Login 出现；密码错误留在 Login；注册（验证码）后登录打开 MainWindow，首页有额度
+// 启动：Login 出现；注册（验证码）；密码错误留在 Login；正确登录打开 MainWindow，首页有额度
 public class StartTests
 {
     [Fact]
@@ -13,17 +13,6 @@ public class StartTests
         var login = AppHost.Login;
         var welcome = AppHost.WaitFor(() => login.Find<View.Welcome>().FirstOrDefault());
         var email = $"u{Guid.NewGuid():N}@test.example";
-
-        // 未注册的账号：提示用户名或密码错误，仍在登录窗口
-        AppHost.Ui(() =>
-        {
-            AppHost.Named<ElTextBox>(welcome, "userName").Text = email;
-            AppHost.Named<ElTextBox>(welcome, "password").Text = "secret1";
-            AppHost.Named<CheckBox>(welcome, "agree").IsChecked = true;
-        });
-        AppHost.Click(AppHost.Named<ElButton>(welcome, "signIn"));
-        Assert.Contains("用户名或密码错误", AppHost.CloseMessageBox());
-        Assert.DoesNotContain(Window.Windows, w => w is View.MainWindow);
 
         // 注册：获取验证码（写在替身存储的 otp 文件里），填入后注册
         AppHost.Ui(() =>
@@ -40,6 +29,13 @@ public class StartTests
         AppHost.Ui(() => AppHost.Named<ElTextBox>(welcome, "resCode").Text = otp);
         AppHost.Click(AppHost.Named<ElButton>(welcome, "signUp"));
         AppHost.WaitFor(() => welcome.Page == "signIn" ? welcome : null);
+
+        // 密码错误：提示用户名或密码错误，仍在登录窗口
+        AppHost.Ui(() => AppHost.Named<ElTextBox>(welcome, "password").Text = "wrong-password");
+        AppHost.Click(AppHost.Named<ElButton>(welcome, "signIn"));
+        Assert.Contains("用户名或密码错误", AppHost.CloseMessageBox());
+        Assert.DoesNotContain(Window.Windows, w => w is View.MainWindow);
+        AppHost.Ui(() => AppHost.Named<ElTextBox>(welcome, "password").Text = "secret1");
 
         AppHost.Click(AppHost.Named<ElButton>(welcome, "signIn"));
         var main = AppHost.WaitFor(() => Window.Windows.OfType<View.MainWindow>().FirstOrDefault());
