@@ -1,6 +1,7 @@
 using CPF;
 using CPF.Controls;
 using CPF.Threading;
+using TransApp.Controls;
 
 namespace TransApp.Tests.AppTests;
 
@@ -37,6 +38,57 @@ internal static class AppHost
     public static void Ui(Action action) => Dispatcher.MainThread.Invoke(action);
 
     public static void Click(UIElement button) => Ui(() => button.RaiseEvent(new RoutedEventArgs(button), nameof(Button.Click)));
+
+    public static View.Welcome Welcome => WaitFor(() => Login.Find<View.Welcome>().FirstOrDefault());
+
+    // 已登录时先关闭主窗口（退出登录，回到 Login）
+    public static void LogOut()
+    {
+        foreach (var w in Dispatcher.MainThread.Invoke(() => Window.Windows.OfType<View.MainWindow>().ToList()))
+            Ui(w.Close);
+    }
+
+    // 在 Welcome 的注册页用邮箱验证码注册（验证码在替身存储的 otp 文件里），完成后回到登录页
+    public static void SignUp(string email, string password)
+    {
+        var welcome = Welcome;
+        Ui(() =>
+        {
+            welcome.Page = "signUp";
+            Named<ElTextBox>(welcome, "resUserName").Text = email;
+            Named<ElTextBox>(welcome, "resPassword").Text = password;
+            Named<ElTextBox>(welcome, "resPassword2").Text = password;
+            Named<CheckBox>(welcome, "resAgree").IsChecked = true;
+        });
+        Click(Named<ElButton>(welcome, "sendCode"));
+        CloseMessageBox();
+        var otp = File.ReadAllText(Path.Combine(TestHost.Dir, "supabase", "otp", email + ".txt"));
+        Ui(() => Named<ElTextBox>(welcome, "resCode").Text = otp);
+        Click(Named<ElButton>(welcome, "signUp"));
+        WaitFor(() => welcome.Page == "signIn" ? welcome : null);
+    }
+
+    public static void ClickSignIn(string email, string password)
+    {
+        var welcome = Welcome;
+        Ui(() =>
+        {
+            Named<ElTextBox>(welcome, "userName").Text = email;
+            Named<ElTextBox>(welcome, "password").Text = password;
+            Named<CheckBox>(welcome, "agree").IsChecked = true;
+        });
+        Click(Named<ElButton>(welcome, "signIn"));
+    }
+
+    // 新用户：注册、登录，返回打开的主窗口
+    public static View.MainWindow NewUser(out string email, string password = "secret1")
+    {
+        LogOut();
+        email = $"u{Guid.NewGuid():N}@test.example";
+        SignUp(email, password);
+        ClickSignIn(email, password);
+        return WaitFor(() => Window.Windows.OfType<View.MainWindow>().FirstOrDefault());
+    }
 
     // 程序弹出的消息框：读出文字并按“确定”
     public static string CloseMessageBox()
