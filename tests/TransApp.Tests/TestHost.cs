@@ -20,6 +20,7 @@ public static class TestHost
         ServerUrl = "http://127.0.0.1:" + portText;
         port.Stop();
         Environment.SetEnvironmentVariable("TRANSAPP_AI_GATEWAY", ServerUrl);
+        Environment.SetEnvironmentVariable("TRANSAPP_IPIFY_URL", ServerUrl + "/ip");
         Environment.SetEnvironmentVariable("SUPABASE_STORE_DIR", Path.Combine(Dir, "supabase"));
         var entry = System.Reflection.Assembly.Load("TransApp.Server").EntryPoint;
         new Thread(() => entry.Invoke(null, new object[] { new[] { portText } })) { IsBackground = true }.Start();
