@@ -252,7 +252,7 @@ namespace CPF.Controls
 
     public class TextBox : Control
     {
-        [TwoWay] public string Text { get => GetValue<string>(); set => SetValue(value); }
+        [TwoWay, PropertyMetadata("")] public string Text { get => GetValue<string>(); set => SetValue(value); }
         public bool IsReadOnly { get => GetValue<bool>(); set => SetValue(value); }
         public char PasswordChar { get => GetValue<char>(); set => SetValue(value); }
         public bool AcceptsReturn { get => GetValue<bool>(); set => SetValue(value); }
@@ -335,7 +335,8 @@ namespace CPF.Controls
 
         protected virtual UIElement CreateItemElement(object item)
         {
-            if (item is UIElement u) return u;
+            // 项本身是项容器（ListBoxItem/MenuItem/TabItem），或没有模板时，原样使用；其余元素（如 BaseApp）按模板生成一项
+            if (item is UIElement u && (ItemTemplate == null || u is ListBoxItem || u is TabItem)) return u;
             var e = ItemTemplate?.CreateElement() ?? CreateDefaultItem();
             e.DataContext = item;
             if (ItemTemplate == null && e is ContentControl c)
@@ -365,7 +366,7 @@ namespace CPF.Controls
         object ValueOf(object item) => item == null || string.IsNullOrEmpty(SelectedValuePath) ? item : CpfObject.ReadProperty(item, SelectedValuePath);
 
         int IndexOfValue(List<object> items, object v)
-            => v == null ? -1 : items.FindIndex(i => Equals(ValueOf(i), v) || Equals(ValueOf(i)?.ToString(), v.ToString()));
+            => v == null ? -1 : items.FindIndex(i => Equals(ValueOf(i), v) || (v is string || ValueOf(i) is string) && Equals(ValueOf(i)?.ToString(), v.ToString()));
 
         /// <summary>按序号设定三者；keepValue 时不改 SelectedValue（值暂时不在项中）</summary>
         void Select(int index, bool keepValue)

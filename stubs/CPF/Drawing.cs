@@ -17,13 +17,13 @@ namespace CPF.Drawing
         public static Color White => new(255, 255, 255);
         public static Color AntiqueWhite => new(250, 235, 215);
 
-        /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"；其它文字（颜色名）为黑色</summary>
+        /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"、"rgb(r,g,b)"；其它文字（颜色名）为黑色</summary>
         public static Color Parse(string s)
         {
             s = s?.Trim() ?? "";
             if (s.Contains(','))
             {
-                var p = s.Split(',').Select(x => byte.Parse(x.Trim())).ToArray();
+                var p = s.Trim('r', 'g', 'b', 'a', '(', ')').Split(',').Select(x => byte.Parse(x.Trim())).ToArray();
                 return new Color(p[0], p[1], p[2], p.Length > 3 ? p[3] : (byte)255);
             }
             if (!s.StartsWith("#")) return s.Equals("white", StringComparison.OrdinalIgnoreCase) ? White : s.Equals("transparent", StringComparison.OrdinalIgnoreCase) ? new Color(255, 255, 255, 0) : new Color(0, 0, 0);

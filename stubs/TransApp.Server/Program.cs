@@ -4,6 +4,7 @@
 // 启动时把自己登记为一条翻译线路（Supabase 替身的 TransRoute 表，同一个 SUPABASE_STORE_DIR）。
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using Supabase.Postgrest.Constants;
 using TransApp.SupabaseClient.Models;
@@ -80,6 +81,74 @@ app.MapPost("/api/OpenAi", async (HttpContext ctx, JsonObject req) =>
     await ctx.Response.WriteAsync("data: [DONE]\n\n");
 });
 
+// 子账户（用户中心）：Bearer 令牌是主账户的会话；子账户是已确认的认证用户 <名称>@local.app，
+// UserProfiles 里 parent 指向主账户。错误时回答认证服务的 JSON 或一句说明（状态 4xx）
+var auth = (Supabase.Gotrue.GotrueClient)supabase.Auth;
+async Task<string> MainId(HttpRequest http)
+{
+    try { return (await supabase.Auth.GetUser(http.Headers.Authorization.ToString()[7..])).Id; }
+    catch { return null; }
+}
+async Task<UserProfilesModel> Profile(string id) => (await supabase.From<UserProfilesModel>().Where(p => p.Id == id).Get()).Models.FirstOrDefault();
+// 调用者自己的子账户；否则是回答的错误
+async Task<(string Main, UserProfilesModel Sub, IResult Error)> SubOf(HttpRequest http, string subId)
+{
+    var main = await MainId(http);
+    if (main == null) return (null, null, Results.Text("invalid token", statusCode: 401));
+    var sub = await Profile(subId);
+    return sub == null || sub.parent != main ? (main, null, Results.Text("子账户不存在", statusCode: 404)) : (main, sub, null);
+}
+
+app.MapPost("/api/User/CreateSubAccount", async (HttpRequest http, JsonObject req) =>
+{
+    var main = await MainId(http);
+    if (main == null) return Results.Text("invalid token", statusCode: 401);
+    var email = (string)req["SubAccountName"] ?? "";
+    try
+    {
+        var id = auth.CreateUser(email, (string)req["Password"]);
+        var name = email.Split('@')[0];
+        await supabase.From<UserProfilesModel>().Insert(new UserProfilesModel { Id = id, email = email, userName = name, fullName = name, email_confirmed = true, parent = main });
+        return Results.Json(new { id, email });
+    }
+    catch (Supabase.Gotrue.Exceptions.GotrueException e) { return Results.Text(e.Message, "application/json", statusCode: 400); }
+});
+
+app.MapPost("/api/User/ResetSubAccountPassword", async (HttpRequest http, string SubAccountId, string Password) =>
+{
+    var (_, sub, error) = await SubOf(http, SubAccountId);
+    if (error != null) return error;
+    try { auth.SetPassword(sub.Id, Password); }
+    catch (Supabase.Gotrue.Exceptions.GotrueException e) { return Results.Text(e.Message, "application/json", statusCode: 400); }
+    return Results.Json(new { id = sub.Id });
+});
+
+app.MapPost("/api/User/DeleteSubAccount", async (HttpRequest http, string SubAccountId) =>
+{
+    var (_, sub, error) = await SubOf(http, SubAccountId);
+    if (error != null) return error;
+    await supabase.From<UserProfilesModel>().Delete(sub);
+    auth.DeleteUser(sub.Id);
+    return Results.Json(new { id = sub.Id });
+});
+
+// 字符与 Token 从主账户移到子账户，不超过主账户的可用量
+app.MapPost("/api/User/SubAccountResourceManage", async (HttpRequest http, string SubAccountId, int AllocateCharacters, int AllocateTokens) =>
+{
+    var (main, sub, error) = await SubOf(http, SubAccountId);
+    if (error != null) return error;
+    var parent = await Profile(main);
+    if (AllocateCharacters < 0 || AllocateTokens < 0 || AllocateCharacters > parent.available_characters || AllocateTokens > parent.available_token)
+        return Results.Text("分配超出主账户的可用量", statusCode: 400);
+    parent.available_characters -= AllocateCharacters;
+    parent.available_token -= AllocateTokens;
+    sub.available_characters += AllocateCharacters;
+    sub.available_token += AllocateTokens;
+    await supabase.From<UserProfilesModel>().Update(parent);
+    await supabase.From<UserProfilesModel>().Update(sub);
+    return Results.Json(new { main = new { parent.available_characters, parent.available_token }, sub = new { sub.available_characters, sub.available_token } });
+});
+
 app.Run();
 
 static class Reply
@@ -92,6 +161,15 @@ static class Reply
             return $"[{lang}] {text}";
         var last = req["messages"]?.AsArray().LastOrDefault(m => (string)m?["role"] == "user");
         var prompt = (string)last?["content"] ?? "";
+        // 系统提示给了代码块示例（```[标签]）时，按示例的标签逐块回答：原文照录，其余标上标签
+        var system = (string)req["messages"]?.AsArray().FirstOrDefault(m => (string)m?["role"] == "system")?["content"] ?? "";
+        var labels = Regex.Matches(system, @"```\[([^\]\n]+)\]").Select(m => m.Groups[1].Value).Distinct().ToList();
+        if (labels.Count > 0)
+        {
+            var quoted = Regex.Match(prompt, @"(?:```(?:\[[^\]]*\])?|<>)\n?([\s\S]*?)\n?(?:```|</>)");
+            var input = quoted.Success ? quoted.Groups[1].Value.Trim() : prompt;
+            return string.Concat(labels.Select(l => $"```[{l}]\n{(l == "原文" ? input : $"[{l}] {input}")}\n```\n"));
+        }
         return string.IsNullOrEmpty(lang) ? $"回复：{prompt}" : $"[{lang}] {prompt}";
     }
 

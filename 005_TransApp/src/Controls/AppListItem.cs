@@ -83,8 +83,9 @@ namespace TransApp.Controls
 
         MenuItem NewMenuItem(string header, System.Action<MenuItem, RoutedEventArgs> action)
         {
-            var item = new MenuItem { Header = header, Bindings = { { nameof(Tag), nameof(BaseApp.ID) } } };
-            item.Click += (s, e) => action(item, e);
+            // 右键菜单不在元素树里：点击时取本项账户的 ID
+            var item = new MenuItem { Header = header };
+            item.Click += (s, e) => { item.Tag = (DataContext as BaseApp)?.ID; action(item, e); };
             return item;
         }
 

@@ -99,6 +99,12 @@ namespace TransApp.ViewModel
             if (attribute.PropertyName == nameof(PhoneNumber))
             {
                 customerModel.PhoneNumber = PhoneNumber;
+                // 由电话号码的国家码得出国家
+                var country = getCountryByPhone(PhoneNumber);
+                if (country != "")
+                {
+                    Country = country;
+                }
             }
             if (attribute.PropertyName == nameof(Gender))
             {

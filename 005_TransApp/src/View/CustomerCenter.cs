@@ -45,7 +45,7 @@ namespace TransApp.View
                             new DataGridTextColumn() { Header = "创建时间", Binding = new DataGridBinding("createdAt"), Width = "*" },
                             new DataGridTemplateColumn(){ Header ="操作", CellTemplate = typeof(OperationCellTemplate), Width = 135}
                         } }},
-                                new PageControl(){ Bindings = { { "TotalItems", "TotalItems" } }
+                                new PageControl(){ PageSize = 13, Bindings = { { "TotalItems", "TotalItems" } }
                                     , Commands = {
                                         { "PageChanged", async (s,e) => {
                                             int page = (e as PageChangedEventArgs)!.page;
@@ -94,7 +94,7 @@ namespace TransApp.View
                         }
                     
                     }},
-                                new PageControl(){ Bindings = { { "TotalItems", "TotalItems" } }
+                                new PageControl(){ PageSize = 13, Bindings = { { "TotalItems", "TotalItems" } }
                                     , Commands = {
                                         { "PageChanged", async (s,e) => {
                                             int page = (e as PageChangedEventArgs)!.page;
@@ -142,7 +142,7 @@ namespace TransApp.View
                             new DataGridTextColumn() { Header = "创建时间", Binding = new DataGridBinding("createdAt"), Width = "*" },
                             new DataGridTemplateColumn(){ Header ="操作", CellTemplate = typeof(OperationCellTemplateShare), Width = 120}
                         } }},
-                                new PageControl(){ Bindings = { { "TotalItems", "TotalItems" } }
+                                new PageControl(){ PageSize = 13, Bindings = { { "TotalItems", "TotalItems" } }
                                     , Commands = {
                                         { "PageChanged", async (s,e) => {
                                             int page = (e as PageChangedEventArgs)!.page;

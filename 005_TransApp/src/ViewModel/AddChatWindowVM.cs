@@ -38,7 +38,7 @@ namespace TransApp.ViewModel
                 UserId = userId,
                 AppType = AppType.ToString(),
                 AppName = string.IsNullOrWhiteSpace(AppName) ? AppType.ToString() : AppName,
-                AppGroup = IsGroup ? AppGroup : null,
+                AppGroup = IsGroup && AppGroup != CurrentAppUtil.Ungrouped ? AppGroup : null,
                 AppOrder = chatListService.ListChat(userId).Count
             };
             chatListService.AddChat(model);

@@ -3,6 +3,7 @@ using System.Net;
 
 using System.Threading.Tasks;
 
+using TransApp.Core.Models;
 using TransApp.Core.Service;
 using System.Net.Http;
 
@@ -163,8 +164,9 @@ namespace TransApp.ViewModel
         {
             try
             {
-                var proxy = new WebProxy($"{ProxyProtocol}://{Host}:{Port}");
-                if (UserName != null)
+                // 不用代理时（主机为 "0.0"）不拼代理地址
+                var proxy = UseProxy ? new WebProxy($"{ProxyProtocol}://{Host}:{Port}") : null;
+                if (proxy != null && UserName != null)
                 {
                     proxy.Credentials = new NetworkCredential(UserName, Password);
                 }
@@ -176,6 +178,8 @@ namespace TransApp.ViewModel
 
                 //保存配置信息
                 var data = systemProxyService.GetSystemProxy(UserId, AppId);
+                if (data == null)
+                    systemProxyService.AddSystemProxy(data = new SystemProxyModel());
                 if (data != null)
                 {
                     data.AppID = AppId;
@@ -319,7 +323,7 @@ namespace TransApp.ViewModel
         {
             using (var client = new HttpClient(handler))
             {
-                string url = $"https://api.ipify.org";
+                string url = Environment.GetEnvironmentVariable("TRANSAPP_IPIFY_URL") ?? "https://api.ipify.org";
                 var response = await client.GetAsync(url);
                 response.EnsureSuccessStatusCode();
                 string publicIp = await response.Content.ReadAsStringAsync();

@@ -113,7 +113,7 @@ namespace TransApp.ViewModel
                 foreach (var app in list)
                 {
                     if (app.AppGroup == name)
-                        app.AppGroup = "";
+                        app.AppGroup = null;
                 }
             }
             var item = GroupNames.FirstOrDefault(x => x.AppName == name);
@@ -249,7 +249,7 @@ namespace TransApp.ViewModel
             }
 
             var index1 = list.FindIndex(p => p?.AppName == target);
-            list.Remove(item);
+            list.Remove(list.Find(p => p?.AppName == source));
             list.Insert(index1, item);
             Utils.CurrentAppUtil.Instance.UpdateList(list);
         }

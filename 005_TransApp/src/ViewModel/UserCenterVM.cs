@@ -161,6 +161,8 @@ namespace TransApp.ViewModel
                     if (showSuccessMessage)
                         MessageBox.Show("子账户创建成功。登录账号为：" + name + "（与「名称」组合保证唯一）", "提示");
                 }
+                else
+                    throw new Exception(response.Content ?? response.ErrorMessage);
 
                 return (true, string.Empty);
             }

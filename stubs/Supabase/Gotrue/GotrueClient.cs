@@ -9,6 +9,8 @@ using Supabase.Gotrue.Constants;
 using Supabase.Gotrue.Exceptions;
 using Supabase.Gotrue.Interfaces;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TransApp.Server")]
+
 namespace Supabase.Gotrue
 {
     public class GotrueClient : IGotrueClient<User, Session>
@@ -135,6 +137,33 @@ namespace Supabase.Gotrue
                 store.Write(Users, rows => rows.First(r => (string)r["id"] == userId)["password_hash"] = Hash(attributes.Password));
             }
             return Task.FromResult(CurrentUser);
+        }
+
+        // 服务端（线路服务器的子账户接口）用：建已确认的用户、设口令、删用户及其会话
+        internal string CreateUser(string email, string password)
+        {
+            email = CheckEmail(email);
+            CheckPassword(password);
+            return store.Write(Users, rows =>
+            {
+                if (Find(rows, email) != null) throw new GotrueException(422, "user_already_exists", "User already registered");
+                var user = NewUser(rows, email);
+                user["password_hash"] = Hash(password);
+                user["email_confirmed_at"] = DateTime.UtcNow;
+                return (string)user["id"];
+            });
+        }
+
+        internal void SetPassword(string userId, string password)
+        {
+            CheckPassword(password);
+            store.Write(Users, rows => rows.First(r => (string)r["id"] == userId)["password_hash"] = Hash(password));
+        }
+
+        internal void DeleteUser(string userId)
+        {
+            store.Write(Users, rows => rows.RemoveAll(r => (string)r["id"] == userId));
+            store.Write(Sessions, rows => rows.RemoveAll(r => (string)r["user_id"] == userId));
         }
 
         public void AddStateChangedListener(IGotrueClient<User, Session>.AuthEventHandler authEventHandler)

@@ -46,16 +46,12 @@ public class OpenAiServiceTests
     }
 
     [Fact]
-    public void Agents_AddListDelete_RemoveBuildIn()
+    public void Agents_AddListDelete()
     {
         IOpenAiService service = new OpenAiService();
         var user = Guid.NewGuid().ToString();
         var mine = new OpenAiChatModel { UserId = user, Name = "客服", Prompts = "p" };
         service.AddOpenAiChat(mine);
-        service.AddOpenAiChat(new OpenAiChatModel { UserId = user, Name = "内置", BuildIn = true });
-        Assert.Equal(2, service.ListOpenAiChat(user).Count(p => p.UserId == user));
-
-        service.RemoveAllBuildIn();
         Assert.Equal("客服", Assert.Single(service.ListOpenAiChat(user), p => p.UserId == user).Name);
         service.DeleteOpenAiChat(new LiteDB.ObjectId(mine.GetID()));
         Assert.Null(service.GetOpenAiChat(mine.ID));

@@ -1,1 +1,2 @@
-// 占位：Facebook 页面的基础脚本（浏览器替身不运行脚本）
+// Facebook 页面的选择器（TransApp.js 按它们找输入框、发送按钮、消息与联系人）
+window.TransApp.sel = { input: 'div[role="textbox"][contenteditable="true"]', send: 'div[aria-label="Press enter to send"]', message: 'div[role="row"] div[dir="auto"]', text: '', outgoing: '[class*="x1yc453h"]', contact: 'div[role="main"] h2 span', group: 'div[role="main"] h2 + span', me: 'div[aria-label="Your profile"] span', unread: 'a[href*="/messages/t/"] [aria-label*="unread"]', chat: 'a[href*="/messages/t/"] span[dir="auto"]' };

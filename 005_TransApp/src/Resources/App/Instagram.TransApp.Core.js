@@ -1,1 +1,2 @@
-// 占位：Instagram 页面的基础脚本（浏览器替身不运行脚本）
+// Instagram 页面的选择器（TransApp.js 按它们找输入框、发送按钮、消息与联系人）
+window.TransApp.sel = { input: 'div[role="textbox"][contenteditable="true"]', send: 'div[role="button"][tabindex="0"]:last-child', message: 'div[role="row"] div[dir="auto"]', text: '', outgoing: '[class*="x1yc453h"]', contact: 'div[role="main"] header span[dir="auto"]', group: '', me: 'a[href*="/accounts/"] span', unread: 'a[href*="/direct/t/"] [aria-label*="Unread"]', chat: 'a[href*="/direct/t/"] span[dir="auto"]' };

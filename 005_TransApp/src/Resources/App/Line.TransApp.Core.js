@@ -1,1 +1,2 @@
-// 占位：Line 页面的基础脚本（浏览器替身不运行脚本）
+// Line 页面的选择器（TransApp.js 按它们找输入框、发送按钮、消息与联系人）
+window.TransApp.sel = { input: 'textarea, [contenteditable="true"]', send: 'button[aria-label="Send"]', message: '[data-message-content]', text: '[data-message-content]', outgoing: '[data-direction="reverse"]', contact: '[class*="chatroomHeader"] [class*="title"]', group: '[class*="chatroomHeader"] [class*="member"]', me: '[class*="profile"] [class*="name"]', unread: '[class*="badge"]', chat: '[class*="chatlistItem"] [class*="title"]' };

@@ -1,1 +1,2 @@
-// 占位：Line 页面的翻译脚本（浏览器替身不运行脚本）
+// Line 页面：沿用 TransApp.js 的通用实现（只在选择器不够时改写函数）
+window.TransApp.app = 'Line';

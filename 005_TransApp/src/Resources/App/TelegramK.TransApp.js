@@ -1,1 +1,2 @@
-// 占位：TelegramK 页面的翻译脚本（浏览器替身不运行脚本）
+// TelegramK 页面：沿用 TransApp.js 的通用实现（只在选择器不够时改写函数）
+window.TransApp.app = 'TelegramK';

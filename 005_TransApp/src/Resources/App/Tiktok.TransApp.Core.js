@@ -1,1 +1,2 @@
-// 占位：Tiktok 页面的基础脚本（浏览器替身不运行脚本）
+// Tiktok 页面的选择器（TransApp.js 按它们找输入框、发送按钮、消息与联系人）
+window.TransApp.sel = { input: '.public-DraftEditor-content[contenteditable="true"]', send: '[data-e2e="message-send"]', message: '[data-e2e="chat-item"]', text: 'p', outgoing: '[class*="MyMessage"]', contact: '[data-e2e="chat-nickname"]', group: '', me: '[data-e2e="profile-icon"]', unread: '[data-e2e="chat-list-item"] [class*="Badge"]', chat: '[data-e2e="chat-list-item"] [class*="InfoNickname"]' };

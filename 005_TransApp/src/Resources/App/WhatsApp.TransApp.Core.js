@@ -1,1 +1,2 @@
-// 占位：WhatsApp 页面的基础脚本（浏览器替身不运行脚本）
+// WhatsApp 页面的选择器（TransApp.js 按它们找输入框、发送按钮、消息与联系人）
+window.TransApp.sel = { input: 'footer div[contenteditable="true"]', send: 'footer button[aria-label="Send"], footer span[data-icon="send"]', message: '#main div.message-in, #main div.message-out', text: 'span.selectable-text', outgoing: '.message-out', contact: '#main header span[dir="auto"]', group: '#main header span[title*=","]', me: 'header img[alt]', unread: '#pane-side span[aria-label*="unread"]', chat: '#pane-side span[title]' };

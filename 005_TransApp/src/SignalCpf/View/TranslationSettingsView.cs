@@ -44,13 +44,14 @@ namespace TransApp.View
                     }
                 }
             };
-            (DataContext as BaseAppVM).PropertyChanged += (s, e) =>
+            if (DataContext is BaseAppVM) (DataContext as BaseAppVM).PropertyChanged += (s, e) =>
             {
                 updateSendLangTarget(e.PropertyName);
             };
             Commands.Add(nameof(DataContext), (s, e) =>
             {
-                (DataContext as BaseAppVM).PropertyChanged += (a, b) =>
+                settingsGlobel.InitGlobel(DataContext as BaseAppVM);
+                if (DataContext is BaseAppVM) (DataContext as BaseAppVM).PropertyChanged += (a, b) =>
                 {
                     updateSendLangTarget(b.PropertyName);
                 };
@@ -249,7 +250,7 @@ namespace TransApp.View
                                                                 MarginRight=4,
                                                                 Height=30,
                                                                 Bindings={
-                                                                    {"SelectedValue","Lang",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                                    {"SelectedValue","Lang",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay},
 
 
                                                                 }
@@ -271,7 +272,7 @@ namespace TransApp.View
                                                                 MarginRight=4,
                                                                  Height=30,
                                                                 Bindings={
-                                                                    {"SelectedValue","LangTarget",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                                    {"SelectedValue","LangTarget",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay},
 
                                                                 }
                                                             },
@@ -295,7 +296,7 @@ namespace TransApp.View
                                                      MarginRight=4,
                                                       Height=30,
                                                      Bindings={
-                                                         {"SelectedValue","SendLangTarget",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                         {"SelectedValue","SendLangTarget",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay},
 
                                                      }
                                                  },
@@ -314,7 +315,7 @@ namespace TransApp.View
                                                         {
                                                            MarginLeft=4,
                                                            Bindings={
-                                                               {"IsChecked","AutoTranslateReceive",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","AutoTranslateReceive",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -334,7 +335,7 @@ namespace TransApp.View
                                                         {
                                                            MarginLeft=4,
                                                            Bindings={
-                                                               {"IsChecked","TranslateSend",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","TranslateSend",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -355,7 +356,7 @@ namespace TransApp.View
                                                             MarginLeft=4,
                                                             ToolTip="打开回翻，发送消息将隐藏原文显示译文，切换好友刷新消息列表才生效",
                                                            Bindings={
-                                                               {"IsChecked","TranslateBack",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","TranslateBack",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -375,7 +376,7 @@ namespace TransApp.View
                                                         {
                                                            MarginLeft=4,
                                                            Bindings={
-                                                               {"IsChecked","AutoTranslateGroupReceive",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","AutoTranslateGroupReceive",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -395,7 +396,7 @@ namespace TransApp.View
                                                         {
                                                            MarginLeft=4,
                                                            Bindings={
-                                                               {"IsChecked","TranslateHistory",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","TranslateHistory",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -415,7 +416,7 @@ namespace TransApp.View
                                                         {
                                                            MarginLeft=4,
                                                            Bindings={
-                                                               {"IsChecked","SendInterceptChinese",settingsPrivate,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                               {"IsChecked","SendInterceptChinese",settingsPrivate,null,null,null,null,null,BindingMode.TwoWay}
                                                            }
                                                         }
                                                      },
@@ -573,7 +574,7 @@ namespace TransApp.View
                                                         MarginRight=4,
                                                         Height=30,
                                                         Bindings={
-                                                            {"SelectedValue","Lang",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                            {"SelectedValue","Lang",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay},
                                                         }
                                                     },
                                                     new TextBlock()
@@ -593,7 +594,7 @@ namespace TransApp.View
                                                         MarginRight=4,
                                                          Height=30,
                                                         Bindings={
-                                                            {"SelectedValue","LangTarget",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                            {"SelectedValue","LangTarget",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay},
 
                                                         }
                                                     },
@@ -617,7 +618,7 @@ namespace TransApp.View
                                              MarginRight=4,
                                               Height=30,
                                              Bindings={
-                                                 {"SelectedValue","SendLangTarget",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource},
+                                                 {"SelectedValue","SendLangTarget",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay},
 
                                              }
                                          },
@@ -636,7 +637,7 @@ namespace TransApp.View
                                                 {
                                                    MarginLeft=4,
                                                    Bindings={
-                                                       {"IsChecked","AutoTranslateReceive",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","AutoTranslateReceive",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -656,7 +657,7 @@ namespace TransApp.View
                                                 {
                                                    MarginLeft=4,
                                                    Bindings={
-                                                       {"IsChecked","TranslateSend",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","TranslateSend",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -677,7 +678,7 @@ namespace TransApp.View
                                                     MarginLeft=4,
                                                     ToolTip="打开回翻，发送消息将隐藏原文显示译文",
                                                    Bindings={
-                                                       {"IsChecked","TranslateBack",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","TranslateBack",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -697,7 +698,7 @@ namespace TransApp.View
                                                 {
                                                    MarginLeft=4,
                                                    Bindings={
-                                                       {"IsChecked","AutoTranslateGroupReceive",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","AutoTranslateGroupReceive",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -717,7 +718,7 @@ namespace TransApp.View
                                                 {
                                                    MarginLeft=4,
                                                    Bindings={
-                                                       {"IsChecked","TranslateHistory",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","TranslateHistory",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -737,7 +738,7 @@ namespace TransApp.View
                                                 {
                                                    MarginLeft=4,
                                                    Bindings={
-                                                       {"IsChecked","SendInterceptChinese",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                                       {"IsChecked","SendInterceptChinese",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                                    }
                                                 }
                                              },
@@ -769,7 +770,7 @@ namespace TransApp.View
                                     {
                                        MarginLeft=4,
                                        Bindings={
-                                           {"IsChecked","SendAfterConfirmation",settingsGlobel,null,null,null,null,null,BindingMode.OneWayToSource}
+                                           {"IsChecked","SendAfterConfirmation",settingsGlobel,null,null,null,null,null,BindingMode.TwoWay}
                                        }
                                     }
                                  },

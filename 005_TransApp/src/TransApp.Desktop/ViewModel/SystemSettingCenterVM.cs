@@ -560,7 +560,7 @@ namespace TransApp.ViewModel
             using HttpClient client = new HttpClient(handler);
 
             // 调用公共 IP 查询服务
-            string url = "https://api.ipify.org";
+            string url = Environment.GetEnvironmentVariable("TRANSAPP_IPIFY_URL") ?? "https://api.ipify.org";
 
             HttpResponseMessage response = await client.GetAsync(url);
             response.EnsureSuccessStatusCode();

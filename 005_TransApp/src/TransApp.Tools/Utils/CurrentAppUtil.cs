@@ -54,8 +54,8 @@ namespace TransApp.Utils
             model.IsUsed = item.IsUsed;
             model.IsGroup = item.IsGroup;
             service.Update(model);
-            if (!item.IsGroup && !CurrentUserUtil.Instance.IsGroupView)
-                CurrentUserUtil.Instance.ReloadAppList(false);
+            if (item.IsGroup == CurrentUserUtil.Instance.IsGroupView)
+                CurrentUserUtil.Instance.ReloadAppList(item.IsGroup);
         }
 
         public void DelAppList(AppItemVM item)
@@ -66,7 +66,7 @@ namespace TransApp.Utils
             var model = service.GetApp(ModelId(item), UserId);
             if (model != null)
                 service.Delete(model);
-            AppList?.Remove(item);
+            AppList?.Remove(AppList.Find(a => a.AppName == item.AppName && a.IsGroup == item.IsGroup));
         }
 
         /// <summary>按列表顺序保存排序</summary>

@@ -122,6 +122,10 @@ namespace TransApp.View
                 Commands =
                 {
                     { "Created",new Action<CpfObject,object>((s,e)=>{
+                        // 此账户保存的代理
+                        var proxy = new Core.Service.SystemProxyService().GetSystemProxy(CurrentUserUtil.Instance.CurrentUser?.userId, ID);
+                        if (proxy != null)
+                            SetProxy(proxy.UseProxy, $"{proxy.ProxyProtocol}://{proxy.Host}:{proxy.Port}", proxy.UserName, proxy.Password);
                         webBrowser.Url = this.WebUrl;
                     })},
                     {"LoadEnd",new Action<CpfObject,object>((s,e)=>{

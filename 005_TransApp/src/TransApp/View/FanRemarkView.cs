@@ -402,7 +402,7 @@ new ElButton()
     Height="30",
     Width="80",
     MarginRight="8",
-    Commands={ { nameof(ElButton.Click),nameof(fanRemarkVM.AddItem),fanRemarkVM,CommandParameter.EventArgs,CommandParameter.EventSender } }
+    Commands={ { nameof(ElButton.Click),nameof(fanRemarkVM.AddItem),fanRemarkVM,CommandParameter.EventSender,CommandParameter.EventArgs } }
 },
 new ElButton()
 {
@@ -410,7 +410,7 @@ new ElButton()
     Classes="primary",
     Height="30",
     Width="80",
-    Commands={ { nameof(ElButton.Click),nameof(fanRemarkVM.SaveItem),fanRemarkVM,CommandParameter.EventArgs,CommandParameter.EventSender } }
+    Commands={ { nameof(ElButton.Click),nameof(fanRemarkVM.SaveItem),fanRemarkVM,CommandParameter.EventSender,CommandParameter.EventArgs } }
 },
 },
 },

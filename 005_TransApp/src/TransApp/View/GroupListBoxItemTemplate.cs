@@ -107,9 +107,9 @@ namespace TransApp.View
             UIElement parent = this.Parent;
             while (parent != null)
             {
-                parent = parent.Parent;
                 if (parent is ListBox listBox)
                     return listBox;
+                parent = parent.Parent;
             }
             return null;
         }

@@ -104,6 +104,14 @@ namespace TransApp.View
                                 content.Visibility = Visibility.Visible;
                                 return;
                             }
+                            //产品价格与购买（ProductPay）
+                            if (args.Content == T.L(this, "产品购买"))
+                            {
+                                content.HeaderContent = T.L(this, "产品购买");
+                                content.MainContent = new ProductPay();
+                                content.Visibility = Visibility.Visible;
+                                return;
+                            }
                             if (args.Content == T.L(this, "翻译设置"))
                             {
                                 (DataContext as MainWindowVM).TranslationSettings(s, new RoutedEventArgs());
@@ -1187,6 +1195,36 @@ namespace TransApp.View
                                             Commands=
                                             {
                                                { "Click","ProxySettings",null,CommandParameter.EventSender,CommandParameter.EventArgs}
+                                            }
+                                        },
+                                        new TopIconButton
+                                        {
+                                            MarginTop=20,
+                                            FontSize=12,
+                                            Content="自动\r\n回复",
+                                            Text="\uf544",
+                                            Bindings=
+                                            {
+                                                { "IsSelected", "RightViewType", null, BindingMode.OneWay, (enumRightView p) => p == enumRightView.AutoReply }
+                                            },
+                                            Commands=
+                                            {
+                                               { "Click","AutoReply",null,CommandParameter.EventSender,CommandParameter.EventArgs}
+                                            }
+                                        },
+                                        new TopIconButton
+                                        {
+                                            MarginTop=20,
+                                            FontSize=12,
+                                            Content="群发\r\n消息",
+                                            Text="\uf0a1",
+                                            Bindings=
+                                            {
+                                                { "IsSelected", "RightViewType", null, BindingMode.OneWay, (enumRightView p) => p == enumRightView.GroupMessage }
+                                            },
+                                            Commands=
+                                            {
+                                               { "Click","GroupMessage",null,CommandParameter.EventSender,CommandParameter.EventArgs}
                                             }
                                         },
 

@@ -79,8 +79,8 @@ namespace TransApp.ViewModel
 
             foreach (var user in users)
             {
-                int delay = random.Next(10, 31); //10 to 30
-                string message = $"Hello, {user}! This is your scheduled message.";
+                int delay = random.Next(StartInterval, Math.Max(StartInterval, EndInterval) + 1); //间隔（秒）
+                string message = string.IsNullOrEmpty(MsgContent) ? $"Hello, {user}! This is your scheduled message." : MsgContent;
                 allMessages.Add((user, message, delay));
             }
 

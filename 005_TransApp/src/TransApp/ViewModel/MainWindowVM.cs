@@ -47,8 +47,8 @@ namespace TransApp.ViewModel
                     ProxyIP = chat.ProxyIP
                 });
             }
-            if (CurrentAppUtil.Instance.AppList == null)
-                CurrentUserUtil.Instance.ReloadAppList(CurrentUserUtil.Instance.IsGroupView);
+            // 应用栏按当前用户保存的设置重建（换用户登录时不沿用上一个用户的）
+            CurrentUserUtil.Instance.ReloadAppList(CurrentUserUtil.Instance.IsGroupView);
         }
 
         [PropertyMetadata(true)]
@@ -136,6 +136,8 @@ namespace TransApp.ViewModel
         public void TranslationSettings(CpfObject sender, RoutedEventArgs e) => ShowRightView(enumRightView.TranslationSettings, "翻译设置");
         public void FanRemark(CpfObject sender, RoutedEventArgs e) => ShowRightView(enumRightView.FanRemark, "粉丝备注");
         public void ProxySettings(CpfObject sender, RoutedEventArgs e) => ShowRightView(enumRightView.ProxySettings, "代理设置");
+        public void AutoReply(CpfObject sender, RoutedEventArgs e) => ShowRightView(enumRightView.AutoReply, "自动回复");
+        public void GroupMessage(CpfObject sender, RoutedEventArgs e) => ShowRightView(enumRightView.GroupMessage, "群发消息");
         #endregion
 
         #region 账户

@@ -188,7 +188,11 @@ namespace TransApp.ViewModel
                 return false;
             }
 
-            await _userCenterVm.SubAccountResourceManage(SubAccountId, ac, at).ConfigureAwait(true);
+            if (await _userCenterVm.SubAccountResourceManage(SubAccountId, ac, at).ConfigureAwait(true) == null)
+            {
+                MessageBox.Show("资源分配失败，请稍后再试。", "提示");
+                return false;
+            }
             MessageBox.Show("资源分配成功。", "提示");
             _userCenterVm.UserProfilesByParentId(CurrentUserUtil.Instance.CurrentUser.userId);
             return true;

@@ -250,6 +250,7 @@ namespace TransApp.ViewModel
                 systemProxy.Password = Password;
                 systemProxyService.UpdateSystemProxy(systemProxy);
             }
+            CurrentAppUtil.Instance.App.SetProxy(UseProxy, $"{ProxyProtocol}://{Host}:{Port}", UserName, Password);
             try
             {
                 //测试代理
@@ -275,7 +276,7 @@ namespace TransApp.ViewModel
         {
             using (HttpClient client = new HttpClient(handler))
             {
-                string url = "https://api.ipify.org";
+                string url = Environment.GetEnvironmentVariable("TRANSAPP_IPIFY_URL") ?? "https://api.ipify.org";
                 HttpResponseMessage response = await client.GetAsync(url);
                 response.EnsureSuccessStatusCode();
                 return await response.Content.ReadAsStringAsync();
@@ -388,6 +389,7 @@ namespace TransApp.ViewModel
                 systemProxyService.UpdateSystemProxy(systemProxy);
             }
 
+            CurrentAppUtil.Instance.App.SetProxy(UseProxy, $"{ProxyProtocol}://{Host}:{Port}", UserName, Password);
 
             try
             {

@@ -67,7 +67,7 @@ namespace TransApp.ViewModel
 
                 }
                 i--;
-                Progress =( i/ centerView.AppList.Count) * 100;
+                Progress = (centerView.AppList.Count - 1 - i) * 100 / centerView.AppList.Count;
                 ProgressPercent = Progress + "%";
             }
 

@@ -206,6 +206,7 @@ namespace TransApp.ViewModel
                 itemVM.Index = Datas[Datas.Count - 1].Index + 1;
             }
             itemVM.PropertyChanged += SaveAutoReplyItem;
+            itemVM.Datas.CollectionChanged += OnCollectionChangedItem;
             Datas.Add(itemVM);
         }
 

@@ -88,6 +88,20 @@ namespace TransApp.View
                                 }
                             }
                         }
+                    },
+                    //浏览器配置：核心版本、操作系统、用户代理
+                    new StackPanel
+                    {
+                        MarginLeft=20,
+                        MarginTop=48,
+                        Height=40f,
+                        Orientation=Orientation.Horizontal,
+                        Children=
+                        {
+                            new ElTextBox { Placeholder="浏览器版本", Classes="single,el-textbox", Width=100f, Height=30f, Bindings= { {"Text","version"} } },
+                            new ElTextBox { Placeholder="操作系统", Classes="single,el-textbox", MarginLeft=10f, Width=100f, Height=30f, Bindings= { {"Text","UserOperatingSystem"} } },
+                            new ElTextBox { Placeholder="用户代理", Classes="single,el-textbox", MarginLeft=10f, Width=300f, Height=30f, Bindings= { {"Text","userAgent"} } }
+                        }
                     }
                 }
             }));

@@ -60,7 +60,7 @@ internal class BatchCreateSubAccountWindow : Window
                                     Commands =
                                     {
                                         {
-                                            "TextChanged", (s, e) =>
+                                            "Text", (s, e) =>
                                             {
                                                 if (DataContext is not BatchCreateSubAccountWindowVM vm) return;
                                                 if (s is TextBox tb && int.TryParse(tb.Text, out var n))

@@ -115,9 +115,9 @@ namespace TransApp.ViewModel
             if (newValue != null && newValue is string)
             {
                 var UserName = (string)newValue;
-                if (userLogin != null)
+                if (UserName != null)
                 {
-                    var accessTokenModel = accessTokenService.accessTokenModel(userLogin);
+                    var accessTokenModel = accessTokenService.accessTokenModel(UserName);
                     if (accessTokenModel != null)
                     {
                         Password = accessTokenModel.Password;
@@ -770,7 +770,7 @@ namespace TransApp.ViewModel
                     using (var client = new HttpClient())
                     {
                         client.Timeout = TimeSpan.FromSeconds(5);
-                        registrationIp = await client.GetStringAsync("https://api.ipify.org");
+                        registrationIp = await client.GetStringAsync(Environment.GetEnvironmentVariable("TRANSAPP_IPIFY_URL") ?? "https://api.ipify.org");
                     }
                 }
                 catch (Exception ex)

@@ -158,7 +158,7 @@ namespace TransApp.View
                 StringBuilder sb = new StringBuilder();
                 try
                 {
-                    var response = await openAiChatVM.CompletionJson(model, CurrentApp.AppType, CurrentAppVM.SendLangTarget, textContent);
+                    var response = await openAiChatVM.CompletionJson(messages, model, CurrentApp.AppType, CurrentAppVM.SendLangTarget);
                     sb.Append(response);
                 }
                 catch (Exception)
@@ -429,7 +429,7 @@ namespace TransApp.View
                                 Bindings =
                                 {
                                     { "Items", nameof(AppListHeader), this },
-                                    { "SelectedValue", nameof(CurrentApp), this }
+                                    { "SelectedValue", nameof(CurrentApp), this, BindingMode.OneWay }
                                 },
                                 Commands =
                                 {
@@ -574,7 +574,7 @@ namespace TransApp.View
                                 Bindings =
                                 {
                                     { "Items", nameof(AppListHeader), this },
-                                    { "SelectedValue", nameof(CurrentApp), this }
+                                    { "SelectedValue", nameof(CurrentApp), this, BindingMode.OneWay }
                                 },
                                 Commands =
                                 {
@@ -1429,7 +1429,7 @@ namespace TransApp.View
                 {
                     if (!CurrentAppType.IsGroup
                             && model.AppType == CurrentAppType.AppType.ToString()
-                            || CurrentAppType.IsGroup && model.AppGroup == CurrentAppType.AppName)
+                            || CurrentAppType.IsGroup && (model.AppGroup ?? CurrentAppUtil.Ungrouped) == CurrentAppType.AppName)
                     {
                         app.Visibility = Visibility.Visible;
                         AppListHeader.Add(app);
@@ -1760,7 +1760,7 @@ namespace TransApp.View
             });
 
 
-            for (int i = VM.AppList.Count - 1; i > 0; i--)
+            for (int i = VM.AppList.Count - 1; i >= 0; i--)
             {
                 var BaseApp = VM.AppList[i];
                 BaseApp.AppOrder = i;
@@ -1867,6 +1867,9 @@ namespace TransApp.View
                 {
                     if (AppList[i].ID == id)
                     {
+                        //移除账户页并关闭其浏览器（同休眠）
+                        content.Children.Remove(AppList[i]);
+                        AppList[i].CloseBrowser();
                         AppList.RemoveAt(i);
                     }
                 }

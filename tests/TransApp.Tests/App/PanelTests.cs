@@ -1,0 +1,390 @@
+using CPF;
+using CPF.Controls;
+using CPF.Documents;
+using CPF.Input;
+using CPF.Threading;
+using TransApp.Controls;
+using TransApp.Core.Utils;
+using TransApp.SupabaseClient.Models;
+using TransApp.SupabaseClient.Service;
+using TransApp.SupabaseClient.Service.impl;
+using Xunit;
+
+namespace TransApp.Tests.AppTests;
+
+// 右侧面板与 AI 智能体：从主窗口打开，操作控件，读出显示与存储
+public class PanelTests
+{
+    static T Win<T>() where T : Window => AppHost.WaitFor(() => Window.Windows.OfType<T>().LastOrDefault());
+
+    static T Ui2<T>(Func<T> f) => Dispatcher.MainThread.Invoke(f);
+
+    // 不等待的点击（会弹出模态框的按钮）
+    static void ClickLater(UIElement b) => Dispatcher.MainThread.BeginInvoke(() => b.RaiseEvent(new RoutedEventArgs(b), nameof(Button.Click)));
+
+    [Fact]
+    public void AiAgents_CreateChatEditDelete()
+    {
+        var main = AppHost.NewUser(out _);
+        var chat = OpenAgents(main);
+        var tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
+
+        // 创建智能体：选模型、填名称与提示词，应用
+        AppHost.Click(Btn(chat, "创建智能体"));
+        var create = Win<View.OpenAiChatCreate>();
+        AppHost.Ui(() =>
+        {
+            create.Find<ElSelect>().First().SelectedValue = "DeepSeek";
+            create.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").Text = "我的助手";
+            create.Find<TextBox>().First(t => t.GetType() == typeof(TextBox)).Text = "你是助手";
+        });
+        AppHost.Click(Btn(create, "应用"));
+        var tab = AppHost.WaitFor(() => tabs.Items.Cast<ChatTabItem>().FirstOrDefault(t => (string)t.Header == "我的助手"));
+        var page = (View.ChatPageChatGPT)Ui2(() => tab.Content);
+        Assert.Equal("你是助手", Ui2(() => page.Prompts));
+
+        // 对话：流式回答逐块写入聊天内容
+        AppHost.Ui(() => { tabs.SelectedItem = tab; AppHost.Named<TextBox>(page, "msgInput").Text = "你好"; });
+        AppHost.Click(AppHost.Named<Button>(page, "send"));
+        var content = AppHost.Named<TextBox>(page, "chatContent");
+        var answer = AppHost.WaitFor(() => content.Document.Children.Count == 3 && ((Block)((Block)content.Document.Children[2]).Children[1]).Text is var t && t.EndsWith("你好") ? t : null);
+        Assert.Equal("[我的助手] 你好", answer);
+
+        // 编辑：改名后标签标题跟着变；导出为 json，再用导入新建一个
+        var menu = Ui2(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
+        AppHost.Click(menu[0]);
+        var edit = Win<View.OpenAiChatCreate>();
+        AppHost.Ui(() => edit.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").Text = "新助手");
+        var file = Path.Combine(TestHost.Dir, "agent.json");
+        SaveFileDialog.NextResult = file;
+        AppHost.Click(Btn(edit, "导出"));
+        AppHost.Click(Btn(edit, "应用"));
+        AppHost.WaitFor(() => (string)tab.Header == "新助手" ? tab : null);
+        Assert.Contains("\"你是助手\"", File.ReadAllText(file));
+        AppHost.Click(Btn(chat, "创建智能体"));
+        create = Win<View.OpenAiChatCreate>();
+        OpenFileDialog.NextResult = new[] { file };
+        AppHost.Click(Btn(create, "导入"));
+        AppHost.WaitFor(() => create.DataContext is ViewModel.OpenAiChatCreateVM { Model: "DeepSeek" } vm ? vm : null);
+        AppHost.Click(Btn(create, "应用"));
+        AppHost.WaitFor(() => tabs.Items.Cast<ChatTabItem>().Count(t => (string)t.Header == "新助手") == 2 ? tab : null);
+
+        // 删除（确认后）：标签去掉，重新打开窗口只剩导入的那个
+        ClickLater(menu[1]);
+        Confirm();
+        AppHost.WaitFor(() => tabs.Items.Contains(tab) ? null : tab);
+        AppHost.Ui(chat.Close);
+        chat = OpenAgents(main);
+        tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
+        Assert.Single(Ui2(() => tabs.Items.Cast<ChatTabItem>().Where(t => (string)t.Header == "新助手").ToList()));
+        AppHost.Ui(chat.Close);
+    }
+
+    // 内置智能体：名称与提示词锁定，不能导入、删除；密码为空或错误时提示，正确时解锁
+    [Fact]
+    public void AiAgents_BuiltInPromptLockedUntilPassword()
+    {
+        var main = AppHost.NewUser(out _);
+        // 与启动时种下的内置智能体一样：加密提示词，密码 WelvoTec
+        IocUtil.Instance.Resolve<TransApp.Core.Service.IOpenAiService>().AddOpenAiChat(new TransApp.Core.Models.OpenAiChatModel
+        { UserId = TransApp.Utils.CurrentUserUtil.Instance.CurrentUser.userId, BuildIn = true, Encrypted = true, Key = "WelvoTec", Name = "内置", Model = "GPT-5 mini", Prompts = "翻译规则" });
+        var chat = OpenAgents(main);
+        var tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
+        var page = (View.ChatPageChatGPT)AppHost.WaitFor(() => tabs.Items.Cast<ChatTabItem>().FirstOrDefault(t => (string)t.Header == "内置")?.Content);
+        var menu = Ui2(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
+        Assert.Equal(Visibility.Collapsed, Ui2(() => menu[1].Visibility));
+        AppHost.Click(menu[0]);
+        var edit = Win<View.OpenAiChatCreate>();
+        var prompt = Ui2(() => edit.Find<TextBox>().First(t => t.GetType() == typeof(TextBox)));
+        Assert.Equal((true, '*', true, Visibility.Collapsed), Ui2(() => (prompt.IsReadOnly, prompt.PasswordChar, edit.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").IsReadOnly, Btn(edit, "导入").Visibility)));
+        var unlock = Btn(edit, "显示提示词");
+        ClickLater(unlock);
+        Assert.Contains("请先输入密码", AppHost.CloseMessageBox());
+        AppHost.Ui(() => AppHost.Named<ElTextBox>(edit, "Encryptedpwd").Text = "wrong");
+        ClickLater(unlock);
+        Assert.Contains("密码错误", AppHost.CloseMessageBox());
+        Assert.True(Ui2(() => prompt.IsReadOnly));
+        AppHost.Ui(() => AppHost.Named<ElTextBox>(edit, "Encryptedpwd").Text = "WelvoTec");
+        AppHost.Click(unlock);
+        Assert.Equal((false, '\0'), Ui2(() => (prompt.IsReadOnly, prompt.PasswordChar)));
+        Assert.Equal("翻译规则", Ui2(() => prompt.Text));
+        AppHost.Ui(edit.Close);
+        AppHost.Ui(chat.Close);
+    }
+
+    // 电话号码的国家：最长的国家码优先；无 + 的 11 位 1 开头为中国；太短没有
+    [Fact]
+    public void FanRemarks_CountryFromPhoneRules()
+    {
+        var vm = new ViewModel.FanRemarkVM(null);
+        Assert.Equal(new[] { "巴哈马", "美国/加拿大", "中国", "" },
+            new[] { "+1 (242) 555-0100", "+1 415 555 0100", "138 0013 8000", "+86 123" }.Select(vm.getCountryByPhone));
+    }
+
+    // 重新登录后账户的浏览器一建立就用上保存的代理
+    [Fact]
+    public void Proxy_SavedProxyReachesBrowserAfterSignIn()
+    {
+        var main = AppHost.NewUser(out var email);
+        var app = OpenApp(main);
+        var id = app.ID;
+        IocUtil.Instance.Resolve<TransApp.Core.Service.ISystemProxyService>().AddSystemProxy(new TransApp.Core.Models.SystemProxyModel
+        { UserId = TransApp.Utils.CurrentUserUtil.Instance.CurrentUser.userId, AppID = id, UseProxy = true, ProxyProtocol = "HTTP", Host = "127.0.0.9", Port = 3128 });
+        CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences.Remove("proxy");
+        AppHost.LogOut();
+        AppHost.ClickSignIn(email, "secret1");
+        main = AppHost.WaitFor(() => Window.Windows.OfType<View.MainWindow>().FirstOrDefault());
+        var wa = AppHost.WaitFor(() => main.Find<IconListBoxItemTemplate>().FirstOrDefault(i => (i.DataContext as ViewModel.AppItemVM)?.AppName == "WhatsApp"));
+        AppHost.Ui(() => wa.RaiseEvent(new MouseButtonEventArgs(wa), nameof(UIElement.MouseDown)));
+        AppHost.WaitFor(() => main.appCenterView.CurrentApp?.ID == id ? "" : null);
+        AppHost.WaitFor(() => CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences.ContainsKey("proxy") ? "" : null);
+        Assert.Equal("HTTP://127.0.0.9:3128", ProxyServer());
+    }
+
+    // 标题栏“AI角色”打开智能体窗口
+    static View.OpenAiChat OpenAgents(View.MainWindow main)
+    {
+        AppHost.Ui(() => { var p = main.Find<Border>().First(b => (b.ToolTip as string) == T.L(main, "AI角色")).Parent; p.RaiseEvent(new MouseButtonEventArgs(p), "MouseDown"); });
+        return Win<View.OpenAiChat>();
+    }
+
+    // 模态确认框：按“确定”
+    static void Confirm()
+    {
+        var box = Win<TransApp.Controls.MessageBox.MessageBoxImpl>();
+        AppHost.Click(Ui2(() => box.Find<ElButton>().First()));
+    }
+
+    [Fact]
+    public void QuickReplies_FilterAndSendIntoApp()
+    {
+        var main = AppHost.NewUser(out _);
+        var app = OpenApp(main);
+        var svc = IocUtil.Instance.Resolve<IQuickReplyService>();
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        foreach (var (label, name, pub) in new[] { ("问候", "早安", false), ("售后", "退款", false), ("问候", "大家好", true) })
+            svc.Insert(new QuickReplyModel { label = label + tag, name = name + tag, content = name + "内容" + tag, is_public = pub }).GetAwaiter().GetResult();
+
+        Side(main, "快捷\r\n回复");
+        var view = AppHost.WaitFor(() => main.Find<View.QuickReplyView>().FirstOrDefault(v => v.IsInitialized));
+        var list = Ui2(() => view.Find<ListBox>().First());
+        string Shown() => Ui2(() => string.Join(",", list.ItemElements.Select(e => ((ViewModel.QuickReplyItemVM)e.DataContext).Name).Where(n => n.EndsWith(tag)).Select(n => n[..^6]).OrderBy(n => n)));
+        // 公用模板（默认）
+        AppHost.WaitFor(() => Shown() == "大家好" ? "" : null);
+        // 个人模板：标签与标题过滤
+        AppHost.Ui(() => view.Find<RadioButton>().First().IsChecked = true);
+        AppHost.WaitFor(() => Shown() == "早安,退款" ? "" : null);
+        Assert.Equal(new[] { "售后" + tag, "问候" + tag }, Ui2(() => view.Find<ElSelect>().First().Items.Cast<string>().Where(l => l.EndsWith(tag)).OrderBy(l => l).ToArray()));
+        AppHost.Ui(() => view.Find<ElSelect>().First().SelectedValue = "售后" + tag);
+        AppHost.WaitFor(() => Shown() == "退款" ? "" : null);
+        AppHost.Ui(() => { view.Find<ElSelect>().First().SelectedValue = null; view.Find<ElTextBox>().First().Text = "早"; });
+        AppHost.WaitFor(() => Shown() == "早安" ? "" : null);
+
+        // 发送：内容粘贴进当前账户的输入框并发出
+        AppHost.Click(Ui2(() => list.ItemElements.First().Find<Button>().First(b => b.Name == "send")));
+        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        AppHost.WaitFor(() => { lock (browser.ExecutedScripts) return browser.ExecutedScripts.Contains("window.TransApp.SendWebMessage();") ? "" : null; });
+        Assert.Contains("paste:早安内容" + tag, browser.Log);
+    }
+
+    [Fact]
+    public void FanRemarks_CustomerCardRemarksAndCountry()
+    {
+        var main = AppHost.NewUser(out _);
+        var app = OpenApp(main);
+        var contact = "粉丝" + Guid.NewGuid().ToString("N")[..6];
+        // 页面脚本报告当前联系人
+        Ui2(() => app.Find<View.MyWebBrowser>().First()).InvokeJSFunction("TransAppCurrentInfo", contact);
+        Side(main, "粉丝\r\n备注");
+        var view = AppHost.WaitFor(() => main.Find<View.FanRemarkView>().FirstOrDefault(v => v.IsInitialized));
+        var svc = IocUtil.Instance.Resolve<ICusTomerService>();
+        CustomerModel Stored() => svc.GetCustomerModelByName(contact).GetAwaiter().GetResult();
+        // 客户卡片：第一次打开时建立
+        AppHost.WaitFor(() => Stored());
+        ElTextBox Box(string placeholder) => Ui2(() => view.Find<ElTextBox>().First(t => t.Placeholder == placeholder));
+
+        // 电话：保存并由国家码得出国家
+        AppHost.Ui(() => Box("请输入电话").Text = "+81 90-1234-5678");
+        AppHost.WaitFor(() => Stored() is { country: "日本", PhoneNumber: "+81 90-1234-5678" } ? "" : null);
+        Assert.Equal("日本", Ui2(() => Box("请输入国家").Text));
+
+        // 备注：添加两条、删除一条、保存
+        foreach (var r in new[] { "第一次联系", "已报价" })
+        {
+            AppHost.Ui(() => Box("请输入内容").Text = r);
+            AppHost.Click(Btn(view, "添加备注"));
+        }
+        var list = Ui2(() => view.Find<ListBox>().First());
+        AppHost.Click(Ui2(() => list.ItemElements[0].Find<FaButton>().First()));
+        AppHost.Click(Btn(view, "保存"));
+        AppHost.WaitFor(() => Stored().remakeDatas is { Count: 1 } d && d[0].Remake == "已报价" ? "" : null);
+        Assert.Equal(new[] { "已报价" }, Ui2(() => list.ItemElements.Select(e => e.Find<TextBlock>().First().Text).ToArray()));
+    }
+
+    [Fact]
+    public void Proxy_SaveTestAndReachBrowser()
+    {
+        var main = AppHost.NewUser(out _);
+        var app = OpenApp(main);
+        Side(main, "代理\r\n设置");
+        var view = AppHost.WaitFor(() => main.Find<View.ProxySettingsView>().FirstOrDefault(v => v.IsInitialized));
+        var port = new Uri(TestHost.ServerUrl).Port;
+        // 本机替身服务器当作 HTTP 代理：经它问公网 IP
+        AppHost.Ui(() =>
+        {
+            view.Find<ElSwitch>().First().IsChecked = true;
+            view.Find<ElSelect>().First().SelectedValue = "HTTP";
+            view.Find<ElTextBox>().First(t => t.Placeholder == "请输入主机").Text = "127.0.0.1";
+            view.Find<NumericUpDown>().First().Value = port;
+        });
+        ClickLater(Btn(view, "测试代理"));
+        Assert.Contains("测试代理成功", AppHost.CloseMessageBox());
+        Assert.Equal("127.0.0.1", Ui2(() => view.Find<TextBlock>().Last().Text));
+        var stored = IocUtil.Instance.Resolve<TransApp.Core.Service.ISystemProxyService>().GetSystemProxy(TransApp.Utils.CurrentUserUtil.Instance.CurrentUser.userId, app.ID);
+        Assert.Equal(("HTTP", "127.0.0.1", port, true), (stored.ProxyProtocol, stored.Host, stored.Port, stored.UseProxy));
+        // 浏览器的代理设置
+        Assert.Equal($"HTTP://127.0.0.1:{port}", ProxyServer());
+
+        // 不应答的代理：测试失败
+        AppHost.Ui(() => view.Find<NumericUpDown>().First().Value = FreePort());
+        ClickLater(Btn(view, "测试代理"));
+        Assert.Contains("测试代理失败", AppHost.CloseMessageBox());
+    }
+
+    [Fact]
+    public void AutoReply_AddEditDeleteSwitchOn()
+    {
+        var main = AppHost.NewUser(out _);
+        Side(main, "自动\r\n回复");
+        var view = AppHost.WaitFor(() => main.Find<View.AutoReplyView>().FirstOrDefault(v => v.IsInitialized));
+        var svc = IocUtil.Instance.Resolve<TransApp.Core.Service.IAutoReplyService>();
+        // 开启（规则是全局的，先关掉）
+        AppHost.Ui(() => { view.Find<ElSwitch>().First().IsChecked = false; view.Find<ElSwitch>().First().IsChecked = true; });
+        Assert.True(svc.GetAutoReply().UseAutoReply);
+        Assert.Contains(Ui2(() => view.Find<TextBlock>().Select(t => t.Text).ToList()), t => t == "已开启");
+
+        // 添加规则与关键词，编辑
+        var list = Ui2(() => view.Find<ListBox>().First());
+        var before = svc.GetAutoReply().Datas.Count;
+        AppHost.Click(Btn(view, "添加自动回复"));
+        var rule = AppHost.WaitFor(() => list.ItemElements.Count == before + 1 ? list.ItemElements.Last() : null);
+        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "添加关键词")));
+        AppHost.Ui(() =>
+        {
+            AppHost.Named<ElTextBox>(rule, "notes").Text = "老客户";
+            AppHost.Named<ElSwitch>(rule, "useGroup").IsChecked = true;
+            AppHost.Named<ElTextBox>(rule, "keyWord").Text = "价格";
+            AppHost.Named<ElSwitch>(rule, "allEquals").IsChecked = true;
+        });
+        var saved = svc.GetAutoReply().Datas.Last();
+        Assert.Equal(("老客户", true, "价格", true), (saved.Notes, saved.UseGroup, saved.Datas.Single().KeyWord, saved.Datas.Single().AllEquals));
+
+        // 删除关键词，再删除规则
+        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除关键词")));
+        Assert.Empty(svc.GetAutoReply().Datas.Last().Datas);
+        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除规则")));
+        Assert.Equal(before, svc.GetAutoReply().Datas.Count);
+    }
+
+    [Fact]
+    public void GroupMessages_ImportPickAndTimedSend()
+    {
+        var main = AppHost.NewUser(out _);
+        var app = OpenApp(main);
+        Side(main, "群发\r\n消息");
+        var view = AppHost.WaitFor(() => main.Find<View.GroupMessageView>().FirstOrDefault(v => v.IsInitialized));
+        var vm = (ViewModel.GroupMessageVM)view.DataContext;
+        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        string Scripts() { lock (browser.ExecutedScripts) return string.Join("\n", browser.ExecutedScripts); }
+
+        // Excel 导入：每个格子一个联系人
+        OpenFileDialog.NextResult = new[] { WriteXlsx("+8613800000000", "+8613900000000") };
+        AppHost.Click(AppHost.Named<ElButton>(view, "importExcel"));
+        AppHost.WaitFor(() => vm.ImportContacts.Count == 2 ? "" : null);
+        Assert.Equal("+8613800000000", Ui2(() => vm.ImportContacts[0]));
+        // 文字导入（中英文逗号）替换之前的
+        AppHost.Ui(() => AppHost.Named<ElTextBox>(view, "inputContacts").Text = "alice,bob，carol");
+        AppHost.Click(AppHost.Named<ElButton>(view, "importInput"));
+        Assert.Equal(new[] { "alice", "bob", "carol" }, Ui2(() => AppHost.Named<ListBox>(view, "importContacts").Items.Cast<string>().ToArray()));
+        // 获取账户的联系人：向页面要 allContacts
+        AppHost.Click(AppHost.Named<ElButton>(view, "getContacts"));
+        AppHost.WaitFor(() => Scripts().Contains("window.TransApp.allContacts();") ? "" : null);
+        AppHost.Click(AppHost.Named<ElButton>(view, "selectAll"));
+        Assert.Equal(3, Ui2(() => AppHost.Named<ListBox>(view, "selectedContacts").Items.Count));
+
+        // 定时发送：内容与间隔来自输入框，逐个交给账户页面
+        AppHost.Ui(() =>
+        {
+            AppHost.Named<ElTextBox>(view, "msgContent").Text = "新品上市";
+            AppHost.Named<ElTextBox>(view, "startInterval").Text = "0";
+            AppHost.Named<ElTextBox>(view, "endInterval").Text = "0";
+        });
+        AppHost.Click(AppHost.Named<ElButton>(view, "start"));
+        AppHost.WaitFor(() => vm.Logs.LastOrDefault() == "发送完毕!" ? "" : null);
+        foreach (var who in new[] { "alice", "bob", "carol" })
+            Assert.Contains($"window.TransApp.addAndSendMsgToChat(\"{who}\",\"{System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode("新品上市")}\");", Scripts());
+    }
+
+    [Fact]
+    public void Realtime_ConnectionFollowsSessionToken()
+    {
+        var main = AppHost.NewUser(out _);
+        var user = TransApp.Utils.CurrentUserUtil.Instance.CurrentUser;
+        var status = AppHost.WaitFor(() => main.Find<TextBlock>().FirstOrDefault(t => t.Text == T.L(main, "加入安全加密链路，连接成功") || t.Text == T.L(main, "加入安全加密链路失败，连接中...")));
+        AppHost.WaitFor(() => Globals.Instance.IsConnected ? "" : null);
+        Assert.Equal(T.L(main, "加入安全加密链路，连接成功"), Ui2(() => status.Text));
+        // 令牌无效：服务器拒绝连接
+        var token = user.AccessToken;
+        user.AccessToken = "invalid";
+        AppHost.WaitFor(() => Globals.Instance.IsConnected ? null : "");
+        Assert.Equal(T.L(main, "加入安全加密链路失败，连接中..."), Ui2(() => status.Text));
+        // 令牌恢复：重新连上
+        user.AccessToken = token;
+        AppHost.WaitFor(() => Globals.Instance.IsConnected ? "" : null);
+    }
+
+    // 最小的 xlsx：一列，每行一个字符串
+    static string WriteXlsx(params string[] cells)
+    {
+        var path = Path.Combine(TestHost.Dir, Guid.NewGuid() + ".xlsx");
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        void Add(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
+        const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
+        Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>");
+        Add("_rels/.rels", $"<Relationships xmlns=\"{pkg}\"><Relationship Id=\"rId1\" Type=\"{rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
+        Add("xl/workbook.xml", $"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{rel}\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
+        Add("xl/_rels/workbook.xml.rels", $"<Relationships xmlns=\"{pkg}\"><Relationship Id=\"rId1\" Type=\"{rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+        Add("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + string.Concat(cells.Select((c, i) => $"<row r=\"{i + 1}\"><c t=\"inlineStr\"><is><t>{c}</t></is></c></row>")) + "</sheetData></worksheet>");
+        return path;
+    }
+
+    static string ProxyServer() => (string)((CPF.CefGlue.CefDictionaryValue)CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences["proxy"].Value).Values["server"];
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    // 新用户在应用栏选 WhatsApp，点“添加账户”添加一个，再在账户列表里点开它
+    static View.BaseApp OpenApp(View.MainWindow main)
+    {
+        var center = main.appCenterView;
+        var wa = AppHost.WaitFor(() => main.Find<IconListBoxItemTemplate>().FirstOrDefault(i => (i.DataContext as ViewModel.AppItemVM)?.AppName == "WhatsApp"));
+        AppHost.Ui(() => wa.RaiseEvent(new MouseButtonEventArgs(wa), nameof(UIElement.MouseDown)));
+        AppHost.Click(AppHost.WaitFor(() => center.Find<ElButton>().FirstOrDefault(b => b.ToolTip as string == "添加" && b.IsInitialized)));
+        AppHost.Click(Ui2(() => Win<View.AddChatWindow>().Find<ElButton>().First()));
+        var entry = AppHost.WaitFor(() => center.Find<AppListItem>().FirstOrDefault());
+        AppHost.Ui(() => entry.RaiseEvent(new MouseButtonEventArgs(entry), nameof(UIElement.MouseDown)));
+        return AppHost.WaitFor(() => center.CurrentApp);
+    }
+
+    // 右侧竖条的按钮
+    static void Side(View.MainWindow main, string content) =>
+        AppHost.Click(AppHost.WaitFor(() => main.Find<TopIconButton>().FirstOrDefault(b => (b.Content as string) == T.L(main, content))));
+
+    static ElButton Btn(UIElement root, string content) => Ui2(() => root.Find<ElButton>().First(b => (b.Content as string) == content));
+}
