@@ -331,13 +331,11 @@ public class PanelTests
         var main = AppHost.NewUser(out _);
         var user = TransApp.Utils.CurrentUserUtil.Instance.CurrentUser;
         var status = AppHost.WaitFor(() => main.Find<TextBlock>().FirstOrDefault(t => t.Text == T.L(main, "加入安全加密链路，连接成功") || t.Text == T.L(main, "加入安全加密链路失败，连接中...")));
-        AppHost.WaitFor(() => Globals.Instance.IsConnected ? "" : null);
-        Assert.Equal(T.L(main, "加入安全加密链路，连接成功"), Ui2(() => status.Text));
+        AppHost.WaitFor(() => Globals.Instance.IsConnected && status.Text == T.L(main, "加入安全加密链路，连接成功") ? "" : null);
         // 令牌无效：服务器拒绝连接
         var token = user.AccessToken;
         user.AccessToken = "invalid";
-        AppHost.WaitFor(() => Globals.Instance.IsConnected ? null : "");
-        Assert.Equal(T.L(main, "加入安全加密链路失败，连接中..."), Ui2(() => status.Text));
+        AppHost.WaitFor(() => !Globals.Instance.IsConnected && status.Text == T.L(main, "加入安全加密链路失败，连接中...") ? "" : null);
         // 令牌恢复：重新连上
         user.AccessToken = token;
         AppHost.WaitFor(() => Globals.Instance.IsConnected ? "" : null);
