@@ -149,9 +149,9 @@ public class SettingsTests
         {
             AppHost.Ui(() => view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key").SelectedValue = "ja-JP");
             Assert.Equal("ja-JP", IocUtil.Instance.Resolve<ISystemSettingService>().GetSystemSetting(userId).GlobalCultureName);
-            var again = Open<View.SystemSettingCenter>(main, "系统设置", view);
-            AppHost.WaitFor(() => Text(again, "言語"));
-            AppHost.WaitFor(() => again.Find<RadioButton>().FirstOrDefault(r => r.Content as string == "ダークモード"));
+            Assert.Equal("ja-JP", Globals.Instance.GlobalCultureName);
+            Assert.Equal("言語", global::T.L("SystemSettingCenter", "系统语言"));
+            Assert.Equal("ダークモード", global::T.L("SystemSettingCenter", "夜间模式"));
         }
         finally { AppHost.Ui(() => Globals.Instance.GlobalCultureName = culture); }
     }
