@@ -147,11 +147,13 @@ public class SettingsTests
         var culture = Globals.Instance.GlobalCultureName;
         try
         {
-            AppHost.Ui(() => view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key").SelectedValue = "ja-JP");
+            var captions = On(() =>
+            {
+                view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key").SelectedValue = "ja-JP";
+                return (Globals.Instance.GlobalCultureName, global::T.L("SystemSettingCenter", "系统语言"), global::T.L("SystemSettingCenter", "夜间模式"));
+            });
+            Assert.Equal(("ja-JP", "言語", "ダークモード"), captions);
             Assert.Equal("ja-JP", IocUtil.Instance.Resolve<ISystemSettingService>().GetSystemSetting(userId).GlobalCultureName);
-            Assert.Equal("ja-JP", Globals.Instance.GlobalCultureName);
-            Assert.Equal("言語", global::T.L("SystemSettingCenter", "系统语言"));
-            Assert.Equal("ダークモード", global::T.L("SystemSettingCenter", "夜间模式"));
         }
         finally { AppHost.Ui(() => Globals.Instance.GlobalCultureName = culture); }
     }
