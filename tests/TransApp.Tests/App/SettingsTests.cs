@@ -147,12 +147,13 @@ public class SettingsTests
         var culture = Globals.Instance.GlobalCultureName;
         try
         {
-            var captions = On(() =>
+            // 后台线程上的绑定可能同时改写语言：选中后在同一 UI 调用里读出译文，不一致时再选一次
+            AppHost.WaitFor(() =>
             {
                 view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key").SelectedValue = "ja-JP";
-                return (Globals.Instance.GlobalCultureName, global::T.L("SystemSettingCenter", "系统语言"), global::T.L("SystemSettingCenter", "夜间模式"));
+                var captions = (Globals.Instance.GlobalCultureName, global::T.L("SystemSettingCenter", "系统语言"), global::T.L("SystemSettingCenter", "夜间模式"));
+                return captions == ("ja-JP", "言語", "ダークモード") ? "" : null;
             });
-            Assert.Equal(("ja-JP", "言語", "ダークモード"), captions);
             Assert.Equal("ja-JP", IocUtil.Instance.Resolve<ISystemSettingService>().GetSystemSetting(userId).GlobalCultureName);
         }
         finally { AppHost.Ui(() => Globals.Instance.GlobalCultureName = culture); }
