@@ -298,7 +298,7 @@ public class PanelTests
         string Scripts() { lock (browser.ExecutedScripts) return string.Join("\n", browser.ExecutedScripts); }
 
         // Excel 导入：每个格子一个联系人
-        OpenFileDialog.NextResult = new[] { WriteXlsx("+8613800000000", "+8613900000000") };
+        OpenFileDialog.NextResult = new[] { Core.ContractReaderTests.WriteXlsx(new object[] { "+8613800000000" }, new object[] { "+8613900000000" }) };
         AppHost.Click(AppHost.Named<ElButton>(view, "importExcel"));
         AppHost.WaitFor(() => vm.ImportContacts.Count == 2 ? "" : null);
         Assert.Equal("+8613800000000", Ui2(() => vm.ImportContacts[0]));
@@ -339,21 +339,6 @@ public class PanelTests
         // 令牌恢复：重新连上
         user.AccessToken = token;
         AppHost.WaitFor(() => Globals.Instance.IsConnected ? "" : null);
-    }
-
-    // 最小的 xlsx：一列，每行一个字符串
-    static string WriteXlsx(params string[] cells)
-    {
-        var path = Path.Combine(TestHost.Dir, Guid.NewGuid() + ".xlsx");
-        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
-        void Add(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
-        const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
-        Add("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>");
-        Add("_rels/.rels", $"<Relationships xmlns=\"{pkg}\"><Relationship Id=\"rId1\" Type=\"{rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
-        Add("xl/workbook.xml", $"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{rel}\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
-        Add("xl/_rels/workbook.xml.rels", $"<Relationships xmlns=\"{pkg}\"><Relationship Id=\"rId1\" Type=\"{rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
-        Add("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>" + string.Concat(cells.Select((c, i) => $"<row r=\"{i + 1}\"><c t=\"inlineStr\"><is><t>{c}</t></is></c></row>")) + "</sheetData></worksheet>");
-        return path;
     }
 
     static string ProxyServer() => (string)((CPF.CefGlue.CefDictionaryValue)CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences["proxy"].Value).Values["server"];

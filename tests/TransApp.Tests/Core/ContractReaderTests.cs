@@ -8,7 +8,7 @@ namespace TransApp.Tests.Core;
 public class ContractReaderTests
 {
     // 最小的 xlsx：一张表，行内字符串与数字
-    private static string WriteXlsx(params object[][] rows)
+    internal static string WriteXlsx(params object[][] rows)
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
