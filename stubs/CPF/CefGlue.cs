@@ -145,6 +145,14 @@ namespace CPF.CefGlue
 
         public Task<object> ExecuteJavaScriptAsync(string code) { ExecuteJavaScript(code); return Task.FromResult<object>(null); }
 
+        /// <summary>页面调用 window.name(args)：DataContext 上标了 [JSFunction] 的方法</summary>
+        public object InvokeJSFunction(string name, params object[] args)
+        {
+            var method = DataContext?.GetType().GetMethods().FirstOrDefault(m => m.Name == name && m.IsDefined(typeof(JSFunctionAttribute), true))
+                ?? throw new MissingMethodException(name);
+            return method.Invoke(DataContext, args);
+        }
+
         public virtual void Refresh() { if (Browser != null) Later(Navigate); }
         public void ShowDev() { }
         public void CloseDev() { }

@@ -473,8 +473,10 @@ namespace CPF.Controls
         [PropertyMetadata(true)] public bool CanActivate { get => GetValue<bool>(); set => SetValue(value); }
         public PlacementMode Placement { get => GetValue<PlacementMode>(); set => SetValue(value); }
         public bool IsOpen { get; private set; }
-        public void Show() { IsOpen = true; Initialize(); }
-        public void Hide() => IsOpen = false;
+        /// <summary>打开着的弹出层（测试读取）</summary>
+        public static List<Popup> Popups { get; } = new();
+        public void Show() { IsOpen = true; if (!Popups.Contains(this)) Popups.Add(this); Initialize(); }
+        public void Hide() { IsOpen = false; Popups.Remove(this); }
     }
 
     // ---- DataGrid ----

@@ -24,7 +24,7 @@ namespace TransApp.Controls
                         Orientation = Orientation.Horizontal,
                         Children =
                         {
-                            new ElTextBox { Name = "notes", Classes = "single,el-textbox", Placeholder = "关系备注", Width = 100, Height = 28, Bindings = { { nameof(TextBox.Text), nameof(AutoReplyItemVM.Notes) } } },
+                            new ElTextBox { Name = "notes", Classes = "single,el-textbox", Placeholder = "回复内容", Width = 100, Height = 28, Bindings = { { nameof(TextBox.Text), nameof(AutoReplyItemVM.Notes) } } },
                             new ElSwitch { Name = "useGroup", MarginLeft = 6, ToolTip = "群聊可用", Bindings = { { nameof(ElSwitch.IsChecked), nameof(AutoReplyItemVM.UseGroup) } } },
                             NewButton("\uf1f8", "删除规则", "Delete")
                         }

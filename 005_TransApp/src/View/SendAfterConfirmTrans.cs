@@ -251,6 +251,7 @@ namespace TransApp.View
                                                  var str = source.getString();
                                                  if (str != "")
                                                  {
+                                                      source.IsLoading = false;
                                                       MessageBox.Show( str);
                                                  }
 

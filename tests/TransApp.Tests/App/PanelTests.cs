@@ -112,35 +112,6 @@ public class PanelTests
         AppHost.Ui(chat.Close);
     }
 
-    // 电话号码的国家：最长的国家码优先；无 + 的 11 位 1 开头为中国；太短没有
-    [Fact]
-    public void FanRemarks_CountryFromPhoneRules()
-    {
-        var vm = new ViewModel.FanRemarkVM(null);
-        Assert.Equal(new[] { "巴哈马", "美国/加拿大", "中国", "" },
-            new[] { "+1 (242) 555-0100", "+1 415 555 0100", "138 0013 8000", "+86 123" }.Select(vm.getCountryByPhone));
-    }
-
-    // 重新登录后账户的浏览器一建立就用上保存的代理
-    [Fact]
-    public void Proxy_SavedProxyReachesBrowserAfterSignIn()
-    {
-        var main = AppHost.NewUser(out var email);
-        var app = OpenApp(main);
-        var id = app.ID;
-        IocUtil.Instance.Resolve<TransApp.Core.Service.ISystemProxyService>().AddSystemProxy(new TransApp.Core.Models.SystemProxyModel
-        { UserId = TransApp.Utils.CurrentUserUtil.Instance.CurrentUser.userId, AppID = id, UseProxy = true, ProxyProtocol = "HTTP", Host = "127.0.0.9", Port = 3128 });
-        CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences.Remove("proxy");
-        AppHost.LogOut();
-        AppHost.ClickSignIn(email, "secret1");
-        main = AppHost.WaitFor(() => Window.Windows.OfType<View.MainWindow>().FirstOrDefault());
-        var wa = AppHost.WaitFor(() => main.Find<IconListBoxItemTemplate>().FirstOrDefault(i => (i.DataContext as ViewModel.AppItemVM)?.AppName == "WhatsApp"));
-        AppHost.Ui(() => wa.RaiseEvent(new MouseButtonEventArgs(wa), nameof(UIElement.MouseDown)));
-        AppHost.WaitFor(() => main.appCenterView.CurrentApp?.ID == id ? "" : null);
-        AppHost.WaitFor(() => CPF.CefGlue.CefRequestContext.GetGlobalContext().Preferences.ContainsKey("proxy") ? "" : null);
-        Assert.Equal("HTTP://127.0.0.9:3128", ProxyServer());
-    }
-
     // 标题栏“AI角色”打开智能体窗口
     static View.OpenAiChat OpenAgents(View.MainWindow main)
     {

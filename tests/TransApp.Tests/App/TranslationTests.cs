@@ -13,16 +13,12 @@ public class TranslationTests
     // 新用户加一个 WhatsApp 账户（添加账户窗口），返回主窗口与打开的账户
     private static (MainWindow main, BaseApp app, BaseAppVM vm) OpenWhatsApp(MainWindow main = null)
     {
-        // 内置 AI 角色是全局的（启动时写入），别的测试可能已删掉：按启动时的方式重新写入
-        if (main == null && AppHost.Login != null)
-            typeof(App).GetMethod("initAiPrompts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(App)), null);
         main ??= AppHost.NewUser(out _);
         var center = main.appCenterView;
         var vm = (MainWindowVM)main.DataContext;
         var wa = Utils.CurrentAppUtil.Instance.AppList.First(a => a.AppType == enumAppType.WhatsApp && !a.IsGroup);
         AppHost.Ui(() => vm.CurrentAppType = wa);
-        AppHost.Ui(() => center.AddChat(null, null));
+        AppHost.Click(AppHost.WaitFor(() => center.Find<ElButton>().FirstOrDefault(b => b.ToolTip as string == "添加" && b.IsInitialized)));
         var add = AppHost.WaitFor(() => Window.Windows.OfType<AddChatWindow>().FirstOrDefault());
         AppHost.Click(AppHost.Named<ElButton>(add, null) ?? null);
         var app = AppHost.WaitFor(() => center.AppList.LastOrDefault());

@@ -197,7 +197,7 @@ public class UserTests : IDisposable
         AppHost.WaitFor(() => home.Find<ListBox>().SelectMany(l => l.Items?.OfType<HomeListVM>() ?? []).FirstOrDefault(d => d.Title == title));
 
         // 可用量不足 1000：提示与“产品购买”链接（打开购买页）
-        var notify = AppHost.WaitFor(() => typeof(HomeView).GetField("notify", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(home) as Popup);
+        var notify = AppHost.WaitFor(() => Popup.Popups.LastOrDefault(p => p.Find<TextBlock>().Any(t => t.Text == "产品购买")));
         Assert.Contains("字符翻译可用量为：500", Dispatcher.MainThread.Invoke(() => string.Join("|", notify.Find<TextBlock>().Select(t => t.Text))));
         MouseDown(AppHost.WaitFor(() => notify.Find<TextBlock>().FirstOrDefault(t => t.Text == "产品购买")));
         var page = AppHost.WaitFor(() => Window.Windows.FirstOrDefault(w => w.Title == "CEF Popup"));

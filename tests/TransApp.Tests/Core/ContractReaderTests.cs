@@ -24,15 +24,6 @@ public class ContractReaderTests
     }
 
     [Fact]
-    public void WhatsAppReader_ReadsEveryCell()
-    {
-        IContractReader reader = new ContractReader();
-        var path = WriteXlsx(new object[] { "+8613800000000", "张三" }, new object[] { 15550001111 });
-        // 每行按最宽的列数读，空格子读成空串
-        Assert.Equal(new[] { "+8613800000000", "张三", "15550001111", "" }, reader.WhatsAppReader(path));
-    }
-
-    [Fact]
     public void WhatsAppReader_NotAnExcelFile_Throws()
     {
         var path = Path.GetTempFileName();

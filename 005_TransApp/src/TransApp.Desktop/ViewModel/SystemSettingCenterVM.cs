@@ -115,7 +115,7 @@ namespace TransApp.ViewModel
 
             CurrentUserUtil.Instance.LandscapeMode = LandscapeMode;
             CurrentUserUtil.Instance.DayMode = DayMode;
-            var proxyModel = systemProxyService.GetSystemProxyByUserId(userId);
+            var proxyModel = systemProxyService.GetSystemProxy(userId, "globel");
             if (proxyModel != null)
             {
                 UseProxy = proxyModel.UseProxy;
@@ -276,7 +276,7 @@ namespace TransApp.ViewModel
         {
 
             string userId = CurrentUserUtil.Instance.CurrentUser.userId;
-            var proxyModel = systemProxyService.GetSystemProxyByUserId(userId);
+            var proxyModel = systemProxyService.GetSystemProxy(userId, "globel");
             if (proxyModel == null)
             {
                 proxyModel = new SystemProxyModel();

@@ -6,6 +6,9 @@ using TransApp.Core.Models;
 using TransApp.Core.Service;
 using TransApp.Core.Service.impl;
 using TransApp.Core.Utils;
+using TransApp.SupabaseClient.Models;
+using TransApp.SupabaseClient.Service;
+using TransApp.Utils;
 
 namespace TransApp.ViewModel
 {
@@ -38,10 +41,44 @@ namespace TransApp.ViewModel
 
 
             IAsyncEnumerable<string> completion = openAiService.Completion(Globals.Instance.CurrentRoute.RouteUrl, supabase.Auth.CurrentSession.AccessToken, openaiData);
+            var answer = string.Empty;
             await foreach (var item in completion)
             {
+                answer += item;
                 yield return item;
             }
+            //AI 回答：按发送与回答的字数计 Token
+            var question = messages.Count > 0 ? messages[messages.Count - 1].content : null;
+            await AddUsage(model, appType, langTarget, question, answer, 0, string.Concat(messages.ConvertAll(m => m.content)).Length + answer.Length);
+        }
+
+        private IChatHistoryService chatHistoryService = IocUtil.Instance.Resolve<IChatHistoryService>();
+        private IUserProfilesService userProfilesService = IocUtil.Instance.Resolve<IUserProfilesService>();
+
+        /// <summary>
+        /// 记录用量：写入对话历史，扣减用户的可用字符与 Token
+        /// </summary>
+        private async Task AddUsage(string model, enumAppType appType, string langTarget, string text, string result, int chars, int tokens)
+        {
+            var userId = CurrentUserUtil.Instance.CurrentUser?.userId;
+            if (userId == null || string.IsNullOrEmpty(result))
+                return;
+            chatHistoryService.AddChatHistory(new ChatHistoryModel
+            {
+                user_id = userId,
+                OriginalText = text,
+                OriginalTextCharCount = chars,
+                OriginalTextTokens = tokens,
+                TranslatedText = result,
+                TranslatedTextCharCount = result.Length,
+                TargetLanguage = langTarget,
+                AppType = appType.ToString(),
+                TranslationRoute = model,
+                timestamp = DateTime.Now
+            });
+            await userProfilesService.UserProfilesModelByIdAsync(userId, chars, tokens);
+            CurrentUserUtil.Instance.AvailableChar -= chars;
+            CurrentUserUtil.Instance.AiChar -= tokens;
         }
 
         private Supabase.Client supabase = IocUtil.Instance.Resolve<Supabase.Client>();
@@ -61,7 +98,10 @@ namespace TransApp.ViewModel
                 new message { role = "user",content = Promp2.Replace("{{input}}",text).Replace("{{langTarget}}",langTarget)},
             };
             openaiData.messages.AddRange(messages);
-            return await openAiService.CompletionJson(supabase.Auth.CurrentSession.AccessToken, openaiData);
+            var result = await openAiService.CompletionJson(supabase.Auth.CurrentSession.AccessToken, openaiData);
+            //翻译：按原文字数计字符
+            await AddUsage(model, appType, langTarget, text, result, text?.Length ?? 0, 0);
+            return result;
         }
 
         public async Task<string> CompletionJson(List<message> messages, string model, enumAppType appType, string langTarget,string text = null)
@@ -74,8 +114,10 @@ namespace TransApp.ViewModel
                 text = text
             };
             openaiData.messages.AddRange(messages);
-            return await openAiService.CompletionJson(supabase.Auth.CurrentSession.AccessToken, openaiData);
-            
+            var result = await openAiService.CompletionJson(supabase.Auth.CurrentSession.AccessToken, openaiData);
+            //AI 回答：按发送与回答的字数计 Token
+            await AddUsage(model, appType, langTarget, text, result, 0, string.Concat(messages.ConvertAll(m => m.content)).Length + (result?.Length ?? 0));
+            return result;
         }
 
 

@@ -90,7 +90,7 @@ new ElTextBox()
     MarginLeft="4",
     MarginRight="4",
     Height="30",
-    Bindings={ { nameof(ElTextBox.Text), nameof(fanRemarkVM.Notes),fanRemarkVM, BindingMode.TwoWay } }
+    Bindings={ { nameof(ElTextBox.Text), nameof(fanRemarkVM.ReamkeName),fanRemarkVM, BindingMode.TwoWay } }
 },
 new TextBlock()
 {

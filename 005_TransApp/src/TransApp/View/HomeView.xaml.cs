@@ -182,6 +182,7 @@ namespace TransApp.View
                                                             FontSize=18,
                                                             Text="实时数据"
                                                         },
+                                                        FastTrack(),
                                                     }
                                                 },
                                                 
@@ -646,6 +647,28 @@ namespace TransApp.View
                     }
                 }
             });
+        }
+
+        //快捷入口：主窗口按内容打开对应的设置或购买页
+        private StackPanel FastTrack()
+        {
+            var panel = new StackPanel { Orientation = Orientation.Horizontal, MarginLeft = "Auto", MarginRight = 40 };
+            foreach (var name in new[] { "应用设置", "翻译设置", "代理设置", "产品购买" })
+            {
+                panel.Children.Add(new ElButton
+                {
+                    Content = name,
+                    MarginLeft = 10,
+                    IconPostion = IconPostion.None,
+                    FontSize = 14,
+                    Foreground = "#409eff",
+                    Background = null,
+                    BorderFill = null,
+                    Cursor = "Hand",
+                    Commands = { { "Click", (s, e) => OnFastTrackClick(new FastTrackClickEventArgs(T.L("MainWindow", name))) } }
+                });
+            }
+            return panel;
         }
 
         #region 页面提示

@@ -366,7 +366,7 @@ namespace TransApp.View
             //从IoC容器解析主窗体视图模型
             var mainWindowVM = IocUtil.Instance.Resolve<MainWindowVM>();
 
-            mainWindowVM.LightOrDark = (DataContext as WelcomeVM).LightOrDark;
+            mainWindowVM.LightOrDark = Utils.CurrentUserUtil.Instance.DayMode;
 
             //打开主窗体
             if (Window.Windows.FirstOrDefault(a => a is MainWindow) == null)

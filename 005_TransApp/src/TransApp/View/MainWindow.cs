@@ -47,6 +47,25 @@ namespace TransApp.View
             }
         }
 
+        /// <summary>系统设置里的日间/夜间模式</summary>
+        public bool DayMode
+        {
+            get => GetValue<bool>();
+            set => SetValue(value);
+        }
+
+        [PropertyChanged(nameof(DayMode))]
+        void OnDayModeChanged(object newValue, object oldValue, PropertyMetadataAttribute attribute)
+        {
+            var vm = DataContext as MainWindowVM;
+            if (vm == null || vm.LightOrDark == (bool)newValue)
+                return;
+            vm.LightOrDark = (bool)newValue;
+            LoadStyleFile(vm.LightOrDark ? "res://TransApp/View/MainWindow.light.css" : "res://TransApp/View/MainWindow.dark.css", false);
+            LoadStyleFile("res://TransApp/Resources/buttons.css", true);
+            LoadStyleFile("res://TransApp/Resources/icons.css", true);
+        }
+
         protected override void InitializeComponent()
         {
             var vm = DataContext as MainWindowVM;
@@ -54,6 +73,7 @@ namespace TransApp.View
             var bg2 = (ViewFill)"255,255,255,40";
 
             Bindings.Add(nameof(UnreadAppCount), nameof(Globals.Instance.UnreadAppCount), Globals.Instance);
+            Bindings.Add(nameof(DayMode), nameof(CurrentUserUtil.Instance.DayMode), CurrentUserUtil.Instance);
 
             if (vm.LightOrDark)
                 LoadStyleFile("res://TransApp/View/MainWindow.light.css", false);

@@ -744,7 +744,7 @@ namespace TransApp.ViewModel
                     cusTomerModelVM.reamkeName = c.reamkeName;
                     cusTomerModelVM.country = c.country;
                     cusTomerModelVM.gender = c.gender;
-                    if (c.gender == 1)
+                    if (c.gender == 0)
                     {
                         cusTomerModelVM.mIsChecked = true;
                     }
@@ -799,11 +799,11 @@ namespace TransApp.ViewModel
             customer.gender = cus.gender;
             if(cus.mIsChecked)
             {
-                customer.gender = 1;
+                customer.gender = 0;
             }
             else
             {
-                customer.gender = 2;
+                customer.gender = 1;
             }
             customer.grade = cus.grade;
             customer.orderStage = cus.orderStage;
@@ -874,7 +874,7 @@ namespace TransApp.ViewModel
                 cusTomerModelVM.reamkeName = c.reamkeName;
                 cusTomerModelVM.country = c.country;
                 cusTomerModelVM.gender = c.gender;
-                if (c.gender == 1)
+                if (c.gender == 0)
                 {
                     cusTomerModelVM.mIsChecked = true;
                 }

@@ -52,7 +52,7 @@ namespace TransApp.View
 					Height  = (CPF.FloatField)@"30",
 					BorderFill  = (CPF.ViewFill)@"#F2F6FC",
 					IsAntiAlias  = (System.Boolean)true,
-					Commands  = {{"Click",new Action<CPF.CpfObject, object>(async(s,e)=>{var createWindow=new OpenAiChatCreate{DataContext=openAiChatCreateVM=IocUtil.Instance.Resolve<OpenAiChatCreateVM>()};await createWindow.ShowDialog(this); AddOneChatTab(openAiChatCreateVM);})} },}}
+					Commands  = {{"Click",new Action<CPF.CpfObject, object>(async(s,e)=>{var createWindow=new OpenAiChatCreate{DataContext=openAiChatCreateVM=IocUtil.Instance.Resolve<OpenAiChatCreateVM>()};await createWindow.ShowDialog(this); if(!string.IsNullOrEmpty(openAiChatCreateVM.ID)) AddOneChatTab(openAiChatCreateVM);})} },}}
             }){MaximizeBox=true});
             LoadStyleFile("res://TransApp/View/OpenAiChat.css",false);
             LoadStyleFile("res://TransApp/Resources/buttons.css",true);

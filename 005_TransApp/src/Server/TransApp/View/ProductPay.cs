@@ -58,7 +58,7 @@ class ProductPay : Control
     {
         var views = new Collection<Border>();
         int row = 0;
-        foreach (var item in productPayVM.productPricesModelVM)
+        foreach (var item in productPayVM.productPricesModelVM ?? new List<ProductPricesModelVM>())
         {
             if (row < 3)
             {
@@ -182,10 +182,12 @@ class ProductPay : Control
                                     {
                                         "Click", async(s, e) => {
                                             PayMethod payMethod=new PayMethod();
-                                            productPayVM.SelectedValue=model;
-                                            productPayVM.payUrl();
-                                            payMethod.DataContext = productPayVM;
-                                            payMethod.CommandContext = productPayVM;
+                                            //每次购买一个视图模型，支付结果只属于这一单
+                                            var payVM=IocUtil.Instance.Resolve<ProductPayVM>();
+                                            payVM.SelectedValue=model;
+                                            payVM.payUrl();
+                                            payMethod.DataContext = payVM;
+                                            payMethod.CommandContext = payVM;
                                             payMethod.Show();
                                         }
                                     }

@@ -625,6 +625,8 @@ namespace TransApp.ViewModel
                 }
                 else 
                 {
+                    if (!isHistory)
+                        AutoReply(text, conversationId, isGroup);
                     if (isGroup && !autoTranslateGroupReceive)
                     {
                         translatedText = "群消息不翻译";
@@ -648,6 +650,26 @@ namespace TransApp.ViewModel
                 translateService.AddTranslateHistory(model);
             }
             return translatedText;
+        }
+
+        private IAutoReplyService autoReplyService = IocUtil.Instance.Resolve<IAutoReplyService>();
+
+        /// <summary>
+        /// 自动回复：收到的消息命中规则的关键词（全词匹配为整条相等，否则包含）时，在该聊天里发送规则的回复内容；群消息只用开了群聊的规则
+        /// </summary>
+        private void AutoReply(string text, string conversationId, bool isGroup)
+        {
+            var autoReply = autoReplyService.GetAutoReply();
+            if (!autoReply.UseAutoReply)
+                return;
+            var rule = autoReply.Datas.FirstOrDefault(r => (!isGroup || r.UseGroup) && r.Datas.Any(k => !string.IsNullOrEmpty(k.KeyWord) && (k.AllEquals ? text == k.KeyWord : text.Contains(k.KeyWord))));
+            if (rule == null)
+                return;
+            Dispatcher.MainThread.Invoke(() =>
+            {
+                var window = CPF.Controls.Window.Windows.FirstOrDefault(a => a.GetType().Name == "MainWindow");
+                (window as MainWindow)?.appCenterView.AppList.FirstOrDefault(a => a.ID == ID)?.addAndSendMsgToChat(conversationId, rule.Notes);
+            });
         }
 
         private string GetTransRoute(string sendTranslationRoute, string aiTranslationRoute, bool isSend)
