@@ -29,6 +29,14 @@ public class PanelTests
         var chat = OpenAgents(main);
         var tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
 
+        // 创建窗口不按“应用”就关掉：不加标签
+        var count = Ui2(() => tabs.Items.Count);
+        AppHost.Click(Btn(chat, "创建智能体"));
+        var cancelled = Win<View.OpenAiChatCreate>();
+        AppHost.Ui(() => { cancelled.Find<ElSelect>().First().SelectedValue = "DeepSeek"; cancelled.Close(); });
+        Thread.Sleep(200);
+        Assert.Equal(count, Ui2(() => tabs.Items.Count));
+
         // 创建智能体：选模型、填名称与提示词，应用
         AppHost.Click(Btn(chat, "创建智能体"));
         var create = Win<View.OpenAiChatCreate>();
@@ -179,6 +187,20 @@ public class PanelTests
         AppHost.WaitFor(() => Stored() is { country: "日本", PhoneNumber: "+81 90-1234-5678" } ? "" : null);
         Assert.Equal("日本", Ui2(() => Box("请输入国家").Text));
 
+        // 备注名与性别（女）：客户中心里的客户卡片按同样的值显示，编辑保存后不变
+        AppHost.Ui(() => { Box("请输入备注名").Text = "王姐"; view.Find<RadioButton>().First(r => (string)r.Content == "女").IsChecked = true; });
+        AppHost.WaitFor(() => Stored() is { reamkeName: "王姐", gender: 1 } ? "" : null);
+        var center = SettingsTests.Open<View.CustomerCenter>(main, "客户中心");
+        var row = AppHost.WaitFor(() => center.Find<DataGrid>().First().ItemElements.FirstOrDefault(r => (r.DataContext as ViewModel.CusTomerModelVM)?.Name == contact));
+        var card = (ViewModel.CusTomerModelVM)row.DataContext;
+        Assert.Equal(("王姐", true, false), (card.reamkeName, card.IsChecked, card.mIsChecked));
+        SettingsTests.CellButton(row, "编辑");
+        var edit = Win<View.EditCusTomer>();
+        AppHost.Ui(() => edit.Find<TextBox>().First(t => t.Text == "+81 90-1234-5678").Text = "819012345678");
+        SettingsTests.ClickButton(edit, "保存");
+        Assert.Contains("修改成功", AppHost.CloseMessageBox());
+        Assert.Equal(1, Stored().gender);
+
         // 备注：添加两条、删除一条、保存
         foreach (var r in new[] { "第一次联系", "已报价" })
         {
@@ -223,9 +245,10 @@ public class PanelTests
     }
 
     [Fact]
-    public void AutoReply_AddEditDeleteSwitchOn()
+    public void AutoReply_AddEditDeleteSwitchOn_ReplyOnKeyword()
     {
         var main = AppHost.NewUser(out _);
+        var app = OpenApp(main);
         Side(main, "自动\r\n回复");
         var view = AppHost.WaitFor(() => main.Find<View.AutoReplyView>().FirstOrDefault(v => v.IsInitialized));
         var svc = IocUtil.Instance.Resolve<TransApp.Core.Service.IAutoReplyService>();
@@ -240,15 +263,29 @@ public class PanelTests
         AppHost.Click(Btn(view, "添加自动回复"));
         var rule = AppHost.WaitFor(() => list.ItemElements.Count == before + 1 ? list.ItemElements.Last() : null);
         AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "添加关键词")));
+        var keyword = "价格" + Guid.NewGuid().ToString("N")[..6];
         AppHost.Ui(() =>
         {
-            AppHost.Named<ElTextBox>(rule, "notes").Text = "老客户";
-            AppHost.Named<ElSwitch>(rule, "useGroup").IsChecked = true;
-            AppHost.Named<ElTextBox>(rule, "keyWord").Text = "价格";
+            AppHost.Named<ElTextBox>(rule, "notes").Text = "稍后报价";
+            AppHost.Named<ElTextBox>(rule, "keyWord").Text = keyword;
             AppHost.Named<ElSwitch>(rule, "allEquals").IsChecked = true;
         });
         var saved = svc.GetAutoReply().Datas.Last();
-        Assert.Equal(("老客户", true, "价格", true), (saved.Notes, saved.UseGroup, saved.Datas.Single().KeyWord, saved.Datas.Single().AllEquals));
+        Assert.Equal(("稍后报价", false, keyword, true), (saved.Notes, saved.UseGroup, saved.Datas.Single().KeyWord, saved.Datas.Single().AllEquals));
+
+        // 收到的新消息命中关键词：回复内容经页面发到那个聊天；全词匹配要整条相等，群消息要开了群聊
+        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        string Reply(string id, string text, string chat, bool isGroup)
+        {
+            browser.InvokeJSFunction("GetMessageFromDB", id, text, chat, isGroup, false, false, false);
+            lock (browser.ExecutedScripts) return browser.ExecutedScripts.LastOrDefault(s => s.StartsWith("window.TransApp.addAndSendMsgToChat("));
+        }
+        var id = Guid.NewGuid().ToString("N");
+        Assert.Equal($"window.TransApp.addAndSendMsgToChat(\"Alice\",\"{System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode("稍后报价")}\");", Reply(id + 1, keyword, "Alice", false));
+        Assert.DoesNotContain("Bob", Reply(id + 2, "请问" + keyword, "Bob", false));
+        Assert.DoesNotContain("Team", Reply(id + 3, keyword, "Team", true));
+        AppHost.Ui(() => { AppHost.Named<ElSwitch>(rule, "useGroup").IsChecked = true; AppHost.Named<ElSwitch>(rule, "allEquals").IsChecked = false; });
+        Assert.Contains("Team", Reply(id + 4, "请问" + keyword, "Team", true));
 
         // 删除关键词，再删除规则
         AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除关键词")));
@@ -267,6 +304,19 @@ public class PanelTests
         var vm = (ViewModel.GroupMessageVM)view.DataContext;
         var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
         string Scripts() { lock (browser.ExecutedScripts) return string.Join("\n", browser.ExecutedScripts); }
+
+        // 模板：另存 WhatsApp 与 Telegram 的模板，读出来没有联系人（第一列由用户填写）
+        AppHost.Click(AppHost.Named<ElButton>(view, "template"));
+        var templates = Win<View.ImportContactsWindow>();
+        foreach (var kind in new[] { "WhatsApp", "Telegram" })
+        {
+            var file = Path.Combine(TestHost.Dir, Guid.NewGuid() + ".xlsx");
+            SaveFileDialog.NextResult = file;
+            AppHost.Click(Ui2(() => templates.Find<ElButton>().First(b => b.Find<TextBlock>().Any(t => t.Text == kind))));
+            AppHost.WaitFor(() => File.Exists(file) && new FileInfo(file).Length > 0 ? file : null);
+            Assert.Empty(new TransApp.Core.Service.impl.ContractReader().WhatsAppReader(file));
+        }
+        AppHost.Ui(templates.Close);
 
         // Excel 导入：每个格子一个联系人
         OpenFileDialog.NextResult = new[] { Core.ContractReaderTests.WriteXlsx(new object[] { "+8613800000000" }, new object[] { "+8613900000000" }) };

@@ -88,6 +88,9 @@ public class SettingsTests
         var main = AppHost.NewUser(out _);
         var userId = CurrentUserUtil.Instance.CurrentUser.userId;
         Supabase().From<SubscriptionPlansModel>().Insert(new SubscriptionPlansModel { UserId = userId, type = 0, plan_name = "高级套餐", created_at = DateTime.Now }).Wait();
+        // 一个账户自己的代理
+        var proxies = IocUtil.Instance.Resolve<ISystemProxyService>();
+        proxies.AddSystemProxy(new TransApp.Core.Models.SystemProxyModel { UserId = userId, AppID = "app1", UseProxy = true, ProxyProtocol = "SOCKS5", Host = "127.0.0.9", Port = 1080 });
         var cache = Directory.CreateDirectory(Path.Combine(AppBuilder.Root, "LocalStorage", Guid.NewGuid().ToString("N"), "Network")).Parent.FullName;
         File.WriteAllBytes(Path.Combine(cache, "Network", "f"), new byte[2048]);
         var view = Open<View.SystemSettingCenter>(main, "系统设置");
@@ -102,6 +105,8 @@ public class SettingsTests
         var setting = IocUtil.Instance.Resolve<ISystemSettingService>().GetSystemSetting(userId);
         Assert.False(setting.LandscapeMode);
         Assert.False(setting.DayMode);
+        Assert.False(((MainWindowVM)main.DataContext).LightOrDark);
+        Assert.Contains("res://TransApp/View/MainWindow.dark.css", On(() => main.StyleSheets.Keys.ToList()));
 
         // 应用顺序（拖第三个到第一个）与显示开关
         var apps = AppHost.Named<WrapPanel>(view, "appListPanel");
@@ -114,7 +119,8 @@ public class SettingsTests
         Assert.Equal(names[2], saved[0].AppName);
         Assert.False(saved.Single(a => a.AppName == names[1]).IsUsed);
 
-        // 全局代理：填写即保存；测试经代理问本机 IP
+        // 全局代理：填写即保存（账户自己的代理不动）；测试经代理问本机 IP
+        Assert.Null(vm.Host);
         AppHost.Ui(() =>
         {
             view.Find<ElSwitch>().First(s => s.DataContext == vm).IsChecked = true;
@@ -122,7 +128,8 @@ public class SettingsTests
             view.Find<ElTextBox>().Single(t => t.Placeholder == "请输入主机").Text = "127.0.0.1";
             view.Find<NumericUpDown>().Single().Value = new Uri(TestHost.ServerUrl).Port;
         });
-        var proxy = IocUtil.Instance.Resolve<ISystemProxyService>().GetSystemProxyByUserId(userId);
+        var proxy = proxies.GetSystemProxy(userId, "globel");
+        Assert.Equal(("SOCKS5", "127.0.0.9"), (proxies.GetSystemProxy(userId, "app1").ProxyProtocol, proxies.GetSystemProxy(userId, "app1").Host));
         Assert.True(proxy.UseProxy);
         Assert.Equal(("HTTP", "127.0.0.1", new Uri(TestHost.ServerUrl).Port), (proxy.ProxyProtocol, proxy.Host, proxy.Port));
         AppHost.Ui(() => Press(Caption<ElButton>(view, "测试代理")));
@@ -204,40 +211,55 @@ public class SettingsTests
         Assert.Null(vm.ProxyIP);
     }
 
-    // 购买：价格来自后台；下单写入订单行，窗口等待支付状态；计费方（测试）改为已付后窗口显示支付完成
+    // 主页快捷入口：应用设置、翻译设置、代理设置、产品购买
+    // 购买：价格来自后台；每单写入订单行，窗口等待自己的支付状态；计费方（测试）改为已付后那一单的窗口显示支付完成
     [Fact]
-    public void ProductPay_OrderWaitsForPaidStatus()
+    public void HomeFastTrack_ProductPay_EachOrderWaitsForItsPaidStatus()
     {
         var main = AppHost.NewUser(out _);
+        var vm = (MainWindowVM)main.DataContext;
         var name = "专业版" + Guid.NewGuid().ToString("N")[..6];
-        Supabase().From<ProductPricesModel>().Insert(new ProductPricesModel { ProductName = name, Price = "¥99", price_num = 99, CharacterCount = "100万字符", character_count_num = 1000000, is_publish = 1 }).Wait();
+        foreach (var (product, price) in new[] { (name, 99), (name + "B", 199) })
+            Supabase().From<ProductPricesModel>().Insert(new ProductPricesModel { ProductName = product, Price = "¥" + price, price_num = price, CharacterCount = "100万字符", character_count_num = 1000000, is_publish = 1 }).Wait();
         var home = AppHost.WaitFor(() => main.Find<View.HomeView>().FirstOrDefault());
-        AppHost.Ui(() => home.RaiseEvent(new View.FastTrackClickEventArgs(global::T.L("MainWindow", "产品购买")), "FastTrackClick"));
+        void Track(string entry) => AppHost.Ui(() => home.Find<Button>().First(b => b.Content as string == global::T.L("MainWindow", entry)).PerformClick());
+        Track("应用设置");
+        AppHost.WaitFor(() => main.Find<View.SystemSettingCenter>().FirstOrDefault());
+        Track("翻译设置");
+        Assert.Equal((enumRightView.TranslationSettings, Visibility.Visible), (vm.RightViewType, vm.RightViewVisibility));
+        Track("代理设置");
+        Assert.Equal(enumRightView.ProxySettings, vm.RightViewType);
+        Track("产品购买");
         var view = AppHost.WaitFor(() => main.Find<View.ProductPay>().FirstOrDefault());
         var card = AppHost.WaitFor(() => view.Find<TextBlock>().FirstOrDefault(t => t.Text == name)?.Parent?.Parent);
         Assert.Contains(On(() => card.Find<TextBlock>().ToList()), t => t.Text == "¥99");
         ClickButton(card, "购买");
-
         var pay = AppHost.WaitFor(() => Window.Windows.FirstOrDefault(w => w.Title == "支付方式"));
-        var order = AppHost.WaitFor(() => Supabase().From<PayMentsModel>().Where(p => p.UserId == CurrentUserUtil.Instance.CurrentUser.userId).Get().Result.Models.FirstOrDefault());
-        Assert.Equal((name, 99m, 0), (order.product_name, order.amount, order.payment_status));
+        ClickButton(AppHost.WaitFor(() => view.Find<TextBlock>().FirstOrDefault(t => t.Text == name + "B")?.Parent?.Parent), "购买");
+        var other = AppHost.WaitFor(() => Window.Windows.FirstOrDefault(w => w.Title == "支付方式" && w != pay));
+
+        var orders = AppHost.WaitFor(() => Supabase().From<PayMentsModel>().Where(p => p.UserId == CurrentUserUtil.Instance.CurrentUser.userId).Get().Result.Models is { Count: 2 } m ? m : null);
+        var order = orders.Single(o => o.product_name == name);
+        Assert.Equal((99m, 0), (order.amount, order.payment_status));
         Assert.Equal(Visibility.Visible, Shown(pay, "支付界面"));
         Assert.Equal(Visibility.Collapsed, Shown(pay, "支付完成"));
         Thread.Sleep(300);
         Assert.Equal(Visibility.Collapsed, Shown(pay, "支付完成"));
 
-        // 计费方确认付款：更新订单状态，实时通知到窗口
+        // 计费方确认付款：更新订单状态，实时通知到这一单的窗口；另一单仍等待
         Supabase().From<PayMentsModel>().Filter("out_trade_no", global::Supabase.Postgrest.Constants.Operator.Equals, order.out_trade_no).Set(p => p.payment_status, 1).Update().Wait();
         AppHost.WaitFor(() => Shown(pay, "支付完成") == Visibility.Visible ? "" : null);
         Assert.Equal(Visibility.Collapsed, Shown(pay, "支付界面"));
+        Assert.Equal((Visibility.Visible, Visibility.Collapsed), (Shown(other, "支付界面"), Shown(other, "支付完成")));
         AppHost.Ui(pay.Close);
+        AppHost.Ui(other.Close);
     }
 
     private static Visibility Shown(UIElement window, string text) =>
         Dispatcher.MainThread.Invoke(() => window.Find<TextBlock>().Single(t => t.Text == text).Parent.Visibility);
 
     // 主窗口标题栏的图标按钮（按提示文字找，文字随语言翻译）
-    private static V Open<V>(View.MainWindow main, string tip, V old = null) where V : UIElement
+    internal static V Open<V>(View.MainWindow main, string tip, V old = null) where V : UIElement
     {
         var border = AppHost.WaitFor(() => main.Find<Border>().FirstOrDefault(b => b.ToolTip is string t && (t == tip || global::T.L("MainWindow", t) == global::T.L("MainWindow", tip))));
         AppHost.Ui(() => Press(border));
@@ -246,7 +268,7 @@ public class SettingsTests
 
     private static X On<X>(Func<X> get) => Dispatcher.MainThread.Invoke(get);
 
-    private static void ClickButton(UIElement root, string content) =>
+    internal static void ClickButton(UIElement root, string content) =>
         AppHost.Ui(() => root.Find<Button>().First(b => b.Content as string == content).PerformClick());
 
     private static UIElement Text(UIElement view, string text) => view.Find<TextBlock>().FirstOrDefault(t => t.Text == text);
@@ -258,13 +280,13 @@ public class SettingsTests
 
     private static ElTextBox Country(UIElement view) => view.Find<ElTextBox>().First(t => t.Placeholder == "请输入国家");
 
-    private static CustomerModel Stored(int id) =>
+    internal static CustomerModel Stored(int id) =>
         Supabase().From<CustomerModel>().Where(c => c.Id == id).Single().Result;
 
     private static Supabase.Client Supabase() => IocUtil.Instance.Resolve<Supabase.Client>();
 
     // 单元格里的按钮：点击（消息框会在点击中模态打开，所以排队点击）
-    private static void CellButton(UIElement row, string content)
+    internal static void CellButton(UIElement row, string content)
     {
         var button = AppHost.WaitFor(() => row.Find<Button>().FirstOrDefault(b => b.Content as string == content));
         Dispatcher.MainThread.BeginInvoke(() => button.RaiseEvent(new RoutedEventArgs(button), nameof(Button.Click)));

@@ -89,7 +89,14 @@ public class TranslationTests
         AppHost.Ui(() => { view.Find<ElSelect>().ElementAt(4).SelectedValue = "英语"; view.Find<ElSelect>().ElementAt(5).SelectedValue = "日语"; });
 
         // 收到的消息：按线路翻译，写入历史；同一消息再来时取历史（改了语言也不再翻）
+        var user = Utils.CurrentUserUtil.Instance;
+        var left = user.AvailableChar;
         Assert.Equal("译文：[英语] 你好", Js(app, "GetMessageFromDB", "m1", "你好", "Alice", false, false, false, false));
+        // 用量：可用字符按原文扣减并存下，主页重新载入后今日消耗与剩余跟着变
+        Assert.Equal(left - 2, user.AvailableChar);
+        var home = (MainWindowVM)main.DataContext;
+        for (var i = 0; i < 50 && home.todayChar != "2"; i++) { home.Init().Wait(); Thread.Sleep(100); }
+        Assert.Equal(("2", (left - 2).ToString()), (home.todayChar, home.useChar));
         var history = Service.GetTranslateHistory(vm.ID, "m1");
         Assert.Equal(("你好", "[英语] 你好", "自动"), (history.Message, history.TranslatedText, history.TranslationRoute));
         AppHost.Ui(() => view.Find<ElSelect>().ElementAt(4).SelectedValue = "法语");
@@ -105,7 +112,15 @@ public class TranslationTests
         // 发送前确认：各引擎的译文，点“发送”送进网页
         Js(app, "SendAfterConfirmationPopup", "谢谢");
         var confirm = AppHost.WaitFor(() => Window.Windows.OfType<SendAfterConfirmTrans>().FirstOrDefault());
-        AppHost.Click(Find<ElButton>(confirm, b => (b.Content as string) == "翻译"));
+        // 一条线路都不勾：提示后“翻译”按钮仍在
+        var routes = AppHost.WaitFor(() => confirm.Find<CheckBox>().ToList());
+        AppHost.Ui(() => routes.ForEach(c => c.IsChecked = false));
+        var translate = Find<ElButton>(confirm, b => (b.Content as string) == "翻译");
+        CPF.Threading.Dispatcher.MainThread.BeginInvoke(() => translate.RaiseEvent(new RoutedEventArgs(translate), nameof(Button.Click)));
+        Assert.Contains("请先勾选翻译线路", AppHost.CloseMessageBox());
+        Assert.Equal(Visibility.Visible, CPF.Threading.Dispatcher.MainThread.Invoke(() => translate.Visibility));
+        AppHost.Ui(() => routes.ForEach(c => c.IsChecked = true));
+        AppHost.Click(translate);
         var deepl = AppHost.Named<TextBox>(confirm, "DeepLText");
         AppHost.WaitFor(() => AppHost.Named<TextBox>(confirm, "GeminiText").Text);
         Assert.Equal(("[日语] 谢谢", "[日语] 谢谢"), (deepl.Text, AppHost.Named<TextBox>(confirm, "GeminiText").Text));
@@ -193,13 +208,17 @@ public class TranslationTests
         Assert.True(ai.GetAITrans(vm.ID, "Carol").AITranslateReceive);
         Assert.Contains("setGlobalSettings({ OpenAITranslate: true })", Scripts(app));
 
-        // 输入后发送：流式回答显示在历史区并存下（每个联系人一份）
+        // 输入后发送：流式回答显示在历史区并存下（每个联系人一份），AI 可用量按发送与回答的字数扣减
+        var tokens = Utils.CurrentUserUtil.Instance.AiChar;
         AppHost.Ui(() => AppHost.Named<TextBox>(view, "msgInput").Text = "你好");
         AppHost.Click(AppHost.Named<Button>(view, "send"));
         var items = AppHost.WaitFor(() => ai.GetAITransItems(vm.ID, "Carol").Where(i => i.role == "assistant").ToList() is { Count: > 0 } l ? l : null);
         Assert.Contains("你好", items[0].content);
         Assert.Contains(ai.GetAITransItems(vm.ID, "Carol"), i => i.role == "user" && i.content == "你好");
         Assert.True(AppHost.Named<TextBox>(view, "chatContent").Document.Children.Count >= 2);
+        var profiles = IocResolve<global::TransApp.SupabaseClient.Service.IUserProfilesService>();
+        AppHost.WaitFor(() => Utils.CurrentUserUtil.Instance.AiChar < tokens ? "" : null);
+        Assert.Equal(Utils.CurrentUserUtil.Instance.AiChar, profiles.UserProfilesModelById(Utils.CurrentUserUtil.Instance.CurrentUser.userId).Result.available_token);
 
         // 页面上点“AI 回复”：底栏用所选回复模型问网关，进入发送模式并记入历史
         var center = main.appCenterView;

@@ -83,12 +83,17 @@ public class UserTests : IDisposable
     public void Login_RememberAutoLogin_SavedAccounts_OtpSignIn_Reset_Theme()
     {
         NewUser(out var email);
+        // 系统设置里存的是日间模式
+        var settings = TransApp.Core.Utils.IocUtil.Instance.Resolve<TransApp.Core.Service.ISystemSettingService>();
+        var setting = settings.GetSystemSetting(CurrentUserUtil.Instance.CurrentUser.userId);
+        setting.DayMode = true;
+        settings.UpdateSystemSetting(setting);
         AppHost.LogOut();
         var login = AppHost.Login;
         var welcome = AppHost.Welcome;
         Assert.Equal(Visibility.Visible, Dispatcher.MainThread.Invoke(() => login.Visibility));
 
-        // 夜间模式：图标与登录后的主窗体跟着变
+        // 登录页的夜间模式：图标跟着变；登录后的主窗体按存下的设置
         var theme = AppHost.WaitFor(() => login.Find<FaButton>().FirstOrDefault(b => b.Text == (char)0xf186 + ""));
         AppHost.Click(theme);
         Assert.Equal((char)0xf185 + "", Dispatcher.MainThread.Invoke(() => theme.Text));
@@ -104,7 +109,7 @@ public class UserTests : IDisposable
             AppHost.Named<CheckBox>(welcome, "autoLogin").IsChecked = true;
         });
         var main = SignIn(email, "secret1");
-        Assert.False(Dispatcher.MainThread.Invoke(() => ((MainWindowVM)main.DataContext).LightOrDark));
+        Assert.True(Dispatcher.MainThread.Invoke(() => ((MainWindowVM)main.DataContext).LightOrDark));
         AppHost.Click(theme);
         AppHost.LogOut();
 
