@@ -154,10 +154,12 @@ public class SettingsTests
         var culture = Globals.Instance.GlobalCultureName;
         try
         {
-            // 后台线程上的绑定可能同时改写语言：选中后在同一 UI 调用里读出译文，不一致时再选一次
+            // 后台线程上的绑定可能同时改写语言：选中后在同一 UI 调用里读出译文，不一致时换一种再选回来
             AppHost.WaitFor(() =>
             {
-                view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key").SelectedValue = "ja-JP";
+                var select = view.Find<ElSelect>().Single(s => s.DisplayMemberPath == "Key");
+                select.SelectedValue = "en-US";
+                select.SelectedValue = "ja-JP";
                 var captions = (Globals.Instance.GlobalCultureName, global::T.L("SystemSettingCenter", "系统语言"), global::T.L("SystemSettingCenter", "夜间模式"));
                 return captions == ("ja-JP", "言語", "ダークモード") ? "" : null;
             });
