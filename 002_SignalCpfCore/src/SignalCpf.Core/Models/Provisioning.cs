@@ -2,6 +2,4 @@ namespace SignalCpf.Core.Models;
 
 public sealed record ProvisioningQr(string Url, byte[]? QrPng = null);
 
-public enum ProvisioningProgressKind { Status, QrReady, Awaiting, Complete, Error }
-
 public sealed record ProvisioningProgress(ProvisioningProgressKind Kind, string? Message = null, ProvisioningQr? Qr = null);

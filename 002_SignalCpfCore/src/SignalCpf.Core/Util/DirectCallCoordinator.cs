@@ -45,7 +45,7 @@ public sealed class DirectCallCoordinator
         {
             if (active.CallId == callId && string.Equals(active.PeerServiceId, peerServiceId, StringComparison.OrdinalIgnoreCase))
                 return new DirectCallEffect(active, DirectCallSendKind.None, 0, null, false, DirectCallEndReason.LocalHangup);
-            return new DirectCallEffect(active, DirectCallSendKind.SendBusy, HangupNormal, senderDeviceId <= 0 ? null : senderDeviceId,
+            return new DirectCallEffect(active, DirectCallSendKind.Busy, HangupNormal, senderDeviceId <= 0 ? null : senderDeviceId,
                 false, DirectCallEndReason.LocalHangup, false, null, callId);
         }
         var session = new DirectCallSession(
@@ -93,7 +93,7 @@ public sealed class DirectCallCoordinator
             DirectCallMediaKind.Group,
             DirectCallPhase.IncomingRinging,
             _unixMs(),
-            isGroup: true);
+            IsGroup: true);
         Active = session;
         return new DirectCallEffect(session, shouldRing: true);
     }
@@ -133,7 +133,7 @@ public sealed class DirectCallCoordinator
             return Active is null ? Idle() : new DirectCallEffect(Active);
         if (Active.IsGroup)
             return End(DirectCallEndReason.Declined);
-        return End(DirectCallEndReason.Declined, false, DirectCallSendKind.SendHangup,
+        return End(DirectCallEndReason.Declined, false, DirectCallSendKind.Hangup,
             HangupDeclined, Active.RemoteDeviceId <= 0 ? null : Active.RemoteDeviceId);
     }
 
@@ -157,7 +157,7 @@ public sealed class DirectCallCoordinator
         return End(
             reason,
             accepted,
-            DirectCallSendKind.SendHangup,
+            DirectCallSendKind.Hangup,
             hangupType,
             Active.RemoteDeviceId <= 0 ? null : Active.RemoteDeviceId);
     }
@@ -201,8 +201,8 @@ public sealed class DirectCallCoordinator
                 DirectCallMediaKind.Group,
                 DirectCallPhase.Connecting,
                 _unixMs(),
-                isGroup: true,
-                videoTransmitting: media == DirectCallMediaKind.Video);
+                IsGroup: true,
+                Video: media == DirectCallMediaKind.Video);
             Active = groupSession;
             return new DirectCallEffect(groupSession);
         }
@@ -242,13 +242,13 @@ public sealed class DirectCallCoordinator
             DirectCallMediaKind.Group,
             DirectCallPhase.Connecting,
             _unixMs(),
-            isGroup: true,
-            isCallLink: true,
-            callLinkRootKey: rootKey,
-            callLinkAdminPasskey: adminPasskey != null && adminPasskey.Length > 0
+            IsGroup: true,
+            IsCallLink: true,
+            CallLinkRootKey: rootKey,
+            CallLinkAdminPasskey: adminPasskey != null && adminPasskey.Length > 0
                 ? adminPasskey
                 : null,
-            callLinkName: string.IsNullOrWhiteSpace(name) ? null : name!.Trim());
+            CallLinkName: string.IsNullOrWhiteSpace(name) ? null : name!.Trim());
         Active = session;
         return new DirectCallEffect(session);
     }

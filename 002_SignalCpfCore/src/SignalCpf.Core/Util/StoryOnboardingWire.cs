@@ -217,12 +217,12 @@ public static class StoryOnboardingWire
             timestampMs,
             0,
             false,
-            isGroup: false,
-            conversationId: SignalAci,
-            preview: "图片",
-            allowsReplies: false,
-            payload: story.ToByteArray(),
-            localPath: localPath);
+            IsGroup: false,
+            ConversationId: SignalAci,
+            Preview: "图片",
+            AllowsReplies: false,
+            Payload: story.ToByteArray(),
+            LocalPath: localPath);
     }
 
     public enum SyncAction

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SignalCpf.Core.Services;
 
 namespace SignalCpf.Core.Models;
 

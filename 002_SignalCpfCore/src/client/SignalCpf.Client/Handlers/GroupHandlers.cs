@@ -1,5 +1,4 @@
 using SignalCpf.Core.Models;
-using SignalCpf.Core.Models.Payloads;
 using SignalCpf.Core.Wire;
 
 namespace SignalCpf.Client.Handlers;

@@ -9,12 +9,3 @@ public enum MessageStatus
     Read,
     Failed,
 }
-
-public enum MessageTextStyleKind
-{
-    Bold = 1,
-    Italic = 2,
-    Spoiler = 3,
-    Strikethrough = 4,
-    Monospace = 5,
-}

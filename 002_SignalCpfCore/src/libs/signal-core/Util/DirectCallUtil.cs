@@ -1,3 +1,5 @@
+using SignalCpf.LibSignal.Native;
+
 namespace SignalCpf.Core.Util;
 
 public enum DirectCallSendKind

@@ -35,7 +35,7 @@ internal static class ContactShareWire
             .Select(n => n.Value)
             .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v));
         if (string.IsNullOrWhiteSpace(name) && string.IsNullOrWhiteSpace(number)) return null;
-        return new SharedContactInfo(name ?? number!, number);
+        return new SharedContactInfo(name ?? number!, number, null);
     }
 
     public static SharedContactInfo? FromMessage(DataMessage data) =>

@@ -2,6 +2,7 @@ using Google.Protobuf;
 using Belvevio;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client.Handlers;
 

@@ -1,0 +1,27 @@
+namespace SignalCpf.Core.Util;
+
+/// <summary>链接里的密钥用 URL 安全、不补 <c>=</c> 的 Base64（用户名链接、通话链接）。</summary>
+public static class UsernameLinkUrl
+{
+    public static string ToWebSafeBase64(byte[] data) =>
+        Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>解 URL 安全 Base64（有无 <c>=</c> 都行）；不是 Base64 时抛 <see cref="FormatException"/>。</summary>
+    public static byte[] FromWebSafeBase64(string text)
+    {
+        var s = text.Trim().Replace('-', '+').Replace('_', '/').TrimEnd('=');
+        switch (s.Length % 4)
+        {
+            case 1:
+                throw new FormatException("Invalid web-safe Base64 length");
+            case 2:
+                s += "==";
+                break;
+            case 3:
+                s += "=";
+                break;
+        }
+
+        return Convert.FromBase64String(s);
+    }
+}
