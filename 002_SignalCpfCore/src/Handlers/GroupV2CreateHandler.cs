@@ -7,6 +7,7 @@ using SignalCpf.LibSignal;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client.Handlers;
 

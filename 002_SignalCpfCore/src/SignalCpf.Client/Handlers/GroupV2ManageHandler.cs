@@ -1,6 +1,7 @@
 using Google.Protobuf;
 using Belvevio;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Wire;
 using SignalCpf.LibSignal;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;

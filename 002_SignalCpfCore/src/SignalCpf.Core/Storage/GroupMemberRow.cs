@@ -5,4 +5,4 @@ public sealed record GroupMemberRow(
     string ServiceId,
     bool IsAdministrator,
     string? LabelEmoji = null,
-    string? Label = null);
+    string? LabelString = null);

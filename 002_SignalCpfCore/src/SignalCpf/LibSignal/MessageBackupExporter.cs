@@ -196,7 +196,7 @@ public static class MessageBackupExporter
             {
                 DateReceived = (ulong)Math.Max(0, msg.ReceivedAtMs),
                 Read = true,
-                SealedSender = msg.IsSealedSender
+                SealedSender = msg.SealedSenderIndicator
             };
         }
         if (deleted)

@@ -10,6 +10,10 @@ using SignalCpf.Storage;
 using Belvevio;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Protobuf.Backup;
+using Recipient = SignalCpf.Protobuf.Backup.Recipient;
+using BodyRange = SignalCpf.Protobuf.Backup.BodyRange;
+using Group = SignalCpf.Protobuf.Backup.Group;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 using StoredChatMessage = SignalCpf.Core.Models.ChatMessage;
 using StoredConversation = SignalCpf.Core.Models.Conversation;
 using StoredLinkPreview = SignalCpf.Core.Models.LinkPreview;
@@ -191,13 +195,13 @@ public static class MessageBackupImporter
                 new StoredChatMessage(
                     Id: id,
                     ConversationId: conversationId,
-                    SenderId: SenderId(item, recipients, localAci),
-                    Text: null,
+                    SenderServiceId: SenderId(item, recipients, localAci),
+                    Body: "",
                     SentAtMs: (long)item.DateSent,
                     ReceivedAtMs: ReceivedAt(item),
                     IsOutgoing: item.DirectionalDetailsCase == ChatItem.DirectionalDetailsOneofCase.Outgoing,
                     Status: MessageStatus.Delivered,
-                    IsRemoteDeleted: true),
+                    IsDeleted: true),
                 new List<AttachmentPointer>(),
                 new List<BackupMediaAttachment>(),
                 "[已删除]");
@@ -250,20 +254,20 @@ public static class MessageBackupImporter
             new StoredChatMessage(
                 Id: MessageId(item),
                 ConversationId: conversationId,
-                SenderId: SenderId(item, recipients, localAci),
-                Text: string.IsNullOrEmpty(body) ? null : body,
+                SenderServiceId: SenderId(item, recipients, localAci),
+                Body: body ?? "",
                 SentAtMs: (long)item.DateSent,
                 ReceivedAtMs: ReceivedAt(item),
                 IsOutgoing: isOutgoing,
-                Status: isOutgoing ? MessageStatus.Delivered : MessageStatus.Received,
+                Status: MessageStatus.Delivered,
                 Quote: quote,
                 IsViewOnce: false,
                 EditedAtMs: EditedAt(item),
-                ExpirySeconds: expirySeconds,
-                ViewOnceDeleteAtMs: viewOnceDeleteAtMs,
+                ExpireTimerSeconds: expirySeconds,
+                ExpireAtMs: viewOnceDeleteAtMs,
                 Mentions: mentions,
                 LinkPreview: linkPreview,
-                SealedSender: item.Incoming?.SealedSender ?? false,
+                SealedSenderIndicator: item.Incoming?.SealedSender ?? false,
                 TextStyles: styles),
             pointers, mediaRefs,
             Preview(body, pointers, mediaRefs, mentions, styles, aci => MentionName(aci, recipients, localAci)));
@@ -285,15 +289,15 @@ public static class MessageBackupImporter
             new StoredChatMessage(
                 Id: MessageId(item),
                 ConversationId: conversationId,
-                SenderId: SenderId(item, recipients, localAci),
-                Text: null,
+                SenderServiceId: SenderId(item, recipients, localAci),
+                Body: "",
                 SentAtMs: (long)item.DateSent,
                 ReceivedAtMs: ReceivedAt(item),
                 IsOutgoing: isOutgoing,
-                Status: isOutgoing ? MessageStatus.Delivered : MessageStatus.Received,
+                Status: MessageStatus.Delivered,
                 EditedAtMs: EditedAt(item),
                 SharedContact: shared,
-                SealedSender: item.Incoming?.SealedSender ?? false),
+                SealedSenderIndicator: item.Incoming?.SealedSender ?? false),
             new List<AttachmentPointer>(), new List<BackupMediaAttachment>(),
             ContactShare.FormatPreview(shared));
     }

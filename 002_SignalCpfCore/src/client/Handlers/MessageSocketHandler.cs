@@ -9,6 +9,7 @@ using SignalCpf.Net.Http;
 using SignalCpf.Net.Messaging;
 using SignalCpf.Protocol.Crypto;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client.Handlers;
 

@@ -6,6 +6,7 @@ using SignalCpf.Core.Util;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client.Handlers;
 

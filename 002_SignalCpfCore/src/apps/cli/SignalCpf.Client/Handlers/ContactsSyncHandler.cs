@@ -4,6 +4,7 @@ using System.Linq;
 using SignalCpf.Core.Models;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client.Handlers;
 
