@@ -403,7 +403,7 @@ public static class MessageBackupExporter
             recipient.Contact.Blocked = conv.IsBlocked;
             recipient.Contact.Visibility = conv.IsHidden
                 ? (conv.IsMessageRequest
-                    ? Contact.Types.Visibility.HiddenMessageRequestPending
+                    ? Contact.Types.Visibility.HiddenMessageRequest
                     : Contact.Types.Visibility.Hidden)
                 : Contact.Types.Visibility.Visible;
             return;

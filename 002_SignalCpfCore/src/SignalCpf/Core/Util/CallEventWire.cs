@@ -154,7 +154,7 @@ public static class CallEventWire
     {
         if (ev.CallId == 0 || ev.Timestamp == 0)
             return null;
-        if (ev.Event == SyncMessage.Types.CallEvent.Types.Event.Unknown
+        if (ev.Event == SyncMessage.Types.CallEvent.Types.Event.UnknownEvent
             || ev.Event == SyncMessage.Types.CallEvent.Types.Event.Delete)
             return null;
         // Desktop CallSyncEventHandler.handleCallEvent ignores live Observed rings.

@@ -87,7 +87,7 @@ internal sealed class StorageSyncHandler
         AccountRecord? accountRec = null;
         var rawKeys = manifest.Identifiers
             .Where(i => i.Type == ManifestRecord.Types.Identifier.Types.Type.Contact
-                        || i.Type is ManifestRecord.Types.Identifier.Types.Type.GroupV2
+                        || i.Type is ManifestRecord.Types.Identifier.Types.Type.Groupv2
                                     or ManifestRecord.Types.Identifier.Types.Type.StickerPack
                                     or ManifestRecord.Types.Identifier.Types.Type.CallLink
                                     or ManifestRecord.Types.Identifier.Types.Type.StoryDistributionList
@@ -721,7 +721,7 @@ internal sealed class StorageSyncHandler
         var recordIkm = manifest.RecordIkm.Length == 0 ? Array.Empty<byte>() : manifest.RecordIkm.ToByteArray();
         var rawKeys = manifest.Identifiers
             .Where(i => i.Type == ManifestRecord.Types.Identifier.Types.Type.Contact
-                        || i.Type is ManifestRecord.Types.Identifier.Types.Type.GroupV2
+                        || i.Type is ManifestRecord.Types.Identifier.Types.Type.Groupv2
                                     or ManifestRecord.Types.Identifier.Types.Type.Account)
             .Select(i => i.Raw.ToByteArray())
             .ToList();
