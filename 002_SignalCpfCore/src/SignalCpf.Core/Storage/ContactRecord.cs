@@ -8,7 +8,6 @@ public sealed class ContactRecord
     public string? ProfileName { get; init; }
     public byte[]? ProfileKey { get; init; }
     public string? About { get; init; }
-    public string? AboutEmoji { get; init; }
     public string? AvatarPath { get; init; }
     public string? Nickname { get; init; }
     public string? Note { get; init; }
