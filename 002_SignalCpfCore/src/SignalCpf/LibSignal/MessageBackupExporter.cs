@@ -196,7 +196,7 @@ public static class MessageBackupExporter
             {
                 DateReceived = (ulong)Math.Max(0, msg.ReceivedAtMs),
                 Read = true,
-                SealedSender = msg.IsSealedSender
+                SealedSender = msg.SealedSenderIndicator
             };
         }
         if (deleted)
@@ -403,7 +403,7 @@ public static class MessageBackupExporter
             recipient.Contact.Blocked = conv.IsBlocked;
             recipient.Contact.Visibility = conv.IsHidden
                 ? (conv.IsMessageRequest
-                    ? Contact.Types.Visibility.HiddenMessageRequestPending
+                    ? Contact.Types.Visibility.HiddenMessageRequest
                     : Contact.Types.Visibility.Hidden)
                 : Contact.Types.Visibility.Visible;
             return;
