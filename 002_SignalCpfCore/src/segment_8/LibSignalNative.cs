@@ -220,5 +220,13 @@ namespace SignalCpf.LibSignal.Native
     public unsafe struct SignalUuid
     {
         public fixed byte Bytes[16];
+
+        public static SignalUuid FromBytes(ReadOnlySpan<byte> bytes)
+        {
+            if (bytes.Length != 16) throw new ArgumentException("UUID 须为 16 字节。", nameof(bytes));
+            var uuid = new SignalUuid();
+            bytes.CopyTo(new Span<byte>(uuid.Bytes, 16));
+            return uuid;
+        }
     }
 }

@@ -31,18 +31,19 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
         try
         {
             Marshal.WriteIntPtr(bridgePointer, GCHandle.ToIntPtr(managerHandle));
+            IntPtr numberPointer = Marshal.StringToCoTaskMemUTF8(number);
             SignalFfiRegistrationCreateSessionRequest request = new()
             {
-                Number = ChatConnectionNative.Utf8Z(number),
-                Context = bridgePointer,
-                GetConnectionManager = Marshal.GetFunctionPointerForDelegate(GetConnectionManagerCallback),
-                DestroyBridge = Marshal.GetFunctionPointerForDelegate(DestroyBridgeCallback),
+                Number = numberPointer,
             };
+            IntPtr connectChat = NewConnectChatBridge(bridgePointer);
 
             IntPtr service = await PromiseInvoker.InvokePtrAsync(
                 promise =>
                 {
-                    IntPtr error = FfiRegistrationNative.CreateSession(promise, ChatConnectionNative.Runtime, request, SignalConstPointer.From(bridgePointer));
+                    IntPtr error = FfiRegistrationNative.CreateSession(promise, ChatConnectionNative.Runtime, request, SignalConstPointer.From(connectChat));
+                    Marshal.FreeCoTaskMem(numberPointer);
+                    Marshal.FreeHGlobal(connectChat);
                     if (error == IntPtr.Zero)
                     {
                         bridgeOwnedByNative = true;
@@ -51,7 +52,7 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
                 },
                 cancellationToken);
 
-            return new FfiRegistrationService(new SignalMutPointer(service), options, number);
+            return new FfiRegistrationService(SignalMutPointer.From(service), options, number);
         }
         finally
         {
@@ -85,7 +86,9 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
                 IntPtr service = await PromiseInvoker.InvokePtrAsync(
                     promise =>
                     {
-                        IntPtr error = FfiRegistrationNative.ResumeSession(promise, ChatConnectionNative.Runtime, sessionIdPointer, numberPointer, SignalConstPointer.From(bridgePointer));
+                        IntPtr connectChat = NewConnectChatBridge(bridgePointer);
+                        IntPtr error = FfiRegistrationNative.ResumeSession(promise, ChatConnectionNative.Runtime, sessionIdPointer, numberPointer, SignalConstPointer.From(connectChat));
+                        Marshal.FreeHGlobal(connectChat);
                         if (error == IntPtr.Zero)
                         {
                             bridgeOwnedByNative = true;
@@ -97,7 +100,7 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
                 {
                     LibSignalInterop.Check(FfiRegistrationNative.DestroyService(_service));
                 }
-                _service = new SignalMutPointer(service);
+                _service = SignalMutPointer.From(service);
             }
             finally
             {
@@ -164,10 +167,14 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
                         pins[i] = GCHandle.Alloc(languageBytes[i], GCHandleType.Pinned);
                         languageData[i] = pins[i].AddrOfPinnedObject();
                     }
-                    fixed (IntPtr* dataPointer = languageData)
+                    fixed (byte* dataPointer = Encoding.UTF8.GetBytes(string.Concat(languages)))
                     fixed (UIntPtr* lengthsPointer = lengths)
                     {
-                        languageArray = new SignalBorrowedBytestringArray { Data = (IntPtr)dataPointer, Lengths = (IntPtr)lengthsPointer, Count = (UIntPtr)languageBytes.Length };
+                        languageArray = new SignalBorrowedBytestringArray
+                        {
+                            Bytes = new SignalBorrowedBuffer { Base = (IntPtr)dataPointer, Length = (UIntPtr)Encoding.UTF8.GetByteCount(string.Concat(languages)) },
+                            Lengths = new SignalBorrowedSliceOfUsize { Base = (IntPtr)lengthsPointer, Length = (UIntPtr)languageBytes.Length },
+                        };
                         request = PromiseInvoker.InvokeBoolAsync(
                             promise => FfiRegistrationNative.RequestVerificationCode(promise, ChatConnectionNative.Runtime, SignalConstPointer.From(_service), transportPointer, clientPointer, languageArray),
                             cancellationToken);
@@ -255,7 +262,20 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 
-    private static IntPtr GetConnectionManager(IntPtr context) => context == IntPtr.Zero ? IntPtr.Zero : Marshal.ReadIntPtr(context);
+    private static IntPtr GetConnectionManager(IntPtr context) => context == IntPtr.Zero ? IntPtr.Zero : ((ChatConnectionManager)GCHandle.FromIntPtr(Marshal.ReadIntPtr(context)).Target!).Handle.Raw;
+
+    // 连接桥（SignalFfiConnectChatBridgeStruct）由 native 复制保存；context 是存着管理器 GCHandle 的 bridgePointer。
+    private static IntPtr NewConnectChatBridge(IntPtr context)
+    {
+        IntPtr bridge = Marshal.AllocHGlobal(Marshal.SizeOf<SignalFfiConnectChatBridgeStruct>());
+        Marshal.StructureToPtr(new SignalFfiConnectChatBridgeStruct
+        {
+            Context = context,
+            GetConnectionManager = Marshal.GetFunctionPointerForDelegate(GetConnectionManagerCallback),
+            Destroy = Marshal.GetFunctionPointerForDelegate(DestroyBridgeCallback),
+        }, bridge, false);
+        return bridge;
+    }
 
     private static void DestroyBridge(IntPtr context)
     {

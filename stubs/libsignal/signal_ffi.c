@@ -1,0 +1,974 @@
+/*
+ * 这是 libsignal 原生库 signal_ffi 的替身（stand-in），不是 libsignal。
+ * 真正的 signal_ffi 在这里拿不到；本文件按 002 里 [DllImport("signal_ffi")] 的调用方写成，
+ * 只导出有功能用到的入口。没有零知识证明：zkgroup、备份认证、通话链接认证、PIN、安全码与
+ * 群发送背书都换成在系统 libcrypto 上的确定性带密钥变换（HMAC-SHA256/512、HKDF-SHA256、
+ * AES-256-GCM/CTR、X25519）。结果都由输入算出；一个调用产出的东西，对应的调用接受或拒绝。
+ *
+ * 约定（服务器替身照此签发与核对）：
+ *   kdf(ikm, label, n)      = HKDF-SHA256(salt "signal_ffi stand-in", ikm, info label) 的前 n 字节
+ *   K_srv                   = HMAC-SHA256("signal_ffi stand-in server", 服务器公开参数的字节)
+ *   整数一律大端；第一个字节是格式版本 0。
+ *   群：secret(289) = 0|mk32|gid32|blobKey32|uidEnc32|uidMac32|pkEnc32|pkMac32|pub64，
+ *       public(97) = 0|gid32|pub64；gid = kdf(mk,"GroupIdentifier",32)，其余键 kdf(mk,标签)。
+ *       blob = 0|nonce12|AES-GCM(blobKey, 明文|零×pad|pad(u32))|tag16
+ *       UuidCiphertext(65) = 0|sid17⊕CTR(uidEnc, iv=t[0..16])|t47，t = HMAC-SHA512(uidMac, sid17)
+ *       ProfileKeyCiphertext(65) = 0|pk32⊕CTR(pkEnc, iv=t[0..16])|t32，t = HMAC-SHA256(pkMac, uid17|pk32)
+ *   群认证：回应(75) = 0|aci17|pni17|time8|HMAC(K_srv,"AuthCredential"|aci|pni|time)；凭证 = 回应；
+ *       presentation = 0|aci17|pni17|time8|mac32|aciCt65|pniCt65|HMAC(K_srv,"AuthPresentation"|mac|aciCt|pniCt|public97)
+ *   ProfileKey：version = hex(HMAC(pk,"ProfileKeyVersion"|uid17))，accessKey = HMAC(pk,"AccessKey")[0..16]，
+ *       commitment(97) = 0|HMAC-SHA512(pk,"ProfileKeyCommitment"|uid17)|HMAC(pk,"ProfileKeyCommitment2"|uid17)
+ *   ProfileKey 凭证：request(329) = 0|uid17|commitment97|kdf(r,"req",214)；context(473) = 0|uid17|pk32|request|kdf(r,"ctx",94)
+ *       回应(497) = 0|uid17|commitment97|exp8|mac32|kdf(mac,"resp",342)，mac = HMAC(K_srv,"ExpiringProfileKeyCredential"|uid|commitment|exp)
+ *       凭证(153) = 0|uid17|pk32|exp8|mac32|kdf(mac,"cred",63)
+ *       presentation = 0|uidCt65|pkCt65|exp8|mac32|uid17|commitment97|HMAC(K_srv,"ProfileKeyPresentation"|mac|uidCt|pkCt|public97)
+ *   群发送背书：回应 = 0|exp8|n(u32)|n×HMAC(K_srv,"GroupSendEndorsement"|exp|成员 UuidCiphertext)；
+ *       成员背书 = HMAC(K_srv,"GroupSendMember"|exp|sid17)，合并 = 按位异或；token = HMAC(背书,"GroupSendToken")；
+ *       full token = 0|token32|exp8
+ *   备份：backupKey = kdf(aep,"BackupKey",32)，backupId = kdf(backupKey,"BackupId"|aci17,16)；
+ *       request = 0|HMAC(backupId,"BackupAuthRequest")；回应(74) = 0|request32|time8|level1|HMAC(K_srv,"BackupAuthCredential"|request|time|level)
+ *       凭证(58) = 0|backupId16|time8|level1|mac32 = presentation（服务器由 backupId 重算 request 再核 mac）
+ *   通话链接：secret(81) = 0|rootKey16|enc32|mac32，public(33) = 0|HMAC(mac,"CallLinkPublicParams")
+ *       认证回应/凭证(58) = 0|uid17|time8|HMAC(K_srv,"CallLinkAuthCredential"|uid|time)；
+ *       presentation = 0|uid17|time8|mac32|HMAC(K_srv,"CallLinkAuthPresentation"|mac|public33)
+ *       建链 request = 0|roomId32；回应/凭证(90) = 0|roomId32|uid17|time8|HMAC(K_srv,"CreateCallLinkCredential"|roomId|uid|time)
+ *       presentation = 凭证|HMAC(K_srv,"CreateCallLinkPresentation"|mac|public33)
+ *   公钥 = 0x05|X25519 公钥；签名(64) = HMAC-SHA512(公钥33, "signal_ffi stand-in signature"|消息)
+ */
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <stdio.h>
+#include <openssl/evp.h>
+#include <openssl/hmac.h>
+#include <openssl/kdf.h>
+#include <openssl/sha.h>
+#include <openssl/crypto.h>
+
+#define EXPORT __attribute__((visibility("default")))
+
+typedef struct { const uint8_t *base; size_t length; } Borrowed;
+typedef struct { uint8_t *base; size_t length; } Owned;
+typedef struct { Owned bytes; Owned lengths; } BytestringArray;
+typedef struct { const Borrowed *base; size_t length; } SliceOfBuffers;
+
+/* ---- 错误 ---------------------------------------------------------------- */
+
+typedef struct { uint32_t type; char *message; } SignalFfiError;
+
+enum { ERR_INVALID_ARGUMENT = 1, ERR_INVALID_KEY = 2, ERR_VERIFICATION_FAILED = 3, ERR_EXPIRED = 4, ERR_INTERNAL = 5 };
+
+static SignalFfiError *fail(uint32_t type, const char *message)
+{
+    SignalFfiError *e = calloc(1, sizeof *e);
+    e->type = type;
+    e->message = strdup(message);
+    return e;
+}
+
+EXPORT SignalFfiError *signal_error_get_message(const SignalFfiError *err, char **out)
+{
+    *out = err ? strdup(err->message) : NULL;
+    return NULL;
+}
+
+EXPORT uint32_t signal_error_get_type(const SignalFfiError *err) { return err ? err->type : 0; }
+
+EXPORT void signal_error_free(SignalFfiError *err)
+{
+    if (!err) return;
+    free(err->message);
+    free(err);
+}
+
+EXPORT void signal_free_string(char *s) { free(s); }
+
+EXPORT void signal_free_buffer(uint8_t *base, size_t length) { (void)length; free(base); }
+
+EXPORT void signal_free_bytestring_array(BytestringArray array)
+{
+    free(array.bytes.base);
+    free(array.lengths.base);
+}
+
+/* ---- 密码学原语 ------------------------------------------------------------ */
+
+static void hmac256(const uint8_t *key, size_t keylen, const uint8_t *data, size_t len, uint8_t out[32])
+{
+    unsigned int n = 32;
+    HMAC(EVP_sha256(), key, (int)keylen, data, len, out, &n);
+}
+
+static void hmac512(const uint8_t *key, size_t keylen, const uint8_t *data, size_t len, uint8_t out[64])
+{
+    unsigned int n = 64;
+    HMAC(EVP_sha512(), key, (int)keylen, data, len, out, &n);
+}
+
+/* 标签与若干段数据拼接后做 HMAC：parts 以 NULL 结束，成对给出 (指针, 长度)。 */
+typedef struct { const void *p; size_t n; } Part;
+
+static size_t join(uint8_t **out, const char *label, const Part *parts, size_t count)
+{
+    size_t total = strlen(label);
+    for (size_t i = 0; i < count; i++) total += parts[i].n;
+    uint8_t *buf = malloc(total ? total : 1), *w = buf;
+    memcpy(w, label, strlen(label)); w += strlen(label);
+    for (size_t i = 0; i < count; i++) { memcpy(w, parts[i].p, parts[i].n); w += parts[i].n; }
+    *out = buf;
+    return total;
+}
+
+static void mac(const uint8_t *key, size_t keylen, const char *label, const Part *parts, size_t count, uint8_t out[32])
+{
+    uint8_t *buf; size_t n = join(&buf, label, parts, count);
+    hmac256(key, keylen, buf, n, out);
+    free(buf);
+}
+
+static int kdf(const uint8_t *ikm, size_t ikmlen, const char *label, const uint8_t *extra, size_t extralen, uint8_t *out, size_t outlen)
+{
+    Part part = { extra, extralen };
+    uint8_t *info; size_t infolen = join(&info, label, &part, extra ? 1 : 0);
+    EVP_PKEY_CTX *ctx = EVP_PKEY_CTX_new_id(EVP_PKEY_HKDF, NULL);
+    int ok = ctx && EVP_PKEY_derive_init(ctx) > 0
+        && EVP_PKEY_CTX_set_hkdf_md(ctx, EVP_sha256()) > 0
+        && EVP_PKEY_CTX_set1_hkdf_salt(ctx, (const unsigned char *)"signal_ffi stand-in", 19) > 0
+        && EVP_PKEY_CTX_set1_hkdf_key(ctx, ikm, (int)ikmlen) > 0
+        && EVP_PKEY_CTX_add1_hkdf_info(ctx, info, (int)infolen) > 0
+        && EVP_PKEY_derive(ctx, out, &outlen) > 0;
+    EVP_PKEY_CTX_free(ctx);
+    free(info);
+    return ok;
+}
+
+static void aes_ctr(const uint8_t key[32], const uint8_t iv[16], const uint8_t *in, size_t len, uint8_t *out)
+{
+    EVP_CIPHER_CTX *c = EVP_CIPHER_CTX_new();
+    int n = 0;
+    EVP_EncryptInit_ex(c, EVP_aes_256_ctr(), NULL, key, iv);
+    EVP_EncryptUpdate(c, out, &n, in, (int)len);
+    EVP_CIPHER_CTX_free(c);
+}
+
+static void server_key(const uint8_t *params, size_t len, uint8_t out[32])
+{
+    hmac256((const uint8_t *)"signal_ffi stand-in server", 26, params, len, out);
+}
+
+static int equal(const uint8_t *a, const uint8_t *b, size_t n) { return CRYPTO_memcmp(a, b, n) == 0; }
+
+static Owned owned_copy(const uint8_t *data, size_t len)
+{
+    Owned o = { malloc(len ? len : 1), len };
+    if (len) memcpy(o.base, data, len);
+    return o;
+}
+
+static void put_u64(uint8_t *p, uint64_t v) { for (int i = 7; i >= 0; i--) { p[i] = (uint8_t)v; v >>= 8; } }
+static uint64_t get_u64(const uint8_t *p) { uint64_t v = 0; for (int i = 0; i < 8; i++) v = (v << 8) | p[i]; return v; }
+static void put_u32(uint8_t *p, uint32_t v) { for (int i = 3; i >= 0; i--) { p[i] = (uint8_t)v; v >>= 8; } }
+static uint32_t get_u32(const uint8_t *p) { return ((uint32_t)p[0] << 24) | ((uint32_t)p[1] << 16) | ((uint32_t)p[2] << 8) | p[3]; }
+
+/* ---- 句柄 ------------------------------------------------------------------ */
+
+enum { MAGIC_PUBLIC = 0x50554231, MAGIC_PRIVATE = 0x50525631, MAGIC_FINGERPRINT = 0x46505231, MAGIC_SERVER = 0x53525631,
+       MAGIC_PIN = 0x50494e31, MAGIC_BACKUP = 0x42414b31 };
+
+typedef struct { uint32_t magic; size_t len; uint8_t data[]; } Handle;
+
+static Handle *handle_new(uint32_t magic, const uint8_t *data, size_t len)
+{
+    Handle *h = malloc(sizeof *h + len);
+    h->magic = magic; h->len = len;
+    memcpy(h->data, data, len);
+    return h;
+}
+
+static const Handle *handle_get(const void *p, uint32_t magic)
+{
+    const Handle *h = p;
+    return h && h->magic == magic ? h : NULL;
+}
+
+static SignalFfiError *handle_destroy(void *p)
+{
+    Handle *h = p;
+    if (h) { OPENSSL_cleanse(h->data, h->len); h->magic = 0; free(h); }
+    return NULL;
+}
+
+/* ---- 公私钥 ---------------------------------------------------------------- */
+
+EXPORT SignalFfiError *signal_publickey_deserialize(Handle **out, Borrowed data)
+{
+    if (data.length != 33 || data.base[0] != 0x05) return fail(ERR_INVALID_KEY, "bad public key: expected 33 bytes with type 0x05");
+    *out = handle_new(MAGIC_PUBLIC, data.base, 33);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_publickey_serialize(Owned *out, const Handle *key)
+{
+    if (!handle_get(key, MAGIC_PUBLIC)) return fail(ERR_INVALID_ARGUMENT, "not a public key");
+    *out = owned_copy(key->data, key->len);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_publickey_destroy(Handle *key) { return handle_destroy(key); }
+
+EXPORT SignalFfiError *signal_privatekey_destroy(Handle *key) { return handle_destroy(key); }
+
+static int x25519_public(const uint8_t priv[32], uint8_t out[33])
+{
+    EVP_PKEY *k = EVP_PKEY_new_raw_private_key(EVP_PKEY_X25519, NULL, priv, 32);
+    size_t n = 32;
+    int ok = k && EVP_PKEY_get_raw_public_key(k, out + 1, &n) > 0;
+    EVP_PKEY_free(k);
+    out[0] = 0x05;
+    return ok;
+}
+
+EXPORT SignalFfiError *signal_privatekey_get_public_key(Handle **out, const Handle *key)
+{
+    uint8_t pub[33];
+    if (!handle_get(key, MAGIC_PRIVATE)) return fail(ERR_INVALID_ARGUMENT, "not a private key");
+    if (!x25519_public(key->data, pub)) return fail(ERR_INTERNAL, "X25519 failed");
+    *out = handle_new(MAGIC_PUBLIC, pub, 33);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_privatekey_sign(Owned *out, const Handle *key, Borrowed message)
+{
+    uint8_t pub[33], sig[64], *buf;
+    if (!handle_get(key, MAGIC_PRIVATE)) return fail(ERR_INVALID_ARGUMENT, "not a private key");
+    if (!x25519_public(key->data, pub)) return fail(ERR_INTERNAL, "X25519 failed");
+    Part part = { message.base, message.length };
+    size_t n = join(&buf, "signal_ffi stand-in signature", &part, 1);
+    hmac512(pub, 33, buf, n, sig);
+    free(buf);
+    *out = owned_copy(sig, 64);
+    return NULL;
+}
+
+/* ---- 安全码 ---------------------------------------------------------------- */
+
+/* 每方 30 位：SHA-512(版本|公钥|标识) 后再迭代 SHA-512(上次|公钥)，取 6 组 5 字节各模 100000。 */
+static void fingerprint_half(uint32_t iterations, uint32_t version, const uint8_t *key, const uint8_t *id, size_t idlen, char out[31])
+{
+    uint8_t hash[64], buf[64 + 33], v[2] = { (uint8_t)(version >> 8), (uint8_t)version };
+    SHA512_CTX c;
+    SHA512_Init(&c); SHA512_Update(&c, v, 2); SHA512_Update(&c, key, 33); SHA512_Update(&c, id, idlen); SHA512_Final(hash, &c);
+    for (uint32_t i = 1; i < iterations; i++) {
+        memcpy(buf, hash, 64); memcpy(buf + 64, key, 33);
+        SHA512(buf, sizeof buf, hash);
+    }
+    for (int i = 0; i < 6; i++) {
+        uint64_t chunk = 0;
+        for (int j = 0; j < 5; j++) chunk = (chunk << 8) | hash[i * 5 + j];
+        snprintf(out + i * 5, 6, "%05u", (unsigned)(chunk % 100000));
+    }
+}
+
+EXPORT SignalFfiError *signal_fingerprint_new(Handle **out, uint32_t iterations, uint32_t version,
+    Borrowed localId, const Handle *localKey, Borrowed remoteId, const Handle *remoteKey)
+{
+    char local[31], remote[31];
+    uint8_t data[1 + 60 + 66];
+    if (!handle_get(localKey, MAGIC_PUBLIC) || !handle_get(remoteKey, MAGIC_PUBLIC)) return fail(ERR_INVALID_ARGUMENT, "not a public key");
+    if (iterations == 0 || !localId.length || !remoteId.length) return fail(ERR_INVALID_ARGUMENT, "bad fingerprint input");
+    fingerprint_half(iterations, version, localKey->data, localId.base, localId.length, local);
+    fingerprint_half(iterations, version, remoteKey->data, remoteId.base, remoteId.length, remote);
+    /* 两方各自算出同一串：小的一半在前；扫码编码仍按本方在前 */
+    int localFirst = strcmp(local, remote) <= 0;
+    data[0] = (uint8_t)version;
+    memcpy(data + 1, localFirst ? local : remote, 30);
+    memcpy(data + 31, localFirst ? remote : local, 30);
+    memcpy(data + 61, localKey->data, 33);
+    memcpy(data + 94, remoteKey->data, 33);
+    *out = handle_new(MAGIC_FINGERPRINT, data, sizeof data);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_fingerprint_display_string(char **out, const Handle *fp)
+{
+    if (!handle_get(fp, MAGIC_FINGERPRINT)) return fail(ERR_INVALID_ARGUMENT, "not a fingerprint");
+    *out = strndup((const char *)fp->data + 1, 60);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_fingerprint_scannable_encoding(Owned *out, const Handle *fp)
+{
+    if (!handle_get(fp, MAGIC_FINGERPRINT)) return fail(ERR_INVALID_ARGUMENT, "not a fingerprint");
+    uint8_t enc[1 + 66];
+    enc[0] = fp->data[0];
+    memcpy(enc + 1, fp->data + 61, 66);
+    *out = owned_copy(enc, sizeof enc);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_fingerprint_destroy(Handle *fp) { return handle_destroy(fp); }
+
+/* ---- ProfileKey ---------------------------------------------------------- */
+
+static void profile_commitment(const uint8_t pk[32], const uint8_t uid[17], uint8_t out[97])
+{
+    uint8_t buf[20 + 17];
+    memcpy(buf, "ProfileKeyCommitment", 20); memcpy(buf + 20, uid, 17);
+    out[0] = 0;
+    hmac512(pk, 32, buf, sizeof buf, out + 1);
+    Part part = { uid, 17 };
+    mac(pk, 32, "ProfileKeyCommitment2", &part, 1, out + 65);
+}
+
+EXPORT SignalFfiError *signal_profile_key_get_profile_key_version(char out[64], const uint8_t pk[32], const uint8_t uid[17])
+{
+    uint8_t v[32];
+    Part part = { uid, 17 };
+    mac(pk, 32, "ProfileKeyVersion", &part, 1, v);
+    static const char hex[] = "0123456789abcdef";
+    for (int i = 0; i < 32; i++) { out[i * 2] = hex[v[i] >> 4]; out[i * 2 + 1] = hex[v[i] & 15]; }
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_profile_key_derive_access_key(uint8_t out[16], const uint8_t pk[32])
+{
+    uint8_t m[32];
+    mac(pk, 32, "AccessKey", NULL, 0, m);
+    memcpy(out, m, 16);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_profile_key_get_commitment(uint8_t out[97], const uint8_t pk[32], const uint8_t uid[17])
+{
+    profile_commitment(pk, uid, out);
+    return NULL;
+}
+
+/* ---- 群（zkgroup 的替身） ---------------------------------------------------- */
+
+enum { GS_MK = 1, GS_GID = 33, GS_BLOB = 65, GS_UIDENC = 97, GS_UIDMAC = 129, GS_PKENC = 161, GS_PKMAC = 193, GS_PUB = 225 };
+
+EXPORT SignalFfiError *signal_group_secret_params_derive_from_master_key(uint8_t out[289], const uint8_t mk[32])
+{
+    static const struct { int at; const char *label; size_t n; } keys[] = {
+        { GS_GID, "GroupIdentifier", 32 }, { GS_BLOB, "GroupBlobKey", 32 }, { GS_UIDENC, "GroupUidEncKey", 32 },
+        { GS_UIDMAC, "GroupUidMacKey", 32 }, { GS_PKENC, "GroupProfileKeyEncKey", 32 }, { GS_PKMAC, "GroupProfileKeyMacKey", 32 },
+        { GS_PUB, "GroupPublicKey", 64 } };
+    out[0] = 0;
+    memcpy(out + GS_MK, mk, 32);
+    for (size_t i = 0; i < sizeof keys / sizeof keys[0]; i++)
+        if (!kdf(mk, 32, keys[i].label, NULL, 0, out + keys[i].at, keys[i].n)) return fail(ERR_INTERNAL, "HKDF failed");
+    return NULL;
+}
+
+static SignalFfiError *check_group_secret(const uint8_t *secret)
+{
+    uint8_t gid[32];
+    if (secret[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad group secret params version");
+    kdf(secret + GS_MK, 32, "GroupIdentifier", NULL, 0, gid, 32);
+    return equal(gid, secret + GS_GID, 32) ? NULL : fail(ERR_INVALID_ARGUMENT, "group secret params do not match their master key");
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_get_public_params(uint8_t out[97], const uint8_t secret[289])
+{
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    out[0] = 0;
+    memcpy(out + 1, secret + GS_GID, 32);
+    memcpy(out + 33, secret + GS_PUB, 64);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_public_params_get_group_identifier(uint8_t out[32], const uint8_t pub[97])
+{
+    if (pub[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad group public params version");
+    memcpy(out, pub + 1, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_encrypt_blob_with_padding_deterministic(Owned *out,
+    const uint8_t secret[289], const uint8_t randomness[32], Borrowed plaintext, uint32_t padding)
+{
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    size_t inner = plaintext.length + padding + 4, total = 1 + 12 + inner + 16;
+    uint8_t *buf = calloc(1, inner), *res = malloc(total);
+    if (plaintext.length) memcpy(buf, plaintext.base, plaintext.length);
+    put_u32(buf + inner - 4, padding);
+    res[0] = 0;
+    memcpy(res + 1, randomness, 12);
+    EVP_CIPHER_CTX *c = EVP_CIPHER_CTX_new();
+    int n = 0;
+    EVP_EncryptInit_ex(c, EVP_aes_256_gcm(), NULL, secret + GS_BLOB, res + 1);
+    EVP_EncryptUpdate(c, res + 13, &n, buf, (int)inner);
+    EVP_EncryptFinal_ex(c, res + 13 + n, &n);
+    EVP_CIPHER_CTX_ctrl(c, EVP_CTRL_GCM_GET_TAG, 16, res + 13 + inner);
+    EVP_CIPHER_CTX_free(c);
+    free(buf);
+    *out = (Owned){ res, total };
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_decrypt_blob_with_padding(Owned *out, const uint8_t secret[289], Borrowed ciphertext)
+{
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    if (ciphertext.length < 1 + 12 + 4 + 16 || ciphertext.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad blob ciphertext");
+    size_t inner = ciphertext.length - 29;
+    uint8_t *buf = malloc(inner);
+    EVP_CIPHER_CTX *c = EVP_CIPHER_CTX_new();
+    int n = 0, ok;
+    EVP_DecryptInit_ex(c, EVP_aes_256_gcm(), NULL, secret + GS_BLOB, ciphertext.base + 1);
+    EVP_DecryptUpdate(c, buf, &n, ciphertext.base + 13, (int)inner);
+    EVP_CIPHER_CTX_ctrl(c, EVP_CTRL_GCM_SET_TAG, 16, (void *)(ciphertext.base + 13 + inner));
+    ok = EVP_DecryptFinal_ex(c, buf + n, &n) > 0;
+    EVP_CIPHER_CTX_free(c);
+    uint32_t padding = ok ? get_u32(buf + inner - 4) : 0;
+    if (!ok || padding > inner - 4) { free(buf); return fail(ERR_VERIFICATION_FAILED, "blob decryption failed"); }
+    *out = owned_copy(buf, inner - 4 - padding);
+    free(buf);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_encrypt_service_id(uint8_t out[65], const uint8_t secret[289], const uint8_t sid[17])
+{
+    uint8_t tag[64];
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    hmac512(secret + GS_UIDMAC, 32, sid, 17, tag);
+    out[0] = 0;
+    aes_ctr(secret + GS_UIDENC, tag, sid, 17, out + 1);
+    memcpy(out + 18, tag, 47);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_decrypt_service_id(uint8_t out[17], const uint8_t secret[289], const uint8_t ct[65])
+{
+    uint8_t sid[17], tag[64];
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    aes_ctr(secret + GS_UIDENC, ct + 18, ct + 1, 17, sid);
+    hmac512(secret + GS_UIDMAC, 32, sid, 17, tag);
+    if (ct[0] != 0 || !equal(tag, ct + 18, 47)) return fail(ERR_VERIFICATION_FAILED, "service id ciphertext does not belong to this group");
+    memcpy(out, sid, 17);
+    return NULL;
+}
+
+static void encrypt_profile_key(const uint8_t *secret, const uint8_t pk[32], const uint8_t uid[17], uint8_t out[65])
+{
+    uint8_t tag[32];
+    Part parts[] = { { uid, 17 }, { pk, 32 } };
+    mac(secret + GS_PKMAC, 32, "", parts, 2, tag);
+    out[0] = 0;
+    aes_ctr(secret + GS_PKENC, tag, pk, 32, out + 1);
+    memcpy(out + 33, tag, 32);
+}
+
+EXPORT SignalFfiError *signal_group_secret_params_decrypt_profile_key(uint8_t out[32], const uint8_t secret[289],
+    const uint8_t ct[65], const uint8_t uid[17])
+{
+    uint8_t pk[32], check[65];
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    aes_ctr(secret + GS_PKENC, ct + 33, ct + 1, 32, pk);
+    encrypt_profile_key(secret, pk, uid, check);
+    if (!equal(check, ct, 65)) return fail(ERR_VERIFICATION_FAILED, "profile key ciphertext does not belong to this group and member");
+    memcpy(out, pk, 32);
+    return NULL;
+}
+
+/* ---- 服务器公开参数与群认证凭证 -------------------------------------------------- */
+
+/* 句柄里存 K_srv（由公开参数的字节算出） */
+EXPORT SignalFfiError *signal_server_public_params_deserialize(Handle **out, Borrowed data)
+{
+    uint8_t k[32];
+    if (data.length < 33 || data.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad server public params");
+    server_key(data.base, data.length, k);
+    *out = handle_new(MAGIC_SERVER, k, 32);
+    return NULL;
+}
+
+static const uint8_t *server_of(const Handle *h) { return handle_get(h, MAGIC_SERVER) ? h->data : NULL; }
+
+EXPORT SignalFfiError *signal_server_public_params_receive_auth_credential_with_pni_as_service_id(Owned *out,
+    const Handle *server, const uint8_t aci[17], const uint8_t pni[17], uint64_t redemption, Borrowed response)
+{
+    const uint8_t *k = server_of(server);
+    uint8_t m[32], t[8];
+    if (!k) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    if (response.length != 75 || response.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad auth credential response");
+    put_u64(t, redemption);
+    Part parts[] = { { aci, 17 }, { pni, 17 }, { t, 8 } };
+    mac(k, 32, "AuthCredential", parts, 3, m);
+    if (!equal(response.base + 1, aci, 17) || !equal(response.base + 18, pni, 17) || !equal(response.base + 35, t, 8)
+        || !equal(response.base + 43, m, 32))
+        return fail(ERR_VERIFICATION_FAILED, "auth credential response does not match this account and day");
+    *out = owned_copy(response.base, 75);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_server_public_params_create_auth_credential_with_pni_presentation_deterministic(Owned *out,
+    const Handle *server, const uint8_t randomness[32], const uint8_t secret[289], Borrowed credential)
+{
+    const uint8_t *k = server_of(server);
+    uint8_t pub[97], p[75 + 130 + 32];
+    SignalFfiError *e;
+    (void)randomness;
+    if (!k) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    if (credential.length != 75 || credential.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad auth credential");
+    if ((e = signal_group_secret_params_get_public_params(pub, secret))) return e;
+    memcpy(p, credential.base, 75);
+    signal_group_secret_params_encrypt_service_id(p + 75, secret, credential.base + 1);
+    signal_group_secret_params_encrypt_service_id(p + 140, secret, credential.base + 18);
+    Part parts[] = { { p + 43, 32 }, { p + 75, 130 }, { pub, 97 } };
+    mac(k, 32, "AuthPresentation", parts, 3, p + 205);
+    *out = owned_copy(p, sizeof p);
+    return NULL;
+}
+
+/* ---- ProfileKey 凭证 ---------------------------------------------------------- */
+
+EXPORT SignalFfiError *signal_server_public_params_create_profile_key_credential_request_context_deterministic(uint8_t out[473],
+    const Handle *server, const uint8_t randomness[32], const uint8_t uid[17], const uint8_t pk[32])
+{
+    if (!server_of(server)) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    uint8_t *req = out + 50;
+    out[0] = 0;
+    memcpy(out + 1, uid, 17);
+    memcpy(out + 18, pk, 32);
+    req[0] = 0;
+    memcpy(req + 1, uid, 17);
+    profile_commitment(pk, uid, req + 18);
+    kdf(randomness, 32, "req", NULL, 0, req + 115, 214);
+    kdf(randomness, 32, "ctx", NULL, 0, out + 379, 94);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_profile_key_credential_request_context_get_request(uint8_t out[329], const uint8_t context[473])
+{
+    if (context[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad request context");
+    memcpy(out, context + 50, 329);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_server_public_params_receive_expiring_profile_key_credential(uint8_t out[153],
+    const Handle *server, const uint8_t context[473], const uint8_t response[497], uint64_t now)
+{
+    const uint8_t *k = server_of(server);
+    uint8_t m[32], commitment[97];
+    if (!k) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    profile_commitment(context + 18, context + 1, commitment);
+    Part parts[] = { { response + 1, 17 }, { response + 18, 97 }, { response + 115, 8 } };
+    mac(k, 32, "ExpiringProfileKeyCredential", parts, 3, m);
+    if (response[0] != 0 || !equal(response + 1, context + 1, 17) || !equal(response + 18, commitment, 97) || !equal(response + 123, m, 32))
+        return fail(ERR_VERIFICATION_FAILED, "profile key credential response does not match the request");
+    if (get_u64(response + 115) <= now) return fail(ERR_EXPIRED, "profile key credential expired");
+    out[0] = 0;
+    memcpy(out + 1, context + 1, 49);
+    memcpy(out + 50, response + 115, 40);
+    kdf(m, 32, "cred", NULL, 0, out + 90, 63);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_server_public_params_create_expiring_profile_key_credential_presentation_deterministic(Owned *out,
+    const Handle *server, const uint8_t randomness[32], const uint8_t secret[289], const uint8_t credential[153])
+{
+    const uint8_t *k = server_of(server);
+    uint8_t pub[97], p[1 + 130 + 40 + 17 + 97 + 32], filler[63];
+    SignalFfiError *e;
+    (void)randomness;
+    if (!k) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    kdf(credential + 58, 32, "cred", NULL, 0, filler, 63);
+    if (credential[0] != 0 || !equal(filler, credential + 90, 63)) return fail(ERR_INVALID_ARGUMENT, "bad profile key credential");
+    if ((e = signal_group_secret_params_get_public_params(pub, secret))) return e;
+    p[0] = 0;
+    signal_group_secret_params_encrypt_service_id(p + 1, secret, credential + 1);
+    encrypt_profile_key(secret, credential + 18, credential + 1, p + 66);
+    memcpy(p + 131, credential + 50, 40);
+    memcpy(p + 171, credential + 1, 17);
+    profile_commitment(credential + 18, credential + 1, p + 188);
+    Part parts[] = { { p + 139, 32 }, { p + 1, 130 }, { pub, 97 } };
+    mac(k, 32, "ProfileKeyPresentation", parts, 3, p + 285);
+    *out = owned_copy(p, sizeof p);
+    return NULL;
+}
+
+/* ---- 群发送背书 ---------------------------------------------------------------- */
+
+EXPORT SignalFfiError *signal_group_send_endorsements_response_get_expiration(uint64_t *out, Borrowed response)
+{
+    if (response.length < 13 || response.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad endorsements response");
+    *out = get_u64(response.base + 1);
+    return NULL;
+}
+
+static void member_endorsement(const uint8_t *k, const uint8_t exp[8], const uint8_t sid[17], uint8_t out[32])
+{
+    Part parts[] = { { exp, 8 }, { sid, 17 } };
+    mac(k, 32, "GroupSendMember", parts, 2, out);
+}
+
+EXPORT SignalFfiError *signal_group_send_endorsements_response_receive_and_combine_with_service_ids(BytestringArray *out,
+    Borrowed response, Borrowed members, const uint8_t local[17], uint64_t now, const uint8_t secret[289], const Handle *server)
+{
+    const uint8_t *k = server_of(server);
+    SignalFfiError *e;
+    if (!k) return fail(ERR_INVALID_ARGUMENT, "not server public params");
+    if ((e = check_group_secret(secret))) return e;
+    if (response.length < 13 || response.base[0] != 0 || members.length % 17) return fail(ERR_INVALID_ARGUMENT, "bad endorsements input");
+    size_t n = members.length / 17;
+    if (get_u32(response.base + 9) != n || response.length != 13 + 32 * n)
+        return fail(ERR_VERIFICATION_FAILED, "endorsements do not match the member list");
+    if (get_u64(response.base + 1) <= now) return fail(ERR_EXPIRED, "endorsements expired");
+    uint8_t *bytes = calloc(n + 1, 32), ct[65], m[32];
+    size_t *lengths = malloc((n + 1) * sizeof *lengths);
+    for (size_t i = 0; i < n; i++) {
+        const uint8_t *sid = members.base + 17 * i;
+        signal_group_secret_params_encrypt_service_id(ct, secret, sid);
+        Part parts[] = { { response.base + 1, 8 }, { ct, 65 } };
+        mac(k, 32, "GroupSendEndorsement", parts, 2, m);
+        if (!equal(m, response.base + 13 + 32 * i, 32)) {
+            free(bytes); free(lengths);
+            return fail(ERR_VERIFICATION_FAILED, "endorsement does not match its member");
+        }
+        member_endorsement(k, response.base + 1, sid, bytes + 32 * i);
+        lengths[i] = 32;
+        if (!equal(sid, local, 17))
+            for (int j = 0; j < 32; j++) bytes[32 * n + j] ^= bytes[32 * i + j];
+    }
+    lengths[n] = 32;
+    *out = (BytestringArray){ { bytes, 32 * (n + 1) }, { (uint8_t *)lengths, n + 1 } };
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_send_endorsement_combine(Owned *out, SliceOfBuffers endorsements)
+{
+    uint8_t combined[32] = { 0 };
+    for (size_t i = 0; i < endorsements.length; i++) {
+        if (endorsements.base[i].length != 32) return fail(ERR_INVALID_ARGUMENT, "bad endorsement");
+        for (int j = 0; j < 32; j++) combined[j] ^= endorsements.base[i].base[j];
+    }
+    *out = owned_copy(combined, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_send_endorsement_to_token(Owned *out, Borrowed endorsement, const uint8_t secret[289])
+{
+    uint8_t token[32];
+    SignalFfiError *e = check_group_secret(secret);
+    if (e) return e;
+    if (endorsement.length != 32) return fail(ERR_INVALID_ARGUMENT, "bad endorsement");
+    mac(endorsement.base, 32, "GroupSendToken", NULL, 0, token);
+    *out = owned_copy(token, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_send_token_to_full_token(Owned *out, Borrowed token, uint64_t expiration)
+{
+    uint8_t full[41];
+    if (token.length != 32) return fail(ERR_INVALID_ARGUMENT, "bad group send token");
+    full[0] = 0;
+    memcpy(full + 1, token.base, 32);
+    put_u64(full + 33, expiration);
+    *out = owned_copy(full, 41);
+    return NULL;
+}
+
+/* ---- 备份 ------------------------------------------------------------------ */
+
+EXPORT SignalFfiError *signal_account_entropy_pool_derive_backup_key(uint8_t out[32], const char *aep)
+{
+    if (!aep || strlen(aep) != 64) return fail(ERR_INVALID_ARGUMENT, "account entropy pool must be 64 characters");
+    kdf((const uint8_t *)aep, 64, "BackupKey", NULL, 0, out, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_key_derive_backup_id(uint8_t out[16], const uint8_t key[32], const uint8_t aci[17])
+{
+    kdf(key, 32, "BackupId", aci, 17, out, 16);
+    return NULL;
+}
+
+typedef struct { uint8_t bytes[16]; } Uuid;
+
+EXPORT SignalFfiError *signal_backup_auth_credential_request_context_new(Owned *out, const uint8_t key[32], Uuid uuid)
+{
+    uint8_t aci[17], ctx[33];
+    aci[0] = 0;
+    memcpy(aci + 1, uuid.bytes, 16);
+    ctx[0] = 0;
+    memcpy(ctx + 1, uuid.bytes, 16);
+    signal_backup_key_derive_backup_id(ctx + 17, key, aci);
+    *out = owned_copy(ctx, 33);
+    return NULL;
+}
+
+static SignalFfiError *backup_request(Borrowed context, uint8_t out[33])
+{
+    if (context.length != 33 || context.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad backup request context");
+    out[0] = 0;
+    mac(context.base + 17, 16, "BackupAuthRequest", NULL, 0, out + 1);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_auth_credential_request_context_get_request(Owned *out, Borrowed context)
+{
+    uint8_t req[33];
+    SignalFfiError *e = backup_request(context, req);
+    if (e) return e;
+    *out = owned_copy(req, 33);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_auth_credential_request_context_receive_response(Owned *out,
+    Borrowed context, Borrowed response, uint64_t redemption, Borrowed serverParams)
+{
+    uint8_t req[33], k[32], m[32], t[8], cred[58];
+    SignalFfiError *e = backup_request(context, req);
+    if (e) return e;
+    if (response.length != 74 || response.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad backup auth credential response");
+    server_key(serverParams.base, serverParams.length, k);
+    put_u64(t, redemption);
+    Part parts[] = { { response.base + 1, 32 }, { response.base + 33, 8 }, { response.base + 41, 1 } };
+    mac(k, 32, "BackupAuthCredential", parts, 3, m);
+    if (!equal(response.base + 1, req + 1, 32) || !equal(response.base + 33, t, 8) || !equal(response.base + 42, m, 32))
+        return fail(ERR_VERIFICATION_FAILED, "backup auth credential response does not match the request");
+    cred[0] = 0;
+    memcpy(cred + 1, context.base + 17, 16);
+    memcpy(cred + 17, response.base + 33, 9);
+    memcpy(cred + 26, m, 32);
+    *out = owned_copy(cred, 58);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_auth_credential_present_deterministic(Owned *out, Borrowed credential,
+    Borrowed serverParams, const uint8_t randomness[32])
+{
+    (void)randomness; (void)serverParams;
+    if (credential.length != 58 || credential.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad backup auth credential");
+    *out = owned_copy(credential.base, 58);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_auth_credential_get_backup_level(uint8_t *out, Borrowed credential)
+{
+    if (credential.length != 58 || credential.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad backup auth credential");
+    *out = credential.base[25];
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_key_derive_ec_key(Handle **out, const uint8_t key[32], const uint8_t aci[17])
+{
+    uint8_t priv[32];
+    kdf(key, 32, "BackupEcKey", aci, 17, priv, 32);
+    *out = handle_new(MAGIC_PRIVATE, priv, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_key_derive_media_id(uint8_t out[15], const uint8_t key[32], const char *name)
+{
+    if (!name || !*name) return fail(ERR_INVALID_ARGUMENT, "empty media name");
+    kdf(key, 32, "MediaId", (const uint8_t *)name, strlen(name), out, 15);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_backup_key_derive_media_encryption_key(uint8_t out[64], const uint8_t key[32], const uint8_t id[15])
+{
+    kdf(key, 32, "MediaEncryptionKey", id, 15, out, 64);
+    return NULL;
+}
+
+/* MessageBackupKey 句柄：aes32|hmac32，由备份密钥、backup id 与可选的前向保密 token 算出 */
+static Handle *message_backup_key(const uint8_t key[32], const uint8_t id[16], const uint8_t *fst)
+{
+    uint8_t ikm[32 + 16 + 32] = { 0 }, keys[64];
+    memcpy(ikm, key, 32);
+    memcpy(ikm + 32, id, 16);
+    if (fst) memcpy(ikm + 48, fst, 32);
+    kdf(ikm, sizeof ikm, "MessageBackupKey", NULL, 0, keys, 64);
+    return handle_new(MAGIC_BACKUP, keys, 64);
+}
+
+EXPORT SignalFfiError *signal_message_backup_key_from_account_entropy_pool(Handle **out, const char *aep, const uint8_t aci[17], const uint8_t *fst)
+{
+    uint8_t key[32], id[16];
+    SignalFfiError *e = signal_account_entropy_pool_derive_backup_key(key, aep);
+    if (e) return e;
+    signal_backup_key_derive_backup_id(id, key, aci);
+    *out = message_backup_key(key, id, fst);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_message_backup_key_from_backup_key_and_backup_id(Handle **out, const uint8_t key[32], const uint8_t id[16], const uint8_t *fst)
+{
+    *out = message_backup_key(key, id, fst);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_message_backup_key_get_aes_key(uint8_t out[32], const Handle *key)
+{
+    if (!handle_get(key, MAGIC_BACKUP)) return fail(ERR_INVALID_ARGUMENT, "not a message backup key");
+    memcpy(out, key->data, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_message_backup_key_get_hmac_key(uint8_t out[32], const Handle *key)
+{
+    if (!handle_get(key, MAGIC_BACKUP)) return fail(ERR_INVALID_ARGUMENT, "not a message backup key");
+    memcpy(out, key->data + 32, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_message_backup_key_destroy(Handle *key) { return handle_destroy(key); }
+
+/* ---- PIN ------------------------------------------------------------------ */
+
+/* PBKDF2-HMAC-SHA256(PIN, salt = SHA-256(用户名|mrenclave), 10000 次) → access key 32 | encryption key 32 */
+EXPORT SignalFfiError *signal_pin_hash_from_username_mrenclave(Handle **out, Borrowed pin, const char *username, Borrowed mrenclave)
+{
+    uint8_t salt[32], hash[64];
+    if (!pin.length || !username || !*username || !mrenclave.length) return fail(ERR_INVALID_ARGUMENT, "bad PIN hash input");
+    SHA256_CTX c;
+    SHA256_Init(&c); SHA256_Update(&c, username, strlen(username)); SHA256_Update(&c, mrenclave.base, mrenclave.length); SHA256_Final(salt, &c);
+    if (!PKCS5_PBKDF2_HMAC((const char *)pin.base, (int)pin.length, salt, 32, 10000, EVP_sha256(), 64, hash))
+        return fail(ERR_INTERNAL, "PBKDF2 failed");
+    *out = handle_new(MAGIC_PIN, hash, 64);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_pin_hash_access_key(uint8_t out[32], const Handle *hash)
+{
+    if (!handle_get(hash, MAGIC_PIN)) return fail(ERR_INVALID_ARGUMENT, "not a PIN hash");
+    memcpy(out, hash->data, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_pin_hash_encryption_key(uint8_t out[32], const Handle *hash)
+{
+    if (!handle_get(hash, MAGIC_PIN)) return fail(ERR_INVALID_ARGUMENT, "not a PIN hash");
+    memcpy(out, hash->data + 32, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_pin_hash_destroy(Handle *hash) { return handle_destroy(hash); }
+
+EXPORT SignalFfiError *signal_svr_key_derive_registration_lock(uint8_t out[32], const uint8_t key[32])
+{
+    hmac256(key, 32, (const uint8_t *)"Registration Lock", 17, out);
+    return NULL;
+}
+
+/* ---- 通话链接 ---------------------------------------------------------------- */
+
+EXPORT SignalFfiError *signal_call_link_secret_params_derive_from_root_key(Owned *out, Borrowed root)
+{
+    uint8_t s[81];
+    if (root.length != 16) return fail(ERR_INVALID_ARGUMENT, "call link root key must be 16 bytes");
+    s[0] = 0;
+    memcpy(s + 1, root.base, 16);
+    kdf(root.base, 16, "CallLinkEncKey", NULL, 0, s + 17, 32);
+    kdf(root.base, 16, "CallLinkMacKey", NULL, 0, s + 49, 32);
+    *out = owned_copy(s, 81);
+    return NULL;
+}
+
+static SignalFfiError *call_link_public(Borrowed secret, uint8_t out[33])
+{
+    if (secret.length != 81 || secret.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad call link secret params");
+    out[0] = 0;
+    mac(secret.base + 49, 32, "CallLinkPublicParams", NULL, 0, out + 1);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_call_link_secret_params_get_public_params(Owned *out, Borrowed secret)
+{
+    uint8_t pub[33];
+    SignalFfiError *e = call_link_public(secret, pub);
+    if (e) return e;
+    *out = owned_copy(pub, 33);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_call_link_auth_credential_response_receive(Owned *out, Borrowed response,
+    const uint8_t uid[17], uint64_t redemption, Borrowed serverParams)
+{
+    uint8_t k[32], t[8], m[32];
+    if (response.length != 58 || response.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad call link auth credential response");
+    server_key(serverParams.base, serverParams.length, k);
+    put_u64(t, redemption);
+    Part parts[] = { { uid, 17 }, { t, 8 } };
+    mac(k, 32, "CallLinkAuthCredential", parts, 2, m);
+    if (!equal(response.base + 1, uid, 17) || !equal(response.base + 18, t, 8) || !equal(response.base + 26, m, 32))
+        return fail(ERR_VERIFICATION_FAILED, "call link auth credential response does not match this account and day");
+    *out = owned_copy(response.base, 58);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_call_link_auth_credential_present_deterministic(Owned *out, Borrowed credential,
+    const uint8_t uid[17], uint64_t redemption, Borrowed serverParams, Borrowed secret, const uint8_t randomness[32])
+{
+    uint8_t k[32], pub[33], t[8], p[58 + 32];
+    SignalFfiError *e = call_link_public(secret, pub);
+    (void)randomness;
+    if (e) return e;
+    put_u64(t, redemption);
+    if (credential.length != 58 || !equal(credential.base + 1, uid, 17) || !equal(credential.base + 18, t, 8))
+        return fail(ERR_INVALID_ARGUMENT, "call link auth credential does not match this account and day");
+    server_key(serverParams.base, serverParams.length, k);
+    memcpy(p, credential.base, 58);
+    Part parts[] = { { credential.base + 26, 32 }, { pub, 33 } };
+    mac(k, 32, "CallLinkAuthPresentation", parts, 2, p + 58);
+    *out = owned_copy(p, sizeof p);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_create_call_link_credential_request_context_new_deterministic(Owned *out, Borrowed roomId, const uint8_t randomness[32])
+{
+    uint8_t ctx[1 + 32 + 32];
+    if (roomId.length != 32) return fail(ERR_INVALID_ARGUMENT, "room id must be 32 bytes");
+    ctx[0] = 0;
+    memcpy(ctx + 1, roomId.base, 32);
+    memcpy(ctx + 33, randomness, 32);
+    *out = owned_copy(ctx, sizeof ctx);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_create_call_link_credential_request_context_get_request(Owned *out, Borrowed context)
+{
+    if (context.length != 65 || context.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad create call link request context");
+    *out = owned_copy(context.base, 33);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_create_call_link_credential_request_context_receive_response(Owned *out,
+    Borrowed context, Borrowed response, const uint8_t uid[17], Borrowed serverParams)
+{
+    uint8_t k[32], m[32];
+    if (context.length != 65 || context.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad create call link request context");
+    if (response.length != 90 || response.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad create call link credential response");
+    server_key(serverParams.base, serverParams.length, k);
+    Part parts[] = { { response.base + 1, 32 }, { response.base + 33, 17 }, { response.base + 50, 8 } };
+    mac(k, 32, "CreateCallLinkCredential", parts, 3, m);
+    if (!equal(response.base + 1, context.base + 1, 32) || !equal(response.base + 33, uid, 17) || !equal(response.base + 58, m, 32))
+        return fail(ERR_VERIFICATION_FAILED, "create call link credential response does not match the request");
+    *out = owned_copy(response.base, 90);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_create_call_link_credential_present_deterministic(Owned *out, Borrowed credential,
+    Borrowed roomId, const uint8_t uid[17], Borrowed serverParams, Borrowed secret, const uint8_t randomness[32])
+{
+    uint8_t k[32], pub[33], p[90 + 32];
+    SignalFfiError *e = call_link_public(secret, pub);
+    (void)randomness;
+    if (e) return e;
+    if (credential.length != 90 || roomId.length != 32 || !equal(credential.base + 1, roomId.base, 32) || !equal(credential.base + 33, uid, 17))
+        return fail(ERR_INVALID_ARGUMENT, "create call link credential does not match this room and account");
+    server_key(serverParams.base, serverParams.length, k);
+    memcpy(p, credential.base, 90);
+    Part parts[] = { { credential.base + 58, 32 }, { pub, 33 } };
+    mac(k, 32, "CreateCallLinkPresentation", parts, 2, p + 90);
+    *out = owned_copy(p, sizeof p);
+    return NULL;
+}
