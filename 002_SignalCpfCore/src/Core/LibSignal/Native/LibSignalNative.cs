@@ -26,8 +26,16 @@ public static class LibSignalNative
             {
                 if (File.Exists(path) && NativeLibrary.TryLoad(path, out var handle))
                 {
-                    NativeLibrary.SetDllImportResolver(typeof(LibSignalNative).Assembly,
-                        (name, _, _) => name == LibraryName ? handle : IntPtr.Zero);
+                    try
+                    {
+                        NativeLibrary.SetDllImportResolver(typeof(LibSignalNative).Assembly,
+                            (name, _, _) => name == LibraryName ? handle : IntPtr.Zero);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // 程序集已有解析器：输出目录里的库照常由 DllImport 找到
+                    }
+
                     return true;
                 }
             }
