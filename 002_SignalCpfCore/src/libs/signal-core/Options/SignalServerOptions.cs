@@ -10,9 +10,20 @@ public sealed class SignalServerOptions
 
     public SignalServerProfile Profile { get; init; } = ProfileFromEnvironment();
 
-    public string ApiBaseUrl { get; init; } = ServerUrlFromEnvironment() ?? DefaultApiBaseUrl(ProfileFromEnvironment());
+    private readonly string? _apiBaseUrl;
+    private readonly string? _storageUrl;
 
-    public string? StorageUrl { get; init; } = ServerUrlFromEnvironment() ?? DefaultStorageUrl(ProfileFromEnvironment());
+    public string ApiBaseUrl
+    {
+        get => _apiBaseUrl ?? ServerUrlFromEnvironment() ?? DefaultApiBaseUrl(Profile);
+        init => _apiBaseUrl = value;
+    }
+
+    public string? StorageUrl
+    {
+        get => _storageUrl ?? ServerUrlFromEnvironment() ?? DefaultStorageUrl(Profile);
+        init => _storageUrl = value;
+    }
 
     /// <summary>官方或 staging 服务（zkgroup 群、存储服务、备份等只在这两种 profile 下可用）。</summary>
     public bool IsOfficialLike => Profile is SignalServerProfile.Official or SignalServerProfile.Staging;
