@@ -37,11 +37,11 @@ public static class StoryMessageWire
             timestampMs,
             StoryExpire.ExpiresAt(timestampMs),
             isOutgoing,
-            isGroup: groupConversationId != null,
-            conversationId: conversationId,
-            preview: Preview(story),
-            allowsReplies: story.AllowsReplies,
-            payload: story.ToByteArray());
+            IsGroup: groupConversationId != null,
+            ConversationId: conversationId,
+            Preview: Preview(story),
+            AllowsReplies: story.AllowsReplies,
+            Payload: story.ToByteArray());
     }
 
     public static StoryMessage? CreateOutgoingText(
@@ -159,6 +159,8 @@ public static class StoryMessageWire
                 text.Text ?? "",
                 bg,
                 fg,
+                LocalPath: null,
+                ContentType: null,
                 TextStyle: StoryTextStyleWire.FromProto(text.TextStyle),
                 PreviewUrl: StoryLinkPreviewWire.HasPreview(text) ? text.Preview.Url : null,
                 PreviewTitle: StoryLinkPreviewWire.HasPreview(text) && !string.IsNullOrWhiteSpace(text.Preview.Title)
@@ -182,8 +184,11 @@ public static class StoryMessageWire
                     : StoryViewKind.File;
             return new StoryView(
                 kind,
-                FileName: localPath,
-                MimeType: mime,
+                "",
+                0,
+                0,
+                LocalPath: localPath,
+                ContentType: mime,
                 Caption: StoryCaptionWire.Normalize(file.Caption));
         }
 

@@ -106,7 +106,7 @@ public static class StorySend {
         list is { } && IsMyStoryId(list.Id) && list.DeletedAtMs <= 0 ? list : null;
 
     public static string? TryParseListId(ReadOnlySpan<byte> identifier) =>
-        identifier.Length == 16 ? GuidCompat.FromBytes(identifier, fromOfficialOrder: true).ToString("D").ToLowerInvariant() : null;
+        identifier.Length == 16 ? GuidCompat.FromBytes(identifier, bigEndian: true).ToString("D").ToLowerInvariant() : null;
 
     /// <summary>UUID 字符串或 storage 17 字节格式（0x01 前缀=PNI）。</summary>
     public static string? TryParseServiceId(string? text, ReadOnlySpan<byte> binary) {
@@ -118,9 +118,9 @@ public static class StorySend {
             return (pni ? "PNI:" : "") + g.ToString("D").ToLowerInvariant();
         }
         if (binary.Length == 16)
-            return GuidCompat.FromBytes(binary, fromOfficialOrder: true).ToString("D").ToLowerInvariant();
+            return GuidCompat.FromBytes(binary, bigEndian: true).ToString("D").ToLowerInvariant();
         if (binary.Length == 17) {
-            var g = GuidCompat.FromBytes(binary[1..], fromOfficialOrder: true).ToString("D").ToLowerInvariant();
+            var g = GuidCompat.FromBytes(binary[1..], bigEndian: true).ToString("D").ToLowerInvariant();
             return binary[0] == 1 ? "PNI:" + g : g;
         }
         return null;
@@ -241,10 +241,10 @@ public static class StorySend {
         members is null ? "" : string.Join(", ", members);
 
     public static StoryDistributionList CreateCustom(string name, IReadOnlyList<string> members, bool allowsReplies = true) =>
-        new(Guid.NewGuid().ToString("D").ToLowerInvariant(), name, members, 0, allowsReplies);
+        new(Guid.NewGuid().ToString("D").ToLowerInvariant(), name, members, 0, allowsReplies, false);
 
     public static StoryDistributionList Tombstone(string id, long deletedAtMs) =>
-        new(id, "", Array.Empty<string>(), deletedAtMs, false);
+        new(id, "", Array.Empty<string>(), deletedAtMs, false, false);
 
     public static byte[]? TryIdBytes(string? id) {
         if (!Guid.TryParse(id, out var g)) return null;

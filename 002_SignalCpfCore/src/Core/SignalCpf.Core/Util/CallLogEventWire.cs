@@ -143,7 +143,7 @@ public static class CallLogEventWire
         {
             try
             {
-                var guid = Compat.GuidCompat.FromBytes(raw);
+                var guid = Compat.GuidCompat.FromBytes(raw, bigEndian: true);
                 return [guid.ToString("D")];
             }
             catch (ArgumentException)
