@@ -44,6 +44,13 @@ public sealed class SignalApiException : Exception
     public int StatusCode { get; }
     public string? ResponseBody { get; }
 
+    public SignalApiException(int statusCode, string? responseBody)
+        : base($"Signal API {statusCode}: {Truncate(responseBody)}")
+    {
+        StatusCode = statusCode;
+        ResponseBody = responseBody;
+    }
+
     private static string? Truncate(string? s)
         => s is not null && s.Length > 512 ? s[..512] + "…" : s;
 }
