@@ -34,6 +34,22 @@
  *       建链 request = 0|roomId32；回应/凭证(90) = 0|roomId32|uid17|time8|HMAC(K_srv,"CreateCallLinkCredential"|roomId|uid|time)
  *       presentation = 凭证|HMAC(K_srv,"CreateCallLinkPresentation"|mac|public33)
  *   公钥 = 0x05|X25519 公钥；签名(64) = HMAC-SHA512(公钥33, "signal_ffi stand-in signature"|消息)
+ *
+ * 会话（002 的 ManagedSignalProtocol 在托管代码里做同样的构造，两边互通）：X25519 + HKDF + AES-256-CTR + HMAC-SHA256，
+ * 没有双棘轮；状态经调用方的存储回调（SignalFfi*Store）读写。DH(a,B) = X25519(a 的私钥, B 去掉 0x05)；无 id 记 0xFFFFFFFF。
+ *   记录：PreKey(70) = 0|id|pub33|priv32；SignedPreKey / KyberPreKey(142) = 0|id|time8|pub33|priv32|签名64（Kyber 以 X25519 代替）
+ *       Session(152) = 0|对方注册号|对方身份33|baseKey33|待确认1|preId|spkId|kyberId|发送链32|接收链32|发送计数
+ *   建会话（发起方 A 拿 B 的预密钥包，临时密钥 E）：secret = DH(IKa,SPKb)|DH(E,IKb)|DH(E,SPKb)[|DH(E,OPKb)][|DH(E,KYBb)]，
+ *       链 = kdf(secret, "Session"|E公钥33, 64)：前 32 字节 A→B，后 32 字节 B→A；应答方用各自私钥算出同样的 DH。
+ *       A 的会话“待确认”，直到收到 B 的消息；其间发的都是 PreKey 消息。
+ *   Whisper(类型 2) = 0|counter|AES-CTR(aes, iv, 明文)|HMAC(mac, 发方身份33|收方身份33|前面各字节)，aes|mac|iv = kdf(链, "MessageKeys"|counter, 80)
+ *   PreKey(类型 3) = 0|A 的注册号|preId|spkId|kyberId|E公钥33|A身份33|Whisper
+ *   发送者证书 = 0|expires u64(毫秒)|device u32|身份33|nameLen u16|name(UTF-8 service id)|signer33|签名64（signer 对前面各字节的替身签名）；
+ *       核验 = 签名对得上且未过期，且密封消息里发送方证明持有证书上的身份私钥
+ *   密封发送者 = 0|eph33|AES-CTR(aes, iv, 内层)|HMAC(mac, 前面各字节)，aes|mac|iv = kdf(DH(eph,收方身份), "SealedSender"|eph33|收方身份33, 80)
+ *       内层 = certLen u32|证书|类型1(2/3/7)|groupIdLen u16|groupId|msgLen u32|消息|HMAC(kdf(DH(发方身份,收方身份), "SealedSenderStatic"|eph33, 32), 内层前面各字节)
+ *   发送者密钥：记录(74) = 0|chainId|iteration|chainKey32|signingKey33；分发消息(90) = 0|distId16|chainId|iteration|chainKey32|signingKey33
+ *       消息(类型 7) = 0|distId16|chainId|iteration|AES-CTR(aes, iv, 明文)|签名64（signingKey），aes|iv = kdf(chainKey, "SenderKeyMessage"|iteration, 48)
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -971,4 +987,717 @@ EXPORT SignalFfiError *signal_create_call_link_credential_present_deterministic(
     mac(k, 32, "CreateCallLinkPresentation", parts, 2, p + 90);
     *out = owned_copy(p, sizeof p);
     return NULL;
+}
+
+/* ---- 会话、加解密、密封发送者、发送者密钥 --------------------------------------
+ * 状态都经调用方的存储回调（segment_8 的 SignalFfi*Store）读写；格式见文件顶部“会话”一节。 */
+
+#include <openssl/rand.h>
+
+enum { MAGIC_ADDRESS = 0x41445231, MAGIC_SESSION = 0x53455331, MAGIC_PREKEY = 0x504b5231, MAGIC_SIGNED = 0x53504b31,
+       MAGIC_KYBER = 0x4b594231, MAGIC_SENDERKEY = 0x534b5231, MAGIC_BUNDLE = 0x42444c31, MAGIC_CIPHERTEXT = 0x43495031 };
+#define NO_ID 0xFFFFFFFFu
+#define SESSION_LEN 152
+
+typedef struct { Handle *priv; Handle *pub; } PairPrivatePublic;
+typedef struct { void *ctx; int (*load)(void *, Handle **, const Handle *); int (*store)(void *, const Handle *, const Handle *); void (*destroy)(void *); } SessionStore;
+typedef struct {
+    void *ctx;
+    int (*local_pair)(void *, PairPrivatePublic *);
+    int (*local_registration_id)(void *, uint32_t *);
+    int (*get_identity)(void *, Handle **, const Handle *);
+    int (*save_identity)(void *, uint8_t *, const Handle *, const Handle *);
+    int (*is_trusted)(void *, uint8_t *, const Handle *, const Handle *, uint32_t);
+    void (*destroy)(void *);
+} IdentityStore;
+typedef struct { void *ctx; int (*load)(void *, Handle **, uint32_t); int (*store)(void *, uint32_t, const Handle *); int (*remove)(void *, uint32_t); void (*destroy)(void *); } PreKeyStore;
+typedef struct { void *ctx; int (*load)(void *, Handle **, uint32_t); int (*store)(void *, uint32_t, const Handle *); void (*destroy)(void *); } SignedPreKeyStore;
+typedef struct { void *ctx; int (*load)(void *, Handle **, uint32_t); int (*store)(void *, uint32_t, const Handle *); int (*mark_used)(void *, uint32_t, uint32_t, const Handle *); void (*destroy)(void *); } KyberPreKeyStore;
+typedef struct { void *ctx; int (*load)(void *, Handle **, const Handle *, Uuid); int (*store)(void *, const Handle *, Uuid, const Handle *); void (*destroy)(void *); } SenderKeyStore;
+
+typedef struct { uint8_t *p; size_t n, cap; } Buf;
+
+static void put(Buf *b, const void *d, size_t n)
+{
+    if (b->n + n > b->cap) { b->cap = (b->n + n) * 2 + 64; b->p = realloc(b->p, b->cap); }
+    if (n) memcpy(b->p + b->n, d, n);
+    b->n += n;
+}
+static void put8(Buf *b, uint8_t v) { put(b, &v, 1); }
+static void put32(Buf *b, uint32_t v) { uint8_t t[4]; put_u32(t, v); put(b, t, 4); }
+static void put64(Buf *b, uint64_t v) { uint8_t t[8]; put_u64(t, v); put(b, t, 8); }
+
+typedef struct { const uint8_t *p; size_t n; int ok; } Rd;
+
+static const uint8_t *take(Rd *r, size_t n)
+{
+    if (!r->ok || r->n < n) { r->ok = 0; return NULL; }
+    const uint8_t *q = r->p;
+    r->p += n; r->n -= n;
+    return q;
+}
+static uint32_t take32(Rd *r) { const uint8_t *q = take(r, 4); return q ? get_u32(q) : 0; }
+static uint64_t take64(Rd *r) { const uint8_t *q = take(r, 8); return q ? get_u64(q) : 0; }
+
+static int x25519(const uint8_t priv[32], const uint8_t pub[33], uint8_t out[32])
+{
+    EVP_PKEY *k = EVP_PKEY_new_raw_private_key(EVP_PKEY_X25519, NULL, priv, 32);
+    EVP_PKEY *p = pub[0] == 0x05 ? EVP_PKEY_new_raw_public_key(EVP_PKEY_X25519, NULL, pub + 1, 32) : NULL;
+    EVP_PKEY_CTX *c = k ? EVP_PKEY_CTX_new(k, NULL) : NULL;
+    size_t n = 32;
+    int ok = c && p && EVP_PKEY_derive_init(c) > 0 && EVP_PKEY_derive_set_peer(c, p) > 0 && EVP_PKEY_derive(c, out, &n) > 0;
+    EVP_PKEY_CTX_free(c); EVP_PKEY_free(k); EVP_PKEY_free(p);
+    return ok;
+}
+
+static int dh_into(Buf *b, const uint8_t priv[32], const uint8_t pub[33])
+{
+    uint8_t s[32];
+    if (!x25519(priv, pub, s)) return 0;
+    put(b, s, 32);
+    return 1;
+}
+
+/* 替身签名：HMAC-SHA512(公钥33, "signal_ffi stand-in signature"|消息)，同 signal_privatekey_sign */
+static void sign_with(const uint8_t pub[33], const uint8_t *msg, size_t len, uint8_t out[64])
+{
+    uint8_t *buf;
+    Part part = { msg, len };
+    size_t n = join(&buf, "signal_ffi stand-in signature", &part, 1);
+    hmac512(pub, 33, buf, n, out);
+    free(buf);
+}
+
+static int verify_with(const uint8_t pub[33], const uint8_t *msg, size_t len, const uint8_t sig[64])
+{
+    uint8_t s[64];
+    sign_with(pub, msg, len, s);
+    return equal(s, sig, 64);
+}
+
+static SignalFfiError *store_failed(void) { return fail(ERR_INTERNAL, "store callback failed"); }
+
+static Owned owned_buf(Buf *b) { Owned o = { b->p ? b->p : malloc(1), b->n }; b->p = NULL; b->n = b->cap = 0; return o; }
+
+/* -- 密钥与记录 -- */
+
+EXPORT SignalFfiError *signal_privatekey_generate(Handle **out)
+{
+    uint8_t k[32];
+    if (RAND_bytes(k, 32) != 1) return fail(ERR_INTERNAL, "no randomness");
+    *out = handle_new(MAGIC_PRIVATE, k, 32);
+    OPENSSL_cleanse(k, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_privatekey_deserialize(Handle **out, Borrowed data)
+{
+    if (data.length != 32) return fail(ERR_INVALID_KEY, "bad private key: expected 32 bytes");
+    *out = handle_new(MAGIC_PRIVATE, data.base, 32);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_privatekey_serialize(Owned *out, const Handle *key)
+{
+    if (!handle_get(key, MAGIC_PRIVATE)) return fail(ERR_INVALID_ARGUMENT, "not a private key");
+    *out = owned_copy(key->data, 32);
+    return NULL;
+}
+
+#define RECORD_FUNCS(name, MAGIC, minlen) \
+    EXPORT SignalFfiError *signal_##name##_deserialize(Handle **out, Borrowed data) \
+    { \
+        if (data.length < (minlen) || data.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad " #name); \
+        *out = handle_new(MAGIC, data.base, data.length); \
+        return NULL; \
+    } \
+    EXPORT SignalFfiError *signal_##name##_serialize(Owned *out, const Handle *h) \
+    { \
+        if (!handle_get(h, MAGIC)) return fail(ERR_INVALID_ARGUMENT, "not a " #name); \
+        *out = owned_copy(h->data, h->len); \
+        return NULL; \
+    } \
+    EXPORT SignalFfiError *signal_##name##_destroy(Handle *h) { return handle_destroy(h); }
+
+RECORD_FUNCS(session_record, MAGIC_SESSION, SESSION_LEN)
+RECORD_FUNCS(pre_key_record, MAGIC_PREKEY, 70)
+RECORD_FUNCS(signed_pre_key_record, MAGIC_SIGNED, 142)
+RECORD_FUNCS(kyber_pre_key_record, MAGIC_KYBER, 142)
+RECORD_FUNCS(sender_key_record, MAGIC_SENDERKEY, 74)
+
+EXPORT SignalFfiError *signal_pre_key_record_new(Handle **out, uint32_t id, const Handle *pub, const Handle *priv)
+{
+    Buf b = { 0 };
+    if (!handle_get(pub, MAGIC_PUBLIC) || !handle_get(priv, MAGIC_PRIVATE)) return fail(ERR_INVALID_ARGUMENT, "bad pre-key pair");
+    put8(&b, 0); put32(&b, id); put(&b, pub->data, 33); put(&b, priv->data, 32);
+    *out = handle_new(MAGIC_PREKEY, b.p, b.n);
+    free(b.p);
+    return NULL;
+}
+
+static SignalFfiError *signed_record_new(Handle **out, uint32_t magic, uint32_t id, uint64_t ts, const Handle *pub, const Handle *priv, Borrowed sig)
+{
+    Buf b = { 0 };
+    if (!handle_get(pub, MAGIC_PUBLIC) || !handle_get(priv, MAGIC_PRIVATE) || sig.length != 64) return fail(ERR_INVALID_ARGUMENT, "bad signed pre-key");
+    put8(&b, 0); put32(&b, id); put64(&b, ts); put(&b, pub->data, 33); put(&b, priv->data, 32); put(&b, sig.base, 64);
+    *out = handle_new(magic, b.p, b.n);
+    free(b.p);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_signed_pre_key_record_new(Handle **out, uint32_t id, uint64_t ts, const Handle *pub, const Handle *priv, Borrowed sig)
+{
+    return signed_record_new(out, MAGIC_SIGNED, id, ts, pub, priv, sig);
+}
+
+EXPORT SignalFfiError *signal_kyber_pre_key_record_new(Handle **out, uint32_t id, uint64_t ts, const Handle *pub, const Handle *priv, Borrowed sig)
+{
+    return signed_record_new(out, MAGIC_KYBER, id, ts, pub, priv, sig);
+}
+
+EXPORT SignalFfiError *signal_session_record_get_remote_registration_id(uint32_t *out, const Handle *h)
+{
+    if (!handle_get(h, MAGIC_SESSION)) return fail(ERR_INVALID_ARGUMENT, "not a session record");
+    *out = get_u32(h->data + 1);
+    return NULL;
+}
+
+/* -- 地址：device u32 | name | NUL -- */
+
+EXPORT SignalFfiError *signal_address_new(Handle **out, const char *name, uint32_t device)
+{
+    size_t n = strlen(name);
+    Handle *h = malloc(sizeof *h + 5 + n);
+    h->magic = MAGIC_ADDRESS; h->len = 4 + n;
+    put_u32(h->data, device);
+    memcpy(h->data + 4, name, n + 1);
+    *out = h;
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_address_get_name(char **out, const Handle *h)
+{
+    if (!handle_get(h, MAGIC_ADDRESS)) return fail(ERR_INVALID_ARGUMENT, "not an address");
+    *out = strdup((const char *)h->data + 4);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_address_get_device_id(uint32_t *out, const Handle *h)
+{
+    if (!handle_get(h, MAGIC_ADDRESS)) return fail(ERR_INVALID_ARGUMENT, "not an address");
+    *out = get_u32(h->data);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_address_destroy(Handle *h) { return handle_destroy(h); }
+
+/* -- 预密钥包：reg|device|preId|prePub33|spkId|spkPub33|spkSig64|identity33|kyberId|kyberPub33|kyberSig64 -- */
+
+EXPORT SignalFfiError *signal_pre_key_bundle_new(Handle **out, uint32_t registrationId, uint32_t deviceId,
+    uint32_t preKeyId, const Handle *preKey, uint32_t signedId, const Handle *signedKey, Borrowed signedSig,
+    const Handle *identity, uint32_t kyberId, const Handle *kyberKey, Borrowed kyberSig)
+{
+    static const uint8_t zero[64];
+    Buf b = { 0 };
+    if (!handle_get(signedKey, MAGIC_PUBLIC) || !handle_get(identity, MAGIC_PUBLIC) || signedSig.length != 64
+        || (preKeyId != NO_ID && !handle_get(preKey, MAGIC_PUBLIC))
+        || (kyberId != NO_ID && (!handle_get(kyberKey, MAGIC_PUBLIC) || kyberSig.length != 64)))
+        return fail(ERR_INVALID_ARGUMENT, "bad pre-key bundle");
+    put32(&b, registrationId); put32(&b, deviceId);
+    put32(&b, preKeyId); put(&b, preKeyId != NO_ID ? preKey->data : zero, 33);
+    put32(&b, signedId); put(&b, signedKey->data, 33); put(&b, signedSig.base, 64);
+    put(&b, identity->data, 33);
+    put32(&b, kyberId); put(&b, kyberId != NO_ID ? kyberKey->data : zero, 33); put(&b, kyberId != NO_ID ? kyberSig.base : zero, 64);
+    *out = handle_new(MAGIC_BUNDLE, b.p, b.n);
+    free(b.p);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_pre_key_bundle_destroy(Handle *h) { return handle_destroy(h); }
+
+/* -- 会话记录 -- */
+
+typedef struct { uint32_t reg; uint8_t identity[33], base[33], pending; uint32_t pre, spk, kyber; uint8_t send[32], recv[32]; uint32_t counter; } Session;
+
+static void session_write(const Session *s, uint8_t out[SESSION_LEN])
+{
+    uint8_t *w = out;
+    *w++ = 0; put_u32(w, s->reg); w += 4;
+    memcpy(w, s->identity, 33); w += 33; memcpy(w, s->base, 33); w += 33;
+    *w++ = s->pending; put_u32(w, s->pre); w += 4; put_u32(w, s->spk); w += 4; put_u32(w, s->kyber); w += 4;
+    memcpy(w, s->send, 32); w += 32; memcpy(w, s->recv, 32); w += 32; put_u32(w, s->counter);
+}
+
+static int session_read(const uint8_t *d, size_t n, Session *s)
+{
+    Rd r = { d, n, 1 };
+    const uint8_t *v = take(&r, 1);
+    s->reg = take32(&r);
+    const uint8_t *id = take(&r, 33), *base = take(&r, 33), *pending = take(&r, 1);
+    s->pre = take32(&r); s->spk = take32(&r); s->kyber = take32(&r);
+    const uint8_t *send = take(&r, 32), *recv = take(&r, 32);
+    s->counter = take32(&r);
+    if (!r.ok || v[0] != 0) return 0;
+    memcpy(s->identity, id, 33); memcpy(s->base, base, 33); s->pending = pending[0];
+    memcpy(s->send, send, 32); memcpy(s->recv, recv, 32);
+    return 1;
+}
+
+static SignalFfiError *load_session(const SessionStore *st, const Handle *address, Session *s, int *found)
+{
+    Handle *h = NULL;
+    if (st->load(st->ctx, &h, address)) return store_failed();
+    *found = h != NULL;
+    if (!h) return NULL;
+    int ok = handle_get(h, MAGIC_SESSION) && session_read(h->data, h->len, s);
+    handle_destroy(h);
+    return ok ? NULL : fail(ERR_INVALID_ARGUMENT, "bad session record");
+}
+
+static SignalFfiError *save_session(const SessionStore *st, const Handle *address, const Session *s)
+{
+    uint8_t b[SESSION_LEN];
+    session_write(s, b);
+    Handle *h = handle_new(MAGIC_SESSION, b, SESSION_LEN);
+    int rc = st->store(st->ctx, address, h);
+    handle_destroy(h);
+    return rc ? store_failed() : NULL;
+}
+
+static SignalFfiError *local_identity(const IdentityStore *ids, uint8_t priv[32], uint8_t pub[33])
+{
+    PairPrivatePublic pair = { 0 };
+    if (ids->local_pair(ids->ctx, &pair)) return store_failed();
+    int ok = handle_get(pair.priv, MAGIC_PRIVATE) != NULL;
+    if (ok) { memcpy(priv, pair.priv->data, 32); ok = x25519_public(priv, pub); }
+    handle_destroy(pair.priv); handle_destroy(pair.pub);
+    return ok ? NULL : fail(ERR_INVALID_KEY, "no local identity key pair");
+}
+
+static SignalFfiError *save_identity(const IdentityStore *ids, const Handle *address, const uint8_t key[33])
+{
+    uint8_t changed = 0;
+    Handle *h = handle_new(MAGIC_PUBLIC, key, 33);
+    int rc = ids->save_identity(ids->ctx, &changed, address, h);
+    handle_destroy(h);
+    return rc ? store_failed() : NULL;
+}
+
+static SignalFfiError *check_trusted(const IdentityStore *ids, const Handle *address, const uint8_t key[33], uint32_t direction)
+{
+    uint8_t trusted = 0;
+    Handle *h = handle_new(MAGIC_PUBLIC, key, 33);
+    int rc = ids->is_trusted(ids->ctx, &trusted, address, h, direction);
+    handle_destroy(h);
+    if (rc) return store_failed();
+    return trusted ? NULL : fail(ERR_VERIFICATION_FAILED, "untrusted identity");
+}
+
+/* 两条链：kdf(各 DH 串接, "Session"|baseKey33, 64)，前 32 字节发起方→应答方，后 32 字节反向 */
+static void derive_chains(Buf *secret, const uint8_t base[33], Session *s, int initiator)
+{
+    uint8_t c[64];
+    kdf(secret->p, secret->n, "Session", base, 33, c, 64);
+    memcpy(s->send, initiator ? c : c + 32, 32);
+    memcpy(s->recv, initiator ? c + 32 : c, 32);
+    OPENSSL_cleanse(c, 64); OPENSSL_cleanse(secret->p, secret->n);
+    free(secret->p);
+}
+
+EXPORT SignalFfiError *signal_process_prekey_bundle(const Handle *bundle, const Handle *address,
+    const SessionStore *sessions, const IdentityStore *ids, uint64_t now)
+{
+    uint8_t ikPriv[32], ikPub[33], e[32];
+    SignalFfiError *err;
+    (void)now;
+    if (!handle_get(bundle, MAGIC_BUNDLE)) return fail(ERR_INVALID_ARGUMENT, "not a pre-key bundle");
+    Rd r = { bundle->data, bundle->len, 1 };
+    Session s = { 0 };
+    s.reg = take32(&r); take32(&r);
+    s.pre = take32(&r); const uint8_t *pre = take(&r, 33);
+    s.spk = take32(&r); const uint8_t *spk = take(&r, 33), *spkSig = take(&r, 64);
+    const uint8_t *identity = take(&r, 33);
+    s.kyber = take32(&r); const uint8_t *kyber = take(&r, 33), *kyberSig = take(&r, 64);
+    if (!verify_with(identity, spk, 33, spkSig)) return fail(ERR_VERIFICATION_FAILED, "signed pre-key signature invalid");
+    if (s.kyber != NO_ID && !verify_with(identity, kyber, 33, kyberSig)) return fail(ERR_VERIFICATION_FAILED, "kyber pre-key signature invalid");
+    if ((err = check_trusted(ids, address, identity, 0))) return err;
+    if ((err = local_identity(ids, ikPriv, ikPub))) return err;
+    if (RAND_bytes(e, 32) != 1 || !x25519_public(e, s.base)) return fail(ERR_INTERNAL, "no randomness");
+    Buf secret = { 0 };
+    int ok = dh_into(&secret, ikPriv, spk) && dh_into(&secret, e, identity) && dh_into(&secret, e, spk)
+        && (s.pre == NO_ID || dh_into(&secret, e, pre)) && (s.kyber == NO_ID || dh_into(&secret, e, kyber));
+    OPENSSL_cleanse(e, 32); OPENSSL_cleanse(ikPriv, 32);
+    if (!ok) { free(secret.p); return fail(ERR_INVALID_KEY, "key agreement failed"); }
+    derive_chains(&secret, s.base, &s, 1);
+    memcpy(s.identity, identity, 33);
+    s.pending = 1;
+    if ((err = save_identity(ids, address, identity))) return err;
+    return save_session(sessions, address, &s);
+}
+
+/* -- Whisper：0|counter u32|AES-CTR(aes, iv, 明文)|HMAC(mac, 发方身份33|收方身份33|前面各字节)；
+      aes|mac|iv = kdf(链, "MessageKeys"|counter, 80) -- */
+
+static void whisper_encrypt(Session *s, const uint8_t localPub[33], const uint8_t *ptext, size_t n, Buf *out)
+{
+    uint8_t k[80], m[32];
+    uint32_t counter = s->counter++;
+    uint8_t c[4]; put_u32(c, counter);
+    kdf(s->send, 32, "MessageKeys", c, 4, k, 80);
+    size_t start = out->n;
+    put8(out, 0); put32(out, counter);
+    put(out, ptext, n);
+    aes_ctr(k, k + 64, ptext, n, out->p + out->n - n);
+    Part parts[] = { { localPub, 33 }, { s->identity, 33 }, { out->p + start, out->n - start } };
+    mac(k + 32, 32, "", parts, 3, m);
+    put(out, m, 32);
+    OPENSSL_cleanse(k, 80);
+}
+
+static SignalFfiError *whisper_decrypt(const Session *s, const uint8_t localPub[33], const uint8_t *msg, size_t n, Owned *out)
+{
+    uint8_t k[80], m[32];
+    if (n < 37 || msg[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad whisper message");
+    kdf(s->recv, 32, "MessageKeys", msg + 1, 4, k, 80);
+    Part parts[] = { { s->identity, 33 }, { localPub, 33 }, { msg, n - 32 } };
+    mac(k + 32, 32, "", parts, 3, m);
+    if (!equal(m, msg + n - 32, 32)) { OPENSSL_cleanse(k, 80); return fail(ERR_VERIFICATION_FAILED, "message authentication failed"); }
+    out->length = n - 37;
+    out->base = malloc(out->length ? out->length : 1);
+    aes_ctr(k, k + 64, msg + 5, out->length, out->base);
+    OPENSSL_cleanse(k, 80);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_encrypt_message(Handle **out, Borrowed ptext, const Handle *address,
+    const SessionStore *sessions, const IdentityStore *ids, uint64_t now)
+{
+    uint8_t priv[32], pub[33];
+    uint32_t reg = 0;
+    int found = 0;
+    Session s;
+    SignalFfiError *err;
+    (void)now;
+    if ((err = load_session(sessions, address, &s, &found))) return err;
+    if (!found) return fail(ERR_INVALID_ARGUMENT, "no session for this address");
+    if ((err = local_identity(ids, priv, pub))) return err;
+    OPENSSL_cleanse(priv, 32);
+    Buf b = { 0 };
+    put8(&b, s.pending ? 3 : 2);
+    if (s.pending) {
+        if (ids->local_registration_id(ids->ctx, &reg)) return store_failed();
+        put8(&b, 0); put32(&b, reg); put32(&b, s.pre); put32(&b, s.spk); put32(&b, s.kyber);
+        put(&b, s.base, 33); put(&b, pub, 33);
+    }
+    whisper_encrypt(&s, pub, ptext.base, ptext.length, &b);
+    if ((err = save_session(sessions, address, &s))) { free(b.p); return err; }
+    *out = handle_new(MAGIC_CIPHERTEXT, b.p, b.n);
+    free(b.p);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_ciphertext_message_type(uint8_t *out, const Handle *h)
+{
+    if (!handle_get(h, MAGIC_CIPHERTEXT)) return fail(ERR_INVALID_ARGUMENT, "not a ciphertext message");
+    *out = h->data[0];
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_ciphertext_message_serialize(Owned *out, const Handle *h)
+{
+    if (!handle_get(h, MAGIC_CIPHERTEXT)) return fail(ERR_INVALID_ARGUMENT, "not a ciphertext message");
+    *out = owned_copy(h->data + 1, h->len - 1);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_ciphertext_message_destroy(Handle *h) { return handle_destroy(h); }
+
+EXPORT SignalFfiError *signal_decrypt_message(Owned *out, Borrowed message, const Handle *address,
+    const SessionStore *sessions, const IdentityStore *ids)
+{
+    uint8_t priv[32], pub[33];
+    int found = 0;
+    Session s;
+    SignalFfiError *err;
+    if ((err = load_session(sessions, address, &s, &found))) return err;
+    if (!found) return fail(ERR_INVALID_ARGUMENT, "no session for this address");
+    if ((err = local_identity(ids, priv, pub))) return err;
+    OPENSSL_cleanse(priv, 32);
+    if ((err = whisper_decrypt(&s, pub, message.base, message.length, out))) return err;
+    if (!s.pending) return NULL;
+    s.pending = 0;
+    if ((err = save_session(sessions, address, &s))) { free(out->base); *out = (Owned){ 0 }; }
+    return err;
+}
+
+static SignalFfiError *load_key_record(int (*load)(void *, Handle **, uint32_t), void *ctx, uint32_t id, uint32_t magic, size_t privAt, uint8_t priv[32])
+{
+    Handle *h = NULL;
+    if (load(ctx, &h, id)) return store_failed();
+    int ok = handle_get(h, magic) && h->len >= privAt + 32;
+    if (ok) memcpy(priv, h->data + privAt, 32);
+    handle_destroy(h);
+    return ok ? NULL : fail(ERR_INVALID_KEY, "pre-key not found");
+}
+
+/* PreKey 消息：0|reg u32|preId u32|spkId u32|kyberId u32|baseKey33|identity33|whisper（id 无则 0xFFFFFFFF） */
+EXPORT SignalFfiError *signal_decrypt_pre_key_message(Owned *out, Borrowed message, const Handle *address,
+    const SessionStore *sessions, const IdentityStore *ids, const PreKeyStore *preKeys,
+    const SignedPreKeyStore *signedPreKeys, const KyberPreKeyStore *kyberPreKeys)
+{
+    uint8_t ikPriv[32], ikPub[33], spk[32], pre[32], kyber[32];
+    int found = 0;
+    Session s, old;
+    SignalFfiError *err;
+    Rd r = { message.base, message.length, 1 };
+    const uint8_t *v = take(&r, 1);
+    memset(&s, 0, sizeof s);
+    s.reg = take32(&r);
+    uint32_t preId = take32(&r), spkId = take32(&r), kyberId = take32(&r);
+    const uint8_t *base = take(&r, 33), *identity = take(&r, 33);
+    if (!r.ok || v[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad pre-key message");
+    if ((err = local_identity(ids, ikPriv, ikPub))) return err;
+    if ((err = load_session(sessions, address, &old, &found))) goto done;
+    if (found && equal(old.base, base, 33) && equal(old.identity, identity, 33)) {
+        s = old;   /* 同一 baseKey 的后续 PreKey 消息：会话已建立 */
+        found = 2;
+    } else {
+        if ((err = check_trusted(ids, address, identity, 1))) goto done;
+        if ((err = load_key_record(signedPreKeys->load, signedPreKeys->ctx, spkId, MAGIC_SIGNED, 46, spk))) goto done;
+        if (preId != NO_ID && (err = load_key_record(preKeys->load, preKeys->ctx, preId, MAGIC_PREKEY, 38, pre))) goto done;
+        if (kyberId != NO_ID && (err = load_key_record(kyberPreKeys->load, kyberPreKeys->ctx, kyberId, MAGIC_KYBER, 46, kyber))) goto done;
+        Buf secret = { 0 };
+        int ok = dh_into(&secret, spk, identity) && dh_into(&secret, ikPriv, base) && dh_into(&secret, spk, base)
+            && (preId == NO_ID || dh_into(&secret, pre, base)) && (kyberId == NO_ID || dh_into(&secret, kyber, base));
+        if (!ok) { free(secret.p); err = fail(ERR_INVALID_KEY, "key agreement failed"); goto done; }
+        derive_chains(&secret, base, &s, 0);
+        memcpy(s.identity, identity, 33); memcpy(s.base, base, 33);
+        s.pre = s.spk = s.kyber = NO_ID;
+    }
+    if ((err = whisper_decrypt(&s, ikPub, r.p, r.n, out))) goto done;
+    if (found != 2) {
+        if ((err = save_identity(ids, address, identity)) || (err = save_session(sessions, address, &s))) goto fail_out;
+        if (preId != NO_ID && preKeys->remove(preKeys->ctx, preId)) { err = store_failed(); goto fail_out; }
+        if (kyberId != NO_ID) {
+            Handle *b = handle_new(MAGIC_PUBLIC, base, 33);
+            int rc = kyberPreKeys->mark_used(kyberPreKeys->ctx, kyberId, spkId, b);
+            handle_destroy(b);
+            if (rc) { err = store_failed(); goto fail_out; }
+        }
+    }
+    goto done;
+fail_out:
+    free(out->base); *out = (Owned){ 0 };
+done:
+    OPENSSL_cleanse(ikPriv, 32); OPENSSL_cleanse(spk, 32); OPENSSL_cleanse(pre, 32); OPENSSL_cleanse(kyber, 32);
+    return err;
+}
+
+/* -- 发送者密钥 -- */
+
+static SignalFfiError *load_sender_key(const SenderKeyStore *st, const Handle *sender, Uuid dist, uint8_t rec[74], int *found)
+{
+    Handle *h = NULL;
+    if (st->load(st->ctx, &h, sender, dist)) return store_failed();
+    *found = h != NULL;
+    if (!h) return NULL;
+    int ok = handle_get(h, MAGIC_SENDERKEY) && h->len == 74;
+    if (ok) memcpy(rec, h->data, 74);
+    handle_destroy(h);
+    return ok ? NULL : fail(ERR_INVALID_ARGUMENT, "bad sender key record");
+}
+
+static SignalFfiError *save_sender_key(const SenderKeyStore *st, const Handle *sender, Uuid dist, const uint8_t rec[74])
+{
+    Handle *h = handle_new(MAGIC_SENDERKEY, rec, 74);
+    int rc = st->store(st->ctx, sender, dist, h);
+    handle_destroy(h);
+    return rc ? store_failed() : NULL;
+}
+
+/* SenderKeyRecord = 0|chainId u32|iteration u32|chainKey32|signingKey33；SKDM = 0|distId16|chainId|iteration|chainKey32|signingKey33 */
+EXPORT SignalFfiError *signal_sender_key_distribution_message_create(Owned *out, const Handle *sender, Uuid dist, const SenderKeyStore *st)
+{
+    uint8_t rec[74], priv[32];
+    int found = 0;
+    SignalFfiError *err = load_sender_key(st, sender, dist, rec, &found);
+    if (err) return err;
+    if (!found) {
+        rec[0] = 0;
+        if (RAND_bytes(rec + 1, 4) != 1 || RAND_bytes(rec + 9, 32) != 1 || RAND_bytes(priv, 32) != 1 || !x25519_public(priv, rec + 41))
+            return fail(ERR_INTERNAL, "no randomness");
+        put_u32(rec + 5, 0);
+        if ((err = save_sender_key(st, sender, dist, rec))) return err;
+    }
+    Buf b = { 0 };
+    put8(&b, 0); put(&b, dist.bytes, 16); put(&b, rec + 1, 73);
+    *out = owned_buf(&b);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_process_sender_key_distribution_message(const Handle *sender, Borrowed skdm, const SenderKeyStore *st)
+{
+    uint8_t rec[74];
+    Uuid dist;
+    if (skdm.length != 90 || skdm.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad sender key distribution message");
+    memcpy(dist.bytes, skdm.base + 1, 16);
+    rec[0] = 0;
+    memcpy(rec + 1, skdm.base + 17, 73);
+    return save_sender_key(st, sender, dist, rec);
+}
+
+/* SenderKeyMessage = 0|distId16|chainId u32|iteration u32|AES-CTR(aes, iv, 明文)|签名64（signingKey 的替身签名，覆盖前面各字节）；
+   aes|iv = kdf(chainKey, "SenderKeyMessage"|iteration, 48) */
+EXPORT SignalFfiError *signal_group_encrypt_message(Owned *out, const Handle *sender, Uuid dist, Borrowed ptext, const SenderKeyStore *st)
+{
+    uint8_t rec[74], k[48], sig[64];
+    int found = 0;
+    SignalFfiError *err = load_sender_key(st, sender, dist, rec, &found);
+    if (err) return err;
+    if (!found) return fail(ERR_INVALID_ARGUMENT, "no sender key for this distribution");
+    uint32_t it = get_u32(rec + 5);
+    kdf(rec + 9, 32, "SenderKeyMessage", rec + 5, 4, k, 48);
+    Buf b = { 0 };
+    put8(&b, 0); put(&b, dist.bytes, 16); put(&b, rec + 1, 8);
+    put(&b, ptext.base, ptext.length);
+    aes_ctr(k, k + 32, ptext.base, ptext.length, b.p + b.n - ptext.length);
+    sign_with(rec + 41, b.p, b.n, sig);
+    put(&b, sig, 64);
+    put_u32(rec + 5, it + 1);
+    OPENSSL_cleanse(k, 48);
+    if ((err = save_sender_key(st, sender, dist, rec))) { free(b.p); return err; }
+    *out = owned_buf(&b);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_group_decrypt_message(Owned *out, const Handle *sender, Borrowed ctext, const SenderKeyStore *st)
+{
+    uint8_t rec[74], k[48];
+    Uuid dist;
+    int found = 0;
+    if (ctext.length < 89 || ctext.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad sender key message");
+    memcpy(dist.bytes, ctext.base + 1, 16);
+    SignalFfiError *err = load_sender_key(st, sender, dist, rec, &found);
+    if (err) return err;
+    if (!found) return fail(ERR_INVALID_ARGUMENT, "no sender key for this distribution");
+    if (!equal(rec + 1, ctext.base + 17, 4)) return fail(ERR_INVALID_ARGUMENT, "unknown sender key chain");
+    if (!verify_with(rec + 41, ctext.base, ctext.length - 64, ctext.base + ctext.length - 64))
+        return fail(ERR_VERIFICATION_FAILED, "sender key message signature invalid");
+    kdf(rec + 9, 32, "SenderKeyMessage", ctext.base + 21, 4, k, 48);
+    out->length = ctext.length - 89;
+    out->base = malloc(out->length ? out->length : 1);
+    aes_ctr(k, k + 32, ctext.base + 25, out->length, out->base);
+    OPENSSL_cleanse(k, 48);
+    return NULL;
+}
+
+/* -- 密封发送者 --
+   SenderCertificate = 0|expires u64(ms)|device u32|identity33|nameLen u16|name|signer33|签名64（signer 的替身签名，覆盖前面各字节）
+   外层 = 0|eph33|AES-CTR(aes, iv, 内层)|HMAC(mac, 0|eph33|密文)；aes|mac|iv = kdf(DH(eph, 收方身份), "SealedSender"|eph33|收方身份33, 80)
+   内层 = certLen u32|cert|type u8|groupIdLen u16|groupId|msgLen u32|msg|HMAC(kdf(DH(发方身份, 收方身份), "SealedSenderStatic"|eph33, 32), 内层前面各字节)
+   type：2 Whisper，3 PreKey，7 SenderKey */
+
+typedef struct { uint64_t expires; uint32_t device; const uint8_t *identity; char *name; } Certificate;
+
+static SignalFfiError *certificate_read(const uint8_t *d, size_t n, uint64_t now, Certificate *c)
+{
+    Rd r = { d, n, 1 };
+    const uint8_t *v = take(&r, 1);
+    c->expires = take64(&r); c->device = take32(&r); c->identity = take(&r, 33);
+    const uint8_t *len = take(&r, 2);
+    size_t nameLen = len ? ((size_t)len[0] << 8 | len[1]) : 0;
+    const uint8_t *name = take(&r, nameLen), *signer = take(&r, 33), *sig = take(&r, 64);
+    if (!r.ok || r.n != 0 || v[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad sender certificate");
+    if (!verify_with(signer, d, n - 64, sig)) return fail(ERR_VERIFICATION_FAILED, "sender certificate signature invalid");
+    if (c->expires <= now) return fail(ERR_EXPIRED, "sender certificate expired");
+    c->name = malloc(nameLen + 1);
+    memcpy(c->name, name, nameLen); c->name[nameLen] = 0;
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sealed_sender_encrypt(Owned *out, const Handle *destination, Borrowed certificate,
+    uint8_t type, Borrowed message, Borrowed groupId, const IdentityStore *ids)
+{
+    uint8_t priv[32], pub[33], eph[32], ephPub[33], s[32], k[80], sk[32], m[32];
+    Handle *rh = NULL;
+    SignalFfiError *err;
+    if ((err = local_identity(ids, priv, pub))) return err;
+    if (ids->get_identity(ids->ctx, &rh, destination)) return store_failed();
+    if (!handle_get(rh, MAGIC_PUBLIC)) { handle_destroy(rh); return fail(ERR_INVALID_KEY, "no identity key for the recipient"); }
+    uint8_t recipient[33];
+    memcpy(recipient, rh->data, 33);
+    handle_destroy(rh);
+    if (RAND_bytes(eph, 32) != 1 || !x25519_public(eph, ephPub)) return fail(ERR_INTERNAL, "no randomness");
+    Buf in = { 0 };
+    put32(&in, (uint32_t)certificate.length); put(&in, certificate.base, certificate.length);
+    put8(&in, type);
+    uint8_t gl[2] = { (uint8_t)(groupId.length >> 8), (uint8_t)groupId.length };
+    put(&in, gl, 2); put(&in, groupId.base, groupId.length);
+    put32(&in, (uint32_t)message.length); put(&in, message.base, message.length);
+    int ok = x25519(priv, recipient, s);
+    if (ok) { kdf(s, 32, "SealedSenderStatic", ephPub, 33, sk, 32); hmac256(sk, 32, in.p, in.n, m); put(&in, m, 32); }
+    ok = ok && x25519(eph, recipient, s);
+    OPENSSL_cleanse(priv, 32); OPENSSL_cleanse(eph, 32);
+    if (!ok) { free(in.p); return fail(ERR_INVALID_KEY, "key agreement failed"); }
+    Part info[] = { { ephPub, 33 }, { recipient, 33 } };
+    uint8_t *extra; size_t extraLen = join(&extra, "", info, 2);
+    kdf(s, 32, "SealedSender", extra, extraLen, k, 80);
+    free(extra);
+    Buf b = { 0 };
+    put8(&b, 0); put(&b, ephPub, 33);
+    put(&b, in.p, in.n);
+    aes_ctr(k, k + 64, in.p, in.n, b.p + 34);
+    hmac256(k + 32, 32, b.p, b.n, m);
+    put(&b, m, 32);
+    OPENSSL_cleanse(in.p, in.n); free(in.p); OPENSSL_cleanse(k, 80); OPENSSL_cleanse(s, 32);
+    *out = owned_buf(&b);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sealed_sender_decrypt(Owned *out, char **outSender, uint32_t *outDevice, Borrowed ctext, uint64_t now,
+    const IdentityStore *ids, const SessionStore *sessions, const PreKeyStore *preKeys, const SignedPreKeyStore *signedPreKeys,
+    const KyberPreKeyStore *kyberPreKeys, const SenderKeyStore *senderKeys)
+{
+    uint8_t priv[32], pub[33], s[32], k[80], sk[32], m[32];
+    SignalFfiError *err;
+    Certificate cert = { 0 };
+    if (ctext.length < 1 + 33 + 32 || ctext.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad sealed sender message");
+    if ((err = local_identity(ids, priv, pub))) return err;
+    const uint8_t *ephPub = ctext.base + 1;
+    if (!x25519(priv, ephPub, s)) { OPENSSL_cleanse(priv, 32); return fail(ERR_INVALID_KEY, "key agreement failed"); }
+    Part info[] = { { ephPub, 33 }, { pub, 33 } };
+    uint8_t *extra; size_t extraLen = join(&extra, "", info, 2);
+    kdf(s, 32, "SealedSender", extra, extraLen, k, 80);
+    free(extra);
+    hmac256(k + 32, 32, ctext.base, ctext.length - 32, m);
+    if (!equal(m, ctext.base + ctext.length - 32, 32)) { OPENSSL_cleanse(priv, 32); return fail(ERR_VERIFICATION_FAILED, "sealed sender authentication failed"); }
+    size_t n = ctext.length - 66;
+    uint8_t *in = malloc(n ? n : 1);
+    aes_ctr(k, k + 64, ctext.base + 34, n, in);
+    Rd r = { in, n, 1 };
+    uint32_t certLen = take32(&r);
+    const uint8_t *certBytes = take(&r, certLen), *type = take(&r, 1), *gl = take(&r, 2);
+    take(&r, gl ? ((size_t)gl[0] << 8 | gl[1]) : 0);
+    uint32_t msgLen = take32(&r);
+    const uint8_t *msg = take(&r, msgLen), *staticMac = take(&r, 32);
+    Handle *address = NULL;
+    if (!r.ok || r.n != 0) { err = fail(ERR_INVALID_ARGUMENT, "bad sealed sender content"); goto done; }
+    if ((err = certificate_read(certBytes, certLen, now, &cert))) goto done;
+    if (!x25519(priv, cert.identity, s)) { err = fail(ERR_INVALID_KEY, "key agreement failed"); goto done; }
+    kdf(s, 32, "SealedSenderStatic", ephPub, 33, sk, 32);
+    hmac256(sk, 32, in, (size_t)(staticMac - in), m);
+    if (!equal(m, staticMac, 32)) { err = fail(ERR_VERIFICATION_FAILED, "sender does not hold the certificate's identity key"); goto done; }
+    signal_address_new(&address, cert.name, cert.device);
+    Borrowed inner = { msg, msgLen };
+    if (type[0] == 2) err = signal_decrypt_message(out, inner, address, sessions, ids);
+    else if (type[0] == 3) err = signal_decrypt_pre_key_message(out, inner, address, sessions, ids, preKeys, signedPreKeys, kyberPreKeys);
+    else if (type[0] == 7) err = signal_group_decrypt_message(out, address, inner, senderKeys);
+    else err = fail(ERR_INVALID_ARGUMENT, "unknown sealed message type");
+    if (!err) { *outSender = cert.name; cert.name = NULL; *outDevice = cert.device; }
+done:
+    handle_destroy(address);
+    free(cert.name);
+    OPENSSL_cleanse(in, n); free(in);
+    OPENSSL_cleanse(priv, 32); OPENSSL_cleanse(k, 80); OPENSSL_cleanse(s, 32);
+    return err;
 }

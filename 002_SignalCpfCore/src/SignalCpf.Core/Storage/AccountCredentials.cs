@@ -12,7 +12,9 @@ public sealed class AccountCredentials
     public int DeviceId { get; set; } = 1;
     public string? DeviceName { get; set; }
     public string Password { get; set; } = "";
+    public int RegistrationId { get; set; }
     public byte[]? AciIdentityPublicKey { get; set; }
+    public byte[]? AciIdentityPrivateKey { get; set; }
     public byte[]? ProfileKey { get; set; }
     public byte[]? MasterKey { get; set; }
     public string? AccountEntropyPool { get; set; }
