@@ -45,6 +45,12 @@ public class MessageStoreTests : IDisposable
             await store.SetConversationPinnedAsync("bob", false);
             Assert.Equal(["alice", "bob"], (await store.ListConversationsAsync()).Select(c => c.Id));
 
+            // 别的设备读到 m2：未读只剩它之后的一条
+            await store.AddMessageAsync(Incoming("m3", "alice", "third", 4000));
+            await store.UpsertConversationAsync(new Conversation("alice", "alice", "Alice", "third", 4000, 1, false));
+            Assert.Equal(3, (await store.GetConversationAsync("alice")).UnreadCount);
+            await store.TryUpgradeMessageStatusAsync("m2", MessageStatus.Read);
+            Assert.Equal(1, (await store.GetConversationAsync("alice")).UnreadCount);
             await store.SetConversationUnreadAsync("alice", 0);
             await store.SetConversationDraftAsync("bob", "draft **x**", textStyles: [new MessageTextStyle(6, 5, MessageTextStyleKind.Bold)]);
             Assert.Null(await store.GetConversationAsync("nobody"));
@@ -54,7 +60,7 @@ public class MessageStoreTests : IDisposable
         using var reopened = new SqliteMessageStore(_dir);
         var a = await reopened.GetConversationAsync("alice");
         var b = await reopened.GetConversationAsync("bob");
-        Assert.Equal(("Alice L.", 0, false), (a.Title, a.UnreadCount, a.IsPinned));
+        Assert.Equal(("third", 0, false), (a.LastMessagePreview, a.UnreadCount, a.IsPinned));
         Assert.Equal("draft **x**", b.Draft);
         Assert.Equal(MessageTextStyleKind.Bold, Assert.Single(b.DraftStyles!).Kind);
         using var db = new SqliteConnection("Data Source=" + Path.Combine(_dir, "signalcpf.db"));

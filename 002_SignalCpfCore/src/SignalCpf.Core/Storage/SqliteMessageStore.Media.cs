@@ -269,6 +269,7 @@ public sealed partial class SqliteMessageStore
     public Task UpsertStorySendStateAsync(string authorServiceId, long timestampMs, string recipientServiceId, StorySendStatus status, long updatedAtMs, CancellationToken ct = default)
     {
         using var c = Open();
+        using var tx = c.BeginTransaction();
         var current = Query(c, "SELECT status FROM story_send_states WHERE author = $a AND ts = $ts AND recipient = $r",
             r => (StorySendStatus)r.GetInt32(0), "$a", authorServiceId, "$ts", timestampMs, "$r", recipientServiceId);
         if (current.Count > 0 && !(status == StorySendStatus.Failed
@@ -279,6 +280,7 @@ public sealed partial class SqliteMessageStore
             INSERT INTO story_send_states(author, ts, recipient, status, updated_at) VALUES ($a, $ts, $r, $s, $at)
             ON CONFLICT(author, ts, recipient) DO UPDATE SET status = excluded.status, updated_at = excluded.updated_at
             """, "$a", authorServiceId, "$ts", timestampMs, "$r", recipientServiceId, "$s", status, "$at", updatedAtMs);
+        tx.Commit();
         return Task.CompletedTask;
     }
 

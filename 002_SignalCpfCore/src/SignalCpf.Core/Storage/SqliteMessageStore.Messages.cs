@@ -197,10 +197,14 @@ public sealed partial class SqliteMessageStore
         Done<IReadOnlyList<ChatMessage>>(QueryMessages(
             $"SELECT {MessageColumns} FROM messages m WHERE m.sent_at = $ts AND m.is_outgoing = 1 ORDER BY m.rowid", "$ts", sentAtMs));
 
-    /// <summary>状态只往前走（待发 → 已发 → 已送达 → 已读；失败只覆盖待发）；变了返回新消息，没变返回 null。</summary>
+    /// <summary>
+    /// 状态只往前走（待发 → 已发 → 已送达 → 已读；失败只覆盖待发）；变了返回新消息，没变返回 null。
+    /// 收到的消息记为已读（别的设备读过）时，会话未读数随之减少。
+    /// </summary>
     public Task<ChatMessage> TryUpgradeMessageStatusAsync(string messageId, MessageStatus status, CancellationToken ct = default)
     {
         using var c = Open();
+        using var tx = c.BeginTransaction();
         var current = FindMessage(c, messageId);
         if (current is null) return Done<ChatMessage>(null!);
         var upgrade = status == MessageStatus.Failed
@@ -208,6 +212,16 @@ public sealed partial class SqliteMessageStore
             : StatusRank(status) > StatusRank(current.Status);
         if (!upgrade) return Done<ChatMessage>(null!);
         Exec(c, "UPDATE messages SET status = $s WHERE id = $id", "$s", status, "$id", messageId);
+        if (status == MessageStatus.Read && !current.IsOutgoing)
+        {
+            // 读到这一条：会话未读数不超过它之后还没读的收到消息数
+            Exec(c, """
+                UPDATE conversations SET unread = MIN(unread, (SELECT COUNT(*) FROM messages
+                  WHERE conversation_id = $conv AND is_outgoing = 0 AND sent_at > $ts AND status <> $read))
+                WHERE id = $conv
+                """, "$conv", current.ConversationId, "$ts", current.SentAtMs, "$read", MessageStatus.Read);
+        }
+        tx.Commit();
         return Done(current with { Status = status });
     }
 
