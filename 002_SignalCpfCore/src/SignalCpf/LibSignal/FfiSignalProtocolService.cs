@@ -34,7 +34,8 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
     public Task<GeneratedDeviceKeys> GenerateDeviceKeysAsync(AccountCredentials credentials, bool enablePq, CancellationToken ct = default)
         => Locked(() =>
         {
-            var identityPrivate = GeneratePrivate();
+            // 关联的设备沿用账号的身份密钥（凭据里已有时）
+            var identityPrivate = credentials.AciIdentityPrivateKey is { Length: 32 } kept ? kept : GeneratePrivate();
             var identity = PublicOf(identityPrivate);
             credentials.AciIdentityPrivateKey = identityPrivate;
             credentials.AciIdentityPublicKey = identity;

@@ -33,7 +33,8 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
 
     public async Task<GeneratedDeviceKeys> GenerateDeviceKeysAsync(AccountCredentials credentials, bool enablePq, CancellationToken ct = default)
     {
-        var identityPrivate = RandomNumberGenerator.GetBytes(32);
+        // 关联的设备沿用账号的身份密钥（凭据里已有时）
+        var identityPrivate = credentials.AciIdentityPrivateKey is { Length: 32 } kept ? kept : RandomNumberGenerator.GetBytes(32);
         var identity = PublicOf(identityPrivate);
         credentials.AciIdentityPrivateKey = identityPrivate;
         credentials.AciIdentityPublicKey = identity;
