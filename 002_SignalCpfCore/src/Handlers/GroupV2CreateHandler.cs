@@ -142,7 +142,7 @@ internal sealed class GroupV2CreateHandler
                     : " 未加入：" + string.Join("、", skippedNoProfileKey)));
         }
 
-        byte[] groupAuth = GroupV2AuthNative.FormatStorageBasicAuth(publicParams, authPresentation);
+        string groupAuth = GroupV2AuthNative.FormatStorageBasicAuth(publicParams, authPresentation);
         await _rest.PutGroupV2Async(groupAuth, protoGroup.ToByteArray(), ct);
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         string groupId = GroupV2Native.FromMasterKey(masterKey);
@@ -156,7 +156,7 @@ internal sealed class GroupV2CreateHandler
             name,
             preview,
             now,
-            Unread: 0,
+            UnreadCount: 0,
             IsGroup: true);
         await _messages.UpsertConversationAsync(conv, ct);
         List<GroupMemberRow> members = new() { new GroupMemberRow(account.Aci, true) };

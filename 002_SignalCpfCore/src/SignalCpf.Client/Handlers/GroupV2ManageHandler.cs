@@ -76,7 +76,7 @@ internal sealed class GroupV2ManageHandler
         var access = await _messages.GetGroupAccessControlAsync(conversationId, ct);
         var description = await _messages.GetGroupDescriptionAsync(conversationId, ct);
         var link = await _messages.GetGroupInviteLinkStateAsync(conversationId, ct);
-        var inviteEnabled = link is { LinkAccess: 1 } or { LinkAccess: 3 };
+        var inviteEnabled = link is { AddFromInviteLink: 1 } or { AddFromInviteLink: 3 };
         string? inviteUrl = null;
         if (inviteEnabled && link is { } stored)
         {
@@ -96,11 +96,11 @@ internal sealed class GroupV2ManageHandler
             conv.Title,
             description,
             selfIsAdmin,
-            AttributesAdminsOnly: access?.Attributes == 3,
-            AddMembersAdminsOnly: access?.Members == 3,
+            AttributesRestrictedToAdmins: access?.AttributesAccess == 3,
+            AddMembersRestrictedToAdmins: access?.MembersAccess == 3,
             members,
             inviteEnabled,
-            RequireAdminApproval: link is { LinkAccess: 3 },
+            InviteLinkRequiresAdminApproval: link is { AddFromInviteLink: 3 },
             inviteUrl,
             terminated,
             changeLog,
@@ -307,7 +307,7 @@ internal sealed class GroupV2ManageHandler
     public async Task<GroupChangeResult> ResetInviteLinkAsync(string conversationId, CancellationToken ct = default)
     {
         var existing = await _messages.GetGroupInviteLinkStateAsync(conversationId, ct);
-        var requireApproval = existing is { LinkAccess: 3 };
+        var requireApproval = existing is { AddFromInviteLink: 3 };
         return await SetInviteLinkAsync(conversationId, enabled: true, requireApproval, rotatePassword: true, ct: ct);
     }
 
@@ -418,8 +418,8 @@ internal sealed class GroupV2ManageHandler
             title,
             description,
             (int)join.MemberCount,
-            RequestApproval: requestApproval,
-            AlreadyRequested: join.PendingAdminApproval);
+            RequiresAdminApproval: requestApproval,
+            AlreadyPendingApproval: join.PendingAdminApproval);
     }
 
     /// <summary>Join a group via invite URL (Group v2 invite link password + GroupSecretParams).</summary>
@@ -444,7 +444,7 @@ internal sealed class GroupV2ManageHandler
             try { await _groups.RefreshAsync(convId, force: true, ct); }
             catch { /* offline — keep local */ }
             var updated = await _messages.GetConversationAsync(convId, ct) ?? existing;
-            return new GroupJoinOutcome(updated, null, RequestedApproval: false);
+            return new GroupJoinOutcome(updated, null, PendingAdminApproval: false);
         }
 
         var (join, secret, basicAuth) = await FetchJoinInfoAsync(url, ct);
@@ -541,7 +541,7 @@ internal sealed class GroupV2ManageHandler
                 Array.Empty<string>());
         }
 
-        return new GroupJoinOutcome(conv, change, RequestedApproval: pending);
+        return new GroupJoinOutcome(conv, change, PendingAdminApproval: pending);
     }
 
     private async Task<(GroupJoinInfo Join, byte[] Secret, string BasicAuth)> FetchJoinInfoAsync(

@@ -44,7 +44,7 @@ internal static class Svr2RestoreClient
             throw new InvalidOperationException("解锁 Registration Lock 需要 signal_ffi。");
         }
 
-        if (options.Profile == SignalServerProfile.Custom)
+        if (options.Profile == SignalServerProfile.SelfHosted)
         {
             throw new InvalidOperationException("自建服务器没有官方 SVR2，无法用 PIN 解锁。");
         }

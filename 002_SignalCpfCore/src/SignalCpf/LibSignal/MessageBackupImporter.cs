@@ -169,8 +169,6 @@ public static class MessageBackupImporter
                     return new StoredConversation(groupId, masterKeyServiceId, title!, null, 1, 0, true, false, null, 0, null,
                         chat.Archived, 0, false, false, chat.MarkedUnread, false, false, null, 0, null, false);
                 }
-            case Recipient.DestinationOneofCase.DistributionList:
-                return null;
             default:
                 return null;
         }
@@ -399,7 +397,7 @@ public static class MessageBackupImporter
             _ => 0u
         };
         return new BackupMediaAttachment(
-            MessageId: "", MediaName: name, CdnNumber: cdn, Key: key, Size: size,
+            MessageId: "", MediaName: name, MediaTierCdnNumber: cdn, Key: key, Size: size,
             ContentType: contentType, FileName: fileName, Flags: flags);
     }
 
@@ -545,8 +543,8 @@ public static class MessageBackupImporter
         }
         var targetTimestamp = quote.HasTargetSentTimestamp ? (long)quote.TargetSentTimestamp : 0L;
         return Core.Util.QuoteShare.FromParts(
-            authorAci: authorAci,
-            targetTimestampMs: targetTimestamp,
+            authorServiceId: authorAci,
+            sentAtMs: targetTimestamp,
             text: body,
             attachmentContentType: contentType,
             attachmentFileName: fileName);

@@ -186,7 +186,7 @@ internal sealed class StorageSyncHandler
         }
         if (accountRec is not null)
         {
-            var (account, _, _, _) = _state.Snapshot();
+            var (account, _) = _state.Snapshot();
             if (account is not null)
             {
                 account.Username = string.IsNullOrWhiteSpace(accountRec.Username) ? null : accountRec.Username.Trim();
@@ -227,7 +227,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {
@@ -269,7 +269,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {
@@ -310,7 +310,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {
@@ -353,7 +353,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {
@@ -391,7 +391,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {
@@ -586,7 +586,7 @@ internal sealed class StorageSyncHandler
             rec.UsernameLink = null;
             return true;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var entropy = account?.UsernameLinkEntropy;
         if (entropy is null || entropy.Length != 32 ||
             !TryUsernameLinkServerId(account!.UsernameLinkHandle, out var serverId))
@@ -626,7 +626,7 @@ internal sealed class StorageSyncHandler
         {
             return false;
         }
-        var (account, _, _, _) = _state.Snapshot();
+        var (account, _) = _state.Snapshot();
         var masterKey = account?.MasterKey;
         if (masterKey is null || masterKey.Length != 32)
         {

@@ -64,7 +64,7 @@ internal sealed class ContactsSyncHandler
                     serviceId,
                     title,
                     null,
-                    now);
+                    now, 0, false);
             }
 
             await _messages.UpsertConversationAsync(conv, ct);
