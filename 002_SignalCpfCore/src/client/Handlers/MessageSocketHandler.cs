@@ -345,8 +345,8 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         {
             var started = content.TypingMessage.Action == TypingMessage.Types.Action.Started;
             var typingConvId = TryConversationIdFromGroupId(content.TypingMessage.GroupId) ?? sender!;
-            var conv = await _messages.GetConversationAsync(typingConvId, ct);
-            if (conv?.IsBlocked == true)
+            var typingConv = await _messages.GetConversationAsync(typingConvId, ct);
+            if (typingConv?.IsBlocked == true)
                 return;
 
             await _state.EmitAsync(new SidecarEvent.TypingChanged(typingConvId, started, sender), ct);
@@ -561,12 +561,10 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             AvatarPath: isGroup ? null : contact?.AvatarPath,
             ExpireTimerSeconds: expireSeconds,
             MutedUntilMs: 0,
-            Pinned: false,
-            MarkedUnread: false,
+            IsPinned: false,
+            IsMarkedUnread: false,
             IsMessageRequest: unknownInbox,
-            DontNotifyForMentionsIfMuted: false,
-            IsOnlyNotifyEveryMessage: false,
-            IsGroupRemote: false);
+            DontNotifyForMentionsIfMuted: false);
         await _messages.UpsertConversationAsync(conv, ct);
         LogReceive($"stored inbound from={sender} conv={conversationId} group={isGroup} " +
                    $"bodyLen={body.Length} atts={attachments.Count}");
@@ -974,7 +972,7 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             return;
 
         var (account, _) = _state.Snapshot();
-        var recipient = StorySend.TryParseServiceId(sender);
+        var recipient = StorySend.TryParseServiceId(sender, default);
         if (account is null || recipient is null)
             return;
 
@@ -1442,8 +1440,8 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
 
         return await AttachmentPipeline.PersistInboundAsync(
             pointers, messageId, _rest, _messages, _options.DataDirectory, ct,
-            stickerData: data.Sticker?.Data,
-            stickerPackIdHex: stickerPackIdHex,
+            stickerPointer: data.Sticker?.Data,
+            stickerPackId: stickerPackIdHex,
             stickerId: stickerId);
     }
 

@@ -1,0 +1,167 @@
+using System.Net.Http.Json;
+using SignalCpf;
+using SignalCpf.Core.Models;
+using SignalCpf.Core.Options;
+using SignalCpf.Storage;
+using Xunit;
+
+namespace TransApp.Tests.Signal;
+
+// 两个账号各由 SignalCpfApp.CreateIsolated 建（各自的 instances/<名字>），经进程内的服务器替身注册、关联、互发消息
+public class ClientTests : IDisposable
+{
+    private readonly SignalServerOptions _root = new()
+    {
+        DataDirectory = Path.Combine(Path.GetTempPath(), "signal-client-" + Guid.NewGuid().ToString("N")),
+    };
+
+    private readonly List<SignalCpfApp> _apps = new();
+
+    public ClientTests() => _ = SignalStandIn.Url;
+
+    public void Dispose()
+    {
+        foreach (var app in _apps)
+            app.DisposeAsync().AsTask().Wait();
+        try { Directory.Delete(_root.DataDirectory, true); } catch (IOException) { }
+    }
+
+    private static string NewNumber() => "+1555" + Random.Shared.Next(1000000, 9999999);
+
+    private SignalCpfApp Open(string name)
+    {
+        var app = SignalCpfApp.CreateIsolated(name, _root);
+        _apps.Add(app);
+        return app;
+    }
+
+    private async Task<(SignalCpfApp App, string Aci)> RegisterAsync(string name)
+    {
+        var number = NewNumber();
+        var app = Open(name);
+        await app.Client.StartPhoneRegistrationAsync(number);
+        var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), name);
+        return (app, status.ServiceId);
+    }
+
+    private static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            var value = await probe();
+            if (done(value)) return value;
+            if (DateTime.UtcNow > until) throw new TimeoutException(what);
+            await Task.Delay(100);
+        }
+    }
+
+    [Fact]
+    public async Task PhoneRegistration_WrongCodeIsRefused_TheRightOneRegistersInTheInstanceFolder()
+    {
+        Assert.Throws<ArgumentException>(() => SignalCpfApp.CreateIsolated("../other", _root));
+        var number = NewNumber();
+        var app = Open("alice");
+        var session = await app.Client.StartPhoneRegistrationAsync(number);
+        Assert.Equal(RegistrationProgressKind.CodeRequested, session.Kind);
+
+        var code = SignalStandIn.Code(number);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.Client.CompletePhoneRegistrationAsync(code == "000000" ? "111111" : "000000", "desk"));
+        Assert.False((await app.Client.GetAccountStatusAsync()).IsRegistered);
+
+        var status = await app.Client.CompletePhoneRegistrationAsync(code, "desk");
+        Assert.True(status.IsRegistered);
+        Assert.Equal(number, status.Number);
+        Assert.Equal(1, status.DeviceId);
+        var folder = Path.Combine(_root.DataDirectory, "instances", "alice");
+        Assert.True(File.Exists(Path.Combine(folder, "credentials.bin")));
+        Assert.True(File.Exists(Path.Combine(folder, "signalcpf.db")));
+
+        // 同一实例再打开：账号从凭据读回
+        await app.DisposeAsync();
+        var again = Open("alice");
+        Assert.Equal(status.ServiceId, (await again.Client.GetAccountStatusAsync()).ServiceId);
+    }
+
+    [Fact]
+    public async Task PhoneRegistration_AsksForACaptchaFirstWhenTheServerWantsOne()
+    {
+        var app = Open("captcha");
+        var session = await app.Client.StartPhoneRegistrationAsync(SignalStandIn.CaptchaNumber);
+        Assert.Equal(RegistrationProgressKind.CaptchaRequired, session.Kind);
+
+        session = await app.Client.SubmitRegistrationCaptchaAsync(SignalStandIn.Captcha(SignalStandIn.CaptchaNumber));
+        Assert.Equal(RegistrationProgressKind.CodeRequested, session.Kind);
+        var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(SignalStandIn.CaptchaNumber), "desk");
+        Assert.True(status.IsRegistered);
+    }
+
+    [Fact]
+    public async Task TwoAccounts_ExchangeTexts_WithDeliveryAndReadReceiptsAndUnreadCounts()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+
+        var sent = await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hello bob");
+        Assert.Equal(MessageStatus.Sent, sent.Status);
+
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci && c.UnreadCount == 1), "bob's conversation with one unread");
+        var inbound = Assert.Single(await bob.Client.GetMessagesAsync(aliceAci));
+        Assert.Equal("hello bob", inbound.Body);
+        Assert.False(inbound.IsOutgoing);
+        await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Single().Status == MessageStatus.Delivered, "delivery receipt");
+
+        await bob.Client.SendReadReceiptAsync(aliceAci, inbound.Id);
+        await bob.Client.SetConversationUnreadAsync(aliceAci, 0);
+        Assert.Equal(0, (await bob.Client.ListConversationsAsync()).Single(c => c.Id == aliceAci).UnreadCount);
+        await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Single().Status == MessageStatus.Read, "read receipt");
+
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi alice");
+        var conversation = (await WaitForAsync(() => alice.Client.ListConversationsAsync(),
+            list => list.Any(c => c.Id == bobAci && c.UnreadCount == 1), "alice's unread reply")).Single(c => c.Id == bobAci);
+        Assert.Equal("hi alice", conversation.LastMessagePreview);
+        Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing);
+    }
+
+    [Fact]
+    public async Task LinkedSecondDevice_GetsTheSyncCopy_AfterTheStaleDeviceListIsAnsweredWith409()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        // 关联前各自认得对方的设备 1
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "before the link");
+        await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Count == 1, "first message");
+
+        var laptop = Open("alice-laptop");
+        var qr = await laptop.Client.StartProvisioningAsync("laptop");
+        Assert.StartsWith("sgnl://linkdevice?uuid=", qr.Url);
+        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
+        using (var http = new HttpClient())
+        {
+            var response = await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
+            {
+                link = qr.Url,
+                number = primary.Number,
+                password = primary.Password,
+                aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
+                pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
+                profileKey = Convert.ToBase64String(primary.ProfileKey),
+            });
+            response.EnsureSuccessStatusCode();
+        }
+        var linked = await WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked device");
+        Assert.Equal(aliceAci, linked.ServiceId);
+        Assert.Equal(2, linked.DeviceId);
+
+        // alice 的设备表只有自己：服务器回 409 缺设备 2，补上会话后同步副本送到笔记本
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "after the link");
+        var copy = await WaitForAsync(() => laptop.Client.GetMessagesAsync(bobAci), list => list.Count == 1, "sync copy");
+        Assert.Equal("after the link", copy[0].Body);
+        Assert.True(copy[0].IsOutgoing);
+
+        // bob 只认得 alice 的设备 1：同样 409 后回复也到笔记本
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "to both devices");
+        await WaitForAsync(() => laptop.Client.GetMessagesAsync(bobAci), list => list.Any(m => m.Body == "to both devices" && !m.IsOutgoing), "reply on the laptop");
+        await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Any(m => m.Body == "to both devices"), "reply on the phone");
+    }
+}
