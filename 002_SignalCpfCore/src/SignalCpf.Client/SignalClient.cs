@@ -121,7 +121,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
     private AccountStatus ToStatus(AccountCredentials? account) =>
         account is null ? new AccountStatus(false) : _credentials.ToAccountStatus(account);
 
-    /// <summary>解绑本机：主设备以外的设备从服务器删去自己；本地凭据与会话清掉。</summary>
+    /// <summary>解绑本机：断开消息连接，清掉本地凭据与会话，回到未登录。</summary>
     public async Task UnlinkLocalDeviceAsync(CancellationToken cancellationToken = default)
     {
         await EnsureReadyAsync(cancellationToken);

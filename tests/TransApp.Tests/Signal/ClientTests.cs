@@ -56,6 +56,20 @@ public class ClientTests : IDisposable
         }
     }
 
+    private static async Task WaitForEventAsync(SignalCpfApp app, Func<SidecarEvent, bool> match, string what)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        try
+        {
+            await foreach (var ev in app.Client.SubscribeEventsAsync(cts.Token))
+                if (match(ev)) return;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        throw new TimeoutException(what);
+    }
+
     [Fact]
     public async Task PhoneRegistration_WrongCodeIsRefused_TheRightOneRegistersInTheInstanceFolder()
     {
@@ -111,6 +125,9 @@ public class ClientTests : IDisposable
         Assert.False(inbound.IsOutgoing);
         await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Single().Status == MessageStatus.Delivered, "delivery receipt");
 
+        await alice.Client.SendTypingAsync(bobAci, true);
+        await WaitForEventAsync(bob, ev => ev is SidecarEvent.TypingChanged { IsTyping: true } t && t.ConversationId == aliceAci, "typing");
+
         await bob.Client.SendReadReceiptAsync(aliceAci, inbound.Id);
         await bob.Client.SetConversationUnreadAsync(aliceAci, 0);
         Assert.Equal(0, (await bob.Client.ListConversationsAsync()).Single(c => c.Id == aliceAci).UnreadCount);
@@ -120,7 +137,37 @@ public class ClientTests : IDisposable
         var conversation = (await WaitForAsync(() => alice.Client.ListConversationsAsync(),
             list => list.Any(c => c.Id == bobAci && c.UnreadCount == 1), "alice's unread reply")).Single(c => c.Id == bobAci);
         Assert.Equal("hi alice", conversation.LastMessagePreview);
-        Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing);
+        // bob 已从 alice 的消息里拿到她的资料密钥，又有发送者证书：回复是密封发送的
+        Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing && m.SealedSenderIndicator);
+    }
+
+    [Fact]
+    public async Task Conversations_PinDraftMuteArchiveAndExpireTimer_FollowInTheListAndReachThePeer()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hi");
+        await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Count == 1, "first message");
+
+        var mutedUntil = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+        await alice.Client.SetConversationPinnedAsync(bobAci, true);
+        await alice.Client.SaveDraftAsync(bobAci, "half a thought");
+        await alice.Client.SetConversationMutedUntilAsync(bobAci, mutedUntil);
+        await alice.Client.SetConversationArchivedAsync(bobAci, true);
+        await alice.Client.SetExpireTimerAsync(bobAci, 3600);
+        var conversation = (await alice.Client.ListConversationsAsync()).Single(c => c.Id == bobAci);
+        Assert.True(conversation.IsPinned);
+        Assert.Equal("half a thought", conversation.Draft);
+        Assert.Equal(mutedUntil, conversation.MutedUntilMs);
+        Assert.True(conversation.IsArchived);
+        Assert.Equal(3600, conversation.ExpireTimerSeconds);
+
+        // 消失时间告诉了对方，之后的消息带着它
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Single(c => c.Id == aliceAci).ExpireTimerSeconds == 3600, "peer's timer");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "gone in an hour");
+        var message = (await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "gone in an hour"), "timed message"))
+            .Single(m => m.Body == "gone in an hour");
+        Assert.Equal(3600, message.ExpireTimerSeconds);
     }
 
     [Fact]
