@@ -462,7 +462,8 @@ public sealed class SignalRestClient : IDisposable
     {
         var json = body is null ? null : JsonSerializer.SerializeToUtf8Bytes(body, body.GetType(), Json);
         var transport = _authTransport;
-        if (transport is not null && authorization is not null && headers is null)
+        if (transport is not null && headers is null && authorization is not null && _account() is { } account
+            && authorization == Basic($"{account.Aci}.{account.DeviceId}:{account.Password}"))
         {
             (int StatusCode, string Body) result;
             try
