@@ -2,6 +2,8 @@
 //   PUT /v1/profile：按 version 存一版（名字等字段是客户端加密好的 base64，原样存取）；avatar=true 时给上传表单，
 //     头像密文由 POST /cdn0/（multipart：key、file）放进 <store>/cdn0/<key>；sameAvatar 沿用上一版的头像。
 //   GET /v1/profile/{serviceId}[/{version}]：账号认证或 Unidentified-Access-Key；身份公钥总给，版本对得上才给那一版的字段。
+//   GET /v1/profile/{serviceId}/{version}/{hex(request)}?credentialType=expiringProfileKey：那一版的字段加到期的
+//     ProfileKey 凭证（signal_ffi 替身的格式，见 StandInCrypto）；request 的 uid 与 commitment 要对得上这一版。
 //   GET /cdn{n}/{path}：<store>/cdn{n}/ 下的文件。
 using System.Security.Cryptography;
 using SignalCpf.Net.Http;
@@ -50,7 +52,36 @@ public static class ProfileRoutes
 
         app.MapGet("/v1/profile/{serviceId}", (HttpRequest http, string serviceId) => Profile(store, http, serviceId, null));
         app.MapGet("/v1/profile/{serviceId}/{version}", (HttpRequest http, string serviceId, string version) => Profile(store, http, serviceId, version));
-        app.MapGet("/v1/profile/{serviceId}/{version}/{request}", (HttpRequest http, string serviceId, string version) => Profile(store, http, serviceId, version));
+        app.MapGet("/v1/profile/{serviceId}/{version}/{request}", (HttpRequest http, string serviceId, string version, string request, string? credentialType) =>
+        {
+            if (credentialType != "expiringProfileKey") return Results.BadRequest();
+            lock (store.Gate)
+            {
+                if (Auth.Device(store, http) is null) return Results.Unauthorized();
+                var (target, pni) = store.ByServiceId(serviceId);
+                if (target is null || pni || !target.Profiles.TryGetValue(version, out var profile)) return Results.NotFound();
+                byte[] bytes;
+                try { bytes = Convert.FromHexString(request); }
+                catch (FormatException) { return Results.BadRequest(); }
+                // request(329) = 0|uid17|commitment97|…：uid 是这个账号，commitment 是这一版资料存的那个
+                if (bytes.Length != 329 || bytes[0] != 0 || profile.Commitment is null
+                    || !bytes.AsSpan(1, 17).SequenceEqual(StandInCrypto.ServiceIdBytes(target.Aci, false))
+                    || !bytes.AsSpan(18, 97).SequenceEqual(Convert.FromBase64String(profile.Commitment)))
+                    return Results.StatusCode(403);
+                var response = StandInCrypto.ExpiringProfileKeyCredential(bytes[1..18], bytes[18..115]);
+                return Results.Json(new SignalProfileResponse
+                {
+                    IdentityKey = target.AciIdentityKey,
+                    Name = profile.Name,
+                    About = profile.About,
+                    AboutEmoji = profile.AboutEmoji,
+                    Avatar = profile.Avatar,
+                    PaymentAddress = profile.PaymentAddress,
+                    PhoneNumberSharing = profile.PhoneNumberSharing,
+                    Credential = Convert.ToBase64String(response),
+                });
+            }
+        });
 
         // 头像上传：key 必须是某个账号某一版资料的头像路径
         app.MapPost("/cdn0", async (HttpRequest http) =>
