@@ -23,7 +23,7 @@ public sealed class ChatSockets
     public ChatSockets(SignalStore store, string baseUrl)
     {
         _store = store;
-        _loopback = new HttpClient { BaseAddress = new Uri(baseUrl) };
+        _loopback = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(baseUrl) };
         store.Queued += (aci, device) =>
         {
             if (_devices.TryGetValue(aci + "." + device, out var c)) c.Wake.Release();

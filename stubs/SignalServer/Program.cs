@@ -29,6 +29,7 @@ public static class Program
         KeyRoutes.Map(app, store);
         MessageRoutes.Map(app, store, sockets);
         ProfileRoutes.Map(app, store);
+        AttachmentRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();
