@@ -1752,6 +1752,8 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
 
     internal Task RefreshGroupsAsync(CancellationToken ct) => _groups.RefreshAllAsync(ct);
 
+    internal Task SyncStorageAsync(byte[] masterKey, CancellationToken ct) => SyncStorageThenRefreshGroupsAsync(masterKey, ct);
+
     private async Task SyncStorageThenRefreshGroupsAsync(byte[] masterKey, CancellationToken ct)
     {
         await _storageSync.SyncContactsAsync(masterKey, ct);

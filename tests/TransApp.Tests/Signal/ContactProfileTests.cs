@@ -1,0 +1,65 @@
+using SignalCpf.Net.Http;
+using Xunit;
+
+namespace TransApp.Tests.Signal;
+
+// 联系人、资料与用户名：两个账号在服务器替身上，由客户端算出（资料加密、用户名哈希与链接、安全码）
+public class ContactProfileTests : IDisposable
+{
+    private readonly SignalTestAccounts _accounts = new();
+
+    public void Dispose() => _accounts.Dispose();
+
+    [Fact]
+    public async Task ProfileUsernameAndSafetyNumber_ReachThePeer()
+    {
+        var (alice, aliceAci, _) = await _accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await _accounts.RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Count == 1, "bob gets alice's text");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hello");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), l => l.Count == 2, "alice gets bob's reply");
+
+        // 资料：alice 的新名字与简介经资料密钥加密存到服务器，bob 取回解开
+        await alice.Client.UpdateOwnProfileAsync("Alice Liddell", "down the rabbit hole");
+        Assert.Equal("Alice Liddell", (await alice.Client.GetOwnProfileAsync()).Name);
+        await SignalTestAccounts.WaitForAsync(async () =>
+        {
+            await bob.Client.SyncContactsFromStorageAsync();
+            return await bob.Client.GetContactAboutAsync(aliceAci);
+        }, about => about == "down the rabbit hole", "bob sees alice's about");
+        Assert.Equal("Alice Liddell", (await bob.Client.ListConversationsAsync()).Single(c => c.Id == aliceAci).Title);
+
+        // 备注名盖过资料名；备注只在本机
+        await bob.Client.SetContactNicknameAsync(aliceAci, "Ally");
+        await bob.Client.SetContactNoteAsync(aliceAci, "met at the tea party");
+        Assert.Equal("Ally", (await bob.Client.ListConversationsAsync()).Single(c => c.Id == aliceAci).Title);
+        Assert.Equal("met at the tea party", await bob.Client.GetContactNoteAsync(aliceAci));
+
+        // 用户名：只给昵称时配上数字；bob 按用户名与按链接都找到 alice
+        await Assert.ThrowsAsync<ArgumentException>(() => alice.Client.SetOwnUsernameAsync("9lives"));
+        var username = await alice.Client.SetOwnUsernameAsync("alice_l");
+        Assert.Matches(@"^alice_l\.\d\d$", username);
+        Assert.Equal(aliceAci, (await bob.Client.LookupUsernameAsync("@" + username)).ServiceId);
+        Assert.Equal(username, await bob.Client.GetContactUsernameAsync(aliceAci));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bob.Client.SetOwnUsernameAsync(username));
+        var link = await alice.Client.GetOwnUsernameLinkAsync();
+        Assert.Equal(aliceAci, (await bob.Client.LookupUsernameAsync(link)).ServiceId);
+        var newLink = await alice.Client.ResetOwnUsernameLinkAsync();
+        Assert.NotEqual(link, newLink);
+        Assert.Equal(404, (await Assert.ThrowsAsync<SignalApiException>(() => bob.Client.LookupUsernameAsync(link))).StatusCode);
+        Assert.Equal(username, (await bob.Client.LookupUsernameAsync(newLink)).Username);
+
+        // 安全码：两边各自算，结果相同；验证后标为已验证
+        var aliceSees = await alice.Client.GetSafetyNumberAsync(bobAci);
+        var bobSees = await bob.Client.GetSafetyNumberAsync(aliceAci);
+        Assert.Equal(60, aliceSees.DisplayString.Length);
+        Assert.Equal(aliceSees.DisplayString, bobSees.DisplayString);
+        Assert.False((await bob.Client.GetIdentityTrustAsync(aliceAci)).Verified);
+        await bob.Client.MarkIdentityVerifiedAsync(aliceAci);
+        Assert.True((await bob.Client.GetIdentityTrustAsync(aliceAci)).Verified);
+
+        await alice.Client.DeleteOwnUsernameAsync();
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => bob.Client.LookupUsernameAsync(username));
+    }
+}
