@@ -3,6 +3,7 @@
 //   目标设备要与账号的设备一一对上（发给自己时不含发送的那台）：缺的或多的 → 409 {missingDevices, extraDevices}；
 //   注册号不对 → 410 {staleDevices}。通过后每台设备一个 Envelope 进它的队列，由已认证的 socket 推送，确认后删除。
 //   online = true 的消息只给此刻连着的设备，不排队。
+//   ?story=true：动态与动态的已看回执，信封标上 story。
 using Google.Protobuf;
 using SignalCpf.Net.Http;
 using Envelope = Belvevio.Envelope;
@@ -13,7 +14,7 @@ public static class MessageRoutes
 {
     public static void Map(WebApplication app, SignalStore store, ChatSockets sockets)
     {
-        app.MapPut("/v1/messages/{serviceId}", (HttpRequest http, string serviceId, OutgoingMessageRequest req) =>
+        app.MapPut("/v1/messages/{serviceId}", (HttpRequest http, string serviceId, OutgoingMessageRequest req, bool? story) =>
         {
             var deliveries = new List<(string Aci, int Device, QueuedMessage Message)>();
             object reply;
@@ -54,6 +55,7 @@ public static class MessageRoutes
                         ServerTimestamp = now,
                         Urgent = req.Urgent,
                         Ephemeral = req.Online,
+                        Story = story == true,
                     };
                     if (sender is (var src, var srcDevice))
                     {

@@ -142,7 +142,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
     /// 把一条 Content 加密给对方的每台设备并发出。自己的号码时发给自己其它设备（不含本机）。
     /// 有发送者证书时用密封发送者。409 补上缺的设备、删掉多的设备，410 重建过期设备的会话，再发。
     /// </summary>
-    private async Task SendContentAsync(string destination, byte[] content, long timestamp, bool urgent, bool online, CancellationToken ct)
+    private async Task SendContentAsync(string destination, byte[] content, long timestamp, bool urgent, bool online, CancellationToken ct, bool story = false)
     {
         var (account, protocol) = await RequireAccountAsync(ct);
         var isSelf = string.Equals(destination, account.Aci, StringComparison.OrdinalIgnoreCase);
@@ -182,7 +182,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
 
                 try
                 {
-                    await _rest.SendMessagesAsync(destination, request, accessKey, ct);
+                    await _rest.SendMessagesAsync(destination, request, accessKey, ct, story);
                     return;
                 }
                 catch (SignalApiException ex) when (ex.StatusCode == 401 && accessKey is not null)

@@ -21,7 +21,7 @@
 //   PUT    /v2/keys?identity={aci|pni}                                account PreKeyUploadRequest
 //   GET    /v2/keys?identity={aci|pni}                                account → {"count":n,"pqCount":n}
 //   GET    /v2/keys/{serviceId}/{deviceId|*}                          account|uak → PreKeyBundleResponse
-//   PUT    /v1/messages/{serviceId}                                   account|uak OutgoingMessageRequest（409/410 正文为设备差异）
+//   PUT    /v1/messages/{serviceId}[?story=true]                      account|uak OutgoingMessageRequest（409/410 正文为设备差异）
 //   GET    /v1/certificate/delivery                                   account → {"certificate":base64}
 //   GET    /v1/certificate/auth/group?redemptionStartSeconds={s}&redemptionEndSeconds={e}   account → GroupAuthCredentialResponse
 //   POST   /v1/call-link/create-auth                                  account CallLinkCreateAuthRequest → CallLinkCreateAuthResponse
@@ -158,8 +158,8 @@ public sealed class SignalRestClient : IDisposable
         ChatAsync<PreKeyBundleResponse>(HttpMethod.Get, $"/v2/keys/{Uri.EscapeDataString(serviceId)}/{(deviceId?.ToString() ?? "*")}",
             null, unidentifiedAccessKey is null ? AccountAuth() : null, ct, Uak(unidentifiedAccessKey));
 
-    public Task SendMessagesAsync(string destinationServiceId, OutgoingMessageRequest request, byte[]? unidentifiedAccessKey = null, CancellationToken ct = default) =>
-        ChatAsync<JsonElement?>(HttpMethod.Put, "/v1/messages/" + Uri.EscapeDataString(destinationServiceId), request,
+    public Task SendMessagesAsync(string destinationServiceId, OutgoingMessageRequest request, byte[]? unidentifiedAccessKey = null, CancellationToken ct = default, bool story = false) =>
+        ChatAsync<JsonElement?>(HttpMethod.Put, "/v1/messages/" + Uri.EscapeDataString(destinationServiceId) + (story ? "?story=true" : ""), request,
             unidentifiedAccessKey is null ? AccountAuth() : null, ct, Uak(unidentifiedAccessKey));
 
     public async Task<byte[]> GetSenderCertificateAsync(CancellationToken ct = default)
