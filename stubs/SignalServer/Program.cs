@@ -31,6 +31,7 @@ public static class Program
         ProfileRoutes.Map(app, store);
         AttachmentRoutes.Map(app, store);
         UsernameRoutes.Map(app, store);
+        StorageRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();

@@ -144,6 +144,7 @@ public static class ProvisioningRoutes
         device.SetPassword(Convert.ToBase64String(RandomNumberGenerator.GetBytes(18)));
         account.Devices.Add(device);
         store.Save(account);
+        StorageRoutes.CreateForPhone(store, account, aep);
         return account;
     }
 

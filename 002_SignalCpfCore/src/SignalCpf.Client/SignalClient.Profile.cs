@@ -68,15 +68,15 @@ public sealed partial class SignalClient : IProfileCommands
         _state.HighQualitySentMedia = settings.HighQualitySentMedia;
         _syncedSettings = settings;
 
-        if (old.ReadReceipts != settings.ReadReceipts) await _socket.PushReadReceiptsAsync(settings.ReadReceipts, ct);
-        if (old.TypingIndicators != settings.TypingIndicators) await _socket.PushTypingIndicatorsAsync(settings.TypingIndicators, ct);
-        if (old.LinkPreviews != settings.LinkPreviews) await _socket.PushLinkPreviewsAsync(settings.LinkPreviews, ct);
+        if (old.ReadReceipts != settings.ReadReceipts) await AfterStoragePushAsync(_socket.PushReadReceiptsAsync(settings.ReadReceipts, ct), ct);
+        if (old.TypingIndicators != settings.TypingIndicators) await AfterStoragePushAsync(_socket.PushTypingIndicatorsAsync(settings.TypingIndicators, ct), ct);
+        if (old.LinkPreviews != settings.LinkPreviews) await AfterStoragePushAsync(_socket.PushLinkPreviewsAsync(settings.LinkPreviews, ct), ct);
         if (old.UniversalExpireTimerSeconds != settings.UniversalExpireTimerSeconds)
-            await _socket.PushUniversalExpireTimerAsync(settings.UniversalExpireTimerSeconds, ct);
+            await AfterStoragePushAsync(_socket.PushUniversalExpireTimerAsync(settings.UniversalExpireTimerSeconds, ct), ct);
         if (old.KeepMutedChatsArchived != settings.KeepMutedChatsArchived)
-            await _socket.PushKeepMutedChatsArchivedAsync(settings.KeepMutedChatsArchived, ct);
+            await AfterStoragePushAsync(_socket.PushKeepMutedChatsArchivedAsync(settings.KeepMutedChatsArchived, ct), ct);
         if (old.SealedSenderIndicators != settings.SealedSenderIndicators)
-            await _socket.PushSealedSenderIndicatorsAsync(settings.SealedSenderIndicators, ct);
+            await AfterStoragePushAsync(_socket.PushSealedSenderIndicatorsAsync(settings.SealedSenderIndicators, ct), ct);
     }
 
     public async Task<OwnProfile> GetOwnProfileAsync(CancellationToken cancellationToken = default)
@@ -149,8 +149,8 @@ public sealed partial class SignalClient : IProfileCommands
         if (sharePhoneNumber is not null || discoverableByPhoneNumber is not null)
         {
             var prefs = await _socket.TryLoadNumberPrivacyAsync(ct);
-            await _socket.PushPhoneNumberPrivacyAsync(sharePhoneNumber ?? prefs?.SharePhoneNumber ?? false,
-                discoverableByPhoneNumber ?? prefs?.Discoverable ?? true, ct);
+            await AfterStoragePushAsync(_socket.PushPhoneNumberPrivacyAsync(sharePhoneNumber ?? prefs?.SharePhoneNumber ?? false,
+                discoverableByPhoneNumber ?? prefs?.Discoverable ?? true, ct), ct);
         }
         return await GetOwnProfileAsync(ct) with { AboutEmoji = aboutEmoji };
     }
@@ -197,7 +197,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = entropy;
         account.UsernameLinkHandle = confirmed.UsernameLinkHandle;
         await _credentials.SaveAsync(account, ct);
-        await _socket.PushUsernameAsync(username, ct);
+        await AfterStoragePushAsync(_socket.PushUsernameAsync(username, ct), ct);
         return username;
     }
 
@@ -209,7 +209,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = null;
         account.UsernameLinkHandle = null;
         await _credentials.SaveAsync(account, cancellationToken);
-        await _socket.PushUsernameAsync(null, cancellationToken);
+        await AfterStoragePushAsync(_socket.PushUsernameAsync(null, cancellationToken), cancellationToken);
     }
 
     public async Task<string> GetOwnUsernameLinkAsync(CancellationToken cancellationToken = default)
@@ -235,7 +235,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = entropy;
         account.UsernameLinkHandle = response.UsernameLinkHandle;
         await _credentials.SaveAsync(account, cancellationToken);
-        await _socket.PushUsernameAsync(username, cancellationToken);
+        await AfterStoragePushAsync(_socket.PushUsernameAsync(username, cancellationToken), cancellationToken);
         return UsernameHash.FormatLink(entropy, response.UsernameLinkHandle!);
     }
 }
