@@ -32,6 +32,7 @@ public static class Program
         AttachmentRoutes.Map(app, store);
         UsernameRoutes.Map(app, store);
         StorageRoutes.Map(app, store);
+        ArchiveRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();

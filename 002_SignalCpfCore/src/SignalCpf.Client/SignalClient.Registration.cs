@@ -97,6 +97,8 @@ public sealed partial class SignalClient
             DeviceName = deviceName,
             Password = NewPassword(),
             ProfileKey = RandomNumberGenerator.GetBytes(32),
+            AccountEntropyPool = NewAccountEntropyPool(out var masterKey),
+            MasterKey = masterKey,
         };
         var protocol = SignalProtocolFactory.Create(_store, account);
         var keys = await protocol.GenerateDeviceKeysAsync(account, enablePq: true, ct);

@@ -37,4 +37,33 @@ public class SyncBackupTests : IDisposable
         await SignalTestAccounts.WaitForAsync(() => desktop.Client.GetOwnProfileAsync(), p => p.Username == username, "the username reaches the other device");
         Assert.False((await desktop.Client.GetSettingsAsync()).ReadReceipts);
     }
+
+    // 备份：bob（主设备）导出上传，删掉与 alice 的会话后从远程备份恢复，会话与消息回来
+    [Fact]
+    public async Task Backup_UploadedByThePrimary_RestoresTheConversation()
+    {
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await accounts.RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "remember this");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Count == 1, "bob gets alice's text");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "I will");
+
+        var notices = new List<string>();
+        var watch = Task.Run(async () =>
+        {
+            await foreach (var ev in bob.Client.SubscribeEventsAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token))
+                if (ev is SignalCpf.Core.Models.SidecarEvent.Error { Code: "ARCHIVE_UPLOAD" or "ARCHIVE_RESTORE" } e)
+                    lock (notices) notices.Add(e.Message);
+        });
+        await bob.Client.UploadBackupAsync();
+        await bob.Client.DeleteConversationAsync(aliceAci);
+        Assert.Empty(await bob.Client.GetMessagesAsync(aliceAci));
+
+        await bob.Client.RestoreBackupAsync();
+        var restored = await bob.Client.GetMessagesAsync(aliceAci);
+        Assert.True(restored.Any(m => m.Body == "remember this" && !m.IsOutgoing), string.Join(" / ", notices));
+        Assert.Contains(restored, m => m.Body == "I will" && m.IsOutgoing);
+        Assert.Contains(await bob.Client.ListConversationsAsync(), c => c.Id == aliceAci);
+    }
 }
