@@ -1,9 +1,13 @@
+using Belvevio;
+using Google.Protobuf;
 using SignalCpf.Core.Abstractions;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Util;
 using SignalCpf.LibSignal.Native;
+using SignalCpf.Net.Crypto;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
+using ContactRecord = SignalCpf.Storage.ContactRecord;
 
 namespace SignalCpf.Client;
 
@@ -34,13 +38,43 @@ public sealed partial class SignalClient : IContactCommands
         }, cancellationToken);
     }
 
-    /// <summary>有主密钥时从存储服务同步联系人，再按资料密钥重取每个联系人的资料。</summary>
+    /// <summary>
+    /// 有主密钥时从存储服务同步联系人，再按资料密钥重取每个联系人的资料。
+    /// 主设备再把通讯录（ContactDetails 流，加密上传成附件）发给自己的其它设备，由它们的 ContactsSyncHandler 并入。
+    /// </summary>
     public async Task SyncContactsFromStorageAsync(CancellationToken cancellationToken = default)
     {
-        var (account, _) = await RequireAccountAsync(cancellationToken);
+        var ct = cancellationToken;
+        var (account, _) = await RequireAccountAsync(ct);
         if (account.MasterKey is { Length: 32 } masterKey)
-            await _socket.SyncStorageAsync(masterKey, cancellationToken);
-        await _socket.RefreshProfilesAsync(cancellationToken);
+            await _socket.SyncStorageAsync(masterKey, ct);
+        await _socket.RefreshProfilesAsync(ct);
+        if (account.DeviceId != 1)
+            return;
+
+        using var stream = new MemoryStream();
+        foreach (var contact in await _store.ListContactsAsync(ct))
+        {
+            if (!Guid.TryParse(contact.ServiceId, out _) || string.Equals(contact.ServiceId, account.Aci, StringComparison.OrdinalIgnoreCase))
+                continue;
+            var details = new ContactDetails { Aci = contact.ServiceId };
+            if (!string.IsNullOrWhiteSpace(contact.Number)) details.Number = contact.Number;
+            if (!string.IsNullOrWhiteSpace(contact.ProfileName)) details.Name = contact.ProfileName;
+            details.WriteDelimitedTo(stream);
+        }
+        var encrypted = AttachmentCipher.Encrypt(stream.ToArray());
+        var uploaded = await _rest.UploadAttachmentAsync(encrypted.Ciphertext, ct);
+        var blob = new AttachmentPointer
+        {
+            CdnKey = uploaded.CdnKey,
+            CdnNumber = uploaded.CdnNumber,
+            ContentType = "application/octet-stream",
+            Key = ByteString.CopyFrom(encrypted.KeyMaterial),
+            Size = encrypted.PlaintextLength,
+            Digest = ByteString.CopyFrom(encrypted.Digest),
+        };
+        await SendSyncAsync(account.Aci, new SyncMessage { Contacts = new SyncMessage.Types.Contacts { Blob = blob, Complete = true } },
+            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ct);
     }
 
     /// <summary>按用户名（或 signal.me 的用户名链接）查：哈希问服务器，找到的 ACI 记进联系人。</summary>

@@ -1,4 +1,7 @@
+using System.Net.Http.Json;
+using SignalCpf.Core.Models;
 using SignalCpf.Net.Http;
+using SignalCpf.Storage;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
@@ -61,5 +64,38 @@ public class ContactProfileTests : IDisposable
 
         await alice.Client.DeleteOwnUsernameAsync();
         await Assert.ThrowsAsync<KeyNotFoundException>(() => bob.Client.LookupUsernameAsync(username));
+    }
+
+    // 通讯录同步：主设备把联系人（含号码）发给关联的笔记本，两边都能按号码找到 bob
+    [Fact]
+    public async Task ContactSync_BringsNumbersToTheLinkedDevice_ForPhoneLookup()
+    {
+        var (alice, _, _) = await _accounts.RegisterAsync("alice");
+        var (_, bobAci, bobNumber) = await _accounts.RegisterAsync("bob");
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => alice.Client.LookupPhoneAsync(bobNumber));
+        await alice.Client.UpsertContactAsync(new ContactInfo(bobAci, bobNumber, "Bob", ""));
+        Assert.Equal(bobAci, (await alice.Client.LookupPhoneAsync(bobNumber)).ServiceId);
+
+        var laptop = _accounts.Open("alice-laptop");
+        var qr = await laptop.Client.StartProvisioningAsync("laptop");
+        var primary = await new EncryptedCredentialStore(Path.Combine(_accounts.Root.DataDirectory, "instances", "alice")).LoadAsync();
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
+            {
+                link = qr.Url,
+                number = primary!.Number,
+                password = primary.Password,
+                aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
+                pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
+                profileKey = Convert.ToBase64String(primary.ProfileKey!),
+            })).EnsureSuccessStatusCode();
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked laptop");
+        await laptop.Client.ConnectAsync();
+
+        await alice.Client.SyncContactsFromStorageAsync();
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListContactsAsync(), l => l.Any(c => c.Number == bobNumber), "the contact sync reaches the laptop");
+        Assert.Equal(bobAci, (await laptop.Client.LookupPhoneAsync(bobNumber)).ServiceId);
+        Assert.Equal("Bob", (await laptop.Client.ListConversationsAsync()).Single(c => c.Id == bobAci).Title);
+        await Assert.ThrowsAsync<ArgumentException>(() => laptop.Client.LookupPhoneAsync("12"));
     }
 }
