@@ -111,6 +111,31 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public async Task PhoneRegistration_OfANumberUnderRegistrationLock_StopsAtTheLock()
+    {
+        var (_, aliceAci) = await RegisterAsync("alice");
+        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
+        using (var http = new HttpClient())
+        {
+            // 主设备在服务器上设了注册锁
+            var request = new HttpRequestMessage(HttpMethod.Put, SignalStandIn.Url + "/v1/accounts/registration_lock")
+            {
+                Content = JsonContent.Create(new { registrationLock = new string('a', 64) }),
+            };
+            request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{aliceAci}.1:{primary.Password}")));
+            (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+
+        var other = Open("alice-again");
+        await other.Client.StartPhoneRegistrationAsync(primary.Number);
+        var error = await Assert.ThrowsAsync<SignalCpf.Net.Http.SignalApiException>(
+            () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(primary.Number), "desk"));
+        Assert.Equal(423, error.StatusCode);
+        await WaitForEventAsync(other, ev => ev is SidecarEvent.RegistrationUpdated { Status.Kind: RegistrationProgressKind.RegistrationLocked }, "lock status");
+        Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
+    }
+
+    [Fact]
     public async Task TwoAccounts_ExchangeTexts_WithDeliveryAndReadReceiptsAndUnreadCounts()
     {
         var (alice, aliceAci) = await RegisterAsync("alice");
