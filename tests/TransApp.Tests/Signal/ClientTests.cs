@@ -167,6 +167,23 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public async Task ReopenedAccount_ConnectsAndGetsWhatArrivedWhileClosed_AndKeepsGettingAfterAReconnect()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        await bob.DisposeAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "while you were away");
+
+        var again = Open("bob");
+        await again.Client.ConnectAsync();
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "while you were away"), "queued message");
+
+        await again.Client.ReconnectMessagingAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "after the reconnect");
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "after the reconnect"), "message after reconnect");
+    }
+
+    [Fact]
     public async Task Conversations_PinDraftMuteArchiveAndExpireTimer_FollowInTheListAndReachThePeer()
     {
         var (alice, aliceAci) = await RegisterAsync("alice");
