@@ -109,8 +109,9 @@ public sealed partial class SignalClient
     private async Task UpsertOutgoingConversationAsync(string conversationId, string recipientServiceId, Conversation? existing,
         string preview, long atMs, CancellationToken ct)
     {
+        var title = (await _store.GetContactAsync(recipientServiceId, ct))?.DisplayName ?? recipientServiceId;
         var conversation = existing is null
-            ? new Conversation(conversationId, recipientServiceId, recipientServiceId, preview, atMs, 0, false)
+            ? new Conversation(conversationId, recipientServiceId, title, preview, atMs, 0, false)
             : existing with { LastMessagePreview = preview, LastMessageAtMs = atMs };
         await _store.UpsertConversationAsync(conversation, ct);
         await _state.EmitAsync(new SidecarEvent.ConversationUpdated(await _store.GetConversationAsync(conversationId, ct) ?? conversation), ct);
