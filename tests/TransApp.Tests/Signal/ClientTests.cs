@@ -111,6 +111,31 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public async Task PhoneRegistration_OfANumberUnderRegistrationLock_StopsAtTheLock()
+    {
+        var (_, aliceAci) = await RegisterAsync("alice");
+        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
+        using (var http = new HttpClient())
+        {
+            // 主设备在服务器上设了注册锁
+            var request = new HttpRequestMessage(HttpMethod.Put, SignalStandIn.Url + "/v1/accounts/registration_lock")
+            {
+                Content = JsonContent.Create(new { registrationLock = new string('a', 64) }),
+            };
+            request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{aliceAci}.1:{primary.Password}")));
+            (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+
+        var other = Open("alice-again");
+        await other.Client.StartPhoneRegistrationAsync(primary.Number);
+        var error = await Assert.ThrowsAsync<SignalCpf.Net.Http.SignalApiException>(
+            () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(primary.Number), "desk"));
+        Assert.Equal(423, error.StatusCode);
+        await WaitForEventAsync(other, ev => ev is SidecarEvent.RegistrationUpdated { Status.Kind: RegistrationProgressKind.RegistrationLocked }, "lock status");
+        Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
+    }
+
+    [Fact]
     public async Task TwoAccounts_ExchangeTexts_WithDeliveryAndReadReceiptsAndUnreadCounts()
     {
         var (alice, aliceAci) = await RegisterAsync("alice");
@@ -139,6 +164,23 @@ public class ClientTests : IDisposable
         Assert.Equal("hi alice", conversation.LastMessagePreview);
         // bob 已从 alice 的消息里拿到她的资料密钥，又有发送者证书：回复是密封发送的
         Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing && m.SealedSenderIndicator);
+    }
+
+    [Fact]
+    public async Task ReopenedAccount_ConnectsAndGetsWhatArrivedWhileClosed_AndKeepsGettingAfterAReconnect()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        await bob.DisposeAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "while you were away");
+
+        var again = Open("bob");
+        await again.Client.ConnectAsync();
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "while you were away"), "queued message");
+
+        await again.Client.ReconnectMessagingAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "after the reconnect");
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "after the reconnect"), "message after reconnect");
     }
 
     [Fact]
