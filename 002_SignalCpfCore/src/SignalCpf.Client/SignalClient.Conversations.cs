@@ -23,7 +23,9 @@ public sealed partial class SignalClient
         CancellationToken cancellationToken = default)
     {
         await RequireAccountAsync(cancellationToken);
-        return await _socket.CreateGroupV2Async(title, memberServiceIds, cancellationToken);
+        var group = await _socket.CreateGroupV2Async(title, memberServiceIds, cancellationToken);
+        await AnnounceGroupChangeAsync(group.Id, new([], 0, false, []), cancellationToken);
+        return await _store.GetConversationAsync(group.Id, cancellationToken) ?? group;
     }
 
     public async Task DeleteConversationAsync(string conversationId, CancellationToken cancellationToken = default)

@@ -85,7 +85,7 @@ public sealed partial class SignalClient
 
         try
         {
-            await SendContentAsync(recipientServiceId, new Content { DataMessage = data }.ToByteArray(), now, true, false, ct);
+            await SendDataMessageAsync(conversation, recipientServiceId, data, now, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

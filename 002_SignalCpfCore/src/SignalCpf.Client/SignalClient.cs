@@ -141,8 +141,10 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
     /// <summary>
     /// 把一条 Content 加密给对方的每台设备并发出。自己的号码时发给自己其它设备（不含本机）。
     /// 有发送者证书时用密封发送者。409 补上缺的设备、删掉多的设备，410 重建过期设备的会话，再发。
+    /// 给了 seal 时每台设备的载荷由它做（群的发送者密钥消息）。
     /// </summary>
-    private async Task SendContentAsync(string destination, byte[] content, long timestamp, bool urgent, bool online, CancellationToken ct)
+    private async Task SendContentAsync(string destination, byte[] content, long timestamp, bool urgent, bool online, CancellationToken ct,
+        Func<int, Task<EncryptedPayload>>? seal = null)
     {
         var (account, protocol) = await RequireAccountAsync(ct);
         var isSelf = string.Equals(destination, account.Aci, StringComparison.OrdinalIgnoreCase);
@@ -168,7 +170,8 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
                 var request = new OutgoingMessageRequest { Timestamp = timestamp, Urgent = urgent, Online = online };
                 foreach (var device in devices)
                 {
-                    var payload = certificate is { Length: > 0 }
+                    var payload = seal is not null ? await seal(device)
+                        : certificate is { Length: > 0 }
                         ? await protocol.EncryptAsync(destination, device, padded, certificate, ct)
                         : await protocol.EncryptAsync(destination, device, padded, ct);
                     request.Messages.Add(new OutgoingMessage

@@ -399,6 +399,15 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             _ = CaptureProfileKeyAsync(sender!, dmProfileKey.ToByteArray(), ct);
         }
 
+        // 群变更（本地还没有这个群，或 GroupContextV2 的 revision 比本地新）：先拉群的新状态
+        if (isGroup && (existingConv is null || data.GroupV2.Revision > await _messages.GetGroupRevisionAsync(conversationId, ct)))
+        {
+            if (existingConv is null)
+                await _messages.UpsertConversationAsync(new Conversation(conversationId, groupMasterKeyId, "群组", "", (long)data.Timestamp, 0, true), ct);
+            try { await _groups.RefreshAsync(conversationId, force: true, ct); }
+            catch (Exception ex) { LogReceive("group-refresh-fail " + conversationId + ": " + ex.Message); }
+        }
+
         if (data.HasExpireTimer)
         {
             await ApplyExpireTimerAsync(conversationId, (int)data.ExpireTimer, isGroup, groupMasterKeyId, ct);
@@ -467,6 +476,10 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             if (IsEmptyChatPayload(data))
                 return;
         }
+
+        // 只有群变更、没有聊天内容：不存成消息
+        if (isGroup && IsEmptyChatPayload(data))
+            return;
 
         var body = data.Body ?? string.Empty;
         var title = isGroup ? "群组" : sender!;

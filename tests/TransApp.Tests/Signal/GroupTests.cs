@@ -1,0 +1,106 @@
+using SignalCpf;
+using SignalCpf.Core.Options;
+using SignalCpf.LibSignal.Native;
+using SignalCpf.Net.Http;
+using SignalCpf.Storage;
+using Xunit;
+
+namespace TransApp.Tests.Signal;
+
+// 群（groups v2）在服务器替身上：建群、邀请链接加入、改群名与描述、成员与管理员、访问控制、发送者密钥的群消息、退群。
+// 群功能只在 official/staging profile 下开（地址仍是 SIGNAL_SERVER_URL 指向的替身）。
+public class GroupTests : IDisposable
+{
+    private readonly SignalTestAccounts _accounts = new(SignalServerProfile.Official);
+
+    public void Dispose() => _accounts.Dispose();
+
+    // 注册后把带 ProfileKey 承诺的资料放上服务器：别人为其做成员 presentation 时要取它的 ProfileKey 凭证
+    private async Task<(SignalCpfApp App, string Aci)> MemberAsync(string name)
+    {
+        var (app, aci, _) = await _accounts.RegisterAsync(name);
+        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
+        using var rest = new SignalRestClient(app.Options, () => account);
+        await rest.SetProfileAsync(new SetProfileRequest
+        {
+            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
+            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
+        });
+        return (app, aci);
+    }
+
+    private static Task<IReadOnlyList<SignalCpf.Core.Models.GroupMemberInfo>> MembersAsync(SignalCpfApp app, string groupId) =>
+        app.Client.GetGroupDetailsAsync(groupId).ContinueWith(t => t.Result.Members);
+
+    [Fact]
+    public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_AndLeave()
+    {
+        var (alice, aliceAci) = await MemberAsync("alice");
+        var (bob, bobAci) = await MemberAsync("bob");
+
+        var group = await alice.Client.CreateGroupConversationAsync("Trip", []);
+        Assert.True(group.IsGroup);
+        await alice.Client.SetGroupInviteLinkAsync(group.Id, true, false);
+        var url = (await alice.Client.GetGroupDetailsAsync(group.Id)).InviteLinkUrl!;
+
+        var preview = await bob.Client.PreviewGroupInviteLinkAsync(url);
+        Assert.Equal(("Trip", 1, false), (preview.Title, preview.MemberCount, preview.RequiresAdminApproval));
+        var joined = await bob.Client.JoinGroupInviteLinkAsync(url);
+        Assert.Equal(group.Id, joined.Id);
+        await SignalTestAccounts.WaitForAsync(() => MembersAsync(alice, group.Id), m => m.Any(x => x.ServiceId == bobAci), "bob in alice's group");
+
+        await alice.Client.UpdateGroupTitleAsync(group.Id, "Trip 2");
+        await alice.Client.UpdateGroupDescriptionAsync(group.Id, "bring snacks");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Trip 2"), "new title at bob");
+        Assert.Equal("bring snacks", (await bob.Client.GetGroupDetailsAsync(group.Id)).Description);
+
+        // 空群名不会存成空：代码把它换成 "Group"
+        await alice.Client.UpdateGroupTitleAsync(group.Id, "   ");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Group"), "fallback title at bob");
+
+        // 重置后旧链接不能再用
+        await alice.Client.ResetGroupInviteLinkAsync(group.Id);
+        Assert.NotEqual(url, (await alice.Client.GetGroupDetailsAsync(group.Id)).InviteLinkUrl);
+        await Assert.ThrowsAsync<SignalApiException>(() => bob.Client.PreviewGroupInviteLinkAsync(url));
+
+        await bob.Client.RemoveGroupMemberAsync(group.Id, bobAci);
+        var left = await SignalTestAccounts.WaitForAsync(() => MembersAsync(alice, group.Id), m => m.All(x => x.ServiceId != bobAci), "bob left");
+        Assert.Equal(aliceAci, Assert.Single(left).ServiceId);
+    }
+
+    [Fact]
+    public async Task Members_AddAdminAccessRemove_AndAGroupTextReachesEveryMember()
+    {
+        var (alice, aliceAci) = await MemberAsync("alice");
+        var (bob, bobAci) = await MemberAsync("bob");
+        var (carol, carolAci) = await MemberAsync("carol");
+        // 建群要成员的 ProfileKey：bob 与 carol 先各发 alice 一条 1:1 消息
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(),
+            l => l.Any(c => c.Id == bobAci) && l.Any(c => c.Id == carolAci), "alice has both 1:1 chats");
+
+        var group = await alice.Client.CreateGroupConversationAsync("Team", [bobAci]);
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Team"), "bob has the group");
+        await alice.Client.AddGroupMembersAsync(group.Id, [carolAci]);
+        await SignalTestAccounts.WaitForAsync(() => carol.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Team"), "carol was added");
+
+        await alice.Client.SetGroupMemberAdminAsync(group.Id, bobAci, true);
+        await alice.Client.SetGroupAccessAsync(group.Id, true, true);
+        var atBob = await bob.Client.GetGroupDetailsAsync(group.Id);
+        Assert.True(atBob.SelfIsAdministrator && atBob.AttributesRestrictedToAdmins && atBob.AddMembersRestrictedToAdmins);
+        // carol 不是管理员：改群名被服务器拒绝
+        await Assert.ThrowsAsync<SignalApiException>(() => carol.Client.UpdateGroupTitleAsync(group.Id, "mine"));
+
+        await alice.Client.SendTextMessageAsync(group.Id, group.ServiceId, "hello team");
+        foreach (var member in new[] { bob, carol })
+        {
+            var got = await SignalTestAccounts.WaitForAsync(() => member.Client.GetMessagesAsync(group.Id), l => l.Any(m => m.Body == "hello team"), "group text");
+            Assert.Equal(aliceAci, got.Single(m => m.Body == "hello team").SenderServiceId);
+        }
+
+        await bob.Client.RemoveGroupMemberAsync(group.Id, carolAci);
+        var members = await SignalTestAccounts.WaitForAsync(() => MembersAsync(alice, group.Id), m => m.All(x => x.ServiceId != carolAci), "carol removed");
+        Assert.Equal(2, members.Count);
+    }
+}
