@@ -51,9 +51,16 @@ public sealed partial class SignalClient : IGroupCommands
     /// <summary>移除成员；移除的是自己时就是退群。被移除的人也收到这次变更。</summary>
     public async Task RemoveGroupMemberAsync(string conversationId, string memberServiceId, CancellationToken cancellationToken = default)
     {
-        await RequireAccountAsync(cancellationToken);
+        var (account, _) = await RequireAccountAsync(cancellationToken);
         var result = await _socket.RemoveGroupMemberAsync(conversationId, memberServiceId, cancellationToken);
         await AnnounceGroupChangeAsync(conversationId, result with { ExtraDestinations = [memberServiceId.Trim()] }, cancellationToken);
+        // 退群：本地成员表里去掉自己（服务器已不让自己读这个群）
+        if (string.Equals(memberServiceId.Trim(), account.Aci, StringComparison.OrdinalIgnoreCase))
+        {
+            var rows = await _store.ListGroupMembersDetailedAsync(conversationId, cancellationToken);
+            await _store.ReplaceGroupMembersAsync(conversationId,
+                rows.Where(r => !string.Equals(r.ServiceId, account.Aci, StringComparison.OrdinalIgnoreCase)).ToList(), result.Revision, cancellationToken);
+        }
     }
 
     public async Task SetGroupMemberAdminAsync(string conversationId, string memberServiceId, bool isAdmin, CancellationToken cancellationToken = default)

@@ -33,7 +33,7 @@ public class GroupTests : IDisposable
         app.Client.GetGroupDetailsAsync(groupId).ContinueWith(t => t.Result.Members);
 
     [Fact]
-    public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_AndLeave()
+    public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_Leave_AndApprovalRequest()
     {
         var (alice, aliceAci) = await MemberAsync("alice");
         var (bob, bobAci) = await MemberAsync("bob");
@@ -66,6 +66,16 @@ public class GroupTests : IDisposable
         await bob.Client.RemoveGroupMemberAsync(group.Id, bobAci);
         var left = await SignalTestAccounts.WaitForAsync(() => MembersAsync(alice, group.Id), m => m.All(x => x.ServiceId != bobAci), "bob left");
         Assert.Equal(aliceAci, Assert.Single(left).ServiceId);
+        Assert.DoesNotContain((await bob.Client.GetGroupDetailsAsync(group.Id)).Members, m => m.ServiceId == bobAci);
+
+        // 要审批的链接：carol 加入只是申请，预览看得出她在等
+        var (carol, _) = await MemberAsync("carol");
+        await alice.Client.SetGroupInviteLinkAsync(group.Id, true, true);
+        url = (await alice.Client.GetGroupDetailsAsync(group.Id)).InviteLinkUrl!;
+        Assert.True((await carol.Client.PreviewGroupInviteLinkAsync(url)).RequiresAdminApproval);
+        await carol.Client.JoinGroupInviteLinkAsync(url);
+        Assert.True((await carol.Client.PreviewGroupInviteLinkAsync(url)).AlreadyPendingApproval);
+        Assert.Single((await alice.Client.GetGroupDetailsAsync(group.Id)).Members);
     }
 
     [Fact]
