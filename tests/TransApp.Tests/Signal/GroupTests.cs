@@ -79,7 +79,7 @@ public class GroupTests : IDisposable
     }
 
     [Fact]
-    public async Task Members_AddAdminAccessRemove_AndAGroupTextReachesEveryMember()
+    public async Task Members_AddAdminAccessRemove_GroupTextReachesEveryMember_LabelAndTerminate()
     {
         var (alice, aliceAci) = await MemberAsync("alice");
         var (bob, bobAci) = await MemberAsync("bob");
@@ -112,5 +112,13 @@ public class GroupTests : IDisposable
         await bob.Client.RemoveGroupMemberAsync(group.Id, carolAci);
         var members = await SignalTestAccounts.WaitForAsync(() => MembersAsync(alice, group.Id), m => m.All(x => x.ServiceId != carolAci), "carol removed");
         Assert.Equal(2, members.Count);
+
+        await bob.Client.SetGroupMemberLabelAsync(group.Id, "🚀 pilot");
+        Assert.Equal("🚀 pilot", (await alice.Client.GetGroupDetailsAsync(group.Id)).Members.Single(m => m.ServiceId == bobAci).Label);
+
+        // 结束的群：成员看到它结束了，之后的改动被拒绝
+        await alice.Client.TerminateGroupAsync(group.Id);
+        Assert.True((await bob.Client.GetGroupDetailsAsync(group.Id)).IsTerminated);
+        await Assert.ThrowsAsync<SignalApiException>(() => bob.Client.UpdateGroupTitleAsync(group.Id, "again"));
     }
 }
