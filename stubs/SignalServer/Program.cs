@@ -30,6 +30,7 @@ public static class Program
         MessageRoutes.Map(app, store, sockets);
         ProfileRoutes.Map(app, store);
         AttachmentRoutes.Map(app, store);
+        StickerGifRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();

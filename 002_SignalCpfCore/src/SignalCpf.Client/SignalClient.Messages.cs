@@ -45,15 +45,14 @@ public sealed partial class SignalClient
         MessageQuote? quote = null;
         if (quoteMessageId is not null && await _store.GetMessageAsync(quoteMessageId, ct) is { } quoted)
         {
-            data.Quote = new DataMessage.Types.Quote
-            {
-                Id = (ulong)quoted.SentAtMs,
-                AuthorAci = quoted.SenderServiceId,
-                Text = quoted.Body,
-            };
-            quote = QuoteWire.FromProto(data.Quote);
+            var built = await QuoteWire.BuildOutgoingAsync(quoted, _rest, _options.DataDirectory, ct);
+            data.Quote = built.Proto;
+            quote = QuoteWire.FromProto(data.Quote) is { } q ? q with { ThumbnailPath = built.LocalThumbnailPath } : null;
         }
 
+        var (wireBody, mentions) = await EncodeMentionsAsync(conversation, account, body, ct);
+        body = data.Body = wireBody;
+        AddBodyRanges(data, mentions, null);
         foreach (var style in textStyles ?? [])
         {
             data.BodyRanges.Add(new BodyRange
@@ -78,7 +77,7 @@ public sealed partial class SignalClient
             IsOutgoing: true, MessageStatus.Pending, Quote: quote,
             ExpireTimerSeconds: expireSeconds,
             ExpireAtMs: expireSeconds > 0 ? now + expireSeconds * 1000L : null,
-            TextStyles: textStyles is { Count: > 0 } ? textStyles : null);
+            TextStyles: textStyles is { Count: > 0 } ? textStyles : null, Mentions: mentions.Count > 0 ? mentions : null);
         await _store.AddMessageAsync(message, ct);
         await UpsertOutgoingConversationAsync(conversationId, recipientServiceId, conversation, body, now, ct);
         await _state.EmitAsync(new SidecarEvent.MessageReceived(message), ct);

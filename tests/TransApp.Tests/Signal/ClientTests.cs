@@ -8,68 +8,8 @@ using Xunit;
 namespace TransApp.Tests.Signal;
 
 // 两个账号各由 SignalCpfApp.CreateIsolated 建（各自的 instances/<名字>），经进程内的服务器替身注册、关联、互发消息
-public class ClientTests : IDisposable
+public class ClientTests : SignalAccountsTest
 {
-    private readonly SignalServerOptions _root = new()
-    {
-        DataDirectory = Path.Combine(Path.GetTempPath(), "signal-client-" + Guid.NewGuid().ToString("N")),
-    };
-
-    private readonly List<SignalCpfApp> _apps = new();
-
-    public ClientTests() => _ = SignalStandIn.Url;
-
-    public void Dispose()
-    {
-        foreach (var app in _apps)
-            app.DisposeAsync().AsTask().Wait();
-        try { Directory.Delete(_root.DataDirectory, true); } catch (IOException) { }
-    }
-
-    private static string NewNumber() => "+1555" + Random.Shared.Next(1000000, 9999999);
-
-    private SignalCpfApp Open(string name)
-    {
-        var app = SignalCpfApp.CreateIsolated(name, _root);
-        _apps.Add(app);
-        return app;
-    }
-
-    private async Task<(SignalCpfApp App, string Aci)> RegisterAsync(string name)
-    {
-        var number = NewNumber();
-        var app = Open(name);
-        await app.Client.StartPhoneRegistrationAsync(number);
-        var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), name);
-        return (app, status.ServiceId);
-    }
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            var value = await probe();
-            if (done(value)) return value;
-            if (DateTime.UtcNow > until) throw new TimeoutException(what);
-            await Task.Delay(100);
-        }
-    }
-
-    private static async Task WaitForEventAsync(SignalCpfApp app, Func<SidecarEvent, bool> match, string what)
-    {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        try
-        {
-            await foreach (var ev in app.Client.SubscribeEventsAsync(cts.Token))
-                if (match(ev)) return;
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        throw new TimeoutException(what);
-    }
-
     [Fact]
     public async Task PhoneRegistration_WrongCodeIsRefused_TheRightOneRegistersInTheInstanceFolder()
     {
