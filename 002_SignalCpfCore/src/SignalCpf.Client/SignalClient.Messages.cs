@@ -53,6 +53,9 @@ public sealed partial class SignalClient
         var (wireBody, mentions) = await EncodeMentionsAsync(conversation, account, body, ct);
         body = data.Body = wireBody;
         AddBodyRanges(data, mentions, null);
+        var linkPreview = await BuildLinkPreviewAsync(body, ct);
+        if (linkPreview is { } lp)
+            data.Preview.Add(lp.Proto);
         foreach (var style in textStyles ?? [])
         {
             data.BodyRanges.Add(new BodyRange
@@ -77,7 +80,7 @@ public sealed partial class SignalClient
             IsOutgoing: true, MessageStatus.Pending, Quote: quote,
             ExpireTimerSeconds: expireSeconds,
             ExpireAtMs: expireSeconds > 0 ? now + expireSeconds * 1000L : null,
-            TextStyles: textStyles is { Count: > 0 } ? textStyles : null, Mentions: mentions.Count > 0 ? mentions : null);
+            TextStyles: textStyles is { Count: > 0 } ? textStyles : null, Mentions: mentions.Count > 0 ? mentions : null, LinkPreview: linkPreview?.Local);
         await _store.AddMessageAsync(message, ct);
         await UpsertOutgoingConversationAsync(conversationId, recipientServiceId, conversation, body, now, ct);
         await _state.EmitAsync(new SidecarEvent.MessageReceived(message), ct);

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Belvevio;
@@ -88,6 +89,40 @@ public class MessageContentTests : SignalAccountsTest
         await Assert.ThrowsAsync<InvalidOperationException>(() => alice.Client.EditMessageAsync(bobAci, mine.Id, "too late"));
         // 别人的消息不能编辑
         await Assert.ThrowsAsync<InvalidOperationException>(() => alice.Client.EditMessageAsync(bobAci, reply.Id, "not mine"));
+
+        // 链接预览：alice 的客户端取本机一个网页的标题、描述与图片
+        var image = RandomNumberGenerator.GetBytes(900);
+        using var site = ServePage("<html><head><title>plain</title><meta content=\"Whales &amp; more\" property=\"og:title\">"
+            + "<meta property=\"og:description\" content=\"All about whales\"><meta property=\"og:image\" content=\"/whale.png\"></head></html>", image, out var url);
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "look " + url + " now");
+        var linked = await InboundAsync(bob, aliceAci, m => m.LinkPreview is not null, "link preview");
+        Assert.Equal((url, "Whales & more", "All about whales"), (linked.LinkPreview!.Url, linked.LinkPreview.Title, linked.LinkPreview.Description));
+        Assert.Equal(image, File.ReadAllBytes(linked.LinkPreview.ImagePath!));
+    }
+
+    /// <summary>本机随机端口上的一个网页（/page）和它的图片（/whale.png）。</summary>
+    private static HttpListener ServePage(string html, byte[] image, out string url)
+    {
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        url = $"http://127.0.0.1:{port}/page";
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+                var bytes = context.Request.Url!.AbsolutePath == "/whale.png" ? image : Encoding.UTF8.GetBytes(html);
+                await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        });
+        return listener;
     }
 
     [Fact]
