@@ -31,6 +31,7 @@ public static class Program
         ProfileRoutes.Map(app, store);
         AttachmentRoutes.Map(app, store);
         GroupRoutes.Map(app, store);
+        StickerGifRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();
