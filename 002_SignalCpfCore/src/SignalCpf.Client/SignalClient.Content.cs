@@ -39,7 +39,7 @@ public sealed partial class SignalClient : IMessageCommands
         await _state.EmitAsync(new SidecarEvent.MessageReceived(message), ct);
         try
         {
-            await SendContentAsync(recipientServiceId, new Content { DataMessage = data }.ToByteArray(), now, true, false, ct);
+            await SendDataMessageAsync(conversation, recipientServiceId, data, now, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -62,7 +62,10 @@ public sealed partial class SignalClient : IMessageCommands
     private async Task SendToConversationAsync(Conversation conversation, Content content, long now, CancellationToken ct)
     {
         var (account, _) = await RequireAccountAsync(ct);
-        await SendContentAsync(conversation.ServiceId, content.ToByteArray(), now, true, false, ct);
+        if (content.DataMessage is not null)
+            await SendDataMessageAsync(conversation, conversation.ServiceId, content.DataMessage, now, ct);
+        else
+            await SendContentAsync(conversation.ServiceId, content.ToByteArray(), now, true, false, ct);
         var sent = new SyncMessage.Types.Sent { DestinationServiceId = conversation.ServiceId, Timestamp = (ulong)now };
         if (content.EditMessage is not null)
             sent.EditMessage = content.EditMessage;
