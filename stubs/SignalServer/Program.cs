@@ -33,6 +33,8 @@ public static class Program
         UsernameRoutes.Map(app, store);
         StorageRoutes.Map(app, store);
         ArchiveRoutes.Map(app, store);
+        GroupRoutes.Map(app, store);
+        StickerGifRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();
