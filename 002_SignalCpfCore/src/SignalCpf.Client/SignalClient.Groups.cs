@@ -157,7 +157,8 @@ public sealed partial class SignalClient : IGroupCommands
     /// 发送者密钥群发：群的 distributionId 没有时新建；还没拿到本机发送者密钥的成员先经 1:1 会话收到 SKDM；
     /// 正文用发送者密钥加密一次，再为每个成员的每台设备密封（发送者证书）后发出，409/410 照 1:1 的修法。
     /// </summary>
-    private async Task SendGroupContentAsync(Conversation group, IEnumerable<string> recipients, byte[] content, long timestamp, CancellationToken ct)
+    private async Task SendGroupContentAsync(Conversation group, IEnumerable<string> recipients, byte[] content, long timestamp, CancellationToken ct,
+        bool story = false)
     {
         var (account, protocol) = await RequireAccountAsync(ct);
         if (protocol is not IGroupSenderKeyProtocol senderKeys)
@@ -187,7 +188,7 @@ public sealed partial class SignalClient : IGroupCommands
             }
 
             await SendContentAsync(member, content, timestamp, true, false, ct,
-                device => senderKeys.SealSenderKeyAsync(member, device, message, certificate, groupId, ct));
+                device => senderKeys.SealSenderKeyAsync(member, device, message, certificate, groupId, ct), story);
         }
     }
 }

@@ -3,6 +3,7 @@ using Google.Protobuf;
 using SignalCpf.Core.Abstractions;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Util;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Crypto;
 
 namespace SignalCpf.Client;
@@ -186,10 +187,17 @@ public sealed partial class SignalClient : IStoryCommands
     {
         var (account, _) = await RequireAccountAsync(ct);
         StorySend.ThrowIfDisabled(account.StoriesDisabled);
-        if (groupConversationId is not null)
-            throw new NotSupportedException("群动态要群组的主密钥（群组命令）；这里只发「我的动态」与分发列表。");
         var conversations = await _store.ListConversationsAsync(500, ct);
-        var recipients = StorySend.IsMyStoryId(distributionListId)
+        var group = groupConversationId is null ? null : await _store.GetConversationAsync(groupConversationId, ct);
+        if (groupConversationId is not null)
+        {
+            if (group is null || !StorySend.IsGroupStoryTarget(group) || !GroupV2Native.TryParseMasterKey(group.ServiceId, out var masterKey))
+                throw new KeyNotFoundException("没有这个群。");
+            StoryMessageWire.AttachGroup(story, masterKey, await _store.GetGroupRevisionAsync(group.Id, ct));
+        }
+        var recipients = group is not null
+            ? StorySend.GroupRecipients(await _store.ListGroupMembersAsync(group.Id, ct), account.Aci, StorySend.BlockedDirectIds(conversations))
+            : StorySend.IsMyStoryId(distributionListId)
             ? StorySend.RecipientsForMyStory(conversations, account.Aci, list)
             : StorySend.IsActiveCustomList(list)
                 ? StorySend.RecipientsForList(list!.RecipientServiceIds, account.Aci, StorySend.BlockedDirectIds(conversations))
@@ -199,7 +207,9 @@ public sealed partial class SignalClient : IStoryCommands
         var item = StoryMessageWire.TryCreate(story, account.Aci, now, true, account.Aci)!;
         await _store.UpsertStoryAsync(item, ct);
         var content = new Content { StoryMessage = story }.ToByteArray();
-        foreach (var recipient in recipients)
+        if (group is not null)
+            await SendGroupContentAsync(group, recipients, content, now, ct, story: true);
+        foreach (var recipient in group is null ? recipients : [])
         {
             StorySendStatus status;
             try
@@ -213,9 +223,12 @@ public sealed partial class SignalClient : IStoryCommands
             }
             await _store.UpsertStorySendStateAsync(account.Aci, now, recipient, status, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ct);
         }
+        if (group is not null)
+            foreach (var recipient in recipients)
+                await _store.UpsertStorySendStateAsync(account.Aci, now, recipient, StorySendStatus.Sent, now, ct);
         await SendSyncAsync(account.Aci, new SyncMessage
         {
-            Sent = StorySend.CreateSent(story, now, recipients, list?.Id ?? StorySend.MyStoryId),
+            Sent = StorySend.CreateSent(story, now, recipients, group is not null ? "" : list?.Id ?? StorySend.MyStoryId),
         }, now, ct);
         await _state.EmitAsync(new SidecarEvent.StoriesChanged(), ct);
         return recipients.Count;
@@ -253,20 +266,20 @@ public sealed partial class SignalClient : IStoryCommands
     private async Task<ChatMessage> SendStoryDataAsync(string selfAci, StoryItem item, DataMessage data, string body, MessageStoryContext context,
         long now, CancellationToken ct)
     {
-        var recipient = StoryReplyWire.RecipientServiceId(item)
-            ?? throw new NotSupportedException("群动态的回复走群组消息。");
+        var recipient = StoryReplyWire.RecipientServiceId(item);
         if ((await _credentials.LoadAsync(ct))?.ProfileKey is { Length: 32 } profileKey)
             data.ProfileKey = ByteString.CopyFrom(profileKey);
         var conversationId = StoryReplyWire.ConversationId(item);
         var message = new ChatMessage(Guid.NewGuid().ToString("N"), conversationId, selfAci, body, now, now, true, MessageStatus.Pending,
             StoryContext: context);
         await _store.AddMessageAsync(message, ct);
-        await SendContentAsync(recipient, new Content { DataMessage = data }.ToByteArray(), now, true, false, ct);
+        // 群动态的回复与回应是群消息（带 GroupContextV2，走发送者密钥）
+        await SendDataMessageAsync(await _store.GetConversationAsync(conversationId, ct), recipient ?? "", data, now, ct);
         message = await _store.TryUpgradeMessageStatusAsync(message.Id, MessageStatus.Sent, ct) ?? message with { Status = MessageStatus.Sent };
-        await SendSyncAsync(selfAci, new SyncMessage
-        {
-            Sent = new SyncMessage.Types.Sent { DestinationServiceId = recipient, Timestamp = (ulong)now, Message = data },
-        }, now, ct);
+        var sent = new SyncMessage.Types.Sent { Timestamp = (ulong)now, Message = data };
+        if (recipient is not null)
+            sent.DestinationServiceId = recipient;
+        await SendSyncAsync(selfAci, new SyncMessage { Sent = sent }, now, ct);
         await _state.EmitAsync(new SidecarEvent.StoriesChanged(), ct);
         return message;
     }

@@ -1,4 +1,5 @@
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Options;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
@@ -59,5 +60,30 @@ public class StoryTests : IDisposable
         // 删除：bob 那边也没了
         await alice.Client.DeleteStoryAsync(aliceAci, story.TimestampMs);
         await SignalTestAccounts.WaitForAsync(() => bob.Client.ListStoriesAsync(), l => l.All(s => s.TimestampMs != story.TimestampMs), "the story is deleted at bob's");
+    }
+
+    // 群动态：发给群（带 GroupContextV2，发送者密钥），成员在群下看到；回复是群消息，回到作者的回复列表
+    [Fact]
+    public async Task GroupStory_ReachesTheMembers_AndTheReplyComesBack()
+    {
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await accounts.RegisterAsync("bob");
+        // 资料带 ProfileKey 承诺放上服务器：建群时要取成员的 ProfileKey 凭证
+        await alice.Client.UpdateOwnProfileAsync("Alice", "");
+        await bob.Client.UpdateOwnProfileAsync("Bob", "");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci), "alice has bob's chat");
+        var group = await alice.Client.CreateGroupConversationAsync("Team", [bobAci]);
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id), "bob has the group");
+
+        Assert.Equal(1, await alice.Client.PublishTextStoryAsync("team news", groupConversationId: group.Id));
+        var story = (await SignalTestAccounts.WaitForAsync(() => bob.Client.ListStoriesAsync(), l => l.Count == 1, "bob gets the group story")).Single();
+        Assert.True(story.IsGroup);
+        Assert.Equal(group.Id, story.ConversationId);
+        await bob.Client.ReplyToStoryAsync(aliceAci, story.TimestampMs, "good news indeed");
+        var reply = await SignalTestAccounts.WaitForAsync(() => alice.Client.ListStoryRepliesAsync(aliceAci, story.TimestampMs), l => l.Count == 1, "the reply reaches alice");
+        Assert.Equal(bobAci, reply.Single().SenderServiceId);
+        Assert.Equal(group.Id, reply.Single().ConversationId);
     }
 }
