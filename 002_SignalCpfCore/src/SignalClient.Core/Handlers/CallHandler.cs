@@ -1,10 +1,6 @@
 using SignalCpf.Core.Models;
-using SignalCpf.Crypto;
 using SignalCpf.Net.Http;
 using SignalCpf.Net.WebSocket;
-using SignalCpf.Net.TransportTest;
-using SignalCpf.Protocol.Envelope;
-using SignalCpf.Sessions;
 using SignalCpf.Storage;
 
 namespace SignalCpf.Client.Handlers;

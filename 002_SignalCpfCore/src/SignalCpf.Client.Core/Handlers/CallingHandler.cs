@@ -3,6 +3,7 @@ using Ringrtc.GroupCall;
 using Belvevio;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Util;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Storage;
 
 namespace SignalCpf.Client.Handlers;
@@ -91,7 +92,7 @@ internal sealed class CallingHandler
                 inbound.SenderDeviceId,
                 call.Offer.Id,
                 CallMessageWire.MediaFromOffer(call.Offer),
-                inbound.AgeSec);
+                inbound.AgeSec, isGroup: false);
             await ApplyAsync(effect, inbound.SenderServiceId, call.Offer.Id, ct);
             await FeedEngineOfferAsync(inbound, call.Offer, ct);
             return;
@@ -233,7 +234,7 @@ internal sealed class CallingHandler
         CallLinkRow? incoming = CallLinkStorage.TryCreate(
             update.RootKey.ToByteArray(),
             update.AdminPasskey.Length > 0 ? update.AdminPasskey.ToByteArray() : null,
-            createdAtMs: 0,
+            deletedAtMs: 0,
             name: null,
             restrictions: null,
             expirationUnixSeconds: 0);
@@ -521,7 +522,7 @@ internal sealed class CallingHandler
 
         if (effect.AnnounceIncoming && effect.Session is { } incoming)
         {
-            ConversationRow? peer = await _messages.GetConversationAsync(incoming.ConversationId, ct);
+            Conversation? peer = await _messages.GetConversationAsync(incoming.ConversationId, ct);
             string title = peer?.Title ?? incoming.PeerServiceId;
             string mediaLabel = incoming.IsGroup || incoming.Media == DirectCallMediaKind.Group
                 ? "群通话"
@@ -838,7 +839,7 @@ internal sealed class CallingHandler
         CallLinkRow? incoming = CallLinkStorage.TryCreate(
             rootKey,
             active.CallLinkAdminPasskey,
-            createdAtMs: 0,
+            deletedAtMs: 0,
             name: name,
             restrictions: info.CallLinkRestrictions,
             expirationUnixSeconds: info.CallLinkExpirationUnixSeconds);

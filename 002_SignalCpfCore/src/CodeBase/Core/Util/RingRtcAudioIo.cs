@@ -12,6 +12,9 @@ namespace SignalCpf.Core.Util;
 /// </summary>
 internal sealed class RingRtcAudioIo : IDisposable
 {
+    // 非 Windows 没有 waveIn/waveOut：麦克风每 20 ms 给一帧静音，扬声器丢弃播放的帧
+    private Timer? _silence;
+
     private const uint WaveMapper = 0xFFFFFFFF;
     private const uint CallbackEvent = 0x00050000;
     private const uint WhdrDone = 0x00000001;
@@ -46,7 +49,7 @@ internal sealed class RingRtcAudioIo : IDisposable
 
     public static RingRtcAudioIo? TryStart()
     {
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return null;
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return StartSilent();
 
         foreach (var rate in new[] { 48000, 16000 })
         {
@@ -59,9 +62,16 @@ internal sealed class RingRtcAudioIo : IDisposable
 
     public event Action<short[]>? Captured;
 
+    private static RingRtcAudioIo StartSilent()
+    {
+        var io = new RingRtcAudioIo(48000) { _running = true };
+        io._silence = new Timer(_ => { if (io._running) io.Captured?.Invoke(new short[960]); }, null, 20, 20);
+        return io;
+    }
+
     public void Play(short[] pcm)
     {
-        if (pcm == null || pcm.Length <= 0) return;
+        if (pcm == null || pcm.Length <= 0 || _silence != null) return;
 
         // A device opened at 16 kHz gets 48 kHz frames (960 samples) downsampled 3x.
         short[] output = pcm;
@@ -81,6 +91,7 @@ internal sealed class RingRtcAudioIo : IDisposable
         if (_disposed) return;
         _disposed = true;
         _running = false;
+        _silence?.Dispose();
         if (_inEvent != IntPtr.Zero) SetEvent(_inEvent);
         if (_outEvent != IntPtr.Zero) SetEvent(_outEvent);
         try

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using Ringrtc.Signaling;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Protocol.Crypto;
 
 namespace SignalCpf.Core.Util;

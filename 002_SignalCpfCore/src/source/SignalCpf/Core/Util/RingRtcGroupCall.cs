@@ -6,6 +6,7 @@ using System.Text;
 using Google.Protobuf;
 using Ringrtc.GroupCall;
 using SignalCpf.Core.Models;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Protocol.Crypto;
 
 /// <summary>
@@ -195,7 +196,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         if (pending) lock (_gate) _waitingForApproval = true;
         if (info.UdpAddresses.Count == 0) { FailAndDispose("群通话加入失败"); return null; }
         RingRtcGroupSrtpMaterial srtp;
-        try { srtp = RingRtcSrtpKeys.NegotiateGroup(dhe.PrivateKey, info.ServerDhePublicKey); }
+        try { srtp = RingRtcSrtpKeys.NegotiateGroup(dhe.PrivateKey, info.ServerDhePublicKey, [.. dhe.PublicKeyRaw, .. info.ServerDhePublicKey]); }
         catch { FailAndDispose("群通话加入失败"); return null; }
         lock (_gate)
         {
@@ -746,7 +747,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
             restrictions = RestrictionsWire(state);
             if (state.ExpirationUnixTimestamp > 0) expiration = (long)state.ExpirationUnixTimestamp;
         }
-        return new(string.IsNullOrWhiteSpace(peek.EraId) ? null : peek.EraId, deviceCount, pending.Count, pending.Where(p => p.DemuxId != 0).Select(p => new CallLinkPendingJoiner(p.DemuxId, CallingSfu.PendingLabel(p.DemuxId, p.OpaqueUserId))).ToArray(), devices.Where(p => p.DemuxId != 0).Select(p => new CallLinkPendingJoiner(p.DemuxId, CallingSfu.PendingLabel(p.DemuxId, p.OpaqueUserId))).ToArray(), CallLinkRevoked: callLinkRevoked, CallLinkName: callLinkName, CallLinkRestrictions: restrictions, CallLinkExpirationUnixSeconds: expiration);
+        return new(string.IsNullOrWhiteSpace(peek.EraId) ? null : peek.EraId, deviceCount, pending.Count, pending.Where(p => p.DemuxId != 0).Select(p => new CallLinkPendingJoiner(p.DemuxId, CallingSfu.PendingLabel(p.DemuxId, p.OpaqueUserId))).ToArray(), devices.Where(p => p.DemuxId != 0).Select(p => new CallLinkPendingJoiner(p.DemuxId, CallingSfu.PendingLabel(p.DemuxId, p.OpaqueUserId))).ToArray(), CallLinkRevoked: callLinkRevoked, CallLinkEncryptedName: callLinkName, CallLinkRestrictions: restrictions, CallLinkExpirationUnixSeconds: expiration);
     }
 
     internal static string? RestrictionsWire(SfuToDevice.Types.PeekInfo.Types.CallLinkState state)
