@@ -1,6 +1,8 @@
 using SignalCpf.Client;
 using SignalCpf.Client.Handlers;
 using SignalCpf.Core.Options;
+using SignalCpf.Core.Util;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;
 using SignalCpf.Net.WebSocket;
 using SignalCpf.Storage;
@@ -24,6 +26,7 @@ public sealed class SignalCpfApp : IAsyncDisposable
     private readonly SqliteMessageStore _store;
     private readonly SignalRestClient _rest;
     private readonly MessageSocketHandler _socket;
+    private readonly RingRtcCsharpEngine _calls = new();
     private int _disposed;
 
     // 一个账号一套：存储（signalcpf.db）、凭据（credentials.bin/.key）、REST 客户端、共享状态、预密钥、消息 socket 与 Client
@@ -39,6 +42,17 @@ public sealed class SignalCpfApp : IAsyncDisposable
         _socket = new MessageSocketHandler(options, _store, credentials, state, preKeys, _rest);
         var client = new SignalClient(options, _store, credentials, state, _rest, _socket);
         _socket.SendEncryptedContent = client.SendEncryptedContentAsync;
+        // 通话：托管的 RingRTC 引擎，ICE 服务器取自服务器的 calling relays；信令经客户端的发送管线
+        var calling = new CallingHandler(_store, state, _calls,
+            fetchIce: async ct => CallingIceServers.Parse(await _rest.GetCallingRelaysJsonAsync(ct)));
+        _socket.HandleCallMessage = calling.HandleInboundAsync;
+        _socket.HandleGroupCallUpdate = calling.HandleGroupCallUpdateAsync;
+        _socket.HandleSyncCallEvent = calling.HandleSyncCallEventAsync;
+        _socket.HandleSyncCallLogEvent = calling.HandleSyncCallLogEventAsync;
+        _socket.HandleSyncCallLinkUpdate = calling.HandleSyncCallLinkUpdateAsync;
+        calling.SendCallContent = client.SendCallContentAsync;
+        calling.SendCallEventSync = client.SendCallEventSyncAsync;
+        client.Calling = calling;
         Client = client;
     }
 
@@ -89,6 +103,7 @@ public sealed class SignalCpfApp : IAsyncDisposable
             return;
         await Client.DisposeAsync().ConfigureAwait(false);
         await _socket.DisposeAsync().ConfigureAwait(false);
+        _calls.Dispose();
         _rest.Dispose();
         (_store as IDisposable)?.Dispose();
     }

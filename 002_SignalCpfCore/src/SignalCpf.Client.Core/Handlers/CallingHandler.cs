@@ -1454,7 +1454,7 @@ internal sealed class CallingHandler
 
     private void OnEngineCallEnded(ulong callId, string reason)
     {
-        if (_calls.Active is null)
+        if (_calls.Active is null || reason == "LocalHangup")
         {
             return;
         }

@@ -11,7 +11,7 @@ namespace SignalCpf.Core.Util;
 internal sealed unsafe class RingRtcH264Codec : IDisposable
 {
     public const int Width = 640, Height = 480;
-    private const int VideoFormatI420 = 23, FrameTypeSkip = 4;
+    private const int VideoFormatI420 = 23, FrameTypeSkip = 4, OptionIdrInterval = 1, IdrInterval = 16;
     private static readonly nint Library = Load();
 
     private readonly object _gate = new();
@@ -34,7 +34,13 @@ internal sealed unsafe class RingRtcH264Codec : IDisposable
             if (createEncoder(&encoder) == 0 && encoder != 0)
             {
                 var param = new EncParamBase { UsageType = 0, PicWidth = Width, PicHeight = Height, TargetBitrate = 800_000, RcMode = 1, MaxFrameRate = 15f };
-                if (((delegate* unmanaged<nint, EncParamBase*, int>)Slot(encoder, 0))(encoder, &param) == 0) codec._encoder = encoder;
+                if (((delegate* unmanaged<nint, EncParamBase*, int>)Slot(encoder, 0))(encoder, &param) == 0)
+                {
+                    // 每 16 帧（约一秒）一个 IDR：丢了关键帧的收端不久就能重新解出画面
+                    var idrInterval = IdrInterval;
+                    ((delegate* unmanaged<nint, int, int*, int>)Slot(encoder, 7))(encoder, OptionIdrInterval, &idrInterval);
+                    codec._encoder = encoder;
+                }
                 else ((delegate* unmanaged<nint, void>)NativeLibrary.GetExport(Library, "WelsDestroySVCEncoder"))(encoder);
             }
             var createDecoder = (delegate* unmanaged<nint*, int>)NativeLibrary.GetExport(Library, "WelsCreateDecoder");
