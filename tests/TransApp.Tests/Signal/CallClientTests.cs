@@ -1,6 +1,8 @@
+using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
+using SignalCpf.Storage;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
@@ -34,6 +36,28 @@ public class CallClientTests : IDisposable
         return (app, status.ServiceId);
     }
 
+    /// <summary>关联 alice 的第二台设备：服务器替身扮演扫码的主设备。</summary>
+    private async Task<SignalCpfApp> LinkLaptopAsync(string primaryName)
+    {
+        var laptop = SignalCpfApp.CreateIsolated(primaryName + "-laptop", _root);
+        _apps.Add(laptop);
+        var qr = await laptop.Client.StartProvisioningAsync("laptop");
+        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", primaryName)).LoadAsync();
+        using var http = new HttpClient();
+        var response = await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
+        {
+            link = qr.Url,
+            number = primary.Number,
+            password = primary.Password,
+            aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
+            pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
+            profileKey = Convert.ToBase64String(primary.ProfileKey),
+        });
+        response.EnsureSuccessStatusCode();
+        await WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked laptop");
+        return laptop;
+    }
+
     private static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
     {
         var until = DateTime.UtcNow.AddSeconds(30);
@@ -63,7 +87,7 @@ public class CallClientTests : IDisposable
     private static Func<SidecarEvent, bool> Phase(DirectCallPhase phase) => ev => ev is SidecarEvent.CallSessionChanged { Session: { } s } && s.Phase == phase;
 
     [Fact]
-    public async Task VideoCall_Rings_IsAccepted_CarriesPicturesBothWays_AndBothRecordIt_ABusyCalleeAnswersBusy()
+    public async Task VideoCall_Rings_IsAccepted_CarriesPicturesBothWays_BothRecordIt_AndItSyncsToTheCallersLaptop_ABusyCalleeAnswersBusy()
     {
         var (alice, aliceAci) = await RegisterAsync("alice");
         var (bob, bobAci) = await RegisterAsync("bob");
@@ -73,6 +97,7 @@ public class CallClientTests : IDisposable
         await carol.Client.SendTextMessageAsync(bobAci, bobAci, "me too");
         await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci) && list.Any(c => c.Id == carolAci), "bob's two conversations");
         Assert.True(alice.Client.CanEstablishCalls);
+        var laptop = await LinkLaptopAsync("alice");
 
         await alice.Client.StartDirectCallAsync(bobAci, true);
         await WaitForEventAsync(bob, Phase(DirectCallPhase.IncomingRinging), "bob's phone rings");
@@ -97,5 +122,9 @@ public class CallClientTests : IDisposable
         Assert.Equal(atAlice.Single().CallId, bobsRecord.CallId);
         Assert.True(atAlice.Single().IsOutgoing && atAlice.Single().Accepted && atAlice.Single().Media == DirectCallMediaKind.Video);
         Assert.True(!bobsRecord.IsOutgoing && bobsRecord.Accepted && bobsRecord.EndReason == DirectCallEndReason.RemoteHangup);
+        // 结果经同步消息到了 alice 的笔记本
+        var synced = await WaitForAsync(() => laptop.Client.ListCallHistoryAsync(), list => list.Count == 1, "the call on alice's laptop");
+        Assert.Equal(atAlice.Single().CallId, synced[0].CallId);
+        Assert.True(synced[0].IsOutgoing && synced[0].Accepted);
     }
 }
