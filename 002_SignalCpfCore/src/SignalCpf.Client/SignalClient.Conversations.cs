@@ -130,7 +130,7 @@ public sealed partial class SignalClient
         await change();
         await EmitConversationAsync(conversationId, ct);
         if (pushStorage && _state.Snapshot().Account is not null)
-            _ = _socket.PushConversationAttributesAsync(conversationId, CancellationToken.None);
+            _ = AfterStoragePushAsync(_socket.PushConversationAttributesAsync(conversationId, CancellationToken.None), CancellationToken.None);
     }
 
     private async Task EmitConversationAsync(string conversationId, CancellationToken ct)
