@@ -19,6 +19,8 @@ public class MessageContentTests : SignalAccountsTest
         var (bob, bobAci) = await RegisterAsync("bob");
         await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hello bob");
         await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Count == 1, "first message");
+        // 接收端先存消息后建会话：等会话出现（提及要按会话里的人解析）
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci), "alice's conversation at bob");
         return (alice, aliceAci, bob, bobAci);
     }
 
