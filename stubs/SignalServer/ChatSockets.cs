@@ -9,7 +9,8 @@ using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using Google.Protobuf;
-using SignalServer.Wire;
+using SignalCpf.Net.Provisioning;
+using SignalCpf.Net.WebSocket;
 
 namespace SignalServer;
 

@@ -16,7 +16,8 @@ using System.Web;
 using Google.Protobuf;
 using SignalCpf.Net.Http;
 using SignalCpf.Protocol.Crypto;
-using SignalServer.Wire;
+using SignalCpf.Net.Provisioning;
+using SignalCpf.Net.WebSocket;
 
 namespace SignalServer;
 
