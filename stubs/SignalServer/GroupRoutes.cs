@@ -53,7 +53,7 @@ public static class GroupRoutes
                     response.CallLinkAuthCredentials.Add(new GroupAuthCredentialItem
                     {
                         RedemptionTime = day,
-                        Credential = Convert.ToBase64String([0, .. aci, .. time, .. StandInCrypto.Mac(key, "CallLinkAuthCredential", aci, time)]),
+                        Credential = Convert.ToBase64String([0, .. aci, .. time, .. StandInCrypto.Mac(CallingRoutes.ServerKey(), "CallLinkAuthCredential", aci, time)]),
                     });
                 }
                 return Results.Json(response);

@@ -32,6 +32,7 @@ public static class Program
         AttachmentRoutes.Map(app, store);
         GroupRoutes.Map(app, store);
         StickerGifRoutes.Map(app, store);
+        CallingRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();

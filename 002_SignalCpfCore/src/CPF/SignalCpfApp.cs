@@ -42,9 +42,10 @@ public sealed class SignalCpfApp : IAsyncDisposable
         _socket = new MessageSocketHandler(options, _store, credentials, state, preKeys, _rest);
         var client = new SignalClient(options, _store, credentials, state, _rest, _socket);
         _socket.SendEncryptedContent = client.SendEncryptedContentAsync;
-        // 通话：托管的 RingRTC 引擎，ICE 服务器取自服务器的 calling relays；信令经客户端的发送管线
+        // 通话：托管的 RingRTC 引擎，ICE 服务器取自服务器的 calling relays；信令经客户端的发送管线；群通话与通话链接经 SFU
         var calling = new CallingHandler(_store, state, _calls,
-            fetchIce: async ct => CallingIceServers.Parse(await _rest.GetCallingRelaysJsonAsync(ct)));
+            fetchIce: async ct => CallingIceServers.Parse(await _rest.GetCallingRelaysJsonAsync(ct)),
+            peekGroup: client.PeekGroupCallAsync, joinGroup: client.JoinGroupCallAsync);
         _socket.HandleCallMessage = calling.HandleInboundAsync;
         _socket.HandleGroupCallUpdate = calling.HandleGroupCallUpdateAsync;
         _socket.HandleSyncCallEvent = calling.HandleSyncCallEventAsync;
@@ -52,6 +53,8 @@ public sealed class SignalCpfApp : IAsyncDisposable
         _socket.HandleSyncCallLinkUpdate = calling.HandleSyncCallLinkUpdateAsync;
         calling.SendCallContent = client.SendCallContentAsync;
         calling.SendCallEventSync = client.SendCallEventSyncAsync;
+        calling.SendGroupCallUpdate = client.SendGroupCallUpdateAsync;
+        calling.SendDroppableCallContent = (content, member, ct) => client.SendCallContentAsync(content, member, null, ct);
         client.Calling = calling;
         Client = client;
     }

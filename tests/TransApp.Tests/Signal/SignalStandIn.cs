@@ -19,6 +19,7 @@ internal static class SignalStandIn
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_STORE_DIR", Dir);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_CAPTCHA", CaptchaNumber);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_URL", Url);
+        Environment.SetEnvironmentVariable("SIGNAL_SFU_URL", Url);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_PROFILE", "selfhosted");
         var entry = System.Reflection.Assembly.Load("SignalServer").EntryPoint;
         new Thread(() => entry.Invoke(null, new object[] { new[] { port } })) { IsBackground = true }.Start();

@@ -1,0 +1,133 @@
+using SignalCpf;
+using SignalCpf.Core.Models;
+using SignalCpf.Core.Options;
+using SignalCpf.Core.Util;
+using SignalCpf.LibSignal.Native;
+using SignalCpf.Net.Http;
+using SignalCpf.Storage;
+using Xunit;
+
+namespace TransApp.Tests.Signal;
+
+// 群通话与通话链接经服务器替身的 SFU 部分（SIGNAL_SFU_URL 指向它）：加入带 ICE 凭据与 DHE 公钥，媒体经本机 UDP 转发
+public class GroupCallTests : IDisposable
+{
+    private readonly SignalTestAccounts _accounts = new(SignalServerProfile.Official);
+    private readonly CancellationTokenSource _cts = new();
+
+    public void Dispose()
+    {
+        _cts.Cancel();
+        _accounts.Dispose();
+    }
+
+    // 注册后放上带 ProfileKey 承诺的资料：建群时要为成员做 presentation
+    private async Task<(SignalCpfApp App, string Aci)> MemberAsync(string name)
+    {
+        var (app, aci, _) = await _accounts.RegisterAsync(name);
+        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
+        using var rest = new SignalRestClient(app.Options, () => account);
+        await rest.SetProfileAsync(new SetProfileRequest
+        {
+            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
+            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
+        });
+        return (app, aci);
+    }
+
+    // 记下账号的事件（事件是一条队列，只能有一个读者；通话状态是各自那一刻的快照，先后可能交错：等的是“出现过”）
+    private Func<Func<SidecarEvent, bool>, Task<SidecarEvent?>> Watch(SignalCpfApp app)
+    {
+        var seen = new List<SidecarEvent>();
+        _ = Task.Run(async () =>
+        {
+            await foreach (var ev in app.Client.SubscribeEventsAsync(_cts.Token))
+                lock (seen) seen.Add(ev);
+        });
+        return match => { lock (seen) return Task.FromResult(seen.LastOrDefault(match)); };
+    }
+
+    private static async Task<DirectCallSession> SeenAsync(Func<Func<SidecarEvent, bool>, Task<SidecarEvent?>> watch, Func<DirectCallSession, bool> match, string what)
+        => ((SidecarEvent.CallSessionChanged)(await SignalTestAccounts.WaitForAsync(
+            () => watch(e => e is SidecarEvent.CallSessionChanged { Session: { } s } && match(s)), e => e is not null, what))!).Session!;
+
+    [Fact]
+    public async Task GroupCall_OfThree_RingsTheMembers_EachJoinsThroughTheSfuAndSeesTheOthers()
+    {
+        var (alice, aliceAci) = await MemberAsync("alice");
+        var (bob, bobAci) = await MemberAsync("bob");
+        var (carol, carolAci) = await MemberAsync("carol");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(),
+            l => l.Any(c => c.Id == bobAci) && l.Any(c => c.Id == carolAci), "alice has both 1:1 chats");
+        var group = await alice.Client.CreateGroupConversationAsync("Call", [bobAci, carolAci]);
+        foreach (var member in new[] { bob, carol })
+            await SignalTestAccounts.WaitForAsync(() => member.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id), "member has the group");
+
+        var sessions = new[] { Watch(alice), Watch(bob), Watch(carol) };
+        await Task.Delay(200);
+        await alice.Client.StartDirectCallAsync(group.Id, false);
+        // 发起者入会后在群里发 GroupCallUpdate：成员响铃，接听即入会
+        foreach (var (member, session) in new[] { (bob, sessions[1]), (carol, sessions[2]) })
+        {
+            await SeenAsync(session, s => s is { IsGroup: true, Phase: DirectCallPhase.IncomingRinging }, "group call rings");
+            await member.Client.AcceptIncomingCallAsync();
+        }
+
+        var demuxIds = new List<uint>();
+        foreach (var session in sessions)
+        {
+            var joined = await SeenAsync(session, s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 3 }, "connected with the other two");
+            Assert.Equal(group.Id, joined.ConversationId);
+            Assert.Equal(3, joined.ParticipantCount);
+            Assert.Contains(joined.LocalDemuxId, joined.ActiveJoiners!.Select(j => j.DemuxId));
+            demuxIds.Add(joined.LocalDemuxId);
+        }
+        Assert.Equal(3, demuxIds.Distinct().Count());
+        // 成员的心跳（用经 1:1 通话消息交换的媒体密钥加密）经 SFU 的 SRTP 转发到了 alice
+        foreach (var demux in demuxIds.Skip(1))
+            await SignalTestAccounts.WaitForAsync(() => sessions[0](e => e is SidecarEvent.CallHeartbeat beat && beat.DemuxId == demux), e => e is not null, "heartbeat");
+
+        // 一人挂断：SFU 告知其余两人
+        await carol.Client.HangupCallAsync();
+        await SeenAsync(sessions[0], s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2 }, "carol left");
+        await alice.Client.HangupCallAsync();
+        await bob.Client.HangupCallAsync();
+    }
+
+    [Fact]
+    public async Task CallLink_Created_JoinedByAnother_Renamed_Deleted()
+    {
+        var (alice, _, _) = await _accounts.RegisterAsync("alice");
+        var (bob, _, _) = await _accounts.RegisterAsync("bob");
+
+        var id = await alice.Client.CreateCallLinkAsync();
+        var stored = await alice.Client.GetStoredCallLinkAsync(id);
+        Assert.Equal(CallLinkUrl.TryConversationId(stored.RootKey), id);
+        Assert.Equal(16, stored.AdminPasskey.Length);
+        Assert.True(CallLinkUrl.TryParse(CallLinkUrl.TryFrom(stored.RootKey), out var key));
+
+        await alice.Client.UpdateCallLinkAsync(id, "Standup", false);
+        var peek = (await bob.Client.PeekCallLinkAsync(key))!.Value;
+        Assert.Equal(("Standup", "none", true, 0), (peek.Name, peek.Restrictions, peek.CanJoin, peek.DeviceCount));
+        // 没有管理员口令的人不能改
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => bob.Client.UpdateCallLinkAsync(id, "mine", false));
+
+        var session = Watch(bob);
+        await Task.Delay(200);
+        await bob.Client.JoinCallLinkAsync(key);
+        await SeenAsync(session, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "bob in the call");
+        Assert.Equal(1, (await bob.Client.PeekCallLinkAsync(key))!.Value.DeviceCount);
+
+        await alice.Client.UpdateCallLinkAsync(id, "Retro", true);
+        peek = (await bob.Client.PeekCallLinkAsync(key))!.Value;
+        Assert.Equal(("Retro", "adminApproval"), (peek.Name, peek.Restrictions));
+        Assert.Equal("Retro", (await alice.Client.GetStoredCallLinkAsync(id)).Name);
+        await bob.Client.HangupCallAsync();
+
+        await alice.Client.DeleteCallLinkAsync(id);
+        Assert.False((await bob.Client.PeekCallLinkAsync(key))!.Value.Found);
+        Assert.NotEqual(0, (await alice.Client.GetStoredCallLinkAsync(id)).DeletedAtMs);
+    }
+}
