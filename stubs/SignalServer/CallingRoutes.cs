@@ -10,7 +10,7 @@
 //   GET /v2/conference/participants：房间里的设备；没有人时 404。
 //   POST /v1/conference/join：每个加入的设备一个受控方 ICE 代理（本机 UDP 端口），DHE 与客户端同样推出 SRTP 密钥
 //     （RingRtcSrtpKeys.NegotiateGroup，extra info = 客户端公钥|服务器公钥）；设备发来的 SRTP 解开后重新加密转给房间里
-//     其它已放行的设备；ssrc=1、PT=101 的 DeviceToSfu 处理离开与管理员放行；成员变化时（设备的第一个包到达、离开、放行）
+//     其它已放行的设备；ssrc=1、PT=101 的 DeviceToSfu 处理离开与管理员放行；成员变化时（设备的 ICE 接通、第一个包到达、离开、放行）
 //     以 SfuToDevice.DeviceJoinedOrLeft 告知各设备。
 //     要管理员审批的通话链接：不带对的 adminPasskey 的设备先是 PENDING。
 using System.Buffers.Binary;
@@ -180,6 +180,7 @@ public static class CallingRoutes
                 room.NextDemux += 16;
                 room.Devices.Add(device);
             }
+            device.Ice.Connected += () => Announce(roomId, link);
             device.Ice.MediaReceived += packet => Relay(roomId, device, link, packet);
             device.Ice.Start(Array.Empty<SignalCpf.LibSignal.Native.CallingIceServer>());
             device.Ice.SetRemoteCredentials(body.GetProperty("iceUfrag").GetString() ?? "", body.GetProperty("icePwd").GetString() ?? "");
@@ -203,7 +204,7 @@ public static class CallingRoutes
         byte[]? rtp;
         lock (from) if (!from.Recv.TryUnprotectRtp(packet, out rtp) || rtp is null) return;
         if (!RingRtcRtp.TryGetPayload(rtp, out var payloadType, out var ssrc, out _, out var body)) return;
-        // 设备的第一个包到了才算它那头的 ICE 也通了：这时把房间现状告诉大家
+        // 本端 ICE 选定时发的现状可能早于设备那头选定而被丢掉：设备的第一个包到了再告诉大家一次
         bool first;
         lock (from) { first = !from.Heard; from.Heard = true; }
         if (first) Announce(roomId, link);
@@ -268,7 +269,7 @@ public static class CallingRoutes
         var payload = new SfuToDevice { DeviceJoinedOrLeft = new SfuToDevice.Types.DeviceJoinedOrLeft { PeekInfo = peek } }.ToByteArray();
         foreach (var d in devices)
         {
-            if (!d.Heard) continue;
+            if (!d.Heard && !d.Ice.IsConnected) continue;
             try { byte[] p; lock (d) p = d.Send.ProtectRtp(RingRtcRtp.Build(d.Seq++, d.Timestamp++, 1, 101, payload, false)); d.Ice.SendMedia(p); } catch { }
         }
     }
@@ -281,10 +282,13 @@ public static class CallingRoutes
         var header = http.Headers.Authorization.ToString();
         if (header.StartsWith("Bearer ", StringComparison.Ordinal))
         {
-            lock (Gate) link = LinkCaller(http, links, out var room);
+            string? room;
+            lock (Gate) link = LinkCaller(http, links, out room);
             if (link is null) return null;
-            opaque = http.Headers["X-Room-Id"].ToString().ToLowerInvariant()[..8] + Random.Shared.Next(1000, 9999);
-            return "link:" + http.Headers["X-Room-Id"].ToString().ToLowerInvariant();
+            // 不透明成员号：presentation 里的 uid 对这个房间的 HMAC
+            var uid = Convert.FromBase64String(header["Bearer auth.".Length..])[1..18];
+            opaque = Convert.ToHexString(StandInCrypto.Mac(ServerKey(), "CallLinkMember", Encoding.ASCII.GetBytes(room!), uid)[..16]).ToLowerInvariant();
+            return "link:" + room;
         }
         if (Auth.Basic(header) is not (var user, var token)) return null;
         var parts = token.Split(':');

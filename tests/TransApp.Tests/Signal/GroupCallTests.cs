@@ -126,6 +126,20 @@ public class GroupCallTests : IDisposable
         Assert.Equal("Retro", (await alice.Client.GetStoredCallLinkAsync(id)).Name);
         await bob.Client.HangupCallAsync();
 
+        // 要审批：建链的人带管理员口令直接入会，另一人先在等待室，放行后入会
+        var aliceSession = Watch(alice);
+        await Task.Delay(200);
+        await alice.Client.JoinCallLinkConversationAsync(id);
+        await SeenAsync(aliceSession, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "alice in the call");
+        await bob.Client.JoinCallLinkAsync(key);
+        var pending = await SeenAsync(aliceSession, s => s is { PendingJoiners.Count: 1 }, "bob waits for approval");
+        await SeenAsync(session, s => s is { WaitingForApproval: true }, "bob sees he waits");
+        await alice.Client.ApproveCallLinkJoinerAsync(pending.PendingJoiners![0].DemuxId);
+        await SeenAsync(aliceSession, s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2, PendingCount: 0 }, "bob admitted");
+        await SeenAsync(session, s => s is { Phase: DirectCallPhase.Connected, WaitingForApproval: false, ActiveJoiners.Count: 2 }, "bob in alice's call");
+        await bob.Client.HangupCallAsync();
+        await alice.Client.HangupCallAsync();
+
         await alice.Client.DeleteCallLinkAsync(id);
         Assert.False((await bob.Client.PeekCallLinkAsync(key))!.Value.Found);
         Assert.NotEqual(0, (await alice.Client.GetStoredCallLinkAsync(id)).DeletedAtMs);
