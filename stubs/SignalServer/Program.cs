@@ -35,6 +35,7 @@ public static class Program
         ArchiveRoutes.Map(app, store);
         GroupRoutes.Map(app, store);
         StickerGifRoutes.Map(app, store);
+        CallingRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
         sockets.Map(app);
         app.Run();
