@@ -13,7 +13,7 @@ namespace CPF.Controls
     public enum Stretch { None, Fill, Uniform, UniformToFill }
     public enum BorderType { BorderThickness, BorderStroke, FillBorder, Flat }
     public enum ScrollBarVisibility { Auto, Visible, Hidden, Disabled }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+    public enum VerticalAlignment { Top, Center, Bottom, Stretch, Middle = Center }
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum WindowState { Normal, Minimized, Maximized, FullScreen }
 
@@ -138,6 +138,14 @@ namespace CPF.Controls
         [PropertyMetadata(Orientation.Vertical)] public Orientation Orientation { get => GetValue<Orientation>(); set => SetValue(value); }
     }
 
+
+    /// <summary>停靠面板：子元素按附加的 Dock 停靠，最后一个填充（不排版，只记下停靠方向）</summary>
+    public class DockPanel : Panel
+    {
+        public static Attached<Dock> Dock = new(nameof(Dock), Controls.Dock.Left);
+        [PropertyMetadata(true)] public bool LastChildFill { get => GetValue<bool>(); set => SetValue(value); }
+    }
+
     public class WrapPanel : Panel
     {
         public Orientation Orientation { get => GetValue<Orientation>(); set => SetValue(value); }
@@ -166,13 +174,21 @@ namespace CPF.Controls
         public ScrollBarVisibility HorizontalScrollBarVisibility { get => GetValue<ScrollBarVisibility>(); set => SetValue(value); }
         public ScrollBarVisibility VerticalScrollBarVisibility { get => GetValue<ScrollBarVisibility>(); set => SetValue(value); }
         public float VerticalOffset { get => GetValue<float>(); set => SetValue(value); }
+        public float VerticalMaximum { get => GetValue<float>(); set => SetValue(value); }
         public void ScrollToEnd() { }
+    }
+
+    /// <summary>滚动视图的内容呈现器</summary>
+    public class ScrollContentPresenter : Decorator
+    {
+        public float VerticalOffset { get; private set; }
     }
 
     public class TextBlock : Control
     {
         public string Text { get => GetValue<string>(); set => SetValue(value); }
         public TextTrimming TextTrimming { get => GetValue<TextTrimming>(); set => SetValue(value); }
+        public TextDecoration TextDecoration { get => GetValue<TextDecoration>(); set => SetValue(value); }
         public TextWrapping TextWrapping { get => GetValue<TextWrapping>(); set => SetValue(value); }
     }
 
@@ -264,6 +280,8 @@ namespace CPF.Controls
         public Collection<Documents.DocumentStyle> Styles => Document.Styles;
         public void ScrollToEnd() { }
         public Documents.Document Document => document ??= new Documents.Document(this);
+        /// <summary>文档视图元素（替身不生成，为 null）</summary>
+        public UIElement TextBoxView => null;
         Documents.Document document;
         public void SelectAll() { }
         public void Clear() => Text = "";
@@ -273,6 +291,7 @@ namespace CPF.Controls
     {
         public float Value { get => GetValue<float>(); set => SetValue(value); }
         [PropertyMetadata(100f)] public float Maximum { get => GetValue<float>(); set => SetValue(value); }
+        public bool IsIndeterminate { get => GetValue<bool>(); set => SetValue(value); }
     }
 
     public class NumericUpDown : Control
@@ -558,8 +577,18 @@ namespace CPF.Controls
     }
 
     // ---- 窗口 ----
+    /// <summary>窗口的平台实现：激活即把隐藏的窗口重新显示</summary>
+    public class WindowImpl
+    {
+        readonly Window window;
+        internal WindowImpl(Window window) { this.window = window; }
+        public void Activate() { if (window.Visibility != Visibility.Visible) window.Show(); }
+    }
+
     public class Window : Control
     {
+        WindowImpl viewImpl;
+        public WindowImpl ViewImpl => viewImpl ??= new WindowImpl(this);
         static readonly List<Window> windows = new();
         TaskCompletionSource<object> dialog;
 

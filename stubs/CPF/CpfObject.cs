@@ -412,6 +412,12 @@ namespace CPF
             Action<Binding, object, Exception> sourceToTargetError, Action<Binding, object, Exception> targetToSourceError, object tag, BindingMode bindingMode)
             => AddB(new Binding(propertyName, sourcePropertyName, source, bindingMode, Dyn(convert), Dyn(convertBack)));
 
+        // 不给源（用继承的 DataContext）只给模式的形式：{ "Prop", "Path", BindingMode.OneWay[, a => ...] }
+        public Binding Add(string propertyName, string sourcePropertyName, BindingMode mode)
+            => AddB(new Binding(propertyName, sourcePropertyName, null, mode, null, null));
+        public Binding Add(string propertyName, string sourcePropertyName, BindingMode mode, Func<dynamic, object> convert)
+            => AddB(new Binding(propertyName, sourcePropertyName, null, mode, Dyn(convert), null));
+
         static Func<object, object> Dyn(Func<dynamic, object> f) => f == null ? null : v => f(v);
 
         Binding AddB(Binding b) { Add(b); return b; }

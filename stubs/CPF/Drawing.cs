@@ -16,6 +16,7 @@ namespace CPF.Drawing
         public static Color FromRgb(int rgb) => new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
         public static Color White => new(255, 255, 255);
         public static Color AntiqueWhite => new(250, 235, 215);
+        public static Color Transparent => new(255, 255, 255, 0);
 
         /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"、"rgb(r,g,b)"；其它文字（颜色名）为黑色</summary>
         public static Color Parse(string s)
@@ -48,9 +49,10 @@ namespace CPF.Drawing
         public static implicit operator Brush(Color c) => new SolidColorBrush(c);
     }
 
-    public class SolidColorBrush : Brush
+    public class SolidColorBrush : Brush, IDisposable
     {
         public SolidColorBrush(Color color) { Color = color; }
+        public void Dispose() { }
         public Color Color { get; }
         public override string ToString() => Color.ToString();
     }
@@ -68,15 +70,31 @@ namespace CPF.Drawing
         public override string ToString() => Source;
     }
 
-    public enum WrapMode { Tile, Clamp }
-    public enum FontStyles { Regular, Bold, Italic, Underline, Strikeout }
+    public enum WrapMode { Tile, Clamp, NoWrap }
+    public enum FontStyles { Regular, Bold, Italic, Underline, Strikeout, Normal = Regular }
     public enum TextAlignment { Left, Center, Right }
+    public enum CapStyles { Flat, Round, Square, Triangle }
+    public enum TextDecorationLocation { None, Underline, OverLine, Strikethrough }
+
+    /// <summary>文字装饰（下划线、删除线）</summary>
+    public class TextDecoration
+    {
+        public TextDecorationLocation Location { get; set; }
+        public Stroke Stroke { get; set; }
+        public ViewFill Fill { get; set; }
+    }
+
     public enum DashStyles { Solid, Dash, Dot, DashDot, DashDotDot, Custom }
     public enum ImageFormat { Png, Jpeg, Bmp, Gif, Webp }
 
     public struct Stroke
     {
         public Stroke(float width, DashStyles dashStyle = DashStyles.Solid) { Width = width; DashStyle = dashStyle; }
+        public Stroke(float width, DashStyles dashStyle, float dashOffset, float[] dashPattern, CapStyles lineCap)
+        { Width = width; DashStyle = dashStyle; DashOffset = dashOffset; DashPattern = dashPattern; LineCap = lineCap; }
+        public float DashOffset { get; }
+        public float[] DashPattern { get; }
+        public CapStyles LineCap { get; }
         public float Width { get; }
         public DashStyles DashStyle { get; }
         public static implicit operator Stroke(string s) => new(float.Parse(s.Split(',')[0], CultureInfo.InvariantCulture));
@@ -118,11 +136,71 @@ namespace CPF.Drawing
         public int Width { get; protected set; }
         public int Height { get; protected set; }
         public static implicit operator Image(string source) => source == null ? null : new Image(source);
+        public static Image FromFile(string path) => new(File.ReadAllBytes(path));
+        public static Image FromStream(Stream stream) => new(stream);
         public void Save(Stream stream, ImageFormat format = ImageFormat.Png) { if (Data != null) stream.Write(Data, 0, Data.Length); }
         public void Dispose() { }
     }
 
-    public abstract class DrawingFactory { }
+    /// <summary>位图：只有大小（不绘制像素）</summary>
+    public class Bitmap : Image
+    {
+        public Bitmap(int width, int height) { Width = width; Height = height; }
+    }
+
+    /// <summary>2D 变换矩阵（仿射）</summary>
+    public struct Matrix
+    {
+        public Matrix(float m11, float m12, float m21, float m22, float offsetX, float offsetY) { M11 = m11; M12 = m12; M21 = m21; M22 = m22; OffsetX = offsetX; OffsetY = offsetY; }
+        public float M11 { get; set; }
+        public float M12 { get; set; }
+        public float M21 { get; set; }
+        public float M22 { get; set; }
+        public float OffsetX { get; set; }
+        public float OffsetY { get; set; }
+        public static Matrix Identity => new(1, 0, 0, 1, 0, 0);
+        public void Translate(float x, float y) { OffsetX += x; OffsetY += y; }
+        public void Scale(float x, float y) { this = this * new Matrix(x, 0, 0, y, 0, 0); }
+        public static Matrix operator *(Matrix a, Matrix b) => new(
+            a.M11 * b.M11 + a.M12 * b.M21, a.M11 * b.M12 + a.M12 * b.M22,
+            a.M21 * b.M11 + a.M22 * b.M21, a.M21 * b.M12 + a.M22 * b.M22,
+            a.OffsetX * b.M11 + a.OffsetY * b.M21 + b.OffsetX, a.OffsetX * b.M12 + a.OffsetY * b.M22 + b.OffsetY);
+    }
+
+    /// <summary>路径几何：记下加入的图形</summary>
+    public class PathGeometry : IDisposable
+    {
+        public List<(CPF.Controls.CornerRadius Radius, Rect Rect)> RoundedRects { get; } = new();
+        public void RectRoundedTo(CPF.Controls.CornerRadius radius, Rect rect, float scale) => RoundedRects.Add((radius, rect));
+        public void Dispose() { }
+    }
+
+    /// <summary>绘图上下文：不绘制（替身不渲染），只记下填充过的路径数</summary>
+    public class DrawingContext : IDisposable
+    {
+        public static DrawingContext FromBitmap(Bitmap bitmap) => new() { Target = bitmap };
+        public Bitmap Target { get; private set; }
+        public int FillCount { get; private set; }
+        public void Clear(Color color) => FillCount = 0;
+        public void FillPath(Brush brush, PathGeometry path) => FillCount++;
+        public void Dispose() { }
+    }
+
+    /// <summary>纹理画笔：图片、平铺方式与变换</summary>
+    public class TextureBrush : Brush
+    {
+        public TextureBrush(Image image, WrapMode wrapMode, Matrix matrix) { Image = image; WrapMode = wrapMode; Matrix = matrix; }
+        public Image Image { get; }
+        public WrapMode WrapMode { get; }
+        public Matrix Matrix { get; }
+    }
+
+    public abstract class DrawingFactory
+    {
+        /// <summary>注册的字体（名 → 字体文件字节）</summary>
+        public Dictionary<string, byte[]> Fonts { get; } = new();
+        public void LoadFont(Stream stream, string name) { using var ms = new MemoryStream(); stream.CopyTo(ms); Fonts[name] = ms.ToArray(); }
+    }
 }
 
 namespace CPF.Shapes
@@ -147,6 +225,12 @@ namespace CPF.Shapes
     }
 
     public class Ellipse : Shape { }
+
+    /// <summary>路径图形：保存路径数据（SVG 路径字符串）</summary>
+    public class Path : Shape
+    {
+        public string Data { get => GetValue<string>(); set => SetValue(value); }
+    }
 
     public class Polyline : Shape
     {
@@ -269,6 +353,11 @@ namespace CPF.Documents
         public Thickness Padding { get; set; }
         public ViewFill Background { get; set; }
         public TextAlignment TextAlignment { get; set; }
+        /// <summary>所在文档（沿 Parent 向上找）</summary>
+        public Document Document { get { for (var p = Parent; p != null; p = (p as IDocumentElement)?.Parent) if (p is Document d) return d; return null; } }
+        /// <summary>排版位置与高度（替身不排版：0）</summary>
+        public float Top { get; set; }
+        public float Height { get; set; }
         public void Add(params IDocumentElement[] elements) { foreach (var e in elements) { e.Parent = this; Children.Add(e); } }
         public void Add(string text, short styleId = -1)
         {
@@ -280,19 +369,31 @@ namespace CPF.Documents
         public override string ToString() => Text;
     }
 
+    /// <summary>行内块：随文字排在行内的块（气泡）</summary>
+    public class InlineBlock : Block { }
+
+    /// <summary>排版出的一行：起始子元素序号、个数、纵坐标、行高</summary>
+    public class TextLine
+    {
+        public int Start { get; set; }
+        public int Count { get; set; }
+        public float Y { get; set; }
+        public float Height { get; set; }
+    }
+
     public class InlineUIContainer : IDocumentElement
     {
         public UIElement UIElement { get; set; }
         public IDocumentContainer Parent { get; set; }
     }
 
-    public class Document : IDocumentContainer
+    /// <summary>文档：TextBox 的根块，另有样式表与排版行</summary>
+    public class Document : Block
     {
         readonly TextBox owner;
         internal Document(TextBox owner) { this.owner = owner; }
-        public IDocumentContainer Parent { get; set; }
-        public IList<IDocumentElement> Children { get; } = new List<IDocumentElement>();
         public Collection<DocumentStyle> Styles { get; } = new();
-        public void Add(params IDocumentElement[] elements) { foreach (var e in elements) { e.Parent = this; Children.Add(e); } }
+        /// <summary>排版后的行（替身不排版：没有行）</summary>
+        public IReadOnlyList<TextLine> Lines { get; } = Array.Empty<TextLine>();
     }
 }

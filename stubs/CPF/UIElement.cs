@@ -84,6 +84,9 @@ namespace CPF
     public class ViewFill
     {
         public ViewFill(Brush brush) { Brush = brush; }
+        protected ViewFill() { }
+        /// <summary>按区域与缩放生成画笔（渲染时调用）</summary>
+        public virtual Brush CreateBrush(in Rect rect, in float renderScaling) => Brush;
         public Brush Brush { get; }
         public static implicit operator ViewFill(string s) => s == null ? null : new ViewFill(!s.Contains("://") ? new SolidColorBrush(Color.Parse(s)) : new TextureFill(s));
         public static implicit operator ViewFill(Color c) => new(new SolidColorBrush(c));
@@ -182,6 +185,23 @@ namespace CPF
         [PropertyMetadata(1f)] public float Opacity { get => GetValue<float>(); set => SetValue(value); }
         public Effect Effect { get => GetValue<Effect>(); set => SetValue(value); }
         public ContextMenu ContextMenu { get => GetValue<ContextMenu>(); set => SetValue(value); }
+        [PropertyMetadata(true)] public bool IsHitTestVisible { get => GetValue<bool>(); set => SetValue(value); }
+        public int ZIndex { get => GetValue<int>(); set => SetValue(value); }
+        /// <summary>布局后的大小：不排版，取 Width/Height 的绝对值（百分比与 auto 为 0）</summary>
+        public Size ActualSize => new(Width.Unit == Unit.Default ? Width.Value : 0, Height.Unit == Unit.Default ? Height.Value : 0);
+        public event EventHandler LayoutUpdated { add => AddHandler(value); remove => RemoveHandler(value); }
+        public event EventHandler<MouseEventArgs> MouseMove { add => AddHandler(value); remove => RemoveHandler(value); }
+        public event EventHandler<MouseEventArgs> MouseEnter { add => AddHandler(value); remove => RemoveHandler(value); }
+        public event EventHandler<MouseEventArgs> MouseLeave { add => AddHandler(value); remove => RemoveHandler(value); }
+        /// <summary>相对根元素的偏移（不排版：0,0）</summary>
+        public Point ActualOffset => default;
+        protected virtual void OnMouseMove(MouseEventArgs e) => RaiseEvent(e, nameof(MouseMove));
+        protected virtual void OnMouseLeave(MouseEventArgs e) => RaiseEvent(e, nameof(MouseLeave));
+        protected virtual void OnLayoutUpdated() => RaiseEvent(EventArgs.Empty, nameof(LayoutUpdated));
+        /// <summary>排列子元素；不排版的替身只返回给定大小</summary>
+        protected virtual Size ArrangeOverride(in Size finalSize) => finalSize;
+        public void Arrange(in Rect rect) { ArrangeOverride(new Size(rect.Width, rect.Height)); OnLayoutUpdated(); }
+        public void InvalidateArrange() => Arrange(new Rect(0, 0, ActualSize.Width, ActualSize.Height));
 
         /// <summary>附加属性值（对象初始化器中 [Grid.RowIndex] = 1）</summary>
         public object this[Attached attached] { get => attached.GetBoxed(this); set => attached.SetBoxed(this, value); }

@@ -3,8 +3,8 @@ using CPF.Controls;
 using CPF.Drawing;
 using CPF.Input;
 using CPF.Styling;
-using SignalCpf.Core.Services;
-using SignalCpf.Core.ViewModels;
+using SignalCpf.Core.Util;
+using SignalCpf.Controls.ViewModels;
 
 namespace SignalCpf.Controls;
 
@@ -50,8 +50,8 @@ public class ForwardPickListItem : ListBoxItem
                                 Foreground = "#FFFFFF",
                                 Bindings =
                                 {
-                                    { nameof(TextBlock.Text), nameof(ConversationListItemVm.AvatarInitial), (object)null, BindingMode.OneWay },
-                                    { nameof(UIElement.Visibility), nameof(ConversationListItemVm.HasAvatar), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
+                                    { nameof(TextBlock.Text), nameof(ConversationItemViewModel.AvatarInitial), (object)null, BindingMode.OneWay },
+                                    { nameof(UIElement.Visibility), nameof(ConversationItemViewModel.HasAvatar), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
                                         a => a is true ? Visibility.Collapsed : Visibility.Visible }
                                 }
                             },
@@ -62,8 +62,8 @@ public class ForwardPickListItem : ListBoxItem
                                 Stretch = Stretch.UniformToFill,
                                 Bindings =
                                 {
-                                    { nameof(Picture.Source), nameof(ConversationListItemVm.AvatarImage), (object)null, BindingMode.OneWay },
-                                    { nameof(UIElement.Visibility), nameof(ConversationListItemVm.HasAvatar), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
+                                    { nameof(Picture.Source), nameof(ConversationItemViewModel.AvatarImage), (object)null, BindingMode.OneWay },
+                                    { nameof(UIElement.Visibility), nameof(ConversationItemViewModel.HasAvatar), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
                                         a => a is true ? Visibility.Visible : Visibility.Collapsed }
                                 }
                             }
@@ -79,7 +79,7 @@ public class ForwardPickListItem : ListBoxItem
                     MarginTop = 10f,
                     Bindings =
                     {
-                        { nameof(TextBlock.Text), nameof(ConversationListItemVm.Title), (object)null, BindingMode.OneWay }
+                        { nameof(TextBlock.Text), nameof(ConversationItemViewModel.Title), (object)null, BindingMode.OneWay }
                     }
                 },
                 new TextBlock
@@ -90,8 +90,8 @@ public class ForwardPickListItem : ListBoxItem
                     MarginTop = 32f,
                     Bindings =
                     {
-                        { nameof(TextBlock.Text), nameof(ConversationListItemVm.UsernameLine), (object)null, BindingMode.OneWay },
-                        { nameof(UIElement.Visibility), nameof(ConversationListItemVm.HasUsernameLine), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
+                        { nameof(TextBlock.Text), nameof(ConversationItemViewModel.UsernameLine), (object)null, BindingMode.OneWay },
+                        { nameof(UIElement.Visibility), nameof(ConversationItemViewModel.HasUsernameLine), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
                             a => a is true ? Visibility.Visible : Visibility.Collapsed }
                     },
                     Commands =
@@ -117,8 +117,8 @@ public class ForwardPickListItem : ListBoxItem
                     MarginTop = 32f,
                     Bindings =
                     {
-                        { nameof(TextBlock.Text), nameof(ConversationListItemVm.Preview), (object)null, BindingMode.OneWay },
-                        { nameof(UIElement.Visibility), nameof(ConversationListItemVm.HasUsernameLine), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
+                        { nameof(TextBlock.Text), nameof(ConversationItemViewModel.Preview), (object)null, BindingMode.OneWay },
+                        { nameof(UIElement.Visibility), nameof(ConversationItemViewModel.HasUsernameLine), (Func<UIElement, UIElement>)null, BindingMode.OneWay,
                             a => a is true ? Visibility.Collapsed : Visibility.Visible }
                     }
                 }

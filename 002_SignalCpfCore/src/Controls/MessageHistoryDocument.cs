@@ -12,7 +12,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using Color = CPF.Drawing.Color;
-using FontStyle = CPF.Drawing.FontStyle;
+using FontStyle = CPF.Drawing.FontStyles;
 using Point = CPF.Drawing.Point;
 using Rect = CPF.Drawing.Rect;
 

@@ -91,6 +91,44 @@ public sealed class SignalAppMobileView : Control
         base.OnInitialized();
     }
 
+    /// <summary>发送前（加密前）触发：宿主改写正文或取消。</summary>
+    public event EventHandler<MessageSendingEventArgs>? MessageSending
+    {
+        add => _viewModel.MessageSending += value;
+        remove => _viewModel.MessageSending -= value;
+    }
+
+    /// <summary>宿主转来的鼠标按下：点在国家列表外时收起它。</summary>
+    public void HandlePreviewMouseDown(object? sender, MouseButtonEventArgs e)
+    {
+        if (_viewModel.IsCountryPickerOpen && _countryList is not null && e.OriginalSource is UIElement hit && !IsInside(hit, _countryList) && !IsInside(hit, _dialLabel.Parent))
+            _viewModel.IsCountryPickerOpen = false;
+    }
+
+    /// <summary>宿主转来的按键：Enter 发送（Shift+Enter 换行），Esc 关闭浮层或返回。</summary>
+    public void HandleKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Keys.Enter && !e.Modifiers.HasFlag(InputModifiers.Shift) && _composeBox is not null && _composeBox.IsKeyboardFocusWithin)
+        {
+            _viewModel.TrySendCompose();
+            e.Handled = true;
+        }
+        else if (e.Key == Keys.Escape)
+        {
+            e.Handled = TryGoBack();
+        }
+    }
+
+    /// <summary>撰写框的提示文字（翻译后发送时由宿主设置）。</summary>
+    public bool TrySetComposerHint(string hint) => _viewModel.TrySetComposerHint(hint);
+
+    private static bool IsInside(UIElement? element, UIElement? container)
+    {
+        for (UIElement? e = element; e is not null; e = e.Parent)
+            if (ReferenceEquals(e, container)) return true;
+        return false;
+    }
+
     public void DisposeView()
     {
         _viewModel.PropertyChanged -= OnViewModelPropertyChanged;

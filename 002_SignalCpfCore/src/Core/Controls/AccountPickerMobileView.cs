@@ -2,6 +2,7 @@ using System;
 using CPF;
 using CPF.Controls;
 using CPF.Drawing;
+using CPF.Styling;
 using SignalCpf.Controls.ViewModels;
 
 namespace SignalCpf.Controls;

@@ -1,7 +1,7 @@
 using CPF.Controls;
 using CPF.Drawing;
 using CPF.Shapes;
-using CPF.Xaml;
+using CPF.Styling;
 
 namespace SignalCpf.Controls;
 

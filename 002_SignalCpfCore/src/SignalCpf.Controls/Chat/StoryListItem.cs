@@ -3,7 +3,7 @@ using CPF;
 using CPF.Controls;
 using CPF.Drawing;
 using CPF.Styling;
-using CPF.Xaml;
+using CPF.Styling;
 using SignalCpf.Controls.ViewModels;
 using Panel = CPF.Controls.Panel;
 

@@ -2,7 +2,7 @@ using CPF;
 using CPF.Controls;
 using CPF.Drawing;
 using CPF.Input;
-using CPF.Xaml;
+using CPF.Styling;
 using SignalCpf.Controls.ViewModels;
 using Panel = CPF.Controls.Panel;
 

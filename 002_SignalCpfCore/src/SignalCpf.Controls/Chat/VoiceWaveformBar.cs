@@ -2,7 +2,7 @@ using System.Globalization;
 using CPF;
 using CPF.Controls;
 using CPF.Drawing;
-using CPF.Xaml;
+using CPF.Styling;
 
 namespace SignalCpf.Controls;
 

@@ -8,6 +8,32 @@ public sealed class ConversationItemViewModel : ObservableObject, IConversationL
 {
     private Conversation _model;
 
+    public ConversationItemViewModel(Conversation model)
+    {
+        _model = model;
+        Id = model.Id;
+        ServiceId = model.ServiceId;
+        Username = string.IsNullOrWhiteSpace(model.Username) ? null : model.Username;
+        IsGroup = model.IsGroup;
+        Title = FormatTitle(model);
+        Preview = SingleLine(model.LastMessagePreview) ?? string.Empty;
+        UsernameLine = Username is null ? null : "@" + Username.TrimStart('@');
+        LastMessageAtMs = model.LastMessageAtMs;
+        UnreadCount = model.UnreadCount;
+        IsPinned = model.IsPinned;
+        IsArchived = model.IsArchived;
+        IsBlocked = model.IsBlocked;
+        IsHidden = model.IsHidden;
+        HideStory = model.HideStory;
+        IsMessageRequest = model.IsMessageRequest;
+        IsMuted = model.MutedUntilMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        DontNotifyForMentionsIfMuted = model.DontNotifyForMentionsIfMuted;
+        ExpireTimerSeconds = model.ExpireTimerSeconds;
+        Draft = model.Draft;
+        DraftStyles = model.DraftStyles;
+        AvatarPath = model.AvatarPath;
+    }
+
     public string Id { get; }
     public string ServiceId { get; }
     public string? Username { get; }

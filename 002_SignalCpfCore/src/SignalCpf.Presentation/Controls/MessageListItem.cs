@@ -3,7 +3,7 @@ using CPF;
 using CPF.Controls;
 using CPF.Drawing;
 using CPF.Input;
-using SignalCpf.ViewModels;
+using SignalCpf.Controls.ViewModels;
 
 namespace SignalCpf.Controls;
 

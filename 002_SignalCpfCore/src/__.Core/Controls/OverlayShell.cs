@@ -83,7 +83,7 @@ public static class OverlayShell
         border.Padding = card.Padding;
         border.ClipToBounds = card.ClipToBounds;
 
-        if (card.Kind == CardKind.Border)
+        if (card.Kind == CardFrame.Border)
         {
             if (card.BorderFill is { } fill)
                 border.BorderFill = fill;

@@ -1,0 +1,284 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CPF.Drawing;
+using SignalCpf.Core.Models;
+
+namespace SignalCpf.Controls.ViewModels;
+
+/// <summary>消息线程里的一条消息（MessageListItem / MessageHistoryDocument 的 DataContext）。</summary>
+public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions, IEmojiTextStyleSource, ISpoilerRevealTarget
+{
+    private readonly MainViewModel? _owner;
+    private readonly HashSet<int> _revealedSpoilers = new();
+    private ChatMessage _message;
+    private string _processedLine = string.Empty;
+    private string? _processedForeground;
+    private float _processedFontSize = MessageProcessingOverlay.DefaultFontSize;
+    private bool _isSelectionMode;
+    private bool _isSelected;
+
+    public MessageItemViewModel(ChatMessage message, bool isGroup, string? senderLabel, bool showDayHeader, MainViewModel? owner = null)
+    {
+        _message = message;
+        _owner = owner;
+        IsGroup = isGroup;
+        SenderLabel = isGroup && !message.IsOutgoing ? senderLabel ?? message.SenderServiceId : string.Empty;
+        HasDayHeader = showDayHeader;
+    }
+
+    public ChatMessage Message => _message;
+    public string Id => _message.Id;
+    public string ConversationId => _message.ConversationId;
+    public bool IsOutgoing => _message.IsOutgoing;
+    public bool IsGroup { get; }
+    public bool IsDeleted => _message.IsDeleted;
+    public bool IsViewOnce => _message.IsViewOnce;
+    public long SentAtMs => _message.SentAtMs;
+    public MessageStatus Status => _message.Status;
+
+    public string Body => _message.IsDeleted
+        ? (_message.DeletedByAdminName is { Length: > 0 } admin ? $"此消息已被管理员 {admin} 删除" : "此消息已删除")
+        : _message.IsViewOnce ? string.Empty : _message.Body ?? string.Empty;
+    public bool HasVisibleBody => Body.Length > 0;
+    public IReadOnlyList<MessageTextStyle> TextStyles => _message.TextStyles ?? [];
+    public string TextStyleSignature => string.Join(";", TextStyles.Select(s => $"{s.Start},{s.Length},{s.Kind}"));
+    public string SearchHighlightQuery { get; set; } = string.Empty;
+
+    public string SenderLabel { get; }
+    public bool HasSenderLabel => SenderLabel.Length > 0;
+    public string SenderUsernameLine => string.Empty;
+    public bool HasSenderUsernameLine => false;
+
+    public bool HasDayHeader { get; }
+    public string DayHeader => DateTimeOffset.FromUnixTimeMilliseconds(_message.SentAtMs).ToLocalTime().ToString("yyyy-MM-dd");
+    public bool HasUnreadDivider { get; set; }
+    public string UnreadDividerLabel => "未读消息";
+
+    public string MetaLabel
+    {
+        get
+        {
+            string time = DateTimeOffset.FromUnixTimeMilliseconds(_message.SentAtMs).ToLocalTime().ToString("HH:mm");
+            string edited = _message.EditedAtMs is not null ? " 已编辑" : string.Empty;
+            if (!_message.IsOutgoing)
+                return time + edited;
+            string status = _message.Status switch
+            {
+                MessageStatus.Pending => " ○",
+                MessageStatus.Sent => " ✓",
+                MessageStatus.Delivered => " ✓✓",
+                MessageStatus.Read => " ✓✓ 已读",
+                MessageStatus.Failed => " ! 发送失败",
+                _ => string.Empty,
+            };
+            return time + edited + status;
+        }
+    }
+
+    public string BubbleBackground => _message.IsOutgoing ? AppTheme.BubbleOutgoing : AppTheme.BubbleIncoming;
+    public string BubbleForeground => _message.IsOutgoing ? "#FFFFFF" : AppTheme.Text;
+
+    // 附件
+    private AttachmentInfo? FirstAttachment => _message.Attachments is { Count: > 0 } list ? list[0] : null;
+    public bool HasAttachment => FirstAttachment is not null;
+    public bool HasAttachmentLabel => HasAttachment && !HasImagePreview;
+    public string AttachmentLabel => FirstAttachment is { } a ? $"{a.FileName} ({a.Size / 1024.0:0.#} KB)" : string.Empty;
+    public bool HasImagePreview => FirstAttachment is { } a && a.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase) && File.Exists(a.LocalPath);
+    public Image? AttachmentPreviewImage => HasImagePreview ? TryLoad(FirstAttachment!.LocalPath) : null;
+    public bool HasVoiceWaveform => FirstAttachment?.IsVoiceMessage == true;
+    public string VoicePeaksCsv => string.Empty;
+
+    // 阅后即焚
+    public bool HasViewOncePlaceholder => _message.IsViewOnce;
+    public bool CanRevealViewOnce => _message.IsViewOnce && !_message.IsViewOnceOpened && !_message.IsOutgoing;
+    public string ViewOnceLabel => _message.IsViewOnceOpened || _message.IsOutgoing ? "已查看" : "查看一次的媒体";
+
+    // 引用
+    public bool HasQuote => _message.Quote is not null;
+    public bool HasQuoteAuthor => HasQuote;
+    public string QuoteAuthorLabel => _message.Quote?.AuthorServiceId ?? string.Empty;
+    public string QuoteAuthorUsernameLine => string.Empty;
+    public bool HasQuoteAuthorUsernameLine => false;
+    public string QuoteLabel => _message.Quote is { } q ? (q.Text.Length > 0 ? q.Text : q.AttachmentFileName ?? "附件") : string.Empty;
+    public bool HasQuoteThumbnail => _message.Quote?.ThumbnailPath is { } p && File.Exists(p);
+    public Image? QuoteThumbnail => HasQuoteThumbnail ? TryLoad(_message.Quote!.ThumbnailPath!) : null;
+
+    // 故事回复
+    public bool HasStoryReply => _message.StoryContext is not null;
+    public string StoryReplyLabel => HasStoryReply ? "回复了故事" : string.Empty;
+    public bool HasStoryReplyThumbnail => false;
+    public Image? StoryReplyThumbnail => null;
+
+    // 链接预览与正文链接
+    public bool HasLinkPreview => _message.LinkPreview is not null;
+    public string LinkPreviewUrl => _message.LinkPreview?.Url ?? string.Empty;
+    public string LinkPreviewTitle => _message.LinkPreview?.Title ?? string.Empty;
+    public string LinkPreviewDescription => _message.LinkPreview?.Description ?? string.Empty;
+    public bool HasLinkPreviewDescription => LinkPreviewDescription.Length > 0;
+    public bool HasLinkPreviewImage => _message.LinkPreview?.ImagePath is { } p && File.Exists(p);
+    public Image? LinkPreviewImage => HasLinkPreviewImage ? TryLoad(_message.LinkPreview!.ImagePath!) : null;
+    public string BodyLinkUrl => HasLinkPreview ? string.Empty : FindUrl(Body);
+    public bool HasBodyLink => BodyLinkUrl.Length > 0;
+
+    // 共享联系人
+    public bool HasSharedContact => _message.SharedContact is not null;
+    public string SharedContactName => _message.SharedContact?.DisplayName ?? string.Empty;
+    public string SharedContactDetail => _message.SharedContact?.Number ?? string.Empty;
+    public bool HasSharedContactDetail => SharedContactDetail.Length > 0;
+    public string SharedContactUsernameLine => string.Empty;
+    public bool HasSharedContactUsernameLine => false;
+
+    // 投票
+    public bool HasPoll => _message.Poll is not null;
+    public string PollQuestion => _message.Poll?.Question ?? string.Empty;
+    public string PollHint => _message.Poll is { } p ? (p.IsTerminated ? "投票已结束" : p.AllowMultiple ? "可多选" : "单选") : string.Empty;
+    public bool HasPollVoters => _message.Poll?.Votes.Count > 0;
+    public string PollVotersLabel => _message.Poll is { } p ? $"{p.Votes.Count} 人投票" : string.Empty;
+    public string PollVoterUsernameLine => string.Empty;
+    public bool HasPollVoterUsernameLine => false;
+    public bool CanEndPoll => _message.Poll is { IsTerminated: false } && _message.IsOutgoing;
+
+    // 表情回应
+    public bool HasReactions => _message.Reactions is { Count: > 0 };
+    public string ReactionsLabel => HasReactions
+        ? string.Join(" ", _message.Reactions!.GroupBy(r => r.Emoji).Select(g => g.Count() > 1 ? $"{g.Key}{g.Count()}" : g.Key))
+        : string.Empty;
+    public bool HasReactionAuthors => false;
+    public string ReactionAuthorsLabel => string.Empty;
+    public string ReactionAuthorUsernameLine => string.Empty;
+    public bool HasReactionAuthorUsernameLine => false;
+    public string ReactEmoji1 => "❤️";
+    public string ReactEmoji2 => "👍";
+    public string ReactEmoji3 => "😂";
+
+    public string AdminDeleteUsernameLine => string.Empty;
+    public bool HasAdminDeleteUsernameLine => false;
+
+    public bool ShowMentionChip0 => false;
+    public bool ShowMentionChip1 => false;
+    public bool ShowMentionChip2 => false;
+    public bool ShowMentionChip3 => false;
+    public bool ShowMentionChip4 => false;
+
+    public bool CanAct => !_message.IsDeleted;
+
+    public bool IsSelectionMode
+    {
+        get => _isSelectionMode;
+        set => SetProperty(ref _isSelectionMode, value);
+    }
+
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set
+        {
+            if (SetProperty(ref _isSelected, value))
+                OnPropertyChanged(nameof(SelectionMark));
+        }
+    }
+
+    public string SelectionMark => _isSelected ? "☑" : "☐";
+
+    // 翻译行（MessageProcessingOverlay 写入）
+    public string ProcessedLine => _processedLine;
+    public bool HasProcessedLine => _processedLine.Length > 0;
+    public string ProcessedDisplay => _processedLine;
+    public string ProcessedForeground => _processedForeground ?? AppTheme.MessageTranslation;
+    public float ProcessedFontSize => _processedFontSize;
+
+    public void SetProcessedLine(string? text)
+    {
+        string value = text ?? string.Empty;
+        if (string.Equals(_processedLine, value, StringComparison.Ordinal))
+            return;
+        _processedLine = value;
+        OnPropertyChanged(nameof(ProcessedLine));
+        OnPropertyChanged(nameof(HasProcessedLine));
+        OnPropertyChanged(nameof(ProcessedDisplay));
+    }
+
+    public void ClearProcessedLine() => SetProcessedLine(null);
+
+    public void SetProcessedStyle(string foreground, float fontSize)
+    {
+        _processedForeground = foreground;
+        _processedFontSize = fontSize;
+        OnPropertyChanged(nameof(ProcessedForeground));
+        OnPropertyChanged(nameof(ProcessedFontSize));
+    }
+
+    /// <summary>同一条消息的新版本（状态、编辑、回应、删除）。</summary>
+    public void Update(ChatMessage message)
+    {
+        bool bodyChanged = !string.Equals(message.Body, _message.Body, StringComparison.Ordinal) || message.IsDeleted != _message.IsDeleted;
+        _message = message;
+        if (bodyChanged)
+            ClearProcessedLine();
+        OnPropertyChanged(string.Empty);
+        OnPropertyChanged(nameof(Body));
+        OnPropertyChanged(nameof(MetaLabel));
+    }
+
+    public bool IsSpoilerRevealed(int index) => _revealedSpoilers.Contains(index);
+
+    public void RevealSpoiler(int index)
+    {
+        if (_revealedSpoilers.Add(index))
+            OnPropertyChanged(nameof(TextStyleSignature));
+    }
+
+    public Action CopySenderUsername => () => { };
+    public Action CopyQuoteAuthorUsername => () => { };
+    public Action CopyAdminDeleteUsername => () => { };
+    public Action CopyReactionAuthorUsername => () => { };
+    public Action CopyPollVoterUsername => () => { };
+    public Action CopySharedContactUsername => () => { };
+    public Action<int> CopyMentionChipUsername => _ => { };
+
+    public void RequestContextMenu() => _owner?.OnMessageMenuRequested(this);
+    public void RequestToggleSelection() => IsSelected = !IsSelected;
+    public void RequestJumpToQuote() { }
+    public void RequestOpenStory() { }
+    public void OpenAttachment() => OpenPath(FirstAttachment?.LocalPath);
+    public void RequestViewOnce() => _owner?.OpenViewOnce(this);
+    public void OpenBodyLink() => OpenPath(BodyLinkUrl);
+    public void OpenLinkPreview() => OpenPath(LinkPreviewUrl);
+    public void RequestReply() => _owner?.BeginReply(this);
+    public void RequestForward() { }
+    public void RequestCopy() => CPF.Input.Clipboard.SetData((CPF.Input.DataFormat.Text, Body));
+    public void RequestSave() { }
+    public void RequestEdit() => _owner?.BeginEdit(this);
+    public void RequestDelete() => _owner?.DeleteMessage(this);
+    public void RequestReact(string emoji) => _owner?.React(this, emoji);
+    public void RequestPollVote(int index) => _owner?.VotePoll(this, index);
+    public void RequestPollEnd() => _owner?.EndPoll(this);
+    public void RequestOpenSharedContact() { }
+    public void OpenMentionChip(int index) { }
+
+    /// <summary>译文行上的“重译”。</summary>
+    public void RequestRetranslate() => _owner?.Retranslate(this);
+
+    private static string FindUrl(string text)
+    {
+        foreach (string part in text.Split([' ', '\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (part.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || part.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                return part;
+        }
+        return string.Empty;
+    }
+
+    private static Image? TryLoad(string path)
+    {
+        try { return Image.FromFile(path); }
+        catch { return null; }
+    }
+
+    private static void OpenPath(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+            return;
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true }); }
+        catch { }
+    }
+}
