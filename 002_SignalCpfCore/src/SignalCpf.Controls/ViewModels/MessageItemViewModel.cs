@@ -227,33 +227,42 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
             OnPropertyChanged(nameof(TextStyleSignature));
     }
 
-    public Action CopySenderUsername => () => { };
-    public Action CopyQuoteAuthorUsername => () => { };
-    public Action CopyAdminDeleteUsername => () => { };
-    public Action CopyReactionAuthorUsername => () => { };
-    public Action CopyPollVoterUsername => () => { };
-    public Action CopySharedContactUsername => () => { };
-    public Action<int> CopyMentionChipUsername => _ => { };
+    public Action CopySenderUsername => () => Copy(SenderUsernameLine);
+    public Action CopyQuoteAuthorUsername => () => Copy(QuoteAuthorUsernameLine);
+    public Action CopyAdminDeleteUsername => () => Copy(AdminDeleteUsernameLine);
+    public Action CopyReactionAuthorUsername => () => Copy(ReactionAuthorUsernameLine);
+    public Action CopyPollVoterUsername => () => Copy(PollVoterUsernameLine);
+    public Action CopySharedContactUsername => () => Copy(SharedContactUsernameLine);
+    public Action<int> CopyMentionChipUsername => i => Copy(MentionAci(i));
 
     public void RequestContextMenu() => _owner?.OnMessageMenuRequested(this);
     public void RequestToggleSelection() => IsSelected = !IsSelected;
-    public void RequestJumpToQuote() { }
-    public void RequestOpenStory() { }
+    // 消息历史是一个文档（MessageHistoryDocument），没有按条定位；故事查看页属于故事（议题 14）
+    public void RequestJumpToQuote() => _owner?.ShowStatus("引用：" + QuoteLabel);
+    public void RequestOpenStory() => _owner?.ShowStatus(StoryReplyLabel);
     public void OpenAttachment() => OpenPath(FirstAttachment?.LocalPath);
     public void RequestViewOnce() => _owner?.OpenViewOnce(this);
     public void OpenBodyLink() => OpenPath(BodyLinkUrl);
     public void OpenLinkPreview() => OpenPath(LinkPreviewUrl);
     public void RequestReply() => _owner?.BeginReply(this);
-    public void RequestForward() { }
-    public void RequestCopy() => CPF.Input.Clipboard.SetData((CPF.Input.DataFormat.Text, Body));
-    public void RequestSave() { }
+    public void RequestForward() => _owner?.BeginForward(this);
+    public void RequestCopy() => Copy(Body);
+    public void RequestSave() => _owner?.SaveAttachment(FirstAttachment);
     public void RequestEdit() => _owner?.BeginEdit(this);
     public void RequestDelete() => _owner?.DeleteMessage(this);
     public void RequestReact(string emoji) => _owner?.React(this, emoji);
     public void RequestPollVote(int index) => _owner?.VotePoll(this, index);
     public void RequestPollEnd() => _owner?.EndPoll(this);
-    public void RequestOpenSharedContact() { }
-    public void OpenMentionChip(int index) { }
+    public void RequestOpenSharedContact() => Copy(SharedContactDetail);
+    public void OpenMentionChip(int index) => _owner?.ShowStatus(MentionAci(index));
+
+    private string MentionAci(int index) => _message.Mentions is { } m && index >= 0 && index < m.Count ? m[index].Aci : string.Empty;
+
+    private static void Copy(string text)
+    {
+        if (text.Length > 0)
+            CPF.Input.Clipboard.SetData((CPF.Input.DataFormat.Text, text));
+    }
 
     /// <summary>译文行上的“重译”。</summary>
     public void RequestRetranslate() => _owner?.Retranslate(this);

@@ -23,7 +23,7 @@ namespace TransApp.View.App
     {
         private SignalCpfApp? _signalApp;
         private MainViewModel? _viewModel;
-        private SignalAppView? _appView;
+        private SignalAppMobileView? _appView;
         private bool _shuttingDown;
         private bool _sendFromHost;
 
@@ -229,7 +229,7 @@ namespace TransApp.View.App
                 }
 
                 _appView.ApplyHostState();
-                FinishLoadedApp = _viewModel.IsLoggedIn;
+                FinishLoadedApp = _viewModel.IsRegistered;
             });
         }
 
@@ -251,7 +251,7 @@ namespace TransApp.View.App
             string? instanceName = SignalCpfApp.NormalizeInstanceName(ID);
             _signalApp = SignalCpfApp.CreateIsolated(instanceName, null);
             _viewModel = new MainViewModel(_signalApp.Client);
-            _appView = new SignalAppView(_viewModel, this);
+            _appView = new SignalAppMobileView(_viewModel, this);
             BindViewModel(_viewModel);
         }
 
@@ -295,7 +295,7 @@ namespace TransApp.View.App
             this.KeyDown += _appView.HandleKeyDown;
         }
 
-        private void DetachSignalView(SignalAppView appView)
+        private void DetachSignalView(SignalAppMobileView appView)
         {
             appView.MessageSending -= OnAppViewMessageSending;
             this.PreviewMouseDown -= appView.HandlePreviewMouseDown;
@@ -388,9 +388,9 @@ namespace TransApp.View.App
             {
                 return;
             }
-            if (e.PropertyName == nameof(MainViewModel.IsLoggedIn))
+            if (e.PropertyName == nameof(MainViewModel.IsRegistered))
             {
-                FinishLoadedApp = _viewModel.IsLoggedIn;
+                FinishLoadedApp = _viewModel.IsRegistered;
                 GetCurrentUserName();
             }
         }

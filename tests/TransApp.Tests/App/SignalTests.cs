@@ -1,0 +1,137 @@
+using CPF;
+using CPF.Controls;
+using CPF.Threading;
+using SignalCpf.Controls;
+using SignalCpf.Controls.ViewModels;
+using SignalCpf.Core.Models;
+using TransApp.Controls;
+using TransApp.View;
+using TransApp.View.App;
+using TransApp.ViewModel;
+using Xunit;
+
+namespace TransApp.Tests.AppTests;
+
+// Signal 账户：从程序启动、登录 TransApp、加 Signal 账户、在它的页面上注册号码；两个账户互发消息，收到的带 TransApp 的译文行，发出的经发送拦截先翻译
+public class SignalTests
+{
+    private static T On<T>(Func<T> read) => Dispatcher.MainThread.Invoke(read);
+
+    private static string NewNumber() => "139" + Random.Shared.Next(10000000, 99999999);
+
+    // 账户中心“添加账户”选 Signal，点列表里的新账户打开它，返回它的 Signal 页面
+    private static (BaseApp App, SignalAppMobileView View) AddSignal(MainWindow main, string name)
+    {
+        var center = main.appCenterView;
+        var signal = Utils.CurrentAppUtil.Instance.AppList.First(a => a.AppType == enumAppType.Signal && !a.IsGroup);
+        AppHost.Ui(() => ((MainWindowVM)main.DataContext).CurrentAppType = signal);
+        var ids = AppHost.WaitFor(() => center.AppList.Select(a => a.ID).ToList());
+        AppHost.Click(AppHost.WaitFor(() => center.Find<ElButton>().FirstOrDefault(b => (string)b.ToolTip == "添加" && b.IsInitialized)));
+        var win = AppHost.WaitFor(() => Window.Windows.OfType<AddChatWindow>().FirstOrDefault());
+        AppHost.Ui(() =>
+        {
+            var select = win.Find<ElSelect>().First();
+            if (select.IsEnabled) select.SelectedValue = "Signal";
+            win.Find<ElTextBox>().First().Text = name;
+        });
+        AppHost.Click(win.Find<ElButton>().First());
+        var app = AppHost.WaitFor(() => center.AppList.FirstOrDefault(a => !ids.Contains(a.ID)));
+        var item = AppHost.WaitFor(() => center.Find<AppListItem>().FirstOrDefault(x => x is not AppListItemTop && x.IsInitialized && x.DataContext == app));
+        AppHost.Ui(() => item.RaiseEvent(new CPF.Input.MouseButtonEventArgs(item), nameof(UIElement.MouseDown)));
+        var view = AppHost.WaitFor(() => app.Find<SignalAppMobileView>().FirstOrDefault(v => v.IsInitialized));
+        return (app, view);
+    }
+
+    private static MainViewModel Vm(SignalAppMobileView view) => On(() => (MainViewModel)view.DataContext);
+
+    private static T Bound<T>(UIElement root, string path) where T : UIElement =>
+        AppHost.WaitFor(() => root.Find<T>().FirstOrDefault(e => e.Bindings.Cast<Binding>().Any(b => b.SourcePropertyName == path)));
+
+    private static void Press(UIElement root, string content) =>
+        AppHost.Click(AppHost.WaitFor(() => root.Find<Button>().FirstOrDefault(b => b.Content as string == content)));
+
+    private static string Status(MainViewModel vm, string expected) =>
+        AppHost.WaitFor(() => vm.StatusText.Contains(expected) ? vm.StatusText : null);
+
+    // 注册页：号码、下一步、服务器替身写下的验证码、完成
+    private static void Register(SignalAppMobileView view, string national)
+    {
+        var vm = Vm(view);
+        AppHost.Ui(() => Bound<TextBox>(view, "RegisterNationalNumber").Text = national);
+        Press(view, "下一步");
+        AppHost.WaitFor(() => vm.IsShowingRegisterVerifyStep ? "" : null);
+        var code = Signal.SignalStandIn.Code("+86" + national);
+        AppHost.Ui(() => Bound<TextBox>(view, "RegisterVerificationCode").Text = code);
+        Press(view, "完成");
+        AppHost.WaitFor(() => vm.IsRegistered ? "" : null);
+    }
+
+    private static void Send(SignalAppMobileView view, string text)
+    {
+        AppHost.Ui(() => Bound<TextBox>(view, "ComposeText").Text = text);
+        AppHost.Click(AppHost.WaitFor(() => view.Find<Button>().FirstOrDefault(b => b.Bindings.Cast<Binding>().Any(x => x.SourcePropertyName == "HasComposeText") && b.IsEnabled)));
+    }
+
+    [Fact]
+    public void SignalTabs_RegisterAndTalk_WithTranslation()
+    {
+        _ = Signal.SignalStandIn.Url;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(TestHost.Dir, "data")).FullName);
+        var main = AppHost.NewUser(out _);
+
+        // 第一个账户：注册/关联页；空号码与错误的验证码被拒
+        var (appA, viewA) = AddSignal(main, "signal-a");
+        var a = Vm(viewA);
+        Assert.True(On(() => a.IsShowingRegisterPhoneStep && !a.IsShowingChat));
+        Press(viewA, "下一步");
+        Status(a, "请输入手机号码");
+        var numberA = NewNumber();
+        AppHost.Ui(() => Bound<TextBox>(viewA, "RegisterNationalNumber").Text = numberA);
+        Press(viewA, "下一步");
+        AppHost.WaitFor(() => a.IsShowingRegisterVerifyStep ? "" : null);
+        AppHost.Ui(() => Bound<TextBox>(viewA, "RegisterVerificationCode").Text = "000000");
+        Press(viewA, "完成");
+        Status(a, "验证码不正确");
+        Assert.False(On(() => a.IsRegistered));
+        var code = Signal.SignalStandIn.Code("+86" + numberA);
+        AppHost.Ui(() => Bound<TextBox>(viewA, "RegisterVerificationCode").Text = code);
+        Press(viewA, "完成");
+        AppHost.WaitFor(() => a.IsShowingChat ? "" : null);
+        Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.Number == "+86" + numberA));
+
+        // 第二个账户：第二个标签页，自己的实例文件夹
+        var (appB, viewB) = AddSignal(main, "signal-b");
+        var b = Vm(viewB);
+        Register(viewB, NewNumber());
+        var dataDir = Path.Combine(TestHost.Dir, "data", "SignalCpf", "instances");
+        Assert.True(File.Exists(Path.Combine(dataDir, appA.ID, "signalcpf.db")) && File.Exists(Path.Combine(dataDir, appB.ID, "signalcpf.db")));
+
+        // B 给 A 发（新会话）：撰写框输入、点发送；TransApp 的发送拦截先把正文译成发送语言
+        Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.ServiceId.Length > 0));
+        var aci = On(() => { a.TryGetCurrentUser(out var user); return user.ServiceId; });
+        AppHost.Ui(() => b.SelectedConversation = new ConversationItemViewModel(new Conversation(aci, aci, "A", "", 0, 0, false)));
+        Send(viewB, "你好");
+        var sent = AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending && m.Status != MessageStatus.Failed), 60);
+        Assert.Matches(@"^\[.*\] 你好$", sent.Body);
+
+        // A：会话列表里出现 B，点开，线程里是 B 发来的正文，下面是 TransApp 线路的译文行
+        var bAci = On(() => { b.TryGetCurrentUser(out var user); return user.ServiceId; });
+        var row = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == bAci));
+        AppHost.Ui(() => row.RaiseEvent(new CPF.Input.MouseButtonEventArgs(row), nameof(UIElement.MouseDown)));
+        var got = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == sent.Body));
+        var line = AppHost.WaitFor(() => got.HasProcessedLine && got.ProcessedLine != "翻译中" ? got.ProcessedLine : null, 30);
+        Assert.Matches(@"^译文：\[.*\] \[.*\] 你好$", line);
+
+        // A 回复：发送拦截改写正文，B 收到的是改写后的
+        Send(viewA, "谢谢");
+        var reply = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending));
+        Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
+        AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
+
+        // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
+        var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");
+        Assert.True(File.Exists(wal));
+        AppHost.LogOut();
+        AppHost.WaitFor(() => File.Exists(wal) ? null : "");
+    }
+}
