@@ -45,15 +45,17 @@ public sealed partial class SignalClient
         MessageQuote? quote = null;
         if (quoteMessageId is not null && await _store.GetMessageAsync(quoteMessageId, ct) is { } quoted)
         {
-            data.Quote = new DataMessage.Types.Quote
-            {
-                Id = (ulong)quoted.SentAtMs,
-                AuthorAci = quoted.SenderServiceId,
-                Text = quoted.Body,
-            };
-            quote = QuoteWire.FromProto(data.Quote);
+            var built = await QuoteWire.BuildOutgoingAsync(quoted, _rest, _options.DataDirectory, ct);
+            data.Quote = built.Proto;
+            quote = QuoteWire.FromProto(data.Quote) is { } q ? q with { ThumbnailPath = built.LocalThumbnailPath } : null;
         }
 
+        var (wireBody, mentions) = await EncodeMentionsAsync(conversation, account, body, ct);
+        body = data.Body = wireBody;
+        AddBodyRanges(data, mentions, null);
+        var linkPreview = await BuildLinkPreviewAsync(body, ct);
+        if (linkPreview is { } lp)
+            data.Preview.Add(lp.Proto);
         foreach (var style in textStyles ?? [])
         {
             data.BodyRanges.Add(new BodyRange
@@ -78,14 +80,14 @@ public sealed partial class SignalClient
             IsOutgoing: true, MessageStatus.Pending, Quote: quote,
             ExpireTimerSeconds: expireSeconds,
             ExpireAtMs: expireSeconds > 0 ? now + expireSeconds * 1000L : null,
-            TextStyles: textStyles is { Count: > 0 } ? textStyles : null);
+            TextStyles: textStyles is { Count: > 0 } ? textStyles : null, Mentions: mentions.Count > 0 ? mentions : null, LinkPreview: linkPreview?.Local);
         await _store.AddMessageAsync(message, ct);
         await UpsertOutgoingConversationAsync(conversationId, recipientServiceId, conversation, body, now, ct);
         await _state.EmitAsync(new SidecarEvent.MessageReceived(message), ct);
 
         try
         {
-            await SendContentAsync(recipientServiceId, new Content { DataMessage = data }.ToByteArray(), now, true, false, ct);
+            await SendDataMessageAsync(conversation, recipientServiceId, data, now, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -109,8 +111,9 @@ public sealed partial class SignalClient
     private async Task UpsertOutgoingConversationAsync(string conversationId, string recipientServiceId, Conversation? existing,
         string preview, long atMs, CancellationToken ct)
     {
+        var title = (await _store.GetContactAsync(recipientServiceId, ct))?.DisplayName ?? recipientServiceId;
         var conversation = existing is null
-            ? new Conversation(conversationId, recipientServiceId, recipientServiceId, preview, atMs, 0, false)
+            ? new Conversation(conversationId, recipientServiceId, title, preview, atMs, 0, false)
             : existing with { LastMessagePreview = preview, LastMessageAtMs = atMs };
         await _store.UpsertConversationAsync(conversation, ct);
         await _state.EmitAsync(new SidecarEvent.ConversationUpdated(await _store.GetConversationAsync(conversationId, ct) ?? conversation), ct);

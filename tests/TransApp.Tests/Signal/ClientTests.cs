@@ -8,54 +8,8 @@ using Xunit;
 namespace TransApp.Tests.Signal;
 
 // 两个账号各由 SignalCpfApp.CreateIsolated 建（各自的 instances/<名字>），经进程内的服务器替身注册、关联、互发消息
-public class ClientTests : IDisposable
+public class ClientTests : SignalAccountsTest
 {
-    private readonly SignalServerOptions _root = new()
-    {
-        DataDirectory = Path.Combine(Path.GetTempPath(), "signal-client-" + Guid.NewGuid().ToString("N")),
-    };
-
-    private readonly List<SignalCpfApp> _apps = new();
-
-    public ClientTests() => _ = SignalStandIn.Url;
-
-    public void Dispose()
-    {
-        foreach (var app in _apps)
-            app.DisposeAsync().AsTask().Wait();
-        try { Directory.Delete(_root.DataDirectory, true); } catch (IOException) { }
-    }
-
-    private static string NewNumber() => "+1555" + Random.Shared.Next(1000000, 9999999);
-
-    private SignalCpfApp Open(string name)
-    {
-        var app = SignalCpfApp.CreateIsolated(name, _root);
-        _apps.Add(app);
-        return app;
-    }
-
-    private async Task<(SignalCpfApp App, string Aci)> RegisterAsync(string name)
-    {
-        var number = NewNumber();
-        var app = Open(name);
-        await app.Client.StartPhoneRegistrationAsync(number);
-        var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), name);
-        return (app, status.ServiceId);
-    }
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (true)
-        {
-            var value = await probe();
-            if (done(value)) return value;
-            if (DateTime.UtcNow > until) throw new TimeoutException(what);
-            await Task.Delay(100);
-        }
-    }
-
     [Fact]
     public async Task PhoneRegistration_WrongCodeIsRefused_TheRightOneRegistersInTheInstanceFolder()
     {
@@ -97,6 +51,31 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public async Task PhoneRegistration_OfANumberUnderRegistrationLock_StopsAtTheLock()
+    {
+        var (_, aliceAci) = await RegisterAsync("alice");
+        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
+        using (var http = new HttpClient())
+        {
+            // 主设备在服务器上设了注册锁
+            var request = new HttpRequestMessage(HttpMethod.Put, SignalStandIn.Url + "/v1/accounts/registration_lock")
+            {
+                Content = JsonContent.Create(new { registrationLock = new string('a', 64) }),
+            };
+            request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{aliceAci}.1:{primary.Password}")));
+            (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+
+        var other = Open("alice-again");
+        await other.Client.StartPhoneRegistrationAsync(primary.Number);
+        var error = await Assert.ThrowsAsync<SignalCpf.Net.Http.SignalApiException>(
+            () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(primary.Number), "desk"));
+        Assert.Equal(423, error.StatusCode);
+        await WaitForEventAsync(other, ev => ev is SidecarEvent.RegistrationUpdated { Status.Kind: RegistrationProgressKind.RegistrationLocked }, "lock status");
+        Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
+    }
+
+    [Fact]
     public async Task TwoAccounts_ExchangeTexts_WithDeliveryAndReadReceiptsAndUnreadCounts()
     {
         var (alice, aliceAci) = await RegisterAsync("alice");
@@ -111,6 +90,9 @@ public class ClientTests : IDisposable
         Assert.False(inbound.IsOutgoing);
         await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Single().Status == MessageStatus.Delivered, "delivery receipt");
 
+        await alice.Client.SendTypingAsync(bobAci, true);
+        await WaitForEventAsync(bob, ev => ev is SidecarEvent.TypingChanged { IsTyping: true } t && t.ConversationId == aliceAci, "typing");
+
         await bob.Client.SendReadReceiptAsync(aliceAci, inbound.Id);
         await bob.Client.SetConversationUnreadAsync(aliceAci, 0);
         Assert.Equal(0, (await bob.Client.ListConversationsAsync()).Single(c => c.Id == aliceAci).UnreadCount);
@@ -120,7 +102,54 @@ public class ClientTests : IDisposable
         var conversation = (await WaitForAsync(() => alice.Client.ListConversationsAsync(),
             list => list.Any(c => c.Id == bobAci && c.UnreadCount == 1), "alice's unread reply")).Single(c => c.Id == bobAci);
         Assert.Equal("hi alice", conversation.LastMessagePreview);
-        Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing);
+        // bob 已从 alice 的消息里拿到她的资料密钥，又有发送者证书：回复是密封发送的
+        Assert.Contains(await alice.Client.GetMessagesAsync(bobAci), m => m.Body == "hi alice" && !m.IsOutgoing && m.SealedSenderIndicator);
+    }
+
+    [Fact]
+    public async Task ReopenedAccount_ConnectsAndGetsWhatArrivedWhileClosed_AndKeepsGettingAfterAReconnect()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        await bob.DisposeAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "while you were away");
+
+        var again = Open("bob");
+        await again.Client.ConnectAsync();
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "while you were away"), "queued message");
+
+        await again.Client.ReconnectMessagingAsync();
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "after the reconnect");
+        await WaitForAsync(() => again.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "after the reconnect"), "message after reconnect");
+    }
+
+    [Fact]
+    public async Task Conversations_PinDraftMuteArchiveAndExpireTimer_FollowInTheListAndReachThePeer()
+    {
+        var (alice, aliceAci) = await RegisterAsync("alice");
+        var (bob, bobAci) = await RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hi");
+        await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Count == 1, "first message");
+
+        var mutedUntil = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds();
+        await alice.Client.SetConversationPinnedAsync(bobAci, true);
+        await alice.Client.SaveDraftAsync(bobAci, "half a thought");
+        await alice.Client.SetConversationMutedUntilAsync(bobAci, mutedUntil);
+        await alice.Client.SetConversationArchivedAsync(bobAci, true);
+        await alice.Client.SetExpireTimerAsync(bobAci, 3600);
+        var conversation = (await alice.Client.ListConversationsAsync()).Single(c => c.Id == bobAci);
+        Assert.True(conversation.IsPinned);
+        Assert.Equal("half a thought", conversation.Draft);
+        Assert.Equal(mutedUntil, conversation.MutedUntilMs);
+        Assert.True(conversation.IsArchived);
+        Assert.Equal(3600, conversation.ExpireTimerSeconds);
+
+        // 消失时间告诉了对方，之后的消息带着它
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Single(c => c.Id == aliceAci).ExpireTimerSeconds == 3600, "peer's timer");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "gone in an hour");
+        var message = (await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "gone in an hour"), "timed message"))
+            .Single(m => m.Body == "gone in an hour");
+        Assert.Equal(3600, message.ExpireTimerSeconds);
     }
 
     [Fact]
