@@ -30,6 +30,9 @@ public static class Program
         MessageRoutes.Map(app, store, sockets);
         ProfileRoutes.Map(app, store);
         AttachmentRoutes.Map(app, store);
+        UsernameRoutes.Map(app, store);
+        StorageRoutes.Map(app, store);
+        ArchiveRoutes.Map(app, store);
         GroupRoutes.Map(app, store);
         StickerGifRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);

@@ -144,7 +144,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
     /// 给了 seal 时每台设备的载荷由它做（群的发送者密钥消息）。
     /// </summary>
     private async Task SendContentAsync(string destination, byte[] content, long timestamp, bool urgent, bool online, CancellationToken ct,
-        Func<int, Task<EncryptedPayload>>? seal = null)
+        Func<int, Task<EncryptedPayload>>? seal = null, bool story = false)
     {
         var (account, protocol) = await RequireAccountAsync(ct);
         var isSelf = string.Equals(destination, account.Aci, StringComparison.OrdinalIgnoreCase);
@@ -185,7 +185,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
 
                 try
                 {
-                    await _rest.SendMessagesAsync(destination, request, accessKey, ct);
+                    await _rest.SendMessagesAsync(destination, request, accessKey, ct, story);
                     return;
                 }
                 catch (SignalApiException ex) when (ex.StatusCode == 401 && accessKey is not null)

@@ -36,6 +36,12 @@ public class SignalTests
         });
         AppHost.Click(win.Find<ElButton>().First());
         var app = AppHost.WaitFor(() => center.AppList.FirstOrDefault(a => !ids.Contains(a.ID)));
+        // 账户列表置顶时先放回左侧（同账户测试）
+        if (!Utils.CurrentUserUtil.Instance.LandscapeMode)
+        {
+            var left = AppHost.WaitFor(() => center.Find<Border>().FirstOrDefault(x => (x.Child as TextBlock)?.Text == "列表\r\n置于\r\n左侧"));
+            AppHost.Ui(() => left.RaiseEvent(new CPF.Input.MouseButtonEventArgs(left), nameof(UIElement.MouseUp)));
+        }
         var item = AppHost.WaitFor(() => center.Find<AppListItem>().FirstOrDefault(x => x is not AppListItemTop && x.IsInitialized && x.DataContext == app));
         AppHost.Ui(() => item.RaiseEvent(new CPF.Input.MouseButtonEventArgs(item), nameof(UIElement.MouseDown)));
         var view = AppHost.WaitFor(() => app.Find<SignalAppMobileView>().FirstOrDefault(v => v.IsInitialized));

@@ -1,0 +1,69 @@
+using System.Net.Http.Json;
+using SignalCpf;
+using SignalCpf.Core.Options;
+using Xunit;
+
+namespace TransApp.Tests.Signal;
+
+// 存储服务：同一账号关联的两台设备（主手机由替身扮演，它建了第一版存储），一台改了推上去，另一台收到 FetchLatest 后同步到
+public class SyncBackupTests : IDisposable
+{
+    private readonly SignalTestAccounts _accounts = new(SignalServerProfile.Staging);
+
+    public void Dispose() => _accounts.Dispose();
+
+    private async Task<SignalCpfApp> LinkAsync(string name, string number)
+    {
+        var app = _accounts.Open(name);
+        var qr = await app.Client.StartProvisioningAsync(name);
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link = qr.Url, number })).EnsureSuccessStatusCode();
+        await SignalTestAccounts.WaitForAsync(() => app.Client.GetAccountStatusAsync(), s => s.IsRegistered, name + " linked");
+        await app.Client.ConnectAsync();
+        return app;
+    }
+
+    [Fact]
+    public async Task StorageServiceChange_OnOneDevice_ReachesTheOther()
+    {
+        var number = SignalTestAccounts.NewNumber();
+        var laptop = await LinkAsync("laptop", number);
+        var desktop = await LinkAsync("desktop", number);
+        Assert.True((await desktop.Client.GetSettingsAsync()).ReadReceipts);
+
+        var username = await laptop.Client.SetOwnUsernameAsync("carol_s");
+        await laptop.Client.UpdateSettingsAsync(await laptop.Client.GetSettingsAsync() with { ReadReceipts = false });
+
+        await SignalTestAccounts.WaitForAsync(() => desktop.Client.GetOwnProfileAsync(), p => p.Username == username, "the username reaches the other device");
+        Assert.False((await desktop.Client.GetSettingsAsync()).ReadReceipts);
+    }
+
+    // 备份：bob（主设备）导出上传，删掉与 alice 的会话后从远程备份恢复，会话与消息回来
+    [Fact]
+    public async Task Backup_UploadedByThePrimary_RestoresTheConversation()
+    {
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await accounts.RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "remember this");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Count == 1, "bob gets alice's text");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "I will");
+
+        var notices = new List<string>();
+        var watch = Task.Run(async () =>
+        {
+            await foreach (var ev in bob.Client.SubscribeEventsAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token))
+                if (ev is SignalCpf.Core.Models.SidecarEvent.Error { Code: "ARCHIVE_UPLOAD" or "ARCHIVE_RESTORE" } e)
+                    lock (notices) notices.Add(e.Message);
+        });
+        await bob.Client.UploadBackupAsync();
+        await bob.Client.DeleteConversationAsync(aliceAci);
+        Assert.Empty(await bob.Client.GetMessagesAsync(aliceAci));
+
+        await bob.Client.RestoreBackupAsync();
+        var restored = await bob.Client.GetMessagesAsync(aliceAci);
+        Assert.True(restored.Any(m => m.Body == "remember this" && !m.IsOutgoing), string.Join(" / ", notices));
+        Assert.Contains(restored, m => m.Body == "I will" && m.IsOutgoing);
+        Assert.Contains(await bob.Client.ListConversationsAsync(), c => c.Id == aliceAci);
+    }
+}
