@@ -11,7 +11,7 @@ namespace SignalCpf.Storage;
 /// </summary>
 public sealed partial class SqliteMessageStore : IMessageStore, IDisposable, IAsyncDisposable
 {
-    private readonly string _connectionString;
+    private string _connectionString;
 
     /// <summary>消息全文检索是否走 FTS5 trigram 表（SQLite 不带 trigram 时为 false，检索全用 LIKE）。</summary>
     public bool FullTextSearchAvailable { get; private set; }
@@ -40,6 +40,8 @@ public sealed partial class SqliteMessageStore : IMessageStore, IDisposable, IAs
     public void Dispose()
     {
         using var c = new SqliteConnection(_connectionString);
+        // 关闭后才收尾的操作（如接收循环）不再把连接放回池里：用完即关，最后一个连接关上时 WAL 文件随之收起
+        _connectionString = new SqliteConnectionStringBuilder(_connectionString) { Pooling = false }.ToString();
         SqliteConnection.ClearPool(c);
     }
 
