@@ -145,7 +145,7 @@ public class ClientTests : SignalAccountsTest
         Assert.Equal(3600, conversation.ExpireTimerSeconds);
 
         // 消失时间告诉了对方，之后的消息带着它
-        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Single(c => c.Id == aliceAci).ExpireTimerSeconds == 3600, "peer's timer");
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci && c.ExpireTimerSeconds == 3600), "peer's timer");
         await alice.Client.SendTextMessageAsync(bobAci, bobAci, "gone in an hour");
         var message = (await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "gone in an hour"), "timed message"))
             .Single(m => m.Body == "gone in an hour");
