@@ -27,6 +27,8 @@ public class UserTests : IDisposable
     // 按中文界面找控件（启动时的界面语言取自系统）
     MainWindow NewUser(out string email)
     {
+        // 先让程序启动：启动时界面语言还没定才载入各语言的译文，不能抢在它前面设语言
+        _ = AppHost.Login;
         AppHost.Ui(() => { culture ??= Globals.Instance.GlobalCultureName; Globals.Instance.GlobalCultureName = "zh-CN"; });
         return AppHost.NewUser(out email);
     }
