@@ -1,87 +1,20 @@
-using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
-using SignalCpf.Core.Options;
-using SignalCpf.Storage;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
 
 // 两个（三个）账号经进程内的服务器替身通话：信令走客户端的发送管线，媒体走本机 127.0.0.1 上的 ICE/SRTP
-public class CallClientTests : IDisposable
+public class CallClientTests : SignalAccountsTest
 {
-    private readonly SignalServerOptions _root = new()
-    {
-        DataDirectory = Path.Combine(Path.GetTempPath(), "signal-calls-" + Guid.NewGuid().ToString("N")),
-    };
-
-    private readonly List<SignalCpfApp> _apps = new();
-
-    public CallClientTests() => _ = SignalStandIn.Url;
-
-    public void Dispose()
-    {
-        foreach (var app in _apps)
-            app.DisposeAsync().AsTask().Wait();
-        try { Directory.Delete(_root.DataDirectory, true); } catch (IOException) { }
-    }
-
-    private async Task<(SignalCpfApp App, string Aci)> RegisterAsync(string name)
-    {
-        var number = "+1555" + Random.Shared.Next(1000000, 9999999);
-        var app = SignalCpfApp.CreateIsolated(name, _root);
-        _apps.Add(app);
-        await app.Client.StartPhoneRegistrationAsync(number);
-        var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), name);
-        return (app, status.ServiceId);
-    }
-
     /// <summary>关联 alice 的第二台设备：服务器替身扮演扫码的主设备。</summary>
     private async Task<SignalCpfApp> LinkLaptopAsync(string primaryName)
     {
-        var laptop = SignalCpfApp.CreateIsolated(primaryName + "-laptop", _root);
-        _apps.Add(laptop);
+        var laptop = Open(primaryName + "-laptop");
         var qr = await laptop.Client.StartProvisioningAsync("laptop");
-        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", primaryName)).LoadAsync();
-        using var http = new HttpClient();
-        var response = await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
-        {
-            link = qr.Url,
-            number = primary.Number,
-            password = primary.Password,
-            aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
-            pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
-            profileKey = Convert.ToBase64String(primary.ProfileKey),
-        });
-        response.EnsureSuccessStatusCode();
+        await ProvisionAsync(qr.Url, primaryName);
         await WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked laptop");
         return laptop;
-    }
-
-    private static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
-    {
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            var value = await probe();
-            if (done(value)) return value;
-            if (DateTime.UtcNow > until) throw new TimeoutException(what);
-            await Task.Delay(100);
-        }
-    }
-
-    private static async Task WaitForEventAsync(SignalCpfApp app, Func<SidecarEvent, bool> match, string what)
-    {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        try
-        {
-            await foreach (var ev in app.Client.SubscribeEventsAsync(cts.Token))
-                if (match(ev)) return;
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        throw new TimeoutException(what);
     }
 
     private static Func<SidecarEvent, bool> Phase(DirectCallPhase phase) => ev => ev is SidecarEvent.CallSessionChanged { Session: { } s } && s.Phase == phase;

@@ -164,20 +164,7 @@ public class ClientTests : SignalAccountsTest
         var laptop = Open("alice-laptop");
         var qr = await laptop.Client.StartProvisioningAsync("laptop");
         Assert.StartsWith("sgnl://linkdevice?uuid=", qr.Url);
-        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
-        using (var http = new HttpClient())
-        {
-            var response = await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
-            {
-                link = qr.Url,
-                number = primary.Number,
-                password = primary.Password,
-                aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
-                pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey),
-                profileKey = Convert.ToBase64String(primary.ProfileKey),
-            });
-            response.EnsureSuccessStatusCode();
-        }
+        await ProvisionAsync(qr.Url, "alice");
         var linked = await WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked device");
         Assert.Equal(aliceAci, linked.ServiceId);
         Assert.Equal(2, linked.DeviceId);

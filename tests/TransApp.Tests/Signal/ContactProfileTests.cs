@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using SignalCpf.Core.Models;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
@@ -78,17 +77,7 @@ public class ContactProfileTests : IDisposable
 
         var laptop = _accounts.Open("alice-laptop");
         var qr = await laptop.Client.StartProvisioningAsync("laptop");
-        var primary = await new EncryptedCredentialStore(Path.Combine(_accounts.Root.DataDirectory, "instances", "alice")).LoadAsync();
-        using (var http = new HttpClient())
-            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
-            {
-                link = qr.Url,
-                number = primary!.Number,
-                password = primary.Password,
-                aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
-                pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
-                profileKey = Convert.ToBase64String(primary.ProfileKey!),
-            })).EnsureSuccessStatusCode();
+        await _accounts.ProvisionAsync(qr.Url, "alice");
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked laptop");
         await laptop.Client.ConnectAsync();
 

@@ -1,6 +1,8 @@
+using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
+using SignalCpf.Storage;
 
 namespace TransApp.Tests.Signal;
 
@@ -55,5 +57,35 @@ internal sealed class SignalTestAccounts : IDisposable
             if (DateTime.UtcNow > until) throw new TimeoutException(what);
             await Task.Delay(100);
         }
+    }
+
+    public static async Task WaitForEventAsync(SignalCpfApp app, Func<SidecarEvent, bool> match, string what)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        try
+        {
+            await foreach (var ev in app.Client.SubscribeEventsAsync(cts.Token))
+                if (match(ev)) return;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        throw new TimeoutException(what);
+    }
+
+    // 服务器替身扮演扫码的主设备：带上主设备（instances/<名字>）存下的凭据
+    public async Task ProvisionAsync(string qrUrl, string primaryName)
+    {
+        var primary = await new EncryptedCredentialStore(Path.Combine(Root.DataDirectory, "instances", primaryName)).LoadAsync();
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new
+        {
+            link = qrUrl,
+            number = primary!.Number,
+            password = primary.Password,
+            aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
+            pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
+            profileKey = Convert.ToBase64String(primary.ProfileKey!),
+        })).EnsureSuccessStatusCode();
     }
 }
