@@ -21,20 +21,6 @@ public class GroupCallTests : IDisposable
         _accounts.Dispose();
     }
 
-    // 注册后放上带 ProfileKey 承诺的资料：建群时要为成员做 presentation
-    private async Task<(SignalCpfApp App, string Aci)> MemberAsync(string name)
-    {
-        var (app, aci, _) = await _accounts.RegisterAsync(name);
-        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
-        using var rest = new SignalRestClient(app.Options, () => account);
-        await rest.SetProfileAsync(new SetProfileRequest
-        {
-            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
-            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
-        });
-        return (app, aci);
-    }
-
     // 记下账号的事件（事件是一条队列，只能有一个读者；通话状态是各自那一刻的快照，先后可能交错：等的是“出现过”）
     private Func<Func<SidecarEvent, bool>, Task<SidecarEvent?>> Watch(SignalCpfApp app)
     {
@@ -54,9 +40,9 @@ public class GroupCallTests : IDisposable
     [Fact]
     public async Task GroupCall_OfThree_RingsTheMembers_EachJoinsThroughTheSfuAndSeesTheOthers()
     {
-        var (alice, aliceAci) = await MemberAsync("alice");
-        var (bob, bobAci) = await MemberAsync("bob");
-        var (carol, carolAci) = await MemberAsync("carol");
+        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
+        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
+        var (carol, carolAci) = await _accounts.RegisterMemberAsync("carol");
         await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
         await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
         await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(),

@@ -15,28 +15,14 @@ public class GroupTests : IDisposable
 
     public void Dispose() => _accounts.Dispose();
 
-    // 注册后把带 ProfileKey 承诺的资料放上服务器：别人为其做成员 presentation 时要取它的 ProfileKey 凭证
-    private async Task<(SignalCpfApp App, string Aci)> MemberAsync(string name)
-    {
-        var (app, aci, _) = await _accounts.RegisterAsync(name);
-        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
-        using var rest = new SignalRestClient(app.Options, () => account);
-        await rest.SetProfileAsync(new SetProfileRequest
-        {
-            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
-            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
-        });
-        return (app, aci);
-    }
-
     private static Task<IReadOnlyList<SignalCpf.Core.Models.GroupMemberInfo>> MembersAsync(SignalCpfApp app, string groupId) =>
         app.Client.GetGroupDetailsAsync(groupId).ContinueWith(t => t.Result.Members);
 
     [Fact]
     public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_Leave_AndApprovalRequest()
     {
-        var (alice, aliceAci) = await MemberAsync("alice");
-        var (bob, bobAci) = await MemberAsync("bob");
+        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
+        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
 
         var group = await alice.Client.CreateGroupConversationAsync("Trip", []);
         Assert.True(group.IsGroup);
@@ -69,7 +55,7 @@ public class GroupTests : IDisposable
         Assert.DoesNotContain((await bob.Client.GetGroupDetailsAsync(group.Id)).Members, m => m.ServiceId == bobAci);
 
         // 要审批的链接：carol 加入只是申请，预览看得出她在等
-        var (carol, _) = await MemberAsync("carol");
+        var (carol, _) = await _accounts.RegisterMemberAsync("carol");
         await alice.Client.SetGroupInviteLinkAsync(group.Id, true, true);
         url = (await alice.Client.GetGroupDetailsAsync(group.Id)).InviteLinkUrl!;
         Assert.True((await carol.Client.PreviewGroupInviteLinkAsync(url)).RequiresAdminApproval);
@@ -81,9 +67,9 @@ public class GroupTests : IDisposable
     [Fact]
     public async Task Members_AddAdminAccessRemove_GroupTextReachesEveryMember_LabelAndTerminate()
     {
-        var (alice, aliceAci) = await MemberAsync("alice");
-        var (bob, bobAci) = await MemberAsync("bob");
-        var (carol, carolAci) = await MemberAsync("carol");
+        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
+        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
+        var (carol, carolAci) = await _accounts.RegisterMemberAsync("carol");
         // 建群要成员的 ProfileKey：bob 与 carol 先各发 alice 一条 1:1 消息
         await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
         await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");

@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
+using SignalCpf.LibSignal.Native;
+using SignalCpf.Net.Http;
 using SignalCpf.Storage;
 
 namespace TransApp.Tests.Signal;
@@ -45,6 +47,20 @@ internal sealed class SignalTestAccounts : IDisposable
         await app.Client.StartPhoneRegistrationAsync(number);
         var status = await app.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), name);
         return (app, status.ServiceId, number);
+    }
+
+    // 注册后把带 ProfileKey 承诺的资料放上服务器：别人为其做群成员 presentation 时要取它的 ProfileKey 凭证
+    public async Task<(SignalCpfApp App, string Aci)> RegisterMemberAsync(string name)
+    {
+        var (app, aci, _) = await RegisterAsync(name);
+        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
+        using var rest = new SignalRestClient(app.Options, () => account);
+        await rest.SetProfileAsync(new SetProfileRequest
+        {
+            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
+            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
+        });
+        return (app, aci);
     }
 
     public static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
