@@ -36,11 +36,8 @@ public sealed partial class SignalClient
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var conversation = await _store.GetConversationAsync(conversationId, ct);
 
-        var data = new DataMessage { Body = body, Timestamp = (ulong)now };
-        if (account.ProfileKey is { Length: 32 })
-            data.ProfileKey = ByteString.CopyFrom(account.ProfileKey);
-        if (conversation?.ExpireTimerSeconds > 0)
-            data.ExpireTimer = (uint)conversation.ExpireTimerSeconds;
+        var data = NewDataMessage(account, conversation, now);
+        data.Body = body;
 
         MessageQuote? quote = null;
         if (quoteMessageId is not null && await _store.GetMessageAsync(quoteMessageId, ct) is { } quoted)
@@ -81,30 +78,7 @@ public sealed partial class SignalClient
             ExpireTimerSeconds: expireSeconds,
             ExpireAtMs: expireSeconds > 0 ? now + expireSeconds * 1000L : null,
             TextStyles: textStyles is { Count: > 0 } ? textStyles : null, Mentions: mentions.Count > 0 ? mentions : null, LinkPreview: linkPreview?.Local);
-        await _store.AddMessageAsync(message, ct);
-        await UpsertOutgoingConversationAsync(conversationId, recipientServiceId, conversation, body, now, ct);
-        await _state.EmitAsync(new SidecarEvent.MessageReceived(message), ct);
-
-        try
-        {
-            await SendDataMessageAsync(conversation, recipientServiceId, data, now, ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            message = message with { Status = MessageStatus.Failed };
-            await _store.UpdateMessageAsync(message, ct);
-            await _state.EmitAsync(new SidecarEvent.MessageStatusChanged(conversationId, message.Id, message.Status), ct);
-            throw;
-        }
-
-        message = await _store.TryUpgradeMessageStatusAsync(message.Id, MessageStatus.Sent, ct) ?? message with { Status = MessageStatus.Sent };
-        await _state.EmitAsync(new SidecarEvent.MessageStatusChanged(conversationId, message.Id, message.Status), ct);
-
-        var sent = new SyncMessage.Types.Sent { DestinationServiceId = recipientServiceId, Timestamp = (ulong)now, Message = data };
-        if (expireSeconds > 0)
-            sent.ExpirationStartTimestamp = (ulong)now;
-        await SendSyncAsync(account.Aci, new SyncMessage { Sent = sent }, now, ct);
-        return message;
+        return await SendNewMessageAsync(conversationId, recipientServiceId, conversation, data, message, body, ct);
     }
 
     /// <summary>发出的消息让会话排到前面（新会话按对方号码建）。</summary>
