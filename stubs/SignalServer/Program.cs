@@ -37,6 +37,7 @@ public static class Program
         StickerGifRoutes.Map(app, store);
         CallingRoutes.Map(app, store);
         ProvisioningRoutes.Map(app, store, sockets);
+        Svr2Routes.Map(app, store);
         sockets.Map(app);
         app.Run();
     }

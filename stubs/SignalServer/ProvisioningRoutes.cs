@@ -113,8 +113,7 @@ public static class ProvisioningRoutes
         var aciPrivate = Curve25519.GenerateKeyPair().PrivateKey;
         var pniPrivate = Curve25519.GenerateKeyPair().PrivateKey;
         var profileKey = RandomNumberGenerator.GetBytes(32);
-        const string alphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
-        var aep = new string(Enumerable.Range(0, AccountEntropyPool.Length).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]).ToArray());
+        var aep = NewAccountEntropyPool();
         var account = new Account
         {
             Number = number,
@@ -147,6 +146,12 @@ public static class ProvisioningRoutes
         store.Save(account);
         StorageRoutes.CreateForPhone(store, account, aep);
         return account;
+    }
+
+    public static string NewAccountEntropyPool()
+    {
+        const string alphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
+        return new string(Enumerable.Range(0, AccountEntropyPool.Length).Select(_ => alphabet[RandomNumberGenerator.GetInt32(alphabet.Length)]).ToArray());
     }
 
     /// <summary>主手机的签名预密钥与最后手段的 Kyber 预密钥（signal_ffi 替身里 Kyber 也是 X25519），身份密钥签名。</summary>

@@ -28,6 +28,8 @@ public sealed class Account
     public string? CurrentProfileVersion { get; set; }
     /// <summary>主手机由替身扮演时，它握有的私钥与账号密钥（见 ProvisioningRoutes）。</summary>
     public StandInPhone? Phone { get; set; }
+    /// <summary>主手机设了 PIN 时它在 SVR2 的记录（见 Svr2Routes）。</summary>
+    public Svr2Record? Svr2 { get; set; }
 
     public Device? Device(int id) => Devices.FirstOrDefault(d => d.Id == id);
 }

@@ -1701,3 +1701,89 @@ done:
     OPENSSL_cleanse(priv, 32); OPENSSL_cleanse(k, 80); OPENSSL_cleanse(s, 32);
     return err;
 }
+
+/* ---- SVR2 的 enclave 会话（没有 SGX，没有证明）-----------------------------------
+ * enclave 开场 = 0|S33（服务器这次连接的临时公钥）；客户端取临时密钥 c，初始请求 = 0|C33；
+ * k = kdf(X25519(c, S), "Svr2Session"|mrenclave|S33|C33, 64)：前 32 字节客户端→服务器，后 32 字节服务器→客户端；
+ * 服务器的握手回应 = 0|HMAC-SHA256(k 的后 32 字节, "Svr2Handshake")；
+ * 之后每条 = 0|nonce12|AES-256-GCM(本方向的键, nonce, 明文)|tag16。时间戳不用（没有要过期的证明）。 */
+
+enum { MAGIC_SVR2 = 0x53565231, SVR2_SEND = 33, SVR2_RECV = 65, SVR2_READY = 97, SVR2_LEN = 98 };
+
+EXPORT SignalFfiError *signal_svr2_client_new(Handle **out, Borrowed mrenclave, Borrowed attestation, uint64_t now)
+{
+    uint8_t d[SVR2_LEN] = { 0 }, c[32], s[32], *info;
+    (void)now;
+    if (!mrenclave.length || attestation.length != 34 || attestation.base[0] != 0) return fail(ERR_INVALID_ARGUMENT, "bad SVR2 handshake start");
+    if (RAND_bytes(c, 32) != 1 || !x25519_public(c, d)) return fail(ERR_INTERNAL, "no randomness");
+    int ok = x25519(c, attestation.base + 1, s);
+    OPENSSL_cleanse(c, 32);
+    if (!ok) return fail(ERR_INVALID_KEY, "bad enclave key");
+    Part parts[] = { { mrenclave.base, mrenclave.length }, { attestation.base + 1, 33 }, { d, 33 } };
+    size_t n = join(&info, "", parts, 3);
+    ok = kdf(s, 32, "Svr2Session", info, n, d + SVR2_SEND, 64);
+    free(info);
+    OPENSSL_cleanse(s, 32);
+    if (!ok) return fail(ERR_INTERNAL, "HKDF failed");
+    *out = handle_new(MAGIC_SVR2, d, SVR2_LEN);
+    OPENSSL_cleanse(d, SVR2_LEN);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sgx_client_state_initial_request(Owned *out, const Handle *client)
+{
+    uint8_t req[34] = { 0 };
+    if (!handle_get(client, MAGIC_SVR2)) return fail(ERR_INVALID_ARGUMENT, "not an SVR2 client");
+    memcpy(req + 1, client->data, 33);
+    *out = owned_copy(req, 34);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sgx_client_state_complete_handshake(Handle *client, Borrowed handshake)
+{
+    uint8_t m[32];
+    if (!handle_get(client, MAGIC_SVR2)) return fail(ERR_INVALID_ARGUMENT, "not an SVR2 client");
+    hmac256(client->data + SVR2_RECV, 32, (const uint8_t *)"Svr2Handshake", 13, m);
+    if (handshake.length != 33 || handshake.base[0] != 0 || !equal(m, handshake.base + 1, 32))
+        return fail(ERR_VERIFICATION_FAILED, "SVR2 handshake does not match");
+    client->data[SVR2_READY] = 1;
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sgx_client_state_established_send(Owned *out, Handle *client, Borrowed plaintext)
+{
+    if (!handle_get(client, MAGIC_SVR2) || !client->data[SVR2_READY]) return fail(ERR_INVALID_ARGUMENT, "SVR2 session not established");
+    size_t total = 1 + 12 + plaintext.length + 16;
+    uint8_t *res = malloc(total);
+    int n = 0;
+    res[0] = 0;
+    if (RAND_bytes(res + 1, 12) != 1) { free(res); return fail(ERR_INTERNAL, "no randomness"); }
+    EVP_CIPHER_CTX *c = EVP_CIPHER_CTX_new();
+    EVP_EncryptInit_ex(c, EVP_aes_256_gcm(), NULL, client->data + SVR2_SEND, res + 1);
+    EVP_EncryptUpdate(c, res + 13, &n, plaintext.base, (int)plaintext.length);
+    EVP_EncryptFinal_ex(c, res + 13 + n, &n);
+    EVP_CIPHER_CTX_ctrl(c, EVP_CTRL_GCM_GET_TAG, 16, res + 13 + plaintext.length);
+    EVP_CIPHER_CTX_free(c);
+    *out = (Owned){ res, total };
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sgx_client_state_established_recv(Owned *out, Handle *client, Borrowed ciphertext)
+{
+    if (!handle_get(client, MAGIC_SVR2) || !client->data[SVR2_READY]) return fail(ERR_INVALID_ARGUMENT, "SVR2 session not established");
+    if (ciphertext.length < 1 + 12 + 16 || ciphertext.base[0] != 0) return fail(ERR_VERIFICATION_FAILED, "bad SVR2 message");
+    size_t len = ciphertext.length - 29;
+    uint8_t *plain = malloc(len ? len : 1);
+    int n = 0, ok;
+    EVP_CIPHER_CTX *c = EVP_CIPHER_CTX_new();
+    EVP_DecryptInit_ex(c, EVP_aes_256_gcm(), NULL, client->data + SVR2_RECV, ciphertext.base + 1);
+    EVP_DecryptUpdate(c, plain, &n, ciphertext.base + 13, (int)len);
+    EVP_CIPHER_CTX_ctrl(c, EVP_CTRL_GCM_SET_TAG, 16, (void *)(ciphertext.base + 13 + len));
+    ok = EVP_DecryptFinal_ex(c, plain + n, &n) > 0;
+    EVP_CIPHER_CTX_free(c);
+    if (!ok) { free(plain); return fail(ERR_VERIFICATION_FAILED, "SVR2 message decryption failed"); }
+    *out = (Owned){ plain, len };
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_sgx_client_state_destroy(Handle *client) { return handle_destroy(client); }

@@ -51,28 +51,30 @@ public class ClientTests : SignalAccountsTest
     }
 
     [Fact]
-    public async Task PhoneRegistration_OfANumberUnderRegistrationLock_StopsAtTheLock()
+    public async Task PhoneRegistration_OfANumberUnderRegistrationLock_StopsAtTheLock_AndThePinFromSvr2UnlocksIt()
     {
-        var (_, aliceAci) = await RegisterAsync("alice");
-        var primary = await new EncryptedCredentialStore(Path.Combine(_root.DataDirectory, "instances", "alice")).LoadAsync();
+        // SVR2 只在官方 profile 下有（地址仍是 SIGNAL_SERVER_URL 指向的替身）
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (_, aliceAci, number) = await accounts.RegisterAsync("alice");
         using (var http = new HttpClient())
-        {
-            // 主设备在服务器上设了注册锁
-            var request = new HttpRequestMessage(HttpMethod.Put, SignalStandIn.Url + "/v1/accounts/registration_lock")
-            {
-                Content = JsonContent.Create(new { registrationLock = new string('a', 64) }),
-            };
-            request.Headers.Authorization = new("Basic", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes($"{aliceAci}.1:{primary.Password}")));
-            (await http.SendAsync(request)).EnsureSuccessStatusCode();
-        }
+            // 主手机设 PIN、备份到 SVR2、开注册锁
+            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/pin", new { number, pin = "2468" })).EnsureSuccessStatusCode();
 
-        var other = Open("alice-again");
-        await other.Client.StartPhoneRegistrationAsync(primary.Number);
+        var other = accounts.Open("alice-again");
+        await other.Client.StartPhoneRegistrationAsync(number);
         var error = await Assert.ThrowsAsync<SignalCpf.Net.Http.SignalApiException>(
-            () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(primary.Number), "desk"));
+            () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), "desk"));
         Assert.Equal(423, error.StatusCode);
         await WaitForEventAsync(other, ev => ev is SidecarEvent.RegistrationUpdated { Status.Kind: RegistrationProgressKind.RegistrationLocked }, "lock status");
         Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
+
+        var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() => other.Client.UnlockRegistrationLockAsync("1357", "desk"));
+        Assert.Contains("还剩 9 次", wrong.Message);
+        Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
+
+        var status = await other.Client.UnlockRegistrationLockAsync("2468", "desk");
+        Assert.True(status.IsRegistered);
+        Assert.Equal(aliceAci, status.ServiceId);
     }
 
     [Fact]

@@ -105,7 +105,7 @@ internal static class Svr2RestoreClient
         CancellationToken ct)
     {
         string mrenclaveHex = Convert.ToHexString(mrenclave).ToLowerInvariant();
-        var uri = new Uri($"wss://{host}/v1/{mrenclaveHex}");
+        var uri = options.Svr2Url is { } svr2Url ? SignalCpf.Net.Messaging.AuthenticatedMessageSocket.WebSocketUri(svr2Url, "/v1/" + mrenclaveHex) : new Uri($"wss://{host}/v1/{mrenclaveHex}");
         using var socket = new ClientWebSocket();
         // 登录用户名空仍发 "username:password"（冒号保留）。
         socket.Options.SetRequestHeader("User-Agent", options.UserAgent);

@@ -2,7 +2,7 @@ namespace SignalCpf.Core.Options;
 
 // Signal 服务器的连接设置。
 // SIGNAL_SERVER_PROFILE：official（默认）/ staging / selfhosted；
-// SIGNAL_SERVER_URL：聊天、REST、存储与 CDN 的共同地址（不设时用所选 profile 自己的地址；selfhosted 没有自己的地址）。
+// SIGNAL_SERVER_URL：聊天、REST、存储、CDN 与 SVR2 的共同地址（不设时用所选 profile 自己的地址；selfhosted 没有自己的地址）。
 public sealed class SignalServerOptions
 {
     public string DataDirectory { get; init; } =
@@ -24,6 +24,9 @@ public sealed class SignalServerOptions
         get => _storageUrl ?? ServerUrlFromEnvironment() ?? DefaultStorageUrl(Profile);
         init => _storageUrl = value;
     }
+
+    /// <summary>SVR2 的地址：设了 SIGNAL_SERVER_URL 时是它（服务器替身在那里答 /v1/{mrenclave}），否则 null（用 profile 自己的 SVR2 主机）。</summary>
+    public string? Svr2Url => ServerUrlFromEnvironment();
 
     /// <summary>官方或 staging 服务（zkgroup 群、存储服务、备份等只在这两种 profile 下可用）。</summary>
     public bool IsOfficialLike => Profile is SignalServerProfile.Official or SignalServerProfile.Staging;
