@@ -32,6 +32,7 @@ public static class Program
         AttachmentRoutes.Map(app, store);
         UsernameRoutes.Map(app, store);
         StorageRoutes.Map(app, store);
+        DirectoryRoutes.Map(app, store);
         ArchiveRoutes.Map(app, store);
         GroupRoutes.Map(app, store);
         StickerGifRoutes.Map(app, store);

@@ -1701,3 +1701,320 @@ done:
     OPENSSL_cleanse(priv, 32); OPENSSL_cleanse(k, 80); OPENSSL_cleanse(s, 32);
     return err;
 }
+
+/* ---- CDSI 号码查找（net）---------------------------------------------------
+ * 真的 libsignal 经连接管理器连到 CDSI 飞地；替身没有飞地：一次查找就是一个 HTTP/1.1 请求，
+ * 发到连接管理器建立时进程环境变量 SIGNAL_SERVER_URL（http://主机:端口，服务器替身）的 POST /v1/cdsi/lookup，
+ * Authorization: Basic base64(目录用户名:口令)（调用方从 GET /v2/directory/auth 取得）。正文是文本行：
+ *   请求：每个号码 "e164 +号码"，上次查过的 "prev +号码"，带上次的令牌时 "token hex"；
+ *   回应（200）：第一行 "token hex"，其后每个找到的号码一行 "+号码 aci pni"（UUID 的 32 位 hex）。
+ * 异步入口（promise）各开一个线程，做完调 complete(error, &结果, context)；取消 = 关掉那次请求的 socket。 */
+#include <pthread.h>
+#include <unistd.h>
+#include <netdb.h>
+#include <sys/socket.h>
+#ifndef MSG_NOSIGNAL
+#define MSG_NOSIGNAL 0
+#endif
+
+typedef struct { void (*complete)(SignalFfiError *, const void *, const void *); const void *context; uint64_t cancellation_id; } CPromise;
+typedef struct { pthread_mutex_t lock; uint64_t next_id; uint64_t ids[64]; int fds[64]; } AsyncContext;
+typedef struct { char *user_agent; char *url; } ConnectionManager;
+typedef struct { char **items; size_t n; } Strings;
+typedef struct { Strings e164s, previous; Owned token; } LookupRequest;
+typedef struct { uint64_t e164; uint8_t aci[16]; uint8_t pni[16]; } LookupEntry;
+typedef struct { LookupEntry *base; size_t length; } LookupEntryList;
+typedef struct { LookupEntryList entries; int32_t debug_permits_used; } LookupResponse;
+typedef struct { Owned token; LookupEntryList entries; int32_t permits; } CdsiLookup;
+
+static void strings_add(Strings *s, const char *v)
+{
+    s->items = realloc(s->items, (s->n + 1) * sizeof *s->items);
+    s->items[s->n++] = strdup(v);
+}
+
+static void strings_free(Strings *s)
+{
+    for (size_t i = 0; i < s->n; i++) free(s->items[i]);
+    free(s->items);
+}
+
+EXPORT SignalFfiError *signal_tokio_async_context_new(AsyncContext **out)
+{
+    *out = calloc(1, sizeof **out);
+    pthread_mutex_init(&(*out)->lock, NULL);
+    return NULL;
+}
+
+/* 在途请求的 socket 记在 ids/fds 的空位上；取消时 shutdown，线程的读写随即失败 */
+static void async_track(AsyncContext *rt, uint64_t id, int fd)
+{
+    pthread_mutex_lock(&rt->lock);
+    for (int i = 0; i < 64; i++)
+        if (fd >= 0 ? rt->ids[i] == 0 : rt->ids[i] == id) { rt->ids[i] = fd >= 0 ? id : 0; rt->fds[i] = fd; break; }
+    pthread_mutex_unlock(&rt->lock);
+}
+
+EXPORT SignalFfiError *signal_tokio_async_context_cancel(AsyncContext *rt, uint64_t id)
+{
+    pthread_mutex_lock(&rt->lock);
+    for (int i = 0; i < 64; i++)
+        if (id && rt->ids[i] == id) shutdown(rt->fds[i], SHUT_RDWR);
+    pthread_mutex_unlock(&rt->lock);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_bridged_string_map_new(Strings **out, uint32_t capacity)
+{
+    (void)capacity;
+    *out = calloc(1, sizeof **out);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_bridged_string_map_destroy(Strings *map)
+{
+    if (map) { strings_free(map); free(map); }
+    return NULL;
+}
+
+/* 环境（staging / production）换成 SIGNAL_SERVER_URL 的地址；远程配置表归连接管理器（替身不用其中的项，收下即释放） */
+EXPORT SignalFfiError *signal_connection_manager_new(ConnectionManager **out, uint8_t environment, const char *userAgent, Strings *remoteConfig, uint8_t buildVariant)
+{
+    (void)environment; (void)buildVariant;
+    const char *url = getenv("SIGNAL_SERVER_URL");
+    ConnectionManager *m = calloc(1, sizeof *m);
+    m->user_agent = strdup(userAgent ? userAgent : "");
+    m->url = url && *url ? strdup(url) : NULL;
+    signal_bridged_string_map_destroy(remoteConfig);
+    *out = m;
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_connection_manager_destroy(ConnectionManager *m)
+{
+    if (m) { free(m->user_agent); free(m->url); free(m); }
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_lookup_request_new(LookupRequest **out)
+{
+    *out = calloc(1, sizeof **out);
+    return NULL;
+}
+
+static SignalFfiError *check_e164(const char *e164)
+{
+    if (!e164 || e164[0] != '+' || strlen(e164) < 2 || strspn(e164 + 1, "0123456789") != strlen(e164 + 1))
+        return fail(ERR_INVALID_ARGUMENT, "bad e164");
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_lookup_request_add_e164(LookupRequest *r, const char *e164)
+{
+    SignalFfiError *err = check_e164(e164);
+    if (!err) strings_add(&r->e164s, e164);
+    return err;
+}
+
+EXPORT SignalFfiError *signal_lookup_request_add_previous_e164(LookupRequest *r, const char *e164)
+{
+    SignalFfiError *err = check_e164(e164);
+    if (!err) strings_add(&r->previous, e164);
+    return err;
+}
+
+EXPORT SignalFfiError *signal_lookup_request_set_token(LookupRequest *r, Borrowed token)
+{
+    free(r->token.base);
+    r->token = owned_copy(token.base, token.length);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_lookup_request_destroy(LookupRequest *r)
+{
+    if (!r) return NULL;
+    strings_free(&r->e164s); strings_free(&r->previous); free(r->token.base); free(r);
+    return NULL;
+}
+
+static void hex(const uint8_t *p, size_t n, char *out)
+{
+    for (size_t i = 0; i < n; i++) sprintf(out + 2 * i, "%02x", p[i]);
+    out[2 * n] = 0;
+}
+
+static int unhex(const char *s, uint8_t *out, size_t n)
+{
+    for (size_t i = 0; i < n; i++)
+        if (sscanf(s + 2 * i, "%2hhx", &out[i]) != 1) return 0;
+    return 1;
+}
+
+
+typedef struct { CPromise promise; AsyncContext *rt; char *url, *user_agent, *auth; Buf body; int32_t permits; } LookupJob;
+
+/* 连上 SIGNAL_SERVER_URL 的主机与端口，发请求，读到对方关闭；返回 HTTP 状态码，回应在 *resp（以 0 结尾） */
+static SignalFfiError *http_post(LookupJob *job, int *status, Buf *resp)
+{
+    const char *url = job->url;
+    if (!url) return fail(ERR_INTERNAL, "SIGNAL_SERVER_URL is not set: no CDSI server");
+    if (strncmp(url, "http://", 7) != 0) return fail(ERR_INVALID_ARGUMENT, "SIGNAL_SERVER_URL must be http://host:port");
+    char host[256], port[16] = "80";
+    const char *h = url + 7, *end = h + strcspn(h, ":/"), *path = end + strcspn(end, "/");
+    if ((size_t)(end - h) >= sizeof host || path - end > 8) return fail(ERR_INVALID_ARGUMENT, "bad SIGNAL_SERVER_URL");
+    memcpy(host, h, end - h); host[end - h] = 0;
+    if (*end == ':') snprintf(port, sizeof port, "%.*s", (int)(path - end - 1), end + 1);
+    size_t prefix = strlen(path);
+    while (prefix && path[prefix - 1] == '/') prefix--;
+
+    struct addrinfo hints = { 0 }, *ai = NULL;
+    hints.ai_socktype = SOCK_STREAM;
+    if (getaddrinfo(host, port, &hints, &ai) != 0) return fail(ERR_INTERNAL, "CDSI server address not found");
+    int fd = socket(ai->ai_family, ai->ai_socktype, ai->ai_protocol);
+    if (fd >= 0) async_track(job->rt, job->promise.cancellation_id, fd);
+    int connected = fd >= 0 && connect(fd, ai->ai_addr, ai->ai_addrlen) == 0;
+    freeaddrinfo(ai);
+    if (!connected)
+    {
+        if (fd >= 0) { async_track(job->rt, job->promise.cancellation_id, -1); close(fd); }
+        return fail(ERR_INTERNAL, "cannot connect to the CDSI server");
+    }
+
+    SignalFfiError *err = NULL;
+    char head[1024];
+    int n = snprintf(head, sizeof head,
+        "POST %.*s/v1/cdsi/lookup HTTP/1.1\r\nHost: %s:%s\r\nUser-Agent: %.200s\r\nAuthorization: Basic %.400s\r\n"
+        "Content-Type: text/plain\r\nContent-Length: %zu\r\nConnection: close\r\n\r\n",
+        (int)prefix, path, host, port, job->user_agent, job->auth, job->body.n);
+    Buf req = { 0 };
+    put(&req, head, (size_t)n); put(&req, job->body.p, job->body.n);
+    for (size_t sent = 0; sent < req.n; )
+    {
+        ssize_t k = send(fd, req.p + sent, req.n - sent, MSG_NOSIGNAL);
+        if (k <= 0) { err = fail(ERR_INTERNAL, "CDSI request failed"); break; }
+        sent += (size_t)k;
+    }
+    free(req.p);
+    char chunk[4096];
+    ssize_t k = 0;
+    while (!err && (k = recv(fd, chunk, sizeof chunk, 0)) > 0) put(resp, chunk, (size_t)k);
+    put8(resp, 0);
+    if (!err && (k < 0 || sscanf((char *)resp->p, "HTTP/1.%*d %d", status) != 1))
+        err = fail(ERR_INTERNAL, "CDSI request cancelled or answered badly");
+    async_track(job->rt, job->promise.cancellation_id, -1);
+    close(fd);
+    return err;
+}
+
+EXPORT SignalFfiError *signal_cdsi_lookup_destroy(CdsiLookup *lookup)
+{
+    if (!lookup) return NULL;
+    free(lookup->token.base); free(lookup->entries.base); free(lookup);
+    return NULL;
+}
+
+static SignalFfiError *lookup_parse(const char *body, CdsiLookup *lookup)
+{
+    char tokenHex[129], e164[32], aci[33], pni[33];
+    int used = 0;
+    if (sscanf(body, "token %128s%n", tokenHex, &used) != 1 || strlen(tokenHex) % 2) return fail(ERR_INTERNAL, "CDSI answer has no token");
+    lookup->token.length = strlen(tokenHex) / 2;
+    lookup->token.base = malloc(lookup->token.length + 1);
+    unhex(tokenHex, lookup->token.base, lookup->token.length);
+    for (body += used; sscanf(body, " %31s %32s %32s%n", e164, aci, pni, &used) == 3; body += used)
+    {
+        LookupEntryList *l = &lookup->entries;
+        l->base = realloc(l->base, (l->length + 1) * sizeof *l->base);
+        LookupEntry *e = &l->base[l->length++];
+        e->e164 = strtoull(e164 + 1, NULL, 10);
+        if (!unhex(aci, e->aci, 16) || !unhex(pni, e->pni, 16)) return fail(ERR_INTERNAL, "bad CDSI answer");
+    }
+    return NULL;
+}
+
+static void *lookup_run(void *arg)
+{
+    LookupJob *job = arg;
+    int status = 0;
+    Buf resp = { 0 };
+    CdsiLookup *lookup = calloc(1, sizeof *lookup);
+    lookup->permits = job->permits;
+    SignalFfiError *err = http_post(job, &status, &resp);
+    if (!err && status == 401) err = fail(ERR_VERIFICATION_FAILED, "CDSI refused the directory credentials");
+    else if (!err && status != 200) { char m[64]; snprintf(m, sizeof m, "CDSI answered %d", status); err = fail(ERR_INVALID_ARGUMENT, m); }
+    const char *body = err ? NULL : strstr((char *)resp.p, "\r\n\r\n");
+    if (!err) err = lookup_parse(body ? body + 4 : "", lookup);
+    if (err) { signal_cdsi_lookup_destroy(lookup); lookup = NULL; }
+    job->promise.complete(err, err ? NULL : &lookup, job->promise.context);
+    free(resp.p); free(job->url); free(job->user_agent); free(job->auth); free(job->body.p); free(job);
+    return NULL;
+}
+
+/* 给 promise 一个取消号，在新线程里跑 run(job)；job 的第一个成员是 promise 的副本 */
+static void promise_start(CPromise *promise, AsyncContext *rt, void *(*run)(void *), CPromise *job)
+{
+    pthread_mutex_lock(&rt->lock);
+    promise->cancellation_id = ++rt->next_id;
+    pthread_mutex_unlock(&rt->lock);
+    *job = *promise;
+    pthread_t t;
+    pthread_create(&t, NULL, run, job);
+    pthread_detach(t);
+}
+
+EXPORT SignalFfiError *signal_cdsi_lookup_new(CPromise *promise, AsyncContext *rt, const ConnectionManager *m,
+    const char *username, const char *password, const LookupRequest *request)
+{
+    if (!promise || !rt || !m || !request || !username || !password) return fail(ERR_INVALID_ARGUMENT, "null argument");
+    LookupJob *job = calloc(1, sizeof *job);
+    job->rt = rt;
+    job->url = m->url ? strdup(m->url) : NULL;
+    job->user_agent = strdup(m->user_agent);
+    size_t credLen = strlen(username) + 1 + strlen(password);
+    char *cred = malloc(credLen + 1);
+    sprintf(cred, "%s:%s", username, password);
+    job->auth = malloc(4 * ((credLen + 2) / 3) + 1);
+    EVP_EncodeBlock((unsigned char *)job->auth, (unsigned char *)cred, (int)credLen);
+    OPENSSL_cleanse(cred, credLen); free(cred);
+    for (size_t i = 0; i < request->e164s.n; i++) { put(&job->body, "e164 ", 5); put(&job->body, request->e164s.items[i], strlen(request->e164s.items[i])); put8(&job->body, '\n'); }
+    for (size_t i = 0; i < request->previous.n; i++) { put(&job->body, "prev ", 5); put(&job->body, request->previous.items[i], strlen(request->previous.items[i])); put8(&job->body, '\n'); }
+    if (request->token.length && request->token.length <= 64)
+    {
+        char t[129];
+        hex(request->token.base, request->token.length, t);
+        put(&job->body, "token ", 6); put(&job->body, t, strlen(t)); put8(&job->body, '\n');
+    }
+    job->permits = (int32_t)request->e164s.n;
+    promise_start(promise, rt, lookup_run, &job->promise);
+    return NULL;
+}
+
+EXPORT SignalFfiError *signal_cdsi_lookup_token(Owned *out, const CdsiLookup *lookup)
+{
+    if (!lookup) return fail(ERR_INVALID_ARGUMENT, "null lookup");
+    *out = owned_copy(lookup->token.base, lookup->token.length);
+    return NULL;
+}
+
+typedef struct { CPromise promise; LookupResponse response; } CompleteJob;
+
+static void *complete_run(void *arg)
+{
+    CompleteJob *job = arg;
+    job->promise.complete(NULL, &job->response, job->promise.context);
+    free(job);
+    return NULL;
+}
+
+/* 结果已在 lookup_new 时收到：交出条目（之后归调用方，用 signal_free_lookup_response_entry_list 释放） */
+EXPORT SignalFfiError *signal_cdsi_lookup_complete(CPromise *promise, AsyncContext *rt, CdsiLookup *lookup)
+{
+    if (!promise || !rt || !lookup) return fail(ERR_INVALID_ARGUMENT, "null argument");
+    CompleteJob *job = calloc(1, sizeof *job);
+    job->response = (LookupResponse){ lookup->entries, lookup->permits };
+    lookup->entries = (LookupEntryList){ 0 };
+    promise_start(promise, rt, complete_run, &job->promise);
+    return NULL;
+}
+
+EXPORT void signal_free_lookup_response_entry_list(LookupEntryList list) { free(list.base); }

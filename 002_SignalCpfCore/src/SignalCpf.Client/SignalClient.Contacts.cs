@@ -2,6 +2,7 @@ using Belvevio;
 using Google.Protobuf;
 using SignalCpf.Core.Abstractions;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Options;
 using SignalCpf.Core.Util;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Crypto;
@@ -105,18 +106,31 @@ public sealed partial class SignalClient : IContactCommands
         return new DirectoryLookup(aci, name, (await _store.GetContactAsync(aci, cancellationToken))?.Number);
     }
 
-    /// <summary>按号码查：已知的联系人（联系人同步、存储服务带来的号码）。</summary>
+    /// <summary>按号码查：先看已知的联系人（联系人同步、存储服务带来的号码）；没有时问 CDSI（凭证取自聊天服务器），
+    /// 令牌与查过的号码存下供下次增量查询，找到的账号记进联系人。</summary>
     public async Task<DirectoryLookup> LookupPhoneAsync(string e164, CancellationToken cancellationToken = default)
     {
-        await RequireAccountAsync(cancellationToken);
+        var ct = cancellationToken;
+        await RequireAccountAsync(ct);
         if (!CdsiNative.TryParseE164(e164, out var value))
             throw new ArgumentException("号码格式不对：" + e164, nameof(e164));
         var number = CdsiNative.FormatE164(value);
-        var contact = (await _store.ListContactsAsync(cancellationToken))
+        var contact = (await _store.ListContactsAsync(ct))
             .FirstOrDefault(c => c.Number == number && Guid.TryParse(c.ServiceId, out _));
-        return contact is null
-            ? throw new KeyNotFoundException("通讯录里没有这个号码：" + number)
-            : new DirectoryLookup(contact.ServiceId, contact.Username, number);
+        if (contact is not null)
+            return new DirectoryLookup(contact.ServiceId, contact.Username, number);
+
+        var auth = await _rest.GetDirectoryAuthAsync(ct);
+        var state = await _store.LoadCdsiLookupStateAsync(ct);
+        var environment = _options.Profile == SignalServerProfile.Staging ? CdsiNative.EnvironmentStaging : CdsiNative.EnvironmentProduction;
+        var result = await CdsiNative.LookupAsync(environment, _options.UserAgent, auth.Username, auth.Password,
+            [number], state?.PreviousE164s, state?.Token, ct);
+        await _store.SaveCdsiLookupStateAsync(result.Token, (state?.PreviousE164s ?? []).Append(number).Distinct().ToList(), ct);
+        var entry = result.Entries.FirstOrDefault(e => e.E164 == number);
+        var serviceId = PhoneDirectoryId.FromCdsi(entry?.Aci, entry?.Pni)
+            ?? throw new KeyNotFoundException("没有用这个号码的 Signal 账号：" + number);
+        await _store.UpsertContactAsync(new ContactRecord { ServiceId = serviceId, Number = number }, ct);
+        return new DirectoryLookup(serviceId, (await _store.GetContactAsync(serviceId, ct))?.Username, number);
     }
 
     public async Task SetContactNicknameAsync(string conversationId, string? nickname, CancellationToken cancellationToken = default)

@@ -71,7 +71,6 @@ public class ContactProfileTests : IDisposable
     {
         var (alice, _, _) = await _accounts.RegisterAsync("alice");
         var (_, bobAci, bobNumber) = await _accounts.RegisterAsync("bob");
-        await Assert.ThrowsAsync<KeyNotFoundException>(() => alice.Client.LookupPhoneAsync(bobNumber));
         await alice.Client.UpsertContactAsync(new ContactInfo(bobAci, bobNumber, "Bob", ""));
         Assert.Equal(bobAci, (await alice.Client.LookupPhoneAsync(bobNumber)).ServiceId);
 
@@ -86,5 +85,23 @@ public class ContactProfileTests : IDisposable
         Assert.Equal(bobAci, (await laptop.Client.LookupPhoneAsync(bobNumber)).ServiceId);
         Assert.Equal("Bob", (await laptop.Client.ListConversationsAsync()).Single(c => c.Id == bobAci).Title);
         await Assert.ThrowsAsync<ArgumentException>(() => laptop.Client.LookupPhoneAsync("12"));
+    }
+
+    // 号码查找：alice 没有 bob 的任何联系人记录，经 CDSI（服务器替身的目录）拿到 bob 的 ACI 并记进联系人，就能给他发消息；
+    // 没注册的号码（第二次查找带上次的令牌）找不到
+    [Fact]
+    public async Task PhoneLookup_OfANumberNotInTheContacts_AsksCdsi()
+    {
+        var (alice, aliceAci, _) = await _accounts.RegisterAsync("alice");
+        var (bob, bobAci, bobNumber) = await _accounts.RegisterAsync("bob");
+        Assert.DoesNotContain(await alice.Client.ListContactsAsync(), c => c.Number == bobNumber);
+
+        var found = await alice.Client.LookupPhoneAsync(bobNumber);
+        Assert.Equal(bobAci, found.ServiceId);
+        Assert.Contains(await alice.Client.ListContactsAsync(), c => c.ServiceId == bobAci && c.Number == bobNumber);
+        await alice.Client.SendTextMessageAsync(found.ServiceId, found.ServiceId, "found you");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Any(m => m.Body == "found you"), "bob gets the text");
+
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => alice.Client.LookupPhoneAsync(SignalTestAccounts.NewNumber()));
     }
 }

@@ -19,6 +19,7 @@ internal static class SignalStandIn
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_STORE_DIR", Dir);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_CAPTCHA", CaptchaNumber);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_URL", Url);
+        if (!OperatingSystem.IsWindows()) setenv("SIGNAL_SERVER_URL", Url, 1); // signal_ffi 替身（CDSI）在原生环境里读它
         Environment.SetEnvironmentVariable("SIGNAL_SFU_URL", Url);
         Environment.SetEnvironmentVariable("SIGNAL_SERVER_PROFILE", "selfhosted");
         var entry = System.Reflection.Assembly.Load("SignalServer").EntryPoint;
@@ -29,6 +30,9 @@ internal static class SignalStandIn
             try { http.GetAsync(Url).Wait(); return; } catch { Thread.Sleep(100); }
         }
     }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 
     public static string Code(string number) => File.ReadAllText(Path.Combine(Dir, "codes", number + ".txt")).Trim();
 

@@ -37,6 +37,7 @@
 //   PUT    /v1/accounts/username_link                                 account PutUsernameLinkRequest → ConfirmUsernameHashResponse（usernameLinkHandle）
 //   GET    /v1/accounts/username_link/{handle}                        none    → UsernameLinkLookupResponse
 //   GET    /v1/storage/auth                                           account → StorageAuthCredentials
+//   GET    /v2/directory/auth                                         account → StorageAuthCredentials（CDSI 目录的用户名与口令，交给 CdsiNative）
 //   GET    /v4/attachments/form/upload                                account → AttachmentUploadForm
 //   PUT    /v1/archives/backupid                                      account SetBackupIdRequestDto
 //   GET    /v1/archives/auth?redemptionStartSeconds={s}&redemptionEndSeconds={s+7d}   account → BackupAuthCredentialsDto
@@ -303,6 +304,10 @@ public sealed class SignalRestClient : IDisposable
 
     public Task<StorageAuthCredentials> GetStorageAuthAsync(CancellationToken ct = default) =>
         ChatAsync<StorageAuthCredentials>(HttpMethod.Get, "/v1/storage/auth", null, AccountAuth(), ct);
+
+    /// <summary>号码目录（CDSI）的凭证：形状与存储服务的相同。</summary>
+    public Task<StorageAuthCredentials> GetDirectoryAuthAsync(CancellationToken ct = default) =>
+        ChatAsync<StorageAuthCredentials>(HttpMethod.Get, "/v2/directory/auth", null, AccountAuth(), ct);
 
     /// <summary>读清单；<paramref name="version"/> 为 0 时取最新。没有（204/404）时返回 null。</summary>
     public async Task<byte[]?> GetStorageManifestBytesAsync(StorageAuthCredentials auth, long version, CancellationToken ct = default)
