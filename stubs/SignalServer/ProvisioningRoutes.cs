@@ -2,7 +2,7 @@
 //   PUT /v1/provisioning/{address}（账号认证，正文 {"body": base64(ProvisionEnvelope)}）：真主手机的路由，转给等着的新设备。
 //   POST /stand-in/provision（替身自己的路由，给运行或测试扮演扫码的主手机）：正文
 //     {"link": "sgnl://linkdevice?uuid=...&pub_key=...", "number": "+...", "password": 设备 1 的密码（号码已由客户端注册时）,
-//      "aciIdentityKeyPrivate" / "pniIdentityKeyPrivate" / "profileKey": base64（号码已由客户端注册时，主手机要交出的密钥）}
+//      "aciIdentityKeyPrivate" / "pniIdentityKeyPrivate" / "profileKey": base64, "accountEntropyPool"（号码已由客户端注册时，主手机要交出的密钥）}
 //     号码还没注册：替身的主手机注册它（设备 1 由替身扮演，身份密钥、预密钥、资料密钥与 AEP 都由替身生成并保存），
 //     之后对这个号码的再次关联沿用这些密钥。回答 {aci, pni, number}。
 // 关联消息的加密（新设备用自己的 X25519 私钥解开）：
@@ -57,7 +57,7 @@ public static class ProvisioningRoutes
                     message = Message(account, phone.AciIdentityPrivateKey, phone.PniIdentityPrivateKey, phone.ProfileKey, phone.AccountEntropyPool);
                 else if (account.Device(1) is { } primary && primary.CheckPassword(req.Password ?? "")
                          && req.AciIdentityKeyPrivate is not null && req.PniIdentityKeyPrivate is not null)
-                    message = Message(account, req.AciIdentityKeyPrivate, req.PniIdentityKeyPrivate, req.ProfileKey, null);
+                    message = Message(account, req.AciIdentityKeyPrivate, req.PniIdentityKeyPrivate, req.ProfileKey, req.AccountEntropyPool);
                 else
                     return Results.Json(new { error = "this number was registered by a client: give its device 1 password and identity private keys" }, statusCode: 403);
                 message.ProvisioningCode = AccountRoutes.NewLinkCode(store, account);
@@ -81,6 +81,7 @@ public static class ProvisioningRoutes
         public string? AciIdentityKeyPrivate { get; set; }
         public string? PniIdentityKeyPrivate { get; set; }
         public string? ProfileKey { get; set; }
+        public string? AccountEntropyPool { get; set; }
     }
 
     private static ProvisionMessage Message(Account account, string aciPrivate, string pniPrivate, string? profileKey, string? aep)

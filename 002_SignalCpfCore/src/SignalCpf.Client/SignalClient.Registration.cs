@@ -156,7 +156,9 @@ public sealed partial class SignalClient
         _lockedRegistration = null;
         account.Aci = created.Uuid ?? throw new InvalidOperationException("服务器没有返回 ACI。");
         account.Pni = created.Pni;
-        return await CompleteAccountAsync(account, pending.Protocol, pending.Keys, ct);
+        var status = await CompleteAccountAsync(account, pending.Protocol, pending.Keys, ct);
+        await CreateStorageManifestAsync(account, ct);
+        return status;
     }
 
     /// <summary>注册或关联之后：存凭据、上传一次性预密钥、建 Note to Self、连上消息 socket。</summary>

@@ -102,6 +102,7 @@ internal sealed class SignalTestAccounts : IDisposable
             aciIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
             pniIdentityKeyPrivate = Convert.ToBase64String(primary.AciIdentityPrivateKey!),
             profileKey = Convert.ToBase64String(primary.ProfileKey!),
+            accountEntropyPool = primary.AccountEntropyPool,
         })).EnsureSuccessStatusCode();
     }
 }

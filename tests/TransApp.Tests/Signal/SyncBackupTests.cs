@@ -12,12 +12,17 @@ public class SyncBackupTests : IDisposable
 
     public void Dispose() => _accounts.Dispose();
 
-    private async Task<SignalCpfApp> LinkAsync(string name, string number)
+    private Task<SignalCpfApp> LinkAsync(string name, string number) => LinkAsync(_accounts, name, async link =>
     {
-        var app = _accounts.Open(name);
-        var qr = await app.Client.StartProvisioningAsync(name);
-        using (var http = new HttpClient())
-            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link = qr.Url, number })).EnsureSuccessStatusCode();
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link, number })).EnsureSuccessStatusCode();
+    });
+
+    // 新设备扫码关联：scan 扮演主手机（替身手机，或带上本机注册的主设备的凭据与 AEP）
+    private static async Task<SignalCpfApp> LinkAsync(SignalTestAccounts accounts, string name, Func<string, Task> scan)
+    {
+        var app = accounts.Open(name);
+        await scan((await app.Client.StartProvisioningAsync(name)).Url);
         await SignalTestAccounts.WaitForAsync(() => app.Client.GetAccountStatusAsync(), s => s.IsRegistered, name + " linked");
         await app.Client.ConnectAsync();
         return app;
@@ -36,6 +41,18 @@ public class SyncBackupTests : IDisposable
 
         await SignalTestAccounts.WaitForAsync(() => desktop.Client.GetOwnProfileAsync(), p => p.Username == username, "the username reaches the other device");
         Assert.False((await desktop.Client.GetSettingsAsync()).ReadReceipts);
+    }
+
+    // 本机注册的主设备注册时写了存储的第一版：它置顶（Note to Self）推上去，之后关联的笔记本收到 FetchLatest 后读回
+    [Fact]
+    public async Task StoragePush_FromAPrimaryRegisteredHere_ReachesItsLinkedDevice()
+    {
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (phone, aci, _) = await accounts.RegisterAsync("phone");
+        var laptop = await LinkAsync(accounts, "laptop", link => accounts.ProvisionAsync(link, "phone"));
+
+        await phone.Client.SetConversationPinnedAsync(aci, true);
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aci && c.IsPinned), "the pin reaches the laptop");
     }
 
     // 备份：bob（主设备）导出上传，删掉与 alice 的会话后从远程备份恢复，会话与消息回来
