@@ -4,13 +4,19 @@
 //     每天一张回应(74) = 0|request32|time8|level1|HMAC(K_srv,"BackupAuthCredential"|request|time|level)。
 //   其余路由用 X-Signal-ZK-Auth：presentation(58) = 0|backupId16|time8|level1|mac32，由 backupId 重算请求、找到账号、核 mac；
 //     PUT /v1/archives/keys 记下备份公钥（签名要对得上），之后的请求要 X-Signal-ZK-Auth-Signature 是这把公钥对 presentation 的签名。
-//   GET /v1/archives → {cdn: 3, backupDir: hex(backupId), mediaDir}；GET /v1/archives/auth/read → {headers: {}}；
-//   GET /v1/archives/upload/form → 相对 CDN 3 的 <backupDir>/messageBackup；PUT /cdn3/{path} 只收发过表单的路径；下载走 GET /cdn{n}/{path}。
-//   媒体备份（/v1/archives/media*）没有：客户端拿不到媒体凭证就只备份文字。
+//   GET /v1/archives → {cdn: 3, backupDir: hex(backupId), mediaDir: <backupDir>/media}；
+//   GET /v1/archives/auth/read → {headers: {Authorization: Bearer HMAC(K_srv,"BackupCdnRead"|backupDir)}}，GET /cdn3/{backupDir}/... 要带它；
+//   GET /v1/archives/upload/form → 相对 CDN 3 的 <backupDir>/messageBackup；PUT /cdn3/{path} 只收发过表单的路径。
+//   媒体备份：/v1/archives/auth 同时发 media 凭证（同一格式）；GET /v1/archives/media/upload/form → 相对 CDN 3 的 attachments/<key>；
+//     PUT /v1/archives/media {sourceAttachment {cdn: 3, key}, objectLength, mediaId, encryptionKey, hmacKey}：把传上来的附件密文
+//     再用 encryptionKey|hmacKey 封一层（IV|AES-256-CBC|HMAC-SHA256，同附件格式）放到 <mediaDir>/<mediaId>，回答 {cdn: 3}；
+//     源不存在或长度不符 400。
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using SignalCpf.Net.Crypto;
 using SignalCpf.Net.Http;
 
 namespace SignalServer;
@@ -92,7 +98,7 @@ public static class ArchiveRoutes
                     var mac = StandInCrypto.Mac(StandInCrypto.ServerKey(), "BackupAuthCredential", request, time, [Level]);
                     credentials.Add(new BackupAuthCredentialDto { Credential = Convert.ToBase64String([0, .. request, .. time, Level, .. mac]), RedemptionTime = day });
                 }
-                return Results.Json(new BackupAuthCredentialsDto { Credentials = credentials });
+                return Results.Json(new BackupAuthCredentialsDto { Credentials = credentials, MediaCredentials = credentials });
             }
         });
 
@@ -113,16 +119,66 @@ public static class ArchiveRoutes
         {
             lock (store.Gate)
                 return Presented(http, true) is var (_, _, dir)
-                    ? Results.Json(new BackupArchiveInfoDto { Cdn = Cdn, BackupDir = dir, MediaDir = "media" })
+                    ? Results.Json(new BackupArchiveInfoDto { Cdn = Cdn, BackupDir = dir, MediaDir = dir + "/media" })
                     : Results.Unauthorized();
         });
 
         app.MapGet("/v1/archives/auth/read", (HttpRequest http, int cdn) =>
         {
             lock (store.Gate)
-                return Presented(http, true) is null ? Results.Unauthorized()
+                return Presented(http, true) is not var (_, _, dir) ? Results.Unauthorized()
                     : cdn != Cdn ? Results.BadRequest()
-                    : Results.Json(new BackupCdnReadAuthDto { Headers = new Dictionary<string, string>() });
+                    : Results.Json(new BackupCdnReadAuthDto { Headers = new Dictionary<string, string> { ["Authorization"] = ReadAuth(dir) } });
+        });
+
+        app.MapGet("/cdn3/{**location}", (HttpRequest http, string location) =>
+        {
+            if (http.Headers.Authorization.ToString() != ReadAuth(location.Split('/')[0])) return Results.StatusCode(403);
+            var root = Path.GetFullPath(Path.Combine(store.Dir, "cdn" + Cdn));
+            var full = Path.GetFullPath(Path.Combine(root, location));
+            return full.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(full)
+                ? Results.File(full, "application/octet-stream")
+                : Results.NotFound();
+        });
+
+        app.MapGet("/v1/archives/media/upload/form", (HttpRequest http, long uploadLength) =>
+        {
+            lock (store.Gate)
+            {
+                if (Presented(http, true) is null) return Results.Unauthorized();
+                if (uploadLength <= 0 || uploadLength > 100L << 20) return Results.StatusCode(413);
+                var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                uploads["attachments/" + key] = true;
+                return Results.Json(new AttachmentUploadForm
+                {
+                    Cdn = Cdn,
+                    Key = key,
+                    Headers = new Dictionary<string, string>(),
+                    SignedUploadLocation = "attachments/" + key,
+                });
+            }
+        });
+
+        app.MapPut("/v1/archives/media", (HttpRequest http, CopyBackupMediaRequestDto req) =>
+        {
+            string dir;
+            lock (store.Gate)
+            {
+                if (Presented(http, true) is not var (_, _, backupDir)) return Results.Unauthorized();
+                dir = backupDir;
+            }
+            byte[] keys;
+            try { keys = [.. Convert.FromBase64String(req.EncryptionKey ?? ""), .. Convert.FromBase64String(req.HmacKey ?? "")]; }
+            catch (FormatException) { return Results.BadRequest(); }
+            var source = Path.Combine(store.Dir, "cdn" + Cdn, "attachments", Path.GetFileName(req.SourceAttachment?.Key ?? ""));
+            if (req.SourceAttachment?.Cdn != Cdn || !File.Exists(source) || new FileInfo(source).Length != req.ObjectLength
+                || keys.Length != 64 || string.IsNullOrEmpty(req.MediaId) || Path.GetFileName(req.MediaId) != req.MediaId)
+                return Results.BadRequest();
+            var target = Path.Combine(store.Dir, "cdn" + Cdn, dir, "media", req.MediaId);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.WriteAllBytes(target, AttachmentCipher.Seal(File.ReadAllBytes(source), keys));
+            File.Delete(source);
+            return Results.Json(new CopyBackupMediaResponseDto { Cdn = Cdn });
         });
 
         app.MapGet("/v1/archives/upload/form", (HttpRequest http, long uploadLength) =>
@@ -153,4 +209,7 @@ public static class ArchiveRoutes
             return Results.Ok();
         });
     }
+
+    private static string ReadAuth(string backupDir) =>
+        "Bearer " + Convert.ToHexString(StandInCrypto.Mac(StandInCrypto.ServerKey(), "BackupCdnRead", Encoding.UTF8.GetBytes(backupDir))).ToLowerInvariant();
 }

@@ -83,4 +83,26 @@ public class SyncBackupTests : IDisposable
         Assert.Contains(restored, m => m.Body == "I will" && m.IsOutgoing);
         Assert.Contains(await bob.Client.ListConversationsAsync(), c => c.Id == aliceAci);
     }
+
+    // 媒体备份：bob 发给 alice 的图片在导出时复制进备份媒体库；关联到 bob 账号的新装置从备份恢复，图片字节回来
+    [Fact]
+    public async Task Backup_WithAnImage_RestoresTheImageOnANewInstall()
+    {
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (_, aliceAci, _) = await accounts.RegisterAsync("alice");
+        var (bob, _, _) = await accounts.RegisterAsync("bob");
+        var photo = Path.Combine(accounts.Root.DataDirectory, "beach.png");
+        var bytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(3000);
+        File.WriteAllBytes(photo, bytes);
+        await bob.Client.SendFileMessageAsync(aliceAci, aliceAci, photo, caption: "the beach");
+        await bob.Client.UploadBackupAsync();
+
+        var install = await LinkAsync(accounts, "bob-new", link => accounts.ProvisionAsync(link, "bob"));
+        Assert.Empty(await install.Client.GetMessagesAsync(aliceAci));
+        await install.Client.RestoreBackupAsync();
+        var restored = (await install.Client.GetMessagesAsync(aliceAci)).Single(m => m.Body == "the beach");
+        var image = Assert.Single(restored.Attachments!);
+        Assert.Equal(("beach.png", "image/png"), (image.FileName, image.ContentType));
+        Assert.Equal(bytes, File.ReadAllBytes(image.LocalPath));
+    }
 }
