@@ -26,13 +26,13 @@ public class SettingsTests
         var main = AppHost.NewUser(out _);
         var service = IocUtil.Instance.Resolve<ICusTomerService>();
         for (int i = 1; i <= 15; i++)
-            service.Insert(new CustomerModel { Name = "客户" + i, PhoneNumber = "100" + i, country = i == 7 ? "Japan" : "China", application = "WhatsApp", created_at = DateTime.Now }).Wait();
+            service.Insert(new CustomerModel { Name = "客户" + i, PhoneNumber = "100" + i, country = i == 7 ? "Japan" : "China", application = "WhatsApp", created_at = DateTime.Today.AddHours(12) }).Wait();
         var view = Open<View.CustomerCenter>(main, "客户中心");
         var vm = (CustomerCenterVM)AppHost.WaitFor(() => view.Find<DataGrid>().FirstOrDefault()?.CommandContext);
         var grid = AppHost.WaitFor(() => view.Find<DataGrid>().FirstOrDefault(g => g.ItemElements.Count == 13));
         var pager = AppHost.Named<TextBlock>(view, "total");
         Assert.Equal("共15条", pager.Text);
-        // 统计图：今日 WhatsApp 一条线，本小时 15 个客户
+        // 统计图：今日 WhatsApp 一条线，12:00 这一点 15 个客户（图从 1:00 画起，不用 0 点）
         Assert.Contains(15.0, AppHost.WaitFor(() => vm.Data).Cast<ChartLineData>().Single(l => l.Name == "WhatsApp ").Data.Select(Convert.ToDouble));
 
         AppHost.Click(AppHost.Named<Button>(view, "next"));
