@@ -9,6 +9,8 @@
 //   PATCH /v1/groups/[?inviteLinkPassword=]（版本须是当前 +1，否则 409；按访问控制核权限，非成员只能凭邀请链接密码加入或申请）、
 //   GET /v1/groups/logs/{from}（from 起每个版本的变更与其后状态）、GET /v1/groups/join/{password}（GroupJoinInfo）、
 //   GET /v1/groups/token（成员的外部凭据 token = 不透明成员号:群号:到期:HMAC(K_srv,"GroupExternalCredential"|…)）。
+//   GET /v1/groups/avatar/form（成员取群头像的上传表单 AvatarUploadAttributes：key = groups/<群号 hex>/<随机>，
+//     signature = HMAC(K_srv,"GroupAvatarUpload"|key)；密文由 ProfileRoutes 的 POST /cdn0/ 收下，签名对得上才收）。
 //   每个群存成 <store>/groups/<群号 hex>.pb：一个 GroupChanges，每个版本一条（变更 + 变更后的群状态）。
 using System.Buffers.Binary;
 using System.Security.Cryptography;
@@ -157,6 +159,28 @@ public static class GroupRoutes
             }
         });
 
+        app.MapGet("/v1/groups/avatar/form", (HttpRequest http) =>
+        {
+            if (Caller(http) is not var (pub, me)) return Results.Unauthorized();
+            lock (store.Gate)
+            {
+                if (Load(store, pub) is not { } log) return Results.NotFound();
+                if (!log.GroupChanges_[^1].GroupState.Members.Any(m => m.UserId == me)) return Results.StatusCode(403);
+                var key = "groups/" + Convert.ToHexString(pub, 1, 32).ToLowerInvariant() + "/" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                var date = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+                return Results.Bytes(new AvatarUploadAttributes
+                {
+                    Key = key,
+                    Credential = "stand-in/" + date[..8] + "/groups/aws4_request",
+                    Acl = "private",
+                    Algorithm = "AWS4-HMAC-SHA256",
+                    Date = date,
+                    Policy = Convert.ToBase64String(Encoding.UTF8.GetBytes(key)),
+                    Signature = AvatarSignature(key),
+                }.ToByteArray(), Proto);
+            }
+        });
+
         app.MapGet("/v1/groups/token", (HttpRequest http) =>
         {
             if (Caller(http) is not var (pub, me)) return Results.Unauthorized();
@@ -174,6 +198,10 @@ public static class GroupRoutes
             }
         });
     }
+
+    /// <summary>群头像上传表单的签名：POST /cdn0/ 凭它认出群组服务发出的 key。</summary>
+    public static string AvatarSignature(string key) =>
+        Convert.ToHexString(StandInCrypto.Mac(StandInCrypto.ServerKey(), "GroupAvatarUpload", Encoding.UTF8.GetBytes(key))).ToLowerInvariant();
 
     /// <summary>按权限把一组变更做到 state 上；不许时返回拒绝的结果。</summary>
     private static IResult? Apply(Group state, GroupChange.Types.Actions a, ByteString me, byte[] pub, byte[]? password)

@@ -1,6 +1,6 @@
 // 替身（stand-in）：Signal 服务器的资料路由与放头像的 CDN 0。
 //   PUT /v1/profile：按 version 存一版（名字等字段是客户端加密好的 base64，原样存取）；avatar=true 时给上传表单，
-//     头像密文由 POST /cdn0/（multipart：key、file）放进 <store>/cdn0/<key>；sameAvatar 沿用上一版的头像。
+//     头像密文由 POST /cdn0/（multipart：key、file；群头像的 key 见 GroupRoutes）放进 <store>/cdn0/<key>；sameAvatar 沿用上一版的头像。
 //   GET /v1/profile/{serviceId}[/{version}]：账号认证或 Unidentified-Access-Key；身份公钥总给，版本对得上才给那一版的字段。
 //   GET /v1/profile/{serviceId}/{version}/{hex(request)}?credentialType=expiringProfileKey：那一版的字段加到期的
 //     ProfileKey 凭证（signal_ffi 替身的格式，见 StandInCrypto）；request 的 uid 与 commitment 要对得上这一版。
@@ -92,7 +92,8 @@ public static class ProfileRoutes
             var file = form.Files.GetFile("file");
             bool known;
             lock (store.Gate)
-                known = key.Length > 0 && store.Accounts.Any(a => a.Profiles.Values.Any(p => p.Avatar == key));
+                known = key.Length > 0 && (store.Accounts.Any(a => a.Profiles.Values.Any(p => p.Avatar == key))
+                    || key.StartsWith("groups/") && form["x-amz-signature"] == GroupRoutes.AvatarSignature(key));
             if (!known || file is null) return Results.StatusCode(403);
             var path = Path.Combine(store.Dir, "cdn0", key);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);

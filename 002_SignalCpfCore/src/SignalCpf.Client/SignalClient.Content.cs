@@ -62,10 +62,7 @@ public sealed partial class SignalClient : IMessageCommands
     private async Task SendToConversationAsync(Conversation conversation, Content content, long now, CancellationToken ct)
     {
         var (account, _) = await RequireAccountAsync(ct);
-        if (content.DataMessage is not null)
-            await SendDataMessageAsync(conversation, conversation.ServiceId, content.DataMessage, now, ct);
-        else
-            await SendContentAsync(conversation.ServiceId, content.ToByteArray(), now, true, false, ct);
+        await SendDataMessageAsync(conversation, conversation.ServiceId, content.DataMessage ?? content.EditMessage.DataMessage, now, ct, content);
         var sent = new SyncMessage.Types.Sent { DestinationServiceId = conversation.ServiceId, Timestamp = (ulong)now };
         if (content.EditMessage is not null)
             sent.EditMessage = content.EditMessage;
@@ -155,8 +152,7 @@ public sealed partial class SignalClient : IMessageCommands
     }
 
     /// <summary>
-    /// 自己发出的消息为所有人删除（DataMessage.Delete）；别人的消息只在本机删。
-    /// 群里管理员删别人的消息（AdminDelete）要等群组发送（议题 14 第 2 项）。
+    /// 自己发出的消息为所有人删除（DataMessage.Delete）；群管理员删别人的消息也为所有人删（AdminDelete）；其它只在本机删。
     /// </summary>
     public async Task DeleteMessageAsync(string conversationId, string messageId, CancellationToken cancellationToken = default)
     {
@@ -170,6 +166,18 @@ public sealed partial class SignalClient : IMessageCommands
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             var data = NewDataMessage(account, conversation, now);
             data.Delete = new DataMessage.Types.Delete { TargetSentTimestamp = (ulong)message.SentAtMs };
+            await SendToConversationAsync(conversation, new Content { DataMessage = data }, now, ct);
+        }
+        else if (conversation.IsGroup && (await _store.ListGroupMembersDetailedAsync(conversationId, ct))
+                     .Any(m => m.IsAdministrator && string.Equals(m.ServiceId, account.Aci, StringComparison.OrdinalIgnoreCase)))
+        {
+            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var data = NewDataMessage(account, conversation, now);
+            data.AdminDelete = new DataMessage.Types.AdminDelete
+            {
+                TargetAuthorAciBinary = ByteString.CopyFrom(AciBytes.ToUuidBytes(message.SenderServiceId)),
+                TargetSentTimestamp = (ulong)message.SentAtMs,
+            };
             await SendToConversationAsync(conversation, new Content { DataMessage = data }, now, ct);
         }
         var deleted = message with { Body = "", IsDeleted = true, Attachments = null, Quote = null, LinkPreview = null };

@@ -35,6 +35,14 @@ public sealed partial class SignalClient : IGroupCommands
         await AnnounceGroupChangeAsync(conversationId, await _socket.UpdateGroupDescriptionAsync(conversationId, description, cancellationToken), cancellationToken);
     }
 
+    /// <summary>群头像（图片文件）：加密上传到 CDN 0 后提交变更，成员拉新状态时取回解密。</summary>
+    public async Task UpdateGroupAvatarAsync(string conversationId, string avatarFilePath, CancellationToken cancellationToken = default)
+    {
+        await RequireAccountAsync(cancellationToken);
+        var image = await File.ReadAllBytesAsync(avatarFilePath, cancellationToken);
+        await AnnounceGroupChangeAsync(conversationId, await _socket.UpdateGroupAvatarAsync(conversationId, image, cancellationToken), cancellationToken);
+    }
+
     public async Task SetGroupAccessAsync(string conversationId, bool attributesAdminsOnly, bool addMembersAdminsOnly, CancellationToken cancellationToken = default)
     {
         await RequireAccountAsync(cancellationToken);
@@ -111,7 +119,7 @@ public sealed partial class SignalClient : IGroupCommands
         await AnnounceGroupChangeAsync(conversationId, await _socket.SetGroupMemberLabelAsync(conversationId, label, cancellationToken), cancellationToken);
     }
 
-    /// <summary>服务器接受了变更：刷新本地群状态，再把 GroupContextV2（revision + GroupChange）发给成员与额外的收件人。</summary>
+    /// <summary>服务器接受了变更：刷新本地群状态，再把 GroupContextV2（revision + GroupChange）发给成员与额外的收件人，同步副本给自己的其它设备。</summary>
     private async Task AnnounceGroupChangeAsync(string conversationId, GroupChangeResult change, CancellationToken ct)
     {
         // 退群后服务器不再让自己读这个群（403）：用本地还记着的成员
@@ -133,14 +141,20 @@ public sealed partial class SignalClient : IGroupCommands
         };
         var recipients = (await _store.ListGroupMembersAsync(conversationId, ct)).Concat(change.ExtraDestinations);
         await SendGroupContentAsync(group, recipients, new Content { DataMessage = data }.ToByteArray(), now, ct);
+        var (account, _) = await RequireAccountAsync(ct);
+        await SendSyncAsync(account.Aci, new SyncMessage { Sent = new SyncMessage.Types.Sent { Timestamp = (ulong)now, Message = data } }, now, ct);
     }
 
-    /// <summary>发一条 DataMessage：群会话带上 GroupContextV2 走发送者密钥，其它发给对方。</summary>
-    private async Task SendDataMessageAsync(Conversation? conversation, string recipientServiceId, DataMessage data, long timestamp, CancellationToken ct)
+    /// <summary>
+    /// 发一条 DataMessage（或装着它的 <paramref name="content"/>，如 EditMessage）：群会话在 DataMessage 上带 GroupContextV2 走发送者密钥，其它发给对方。
+    /// </summary>
+    private async Task SendDataMessageAsync(Conversation? conversation, string recipientServiceId, DataMessage data, long timestamp, CancellationToken ct,
+        Content? content = null)
     {
+        content ??= new Content { DataMessage = data };
         if (conversation is not { IsGroup: true } || !GroupV2Native.TryParseMasterKey(conversation.ServiceId, out var masterKey))
         {
-            await SendContentAsync(recipientServiceId, new Content { DataMessage = data }.ToByteArray(), timestamp, true, false, ct);
+            await SendContentAsync(recipientServiceId, content.ToByteArray(), timestamp, true, false, ct);
             return;
         }
 
@@ -150,7 +164,7 @@ public sealed partial class SignalClient : IGroupCommands
             Revision = await _store.GetGroupRevisionAsync(conversation.Id, ct),
         };
         await SendGroupContentAsync(conversation, await _store.ListGroupMembersAsync(conversation.Id, ct),
-            new Content { DataMessage = data }.ToByteArray(), timestamp, ct);
+            content.ToByteArray(), timestamp, ct);
     }
 
     /// <summary>

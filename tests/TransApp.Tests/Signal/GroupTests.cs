@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using SignalCpf;
 using SignalCpf.Core.Options;
 using SignalCpf.LibSignal.Native;
@@ -17,6 +18,81 @@ public class GroupTests : IDisposable
 
     private static Task<IReadOnlyList<SignalCpf.Core.Models.GroupMemberInfo>> MembersAsync(SignalCpfApp app, string groupId) =>
         app.Client.GetGroupDetailsAsync(groupId).ContinueWith(t => t.Result.Members);
+
+    // alice 建群拉进 bob（建群要 bob 的 ProfileKey：bob 先发 alice 一条 1:1 消息），等 bob 也有了这个群
+    private async Task<(SignalCpfApp Alice, SignalCpfApp Bob, SignalCpf.Core.Models.Conversation Group)> AliceAndBobGroupAsync()
+    {
+        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
+        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci), "alice has bob's chat");
+        var group = await alice.Client.CreateGroupConversationAsync("Club", [bobAci]);
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Club"), "bob has the group");
+        return (alice, bob, group);
+    }
+
+    private static async Task<SignalCpf.Core.Models.ChatMessage> WaitForMessageAsync(SignalCpfApp app, string groupId, Func<SignalCpf.Core.Models.ChatMessage, bool> match, string what) =>
+        (await SignalTestAccounts.WaitForAsync(() => app.Client.GetMessagesAsync(groupId), l => l.Any(match), what)).Single(match);
+
+    [Fact]
+    public async Task AdminDelete_RemovesAMembersMessageForEveryone_ANonAdminsDeleteStaysLocal()
+    {
+        var (alice, bob, group) = await AliceAndBobGroupAsync();
+        var oops = await bob.Client.SendTextMessageAsync(group.Id, group.ServiceId, "oops");
+        var atAlice = await WaitForMessageAsync(alice, group.Id, m => m.Body == "oops", "bob's text at alice");
+        await alice.Client.DeleteMessageAsync(group.Id, atAlice.Id);
+        var deleted = await WaitForMessageAsync(bob, group.Id, m => m.Id == oops.Id && m.IsDeleted, "the admin delete at bob");
+        Assert.False(string.IsNullOrEmpty(deleted.DeletedByAdminName));
+
+        // bob 不是管理员：他删 alice 的消息只删在自己这里；他之后的消息到了 alice，她的那条还在
+        await alice.Client.SendTextMessageAsync(group.Id, group.ServiceId, "keep");
+        await bob.Client.DeleteMessageAsync(group.Id, (await WaitForMessageAsync(bob, group.Id, m => m.Body == "keep", "alice's text at bob")).Id);
+        await bob.Client.SendTextMessageAsync(group.Id, group.ServiceId, "after");
+        await WaitForMessageAsync(alice, group.Id, m => m.Body == "after", "bob's next text");
+        Assert.False((await alice.Client.GetMessagesAsync(group.Id)).Single(m => m.Body == "keep").IsDeleted);
+    }
+
+    [Fact]
+    public async Task GroupAvatar_SetByAlice_IsFetchedAndDecryptedByBob()
+    {
+        var (alice, bob, group) = await AliceAndBobGroupAsync();
+        var image = Path.Combine(_accounts.Root.DataDirectory, "club.jpg");
+        var bytes = RandomNumberGenerator.GetBytes(700);
+        await File.WriteAllBytesAsync(image, bytes);
+        await alice.Client.UpdateGroupAvatarAsync(group.Id, image);
+        var atBob = await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(),
+            l => l.Any(c => c.Id == group.Id && c.AvatarPath is not null), "the avatar at bob");
+        Assert.Equal(bytes, await File.ReadAllBytesAsync(atBob.Single(c => c.Id == group.Id).AvatarPath!));
+    }
+
+    [Fact]
+    public async Task EditOfAGroupMessage_ReachesTheMember()
+    {
+        var (alice, bob, group) = await AliceAndBobGroupAsync();
+        var sent = await alice.Client.SendTextMessageAsync(group.Id, group.ServiceId, "meet at 5");
+        await WaitForMessageAsync(bob, group.Id, m => m.Body == "meet at 5", "the group text at bob");
+        await alice.Client.EditMessageAsync(group.Id, sent.Id, "meet at 6");
+        var edited = await WaitForMessageAsync(bob, group.Id, m => m.Body == "meet at 6", "the edit at bob");
+        Assert.NotNull(edited.EditedAtMs);
+    }
+
+    [Fact]
+    public async Task LinkedDevice_GetsItsAccountsGroupUpdates()
+    {
+        var (alice, _) = await _accounts.RegisterMemberAsync("alice");
+        var laptop = _accounts.Open("alice-laptop");
+        var qr = await laptop.Client.StartProvisioningAsync("laptop");
+        await _accounts.ProvisionAsync(qr.Url, "alice");
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetAccountStatusAsync(), s => s.IsRegistered, "linked laptop");
+        await laptop.Client.ConnectAsync();
+
+        var group = await alice.Client.CreateGroupConversationAsync("Plans", []);
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Plans"), "the new group on the laptop");
+        await alice.Client.UpdateGroupTitleAsync(group.Id, "Plans 2");
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Plans 2"), "the new title on the laptop");
+        // 只有群变更：不存成消息
+        Assert.Empty(await laptop.Client.GetMessagesAsync(group.Id));
+    }
 
     [Fact]
     public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_Leave_AndApprovalRequest()

@@ -57,6 +57,7 @@
 //   GET    /v1/groups/logs/{fromVersion}?includeFirstState=true&includeLastState=true&maxSupportedChangeEpoch=5   group → GroupChanges（206 + Content-Range: versions a-b/c 表示还有下一页）
 //   GET    /v1/groups/join/{base64url(password)}                      group   → GroupJoinInfo
 //   GET    /v1/groups/token                                           group   → GroupExternalCredential（字段 1 token）
+//   GET    /v1/groups/avatar/form                                     group   → AvatarUploadAttributes（群头像投到 CDN 0 的表单）
 // CDN（official: https://cdn.signal.org、https://cdn{n}.signal.org；其它地址：{ApiBaseUrl}/cdn{n}）：
 //   GET    {cdn n}/attachments/{cdnKey | cdnId}                       none    附件密文
 //   GET    {cdn 0}/stickers/{packIdHex}/manifest.proto | full/{id}    none    贴纸包密文
@@ -355,6 +356,18 @@ public sealed class SignalRestClient : IDisposable
 
     public Task<byte[]> GetGroupV2JoinInfoAsync(string groupAuth, byte[] inviteLinkPassword, CancellationToken ct = default) =>
         ProtoAsync(HttpMethod.Get, StorageBase() + "/v1/groups/join/" + Base64Url(inviteLinkPassword), null, "Basic " + groupAuth, ct);
+
+    /// <summary>群头像的上传表单：和资料头像一样投到 CDN 0（<see cref="UploadProfileAvatarAsync"/>）。</summary>
+    public async Task<ProfileAvatarUploadAttributes> GetGroupAvatarUploadFormAsync(string groupAuth, CancellationToken ct = default)
+    {
+        var form = AvatarUploadAttributes.Parser.ParseFrom(
+            await ProtoAsync(HttpMethod.Get, StorageBase() + "/v1/groups/avatar/form", null, "Basic " + groupAuth, ct));
+        return new ProfileAvatarUploadAttributes
+        {
+            Acl = form.Acl, Algorithm = form.Algorithm, Credential = form.Credential, Date = form.Date,
+            Key = form.Key, Policy = form.Policy, Signature = form.Signature,
+        };
+    }
 
     /// <summary>群外部凭据（群通话用）：GroupExternalCredential 的 token。</summary>
     public async Task<string?> GetGroupExternalCredentialAsync(string groupAuth, CancellationToken ct = default)

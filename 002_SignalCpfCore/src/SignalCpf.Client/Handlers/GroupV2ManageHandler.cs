@@ -139,6 +139,34 @@ internal sealed class GroupV2ManageHandler
         }, ct: ct);
     }
 
+    /// <summary>
+    /// 群头像：图片装进 GroupAttributeBlob 用群密钥加密，按群组服务给的上传表单投到 CDN 0，再以 ModifyAvatar 提交它的路径
+    /// （成员拉群状态时从 CDN 0 取回解密，见 GroupV2SyncHandler.TryPersistAvatarAsync）。
+    /// </summary>
+    public async Task<GroupChangeResult> UpdateAvatarAsync(string conversationId, byte[] image, CancellationToken ct = default)
+    {
+        var conv = await _messages.GetConversationAsync(conversationId, ct)
+            ?? throw new InvalidOperationException("找不到会话");
+        var (account, _) = _state.Snapshot();
+        if (account is null || !GroupV2Native.TryParseMasterKey(conv.ServiceId, out var masterKey)
+            || GroupV2Native.TryGetSecretParams(masterKey) is not { } secret || GroupV2Native.TryGetPublicParams(masterKey) is not { } publicParams)
+            throw new InvalidOperationException("本地群尚未接入官方 Group v2，不能改群头像。");
+        var authCredential = await _groups.GetAuthCredentialAsync(account.Aci, account.Pni ?? "", ct) ?? [];
+        var presentation = LibSignal.Native.GroupV2AuthNative.TryCreatePresentation(
+            _rest.Options.Profile == SignalCpf.Core.Options.SignalServerProfile.Staging, secret, authCredential)
+            ?? throw new InvalidOperationException("无法创建群认证 presentation。");
+        var blob = GroupV2Native.TryEncryptBlob(secret, new GroupAttributeBlob { Avatar = ByteString.CopyFrom(image) }.ToByteArray())
+            ?? throw new InvalidOperationException("无法加密群头像。");
+        var form = await _rest.GetGroupAvatarUploadFormAsync(
+            LibSignal.Native.GroupV2AuthNative.FormatStorageBasicAuth(publicParams, presentation), ct);
+        var key = await _rest.UploadProfileAvatarAsync(form, blob, ct);
+        return await CommitAsync(conversationId, (actions, _) =>
+        {
+            actions.ModifyAvatar = new ModifyAvatarAction { Avatar = key };
+            return Task.CompletedTask;
+        }, ct: ct);
+    }
+
     public Task<GroupChangeResult> SetAccessAsync(
         string conversationId,
         bool attributesAdminsOnly,

@@ -399,14 +399,8 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             _ = CaptureProfileKeyAsync(sender!, dmProfileKey.ToByteArray(), ct);
         }
 
-        // 群变更（本地还没有这个群，或 GroupContextV2 的 revision 比本地新）：先拉群的新状态
-        if (isGroup && (existingConv is null || data.GroupV2.Revision > await _messages.GetGroupRevisionAsync(conversationId, ct)))
-        {
-            if (existingConv is null)
-                await _messages.UpsertConversationAsync(new Conversation(conversationId, groupMasterKeyId, "群组", "", (long)data.Timestamp, 0, true), ct);
-            try { await _groups.RefreshAsync(conversationId, force: true, ct); }
-            catch (Exception ex) { LogReceive("group-refresh-fail " + conversationId + ": " + ex.Message); }
-        }
+        if (isGroup)
+            await RefreshChangedGroupAsync(conversationId, groupMasterKeyId, data, ct);
 
         if (data.HasExpireTimer)
         {
@@ -820,6 +814,9 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         }
 
         var syncConvId = isGroup ? groupConvId : destination!;
+        // 自己的其它设备改了群：一样先拉群的新状态
+        if (isGroup)
+            await RefreshChangedGroupAsync(syncConvId, groupMasterKeyId, data, ct);
         if (data.HasExpireTimer)
         {
             await ApplyExpireTimerAsync(syncConvId, (int)data.ExpireTimer, isGroup, groupMasterKeyId, ct);
@@ -863,6 +860,9 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         }
 
         if (data.GroupCallUpdate is not null && IsEmptyChatPayload(data))
+            return;
+
+        if (isGroup && IsEmptyChatPayload(data))
             return;
 
         var body = data.Body ?? string.Empty;
@@ -1864,6 +1864,9 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
     internal Task<GroupChangeResult> UpdateGroupDescriptionAsync(string conversationId, string description, CancellationToken ct)
         => _groupManage.UpdateDescriptionAsync(conversationId, description, ct);
 
+    internal Task<GroupChangeResult> UpdateGroupAvatarAsync(string conversationId, byte[] image, CancellationToken ct)
+        => _groupManage.UpdateAvatarAsync(conversationId, image, ct);
+
     internal Task<GroupChangeResult> SetGroupAccessAsync(
         string conversationId, bool attributesAdminsOnly, bool addMembersAdminsOnly, CancellationToken ct)
         => _groupManage.SetAccessAsync(conversationId, attributesAdminsOnly, addMembersAdminsOnly, ct);
@@ -1896,6 +1899,18 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
 
     internal Task<GroupChangeResult> SetGroupMemberLabelAsync(string conversationId, string label, CancellationToken ct)
         => _groupManage.SetMemberLabelAsync(conversationId, label, ct);
+
+    /// <summary>群变更（本地还没有这个群，或 GroupContextV2 的 revision 比本地新）：拉群的新状态。</summary>
+    private async Task RefreshChangedGroupAsync(string conversationId, string groupMasterKeyId, DataMessage data, CancellationToken ct)
+    {
+        var existing = await _messages.GetConversationAsync(conversationId, ct);
+        if (existing is not null && data.GroupV2.Revision <= await _messages.GetGroupRevisionAsync(conversationId, ct))
+            return;
+        if (existing is null)
+            await _messages.UpsertConversationAsync(new Conversation(conversationId, groupMasterKeyId, "群组", "", (long)data.Timestamp, 0, true), ct);
+        try { await _groups.RefreshAsync(conversationId, force: true, ct); }
+        catch (Exception ex) { LogReceive("group-refresh-fail " + conversationId + ": " + ex.Message); }
+    }
 
     private void ScheduleGroupRefresh(string conversationId, CancellationToken ct)
     {
