@@ -179,7 +179,13 @@ public sealed partial class SignalClient : IGroupCommands
             throw new NotSupportedException("协议实现不支持发送者密钥。");
         var certificate = await _store.LoadSenderCertificateAsync(ct);
         if (certificate is not { Length: > 0 })
-            throw new InvalidOperationException("没有发送者证书，不能发群消息。");
+        {
+            // 连上后后台拉的证书还没到（或没拉成）：现在拉
+            certificate = await _rest.GetSenderCertificateAsync(ct);
+            if (certificate is not { Length: > 0 })
+                throw new InvalidOperationException("没有发送者证书，不能发群消息。");
+            await _store.SaveSenderCertificateAsync(certificate, ct);
+        }
 
         var distributionId = await _store.GetGroupSenderDistributionIdAsync(group.Id, ct);
         if (distributionId is not { Length: 16 })
