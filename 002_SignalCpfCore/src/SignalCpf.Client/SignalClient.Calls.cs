@@ -109,7 +109,7 @@ public sealed partial class SignalClient : ICallCommands
 
     /// <summary>
     /// 新建通话链接：根密钥与管理员口令在本机生成；聊天服务器凭建链请求发 create 凭证，做成 presentation 后在 SFU 上
-    /// 建链（公开参数随之给 SFU）；存成本机的通话链接，返回其会话 id（calllink:房间号）。
+    /// 建链（公开参数随之给 SFU）；存成本机的通话链接并推到存储服务（CallLinkRecord，自己的其它设备随之同步），返回其会话 id（calllink:房间号）。
     /// </summary>
     public async Task<string> CreateCallLinkAsync(CancellationToken cancellationToken = default)
     {
@@ -133,6 +133,7 @@ public sealed partial class SignalClient : ICallCommands
             throw new SignalApiException(status, "SFU 没有建成通话链接。");
         var row = CallLinkStorage.TryCreate(rootKey, adminPasskey, 0, null, info.Restrictions, info.ExpirationUnixSeconds)!;
         await _store.UpsertCallLinkAsync(row, cancellationToken);
+        _ = AfterStoragePushAsync(_socket.PushCallLinkAsync(row, CancellationToken.None), CancellationToken.None);
         await _state.EmitAsync(new SidecarEvent.CallHistoryChanged(), cancellationToken);
         return CallLinkUrl.ConversationPrefix + row.RoomId;
     }
@@ -170,8 +171,10 @@ public sealed partial class SignalClient : ICallCommands
             if (!CallingSfu.IsCallLinkDeleteSuccess(status))
                 throw new SignalApiException(status, "SFU 没有删掉通话链接。");
         }
-        await _store.UpsertCallLinkAsync(CallLinkStorage.Merge(link, CallLinkStorage.TryCreate(link.RootKey, null,
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), link.Name, link.Restrictions, link.ExpirationUnixSeconds)!), cancellationToken);
+        var deleted = CallLinkStorage.Merge(link, CallLinkStorage.TryCreate(link.RootKey, null,
+            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), link.Name, link.Restrictions, link.ExpirationUnixSeconds)!);
+        await _store.UpsertCallLinkAsync(deleted, cancellationToken);
+        _ = AfterStoragePushAsync(_socket.PushCallLinkAsync(deleted, CancellationToken.None), CancellationToken.None);
         await _state.EmitAsync(new SidecarEvent.CallHistoryChanged(), cancellationToken);
     }
 

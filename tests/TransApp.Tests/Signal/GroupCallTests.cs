@@ -130,4 +130,28 @@ public class GroupCallTests : IDisposable
         Assert.False((await bob.Client.PeekCallLinkAsync(key))!.Value.Found);
         Assert.NotEqual(0, (await alice.Client.GetStoredCallLinkAsync(id)).DeletedAtMs);
     }
+
+    // 建链与删链推到存储服务（CallLinkRecord）：同一账号的另一台设备收到 FetchLatest 后同步存储，记下链接与管理员口令，再记下删除
+    [Fact]
+    public async Task CallLink_CreatedAndDeletedOnOneDevice_ReachTheAccountsOtherDevice()
+    {
+        var number = SignalTestAccounts.NewNumber();
+        var laptop = await _accounts.LinkToStandInPhoneAsync("laptop", number);
+        var desktop = await _accounts.LinkToStandInPhoneAsync("desktop", number);
+
+        var id = await laptop.Client.CreateCallLinkAsync();
+        var created = await laptop.Client.GetStoredCallLinkAsync(id);
+        async Task<CallLinkRow?> AtDesktop()
+        {
+            try { return await desktop.Client.GetStoredCallLinkAsync(id); }
+            catch (KeyNotFoundException) { return null; }
+        }
+        var synced = await SignalTestAccounts.WaitForAsync(AtDesktop, l => l is not null, "the call link on the desktop");
+        Assert.Equal(created.AdminPasskey, synced!.AdminPasskey);
+        Assert.Equal(0, synced.DeletedAtMs);
+
+        await laptop.Client.DeleteCallLinkAsync(id);
+        synced = await SignalTestAccounts.WaitForAsync(AtDesktop, l => l!.DeletedAtMs != 0, "the deletion on the desktop");
+        Assert.Null(synced!.AdminPasskey);
+    }
 }

@@ -89,6 +89,18 @@ internal sealed class SignalTestAccounts : IDisposable
         throw new TimeoutException(what);
     }
 
+    // 新号码的主手机由服务器替身扮演（它注册号码、写下第一版存储清单）：关联一台设备并连上
+    public async Task<SignalCpfApp> LinkToStandInPhoneAsync(string name, string number)
+    {
+        var app = Open(name);
+        var qr = await app.Client.StartProvisioningAsync(name);
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link = qr.Url, number })).EnsureSuccessStatusCode();
+        await WaitForAsync(() => app.Client.GetAccountStatusAsync(), s => s.IsRegistered, name + " linked");
+        await app.Client.ConnectAsync();
+        return app;
+    }
+
     // 服务器替身扮演扫码的主设备：带上主设备（instances/<名字>）存下的凭据
     public async Task ProvisionAsync(string qrUrl, string primaryName)
     {
