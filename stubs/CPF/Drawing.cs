@@ -18,14 +18,15 @@ namespace CPF.Drawing
         public static Color AntiqueWhite => new(250, 235, 215);
         public static Color Transparent => new(255, 255, 255, 0);
 
-        /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"、"rgb(r,g,b)"；其它文字（颜色名）为黑色</summary>
+        /// <summary>#rgb、#rrggbb、#rrggbbaa、"r,g,b[,a]"、"rgb(r,g,b)"、"rgba(r,g,b,0.5)"（带小数点的 a 是 0..1）；其它文字（颜色名）为黑色</summary>
         public static Color Parse(string s)
         {
             s = s?.Trim() ?? "";
             if (s.Contains(','))
             {
-                var p = s.Trim('r', 'g', 'b', 'a', '(', ')').Split(',').Select(x => byte.Parse(x.Trim())).ToArray();
-                return new Color(p[0], p[1], p[2], p.Length > 3 ? p[3] : (byte)255);
+                var p = s.Trim('r', 'g', 'b', 'a', '(', ')').Split(',').Select(x => x.Trim()).ToArray();
+                byte alpha = p.Length < 4 ? (byte)255 : p[3].Contains('.') ? (byte)Math.Round(double.Parse(p[3], CultureInfo.InvariantCulture) * 255) : byte.Parse(p[3]);
+                return new Color(byte.Parse(p[0]), byte.Parse(p[1]), byte.Parse(p[2]), alpha);
             }
             if (!s.StartsWith("#")) return s.Equals("white", StringComparison.OrdinalIgnoreCase) ? White : s.Equals("transparent", StringComparison.OrdinalIgnoreCase) ? new Color(255, 255, 255, 0) : new Color(0, 0, 0);
             var h = s[1..];

@@ -134,6 +134,33 @@ public class SignalTests
         Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
         AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
 
+        // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
+        AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));
+        AppHost.WaitFor(() => b.IsCallIncoming ? "" : null, 30);
+        Assert.Equal(Visibility.Visible, On(() => Bound<UIElement>(viewB, "IsCallOverlayVisible").Visibility));
+        Assert.Equal("来电：语音通话", On(() => b.CallStatusLabel));
+        Assert.True(On(() => a.IsInCall && a.IsCallOverlayVisible));
+        Press(viewB, "接听");
+        // 响铃先报给界面，引擎随后才收下 offer：按得太早时状态栏提示，仍在响铃，再按一次
+        AppHost.WaitFor(() =>
+        {
+            if (b.IsCallIncoming && b.StatusText.Contains("RingRTC"))
+            {
+                b.StatusText = string.Empty;
+                var accept = viewB.Find<Button>().First(x => x.Content as string == "接听");
+                accept.RaiseEvent(new RoutedEventArgs(accept), nameof(Button.Click));
+            }
+            return b.IsInCall ? "" : null;
+        }, 30);
+        AppHost.WaitFor(() => a.CallSession?.Phase == DirectCallPhase.Connected && b.CallSession?.Phase == DirectCallPhase.Connected ? "" : null, 60);
+        Assert.Equal(("通话中", "通话中"), On(() => (a.CallStatusLabel, b.CallStatusLabel)));
+        Press(viewB, "静音");
+        AppHost.WaitFor(() => b.IsCallMuted && viewB.Find<Button>().Any(x => x.Content as string == "取消静音") ? "" : null);
+        Press(viewA, "挂断");
+        AppHost.WaitFor(() => !a.IsCallOverlayVisible && !b.IsCallOverlayVisible ? "" : null, 30);
+        Assert.Equal(Visibility.Collapsed, On(() => Bound<UIElement>(viewB, "IsCallOverlayVisible").Visibility));
+        Assert.False(On(() => b.IsCallMuted));
+
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");
         Assert.True(File.Exists(wal));

@@ -81,6 +81,7 @@ public sealed class SignalAppMobileView : Control
         _chatShell = BuildChatShell();
         Children.Add(_installPage);
         Children.Add(_chatShell);
+        Children.Add(BuildCallOverlay());
 
         ApplyPages();
         ApplyBindSteps();
@@ -1047,6 +1048,8 @@ public sealed class SignalAppMobileView : Control
                     MarginRight = 4,
                     Children =
                     {
+                        IconButton("📞", () => _viewModel.StartVoiceCallCommand.Execute(null)),
+                        IconButton("🎥", () => _viewModel.StartVideoCallCommand.Execute(null)),
                         IconButton("⋮", () => _viewModel.OpenChatSettingsCommand.Execute(null)),
                     }
                 },
@@ -1245,6 +1248,58 @@ public sealed class SignalAppMobileView : Control
                 }
             }
         };
+    }
+
+    /// <summary>通话浮层（OverlayId.Call）：标题是通话对象，副标题是通话状态；来电时接听/拒绝，通话中静音、摄像头、挂断，通话链接有人等待时放行。</summary>
+    private UIElement BuildCallOverlay()
+    {
+        static StackPanel Row(string visibleProperty, params UIElement[] buttons)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, MarginLeft = "auto", MarginRight = "auto", MarginTop = 12 };
+            row.Bindings.Add("Visibility", visibleProperty, BindingMode.OneWay, BoolToVisibility);
+            foreach (UIElement button in buttons)
+                row.Children.Add(button);
+            return row;
+        }
+
+        Button CallButton(string text, string background, Action onClick, string? textProperty = null, Func<object?, object?>? text2 = null)
+        {
+            Button button = AccentButton(text, 88, 40, onClick, marginLeft: 6);
+            button.Background = background;
+            if (textProperty is not null)
+                button.Bindings.Add("Content", textProperty, BindingMode.OneWay, text2!);
+            return button;
+        }
+
+        Button camera = CallButton("关闭摄像头", "#64736A", () => _viewModel.ToggleCallCameraCommand.Execute(null), "IsCallCameraMuted", v => v is true ? "打开摄像头" : "关闭摄像头");
+        camera.Bindings.Add("Visibility", "IsVideoCall", BindingMode.OneWay, BoolToVisibility);
+        var content = new StackPanel
+        {
+            Width = "100%",
+            Children =
+            {
+                Row("IsCallIncoming",
+                    CallButton("接听", "#087A42", () => _viewModel.AcceptCallCommand.Execute(null)),
+                    CallButton("拒绝", AppTheme.Danger, () => _viewModel.DeclineCallCommand.Execute(null))),
+                Row("IsInCall",
+                    CallButton("静音", "#64736A", () => _viewModel.ToggleCallMuteCommand.Execute(null), "IsCallMuted", v => v is true ? "取消静音" : "静音"),
+                    camera,
+                    CallButton("挂断", AppTheme.Danger, () => _viewModel.HangupCallCommand.Execute(null))),
+                Row("HasPendingCallJoiner",
+                    CallButton("放行", SignalBlue, () => _viewModel.ApproveCallJoinerCommand.Execute(null)),
+                    CallButton("不放行", "#64736A", () => _viewModel.DenyCallJoinerCommand.Execute(null))),
+            }
+        };
+
+        return OverlayShell.Build(new OverlaySpec(
+            OverlayId.Call,
+            "IsCallOverlayVisible",
+            100,
+            new BackdropSpec("rgba(0,0,0,0.5)", ClickCloses: false),
+            new CardSpec(Width: 320, CornerRadius: "20", BackgroundTheme: "ThemeSurface", Padding: "20"),
+            new TitleSpec("通话", 20, Bold: true, TextBinding: "CallTitle", TextAlignment: TextAlignment.Center,
+                SubtitleBinding: "CallStatusLabel", SubtitleTextAlignment: TextAlignment.Center),
+            content), () => { });
     }
 
     private UIElement BuildSettingsPage()
