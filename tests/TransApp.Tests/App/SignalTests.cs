@@ -160,6 +160,12 @@ public class SignalTests
         AppHost.WaitFor(() => !a.IsCallOverlayVisible && !b.IsCallOverlayVisible ? "" : null, 30);
         Assert.Equal(Visibility.Collapsed, On(() => Bound<UIElement>(viewB, "IsCallOverlayVisible").Visibility));
         Assert.False(On(() => b.IsCallMuted));
+        // 通话记录：A 在会话列表顶栏打开，列表里是这通拨出的语音通话
+        AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "🕒" })));
+        var call = AppHost.WaitFor(() => viewA.Find<CallHistoryListItem>().Select(r => r.DataContext as CallHistoryItemViewModel).FirstOrDefault(r => r is not null), 30);
+        Assert.Equal("拨出 · 语音通话", call.Preview);
+        Press(viewA, "关闭");
+        Assert.False(On(() => a.IsCallHistoryOpen));
 
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");

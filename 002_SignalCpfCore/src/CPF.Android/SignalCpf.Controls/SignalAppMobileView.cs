@@ -81,6 +81,7 @@ public sealed class SignalAppMobileView : Control
         _chatShell = BuildChatShell();
         Children.Add(_installPage);
         Children.Add(_chatShell);
+        Children.Add(BuildCallHistoryOverlay());
         Children.Add(BuildCallOverlay());
 
         ApplyPages();
@@ -772,6 +773,7 @@ public sealed class SignalAppMobileView : Control
                                     MarginTop = 4,
                                     Children =
                                     {
+                                        IconButton("🕒", () => _viewModel.ToggleCallHistoryCommand.Execute(null)),
                                         IconButton("+", () => _viewModel.ToggleNewChatCommand.Execute(null)),
                                         new Button
                                         {
@@ -1248,6 +1250,39 @@ public sealed class SignalAppMobileView : Control
                 }
             }
         };
+    }
+
+    /// <summary>通话记录（OverlayId.CallsMenu）：CallHistoryListItem 的列表，点遮罩或“关闭”收起。</summary>
+    private UIElement BuildCallHistoryOverlay()
+    {
+        Button close = LinkButton("关闭", () => _viewModel.IsCallHistoryOpen = false);
+        close[DockPanel.Dock] = Dock.Bottom;
+        var content = new DockPanel
+        {
+            Width = "100%",
+            Height = "100%",
+            Children =
+            {
+                close,
+                new ListBox
+                {
+                    Width = "100%",
+                    Height = "100%",
+                    Background = "Transparent",
+                    BorderFill = "Transparent",
+                    ItemTemplate = typeof(CallHistoryListItem),
+                    Bindings = { { "Items", "CallHistory", BindingMode.OneWay } }
+                }
+            }
+        };
+        return OverlayShell.Build(new OverlaySpec(
+            OverlayId.CallsMenu,
+            "IsCallHistoryOpen",
+            90,
+            new BackdropSpec("rgba(0,0,0,0.5)"),
+            new CardSpec(Width: 360, Height: 480, CornerRadius: "20", BackgroundTheme: "ThemeSurface"),
+            new TitleSpec("通话记录", 18, Bold: true),
+            content), () => _viewModel.IsCallHistoryOpen = false);
     }
 
     /// <summary>通话浮层（OverlayId.Call）：标题是通话对象，副标题是通话状态；来电时接听/拒绝，通话中静音、摄像头、挂断，通话链接有人等待时放行。</summary>

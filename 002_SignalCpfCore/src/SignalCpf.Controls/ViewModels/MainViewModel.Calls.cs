@@ -8,7 +8,8 @@ namespace SignalCpf.Controls.ViewModels;
 
 /// <summary>
 /// 通话浮层（<see cref="OverlayId.Call"/>）：来电时显示接听/拒绝，通话中显示挂断、静音、摄像头与通话链接的放行。
-/// 命令经 <c>app.Client</c> 的 <see cref="ICallCommands"/> 执行，状态来自 <see cref="SidecarEvent.CallSessionChanged"/>。
+/// 通话记录列表（<see cref="OverlayId.CallsMenu"/>）。命令经 <c>app.Client</c> 的 <see cref="ICallCommands"/> 执行，
+/// 状态来自 <see cref="SidecarEvent.CallSessionChanged"/> 与 <see cref="SidecarEvent.CallHistoryChanged"/>。
 /// </summary>
 public sealed partial class MainViewModel
 {
@@ -19,6 +20,8 @@ public sealed partial class MainViewModel
     private DirectCallSession? _callSession;
     [ObservableProperty] private bool _isCallMuted;
     [ObservableProperty] private bool _isCallCameraMuted;
+    [ObservableProperty] private bool _isCallHistoryOpen;
+    [ObservableProperty] private IReadOnlyList<CallHistoryItemViewModel> _callHistory = [];
 
     public bool IsCallOverlayVisible => CallSession is not null;
     public bool IsCallIncoming => CallSession?.Phase == DirectCallPhase.IncomingRinging;
@@ -50,6 +53,28 @@ public sealed partial class MainViewModel
             IsCallMuted = false;
             IsCallCameraMuted = false;
         }
+    }
+
+    /// <summary>通话记录（CallHistoryListItem 的列表）：打开时标为已读并载入。</summary>
+    [RelayCommand]
+    private void ToggleCallHistory() => IsCallHistoryOpen = !IsCallHistoryOpen;
+
+    partial void OnIsCallHistoryOpenChanged(bool value)
+    {
+        if (value)
+            _ = RunAsync(async () =>
+            {
+                await Calls.MarkCallHistoryReadAsync(_life.Token);
+                await RefreshCallHistoryAsync();
+            });
+    }
+
+    private async Task RefreshCallHistoryAsync()
+    {
+        IReadOnlyList<CallHistoryItem> items = await Calls.ListCallHistoryAsync(50, _life.Token);
+        OnUi(() => CallHistory = items.Select(i => new CallHistoryItemViewModel(i,
+            Conversations.FirstOrDefault(c => c.Id == i.ConversationId)?.Title
+            ?? (CallLinkStorage.TryRoomIdFromConversation(i.ConversationId) is null ? i.ConversationId : "通话链接"))).ToList());
     }
 
     [RelayCommand]
