@@ -89,17 +89,22 @@ internal sealed class SignalTestAccounts : IDisposable
         throw new TimeoutException(what);
     }
 
-    // 新号码的主手机由服务器替身扮演（它注册号码、写下第一版存储清单）：关联一台设备并连上
-    public async Task<SignalCpfApp> LinkToStandInPhoneAsync(string name, string number)
+    // 新设备扫码关联并连上：scan 扮演主手机（替身手机，或带上本机注册的主设备的凭据与 AEP）
+    public async Task<SignalCpfApp> LinkAsync(string name, Func<string, Task> scan)
     {
         var app = Open(name);
-        var qr = await app.Client.StartProvisioningAsync(name);
-        using (var http = new HttpClient())
-            (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link = qr.Url, number })).EnsureSuccessStatusCode();
+        await scan((await app.Client.StartProvisioningAsync(name)).Url);
         await WaitForAsync(() => app.Client.GetAccountStatusAsync(), s => s.IsRegistered, name + " linked");
         await app.Client.ConnectAsync();
         return app;
     }
+
+    // 新号码的主手机由服务器替身扮演（它注册号码、写下第一版存储清单）
+    public Task<SignalCpfApp> LinkToStandInPhoneAsync(string name, string number) => LinkAsync(name, async link =>
+    {
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link, number })).EnsureSuccessStatusCode();
+    });
 
     // 服务器替身扮演扫码的主设备：带上主设备（instances/<名字>）存下的凭据
     public async Task ProvisionAsync(string qrUrl, string primaryName)

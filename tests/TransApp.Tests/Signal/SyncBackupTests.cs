@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using SignalCpf;
 using SignalCpf.Core.Options;
 using Xunit;
 
@@ -12,28 +10,12 @@ public class SyncBackupTests : IDisposable
 
     public void Dispose() => _accounts.Dispose();
 
-    private Task<SignalCpfApp> LinkAsync(string name, string number) => LinkAsync(_accounts, name, async link =>
-    {
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync(SignalStandIn.Url + "/stand-in/provision", new { link, number })).EnsureSuccessStatusCode();
-    });
-
-    // 新设备扫码关联：scan 扮演主手机（替身手机，或带上本机注册的主设备的凭据与 AEP）
-    private static async Task<SignalCpfApp> LinkAsync(SignalTestAccounts accounts, string name, Func<string, Task> scan)
-    {
-        var app = accounts.Open(name);
-        await scan((await app.Client.StartProvisioningAsync(name)).Url);
-        await SignalTestAccounts.WaitForAsync(() => app.Client.GetAccountStatusAsync(), s => s.IsRegistered, name + " linked");
-        await app.Client.ConnectAsync();
-        return app;
-    }
-
     [Fact]
     public async Task StorageServiceChange_OnOneDevice_ReachesTheOther()
     {
         var number = SignalTestAccounts.NewNumber();
-        var laptop = await LinkAsync("laptop", number);
-        var desktop = await LinkAsync("desktop", number);
+        var laptop = await _accounts.LinkToStandInPhoneAsync("laptop", number);
+        var desktop = await _accounts.LinkToStandInPhoneAsync("desktop", number);
         Assert.True((await desktop.Client.GetSettingsAsync()).ReadReceipts);
 
         var username = await laptop.Client.SetOwnUsernameAsync("carol_s");
@@ -49,7 +31,7 @@ public class SyncBackupTests : IDisposable
     {
         using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
         var (phone, aci, _) = await accounts.RegisterAsync("phone");
-        var laptop = await LinkAsync(accounts, "laptop", link => accounts.ProvisionAsync(link, "phone"));
+        var laptop = await accounts.LinkAsync("laptop", link => accounts.ProvisionAsync(link, "phone"));
 
         await phone.Client.SetConversationPinnedAsync(aci, true);
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aci && c.IsPinned), "the pin reaches the laptop");
@@ -97,7 +79,7 @@ public class SyncBackupTests : IDisposable
         await bob.Client.SendFileMessageAsync(aliceAci, aliceAci, photo, caption: "the beach");
         await bob.Client.UploadBackupAsync();
 
-        var install = await LinkAsync(accounts, "bob-new", link => accounts.ProvisionAsync(link, "bob"));
+        var install = await accounts.LinkAsync("bob-new", link => accounts.ProvisionAsync(link, "bob"));
         Assert.Empty(await install.Client.GetMessagesAsync(aliceAci));
         await install.Client.RestoreBackupAsync();
         var restored = (await install.Client.GetMessagesAsync(aliceAci)).Single(m => m.Body == "the beach");
