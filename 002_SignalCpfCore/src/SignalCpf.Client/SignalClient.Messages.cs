@@ -49,27 +49,10 @@ public sealed partial class SignalClient
 
         var (wireBody, mentions) = await EncodeMentionsAsync(conversation, account, body, ct);
         body = data.Body = wireBody;
-        AddBodyRanges(data, mentions, null);
+        AddBodyRanges(data, mentions, textStyles);
         var linkPreview = await BuildLinkPreviewAsync(body, ct);
         if (linkPreview is { } lp)
             data.Preview.Add(lp.Proto);
-        foreach (var style in textStyles ?? [])
-        {
-            data.BodyRanges.Add(new BodyRange
-            {
-                Start = (uint)style.Start,
-                Length = (uint)style.Length,
-                Style = style.Kind switch
-                {
-                    MessageTextStyleKind.Bold => BodyRange.Types.Style.Bold,
-                    MessageTextStyleKind.Italic => BodyRange.Types.Style.Italic,
-                    MessageTextStyleKind.Spoiler => BodyRange.Types.Style.Spoiler,
-                    MessageTextStyleKind.Strikethrough => BodyRange.Types.Style.Strikethrough,
-                    MessageTextStyleKind.Monospace => BodyRange.Types.Style.Monospace,
-                    _ => BodyRange.Types.Style.None,
-                },
-            });
-        }
 
         var expireSeconds = (int)data.ExpireTimer;
         var message = new ChatMessage(

@@ -40,13 +40,8 @@ public class GroupCallTests : IDisposable
     [Fact]
     public async Task GroupCall_OfThree_RingsTheMembers_EachJoinsThroughTheSfuAndSeesTheOthers()
     {
-        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
-        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
-        var (carol, carolAci) = await _accounts.RegisterMemberAsync("carol");
-        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
-        await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
-        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(),
-            l => l.Any(c => c.Id == bobAci) && l.Any(c => c.Id == carolAci), "alice has both 1:1 chats");
+        var members = await _accounts.KnownToFirstAsync("alice", "bob", "carol");
+        var ((alice, aliceAci), (bob, bobAci), (carol, carolAci)) = (members[0], members[1], members[2]);
         var group = await alice.Client.CreateGroupConversationAsync("Call", [bobAci, carolAci]);
         foreach (var member in new[] { bob, carol })
             await SignalTestAccounts.WaitForAsync(() => member.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id), "member has the group");

@@ -19,13 +19,11 @@ public class GroupTests : IDisposable
     private static Task<IReadOnlyList<SignalCpf.Core.Models.GroupMemberInfo>> MembersAsync(SignalCpfApp app, string groupId) =>
         app.Client.GetGroupDetailsAsync(groupId).ContinueWith(t => t.Result.Members);
 
-    // alice 建群拉进 bob（建群要 bob 的 ProfileKey：bob 先发 alice 一条 1:1 消息），等 bob 也有了这个群
+    // alice 建群拉进 bob，等 bob 也有了这个群
     private async Task<(SignalCpfApp Alice, SignalCpfApp Bob, SignalCpf.Core.Models.Conversation Group)> AliceAndBobGroupAsync()
     {
-        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
-        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
-        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
-        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci), "alice has bob's chat");
+        var members = await _accounts.KnownToFirstAsync("alice", "bob");
+        var ((alice, _), (bob, bobAci)) = (members[0], members[1]);
         var group = await alice.Client.CreateGroupConversationAsync("Club", [bobAci]);
         await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Club"), "bob has the group");
         return (alice, bob, group);
@@ -143,14 +141,8 @@ public class GroupTests : IDisposable
     [Fact]
     public async Task Members_AddAdminAccessRemove_GroupTextReachesEveryMember_LabelAndTerminate()
     {
-        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
-        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
-        var (carol, carolAci) = await _accounts.RegisterMemberAsync("carol");
-        // 建群要成员的 ProfileKey：bob 与 carol 先各发 alice 一条 1:1 消息
-        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
-        await carol.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
-        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(),
-            l => l.Any(c => c.Id == bobAci) && l.Any(c => c.Id == carolAci), "alice has both 1:1 chats");
+        var three = await _accounts.KnownToFirstAsync("alice", "bob", "carol");
+        var ((alice, aliceAci), (bob, bobAci), (carol, carolAci)) = (three[0], three[1], three[2]);
 
         var group = await alice.Client.CreateGroupConversationAsync("Team", [bobAci]);
         await SignalTestAccounts.WaitForAsync(() => bob.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id && c.Title == "Team"), "bob has the group");

@@ -63,6 +63,19 @@ internal sealed class SignalTestAccounts : IDisposable
         return (app, aci);
     }
 
+    // 建群要成员的 ProfileKey：第一人之外的每人先发他一条 1:1 消息，等他有了这些会话
+    public async Task<(SignalCpfApp App, string Aci)[]> KnownToFirstAsync(params string[] names)
+    {
+        var members = new (SignalCpfApp App, string Aci)[names.Length];
+        for (int i = 0; i < names.Length; i++)
+            members[i] = await RegisterMemberAsync(names[i]);
+        var (first, firstAci) = members[0];
+        foreach (var (app, _) in members.Skip(1))
+            await app.Client.SendTextMessageAsync(firstAci, firstAci, "hi");
+        await WaitForAsync(() => first.Client.ListConversationsAsync(), l => members.Skip(1).All(m => l.Any(c => c.Id == m.Aci)), names[0] + " has the 1:1 chats");
+        return members;
+    }
+
     public static async Task<T> WaitForAsync<T>(Func<Task<T>> probe, Func<T, bool> done, string what)
     {
         var until = DateTime.UtcNow.AddSeconds(30);
