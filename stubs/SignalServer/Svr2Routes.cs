@@ -131,16 +131,11 @@ public static class Svr2Routes
                 store.Save(account);
                 return new RestoreResponse { Status = RestoreResponse.Types.Status.PinMismatch, Tries = (uint)left };
             }
-            var iv = RandomNumberGenerator.GetBytes(12);
-            var plain = Encoding.ASCII.GetBytes(record.AccountEntropyPool);
-            var cipher = new byte[plain.Length];
-            var tag = new byte[16];
-            using (var aes = new AesGcm(hash[32..], 16))
-                aes.Encrypt(iv, plain, cipher, tag);
+            // iv|密文|tag（SvrSecret.Unwrap 用 encryption key 解开）：会话消息去掉开头的 0
             return new RestoreResponse
             {
                 Status = RestoreResponse.Types.Status.Ok,
-                Data = ByteString.CopyFrom([.. iv, .. cipher, .. tag]),
+                Data = ByteString.CopyFrom(Seal(hash[32..], Encoding.ASCII.GetBytes(record.AccountEntropyPool)).AsSpan(1)),
                 Tries = (uint)left,
             };
         }

@@ -157,19 +157,7 @@ public sealed partial class SignalClient : IStoryCommands
             ".mp4" => "video/mp4",
             _ => "image/jpeg",
         };
-        var encrypted = AttachmentCipher.Encrypt(plain);
-        var uploaded = await _rest.UploadAttachmentAsync(encrypted.Ciphertext, ct);
-        var pointer = new AttachmentPointer
-        {
-            CdnKey = uploaded.CdnKey,
-            CdnNumber = uploaded.CdnNumber,
-            ContentType = contentType,
-            Key = ByteString.CopyFrom(encrypted.KeyMaterial),
-            Size = encrypted.PlaintextLength,
-            Digest = ByteString.CopyFrom(encrypted.Digest),
-            FileName = Path.GetFileName(filePath),
-            UploadTimestamp = (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-        };
+        var pointer = await UploadAttachmentAsync(plain, contentType, Path.GetFileName(filePath), 0, ct);
         var story = StoryMessageWire.CreateOutgoingFile(pointer, account.ProfileKey, list?.AllowsReplies ?? true, caption)
             ?? throw new ArgumentException("动态只收图片或视频。", nameof(filePath));
         return await PublishStoryAsync(story, groupConversationId, list, distributionListId, ct);
