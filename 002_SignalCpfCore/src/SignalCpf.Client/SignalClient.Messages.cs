@@ -64,7 +64,7 @@ public sealed partial class SignalClient
         return await SendNewMessageAsync(conversationId, recipientServiceId, conversation, data, message, body, ct);
     }
 
-    /// <summary>发出的消息让会话排到前面（新会话按对方号码建）。</summary>
+    /// <summary>发出的消息让会话排到前面（新会话按对方号码建），并接受这个会话。</summary>
     private async Task UpsertOutgoingConversationAsync(string conversationId, string recipientServiceId, Conversation? existing,
         string preview, long atMs, CancellationToken ct)
     {
@@ -73,6 +73,8 @@ public sealed partial class SignalClient
             ? new Conversation(conversationId, recipientServiceId, title, preview, atMs, 0, false)
             : existing with { LastMessagePreview = preview, LastMessageAtMs = atMs };
         await _store.UpsertConversationAsync(conversation, ct);
+        // 回复即接受：与另一台设备发出的同步消息一样，清掉消息请求
+        await _store.SetConversationMessageRequestAsync(conversationId, false, ct);
         await _state.EmitAsync(new SidecarEvent.ConversationUpdated(await _store.GetConversationAsync(conversationId, ct) ?? conversation), ct);
     }
 

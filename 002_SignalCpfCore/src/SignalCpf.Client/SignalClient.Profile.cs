@@ -96,12 +96,7 @@ public sealed partial class SignalClient : IProfileCommands
         var (account, _) = await RequireAccountAsync(ct);
         if (string.IsNullOrWhiteSpace(name))
             throw new ArgumentException("名字不能为空。", nameof(name));
-        if (account.ProfileKey is not { Length: 32 } profileKey)
-            throw new InvalidOperationException("账号没有资料密钥。");
-        var version = ProfileKeyNative.TryGetProfileKeyVersion(profileKey, account.Aci)
-            ?? throw new InvalidOperationException("无法算出资料版本。");
-        var commitment = ProfileKeyNative.TryGetCommitment(profileKey, account.Aci)
-            ?? throw new InvalidOperationException("无法算出资料承诺。");
+        var (profileKey, version, commitment) = ProfileVersion(account);
 
         var self = await _store.GetContactAsync(account.Aci, ct);
         var nameBytes = Encoding.UTF8.GetBytes(name.Trim());
@@ -153,6 +148,25 @@ public sealed partial class SignalClient : IProfileCommands
                 discoverableByPhoneNumber ?? prefs?.Discoverable ?? true, ct), ct);
         }
         return await GetOwnProfileAsync(ct) with { AboutEmoji = aboutEmoji };
+    }
+
+    /// <summary>资料密钥与它对自己 ACI 的版本、承诺：每次 PUT /v1/profile 都带上。</summary>
+    private static (byte[] ProfileKey, string Version, byte[] Commitment) ProfileVersion(AccountCredentials account)
+    {
+        if (account.ProfileKey is not { Length: 32 } profileKey)
+            throw new InvalidOperationException("账号没有资料密钥。");
+        var version = ProfileKeyNative.TryGetProfileKeyVersion(profileKey, account.Aci)
+            ?? throw new InvalidOperationException("无法算出资料版本。");
+        var commitment = ProfileKeyNative.TryGetCommitment(profileKey, account.Aci)
+            ?? throw new InvalidOperationException("无法算出资料承诺。");
+        return (profileKey, version, commitment);
+    }
+
+    /// <summary>主设备注册后放上第一版资料（版本与承诺，还没有名字）：别人要凭它取这个账号的 ProfileKey 凭证，才能建群、拉它进群。</summary>
+    private async Task PutFirstProfileAsync(AccountCredentials account, CancellationToken ct)
+    {
+        var (_, version, commitment) = ProfileVersion(account);
+        await _rest.SetProfileAsync(new SetProfileRequest { Version = version, Commitment = Convert.ToBase64String(commitment) }, ct);
     }
 
     /// <summary>

@@ -158,6 +158,7 @@ public sealed partial class SignalClient
         account.Pni = created.Pni;
         var status = await CompleteAccountAsync(account, pending.Protocol, pending.Keys, ct);
         await CreateStorageManifestAsync(account, ct);
+        await PutFirstProfileAsync(account, ct);
         return status;
     }
 

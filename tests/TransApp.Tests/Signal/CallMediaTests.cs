@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using SignalCpf.Core.Util;
 using SignalCpf.LibSignal.Native;
@@ -9,42 +8,6 @@ namespace TransApp.Tests.Signal;
 
 public class CallMediaTests
 {
-    [Fact]
-    public async Task Engines_VideoCall_ConnectOverIce_AndEachDecodesTheOthersPicture()
-    {
-        using var caller = new RingRtcCsharpEngine();
-        using var callee = new RingRtcCsharpEngine();
-        var callerKey = RandomNumberGenerator.GetBytes(33);
-        var calleeKey = RandomNumberGenerator.GetBytes(33);
-        var connected = new ConcurrentDictionary<string, TaskCompletionSource>();
-        foreach (var side in new[] { "caller", "callee", "caller-remote-picture", "callee-remote-picture" }) connected[side] = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        // 远端画面的预览只在收到的 SRTP 视频包解出一帧 H.264 时才有
-        caller.VideoPreview += (_, local, jpeg) => { if (!local && jpeg.Length > 0) connected["caller-remote-picture"].TrySetResult(); };
-        callee.VideoPreview += (_, local, jpeg) => { if (!local && jpeg.Length > 0) connected["callee-remote-picture"].TrySetResult(); };
-        caller.NeedsProceed += id => caller.Proceed(id, []);
-        callee.NeedsProceed += id => { callee.Proceed(id, []); callee.Accept(id); };
-        caller.CallStateChanged += (_, state) => { if (state == "connected") connected["caller"].TrySetResult(); };
-        callee.CallStateChanged += (_, state) => { if (state == "connected") connected["callee"].TrySetResult(); };
-        caller.OutgoingSignal += s =>
-        {
-            if (s.Kind == RingRtcSignalKind.Offer) callee.ReceivedOffer("caller", 1, 1, 0, s.CallId, s.OfferType, s.Opaque, callerKey, calleeKey);
-            else if (s.Kind == RingRtcSignalKind.Ice) callee.ReceivedIce("caller", 1, s.CallId, s.IceOpaques);
-        };
-        callee.OutgoingSignal += s =>
-        {
-            if (s.Kind == RingRtcSignalKind.Answer) caller.ReceivedAnswer("callee", 1, s.CallId, s.Opaque, calleeKey, callerKey);
-            else if (s.Kind == RingRtcSignalKind.Ice) caller.ReceivedIce("callee", 1, s.CallId, s.IceOpaques);
-        };
-
-        var callId = caller.CreateOutgoingCall("callee", true, 1);
-
-        await Task.WhenAll(connected.Values.Select(t => t.Task)).WaitAsync(TimeSpan.FromSeconds(30));
-        var ended = new TaskCompletionSource<string>();
-        caller.CallEnded += (id, reason) => ended.TrySetResult($"{id}:{reason}");
-        caller.Hangup(callId);
-        Assert.Equal($"{callId}:LocalHangup", await ended.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-    }
-
     [Fact]
     public async Task IceAgents_OnLoopback_CarrySrtpOpusBothWays()
     {

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
+using SignalCpf.Core.Util;
 using SignalCpf.Storage;
 using Xunit;
 
@@ -65,6 +66,10 @@ public class ClientTests : SignalAccountsTest
         var error = await Assert.ThrowsAsync<SignalCpf.Net.Http.SignalApiException>(
             () => other.Client.CompletePhoneRegistrationAsync(SignalStandIn.Code(number), "desk"));
         Assert.Equal(423, error.StatusCode);
+        // 界面的说明：认得出包在里面的 423，附上服务器给的锁定剩余时间；别的错误不算
+        Assert.True(RegistrationLock.LooksLike(new InvalidOperationException("register failed", error)));
+        Assert.EndsWith("锁定期大约还剩 7 天。", RegistrationLock.UserMessage(error));
+        Assert.False(RegistrationLock.LooksLike(new SignalCpf.Net.Http.SignalApiException(403, "{}")));
         await WaitForEventAsync(other, ev => ev is SidecarEvent.RegistrationUpdated { Status.Kind: RegistrationProgressKind.RegistrationLocked }, "lock status");
         Assert.False((await other.Client.GetAccountStatusAsync()).IsRegistered);
 

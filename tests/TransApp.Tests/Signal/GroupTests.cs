@@ -77,7 +77,7 @@ public class GroupTests : IDisposable
     [Fact]
     public async Task LinkedDevice_GetsItsAccountsGroupUpdates()
     {
-        var (alice, _) = await _accounts.RegisterMemberAsync("alice");
+        var (alice, _, _) = await _accounts.RegisterAsync("alice");
         var laptop = _accounts.Open("alice-laptop");
         var qr = await laptop.Client.StartProvisioningAsync("laptop");
         await _accounts.ProvisionAsync(qr.Url, "alice");
@@ -95,8 +95,8 @@ public class GroupTests : IDisposable
     [Fact]
     public async Task InviteLink_PreviewJoinTitleDescription_EmptyTitleFallsBack_Leave_AndApprovalRequest()
     {
-        var (alice, aliceAci) = await _accounts.RegisterMemberAsync("alice");
-        var (bob, bobAci) = await _accounts.RegisterMemberAsync("bob");
+        var (alice, aliceAci, _) = await _accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await _accounts.RegisterAsync("bob");
 
         var group = await alice.Client.CreateGroupConversationAsync("Trip", []);
         Assert.True(group.IsGroup);
@@ -129,7 +129,7 @@ public class GroupTests : IDisposable
         Assert.DoesNotContain((await bob.Client.GetGroupDetailsAsync(group.Id)).Members, m => m.ServiceId == bobAci);
 
         // 要审批的链接：carol 加入只是申请，预览看得出她在等
-        var (carol, _) = await _accounts.RegisterMemberAsync("carol");
+        var (carol, _, _) = await _accounts.RegisterAsync("carol");
         await alice.Client.SetGroupInviteLinkAsync(group.Id, true, true);
         url = (await alice.Client.GetGroupDetailsAsync(group.Id)).InviteLinkUrl!;
         Assert.True((await carol.Client.PreviewGroupInviteLinkAsync(url)).RequiresAdminApproval);

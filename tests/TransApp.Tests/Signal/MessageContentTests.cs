@@ -4,6 +4,7 @@ using System.Text;
 using Belvevio;
 using Google.Protobuf;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Options;
 using SignalCpf.Core.Util;
 using SignalCpf.Net.Crypto;
 using Xunit;
@@ -150,7 +151,11 @@ public class MessageContentTests : SignalAccountsTest
     [Fact]
     public async Task SharedContactAndSticker_FromAnInstalledPackOnTheStickerCdn()
     {
-        var (alice, aliceAci, bob, bobAci) = await PairAsync();
+        // 贴纸包只从 official 类的服务器下载（StickerPackHandler），替身按 official 跑
+        using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
+        var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await accounts.RegisterAsync("bob");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hello bob");
         await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
         await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Count == 2, "bob's reply");
 

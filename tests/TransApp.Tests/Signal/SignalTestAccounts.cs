@@ -2,8 +2,6 @@ using System.Net.Http.Json;
 using SignalCpf;
 using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
-using SignalCpf.LibSignal.Native;
-using SignalCpf.Net.Http;
 using SignalCpf.Storage;
 
 namespace TransApp.Tests.Signal;
@@ -49,26 +47,15 @@ internal sealed class SignalTestAccounts : IDisposable
         return (app, status.ServiceId, number);
     }
 
-    // 注册后把带 ProfileKey 承诺的资料放上服务器：别人为其做群成员 presentation 时要取它的 ProfileKey 凭证
-    public async Task<(SignalCpfApp App, string Aci)> RegisterMemberAsync(string name)
-    {
-        var (app, aci, _) = await RegisterAsync(name);
-        var account = (await new EncryptedCredentialStore(app.Options.DataDirectory).LoadAsync())!;
-        using var rest = new SignalRestClient(app.Options, () => account);
-        await rest.SetProfileAsync(new SetProfileRequest
-        {
-            Version = ProfileKeyNative.TryGetProfileKeyVersion(account.ProfileKey, aci)!,
-            Commitment = Convert.ToBase64String(ProfileKeyNative.TryGetCommitment(account.ProfileKey, aci)!),
-        });
-        return (app, aci);
-    }
-
     // 建群要成员的 ProfileKey：第一人之外的每人先发他一条 1:1 消息，等他有了这些会话
     public async Task<(SignalCpfApp App, string Aci)[]> KnownToFirstAsync(params string[] names)
     {
         var members = new (SignalCpfApp App, string Aci)[names.Length];
         for (int i = 0; i < names.Length; i++)
-            members[i] = await RegisterMemberAsync(names[i]);
+        {
+            var (app, aci, _) = await RegisterAsync(names[i]);
+            members[i] = (app, aci);
+        }
         var (first, firstAci) = members[0];
         foreach (var (app, _) in members.Skip(1))
             await app.Client.SendTextMessageAsync(firstAci, firstAci, "hi");

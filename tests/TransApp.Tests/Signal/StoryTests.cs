@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TransApp.Tests.Signal;
 
-// 动态：alice 发给「我的动态」（她的 1:1 会话）与分发列表，bob 看、回复、回应；alice 看到 bob 看过，删掉后 bob 那边也没了
+// 动态：alice 回复 bob 之后发给「我的动态」（她的 1:1 会话）与分发列表，bob 看、回复、回应；alice 看到 bob 看过，删掉后 bob 那边也没了
 public class StoryTests : IDisposable
 {
     private readonly SignalTestAccounts _accounts = new();
@@ -16,8 +16,11 @@ public class StoryTests : IDisposable
     {
         var (alice, aliceAci, _) = await _accounts.RegisterAsync("alice");
         var (bob, bobAci, _) = await _accounts.RegisterAsync("bob");
-        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hi");
-        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Count == 1, "bob gets alice's text");
+        // bob 先写来，在 alice 那边是消息请求；alice 回复即接受，她的「我的动态」才发给 bob
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci && c.IsMessageRequest), "bob's request at alice");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "hi bob");
+        await SignalTestAccounts.WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), l => l.Count == 2, "bob gets alice's reply");
 
         Assert.Equal(1, await alice.Client.PublishTextStoryAsync("a sunny day", textStyle: StoryTextStyle.Bold, background: 2));
         var story = (await SignalTestAccounts.WaitForAsync(() => bob.Client.ListStoriesAsync(), l => l.Count == 1, "bob gets the story")).Single();
@@ -69,9 +72,6 @@ public class StoryTests : IDisposable
         using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
         var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
         var (bob, bobAci, _) = await accounts.RegisterAsync("bob");
-        // 资料带 ProfileKey 承诺放上服务器：建群时要取成员的 ProfileKey 凭证
-        await alice.Client.UpdateOwnProfileAsync("Alice", "");
-        await bob.Client.UpdateOwnProfileAsync("Bob", "");
         await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
         await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci), "alice has bob's chat");
         var group = await alice.Client.CreateGroupConversationAsync("Team", [bobAci]);

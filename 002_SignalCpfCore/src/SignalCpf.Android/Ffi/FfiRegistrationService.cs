@@ -167,12 +167,18 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
                         pins[i] = GCHandle.Alloc(languageBytes[i], GCHandleType.Pinned);
                         languageData[i] = pins[i].AddrOfPinnedObject();
                     }
-                    fixed (byte* dataPointer = Encoding.UTF8.GetBytes(string.Concat(languages)))
+                    // SignalBorrowedBytestringArray 要一段连续的字节：从上面钉住的各语言串（不含结尾的 0）依次拷出
+                    byte[] joined = new byte[lengths.Sum(length => (int)length)];
+                    for (int i = 0, at = 0; i < languageData.Length; at += (int)lengths[i], i++)
+                    {
+                        Marshal.Copy(languageData[i], joined, at, (int)lengths[i]);
+                    }
+                    fixed (byte* dataPointer = joined)
                     fixed (UIntPtr* lengthsPointer = lengths)
                     {
                         languageArray = new SignalBorrowedBytestringArray
                         {
-                            Bytes = new SignalBorrowedBuffer { Base = (IntPtr)dataPointer, Length = (UIntPtr)Encoding.UTF8.GetByteCount(string.Concat(languages)) },
+                            Bytes = new SignalBorrowedBuffer { Base = (IntPtr)dataPointer, Length = (UIntPtr)joined.Length },
                             Lengths = new SignalBorrowedSliceOfUsize { Base = (IntPtr)lengthsPointer, Length = (UIntPtr)languageBytes.Length },
                         };
                         request = PromiseInvoker.InvokeBoolAsync(

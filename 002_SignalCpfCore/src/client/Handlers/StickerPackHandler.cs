@@ -138,6 +138,9 @@ internal sealed class StickerPackHandler
         var row = await _messages.GetStickerPackAsync(packIdHex, ct);
         if (row is null || row.IsDeleted || row.PackKey.Length != 32)
             return;
+        if (!_rest.Options.IsOfficialLike)
+            return;
+
         byte[] manifestCipher;
         try
         {
