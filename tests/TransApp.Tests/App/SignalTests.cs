@@ -112,10 +112,20 @@ public class SignalTests
         var dataDir = Path.Combine(TestHost.Dir, "data", "SignalCpf", "instances");
         Assert.True(File.Exists(Path.Combine(dataDir, appA.ID, "signalcpf.db")) && File.Exists(Path.Combine(dataDir, appB.ID, "signalcpf.db")));
 
-        // B 给 A 发（新会话）：撰写框输入、点发送；TransApp 的发送拦截先把正文译成发送语言
+        // B 在列表顶栏点“+”：空号码在浮层里被拒；填 A 的号码点“开始聊天”，A 的会话打开
         Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.ServiceId.Length > 0));
         var aci = On(() => { a.TryGetCurrentUser(out var user); return user.ServiceId; });
-        AppHost.Ui(() => b.SelectedConversation = new ConversationItemViewModel(new Conversation(aci, aci, "A", "", 0, 0, false)));
+        AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "+" })));
+        var newChat = Bound<UIElement>(viewB, "IsNewChatOpen");
+        Assert.Equal(Visibility.Visible, On(() => newChat.Visibility));
+        Press(newChat, "开始聊天");
+        AppHost.WaitFor(() => newChat.Find<TextBlock>().FirstOrDefault(t => t.Text == "请输入手机号码"));
+        AppHost.Ui(() => Bound<TextBox>(newChat, "NewChatNumber").Text = numberA);
+        Press(newChat, "开始聊天");
+        AppHost.WaitFor(() => b.SelectedConversation?.Id == aci && newChat.Visibility == Visibility.Collapsed ? "" : null, 30);
+        Assert.Contains(On(() => b.FilteredConversations), c => c.Id == aci);
+
+        // B 给 A 发（新会话）：撰写框输入、点发送；TransApp 的发送拦截先把正文译成发送语言
         Send(viewB, "你好");
         var sent = AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending && m.Status != MessageStatus.Failed), 60);
         Assert.Matches(@"^\[.*\] 你好$", sent.Body);
@@ -132,7 +142,50 @@ public class SignalTests
         Send(viewA, "谢谢");
         var reply = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending));
         Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
-        AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
+        var replyAtB = AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
+
+        // “⋮”：A 的会话设置里静音再取消，限时消息设为 1 天（B 的会话设置也显示 1 天），屏蔽再解除
+        UIElement Settings(SignalAppMobileView view)
+        {
+            AppHost.Click(AppHost.WaitFor(() => view.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "⋮" })));
+            var overlay = Bound<UIElement>(view, "IsChatSettingsOpen");
+            AppHost.WaitFor(() => overlay.Visibility == Visibility.Visible ? "" : null);
+            return overlay;
+        }
+        var settingsA = Settings(viewA);
+        Press(settingsA, "静音通知");
+        Press(settingsA, "取消静音通知");
+        AppHost.WaitFor(() => !a.SelectedConversation!.IsMuted && settingsA.Find<Button>().Any(x => x.Content as string == "静音通知") ? "" : null);
+        Press(settingsA, "1 天");
+        AppHost.WaitFor(() => settingsA.Find<TextBlock>().FirstOrDefault(t => t.Text == "限时消息：1 天"));
+        Press(settingsA, "屏蔽");
+        Press(settingsA, "解除屏蔽");
+        AppHost.WaitFor(() => !a.SelectedConversation!.IsBlocked && settingsA.Find<Button>().Any(x => x.Content as string == "屏蔽") ? "" : null);
+        Press(settingsA, "完成");
+        var settingsB = Settings(viewB);
+        AppHost.WaitFor(() => settingsB.Find<TextBlock>().FirstOrDefault(t => t.Text == "限时消息：1 天"), 30);
+        Press(settingsB, "完成");
+        Assert.False(On(() => a.IsChatSettingsOpen || b.IsChatSettingsOpen));
+
+        // “…”：A 在自己的回复旁点“…”（替身不排版，文档里的行内元素不进元素树：取它的 DataContext 做按下时做的事），
+        // 菜单里“编辑”把正文放进撰写框，改后发送，B 看到改过的；再“…”→“删除”，B 看到已删除
+        void Menu(string id)
+        {
+            var actions = AppHost.WaitFor(() => viewA.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>())
+                .SelectMany(l => l.Children.OfType<CPF.Documents.InlineUIContainer>()).Select(c => c.UIElement as MessageHoverActions)
+                .FirstOrDefault(h => (h?.DataContext as MessageItemViewModel)?.Id == id));
+            AppHost.Ui(() => ((IMessageItemActions)actions.DataContext).RequestContextMenu());
+        }
+        var menu = Bound<UIElement>(viewA, "IsMessageMenuOpen");
+        Menu(reply.Id);
+        Assert.Equal((Visibility.Visible, Visibility.Collapsed), On(() => (menu.Visibility, menu.Find<Button>().First(x => x.Content as string == "保存").Visibility)));
+        Press(menu, "编辑");
+        AppHost.WaitFor(() => a.ComposeText == reply.Body && menu.Visibility == Visibility.Collapsed ? "" : null);
+        Send(viewA, "不客气");
+        AppHost.WaitFor(() => replyAtB.Body.EndsWith("] 不客气") && replyAtB.MetaLabel.Contains("已编辑") ? "" : null, 30);
+        Menu(reply.Id);
+        Press(menu, "删除");
+        AppHost.WaitFor(() => replyAtB.IsDeleted && a.Messages.All(m => m.Id != reply.Id || m.IsDeleted) ? "" : null, 30);
 
         // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
         AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));

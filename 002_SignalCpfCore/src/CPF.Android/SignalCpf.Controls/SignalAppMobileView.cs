@@ -4,6 +4,7 @@ using CPF.Drawing;
 using CPF.Input;
 using CPF.Shapes;
 using CPF.Threading;
+using SignalCpf.Client.Handlers;
 using SignalCpf.Controls.ViewModels;
 using SignalCpf.Core.Util;
 
@@ -83,6 +84,9 @@ public sealed class SignalAppMobileView : Control
         Children.Add(_chatShell);
         Children.Add(BuildCallHistoryOverlay());
         Children.Add(BuildCallOverlay());
+        Children.Add(BuildNewChatOverlay());
+        Children.Add(BuildChatSettingsOverlay());
+        Children.Add(BuildMessageMenuOverlay());
 
         ApplyPages();
         ApplyBindSteps();
@@ -1335,6 +1339,132 @@ public sealed class SignalAppMobileView : Control
             new TitleSpec("通话", 20, Bold: true, TextBinding: "CallTitle", TextAlignment: TextAlignment.Center,
                 SubtitleBinding: "CallStatusLabel", SubtitleTextAlignment: TextAlignment.Center),
             content), () => { });
+    }
+
+    /// <summary>新会话（OverlayId.NewChat，NewChatStep.FindPhone）：注册页所选区号 + 号码，“开始聊天”查找后打开会话；空号码或查不到时提示在浮层里。</summary>
+    private UIElement BuildNewChatOverlay()
+    {
+        var content = new StackPanel
+        {
+            Width = "100%",
+            Bindings = { { "Visibility", "NewChatStep", BindingMode.OneWay, s => s is NewChatStep.FindPhone ? Visibility.Visible : Visibility.Collapsed } },
+            Children =
+            {
+                new Border
+                {
+                    Width = "100%", Height = 48,
+                    Background = "#F2F2F4", BorderFill = "Transparent", CornerRadius = "12",
+                    Child = new DockPanel
+                    {
+                        Width = "100%", Height = 48,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                [DockPanel.Dock] = Dock.Left, FontSize = 17, FontFamily = "Microsoft YaHei UI", Foreground = "#1B1B1B",
+                                MarginLeft = 16, MarginTop = "auto", MarginBottom = "auto",
+                                Bindings = { { "Text", "RegisterCountryCode", BindingMode.OneWay } }
+                            },
+                            new TextBox
+                            {
+                                Width = "100%", Height = 48, FontSize = 17,
+                                FontFamily = "Microsoft YaHei UI", Background = "Transparent",
+                                BorderFill = "Transparent", Padding = "8,12,12,0",
+                                Bindings = { { "Text", "NewChatNumber" } },
+                            },
+                        }
+                    }
+                },
+                AccentButton("开始聊天", 160, 40, () => _viewModel.StartNewChatCommand.Execute(null), marginTop: 16, centered: true),
+                StatusBlock(12),
+            }
+        };
+        return OverlayShell.Build(new OverlaySpec(
+            OverlayId.NewChat,
+            "IsNewChatOpen",
+            90,
+            new BackdropSpec("rgba(0,0,0,0.5)"),
+            new CardSpec(Width: 340, CornerRadius: "20", BackgroundTheme: "ThemeSurface", Padding: "20"),
+            new TitleSpec("新会话", 18, Bold: true, SubtitleText: "输入对方的手机号码"),
+            content), () => _viewModel.IsNewChatOpen = false);
+    }
+
+    /// <summary>会话设置（OverlayId.ChatSettings，顶栏“⋮”）：标题是会话名，副标题是对方的 about；静音、限时消息、屏蔽。</summary>
+    private UIElement BuildChatSettingsOverlay()
+    {
+        Button Toggle(string flag, string on, string off, Action onClick)
+        {
+            Button button = LinkButton(off, onClick);
+            button.Bindings.Add("Content", "SelectedConversation." + flag, BindingMode.OneWay, v => v is true ? on : off);
+            return button;
+        }
+
+        var timers = new StackPanel { Orientation = Orientation.Horizontal, MarginLeft = "auto", MarginRight = "auto" };
+        foreach (int seconds in new[] { 0, 3600, 86400, 604800 })
+            timers.Children.Add(LinkButton(MessageSocketHandler.FormatExpireTimer(seconds), () => _viewModel.SetChatExpireTimerCommand.Execute(seconds)));
+        TextBlock timerLine = Body("", 14, center: true, marginTop: 8);
+        timerLine.Bindings.Add("Text", "SelectedConversation", BindingMode.OneWay,
+            c => MessageSocketHandler.ExpirePreview((c as ConversationItemViewModel)?.ExpireTimerSeconds ?? 0));
+        var content = new StackPanel
+        {
+            Width = "100%",
+            Children =
+            {
+                Toggle(nameof(ConversationItemViewModel.IsMuted), "取消静音通知", "静音通知", () => _viewModel.ToggleChatMuteCommand.Execute(null)),
+                timerLine,
+                timers,
+                Toggle(nameof(ConversationItemViewModel.IsBlocked), "解除屏蔽", "屏蔽", () => _viewModel.ToggleChatBlockedCommand.Execute(null)),
+                LinkButton("完成", () => _viewModel.IsChatSettingsOpen = false),
+            }
+        };
+        return OverlayShell.Build(new OverlaySpec(
+            OverlayId.ChatSettings,
+            "IsChatSettingsOpen",
+            90,
+            new BackdropSpec("rgba(0,0,0,0.5)"),
+            new CardSpec(Width: 340, CornerRadius: "20", BackgroundTheme: "ThemeSurface", Padding: "20"),
+            new TitleSpec("会话设置", 18, Bold: true, TextBinding: "SelectedConversationTitle", SubtitleBinding: "ChatSettingsAbout"),
+            content), () => _viewModel.IsChatSettingsOpen = false);
+    }
+
+    /// <summary>消息菜单（OverlayId.MessageContextMenu，消息旁的“…”）：回复、转发、复制、保存（有附件时）、编辑（自己的文字消息）、删除。</summary>
+    private UIElement BuildMessageMenuOverlay()
+    {
+        Button Item(string text, Action<IMessageItemActions> act, Func<MessageItemViewModel, bool>? shown = null)
+        {
+            Button button = LinkButton(text, () =>
+            {
+                if (_viewModel.MenuMessage is not { } message)
+                    return;
+                _viewModel.MenuMessage = null;
+                act(message);
+            });
+            if (shown is not null)
+                button.Bindings.Add("Visibility", "MenuMessage", BindingMode.OneWay, m => m is MessageItemViewModel x && shown(x) ? Visibility.Visible : Visibility.Collapsed);
+            return button;
+        }
+
+        var content = new StackPanel
+        {
+            Width = "100%",
+            Children =
+            {
+                Item("回复", m => m.RequestReply()),
+                Item("转发", m => m.RequestForward()),
+                Item("复制", m => m.RequestCopy()),
+                Item("保存", m => m.RequestSave(), m => m.HasAttachment),
+                Item("编辑", m => m.RequestEdit(), m => m is { IsOutgoing: true, IsDeleted: false, HasVisibleBody: true, HasAttachment: false, HasPoll: false }),
+                Item("删除", m => m.RequestDelete()),
+            }
+        };
+        return OverlayShell.Build(new OverlaySpec(
+            OverlayId.MessageContextMenu,
+            "IsMessageMenuOpen",
+            90,
+            new BackdropSpec("rgba(0,0,0,0.5)"),
+            new CardSpec(Width: 240, CornerRadius: "20", BackgroundTheme: "ThemeSurface", Padding: "12"),
+            null,
+            content), () => _viewModel.MenuMessage = null);
     }
 
     private UIElement BuildSettingsPage()
