@@ -122,17 +122,24 @@ public class SignalTests
 
         // A：会话列表里出现 B，点开，线程里是 B 发来的正文，下面是 TransApp 线路的译文行
         var bAci = On(() => { b.TryGetCurrentUser(out var user); return user.ServiceId; });
+        // 已读：B 再发一条，A 的列表里这个会话有两条未读
+        Send(viewB, "在吗");
+        AppHost.WaitFor(() => a.Conversations.FirstOrDefault(c => c.Id == bAci)?.UnreadCount == 2 ? "" : null, 30);
         var row = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == bAci));
         AppHost.Ui(() => row.RaiseEvent(new CPF.Input.MouseButtonEventArgs(row), nameof(UIElement.MouseDown)));
         var got = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == sent.Body));
         var line = AppHost.WaitFor(() => got.HasProcessedLine && got.ProcessedLine != "翻译中" ? got.ProcessedLine : null, 30);
         Assert.Matches(@"^译文：\[.*\] \[.*\] 你好$", line);
+        // A 点开后 B 的两条都成已读
+        AppHost.WaitFor(() => b.Messages.Count(m => m.IsOutgoing) == 2 && b.Messages.All(m => !m.IsOutgoing || m.Status == MessageStatus.Read) ? "" : null, 30);
 
         // A 回复：发送拦截改写正文，B 收到的是改写后的
         Send(viewA, "谢谢");
         var reply = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending));
         Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
         AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
+        // 打开着的线程里收到的消息不算未读
+        AppHost.WaitFor(() => b.SelectedConversation is { UnreadCount: 0 } c && c.Preview.Contains("谢谢") ? "" : null, 30);
 
         // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
         AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));
