@@ -83,6 +83,13 @@ public sealed partial class SignalClient : IProfileCommands
     {
         var (account, _) = await RequireAccountAsync(cancellationToken);
         var self = await _store.GetContactAsync(account.Aci, cancellationToken);
+        // 关联设备：名字在主手机设的资料里，本机还没有时按资料密钥取一次
+        if (string.IsNullOrEmpty(self?.ProfileName) && account.DeviceId != 1 && account.ProfileKey is { Length: 32 } profileKey)
+        {
+            try { await _socket.RefreshProfileAsync(account.Aci, profileKey, cancellationToken); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { }
+            self = await _store.GetContactAsync(account.Aci, cancellationToken);
+        }
         var prefs = await _socket.TryLoadNumberPrivacyAsync(cancellationToken);
         return new OwnProfile(self?.ProfileName ?? "", self?.About ?? "", self?.AvatarPath,
             prefs?.SharePhoneNumber ?? false, prefs?.Discoverable ?? true, account.Username);
@@ -152,6 +159,7 @@ public sealed partial class SignalClient : IProfileCommands
             await AfterStoragePushAsync(_socket.PushPhoneNumberPrivacyAsync(sharePhoneNumber ?? prefs?.SharePhoneNumber ?? false,
                 discoverableByPhoneNumber ?? prefs?.Discoverable ?? true, ct), ct);
         }
+        await _state.EmitAsync(new SidecarEvent.AccountStatusChanged(ToStatus(account)), ct);
         return await GetOwnProfileAsync(ct) with { AboutEmoji = aboutEmoji };
     }
 

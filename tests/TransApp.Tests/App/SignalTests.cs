@@ -1,6 +1,7 @@
 using CPF;
 using CPF.Controls;
 using CPF.Threading;
+using System.Reflection;
 using SignalCpf.Controls;
 using SignalCpf.Controls.ViewModels;
 using SignalCpf.Core.Models;
@@ -173,6 +174,13 @@ public class SignalTests
         Assert.Equal("拨出 · 语音通话", call.Preview);
         Press(viewA, "关闭");
         Assert.False(On(() => a.IsCallHistoryOpen));
+
+        // 设置页（“我”）：B 的客户端设了名字，页上显示出来
+        var clientB = (SignalCpf.Client.SignalClient)typeof(MainViewModel).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(b)!;
+        clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
+        AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Find<TextBlock>().Any(t => t.Text == "我"))));
+        var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
+        AppHost.WaitFor(() => ownName.Text == "Bob" ? "" : null);
 
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");

@@ -1763,6 +1763,8 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
 
     internal Task RefreshProfilesAsync(CancellationToken ct) => _profiles.RefreshAllAsync(ct);
 
+    internal Task RefreshProfileAsync(string serviceId, byte[] profileKey, CancellationToken ct) => _profiles.RefreshAsync(serviceId, profileKey, ct, true, false);
+
     internal Task RefreshGroupsAsync(CancellationToken ct) => _groups.RefreshAllAsync(ct);
 
     internal Task SyncStorageAsync(byte[] masterKey, CancellationToken ct) => SyncStorageThenRefreshGroupsAsync(masterKey, ct);
