@@ -182,6 +182,19 @@ public class SignalTests
         var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
         AppHost.WaitFor(() => ownName.Text == "Bob" ? "" : null);
 
+        // 删除账户 B（确认“是”）：它的 Signal 客户端关掉（存储关上），A 再发的消息它收不到（A 那边停在“已发送”）
+        var walB = Path.Combine(dataDir, appB.ID, "signalcpf.db-wal");
+        Assert.True(File.Exists(walB));
+        var itemB = AppHost.WaitFor(() => main.appCenterView.Find<AppListItem>().FirstOrDefault(x => x is not AppListItemTop && x.IsInitialized && x.DataContext == appB));
+        Dispatcher.MainThread.BeginInvoke(() => itemB.Find<FaButton>().First(x => x.ToolTip?.ToString() == "删除").RaiseEvent(new RoutedEventArgs(null), nameof(Button.Click)));
+        var box = AppHost.WaitFor(() => Window.Windows.OfType<Controls.MessageBox.MessageBoxImpl>().FirstOrDefault());
+        AppHost.Click(AppHost.WaitFor(() => box.Find<ElButton>().FirstOrDefault(x => (string)x.Content == "是")));
+        AppHost.WaitFor(() => File.Exists(walB) ? null : "");
+        Send(viewA, "还在吗");
+        var late = AppHost.WaitFor(() => a.Messages.LastOrDefault(m => m.IsOutgoing && m.Status == MessageStatus.Sent), 30);
+        Thread.Sleep(2000);
+        Assert.Equal(MessageStatus.Sent, On(() => late.Status));
+
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");
         Assert.True(File.Exists(wal));

@@ -415,7 +415,7 @@ namespace TransApp.View
         }
 
 
-        public void CloseBrowser()
+        public virtual void CloseBrowser()
         {
             if (webBrowser == null)
                 return;

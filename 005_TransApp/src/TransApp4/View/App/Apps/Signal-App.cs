@@ -246,6 +246,13 @@ namespace TransApp.View.App
             catch { }
         }
 
+        // 账户被删除或休眠：没有浏览器可关，关掉这个账户的 Signal 客户端
+        public override void CloseBrowser()
+        {
+            _shuttingDown = true;
+            _ = ShutdownSignalRuntimeAsync(detachView: true);
+        }
+
         private void CreateSignalRuntime()
         {
             string? instanceName = SignalCpfApp.NormalizeInstanceName(ID);
