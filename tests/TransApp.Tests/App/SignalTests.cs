@@ -1,6 +1,7 @@
 using CPF;
 using CPF.Controls;
 using CPF.Threading;
+using System.Reflection;
 using SignalCpf.Controls;
 using SignalCpf.Controls.ViewModels;
 using SignalCpf.Core.Models;
@@ -132,17 +133,24 @@ public class SignalTests
 
         // A：会话列表里出现 B，点开，线程里是 B 发来的正文，下面是 TransApp 线路的译文行
         var bAci = On(() => { b.TryGetCurrentUser(out var user); return user.ServiceId; });
+        // 已读：B 再发一条，A 的列表里这个会话有两条未读
+        Send(viewB, "在吗");
+        AppHost.WaitFor(() => a.Conversations.FirstOrDefault(c => c.Id == bAci)?.UnreadCount == 2 ? "" : null, 30);
         var row = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == bAci));
         AppHost.Ui(() => row.RaiseEvent(new CPF.Input.MouseButtonEventArgs(row), nameof(UIElement.MouseDown)));
         var got = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == sent.Body));
         var line = AppHost.WaitFor(() => got.HasProcessedLine && got.ProcessedLine != "翻译中" ? got.ProcessedLine : null, 30);
         Assert.Matches(@"^译文：\[.*\] \[.*\] 你好$", line);
+        // A 点开后 B 的两条都成已读
+        AppHost.WaitFor(() => b.Messages.Count(m => m.IsOutgoing) == 2 && b.Messages.All(m => !m.IsOutgoing || m.Status == MessageStatus.Read) ? "" : null, 30);
 
         // A 回复：发送拦截改写正文，B 收到的是改写后的
         Send(viewA, "谢谢");
         var reply = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending));
         Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
         var replyAtB = AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
+        // 打开着的线程里收到的消息不算未读
+        AppHost.WaitFor(() => b.SelectedConversation is { UnreadCount: 0 } c && c.Preview.Contains("谢谢") ? "" : null, 30);
 
         // “⋮”：A 的会话设置里静音再取消，限时消息设为 1 天（B 的会话设置也显示 1 天），屏蔽再解除
         UIElement Settings(SignalAppMobileView view)
@@ -219,6 +227,26 @@ public class SignalTests
         Assert.Equal("拨出 · 语音通话", call.Preview);
         Press(viewA, "关闭");
         Assert.False(On(() => a.IsCallHistoryOpen));
+
+        // 设置页（“我”）：B 的客户端设了名字，页上显示出来
+        var clientB = (SignalCpf.Client.SignalClient)typeof(MainViewModel).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(b)!;
+        clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
+        AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Find<TextBlock>().Any(t => t.Text == "我"))));
+        var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
+        AppHost.WaitFor(() => ownName.Text == "Bob" ? "" : null);
+
+        // 删除账户 B（确认“是”）：它的 Signal 客户端关掉（存储关上），A 再发的消息它收不到（A 那边停在“已发送”）
+        var walB = Path.Combine(dataDir, appB.ID, "signalcpf.db-wal");
+        Assert.True(File.Exists(walB));
+        var itemB = AppHost.WaitFor(() => main.appCenterView.Find<AppListItem>().FirstOrDefault(x => x is not AppListItemTop && x.IsInitialized && x.DataContext == appB));
+        Dispatcher.MainThread.BeginInvoke(() => itemB.Find<FaButton>().First(x => x.ToolTip?.ToString() == "删除").RaiseEvent(new RoutedEventArgs(null), nameof(Button.Click)));
+        var box = AppHost.WaitFor(() => Window.Windows.OfType<Controls.MessageBox.MessageBoxImpl>().FirstOrDefault());
+        AppHost.Click(AppHost.WaitFor(() => box.Find<ElButton>().FirstOrDefault(x => (string)x.Content == "是")));
+        AppHost.WaitFor(() => File.Exists(walB) ? null : "");
+        Send(viewA, "还在吗");
+        var late = AppHost.WaitFor(() => a.Messages.LastOrDefault(m => m.IsOutgoing && m.Body.EndsWith("还在吗") && m.Status == MessageStatus.Sent), 30);
+        Thread.Sleep(2000);
+        Assert.Equal(MessageStatus.Sent, On(() => late.Status));
 
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");
