@@ -5,8 +5,12 @@ using Belvevio;
 using Google.Protobuf;
 using SignalCpf.Client.Handlers;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Util;
 using SignalCpf.Net.Crypto;
 using SignalCpf.Storage;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Jpeg;
+using SixLabors.ImageSharp.Processing;
 
 namespace SignalCpf.Client;
 
@@ -47,7 +51,7 @@ public sealed partial class SignalClient
         var conversation = await _store.GetConversationAsync(conversationId, ct);
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var messageId = Guid.NewGuid().ToString("N");
-        var staged = await StageAttachmentAsync(messageId, filePath, ct);
+        var staged = await ScaleSentImageAsync(await StageAttachmentAsync(messageId, filePath, ct), gif, voiceNote, ct);
         staged = staged with { SentAtMs = now, IsVoiceMessage = voiceNote, IsGif = gif, SenderServiceId = account.Aci };
 
         var flags = (voiceNote ? (uint)AttachmentPointer.Types.Flags.VoiceMessage : 0)
@@ -73,6 +77,37 @@ public sealed partial class SignalClient
             TextStyles: textStyles is { Count: > 0 } ? textStyles : null);
         return await SendNewMessageAsync(conversationId, recipientServiceId, conversation, data, message,
             viewOnce ? "[一次性查看]" : AttachmentPipeline.Preview(body, [staged]), ct);
+    }
+
+    /// <summary>
+    /// 要发的图片按 <see cref="SentImageQuality"/>（高清照片设置定最长边与 JPEG 质量）缩到最长边以内、存成 JPEG；
+    /// GIF、语音、够小的图与读不了的图原样发。
+    /// </summary>
+    private async Task<AttachmentInfo> ScaleSentImageAsync(AttachmentInfo staged, bool gif, bool voiceNote, CancellationToken ct)
+    {
+        var highQuality = _state.HighQualitySentMedia;
+        if (!SentImageQuality.ShouldScale(staged.ContentType, gif, voiceNote) || staged.Size > SentImageQuality.MaxSourceBytes)
+            return staged;
+        try
+        {
+            using var image = await Image.LoadAsync(staged.LocalPath, ct);
+            if (SentImageQuality.ShouldKeepOriginal(staged.ContentType, image.Width, image.Height, staged.Size, highQuality))
+                return staged;
+            var (width, height) = SentImageQuality.Fit(image.Width, image.Height, SentImageQuality.MaxEdge(highQuality));
+            image.Mutate(x => x.Resize(width, height));
+            var jpeg = Path.ChangeExtension(staged.LocalPath, ".jpg");
+            await image.SaveAsJpegAsync(jpeg, new JpegEncoder { Quality = (int)SentImageQuality.JpegQuality(highQuality) }, ct);
+            if (jpeg != staged.LocalPath)
+                File.Delete(staged.LocalPath);
+            return staged with
+            {
+                FileName = SentImageQuality.JpegFileName(staged.FileName), ContentType = "image/jpeg", Size = new FileInfo(jpeg).Length, LocalPath = jpeg,
+            };
+        }
+        catch (Exception ex) when (ex is UnknownImageFormatException or InvalidImageContentException or NotSupportedException)
+        {
+            return staged;
+        }
     }
 
     /// <summary>加密（AttachmentCipher）并上传到 CDN，返回放进消息的附件指针。</summary>
@@ -161,18 +196,15 @@ public sealed partial class SignalClient
         return await StickerPacks.ListInstalledAsync(cancellationToken);
     }
 
-    /// <summary>在已装的包里把它前移（delta 小于 0）或后移，位置重新按 0、1、2… 排。</summary>
+    /// <summary>在已装的包里（按显示顺序）把它与前一个（delta 小于 0）或后一个交换（StickerPackOrder.Move，首项位次最高）。</summary>
     public async Task MoveStickerPackAsync(string packId, int delta, CancellationToken cancellationToken = default)
     {
         await EnsureReadyAsync(cancellationToken);
-        var packs = (await _store.ListStickerPacksAsync(cancellationToken)).Where(p => !p.IsDeleted).OrderBy(p => p.Position).ToList();
-        var index = packs.FindIndex(p => p.PackId == packId);
-        if (index < 0)
+        var packs = (await _store.ListStickerPacksAsync(cancellationToken)).Where(p => !p.IsDeleted).Select(p => p.PackId).ToList();
+        if (!packs.Contains(packId, StringComparer.OrdinalIgnoreCase))
             throw new InvalidOperationException("没有装这个贴纸包。");
-        var pack = packs[index];
-        packs.RemoveAt(index);
-        packs.Insert(Math.Clamp(index + delta, 0, packs.Count), pack);
-        await _store.SetStickerPackPositionsAsync(packs.Select((p, i) => (p.PackId, i)).ToList(), cancellationToken);
+        if (StickerPackOrder.Move(packs, packId, delta) is { } positions)
+            await _store.SetStickerPackPositionsAsync(positions, cancellationToken);
     }
 
     /// <summary>发一张已装的贴纸：贴纸图加密上传，连同包 id、包密钥放进 DataMessage.Sticker。</summary>

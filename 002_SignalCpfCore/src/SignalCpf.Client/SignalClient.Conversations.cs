@@ -1,5 +1,6 @@
 using Belvevio;
 using Google.Protobuf;
+using SignalCpf.Client.Handlers;
 using SignalCpf.Core.Models;
 
 namespace SignalCpf.Client;
@@ -101,6 +102,50 @@ public sealed partial class SignalClient
         {
             Sent = new SyncMessage.Types.Sent { DestinationServiceId = conversation.ServiceId, Timestamp = (ulong)now, Message = data },
         }, now, ct);
+    }
+
+    /// <summary>
+    /// 限时消息到时删掉：客户端在用时每秒清一次到期的消息、动态与通话记录。删掉的消息以 MessageUpdated 报给打开着的线程，
+    /// 最后一条被删的会话换上剩下的最新一条作预览，以 ConversationUpdated 报给列表。
+    /// </summary>
+    private async Task SweepExpiredAsync(CancellationToken ct)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
+        try
+        {
+            while (await timer.WaitForNextTickAsync(ct))
+            {
+                try
+                {
+                    var expired = await _store.DeleteExpiredMessagesAsync(ct);
+                    foreach (var message in expired)
+                        await _state.EmitAsync(new SidecarEvent.MessageUpdated(message), ct);
+                    foreach (var group in expired.GroupBy(m => m.ConversationId))
+                    {
+                        var conversation = await _store.GetConversationAsync(group.Key, ct);
+                        var latest = (await _store.GetMessagesAsync(group.Key, 1, ct)).FirstOrDefault();
+                        if (conversation is null || latest?.SentAtMs > group.Max(m => m.SentAtMs))
+                            continue;
+                        await _store.UpsertConversationAsync(conversation with
+                        {
+                            LastMessagePreview = latest is null ? "" : AttachmentPipeline.Preview(latest.Body, latest.Attachments ?? []),
+                        }, ct);
+                        await EmitConversationAsync(group.Key, ct);
+                    }
+                    if (await _store.DeleteExpiredStoriesAsync(ct) > 0)
+                        await _state.EmitAsync(new SidecarEvent.StoriesChanged(), ct);
+                    if (await _store.DeleteExpiredCallHistoryAsync(ct) > 0)
+                        await _state.EmitAsync(new SidecarEvent.CallHistoryChanged(), ct);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // 存储一时打不开：下一秒再清
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     public async Task<IReadOnlyList<ContactInfo>> ListConversationMembersAsync(string conversationId, CancellationToken cancellationToken = default)

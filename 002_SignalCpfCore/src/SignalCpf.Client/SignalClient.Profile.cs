@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using SignalCpf.Core.Abstractions;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Util;
 using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Crypto;
 using SignalCpf.Net.Http;
@@ -105,6 +106,14 @@ public sealed partial class SignalClient : IProfileCommands
             throw new ArgumentException("名字不能为空。", nameof(name));
         var (profileKey, version, commitment) = ProfileVersion(account);
 
+        // 号码隐私：不让按号码找到时也不分享号码（NumberPrivacy），资料与存储服务用同一对
+        (bool ShareMobileNumber, bool DiscoverableByNumber)? privacy = null;
+        if (sharePhoneNumber is not null || discoverableByPhoneNumber is not null)
+        {
+            var prefs = await _socket.TryLoadNumberPrivacyAsync(ct);
+            privacy = NumberPrivacy.Coerce(sharePhoneNumber ?? prefs?.SharePhoneNumber ?? false, discoverableByPhoneNumber ?? prefs?.Discoverable ?? true);
+        }
+
         var self = await _store.GetContactAsync(account.Aci, ct);
         var nameBytes = Encoding.UTF8.GetBytes(name.Trim());
         var aboutBytes = Encoding.UTF8.GetBytes(about ?? "");
@@ -117,8 +126,8 @@ public sealed partial class SignalClient : IProfileCommands
                 aboutBytes.Length <= 128 ? 128 : aboutBytes.Length <= 254 ? 254 : 512)),
             AboutEmoji = string.IsNullOrEmpty(aboutEmoji) ? null
                 : Convert.ToBase64String(ProfileCipher.Encrypt(profileKey, Encoding.UTF8.GetBytes(aboutEmoji), 32)),
-            PhoneNumberSharing = sharePhoneNumber is { } share
-                ? Convert.ToBase64String(ProfileCipher.Encrypt(profileKey, [(byte)(share ? 1 : 0)]))
+            PhoneNumberSharing = privacy is { } share
+                ? Convert.ToBase64String(ProfileCipher.Encrypt(profileKey, [(byte)(share.ShareMobileNumber ? 1 : 0)]))
                 : null,
             Avatar = avatarFilePath is not null,
             SameAvatar = avatarFilePath is null && !removeAvatar && self?.AvatarPath is not null,
@@ -148,12 +157,8 @@ public sealed partial class SignalClient : IProfileCommands
             AvatarPath = avatarPath ?? "",
         }, ct);
 
-        if (sharePhoneNumber is not null || discoverableByPhoneNumber is not null)
-        {
-            var prefs = await _socket.TryLoadNumberPrivacyAsync(ct);
-            await AfterStoragePushAsync(_socket.PushPhoneNumberPrivacyAsync(sharePhoneNumber ?? prefs?.SharePhoneNumber ?? false,
-                discoverableByPhoneNumber ?? prefs?.Discoverable ?? true, ct), ct);
-        }
+        if (privacy is { } pair)
+            await AfterStoragePushAsync(_socket.PushPhoneNumberPrivacyAsync(pair.ShareMobileNumber, pair.DiscoverableByNumber, ct), ct);
         await _state.EmitAsync(new SidecarEvent.AccountStatusChanged(ToStatus(account)), ct);
         return await GetOwnProfileAsync(ct) with { AboutEmoji = aboutEmoji };
     }

@@ -61,6 +61,7 @@ public sealed partial class SignalClient : IAccountCommands, IConversationComman
             if (account is not null)
                 _state.SetAccountAndProtocol(account, SignalProtocolFactory.Create(_store, account));
             _ready = true;
+            _ = SweepExpiredAsync(_lifetime.Token);
         }
         finally
         {

@@ -195,6 +195,16 @@ public class SignalTests
         Press(menu, "删除");
         AppHost.WaitFor(() => replyAtB.IsDeleted && a.Messages.All(m => m.Id != reply.Id || m.IsDeleted) ? "" : null, 30);
 
+        // 限时消息：A 把会话设成 10 秒，A 发一条、B 回一条，到时两边打开着的线程里都没有了
+        AppHost.Ui(() => a.SetChatExpireTimerCommand.Execute(10));
+        AppHost.WaitFor(() => b.SelectedConversation?.ExpireTimerSeconds == 10 ? "" : null, 30);
+        Send(viewA, "限时");
+        AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => m.Body.EndsWith("限时")), 30);
+        Send(viewB, "收到");
+        AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.Body.EndsWith("收到")), 30);
+        AppHost.WaitFor(() => a.Messages.Concat(b.Messages).All(m => !m.Body.EndsWith("限时") && !m.Body.EndsWith("收到")) ? "" : null, 30);
+        AppHost.Ui(() => a.SetChatExpireTimerCommand.Execute(0));
+
         // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
         AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));
         AppHost.WaitFor(() => b.IsCallIncoming ? "" : null, 30);

@@ -1,4 +1,5 @@
 using SignalCpf;
+using SignalCpf.Controls.ViewModels;
 using SignalCpf.Core.Models;
 using Xunit;
 
@@ -59,5 +60,14 @@ public class CallClientTests : SignalAccountsTest
         var synced = await WaitForAsync(() => laptop.Client.ListCallHistoryAsync(), list => list.Count == 1, "the call on alice's laptop");
         Assert.Equal(atAlice.Single().CallId, synced[0].CallId);
         Assert.True(synced[0].IsOutgoing && synced[0].Accepted);
+
+        // carol 再打，bob 没接，carol 挂断：bob 的通话列表里这通未接来电是未读的，打开列表（标为已读）之后不再是
+        await carol.Client.StartDirectCallAsync(bobAci, false);
+        await WaitForEventAsync(bob, Phase(DirectCallPhase.IncomingRinging), "bob's phone rings for carol");
+        await carol.Client.HangupCallAsync();
+        var missed = await WaitForAsync(() => bob.Client.ListCallHistoryAsync(), list => list.Any(c => c.EndReason == DirectCallEndReason.Missed), "bob's missed call");
+        Assert.Equal("未读 · 呼入 · 未接", new CallHistoryItemViewModel(missed.First(c => c.EndReason == DirectCallEndReason.Missed), "carol").Preview);
+        await bob.Client.MarkCallHistoryReadAsync();
+        Assert.DoesNotContain(await bob.Client.ListCallHistoryAsync(), c => c.Unseen);
     }
 }

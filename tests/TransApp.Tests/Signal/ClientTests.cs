@@ -143,20 +143,38 @@ public class ClientTests : SignalAccountsTest
         await alice.Client.SaveDraftAsync(bobAci, "half a thought");
         await alice.Client.SetConversationMutedUntilAsync(bobAci, mutedUntil);
         await alice.Client.SetConversationArchivedAsync(bobAci, true);
-        await alice.Client.SetExpireTimerAsync(bobAci, 3600);
+        await alice.Client.SetExpireTimerAsync(bobAci, 10);
         var conversation = (await alice.Client.ListConversationsAsync()).Single(c => c.Id == bobAci);
         Assert.True(conversation.IsPinned);
         Assert.Equal("half a thought", conversation.Draft);
         Assert.Equal(mutedUntil, conversation.MutedUntilMs);
         Assert.True(conversation.IsArchived);
-        Assert.Equal(3600, conversation.ExpireTimerSeconds);
+        Assert.Equal(10, conversation.ExpireTimerSeconds);
 
-        // 消失时间告诉了对方，之后的消息带着它
-        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci && c.ExpireTimerSeconds == 3600), "peer's timer");
-        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "gone in an hour");
-        var message = (await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "gone in an hour"), "timed message"))
-            .Single(m => m.Body == "gone in an hour");
-        Assert.Equal(3600, message.ExpireTimerSeconds);
+        // 消失时间告诉了对方，之后两边的消息都带着它
+        await WaitForAsync(() => bob.Client.ListConversationsAsync(), list => list.Any(c => c.Id == aliceAci && c.ExpireTimerSeconds == 10), "peer's timer");
+        await alice.Client.SendTextMessageAsync(bobAci, bobAci, "gone soon");
+        var message = (await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.Any(m => m.Body == "gone soon"), "timed message"))
+            .Single(m => m.Body == "gone soon");
+        Assert.Equal(10, message.ExpireTimerSeconds);
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "gone too");
+        await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Any(m => m.Body == "gone too"), "timed reply");
+
+        // 这个会话里的一通未接来电：新行记为未看，到期时间按会话的 10 秒算；一条一秒后到期的动态
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        using var store = new SqliteMessageStore(Path.Combine(_root.DataDirectory, "instances", "alice"));
+        await store.UpsertCallHistoryAsync(new CallHistoryItem(7, bobAci, bobAci, false, DirectCallMediaKind.Audio, false, DirectCallEndReason.Missed, now));
+        var call = await store.GetCallHistoryAsync(7, bobAci);
+        Assert.True(call.Unseen);
+        Assert.Equal(now + 10_000, call.ExpiresAtMs);
+        await store.UpsertStoryAsync(new StoryItem(aliceAci, now, now + 1000, true, false, null, "story", false));
+
+        // 到时两边的消息都删掉，会话预览不再是删掉的消息；动态与通话记录也删掉
+        await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.All(m => !m.Body.StartsWith("gone")), "alice's timed messages gone");
+        await WaitForAsync(() => bob.Client.GetMessagesAsync(aliceAci), list => list.All(m => !m.Body.StartsWith("gone")), "bob's timed messages gone");
+        Assert.Equal("hi", (await alice.Client.ListConversationsAsync()).Single(c => c.Id == bobAci).LastMessagePreview);
+        Assert.Null(await store.GetStoryAsync(aliceAci, now));
+        await WaitForAsync(() => store.GetCallHistoryAsync(7, bobAci), row => row is null, "expired call row");
     }
 
     [Fact]

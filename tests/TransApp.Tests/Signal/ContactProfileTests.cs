@@ -46,7 +46,8 @@ public class ContactProfileTests : IDisposable
         Assert.Equal(username, await bob.Client.GetContactUsernameAsync(aliceAci));
         await Assert.ThrowsAsync<InvalidOperationException>(() => bob.Client.SetOwnUsernameAsync(username));
         var link = await alice.Client.GetOwnUsernameLinkAsync();
-        Assert.Equal(aliceAci, (await bob.Client.LookupUsernameAsync(link)).ServiceId);
+        // 粘贴时折了行的链接也认
+        Assert.Equal(aliceAci, (await bob.Client.LookupUsernameAsync(link.Insert(40, "\n"))).ServiceId);
         var newLink = await alice.Client.ResetOwnUsernameLinkAsync();
         Assert.NotEqual(link, newLink);
         Assert.Equal(404, (await Assert.ThrowsAsync<SignalApiException>(() => bob.Client.LookupUsernameAsync(link))).StatusCode);

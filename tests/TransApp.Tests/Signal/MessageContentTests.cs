@@ -7,6 +7,8 @@ using SignalCpf.Core.Models;
 using SignalCpf.Core.Options;
 using SignalCpf.Core.Util;
 using SignalCpf.Net.Crypto;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
@@ -38,10 +40,23 @@ public class MessageContentTests : SignalAccountsTest
         Directory.CreateDirectory(dir);
         var report = RandomNumberGenerator.GetBytes(3000);
         var voice = RandomNumberGenerator.GetBytes(700);
-        var photo = RandomNumberGenerator.GetBytes(1200);
+        // 小图原样发出
+        using var small = new MemoryStream();
+        new Image<Rgb24>(40, 30).SaveAsPng(small);
+        var photo = small.ToArray();
         File.WriteAllBytes(Path.Combine(dir, "report.pdf"), report);
         File.WriteAllBytes(Path.Combine(dir, "note.m4a"), voice);
         File.WriteAllBytes(Path.Combine(dir, "secret.png"), photo);
+        using (var big = new Image<Rgb24>(3000, 2000))
+        {
+            big.ProcessPixelRows(rows =>
+            {
+                for (var y = 0; y < rows.Height; y++)
+                    for (var x = 0; x < rows.Width; x++)
+                        rows.GetRowSpan(y)[x] = new Rgb24((byte)x, (byte)y, (byte)(x ^ y));
+            });
+            big.SaveAsPng(Path.Combine(dir, "big.png"));
+        }
 
         var sent = await alice.Client.SendFileMessageAsync(bobAci, bobAci, Path.Combine(dir, "report.pdf"), caption: "the report");
         Assert.Contains(sent.Status, new[] { MessageStatus.Sent, MessageStatus.Delivered });
@@ -61,6 +76,15 @@ public class MessageContentTests : SignalAccountsTest
         Assert.True(opened.IsViewOnceOpened);
         Assert.Empty(opened.Attachments ?? []);
         await Assert.ThrowsAsync<InvalidOperationException>(() => bob.Client.OpenViewOnceAsync(once.Id));
+
+        // 发出的大图缩到最长边 1600、存成 JPEG；开了高清照片时最长边可到 4096，3000 像素的不缩
+        await alice.Client.SendFileMessageAsync(bobAci, bobAci, Path.Combine(dir, "big.png"), caption: "big");
+        await alice.Client.UpdateSettingsAsync(await alice.Client.GetSettingsAsync() with { HighQualitySentMedia = true });
+        await alice.Client.SendFileMessageAsync(bobAci, bobAci, Path.Combine(dir, "big.png"), caption: "big hq");
+        var scaled = (await InboundAsync(bob, aliceAci, m => m.Body == "big", "big image")).Attachments!.Single();
+        Assert.Equal(("big.jpg", "image/jpeg", 1600, 1067), (scaled.FileName, scaled.ContentType, Image.Identify(scaled.LocalPath).Width, Image.Identify(scaled.LocalPath).Height));
+        var high = (await InboundAsync(bob, aliceAci, m => m.Body == "big hq", "high quality image")).Attachments!.Single();
+        Assert.Equal(3000, Image.Identify(high.LocalPath).Width);
     }
 
     [Fact]
@@ -160,24 +184,33 @@ public class MessageContentTests : SignalAccountsTest
         await WaitForAsync(() => alice.Client.GetMessagesAsync(bobAci), list => list.Count == 2, "bob's reply");
 
         // 贴纸包由发布者放到替身的贴纸 CDN（密文按包密钥加密）
-        var packId = RandomNumberGenerator.GetBytes(16);
-        var packKey = RandomNumberGenerator.GetBytes(32);
-        var hex = Convert.ToHexString(packId).ToLowerInvariant();
         var art = new[] { RandomNumberGenerator.GetBytes(400), RandomNumberGenerator.GetBytes(500) };
-        var manifest = new StickerPackManifest { Title = "Cats", Author = "alice", Cover = 1 };
-        manifest.Stickers.Add(new StickerPackManifest.Types.Sticker { Id = 0, Emoji = "😺", ContentType = "image/webp" });
-        manifest.Stickers.Add(new StickerPackManifest.Types.Sticker { Id = 1, Emoji = "😸", ContentType = "image/webp" });
-        var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, packKey, 64, new byte[32], Encoding.ASCII.GetBytes("Sticker Pack"));
-        using (var http = new HttpClient())
+        async Task<string> InstallAsync(string title)
         {
-            (await http.PutAsync($"{SignalStandIn.Url}/stickers/{hex}/manifest.proto", new ByteArrayContent(AttachmentCipher.Seal(manifest.ToByteArray(), keys)))).EnsureSuccessStatusCode();
-            for (var i = 0; i < art.Length; i++)
-                (await http.PutAsync($"{SignalStandIn.Url}/stickers/{hex}/full/{i}", new ByteArrayContent(AttachmentCipher.Seal(art[i], keys)))).EnsureSuccessStatusCode();
+            var packId = RandomNumberGenerator.GetBytes(16);
+            var packKey = RandomNumberGenerator.GetBytes(32);
+            var packHex = Convert.ToHexString(packId).ToLowerInvariant();
+            var manifest = new StickerPackManifest { Title = title, Author = "alice", Cover = 1 };
+            manifest.Stickers.Add(new StickerPackManifest.Types.Sticker { Id = 0, Emoji = "😺", ContentType = "image/webp" });
+            manifest.Stickers.Add(new StickerPackManifest.Types.Sticker { Id = 1, Emoji = "😸", ContentType = "image/webp" });
+            var keys = HKDF.DeriveKey(HashAlgorithmName.SHA256, packKey, 64, new byte[32], Encoding.ASCII.GetBytes("Sticker Pack"));
+            using (var http = new HttpClient())
+            {
+                (await http.PutAsync($"{SignalStandIn.Url}/stickers/{packHex}/manifest.proto", new ByteArrayContent(AttachmentCipher.Seal(manifest.ToByteArray(), keys)))).EnsureSuccessStatusCode();
+                for (var i = 0; i < art.Length; i++)
+                    (await http.PutAsync($"{SignalStandIn.Url}/stickers/{packHex}/full/{i}", new ByteArrayContent(AttachmentCipher.Seal(art[i], keys)))).EnsureSuccessStatusCode();
+            }
+            var pack = await alice.Client.InstallStickerPackAsync(packHex, Convert.ToHexString(packKey));
+            Assert.Equal((title, 2), (pack.Title, pack.Stickers.Count));
+            return packHex;
         }
-
-        var pack = await alice.Client.InstallStickerPackAsync(hex, Convert.ToHexString(packKey));
-        Assert.Equal(("Cats", 2), (pack.Title, pack.Stickers.Count));
-        Assert.Equal(hex, Assert.Single(await alice.Client.ListStickerPacksAsync()).PackId);
+        var hex = await InstallAsync("Cats");
+        var dogs = await InstallAsync("Dogs");
+        // 新装的排在最前；上移 Cats 与 Dogs 换位，再上移已到顶不动
+        Assert.Equal([dogs, hex], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
+        await alice.Client.MoveStickerPackAsync(hex, -1);
+        await alice.Client.MoveStickerPackAsync(hex, -1);
+        Assert.Equal([hex, dogs], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
         await alice.Client.SendStickerMessageAsync(bobAci, bobAci, hex, 1);
         var sticker = await InboundAsync(bob, aliceAci, m => m.Attachments?.Any(a => a.IsSticker) == true, "sticker");
         var received = sticker.Attachments!.Single();

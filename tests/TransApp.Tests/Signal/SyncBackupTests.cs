@@ -25,15 +25,17 @@ public class SyncBackupTests : IDisposable
         Assert.False((await desktop.Client.GetSettingsAsync()).ReadReceipts);
     }
 
-    // 本机注册的主设备注册时写了存储的第一版：它置顶（Note to Self）推上去，之后关联的笔记本收到 FetchLatest 后读回；笔记本的资料名是主设备设的
+    // 本机注册的主设备注册时写了存储的第一版：它置顶（Note to Self）推上去，之后关联的笔记本收到 FetchLatest 后读回；
+    // 笔记本的资料名是主设备设的，号码隐私也是（不让按号码找到时号码也不分享）
     [Fact]
     public async Task StoragePush_FromAPrimaryRegisteredHere_ReachesItsLinkedDevice()
     {
         using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
         var (phone, aci, _) = await accounts.RegisterAsync("phone");
-        await phone.Client.UpdateOwnProfileAsync("Carol", "");
+        await phone.Client.UpdateOwnProfileAsync("Carol", "", sharePhoneNumber: true, discoverableByPhoneNumber: false);
         var laptop = await accounts.LinkAsync("laptop", link => accounts.ProvisionAsync(link, "phone"));
-        await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetOwnProfileAsync(), p => p.Name == "Carol", "the laptop shows the name set on the phone");
+        var own = await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetOwnProfileAsync(), p => p.Name == "Carol", "the laptop shows the name set on the phone");
+        Assert.Equal((false, false), (own.SharePhoneNumber, own.DiscoverableByPhoneNumber));
 
         await phone.Client.SetConversationPinnedAsync(aci, true);
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aci && c.IsPinned), "the pin reaches the laptop");

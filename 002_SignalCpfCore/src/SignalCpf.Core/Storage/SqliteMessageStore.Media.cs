@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Util;
 
 namespace SignalCpf.Storage;
 
@@ -62,7 +63,7 @@ public sealed partial class SqliteMessageStore
 
     /// <summary>全部贴纸包（含标记删除的），按位置排序。</summary>
     public Task<IReadOnlyList<StickerPackRow>> ListStickerPacksAsync(CancellationToken ct = default) =>
-        Done<IReadOnlyList<StickerPackRow>>(Query(StickerPackSelect + " ORDER BY position, rowid", ReadStickerPack));
+        Done<IReadOnlyList<StickerPackRow>>(Query(StickerPackSelect + " ORDER BY position DESC, rowid", ReadStickerPack));
 
     private static StickerFileRow ReadStickerFile(SqliteDataReader r) => new()
     {
@@ -87,17 +88,24 @@ public sealed partial class SqliteMessageStore
         unchecked((ulong)r.GetInt64(0)), r.GetString(1), r.GetString(2), Bool(r, 3), (DirectCallMediaKind)r.GetInt32(4), Bool(r, 5),
         (DirectCallEndReason)r.GetInt32(6), r.GetInt64(7), Long(r, 8), Bool(r, 9));
 
+    /// <summary>
+    /// 新的一行：未接来电记为未看（<see cref="CallHistoryUnseen.IsUnseenOnInsert"/>），没给到期时间时按会话的限时消息设置算
+    /// （<see cref="CallHistoryExpire.TryExpiresAt"/>）；已看过的行再写入时不变回未看。
+    /// </summary>
     public Task UpsertCallHistoryAsync(CallHistoryItem item, CancellationToken ct = default)
     {
-        Exec("""
+        using var c = Open();
+        var timer = FindConversation(c, item.ConversationId)?.ExpireTimerSeconds ?? 0;
+        Exec(c, """
             INSERT INTO call_history(call_id, conversation_id, peer, is_outgoing, media, accepted, end_reason, timestamp, expires_at, unseen)
             VALUES ($id, $conv, $peer, $out, $media, $acc, $end, $ts, $exp, $unseen)
             ON CONFLICT(call_id, conversation_id) DO UPDATE SET peer = excluded.peer, is_outgoing = excluded.is_outgoing,
               media = excluded.media, accepted = excluded.accepted, end_reason = excluded.end_reason, timestamp = excluded.timestamp,
-              expires_at = excluded.expires_at, unseen = excluded.unseen
+              expires_at = excluded.expires_at, unseen = MIN(unseen, excluded.unseen)
             """, "$id", item.CallId, "$conv", item.ConversationId, "$peer", item.PeerServiceId ?? "", "$out", item.IsOutgoing,
-            "$media", item.Media, "$acc", item.Accepted, "$end", item.EndReason, "$ts", item.TimestampMs, "$exp", item.ExpiresAtMs,
-            "$unseen", item.Unseen);
+            "$media", item.Media, "$acc", item.Accepted, "$end", item.EndReason, "$ts", item.TimestampMs,
+            "$exp", item.ExpiresAtMs ?? CallHistoryExpire.TryExpiresAt(item.TimestampMs, timer),
+            "$unseen", item.Unseen || CallHistoryUnseen.IsUnseenOnInsert(item));
         return Task.CompletedTask;
     }
 

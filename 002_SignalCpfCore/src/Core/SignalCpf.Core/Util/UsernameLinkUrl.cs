@@ -6,22 +6,6 @@ public static class UsernameLinkUrl
     public static string ToWebSafeBase64(byte[] data) =>
         Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    /// <summary>解 URL 安全 Base64（有无 <c>=</c> 都行）；不是 Base64 时抛 <see cref="FormatException"/>。</summary>
-    public static byte[] FromWebSafeBase64(string text)
-    {
-        var s = text.Trim().Replace('-', '+').Replace('_', '/').TrimEnd('=');
-        switch (s.Length % 4)
-        {
-            case 1:
-                throw new FormatException("Invalid web-safe Base64 length");
-            case 2:
-                s += "==";
-                break;
-            case 3:
-                s += "=";
-                break;
-        }
-
-        return Convert.FromBase64String(s);
-    }
+    /// <summary>解 URL 安全 Base64（有无 <c>=</c>、夹着空白都行，<see cref="SignalBase64.Decode"/>）；不是 Base64 时抛 <see cref="FormatException"/>。</summary>
+    public static byte[] FromWebSafeBase64(string text) => SignalBase64.Decode(text);
 }
