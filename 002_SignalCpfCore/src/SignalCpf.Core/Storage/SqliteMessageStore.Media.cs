@@ -61,7 +61,7 @@ public sealed partial class SqliteMessageStore
     public Task<StickerPackRow> GetStickerPackAsync(string packId, CancellationToken ct = default) =>
         Done(One(StickerPackSelect + " WHERE pack_id = $id", ReadStickerPack, "$id", packId)!);
 
-    /// <summary>全部贴纸包（含标记删除的），按位置排序。</summary>
+    /// <summary>全部贴纸包（含标记删除的），按显示顺序：位次高的在前。</summary>
     public Task<IReadOnlyList<StickerPackRow>> ListStickerPacksAsync(CancellationToken ct = default) =>
         Done<IReadOnlyList<StickerPackRow>>(Query(StickerPackSelect + " ORDER BY position DESC, rowid", ReadStickerPack));
 
