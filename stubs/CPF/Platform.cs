@@ -25,6 +25,9 @@ namespace CPF.Platform
         /// <summary>登记平台（此处只保存）</summary>
         public static void Initialize(params (OperatingSystemType, RuntimePlatform, DrawingFactory)[] platforms) => Application.platforms = platforms;
 
+        /// <summary>登记的绘图工厂（此处取第一个平台的）</summary>
+        public static DrawingFactory GetDrawingFactory() => platforms?.Length > 0 ? platforms[0].Item3 : null;
+
         /// <summary>显示窗口，在调用线程上运行调度循环，直到没有打开的窗口</summary>
         public static void Run(Window window) => Threading.Dispatcher.MainThread.Run(window.Show, () => Window.Windows.Count > 0);
     }
@@ -187,7 +190,7 @@ namespace CPF.Input
     public enum MouseButton { None, Left, Middle, Right }
     public enum MouseButtonState { Released, Pressed }
     [Flags] public enum InputModifiers { None = 0, Alt = 1, Control = 2, Shift = 4, Windows = 8, LeftMouseButton = 16, RightMouseButton = 32 }
-    public enum Keys { None, Back, Tab, Enter, Escape, Space, Delete, Left, Up, Right, Down, A, C, V, X, Z }
+    public enum Keys { None, Back, Tab, Enter, Escape, Space, Delete, Left, Up, Right, Down, A, C, J, M, N, V, X, Z, OemComma }
     public enum DataFormat { Text, Html, RTF, Image, FileNames }
     [Flags] public enum DragDropEffects { None = 0, Copy = 1, Move = 2, Link = 4 }
 

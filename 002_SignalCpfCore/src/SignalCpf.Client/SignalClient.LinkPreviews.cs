@@ -3,11 +3,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Belvevio;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Util;
 
 namespace SignalCpf.Client;
 
 /// <summary>
-/// 发出的链接预览：正文里第一个 http(s) 链接的网页由本机取来，标题取 og:title（没有时取 &lt;title&gt;），描述取 og:description，
+/// 发出的链接预览：正文里第一个 http(s) 链接（Signal 自己的链接除外）的网页由本机取来，标题取 og:title（没有时取 &lt;title&gt;），描述取 og:description，
 /// og:image 的图片加密上传后作为预览图。取不到标题时不带预览。
 /// </summary>
 public sealed partial class SignalClient
@@ -21,6 +22,9 @@ public sealed partial class SignalClient
     {
         var match = UrlPattern.Match(body ?? "");
         if (!match.Success || !Uri.TryCreate(match.Value.TrimEnd('.', ',', ')', '!', '?'), UriKind.Absolute, out var url))
+            return null;
+        // Signal 自己的链接（群邀请、通话、电话、用户名）由收方的界面打开，不去网上取预览
+        if (SignalAppLink.Classify(url.ToString()) != SignalAppLinkKind.None)
             return null;
         try
         {

@@ -111,18 +111,44 @@ public sealed class SignalAppMobileView : Control
             _viewModel.IsCountryPickerOpen = false;
     }
 
-    /// <summary>宿主转来的按键：Enter 发送（Shift+Enter 换行），Esc 关闭浮层或返回。</summary>
+    /// <summary>宿主转来的按键：撰写框里按 <see cref="ComposeSendKeys"/> 发送（账户设置 EnterSendsMessage 关时用 Ctrl+Enter，Shift+Enter 换行），
+    /// Esc 关闭浮层或返回，聊天页上的快捷键见 <see cref="TryShortcut"/>。</summary>
     public void HandleKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key == Keys.Enter && !e.Modifiers.HasFlag(InputModifiers.Shift) && _composeBox is not null && _composeBox.IsKeyboardFocusWithin)
+        bool ctrl = e.Modifiers.HasFlag(InputModifiers.Control), shift = e.Modifiers.HasFlag(InputModifiers.Shift), alt = e.Modifiers.HasFlag(InputModifiers.Alt);
+        if (e.Key == Keys.Enter && _composeBox is not null && _composeBox.IsKeyboardFocusWithin)
         {
-            _viewModel.TrySendCompose();
-            e.Handled = true;
+            if (ComposeSendKeys.ShouldSend(_viewModel.EnterSendsMessage, true, shift, ctrl, alt))
+            {
+                // 同发送按钮：发送拦截在后台线程（TrySendCompose 是宿主自己发的）
+                _viewModel.SendCommand.ExecuteAsync(null);
+                e.Handled = true;
+            }
         }
         else if (e.Key == Keys.Escape)
         {
             e.Handled = TryGoBack();
         }
+        else if (_viewModel.IsShowingChat)
+        {
+            e.Handled = TryShortcut(e.Key, ctrl, shift, alt);
+        }
+    }
+
+    /// <summary>Ctrl+N 新会话，Ctrl+Shift+M 静音/取消静音打开的会话（同“⋮”），Ctrl+, “我”页，Ctrl+J / Ctrl+↓ 线程滚到末尾（同新消息）。</summary>
+    private bool TryShortcut(Keys key, bool ctrl, bool shift, bool alt)
+    {
+        if (NewChatKeys.ShouldOpen(key == Keys.N, ctrl, shift, alt))
+            _viewModel.IsNewChatOpen = true;
+        else if (MuteChatKeys.ShouldToggle(key == Keys.M, ctrl, shift, alt))
+            _viewModel.ToggleChatMuteCommand.Execute(null);
+        else if (SettingsKeys.ShouldOpen(key == Keys.OemComma, ctrl, shift, alt))
+            _viewModel.SettingsOpen = true;
+        else if (ChatJumpKeys.ShouldFocusUnreadOrLast(key == Keys.J, ctrl, shift, alt) || ChatScrollKeys.ShouldScrollBottom(key == Keys.Down, ctrl, shift, alt))
+            _viewModel.ChatScrollToEndVersion++;
+        else
+            return false;
+        return true;
     }
 
     /// <summary>撰写框的提示文字（翻译后发送时由宿主设置）。</summary>

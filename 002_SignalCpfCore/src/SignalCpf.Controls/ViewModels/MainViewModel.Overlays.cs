@@ -7,7 +7,7 @@ using SignalCpf.Core.Util;
 namespace SignalCpf.Controls.ViewModels;
 
 /// <summary>
-/// 新会话（<see cref="OverlayId.NewChat"/>，<see cref="NewChatStep.FindPhone"/>）：号码经 <see cref="IContactCommands.LookupPhoneAsync"/> 找到后列出并打开。
+/// 新会话（<see cref="OverlayId.NewChat"/>，<see cref="NewChatStep.FindPhone"/>）：号码经 <see cref="IContactCommands.LookupPhoneAsync"/> 找到后列出并打开；消息里的 Signal 链接也从这里打开。
 /// 会话设置（<see cref="OverlayId.ChatSettings"/>）：about、静音、限时消息、屏蔽，经 <see cref="IConversationCommands"/>。
 /// 消息菜单（<see cref="OverlayId.MessageContextMenu"/>）：消息旁“…”打开，条目是 <see cref="IMessageItemActions"/> 的操作。
 /// </summary>
@@ -23,7 +23,8 @@ public sealed partial class MainViewModel
 
     public bool IsMessageMenuOpen => MenuMessage is not null;
 
-    /// <summary>按注册页的区号规则拼出号码，查到后会话列出并打开；空号码或查不到时 StatusText 说明（浮层里显示）。</summary>
+    /// <summary>带“+”、tel: 或 #p/ 链接的号码按 <see cref="PhoneLookupText.TryExtract"/> 取出，本国号码按注册页的区号规则拼出；查到后会话列出并打开；
+    /// 空号码、认不出的文字（如 UUID、群链接）或查不到时 StatusText 说明（浮层里显示）。</summary>
     [RelayCommand]
     private Task StartNewChatAsync()
     {
@@ -32,20 +33,60 @@ public sealed partial class MainViewModel
             StatusText = "请输入手机号码";
             return Task.CompletedTask;
         }
-        string e164 = E164(NewChatNumber);
-        return RunAsync(async () =>
+        string text = NewChatNumber.Trim();
+        string? e164 = PhoneLookupText.TryExtract(text);
+        if (e164 is null)
         {
-            DirectoryLookup found = await Contacts.LookupPhoneAsync(e164, _life.Token);
-            OnUi(() =>
-            {
-                if (Conversations.All(c => c.Id != found.ServiceId))
-                    UpsertConversation(new Conversation(found.ServiceId, found.ServiceId, found.Number ?? e164, string.Empty, 0, 0, false));
-                SelectedConversation = Conversations.First(c => c.Id == found.ServiceId);
-                NewChatNumber = string.Empty;
-                StatusText = string.Empty;
-                IsNewChatOpen = false;
-            });
+            StatusText = "无法识别的手机号码";
+            return Task.CompletedTask;
+        }
+        if (!text.StartsWith('+') && !text.StartsWith("tel:", StringComparison.OrdinalIgnoreCase) && !text.Contains("#p/", StringComparison.OrdinalIgnoreCase))
+            e164 = E164(NewChatNumber);
+        return OpenPhoneChatAsync(e164);
+    }
+
+    /// <summary>按号码查到对方，会话列出并打开（新会话浮层、消息里的电话链接）。</summary>
+    private Task OpenPhoneChatAsync(string e164) => RunAsync(async () =>
+    {
+        DirectoryLookup found = await Contacts.LookupPhoneAsync(e164, _life.Token);
+        OnUi(() =>
+        {
+            OpenConversation(new Conversation(found.ServiceId, found.ServiceId, found.Number ?? e164, string.Empty, 0, 0, false));
+            NewChatNumber = string.Empty;
+            StatusText = string.Empty;
+            IsNewChatOpen = false;
         });
+    });
+
+    private void OpenConversation(Conversation conversation)
+    {
+        if (Conversations.All(c => c.Id != conversation.Id))
+            UpsertConversation(conversation);
+        SelectedConversation = Conversations.First(c => c.Id == conversation.Id);
+    }
+
+    /// <summary>消息里的链接按 <see cref="SignalAppLink.Classify"/>：电话链接像新会话那样打开会话，群邀请链接入群（会话列出并打开），
+    /// 通话链接经通话浮层加入；别的（用户名链接也是：没有命令解析它）返回 false，交给浏览器。</summary>
+    internal bool TryOpenSignalLink(string url)
+    {
+        switch (SignalAppLink.Classify(url))
+        {
+            case SignalAppLinkKind.Phone when PhoneLookupText.TryExtract(url) is { } e164:
+                _ = OpenPhoneChatAsync(e164);
+                return true;
+            case SignalAppLinkKind.Group:
+                _ = RunAsync(async () =>
+                {
+                    Conversation group = await _client.JoinGroupInviteLinkAsync(url, _life.Token);
+                    OnUi(() => OpenConversation(group));
+                });
+                return true;
+            case SignalAppLinkKind.CallLink when CallLinkUrl.TryParse(url, out byte[] rootKey):
+                _ = RunAsync(() => Calls.JoinCallLinkAsync(rootKey, _life.Token));
+                return true;
+            default:
+                return false;
+        }
     }
 
     partial void OnIsChatSettingsOpenChanged(bool value)

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CPF.Drawing;
 using SignalCpf.Core.Models;
+using SignalCpf.Core.Util;
 
 namespace SignalCpf.Controls.ViewModels;
 
@@ -49,7 +50,7 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public bool HasSenderUsernameLine => false;
 
     public bool HasDayHeader { get; }
-    public string DayHeader => DateTimeOffset.FromUnixTimeMilliseconds(_message.SentAtMs).ToLocalTime().ToString("yyyy-MM-dd");
+    public string DayHeader => ChatDayHeader.Format(_message.SentAtMs, DateTimeOffset.Now);
     public bool HasUnreadDivider { get; set; }
     public string UnreadDividerLabel => "未读消息";
 
@@ -242,11 +243,12 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public void RequestOpenStory() => _owner?.ShowStatus(StoryReplyLabel);
     public void OpenAttachment() => OpenPath(FirstAttachment?.LocalPath);
     public void RequestViewOnce() => _owner?.OpenViewOnce(this);
-    public void OpenBodyLink() => OpenPath(BodyLinkUrl);
-    public void OpenLinkPreview() => OpenPath(LinkPreviewUrl);
+    public void OpenBodyLink() => OpenLink(BodyLinkUrl);
+    public void OpenLinkPreview() => OpenLink(LinkPreviewUrl);
     public void RequestReply() => _owner?.BeginReply(this);
     public void RequestForward() => _owner?.BeginForward(this);
-    public void RequestCopy() => Copy(Body);
+    public void RequestCopy() => Copy(MessageCopyText.ForClipboard(_message.Body, _message.IsDeleted, _message.IsViewOnce,
+        SharedContactName, SharedContactDetail, PollQuestion, FirstAttachment?.FileName) ?? string.Empty);
     public void RequestSave() => _owner?.SaveAttachment(FirstAttachment);
     public void RequestEdit() => _owner?.BeginEdit(this);
     public void RequestDelete() => _owner?.DeleteMessage(this);
@@ -275,6 +277,13 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
                 return part;
         }
         return string.Empty;
+    }
+
+    /// <summary>Signal 自己的链接由会话打开（<see cref="MainViewModel.TryOpenSignalLink"/>），别的交给浏览器。</summary>
+    private void OpenLink(string url)
+    {
+        if (_owner?.TryOpenSignalLink(url) != true)
+            OpenPath(url);
     }
 
     private static Image? TryLoad(string path)

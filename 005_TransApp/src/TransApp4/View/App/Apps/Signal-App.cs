@@ -26,6 +26,7 @@ namespace TransApp.View.App
         private SignalAppMobileView? _appView;
         private bool _shuttingDown;
         private bool _sendFromHost;
+        private static bool _fontsRegistered;
 
         public Signal(string ID) : base(ID)
         {
@@ -258,6 +259,12 @@ namespace TransApp.View.App
             string? instanceName = SignalCpfApp.NormalizeInstanceName(ID);
             _signalApp = SignalCpfApp.CreateIsolated(instanceName, null);
             _viewModel = new MainViewModel(_signalApp.Client);
+            // 第一个 Signal 视图建出之前注册它用到的字体（一次）
+            if (!_fontsRegistered && CPF.Platform.Application.GetDrawingFactory() is { } factory)
+            {
+                AppFonts.Register(factory);
+                _fontsRegistered = true;
+            }
             _appView = new SignalAppMobileView(_viewModel, this);
             BindViewModel(_viewModel);
         }
