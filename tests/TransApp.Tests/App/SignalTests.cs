@@ -1,5 +1,6 @@
 using CPF;
 using CPF.Controls;
+using CPF.Input;
 using CPF.Threading;
 using System.Reflection;
 using SignalCpf.Controls;
@@ -60,14 +61,17 @@ public class SignalTests
     private static string Status(MainViewModel vm, string expected) =>
         AppHost.WaitFor(() => vm.StatusText.Contains(expected) ? vm.StatusText : null);
 
-    // 注册页：号码、下一步、服务器替身写下的验证码、完成
+    // 注册页：国家选德国（+49），号码、下一步、服务器替身写下的验证码、完成
     private static void Register(SignalAppMobileView view, string national)
     {
         var vm = Vm(view);
+        AppHost.Click(AppHost.WaitFor(() => view.Find<Button>().FirstOrDefault(b => b.Find<TextBlock>().Any(t => t.Text == "中国 +86"))));
+        Press(view, "德国  +49");
+        AppHost.WaitFor(() => !vm.IsCountryPickerOpen && vm.SelectedCountryLabel == "德国 +49" ? "" : null);
         AppHost.Ui(() => Bound<TextBox>(view, "RegisterNationalNumber").Text = national);
         Press(view, "下一步");
         AppHost.WaitFor(() => vm.IsShowingRegisterVerifyStep ? "" : null);
-        var code = Signal.SignalStandIn.Code("+86" + national);
+        var code = Signal.SignalStandIn.Code("+49" + national);
         AppHost.Ui(() => Bound<TextBox>(view, "RegisterVerificationCode").Text = code);
         Press(view, "完成");
         AppHost.WaitFor(() => vm.IsRegistered ? "" : null);
@@ -79,10 +83,23 @@ public class SignalTests
         AppHost.Click(AppHost.WaitFor(() => view.Find<Button>().FirstOrDefault(b => b.Bindings.Cast<Binding>().Any(x => x.SourcePropertyName == "HasComposeText") && b.IsEnabled)));
     }
 
+    private static SignalCpf.Client.SignalClient Client(MainViewModel vm) =>
+        (SignalCpf.Client.SignalClient)typeof(MainViewModel).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(vm)!;
+
+    // 账户页（宿主）收到的按键
+    private static void Key(BaseApp app, Keys key, InputModifiers modifiers = InputModifiers.None) =>
+        AppHost.Ui(() => app.RaiseEvent(new KeyEventArgs(app, key, modifiers), nameof(UIElement.KeyDown)));
+
+    // 消息历史文档里各条消息的行内元素（替身不排版，文档里的行内元素不进元素树）
+    private static IEnumerable<UIElement> Items(SignalAppMobileView view) => view.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>())
+        .SelectMany(l => l.Children.OfType<CPF.Documents.InlineUIContainer>()).Select(c => c.UIElement);
+
     [Fact]
     public void SignalTabs_RegisterAndTalk_WithTranslation()
     {
         _ = Signal.SignalStandIn.Url;
+        // 程序默认的 official profile（地址仍是替身）：群与邀请链接只在 official 类 profile 下开
+        Environment.SetEnvironmentVariable("SIGNAL_SERVER_PROFILE", "official");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(TestHost.Dir, "data")).FullName);
         var main = AppHost.NewUser(out _);
 
@@ -109,11 +126,31 @@ public class SignalTests
         // 第二个账户：第二个标签页，自己的实例文件夹
         var (appB, viewB) = AddSignal(main, "signal-b");
         var b = Vm(viewB);
-        Register(viewB, NewNumber());
+        var numberB = "1520" + Random.Shared.Next(1000000, 9999999);
+        Register(viewB, numberB);
         var dataDir = Path.Combine(TestHost.Dir, "data", "SignalCpf", "instances");
         Assert.True(File.Exists(Path.Combine(dataDir, appA.ID, "signalcpf.db")) && File.Exists(Path.Combine(dataDir, appB.ID, "signalcpf.db")));
 
-        // B 在列表顶栏点“+”：空号码在浮层里被拒；填 A 的号码点“开始聊天”，A 的会话打开
+        // A（+86）找 B（+49）：Ctrl+N 打开新会话浮层，粘贴的 UUID 在浮层里被拒；“+49 …”与 B 的 signal.me 链接都打开 B 的会话，Esc 回到列表
+        var bAci = On(() => { b.TryGetCurrentUser(out var user); return user.ServiceId; });
+        var newChatA = Bound<UIElement>(viewA, "IsNewChatOpen");
+        foreach (var text in new[] { bAci, "+49 " + numberB, "https://signal.me/#p/+49" + numberB })
+        {
+            Key(appA, Keys.N, InputModifiers.Control);
+            AppHost.WaitFor(() => newChatA.Visibility == Visibility.Visible ? "" : null);
+            AppHost.Ui(() => Bound<TextBox>(newChatA, "NewChatNumber").Text = text);
+            Press(newChatA, "开始聊天");
+            if (text == bAci)
+            {
+                AppHost.WaitFor(() => newChatA.Find<TextBlock>().FirstOrDefault(t => t.Text == "无法识别的手机号码"));
+                continue;
+            }
+            AppHost.WaitFor(() => a.SelectedConversation?.Id == bAci && newChatA.Visibility == Visibility.Collapsed ? "" : null, 30);
+            Key(appA, Keys.Escape);
+            Assert.Null(On(() => a.SelectedConversation));
+        }
+
+        // B 在列表顶栏点“+”：空号码在浮层里被拒；填 A 的号码（带 +86：B 的区号是 +49）点“开始聊天”，A 的会话打开
         Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.ServiceId.Length > 0));
         var aci = On(() => { a.TryGetCurrentUser(out var user); return user.ServiceId; });
         AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "+" })));
@@ -121,7 +158,7 @@ public class SignalTests
         Assert.Equal(Visibility.Visible, On(() => newChat.Visibility));
         Press(newChat, "开始聊天");
         AppHost.WaitFor(() => newChat.Find<TextBlock>().FirstOrDefault(t => t.Text == "请输入手机号码"));
-        AppHost.Ui(() => Bound<TextBox>(newChat, "NewChatNumber").Text = numberA);
+        AppHost.Ui(() => Bound<TextBox>(newChat, "NewChatNumber").Text = "+86 " + numberA);
         Press(newChat, "开始聊天");
         AppHost.WaitFor(() => b.SelectedConversation?.Id == aci && newChat.Visibility == Visibility.Collapsed ? "" : null, 30);
         Assert.Contains(On(() => b.FilteredConversations), c => c.Id == aci);
@@ -132,27 +169,34 @@ public class SignalTests
         Assert.Matches(@"^\[.*\] 你好$", sent.Body);
 
         // A：会话列表里出现 B，点开，线程里是 B 发来的正文，下面是 TransApp 线路的译文行
-        var bAci = On(() => { b.TryGetCurrentUser(out var user); return user.ServiceId; });
         // 已读：B 再发一条，A 的列表里这个会话有两条未读
         Send(viewB, "在吗");
         AppHost.WaitFor(() => a.Conversations.FirstOrDefault(c => c.Id == bAci)?.UnreadCount == 2 ? "" : null, 30);
+        var clientA = Client(a);
+        clientA.UpdateSettingsAsync(clientA.GetSettingsAsync().GetAwaiter().GetResult() with { EnterSendsMessage = false }).GetAwaiter().GetResult();
         var row = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == bAci));
         AppHost.Ui(() => row.RaiseEvent(new CPF.Input.MouseButtonEventArgs(row), nameof(UIElement.MouseDown)));
         var got = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == sent.Body));
         var line = AppHost.WaitFor(() => got.HasProcessedLine && got.ProcessedLine != "翻译中" ? got.ProcessedLine : null, 30);
         Assert.Matches(@"^译文：\[.*\] \[.*\] 你好$", line);
+        // 今天的消息在“今天”这一行下面
+        AppHost.WaitFor(() => viewA.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>()).FirstOrDefault(l => l.Text == "今天"));
         // A 点开后 B 的两条都成已读
         AppHost.WaitFor(() => b.Messages.Count(m => m.IsOutgoing) == 2 && b.Messages.All(m => !m.IsOutgoing || m.Status == MessageStatus.Read) ? "" : null, 30);
 
-        // A 回复：发送拦截改写正文，B 收到的是改写后的
-        Send(viewA, "谢谢");
+        // A 回复（账户设置 EnterSendsMessage 已关）：撰写框里 Enter 不发送，Ctrl+Enter 发送；发送拦截改写正文，B 收到的是改写后的
+        var composeA = Bound<TextBox>(viewA, "ComposeText");
+        AppHost.Ui(() => { composeA.Text = "谢谢"; composeA.IsKeyboardFocusWithin = true; });
+        Key(appA, Keys.Enter);
+        Assert.Equal("谢谢", On(() => a.ComposeText));
+        Key(appA, Keys.Enter, InputModifiers.Control);
         var reply = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.Status != MessageStatus.Pending));
         Assert.Matches(@"^\[.*\] 谢谢$", reply.Body);
         var replyAtB = AppHost.WaitFor(() => b.Messages.FirstOrDefault(m => !m.IsOutgoing && m.Body == reply.Body), 30);
         // 打开着的线程里收到的消息不算未读
         AppHost.WaitFor(() => b.SelectedConversation is { UnreadCount: 0 } c && c.Preview.Contains("谢谢") ? "" : null, 30);
 
-        // “⋮”：A 的会话设置里静音再取消，限时消息设为 1 天（B 的会话设置也显示 1 天），屏蔽再解除
+        // Ctrl+Shift+M 静音打开的会话；“⋮”：A 的会话设置里取消静音，限时消息设为 1 天（B 的会话设置也显示 1 天），屏蔽再解除
         UIElement Settings(SignalAppMobileView view)
         {
             AppHost.Click(AppHost.WaitFor(() => view.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "⋮" })));
@@ -160,8 +204,9 @@ public class SignalTests
             AppHost.WaitFor(() => overlay.Visibility == Visibility.Visible ? "" : null);
             return overlay;
         }
+        Key(appA, Keys.M, InputModifiers.Control | InputModifiers.Shift);
+        AppHost.WaitFor(() => a.SelectedConversation!.IsMuted ? "" : null);
         var settingsA = Settings(viewA);
-        Press(settingsA, "静音通知");
         Press(settingsA, "取消静音通知");
         AppHost.WaitFor(() => !a.SelectedConversation!.IsMuted && settingsA.Find<Button>().Any(x => x.Content as string == "静音通知") ? "" : null);
         Press(settingsA, "1 天");
@@ -177,23 +222,31 @@ public class SignalTests
 
         // “…”：A 在自己的回复旁点“…”（替身不排版，文档里的行内元素不进元素树：取它的 DataContext 做按下时做的事），
         // 菜单里“编辑”把正文放进撰写框，改后发送，B 看到改过的；再“…”→“删除”，B 看到已删除
-        void Menu(string id)
+        void Menu(SignalAppMobileView view, string id)
         {
-            var actions = AppHost.WaitFor(() => viewA.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>())
-                .SelectMany(l => l.Children.OfType<CPF.Documents.InlineUIContainer>()).Select(c => c.UIElement as MessageHoverActions)
-                .FirstOrDefault(h => (h?.DataContext as MessageItemViewModel)?.Id == id));
+            var actions = AppHost.WaitFor(() => Items(view).FirstOrDefault(h => (h?.DataContext as MessageItemViewModel)?.Id == id));
             AppHost.Ui(() => ((IMessageItemActions)actions.DataContext).RequestContextMenu());
         }
         var menu = Bound<UIElement>(viewA, "IsMessageMenuOpen");
-        Menu(reply.Id);
+        Menu(viewA, reply.Id);
         Assert.Equal((Visibility.Visible, Visibility.Collapsed), On(() => (menu.Visibility, menu.Find<Button>().First(x => x.Content as string == "保存").Visibility)));
         Press(menu, "编辑");
         AppHost.WaitFor(() => a.ComposeText == reply.Body && menu.Visibility == Visibility.Collapsed ? "" : null);
         Send(viewA, "不客气");
         AppHost.WaitFor(() => replyAtB.Body.EndsWith("] 不客气") && replyAtB.MetaLabel.Contains("已编辑") ? "" : null, 30);
-        Menu(reply.Id);
+        Menu(viewA, reply.Id);
         Press(menu, "删除");
         AppHost.WaitFor(() => replyAtB.IsDeleted && a.Messages.All(m => m.Id != reply.Id || m.IsDeleted) ? "" : null, 30);
+        // “复制”：B 发来的投票复制出问题，已删除的消息什么也不复制
+        var clientB = Client(b);
+        clientB.SendPollCreateAsync(aci, aci, "午饭？", ["面", "饭"], false).GetAwaiter().GetResult();
+        Menu(viewA, AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.HasPoll), 30).Id);
+        Press(menu, "复制");
+        Assert.Equal("午饭？", On(() => Clipboard.GetData(DataFormat.Text)));
+        Clipboard.Clear();
+        Menu(viewB, replyAtB.Id);
+        Press(Bound<UIElement>(viewB, "IsMessageMenuOpen"), "复制");
+        Assert.Null(On(() => Clipboard.GetData(DataFormat.Text)));
 
         // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
         AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));
@@ -228,12 +281,22 @@ public class SignalTests
         Press(viewA, "关闭");
         Assert.False(On(() => a.IsCallHistoryOpen));
 
-        // 设置页（“我”）：B 的客户端设了名字，页上显示出来
-        var clientB = (SignalCpf.Client.SignalClient)typeof(MainViewModel).GetField("_client", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(b)!;
+        // 群邀请链接：A 建群、开邀请链接，发到和 B 的会话里；B 点消息里的链接，加入这个群，群会话列出并打开
+        // （两边先设名字，放上一版资料：建群、入群要凭它；注册时放的第一版会随消息连接的重启被取消）
+        clientA.UpdateOwnProfileAsync("Alice", "").GetAwaiter().GetResult();
         clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
-        AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Find<TextBlock>().Any(t => t.Text == "我"))));
+        var group = clientA.CreateGroupConversationAsync("周末", []).GetAwaiter().GetResult();
+        clientA.SetGroupInviteLinkAsync(group.Id, true, false).GetAwaiter().GetResult();
+        var invite = clientA.GetGroupDetailsAsync(group.Id).GetAwaiter().GetResult().InviteLinkUrl!;
+        Send(viewA, invite);
+        var link = AppHost.WaitFor(() => Items(viewB).FirstOrDefault(x => x is MessageListItem && (x.DataContext as MessageItemViewModel)?.BodyLinkUrl == invite), 30);
+        AppHost.Ui(() => ((IMessageItemActions)link.DataContext).OpenBodyLink()); // 链接按钮按下时做的事
+        AppHost.WaitFor(() => b.SelectedConversation?.Id == group.Id && b.Conversations.Any(c => c.Id == group.Id) ? "" : null, 30);
+
+        // 设置页（“我”，Ctrl+,）：B 的客户端设了名字，页上显示出来
+        Key(appB, Keys.OemComma, InputModifiers.Control);
         var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
-        AppHost.WaitFor(() => ownName.Text == "Bob" ? "" : null);
+        AppHost.WaitFor(() => b.IsShowingSettings && ownName.Text == "Bob" ? "" : null);
 
         // 删除账户 B（确认“是”）：它的 Signal 客户端关掉（存储关上），A 再发的消息它收不到（A 那边停在“已发送”）
         var walB = Path.Combine(dataDir, appB.ID, "signalcpf.db-wal");
