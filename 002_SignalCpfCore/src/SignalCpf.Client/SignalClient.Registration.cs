@@ -156,20 +156,26 @@ public sealed partial class SignalClient
         _lockedRegistration = null;
         account.Aci = created.Uuid ?? throw new InvalidOperationException("服务器没有返回 ACI。");
         account.Pni = created.Pni;
-        var status = await CompleteAccountAsync(account, pending.Protocol, pending.Keys, ct);
-        await CreateStorageManifestAsync(account, ct);
-        await PutFirstProfileAsync(account, ct);
-        return status;
+        return await CompleteAccountAsync(account, pending.Protocol, pending.Keys, ct, async () =>
+        {
+            await CreateStorageManifestAsync(account, ct);
+            await PutFirstProfileAsync(account, ct);
+        });
     }
 
-    /// <summary>注册或关联之后：存凭据、上传一次性预密钥、建 Note to Self、连上消息 socket。</summary>
+    /// <summary>
+    /// 注册或关联之后：存凭据、上传一次性预密钥、建 Note to Self、（本机注册的主设备）写存储与资料的第一版，再告诉界面、连上消息 socket
+    /// （界面收到已注册会重连 socket，连接上还没完成的请求随之取消，所以第一版要在这之前写好）。
+    /// </summary>
     private async Task<AccountStatus> CompleteAccountAsync(AccountCredentials account, ISignalProtocolService protocol,
-        GeneratedDeviceKeys keys, CancellationToken ct)
+        GeneratedDeviceKeys keys, CancellationToken ct, Func<Task>? primarySetUp = null)
     {
         await _credentials.SaveAsync(account, ct);
         _state.SetAccountAndProtocol(account, protocol);
         await _rest.UploadPreKeysAsync(new PreKeyUploadRequest { PreKeys = keys.PreKeys }, false, ct);
         await _store.EnsureContactInboxAsync(account.Aci, ct);
+        if (primarySetUp is not null)
+            await primarySetUp();
         var status = _credentials.ToAccountStatus(account);
         if (_registration is not null)
             await SetRegistrationAsync(_registration with { Kind = RegistrationProgressKind.Registered, Verified = true }, ct);

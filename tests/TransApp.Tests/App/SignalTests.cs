@@ -257,6 +257,7 @@ public class SignalTests
         AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.Body.EndsWith("收到")), 30);
         AppHost.WaitFor(() => a.Messages.Concat(b.Messages).All(m => !m.Body.EndsWith("限时") && !m.Body.EndsWith("收到")) ? "" : null, 30);
         AppHost.Ui(() => a.SetChatExpireTimerCommand.Execute(0));
+        AppHost.WaitFor(() => b.SelectedConversation?.ExpireTimerSeconds == 0 ? "" : null, 30);
 
         // 通话：A 在线程顶栏点电话，B 的通话浮层显示来电，B 点接听，两边都在通话中；B 静音，A 挂断后两边的浮层收起
         AppHost.Click(AppHost.WaitFor(() => viewA.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "📞" })));
@@ -292,9 +293,6 @@ public class SignalTests
         Assert.False(On(() => a.IsCallHistoryOpen));
 
         // 群邀请链接：A 建群、开邀请链接，发到和 B 的会话里；B 点消息里的链接，加入这个群，群会话列出并打开
-        // （两边先设名字，放上一版资料：建群、入群要凭它；注册时放的第一版会随消息连接的重启被取消）
-        clientA.UpdateOwnProfileAsync("Alice", "").GetAwaiter().GetResult();
-        clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
         var group = clientA.CreateGroupConversationAsync("周末", []).GetAwaiter().GetResult();
         clientA.SetGroupInviteLinkAsync(group.Id, true, false).GetAwaiter().GetResult();
         var invite = clientA.GetGroupDetailsAsync(group.Id).GetAwaiter().GetResult().InviteLinkUrl!;
@@ -304,6 +302,7 @@ public class SignalTests
         AppHost.WaitFor(() => b.SelectedConversation?.Id == group.Id && b.Conversations.Any(c => c.Id == group.Id) ? "" : null, 30);
 
         // 设置页（“我”，Ctrl+,）：B 的客户端设了名字，页上显示出来
+        clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
         Key(appB, Keys.OemComma, InputModifiers.Control);
         var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
         AppHost.WaitFor(() => b.IsShowingSettings && ownName.Text == "Bob" ? "" : null);
