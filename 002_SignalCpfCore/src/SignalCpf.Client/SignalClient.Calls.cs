@@ -133,7 +133,7 @@ public sealed partial class SignalClient : ICallCommands
             throw new SignalApiException(status, "SFU 没有建成通话链接。");
         var row = CallLinkStorage.TryCreate(rootKey, adminPasskey, 0, null, info.Restrictions, info.ExpirationUnixSeconds)!;
         await _store.UpsertCallLinkAsync(row, cancellationToken);
-        _ = AfterStoragePushAsync(_socket.PushCallLinkAsync(row, CancellationToken.None), CancellationToken.None);
+        _ = AfterStoragePushAsync(() => _socket.PushCallLinkAsync(row, CancellationToken.None), CancellationToken.None);
         await _state.EmitAsync(new SidecarEvent.CallHistoryChanged(), cancellationToken);
         return CallLinkUrl.ConversationPrefix + row.RoomId;
     }
@@ -174,7 +174,7 @@ public sealed partial class SignalClient : ICallCommands
         var deleted = CallLinkStorage.Merge(link, CallLinkStorage.TryCreate(link.RootKey, null,
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), link.Name, link.Restrictions, link.ExpirationUnixSeconds)!);
         await _store.UpsertCallLinkAsync(deleted, cancellationToken);
-        _ = AfterStoragePushAsync(_socket.PushCallLinkAsync(deleted, CancellationToken.None), CancellationToken.None);
+        _ = AfterStoragePushAsync(() => _socket.PushCallLinkAsync(deleted, CancellationToken.None), CancellationToken.None);
         await _state.EmitAsync(new SidecarEvent.CallHistoryChanged(), cancellationToken);
     }
 

@@ -147,7 +147,7 @@ public sealed partial class SignalClient : IContactCommands
             await _store.UpsertConversationAsync(updated, ct);
             await _state.EmitAsync(new SidecarEvent.ConversationUpdated(updated), ct);
         }
-        await AfterStoragePushAsync(_socket.PushConversationAttributesAsync(conversationId, ct), ct);
+        await AfterStoragePushAsync(() => _socket.PushConversationAttributesAsync(conversationId, ct), ct);
     }
 
     public async Task<string?> GetContactNicknameAsync(string conversationId, CancellationToken cancellationToken = default) =>
@@ -158,7 +158,7 @@ public sealed partial class SignalClient : IContactCommands
         await EnsureReadyAsync(cancellationToken);
         var serviceId = await ContactServiceIdAsync(conversationId, cancellationToken);
         await _store.SetContactNoteAsync(serviceId, string.IsNullOrWhiteSpace(note) ? null! : note.Trim(), cancellationToken);
-        await AfterStoragePushAsync(_socket.PushConversationAttributesAsync(conversationId, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushConversationAttributesAsync(conversationId, cancellationToken), cancellationToken);
     }
 
     public async Task<string?> GetContactNoteAsync(string conversationId, CancellationToken cancellationToken = default) =>
@@ -198,7 +198,7 @@ public sealed partial class SignalClient : IContactCommands
         if ((await _store.LoadIdentityAsync(serviceId, cancellationToken)) is not { Length: > 0 })
             throw new InvalidOperationException("还没有对方的身份密钥，无法验证。");
         await _store.MarkIdentityVerifiedAsync(serviceId, verified, cancellationToken);
-        await AfterStoragePushAsync(_socket.PushConversationAttributesAsync(conversationId, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushConversationAttributesAsync(conversationId, cancellationToken), cancellationToken);
     }
 
     /// <summary>1:1 会话的对方；没有会话时会话号就是对方的服务号。</summary>

@@ -194,10 +194,14 @@ public sealed partial class SignalClient : IMessageCommands
         if (conversation is null || !body.Contains('@'))
             return (body, []);
         var members = new List<(string Aci, string Name)>();
-        foreach (var aci in new[] { conversation.ServiceId, account.Aci })
+        // 群里能提及的是群成员；1:1 是对方和自己
+        IReadOnlyList<string> candidates = conversation.IsGroup
+            ? await _store.ListGroupMembersAsync(conversation.Id, ct)
+            : [conversation.ServiceId, account.Aci];
+        foreach (var aci in candidates)
         {
             var contact = await _store.GetContactAsync(aci, ct);
-            members.Add((aci, contact?.DisplayName ?? (aci == account.Aci ? "" : conversation.Title) ?? ""));
+            members.Add((aci, contact?.DisplayName ?? (aci == account.Aci || conversation.IsGroup ? "" : conversation.Title) ?? ""));
         }
         return MentionCodec.Encode(body, members);
     }

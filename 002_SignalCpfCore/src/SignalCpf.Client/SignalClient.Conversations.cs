@@ -175,7 +175,7 @@ public sealed partial class SignalClient
         await change();
         await EmitConversationAsync(conversationId, ct);
         if (pushStorage && _state.Snapshot().Account is not null)
-            _ = AfterStoragePushAsync(_socket.PushConversationAttributesAsync(conversationId, CancellationToken.None), CancellationToken.None);
+            _ = AfterStoragePushAsync(() => _socket.PushConversationAttributesAsync(conversationId, CancellationToken.None), CancellationToken.None);
     }
 
     private async Task EmitConversationAsync(string conversationId, CancellationToken ct)

@@ -69,15 +69,15 @@ public sealed partial class SignalClient : IProfileCommands
         _state.HighQualitySentMedia = settings.HighQualitySentMedia;
         _syncedSettings = settings;
 
-        if (old.ReadReceipts != settings.ReadReceipts) await AfterStoragePushAsync(_socket.PushReadReceiptsAsync(settings.ReadReceipts, ct), ct);
-        if (old.TypingIndicators != settings.TypingIndicators) await AfterStoragePushAsync(_socket.PushTypingIndicatorsAsync(settings.TypingIndicators, ct), ct);
-        if (old.LinkPreviews != settings.LinkPreviews) await AfterStoragePushAsync(_socket.PushLinkPreviewsAsync(settings.LinkPreviews, ct), ct);
+        if (old.ReadReceipts != settings.ReadReceipts) await AfterStoragePushAsync(() => _socket.PushReadReceiptsAsync(settings.ReadReceipts, ct), ct);
+        if (old.TypingIndicators != settings.TypingIndicators) await AfterStoragePushAsync(() => _socket.PushTypingIndicatorsAsync(settings.TypingIndicators, ct), ct);
+        if (old.LinkPreviews != settings.LinkPreviews) await AfterStoragePushAsync(() => _socket.PushLinkPreviewsAsync(settings.LinkPreviews, ct), ct);
         if (old.UniversalExpireTimerSeconds != settings.UniversalExpireTimerSeconds)
-            await AfterStoragePushAsync(_socket.PushUniversalExpireTimerAsync(settings.UniversalExpireTimerSeconds, ct), ct);
+            await AfterStoragePushAsync(() => _socket.PushUniversalExpireTimerAsync(settings.UniversalExpireTimerSeconds, ct), ct);
         if (old.KeepMutedChatsArchived != settings.KeepMutedChatsArchived)
-            await AfterStoragePushAsync(_socket.PushKeepMutedChatsArchivedAsync(settings.KeepMutedChatsArchived, ct), ct);
+            await AfterStoragePushAsync(() => _socket.PushKeepMutedChatsArchivedAsync(settings.KeepMutedChatsArchived, ct), ct);
         if (old.SealedSenderIndicators != settings.SealedSenderIndicators)
-            await AfterStoragePushAsync(_socket.PushSealedSenderIndicatorsAsync(settings.SealedSenderIndicators, ct), ct);
+            await AfterStoragePushAsync(() => _socket.PushSealedSenderIndicatorsAsync(settings.SealedSenderIndicators, ct), ct);
     }
 
     public async Task<OwnProfile> GetOwnProfileAsync(CancellationToken cancellationToken = default)
@@ -158,7 +158,7 @@ public sealed partial class SignalClient : IProfileCommands
         }, ct);
 
         if (privacy is { } pair)
-            await AfterStoragePushAsync(_socket.PushPhoneNumberPrivacyAsync(pair.ShareMobileNumber, pair.DiscoverableByNumber, ct), ct);
+            await AfterStoragePushAsync(() => _socket.PushPhoneNumberPrivacyAsync(pair.ShareMobileNumber, pair.DiscoverableByNumber, ct), ct);
         await _state.EmitAsync(new SidecarEvent.AccountStatusChanged(ToStatus(account)), ct);
         return await GetOwnProfileAsync(ct) with { AboutEmoji = aboutEmoji };
     }
@@ -224,7 +224,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = entropy;
         account.UsernameLinkHandle = confirmed.UsernameLinkHandle;
         await _credentials.SaveAsync(account, ct);
-        await AfterStoragePushAsync(_socket.PushUsernameAsync(username, ct), ct);
+        await AfterStoragePushAsync(() => _socket.PushUsernameAsync(username, ct), ct);
         return username;
     }
 
@@ -236,7 +236,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = null;
         account.UsernameLinkHandle = null;
         await _credentials.SaveAsync(account, cancellationToken);
-        await AfterStoragePushAsync(_socket.PushUsernameAsync(null, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushUsernameAsync(null, cancellationToken), cancellationToken);
     }
 
     public async Task<string> GetOwnUsernameLinkAsync(CancellationToken cancellationToken = default)
@@ -262,7 +262,7 @@ public sealed partial class SignalClient : IProfileCommands
         account.UsernameLinkEntropy = entropy;
         account.UsernameLinkHandle = response.UsernameLinkHandle;
         await _credentials.SaveAsync(account, cancellationToken);
-        await AfterStoragePushAsync(_socket.PushUsernameAsync(username, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushUsernameAsync(username, cancellationToken), cancellationToken);
         return UsernameHash.FormatLink(entropy, response.UsernameLinkHandle!);
     }
 }

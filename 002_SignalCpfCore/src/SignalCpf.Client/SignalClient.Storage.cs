@@ -9,10 +9,24 @@ namespace SignalCpf.Client;
 
 public sealed partial class SignalClient
 {
-    /// <summary>推到存储服务成功后，让自己的其它设备取最新的清单（SyncMessage.FetchLatest）。</summary>
-    private async Task AfterStoragePushAsync(Task<bool> push, CancellationToken ct)
+    private readonly object _storagePushLock = new();
+    private Task _storagePushes = Task.CompletedTask;
+
+    /// <summary>
+    /// 推到存储服务成功后，让自己的其它设备取最新的清单（SyncMessage.FetchLatest）。
+    /// 一个客户端的推送按改动的先后一个接一个地跑：同时推会争同一个清单版本（409 只重试一次，之后这次写就丢了）。
+    /// </summary>
+    private Task AfterStoragePushAsync(Func<Task<bool>> push, CancellationToken ct)
     {
-        if (!await push)
+        lock (_storagePushLock)
+            return _storagePushes = PushAfterAsync(_storagePushes, push, ct);
+    }
+
+    private async Task PushAfterAsync(Task previous, Func<Task<bool>> push, CancellationToken ct)
+    {
+        try { await previous; }
+        catch { }
+        if (!await push())
             return;
         var (account, _) = await RequireAccountAsync(ct);
         await SendSyncAsync(account.Aci, new SyncMessage

@@ -113,7 +113,7 @@ public sealed partial class SignalClient : IStoryCommands
             : new StoryDistributionList(myStory ? StorySend.MyStoryId : id.Trim().ToLowerInvariant(), normalized, members, 0, allowsReplies,
                 myStory && isBlockList);
         await _store.UpsertStoryDistributionListAsync(list, cancellationToken);
-        await AfterStoragePushAsync(_socket.PushStoryDistributionListAsync(list, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushStoryDistributionListAsync(list, cancellationToken), cancellationToken);
         await _state.EmitAsync(new SidecarEvent.StoriesChanged(), cancellationToken);
         return list;
     }
@@ -126,7 +126,7 @@ public sealed partial class SignalClient : IStoryCommands
         await GetStoryDistributionListAsync(id, cancellationToken);
         var tombstone = StorySend.Tombstone(id, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         await _store.UpsertStoryDistributionListAsync(tombstone, cancellationToken);
-        await AfterStoragePushAsync(_socket.PushStoryDistributionListAsync(tombstone, cancellationToken), cancellationToken);
+        await AfterStoragePushAsync(() => _socket.PushStoryDistributionListAsync(tombstone, cancellationToken), cancellationToken);
         await _state.EmitAsync(new SidecarEvent.StoriesChanged(), cancellationToken);
     }
 

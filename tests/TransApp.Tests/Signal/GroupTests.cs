@@ -74,6 +74,25 @@ public class GroupTests : IDisposable
         Assert.NotNull(edited.EditedAtMs);
     }
 
+    // 群里打的 "@名字"：候选是群成员，bob 提及 alice（他取回了 alice 的资料名）
+    [Fact]
+    public async Task MentionTypedInAGroup_NamesTheMember()
+    {
+        var (alice, bob, group) = await AliceAndBobGroupAsync();
+        var aliceAci = (await alice.Client.GetAccountStatusAsync()).ServiceId;
+        await alice.Client.UpdateOwnProfileAsync("Anna Berg", "");
+        await SignalTestAccounts.WaitForAsync(async () =>
+        {
+            await bob.Client.SyncContactsFromStorageAsync();
+            return await bob.Client.ListContactsAsync();
+        }, l => l.Any(c => c.ServiceId == aliceAci && c.ProfileName == "Anna Berg"), "bob knows alice's name");
+
+        var sent = await bob.Client.SendTextMessageAsync(group.Id, group.ServiceId, "@Anna Berg kommst du morgen?");
+        Assert.Equal((0, aliceAci), (Assert.Single(sent.Mentions!).Start, sent.Mentions![0].Aci));
+        var got = await WaitForMessageAsync(alice, group.Id, m => m.Body.EndsWith(" kommst du morgen?"), "bob's mention at alice");
+        Assert.Equal(aliceAci, Assert.Single(got.Mentions!).Aci);
+    }
+
     [Fact]
     public async Task LinkedDevice_GetsItsAccountsGroupUpdates()
     {
