@@ -94,6 +94,16 @@ public class SignalTests
     private static IEnumerable<UIElement> Items(SignalAppMobileView view) => view.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>())
         .SelectMany(l => l.Children.OfType<CPF.Documents.InlineUIContainer>()).Select(c => c.UIElement);
 
+    // 一条消息的整条气泡（MessageListItem）：替身不排版，文档里的行内元素不进元素树，放进一个显示着的窗口里它才建出来（绑定、按钮）
+    private static MessageListItem Bubble(SignalAppMobileView view, Func<MessageItemViewModel, bool> match)
+    {
+        var item = AppHost.WaitFor(() => Items(view).OfType<MessageListItem>().FirstOrDefault(x => x.DataContext is MessageItemViewModel m && match(m)), 30);
+        AppHost.Ui(() => { if (!item.IsInitialized) new Window { Children = { item } }.Show(); });
+        return item;
+    }
+
+    private static string Text(UIElement root, string path) => On(() => Bound<TextBlock>(root, path).Text);
+
     [Fact]
     public void SignalTabs_RegisterAndTalk_WithTranslation()
     {
@@ -122,12 +132,17 @@ public class SignalTests
         Press(viewA, "完成");
         AppHost.WaitFor(() => a.IsShowingChat ? "" : null);
         Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.Number == "+86" + numberA));
+        // 两人写第一条消息之前都起了名字
+        Client(a).UpdateOwnProfileAsync("Anna Berg", "").GetAwaiter().GetResult();
 
         // 第二个账户：第二个标签页，自己的实例文件夹
         var (appB, viewB) = AddSignal(main, "signal-b");
         var b = Vm(viewB);
         var numberB = "1520" + Random.Shared.Next(1000000, 9999999);
         Register(viewB, numberB);
+        var avatar = Path.Combine(TestHost.Dir, "bruno.png");
+        using (var png = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(8, 8)) SixLabors.ImageSharp.ImageExtensions.SaveAsPng(png, avatar);
+        Client(b).UpdateOwnProfileAsync("Bruno Kahl", "", avatar).GetAwaiter().GetResult();
         var dataDir = Path.Combine(TestHost.Dir, "data", "SignalCpf", "instances");
         Assert.True(File.Exists(Path.Combine(dataDir, appA.ID, "signalcpf.db")) && File.Exists(Path.Combine(dataDir, appB.ID, "signalcpf.db")));
 
@@ -247,6 +262,16 @@ public class SignalTests
         Menu(viewB, replyAtB.Id);
         Press(Bound<UIElement>(viewB, "IsMessageMenuOpen"), "复制");
         Assert.Null(On(() => Clipboard.GetData(DataFormat.Text)));
+        // 投票：A 的气泡里是选项和票数；A 点第二项，B 的气泡里它有一票和票条；A 再点一次撤回
+        var pollA = Bubble(viewA, m => m.HasPoll);
+        var (optionA, optionB) = (Bound<TextBlock>(pollA, "PollOption1"), Bound<TextBlock>(Bubble(viewB, m => m.HasPoll), "PollOption1"));
+        Assert.Equal(("面  0", "饭  0"), (Text(pollA, "PollOption0"), On(() => optionA.Text)));
+        AppHost.Click(Bound<Button>(pollA, "ShowPollOption1"));
+        var barB = Bound<Border>(Bubble(viewB, m => m.HasPoll), "PollBar1");
+        AppHost.WaitFor(() => optionB.Text == "饭  1" && barB.Visibility == Visibility.Visible && barB.Width.Value > 0 ? "" : null, 30);
+        AppHost.WaitFor(() => optionA.Text == "饭  1" ? "" : null, 30);
+        AppHost.Click(Bound<Button>(pollA, "ShowPollOption1"));
+        AppHost.WaitFor(() => optionB.Text == "饭  0" && barB.Visibility == Visibility.Collapsed ? "" : null, 30);
 
         // 限时消息：A 把会话设成 10 秒，A 发一条、B 回一条，到时两边打开着的线程里都没有了
         AppHost.Ui(() => a.SetChatExpireTimerCommand.Execute(10));
@@ -301,11 +326,35 @@ public class SignalTests
         AppHost.Ui(() => ((IMessageItemActions)link.DataContext).OpenBodyLink()); // 链接按钮按下时做的事
         AppHost.WaitFor(() => b.SelectedConversation?.Id == group.Id && b.Conversations.Any(c => c.Id == group.Id) ? "" : null, 30);
 
-        // 设置页（“我”，Ctrl+,）：B 的客户端设了名字，页上显示出来
-        clientB.UpdateOwnProfileAsync("Bob", "").GetAwaiter().GetResult();
+        // 群里 B 打 "@Anna Berg …"：A 打开群，B 的气泡以 B 的名字开头、正文里是名字、下面有 A 的提及条；B 点自己气泡里的提及条，打开和 A 的会话
+        Assert.True(SpinWait.SpinUntil(() => clientB.ListConversationMembersAsync(group.Id).GetAwaiter().GetResult().Any(m => m.ServiceId == aci), 30000));
+        Send(viewB, "@Anna Berg bis morgen");
+        var groupRow = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == group.Id), 30);
+        AppHost.Ui(() => groupRow.RaiseEvent(new CPF.Input.MouseButtonEventArgs(groupRow), nameof(UIElement.MouseDown)));
+        var mention = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.Body.EndsWith(" @Anna Berg bis morgen")), 30);
+        AppHost.WaitFor(() => viewA.Find<TextBox>().SelectMany(t => t.Document.Children.OfType<CPF.Documents.Block>()).SelectMany(l => l.Children.OfType<CPF.Documents.InlineBlock>())
+            .FirstOrDefault(x => x.Text.StartsWith("Bruno Kahl\n" + mention.Body)));
+        Assert.Equal("@Anna Berg", Text(Bubble(viewA, m => m == mention), "MentionChip0Label"));
+        // A 回复 B 的这条：引用块写着 B 的名字；B 在回复的气泡上点 ♡，A 的气泡写着是谁
+        Menu(viewA, mention.Id);
+        Press(menu, "回复");
+        Send(viewA, "gern");
+        var quoted = AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.IsOutgoing && m.HasQuote && m.Status != MessageStatus.Pending), 30);
+        Assert.Equal("Bruno Kahl", Text(Bubble(viewA, m => m == quoted), "QuoteAuthorLabel"));
+        var heart = Bubble(viewB, m => m.HasQuote && !m.IsOutgoing);
+        AppHost.Click(AppHost.WaitFor(() => heart.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: var t } && t == EmojiImageLoader.CanonicalGlyph("♡"))));
+        var authors = Bound<TextBlock>(Bubble(viewA, m => m == quoted), "ReactionAuthorsLabel");
+        AppHost.WaitFor(() => authors.Text == "Bruno Kahl" ? "" : null, 30);
+        var own = Bubble(viewB, m => m.IsOutgoing && m.Body.EndsWith(" @Anna Berg bis morgen"));
+        AppHost.Click(AppHost.WaitFor(() => own.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "@Anna Berg" })));
+        AppHost.WaitFor(() => b.SelectedConversation?.Id == aci ? "" : null, 30);
+        AppHost.Ui(() => a.SelectedConversation = a.Conversations.First(c => c.Id == bAci));
+
+        // 设置页（“我”，Ctrl+,）：B 的客户端设的名字与头像显示出来
         Key(appB, Keys.OemComma, InputModifiers.Control);
         var ownName = Bound<TextBlock>(viewB, "OwnProfileName");
-        AppHost.WaitFor(() => b.IsShowingSettings && ownName.Text == "Bob" ? "" : null);
+        AppHost.WaitFor(() => b.IsShowingSettings && ownName.Text == "Bruno Kahl" ? "" : null);
+        Assert.NotNull(On(() => Bound<Picture>(viewB, "OwnAvatarImage").Source));
 
         // 删除账户 B（确认“是”）：它的 Signal 客户端关掉（存储关上），A 再发的消息它收不到（A 那边停在“已发送”）
         var walB = Path.Combine(dataDir, appB.ID, "signalcpf.db-wal");
@@ -321,6 +370,7 @@ public class SignalTests
         Assert.Equal(MessageStatus.Sent, On(() => late.Status));
 
         // 关闭（退出登录关掉主窗口）时各自的 Signal 客户端关闭：存储的连接都关上，WAL 文件随之收起
+        AppHost.Ui(() => { foreach (var host in Window.Windows.Where(w => w.GetType() == typeof(Window))) host.Close(); });
         var wal = Path.Combine(dataDir, appA.ID, "signalcpf.db-wal");
         Assert.True(File.Exists(wal));
         AppHost.LogOut();

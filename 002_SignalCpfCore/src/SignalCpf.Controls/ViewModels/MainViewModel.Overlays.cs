@@ -51,12 +51,15 @@ public sealed partial class MainViewModel
         DirectoryLookup found = await Contacts.LookupPhoneAsync(e164, _life.Token);
         OnUi(() =>
         {
-            OpenConversation(new Conversation(found.ServiceId, found.ServiceId, found.Number ?? e164, string.Empty, 0, 0, false));
+            OpenChat(found.ServiceId, found.Number ?? e164);
             NewChatNumber = string.Empty;
             StatusText = string.Empty;
             IsNewChatOpen = false;
         });
     });
+
+    /// <summary>打开和这个人的 1:1 会话（电话链接、消息里的提及）。</summary>
+    internal void OpenChat(string serviceId, string title) => OpenConversation(new Conversation(serviceId, serviceId, title, string.Empty, 0, 0, false));
 
     private void OpenConversation(Conversation conversation)
     {

@@ -8,6 +8,9 @@ namespace SignalCpf.Controls.ViewModels;
 /// <summary>消息线程里的一条消息（MessageListItem / MessageHistoryDocument 的 DataContext）。</summary>
 public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions, IEmojiTextStyleSource, ISpoilerRevealTarget
 {
+    /// <summary>投票选项按钮的宽（MessageListItem：气泡最宽 400，减去气泡、投票块与按钮各自左右的内边距）。</summary>
+    private const float PollOptionWidth = 400 - 18 - 16 - 16;
+
     private readonly MainViewModel? _owner;
     private readonly HashSet<int> _revealedSpoilers = new();
     private ChatMessage _message;
@@ -16,6 +19,7 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     private float _processedFontSize = MessageProcessingOverlay.DefaultFontSize;
     private bool _isSelectionMode;
     private bool _isSelected;
+    private StoryItem? _story;
 
     public MessageItemViewModel(ChatMessage message, bool isGroup, string? senderLabel, bool showDayHeader, MainViewModel? owner = null)
     {
@@ -38,16 +42,33 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
 
     public string Body => _message.IsDeleted
         ? (_message.DeletedByAdminName is { Length: > 0 } admin ? $"此消息已被管理员 {admin} 删除" : "此消息已删除")
-        : _message.IsViewOnce ? string.Empty : _message.Body ?? string.Empty;
+        : _message.IsViewOnce ? string.Empty : MentionCodec.FormatForDisplay(_message.Body ?? string.Empty, _message.Mentions, Name);
     public bool HasVisibleBody => Body.Length > 0;
-    public IReadOnlyList<MessageTextStyle> TextStyles => _message.TextStyles ?? [];
+
+    /// <summary>正文里的提及换成了名字：样式的位置随之按 <see cref="MentionCodec.WireToDisplayMap"/> 挪。</summary>
+    public IReadOnlyList<MessageTextStyle> TextStyles
+    {
+        get
+        {
+            IReadOnlyList<MessageTextStyle> styles = _message.TextStyles ?? [];
+            string wire = _message.Body ?? string.Empty;
+            if (styles.Count == 0 || !wire.Contains(MentionCodec.Placeholder))
+                return styles;
+            int[] map = MentionCodec.WireToDisplayMap(wire, _message.Mentions, Name);
+            return styles.Select(s =>
+            {
+                int start = map[Math.Clamp(s.Start, 0, wire.Length)];
+                return s with { Start = start, Length = map[Math.Clamp(s.Start + s.Length, 0, wire.Length)] - start };
+            }).ToList();
+        }
+    }
     public string TextStyleSignature => string.Join(";", TextStyles.Select(s => $"{s.Start},{s.Length},{s.Kind}"));
     public string SearchHighlightQuery { get; set; } = string.Empty;
 
     public string SenderLabel { get; }
     public bool HasSenderLabel => SenderLabel.Length > 0;
-    public string SenderUsernameLine => string.Empty;
-    public bool HasSenderUsernameLine => false;
+    public string SenderUsernameLine => HasSenderLabel ? UsernameLine(_message.SenderServiceId) : string.Empty;
+    public bool HasSenderUsernameLine => SenderUsernameLine.Length > 0;
 
     public bool HasDayHeader { get; }
     public string DayHeader => ChatDayHeader.Format(_message.SentAtMs, DateTimeOffset.Now);
@@ -96,18 +117,18 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     // 引用
     public bool HasQuote => _message.Quote is not null;
     public bool HasQuoteAuthor => HasQuote;
-    public string QuoteAuthorLabel => _message.Quote?.AuthorServiceId ?? string.Empty;
-    public string QuoteAuthorUsernameLine => string.Empty;
-    public bool HasQuoteAuthorUsernameLine => false;
-    public string QuoteLabel => _message.Quote is { } q ? (q.Text.Length > 0 ? q.Text : q.AttachmentFileName ?? "附件") : string.Empty;
+    public string QuoteAuthorLabel => _message.Quote?.AuthorServiceId is { } author ? Name(author) : string.Empty;
+    public string QuoteAuthorUsernameLine => _message.Quote?.AuthorServiceId is { } author ? UsernameLine(author) : string.Empty;
+    public bool HasQuoteAuthorUsernameLine => QuoteAuthorUsernameLine.Length > 0;
+    public string QuoteLabel => QuoteShare.FormatLabel(_message.Quote);
     public bool HasQuoteThumbnail => _message.Quote?.ThumbnailPath is { } p && File.Exists(p);
     public Image? QuoteThumbnail => HasQuoteThumbnail ? TryLoad(_message.Quote!.ThumbnailPath!) : null;
 
     // 故事回复
     public bool HasStoryReply => _message.StoryContext is not null;
-    public string StoryReplyLabel => HasStoryReply ? "回复了故事" : string.Empty;
-    public bool HasStoryReplyThumbnail => false;
-    public Image? StoryReplyThumbnail => null;
+    public string StoryReplyLabel => HasStoryReply ? StoryReplyWire.FormatQuoteLabel(_story is not null, _story?.Preview) : string.Empty;
+    public bool HasStoryReplyThumbnail => StoryMessageWire.TryQuoteImagePath(_story) is { } p && File.Exists(p);
+    public Image? StoryReplyThumbnail => HasStoryReplyThumbnail ? TryLoad(_story!.LocalPath!) : null;
 
     // 链接预览与正文链接
     public bool HasLinkPreview => _message.LinkPreview is not null;
@@ -125,26 +146,60 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public string SharedContactName => _message.SharedContact?.DisplayName ?? string.Empty;
     public string SharedContactDetail => _message.SharedContact?.Number ?? string.Empty;
     public bool HasSharedContactDetail => SharedContactDetail.Length > 0;
-    public string SharedContactUsernameLine => string.Empty;
-    public bool HasSharedContactUsernameLine => false;
+    public string SharedContactUsernameLine => _message.SharedContact?.ServiceId is { Length: > 0 } id ? UsernameLine(id) : string.Empty;
+    public bool HasSharedContactUsernameLine => SharedContactUsernameLine.Length > 0;
 
     // 投票
     public bool HasPoll => _message.Poll is not null;
     public string PollQuestion => _message.Poll?.Question ?? string.Empty;
     public string PollHint => _message.Poll is { } p ? (p.IsTerminated ? "投票已结束" : p.AllowMultiple ? "可多选" : "单选") : string.Empty;
-    public bool HasPollVoters => _message.Poll?.Votes.Count > 0;
-    public string PollVotersLabel => _message.Poll is { } p ? $"{p.Votes.Count} 人投票" : string.Empty;
+    public bool HasPollVoters => _message.Poll is { } p && PollMath.VoterCount(p) > 0;
+    public string PollVotersLabel => _message.Poll is { } p ? $"{PollMath.VoterCount(p)} 人投票" : string.Empty;
     public string PollVoterUsernameLine => string.Empty;
     public bool HasPollVoterUsernameLine => false;
     public bool CanEndPoll => _message.Poll is { IsTerminated: false } && _message.IsOutgoing;
+    public bool ShowPollOption0 => ShowPollOption(0);
+    public bool ShowPollOption1 => ShowPollOption(1);
+    public bool ShowPollOption2 => ShowPollOption(2);
+    public bool ShowPollOption3 => ShowPollOption(3);
+    public bool ShowPollOption4 => ShowPollOption(4);
+    public bool ShowPollOption5 => ShowPollOption(5);
+    public bool ShowPollOption6 => ShowPollOption(6);
+    public bool ShowPollOption7 => ShowPollOption(7);
+    public bool ShowPollOption8 => ShowPollOption(8);
+    public bool ShowPollOption9 => ShowPollOption(9);
+    public string PollOption0 => PollOption(0);
+    public string PollOption1 => PollOption(1);
+    public string PollOption2 => PollOption(2);
+    public string PollOption3 => PollOption(3);
+    public string PollOption4 => PollOption(4);
+    public string PollOption5 => PollOption(5);
+    public string PollOption6 => PollOption(6);
+    public string PollOption7 => PollOption(7);
+    public string PollOption8 => PollOption(8);
+    public string PollOption9 => PollOption(9);
+    public float PollBar0 => PollBar(0);
+    public float PollBar1 => PollBar(1);
+    public float PollBar2 => PollBar(2);
+    public float PollBar3 => PollBar(3);
+    public float PollBar4 => PollBar(4);
+    public float PollBar5 => PollBar(5);
+    public float PollBar6 => PollBar(6);
+    public float PollBar7 => PollBar(7);
+    public float PollBar8 => PollBar(8);
+    public float PollBar9 => PollBar(9);
+
+    private bool ShowPollOption(int index) => _message.Poll is { } p && index < p.Options.Count;
+    private string PollOption(int index) => ShowPollOption(index) ? $"{_message.Poll!.Options[index]}  {PollMath.Tally(_message.Poll, index)}" : string.Empty;
+    private float PollBar(int index) => ShowPollOption(index) ? PollMath.Bar(_message.Poll!, index) * PollOptionWidth : 0f;
 
     // 表情回应
     public bool HasReactions => _message.Reactions is { Count: > 0 };
     public string ReactionsLabel => HasReactions
         ? string.Join(" ", _message.Reactions!.GroupBy(r => r.Emoji).Select(g => g.Count() > 1 ? $"{g.Key}{g.Count()}" : g.Key))
         : string.Empty;
-    public bool HasReactionAuthors => false;
-    public string ReactionAuthorsLabel => string.Empty;
+    public bool HasReactionAuthors => HasReactions;
+    public string ReactionAuthorsLabel => HasReactions ? string.Join("、", _message.Reactions!.Select(r => Name(r.AuthorServiceId)).Distinct()) : string.Empty;
     public string ReactionAuthorUsernameLine => string.Empty;
     public bool HasReactionAuthorUsernameLine => false;
     public string ReactEmoji1 => "❤️";
@@ -154,11 +209,29 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public string AdminDeleteUsernameLine => string.Empty;
     public bool HasAdminDeleteUsernameLine => false;
 
-    public bool ShowMentionChip0 => false;
-    public bool ShowMentionChip1 => false;
-    public bool ShowMentionChip2 => false;
-    public bool ShowMentionChip3 => false;
-    public bool ShowMentionChip4 => false;
+    public bool ShowMentionChip0 => MentionAci(0).Length > 0;
+    public bool ShowMentionChip1 => MentionAci(1).Length > 0;
+    public bool ShowMentionChip2 => MentionAci(2).Length > 0;
+    public bool ShowMentionChip3 => MentionAci(3).Length > 0;
+    public bool ShowMentionChip4 => MentionAci(4).Length > 0;
+    public string MentionChip0Label => MentionChipLabel(0);
+    public string MentionChip1Label => MentionChipLabel(1);
+    public string MentionChip2Label => MentionChipLabel(2);
+    public string MentionChip3Label => MentionChipLabel(3);
+    public string MentionChip4Label => MentionChipLabel(4);
+    public string MentionChip0Username => MentionChipUsername(0);
+    public string MentionChip1Username => MentionChipUsername(1);
+    public string MentionChip2Username => MentionChipUsername(2);
+    public string MentionChip3Username => MentionChipUsername(3);
+    public string MentionChip4Username => MentionChipUsername(4);
+    public bool HasMentionChip0Username => MentionChipUsername(0).Length > 0;
+    public bool HasMentionChip1Username => MentionChipUsername(1).Length > 0;
+    public bool HasMentionChip2Username => MentionChipUsername(2).Length > 0;
+    public bool HasMentionChip3Username => MentionChipUsername(3).Length > 0;
+    public bool HasMentionChip4Username => MentionChipUsername(4).Length > 0;
+
+    private string MentionChipLabel(int index) => MentionAci(index) is { Length: > 0 } aci ? "@" + Name(aci) : string.Empty;
+    private string MentionChipUsername(int index) => MentionAci(index) is { Length: > 0 } aci ? UsernameLine(aci) : string.Empty;
 
     public bool CanAct => !_message.IsDeleted;
 
@@ -208,6 +281,15 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
         OnPropertyChanged(nameof(ProcessedFontSize));
     }
 
+    /// <summary>故事回复所回的那条动态（<see cref="MainViewModel"/> 经 GetStoryAsync 找到；找不到为 null：已过期）。</summary>
+    internal void SetStory(StoryItem? story)
+    {
+        _story = story;
+        OnPropertyChanged(nameof(StoryReplyLabel));
+        OnPropertyChanged(nameof(HasStoryReplyThumbnail));
+        OnPropertyChanged(nameof(StoryReplyThumbnail));
+    }
+
     /// <summary>同一条消息的新版本（状态、编辑、回应、删除）。</summary>
     public void Update(ChatMessage message)
     {
@@ -234,7 +316,7 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public Action CopyReactionAuthorUsername => () => Copy(ReactionAuthorUsernameLine);
     public Action CopyPollVoterUsername => () => Copy(PollVoterUsernameLine);
     public Action CopySharedContactUsername => () => Copy(SharedContactUsernameLine);
-    public Action<int> CopyMentionChipUsername => i => Copy(MentionAci(i));
+    public Action<int> CopyMentionChipUsername => i => Copy(MentionChipUsername(i));
 
     public void RequestContextMenu() => _owner?.OnMessageMenuRequested(this);
     public void RequestToggleSelection() => IsSelected = !IsSelected;
@@ -256,9 +338,17 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
     public void RequestPollVote(int index) => _owner?.VotePoll(this, index);
     public void RequestPollEnd() => _owner?.EndPoll(this);
     public void RequestOpenSharedContact() => Copy(SharedContactDetail);
-    public void OpenMentionChip(int index) => _owner?.ShowStatus(MentionAci(index));
+    public void OpenMentionChip(int index)
+    {
+        if (MentionAci(index) is { Length: > 0 } aci)
+            _owner?.OpenChat(aci, Name(aci));
+    }
 
     private string MentionAci(int index) => _message.Mentions is { } m && index >= 0 && index < m.Count ? m[index].Aci : string.Empty;
+
+    /// <summary>线程里的人名与用户名行：打开线程时读的联系人（<see cref="MainViewModel.NameOf"/>）。</summary>
+    private string Name(string aci) => _owner?.NameOf(aci) ?? aci;
+    private string UsernameLine(string aci) => _owner?.UsernameLineOf(aci) ?? string.Empty;
 
     private static void Copy(string text)
     {
@@ -286,7 +376,7 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
             OpenPath(url);
     }
 
-    private static Image? TryLoad(string path)
+    internal static Image? TryLoad(string path)
     {
         try { return Image.FromFile(path); }
         catch { return null; }

@@ -1699,7 +1699,7 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         IReadOnlyList<ContactRecord> contacts)
         => ConversationPreview.FromWire(body, mentions, styles, aci => MentionName(contacts, aci));
 
-    private static string MentionName(IReadOnlyList<ContactRecord> contacts, string aci)
+    internal static string MentionName(IReadOnlyList<ContactRecord> contacts, string aci)
     {
         var m = contacts.FirstOrDefault(c => string.Equals(c.ServiceId, aci, StringComparison.OrdinalIgnoreCase));
         if (!string.IsNullOrWhiteSpace(m?.DisplayName) && !Guid.TryParse(m.DisplayName, out _))
