@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace TransApp.Core.Utils
 {
-    // 证书校验：线路服务器按地址访问，证书链必须可信，只放过主机名不符
+    // 证书校验：线路服务器按地址访问，证书链必须可信，主机名也必须相符
     public static class CertUtil
     {
         public static RemoteCertificateValidationCallback CreateRestSharpValidation()
@@ -18,7 +18,7 @@ namespace TransApp.Core.Utils
 
         private static bool IsTrusted(SslPolicyErrors errors)
         {
-            return (errors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None;
+            return errors == SslPolicyErrors.None;
         }
     }
 }
