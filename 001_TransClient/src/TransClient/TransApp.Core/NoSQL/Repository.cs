@@ -101,7 +101,10 @@ namespace TransApp.Core.NoSQL
 
         public void Upsert(IEnumerable<T> toAdd)
         {
-            this.InsertIfAbsent(toAdd);
+            lock (_lock)
+            {
+                collection.Upsert(toAdd);
+            }
         }
 
         public T[] InsertIfAbsent(IEnumerable<T> @new)
