@@ -320,20 +320,17 @@ namespace Belvevio {
           return new PinMessage(this);
         }
 
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::System.Runtime.CompilerServices.CompilerGenerated]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
         private static readonly pb::MessageParser<PinMessage> _parser = new pb::MessageParser<PinMessage>(() => new PinMessage());
 
         /// <summary>Field number for the "targetAuthorAciBinary" field.</summary>
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::System.Runtime.CompilerServices.CompilerGenerated]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
         public const int TargetAuthorAciBinaryFieldNumber = 1;
 
         private pb::ByteString targetAuthorAciBinary_;
 
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::System.Runtime.CompilerServices.CompilerGenerated]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
         private static readonly pb::ByteString TargetAuthorAciBinaryDefaultValue = pb::ByteString.Empty;
@@ -363,12 +360,10 @@ namespace Belvevio {
         }
 
         /// <summary>Field number for the "targetSentTimestamp" field.</summary>
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::System.Runtime.CompilerServices.CompilerGenerated]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
         public const int TargetSentTimestampFieldNumber = 2;
 
-        [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
         [global::System.Runtime.CompilerServices.CompilerGenerated]
         [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
         private static readonly ulong TargetSentTimestampDefaultValue = 0UL;
