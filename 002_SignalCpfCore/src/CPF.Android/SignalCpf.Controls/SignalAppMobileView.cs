@@ -2398,7 +2398,10 @@ public sealed class SignalAppMobileView : Control
 
             bool settingsOpen = _viewModel.SettingsOpen;
             if (!settingsOpen)
+            {
                 CloseTranslationPreferences();
+                CloseConnections();
+            }
 
             string? openId = _viewModel.SelectedConversation?.Id;
             // Android：新会话的历史铺好之前不隐藏列表页。
