@@ -117,7 +117,12 @@ public class EmojiTextBlock : Control
             if (run.Kind == EmojiSegmentKind.Emoji)
             {
                 var image = EmojiImageLoader.GetImage(run.Value);
-                if (image != null)
+                var emojiHidden = hideSpoilers && Enumerable.Range(absoluteStart, run.Value.Length).Any(i =>
+                {
+                    var emojiMask = MaskAt(i, styles);
+                    return emojiMask.Spoiler && !IsSpoilerRevealed(emojiMask.SpoilerIndex);
+                });
+                if (image != null && !emojiHidden)
                 {
                     _host.Children.Add(new Picture
                     {
