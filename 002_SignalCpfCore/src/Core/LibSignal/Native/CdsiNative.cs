@@ -91,7 +91,13 @@ public static class CdsiNative
             return new CdsiLookupResult(Array.Empty<CdsiLookupEntry>(), token ?? []);
         }
 
-        EnsureRuntime(environment, userAgent);
+        SignalMutPointer managerHandle;
+        lock (Gate)
+        {
+            EnsureRuntime(environment, userAgent);
+            managerHandle = _connectionManager;
+            ManagerUsers[managerHandle.Raw] = ManagerUsers.TryGetValue(managerHandle.Raw, out var users) ? users + 1 : 1;
+        }
 
         var request = new SignalMutPointer();
         var lookup = new SignalMutPointer();
@@ -114,7 +120,7 @@ public static class CdsiNative
             }
 
             var runtime = SignalConstPointer.From(_runtime);
-            var manager = SignalConstPointer.From(_connectionManager);
+            var manager = SignalConstPointer.From(managerHandle);
 
             lookup = await InvokeAsync<SignalMutPointer>(promise =>
             {
@@ -152,6 +158,8 @@ public static class CdsiNative
             {
                 LookupRequestDestroy(request);
             }
+
+            ReleaseManager(managerHandle);
         }
     }
 
@@ -175,6 +183,25 @@ public static class CdsiNative
         return LibSignalInterop.TakeBuffer(ref buffer);
     }
 
+    private static void ReleaseManager(SignalMutPointer manager)
+    {
+        lock (Gate)
+        {
+            var users = ManagerUsers[manager.Raw] - 1;
+            if (users > 0)
+            {
+                ManagerUsers[manager.Raw] = users;
+                return;
+            }
+
+            ManagerUsers.Remove(manager.Raw);
+            if (RetiredManagers.Remove(manager.Raw))
+            {
+                ConnectionManagerDestroy(manager);
+            }
+        }
+    }
+
     /// <summary>First call (or environment change) constructs Runtime + ConnectionManager; later calls reuse them.</summary>
     private static void EnsureRuntime(byte environment, string userAgent)
     {
@@ -192,7 +219,15 @@ public static class CdsiNative
 
             if (_connectionManager.Raw != IntPtr.Zero)
             {
-                ConnectionManagerDestroy(_connectionManager);
+                if (ManagerUsers.ContainsKey(_connectionManager.Raw))
+                {
+                    RetiredManagers[_connectionManager.Raw] = _connectionManager;
+                }
+                else
+                {
+                    ConnectionManagerDestroy(_connectionManager);
+                }
+
                 _connectionManager = default;
             }
 
@@ -320,6 +355,8 @@ public static class CdsiNative
     }
 
     private static readonly object Gate = new();
+    private static readonly Dictionary<IntPtr, int> ManagerUsers = new();
+    private static readonly Dictionary<IntPtr, SignalMutPointer> RetiredManagers = new();
     private static readonly PromiseCompleteFn CompleteCallback = OnComplete;
     private static byte _environment = 0xFF;
 
