@@ -80,6 +80,10 @@ public sealed class FfiProvisioningListener
                 if (!string.IsNullOrEmpty(address))
                     From(ctx)?.Address?.Invoke(address);
             }
+            catch (Exception)
+            {
+                // Exceptions must not unwind into native frames.
+            }
             finally
             {
                 ChatConnectionNative.SendAck(ack);
@@ -95,6 +99,10 @@ public sealed class FfiProvisioningListener
                 var raw = LibSignalInterop.TakeBuffer(ref envelope);
                 if (raw.Length > 0)
                     From(ctx)?.Envelope?.Invoke(raw);
+            }
+            catch (Exception)
+            {
+                // Exceptions must not unwind into native frames.
             }
             finally
             {
