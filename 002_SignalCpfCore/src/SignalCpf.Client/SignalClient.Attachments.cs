@@ -97,7 +97,7 @@ public sealed partial class SignalClient
             image.Mutate(x => x.Resize(width, height));
             var jpeg = Path.ChangeExtension(staged.LocalPath, ".jpg");
             await image.SaveAsJpegAsync(jpeg, new JpegEncoder { Quality = (int)SentImageQuality.JpegQuality(highQuality) }, ct);
-            if (jpeg != staged.LocalPath)
+            if (!string.Equals(jpeg, staged.LocalPath, StringComparison.OrdinalIgnoreCase))
                 File.Delete(staged.LocalPath);
             return staged with
             {
