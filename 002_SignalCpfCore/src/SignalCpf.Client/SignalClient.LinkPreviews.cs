@@ -37,7 +37,8 @@ public sealed partial class SignalClient
             var description = Meta(html, "og:description") ?? "";
             var proto = new Preview { Url = url.ToString(), Title = title, Description = description };
             string? imagePath = null;
-            if (Meta(html, "og:image") is { } image && Uri.TryCreate(url, image, out var imageUrl))
+            if (Meta(html, "og:image") is { } image && Uri.TryCreate(url, image, out var imageUrl)
+                && (imageUrl.Scheme == Uri.UriSchemeHttp || imageUrl.Scheme == Uri.UriSchemeHttps))
             {
                 var bytes = await ReadLimitedAsync(imageUrl, MaxPreviewImageBytes, ct);
                 var type = Path.GetExtension(imageUrl.AbsolutePath).Equals(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg";
