@@ -196,6 +196,12 @@ public sealed class AccountWorkspace : IAsyncDisposable
             _windows?.Close(viewModel);
         }
 
+        if (!AccountCatalog.Contains(_catalog, entry.InstanceName))
+        {
+            _catalog.Accounts.Clear();
+            _catalog.Accounts.Add(entry);
+        }
+
         DeleteAccountStorage(entry);
         _catalog.ActiveInstanceName = entry.InstanceName;
         AccountCatalog.Save(_rootOptions, _catalog);
@@ -311,8 +317,8 @@ public sealed class AccountWorkspace : IAsyncDisposable
 
         try
         {
-            await session.ViewModel.ShutdownAsync().ConfigureAwait(false);
-            await session.App.DisposeAsync().ConfigureAwait(false);
+            await session.ViewModel.ShutdownAsync().ConfigureAwait(true);
+            await session.App.DisposeAsync().ConfigureAwait(true);
         }
         finally
         {
