@@ -36,7 +36,7 @@ public sealed class RingRtcOpusCodec : IDisposable
     {
         var pcm = new short[FrameSamples * 6];
         int samples;
-        lock (_gate) samples = _decoder.Decode(packet, pcm, pcm.Length, fec);
+        lock (_gate) samples = _decoder.Decode(packet, pcm, fec ? FrameSamples : pcm.Length, fec);
         return pcm.AsSpan(0, samples).ToArray();
     }
 
