@@ -289,7 +289,12 @@ public static class StorySend {
         var set = new HashSet<string>(left.RecipientServiceIds, StringComparer.OrdinalIgnoreCase);
         foreach (var id in right.RecipientServiceIds)
             if (!set.Remove(id)) return false;
-        return set.Count == 0;
+        if (set.Count != 0) return false;
+        if (left.RecipientServiceIdsBinary.Count != right.RecipientServiceIdsBinary.Count) return false;
+        var binary = new HashSet<string>(left.RecipientServiceIdsBinary.Select(b => b.ToBase64()), StringComparer.Ordinal);
+        foreach (var b in right.RecipientServiceIdsBinary)
+            if (!binary.Remove(b.ToBase64())) return false;
+        return binary.Count == 0;
     }
 
     /// <summary>会话设置了 hideStory 时，按会话 Id 或 ServiceId 命中即隐藏收到的动态。</summary>
