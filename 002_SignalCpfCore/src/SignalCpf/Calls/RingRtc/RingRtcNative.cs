@@ -91,11 +91,13 @@ public static class RingRtcNative
         }
 
         var cwd = Directory.GetCurrentDirectory();
+        var repoDirs = new List<string>();
         for (var dir = cwd; dir is not null; dir = Path.GetDirectoryName(dir))
         {
-            AddDir(Path.Combine(dir, "native"));
+            repoDirs.Add(Path.Combine(dir, "native"));
             if (System.IO.File.Exists(Path.Combine(dir, "SignalCpf.sln")))
             {
+                repoDirs.ForEach(AddDir);
                 break;
             }
         }
