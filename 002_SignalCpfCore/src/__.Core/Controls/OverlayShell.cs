@@ -49,6 +49,8 @@ public static class OverlayShell
 
     private static void BindVisibility(UIElement element, string visibleProperty)
     {
+        if (visibleProperty is null)
+            return;
         element.Bindings.Add(
             "Visibility",
             visibleProperty,
