@@ -1086,6 +1086,19 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         if (deleteOnly)
         {
             await _messages.DeleteConversationAsync(thread, ct);
+            if (block)
+            {
+                await _messages.UpsertConversationAsync(new Conversation(
+                    thread,
+                    thread,
+                    thread,
+                    null,
+                    DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    0,
+                    false,
+                    IsHidden: true), ct);
+                await _messages.SetConversationBlockedAsync(thread, true, ct);
+            }
             // Emit placeholder so the conversation list removes the row even when GUID casing
             // differed between sync payload and stored conversation row.
             await _state.EmitAsync(new SidecarEvent.ConversationUpdated(new Conversation(
@@ -1330,7 +1343,11 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             storyDeleted = await HandleStoryDeleteAsync(authorServiceId, targetSentTimestamp, ct);
 
         var matches = await _messages.FindMessagesByTimestampAsync(conversationId, targetSentTimestamp, ct);
-        var target = matches.FirstOrDefault();
+        var (account, _) = _state.Snapshot();
+        var target = matches.FirstOrDefault(m =>
+            string.IsNullOrWhiteSpace(authorServiceId)
+            || string.Equals(m.SenderServiceId, authorServiceId, StringComparison.OrdinalIgnoreCase)
+            || (m.IsOutgoing && string.Equals(account?.Aci, authorServiceId, StringComparison.OrdinalIgnoreCase)));
 
         if (target is null)
         {
