@@ -41,4 +41,13 @@ public class MentionWireTests
         Assert.Equal("@Alice and @Bob: look",
             MentionCodec.FormatForDisplay(received.Body, MentionWire.Parse(received), aci => names[aci]));
     }
+
+    // 发出的消息：@ 后面打的是成员的 ACI 而不是名字时，整段 ACI 换成一个占位符，后面的字照留
+    [Fact]
+    public void MentionTypedAsAci_BecomesOnePlaceholder()
+    {
+        var (wire, mentions) = MentionCodec.Encode("@" + Alice + " hi @Bob", [(Alice, "Alice"), (Bob, "Bob")]);
+        Assert.Equal("\uFFFC hi \uFFFC", wire);
+        Assert.Equal(new[] { new MessageMention(0, 1, Alice), new MessageMention(5, 1, Bob) }, mentions);
+    }
 }

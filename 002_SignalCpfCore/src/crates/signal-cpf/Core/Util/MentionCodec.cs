@@ -137,7 +137,10 @@ public static class MentionCodec
                 if (match is not null)
                 {
                     var start = wire.Length;
-                    var typedLen = 1 + match.Value.Name.Length;
+                    var nameLen = match.Value.Name.Length;
+                    var byName = rest.StartsWith(match.Value.Name.AsSpan(), StringComparison.OrdinalIgnoreCase)
+                        && (rest.Length == nameLen || !IsNameContinue(rest[nameLen]));
+                    var typedLen = 1 + (byName ? nameLen : match.Value.Aci.Length);
                     wire.Append(Placeholder);
                     mentions.Add(new MessageMention(start, 1, match.Value.Aci));
                     for (var k = 0; k < typedLen && typedIdx + k < typedToWire.Length; k++)
