@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Supabase;
@@ -37,7 +38,7 @@ namespace TransApp.SupabaseClient
 
                 var supabase = new Client(url, key, options);
 
-                supabase.InitializeAsync();
+                Task.Run(() => supabase.InitializeAsync()).GetAwaiter().GetResult();
 
                 return supabase;
             });
