@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using TransApp.Controls;
 using TransApp.Controls.MessageBox;
@@ -551,13 +552,14 @@ namespace TransApp.View
                 currentTextBlock = null;
                 IsCode = false;
 
+                messages.Add(new message
+                {
+                    role = "user",
+                    content = text
+                });
+                var history = messages.ToList();
                 Task.Run(async () =>
                 {
-                    messages.Add(new message
-                    {
-                        role = "user",
-                        content = text
-                    });
                     string modelText = "GPT-5 mini";
                     if (Model == "GPT-5 mini")
                     {
@@ -573,7 +575,7 @@ namespace TransApp.View
                     }
                     StringBuilder sb = new StringBuilder();
                     StringBuilder tmpsb = new StringBuilder();
-                    await foreach (var item in openAiChatVM.SendMsg(messages, modelText, enumAppType.AI, NameText))
+                    await foreach (var item in openAiChatVM.SendMsg(history, modelText, enumAppType.AI, NameText))
                     {
                         sb.Append(item);
                         if (item.Contains("```") && !item.Substring(item.LastIndexOf("```")).Contains("\n"))
@@ -597,7 +599,7 @@ namespace TransApp.View
                             else
                             {
                                 tmpsb.Append(item);
-                                foreach (var line in tmpsb.ToString().Split("\n"))
+                                foreach (var line in Regex.Split(tmpsb.ToString(), "(?<=\n)"))
                                 {
                                     if (line.Contains("```"))
                                     {
@@ -652,10 +654,14 @@ namespace TransApp.View
                         });
                     }
                     Console.WriteLine("applyLine:" + sb.ToString());
-                    messages.Add(new message
+                    var reply = sb.ToString();
+                    Invoke(() =>
                     {
-                        role = "assistant",
-                        content = sb.ToString()
+                        messages.Add(new message
+                        {
+                            role = "assistant",
+                            content = reply
+                        });
                     });
                 });
         }
@@ -677,7 +683,7 @@ namespace TransApp.View
                 if (item.StartsWith("```"))
                 {
                     IsCode = true;
-                    var language = item.Substring(3);
+                    var language = item.Substring(3).TrimEnd('\n');
                     if (currentTextBlock == null)
                     {
                         var tmpTextBlock = new Block
