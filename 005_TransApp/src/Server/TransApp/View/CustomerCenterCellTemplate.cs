@@ -58,13 +58,13 @@ public class OperationCellTemplate : DataGridCellTemplate
             Commands =
             {
                 {
-                    "Click", (s, e) => 
+                    "Click", async(s, e) => 
                     {
                         if(MessageBox.Show("你确认要设置为共享联系人吗？","设置共享联系人", MessageBoxButton.OKCancel, MessageBoxImage.Question).ToString()=="OK")
                         {
                             CustomerCenterVM customerCenterVM=(CustomerCenterVM)CommandContext;
                             customerCenterVM.SelectedValue= (CusTomerModelVM)Cell.DataContext;
-                            customerCenterVM.editCustomer("3");
+                            await customerCenterVM.editCustomer("3");
                             MessageBox.Show("设置成功");
                         }
                     }
