@@ -226,7 +226,7 @@ using TransApp;
                     return null;
 
                 // 2. 根据源语言和目标语言，返回对应的文本
-                return targetLanguage switch
+                string? result = targetLanguage switch
                 {
                     "zh-CN" => Chinese,
                     "en-US" => English,
@@ -234,6 +234,7 @@ using TransApp;
                     "es-ES" => Spanish,
                     _ => null
                 };
+                return string.IsNullOrEmpty(result) ? null : result;
             }
         }
 
