@@ -112,6 +112,7 @@ namespace TransApp
                         using(var reader = new StreamReader(pipe)) {
                             var message = reader.ReadLine();
                             if (message == "ACTIVATE") {
+                                CPF.Threading.Dispatcher.MainThread.BeginInvoke(() => {
                                 var window = CPF.Controls.Window.Windows.FirstOrDefault(a => a is View.MainWindow);
                                 if (window != null) {
                                     if (window.WindowState == CPF.Controls.WindowState.Minimized) {
@@ -121,6 +122,7 @@ namespace TransApp
                                         window.Show();
                                     }
                                 }
+                                });
                             }
                         }
                     }
