@@ -71,7 +71,17 @@ namespace TransApp.ViewModel
             var paths = await dialog.ShowAsync(Window.Windows.LastOrDefault());
             if (paths == null || paths.Length == 0)
                 return;
-            var agent = JsonConvert.DeserializeObject<AgentFile>(File.ReadAllText(paths[0]));
+            AgentFile agent;
+            try
+            {
+                agent = JsonConvert.DeserializeObject<AgentFile>(File.ReadAllText(paths[0]));
+            }
+            catch (System.Exception)
+            {
+                return;
+            }
+            if (agent == null)
+                return;
             Name = agent.Name;
             Model = agent.Model;
             Prompts = agent.Prompts;
