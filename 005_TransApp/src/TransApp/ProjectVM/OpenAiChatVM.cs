@@ -130,7 +130,7 @@ namespace TransApp.ViewModel
         public void ListOpenAiChat()
         {
             var listOpenAiChat = openAiService.ListOpenAiChat(supabase.Auth.CurrentUser.Id);
-            ChatList = new List<OpenAiChatCreateVM>();
+            var list = new List<OpenAiChatCreateVM>();
             foreach (var model in listOpenAiChat)
             {
                 OpenAiChatCreateVM createVM = IocUtil.Instance.Resolve<OpenAiChatCreateVM>();
@@ -142,8 +142,9 @@ namespace TransApp.ViewModel
                 createVM.Encrypted = model.Encrypted;
                 createVM.BuildIn = model.BuildIn;
                 createVM.ID = model.GetID();
-                ChatList.Add(createVM);
+                list.Add(createVM);
             }
+            ChatList = list;
         }
         internal void DeleteChat(string id)
         {
