@@ -107,10 +107,14 @@ namespace TransApp.ViewModel
 
             await payMentsService.updateLisent(postgres);
             var modelVM = SelectedValue;
+            if (modelVM == null)
+            {
+                return;
+            }
             PayMentsModel payMentsModel = new PayMentsModel()
             {
                 payment_method = "wxPay",
-                amount = SelectedValue.price_num,
+                amount = modelVM.price_num,
                 product_id = modelVM.Id,
                 product_name = modelVM.ProductName,
                 out_trade_no = out_trade_no
