@@ -883,11 +883,21 @@ namespace TransApp.View
             // 2. 启动录音线程（生产者）
             await Task.Run(() =>
             {
-                using var recorder = PvRecorder.Create(
-                    frameLength,
-                    deviceIndex: -1,
-                    bufferedFramesCount: 50
-                );
+                PvRecorder createdRecorder;
+                try
+                {
+                    createdRecorder = PvRecorder.Create(
+                        frameLength,
+                        deviceIndex: -1,
+                        bufferedFramesCount: 50
+                    );
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Audio error: " + ex.Message);
+                    return;
+                }
+                using var recorder = createdRecorder;
 
                 using var currentSegment = new MemoryStream();
                 recorder.Start();
@@ -1109,11 +1119,11 @@ namespace TransApp.View
             {
                 model = "GPT-5 mini";
             }
-            else if (aITransVM.Model == "DeepSeek")
+            else if (aITransVM.Model == "deepseek")
             {
                 model = "deepseek";
             }
-            else if (aITransVM.Model == "通义千问-Max")
+            else if (aITransVM.Model == "qwen-max")
             {
                 model = "qwen-max";
             }
