@@ -524,6 +524,8 @@ namespace TransApp.View
 
 
 
+            if (result == null)
+                return new List<ContactUser>();
             var r = JsonConvert.DeserializeObject<List<ContactUser>>(result.ToString());
             return r;
         }
