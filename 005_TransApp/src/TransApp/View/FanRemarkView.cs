@@ -50,11 +50,11 @@ Attacheds={ { Grid.RowIndex,0 } }
 },
 new ScrollViewer()
 {
-    VerticalOffset=80,
+    VerticalOffset=0,
     Width="100%",
     Height="100%",
     HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
-    VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+    VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
     Content=new StackPanel()
     {
         Width="100%",
