@@ -80,7 +80,7 @@ namespace TransApp.View
                                     {
                                         var ctx = this.DataContext as AppItemVM;
                                         var data = (e as DragEventArgs).Data.GetData(DataFormat.Text);
-                                        if (data.ToString() != ctx.AppName)
+                                        if (data != null && data.ToString() != ctx.AppName)
                                         {
                                             //交换位置
                                             var vm = GetListBox().DataContext as EditGroupWindowVM;
