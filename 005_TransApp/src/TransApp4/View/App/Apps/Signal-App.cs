@@ -218,7 +218,17 @@ namespace TransApp.View.App
             }
             catch { }
 
-            await _viewModel!.InitializeAsync();
+            var viewModel = _viewModel;
+            if (viewModel is null)
+                return;
+            try
+            {
+                await viewModel.InitializeAsync();
+            }
+            catch
+            {
+                return;
+            }
             Invoke(() =>
             {
                 if (_appView is null || _viewModel is null)
