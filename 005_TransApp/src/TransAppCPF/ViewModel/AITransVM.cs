@@ -127,6 +127,11 @@ namespace TransApp.ViewModel
                     Tone = _AITransModel.Tone;
                 }
 
+                if (_AITransModel.ReplyTone != null)
+                {
+                    ReplyTone = _AITransModel.ReplyTone;
+                }
+
                 if (_AITransModel.Scenario != null)
                 {
                     Scenario = _AITransModel.Scenario;
@@ -147,6 +152,7 @@ namespace TransApp.ViewModel
        
 
         [PropertyChangedAttribute(nameof(AITranslateSend))]
+        [PropertyChangedAttribute(nameof(IsOpenAIReply))]
         [PropertyChangedAttribute(nameof(AITranslateReceive))]
         [PropertyChangedAttribute(nameof(SelectHeader))]
         [PropertyChangedAttribute(nameof(Messages))]
