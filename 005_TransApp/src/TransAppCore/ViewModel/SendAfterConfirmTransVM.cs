@@ -56,27 +56,27 @@ namespace TransApp.ViewModel
                 if (YouDao)
                 {
                    
-                    YoudaoText = await openAiChatVM.CompletionJson("有道", enumAppType.AI, langTarget, Text);
+                    YoudaoText = await TryCompletion("有道");
                 }
                 if (DeepL)
                 {
                     
-                    DeepLText = await openAiChatVM.CompletionJson("DeepL", enumAppType.AI, langTarget, Text);
+                    DeepLText = await TryCompletion("DeepL");
                 }
                 if (Google)
                 {
                     
-                    GoogleText =  await openAiChatVM.CompletionJson("google", enumAppType.AI, langTarget, Text);
+                    GoogleText =  await TryCompletion("google");
                 }
                 if (Gpt5Mini)
                 {
                     
-                    Gpt5MiniText = await openAiChatVM.CompletionJson("GPT-5 mini", enumAppType.AI, langTarget, Text);
+                    Gpt5MiniText = await TryCompletion("GPT-5 mini");
                 }
                 if (Gemini)
                 {
                     
-                    GeminiText = await openAiChatVM.CompletionJson("gemini", enumAppType.AI, langTarget, Text);
+                    GeminiText = await TryCompletion("gemini");
                 }
                 IsLoading = false;
             });
@@ -86,6 +86,18 @@ namespace TransApp.ViewModel
         }
 
 
+
+        private async Task<string> TryCompletion(string line)
+        {
+            try
+            {
+                return await openAiChatVM.CompletionJson(line, enumAppType.AI, langTarget, Text);
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
 
         [PropertyMetadata("自动识别")]
         public string lang
