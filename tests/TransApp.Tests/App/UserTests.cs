@@ -111,6 +111,9 @@ public class UserTests : IDisposable
             AppHost.Named<CheckBox>(welcome, "autoLogin").IsChecked = true;
         });
         var main = SignIn(email, "secret1");
+        // 已存过令牌的账号再登录：当前用户带的是这次登录的令牌
+        var session = TransApp.Core.Utils.IocUtil.Instance.Resolve<Supabase.Client>().Auth.CurrentSession;
+        Assert.Equal((session.AccessToken, session.RefreshToken), (CurrentUserUtil.Instance.CurrentUser.AccessToken, CurrentUserUtil.Instance.CurrentUser.RefreshToken));
         Assert.True(Dispatcher.MainThread.Invoke(() => ((MainWindowVM)main.DataContext).LightOrDark));
         AppHost.Click(theme);
         AppHost.LogOut();

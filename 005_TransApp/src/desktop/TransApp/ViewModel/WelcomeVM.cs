@@ -295,6 +295,7 @@ namespace TransApp.ViewModel
                     if (TokenModel != null)
                     {
                         accessTokenService.UpdateAccessToken(accessTokenModel);
+                        TokenModel = accessTokenModel;
                     }
                     else
                     {
@@ -328,6 +329,7 @@ namespace TransApp.ViewModel
                     if (TokenModel != null)
                     {
                         accessTokenService.UpdateAccessToken(accessTokenModel);
+                        TokenModel = accessTokenModel;
                     }
                     else
                     {
@@ -489,8 +491,9 @@ namespace TransApp.ViewModel
 
                     }
 
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
