@@ -676,7 +676,7 @@ namespace TransApp.ViewModel
         {
             string transRoute = sendTranslationRoute;
             var transRouteModel = transServices.GetAITrans(ID, CurrentContact);
-            var check = isSend ? transRouteModel.AITranslateSend : transRouteModel.AITranslateReceive;
+            var check = transRouteModel != null && (isSend ? transRouteModel.AITranslateSend : transRouteModel.AITranslateReceive);
             if (check)
             {
                 transRoute = aiTranslationRoute;
