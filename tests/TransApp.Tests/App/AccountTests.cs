@@ -119,6 +119,12 @@ public class AccountTests
         Assert.True(On(() => slept.IsInitialized));
         AppHost.Click(AppHost.Named<Button>(wake, "btnCancel"));
         Assert.DoesNotContain(wake, On(() => Window.Windows.ToList()));
+        // 休眠正打开的账户：新的账户页接替它并显示
+        var open = On(() => main.appCenterView.CurrentApp);
+        Assert.Equal("wa-2", open.AppName);
+        Menu(main, "wa-2", "休眠");
+        var fresh = AppHost.WaitFor(() => main.appCenterView.AppList.FirstOrDefault(a => a.AppName == "wa-2" && a != open));
+        Assert.Equal((fresh, Visibility.Visible), On(() => (main.appCenterView.CurrentApp, fresh.Visibility)));
 
         // 显示/隐藏账户列表：收起后“添加账户”只剩图标
         var toggle = Tip<FaButton>(main.appCenterView, "显示/隐藏");

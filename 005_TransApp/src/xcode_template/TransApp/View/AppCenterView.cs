@@ -1300,6 +1300,7 @@ namespace TransApp.View
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    await Task.Delay(3000);
                 }
             }
         }
@@ -1813,6 +1814,11 @@ namespace TransApp.View
             content.Children.Remove(baseApp);
             baseApp.CloseBrowser();
             AddPage(app, i);
+            if (CurrentApp == baseApp)
+            {
+                CurrentApp = app;
+                app.Visibility = Visibility.Visible;
+            }
         }
 
         public void EditChat(object sender, RoutedEventArgs eventArgs)
@@ -1999,6 +2005,8 @@ namespace TransApp.View
 
             loading.Visibility = Visibility.Visible;
             send.Visibility = Visibility.Collapsed;
+            try
+            {
 
             StringBuilder sb = new StringBuilder();
             string text = msgInput.Text;
@@ -2099,8 +2107,12 @@ namespace TransApp.View
                 this.msgInput.Focus();
                 FocusMacRenderViewForKeyboard();
             }
-            loading.Visibility = Visibility.Collapsed;
-            send.Visibility = Visibility.Visible;
+            }
+            finally
+            {
+                loading.Visibility = Visibility.Collapsed;
+                send.Visibility = Visibility.Visible;
+            }
         }
 
         /// <summary>
