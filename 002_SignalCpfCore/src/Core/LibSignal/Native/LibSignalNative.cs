@@ -98,11 +98,13 @@ public static class LibSignalNative
             AddDir(Path.GetFullPath(Path.Combine(baseDir, "..", "Resources")));
         }
 
+        var repoDirs = new List<string>();
         for (var dir = Directory.GetCurrentDirectory(); dir is not null; dir = Path.GetDirectoryName(dir))
         {
-            AddDir(Path.Combine(dir, "native"));
+            repoDirs.Add(Path.Combine(dir, "native"));
             if (File.Exists(Path.Combine(dir, "TransApp.sln")))
             {
+                repoDirs.ForEach(AddDir);
                 break;
             }
         }
