@@ -990,7 +990,7 @@ EXPORT SignalFfiError *signal_create_call_link_credential_present_deterministic(
 }
 
 /* ---- 会话、加解密、密封发送者、发送者密钥 --------------------------------------
- * 状态都经调用方的存储回调（segment_8 的 SignalFfi*Store）读写；格式见文件顶部“会话”一节。 */
+ * 状态都经调用方的存储回调（SignalFfi*Store）读写；格式见文件顶部“会话”一节。 */
 
 #include <openssl/rand.h>
 

@@ -320,7 +320,7 @@ public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions
 
     public void RequestContextMenu() => _owner?.OnMessageMenuRequested(this);
     public void RequestToggleSelection() => IsSelected = !IsSelected;
-    // 消息历史是一个文档（MessageHistoryDocument），没有按条定位；故事查看页属于故事（议题 14）
+    // 消息历史是一个文档（MessageHistoryDocument），没有按条定位；故事查看页属于故事
     public void RequestJumpToQuote() => _owner?.ShowStatus("引用：" + QuoteLabel);
     public void RequestOpenStory() => _owner?.ShowStatus(StoryReplyLabel);
     public void OpenAttachment() => OpenPath(FirstAttachment?.LocalPath);

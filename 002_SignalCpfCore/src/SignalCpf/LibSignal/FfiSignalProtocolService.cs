@@ -9,7 +9,7 @@ using SignalCpf.Storage;
 namespace SignalCpf.LibSignal;
 
 /// <summary>
-/// 经 signal_ffi 的协议实现：会话、身份、预密钥、签名预密钥、Kyber 与发送者密钥状态都经 segment_8 的存储回调
+/// 经 signal_ffi 的协议实现：会话、身份、预密钥、签名预密钥、Kyber 与发送者密钥状态都经 LibSignal/Native/SignalFfiTypes.cs 的存储回调
 /// （SignalFfi*Store）读写 IMessageStore。记录格式与 ManagedSignalProtocol 相同。
 /// </summary>
 public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSenderKeyProtocol
@@ -270,7 +270,7 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
         return stream.ToArray();
     }
 
-    // ---- 存储回调（segment_8 的 SignalFfi*Store） ---------------------------------------
+    // ---- 存储回调（SignalFfiTypes.cs 的 SignalFfi*Store） ---------------------------------------
 
     private unsafe void WithStores(StorePointersAction action)
     {
