@@ -44,7 +44,7 @@ namespace TransApp.View
 					MarginRight  = (CPF.FloatField)4,
 					Height  = (CPF.FloatField)30,
 					Width  = (CPF.FloatField)300,
-					Items = {new c<string,string>("国产大模型1","DeepSeek"),new c<string,string>("GPT-5 mini","GPT-5 mini"),new c<string,string>("国产大模型2","通义千问-Max")},
+					Items = {new ComboItem<string,string>("国产大模型1","DeepSeek"),new ComboItem<string,string>("GPT-5 mini","GPT-5 mini"),new ComboItem<string,string>("国产大模型2","通义千问-Max")},
 					Bindings = {{"SelectedValue","Model"}},
                 }, new CPF.Controls.TextBlock()
                 {

@@ -818,9 +818,9 @@ namespace TransApp.View
                                                                         SelectedValuePath="Value",Items =
                                                                                         {
 
-                                                                                            new c<string, string>("GPT-5 mini",                      "GPT-5 mini"),
-                                                                                            new c<string, string>("gemini",                      "gemini"),
-                                                                                            new c<string, string>("grok",                      "grok"),
+                                                                                            new ComboItem<string, string>("GPT-5 mini",                      "GPT-5 mini"),
+                                                                                            new ComboItem<string, string>("gemini",                      "gemini"),
+                                                                                            new ComboItem<string, string>("grok",                      "grok"),
                                                                                         },
                                                                                         Bindings =
                                                                                         {
@@ -872,8 +872,8 @@ namespace TransApp.View
                                                                         Height = 30,SelectedIndex = 0,
                                                                         DisplayMemberPath="Text",
                                                     SelectedValuePath="Value",
-                Items = { new c<string,string>("温柔女士","翻译结果应当像一个紧跟潮流, 熟悉各种网络用语和时尚的年轻女性发言, 足够地道和口语化, 并适当使用网络流行词缩写. 但特别注意, 不应该滥用流行语和缩写, 保持基本的礼貌和正常的语气"),
-                new c<string,string>("睿智男士","翻译结果应当像一位思维清晰、表达克制、阅历丰富的成熟男性发言，措辞理性稳重，逻辑严谨，语言自然流畅且具有说服力。整体偏书面与正式之间，避免夸张和网络流行语，保持专业感与可信度，同时不显得生硬或刻板。")
+                Items = { new ComboItem<string,string>("温柔女士","翻译结果应当像一个紧跟潮流, 熟悉各种网络用语和时尚的年轻女性发言, 足够地道和口语化, 并适当使用网络流行词缩写. 但特别注意, 不应该滥用流行语和缩写, 保持基本的礼貌和正常的语气"),
+                new ComboItem<string,string>("睿智男士","翻译结果应当像一位思维清晰、表达克制、阅历丰富的成熟男性发言，措辞理性稳重，逻辑严谨，语言自然流畅且具有说服力。整体偏书面与正式之间，避免夸张和网络流行语，保持专业感与可信度，同时不显得生硬或刻板。")
                 },
                                                                         Bindings =
                                                                         {
@@ -892,11 +892,11 @@ namespace TransApp.View
                                                                         Width = 100,DisplayMemberPath="Text",
                 SelectedValuePath="Value",Items =
                                                                                         {
-                                                                                            new c<string, string>("有道",                      "有道"),
-                                                                                            new c<string, string>("DeepL",                      "DeepL"),
-                                                                                            new c<string, string>("google",                      "google"),
-                                                                                            new c<string, string>("GPT-5 mini",                      "GPT-5 mini"),
-                                                                                            new c<string, string>("gemini",                      "gemini"),
+                                                                                            new ComboItem<string, string>("有道",                      "有道"),
+                                                                                            new ComboItem<string, string>("DeepL",                      "DeepL"),
+                                                                                            new ComboItem<string, string>("google",                      "google"),
+                                                                                            new ComboItem<string, string>("GPT-5 mini",                      "GPT-5 mini"),
+                                                                                            new ComboItem<string, string>("gemini",                      "gemini"),
                                                                                         },
                                                                                         Bindings =
                                                                                         {

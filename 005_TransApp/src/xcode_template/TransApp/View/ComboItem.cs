@@ -3,9 +3,9 @@ namespace TransApp.View
     /// <summary>
     /// 下拉项：显示 Text（DisplayMemberPath="Text"），取值 Value（SelectedValuePath="Value"）
     /// </summary>
-    class c<T1, T2>
+    class ComboItem<T1, T2>
     {
-        public c(T1 text, T2 value)
+        public ComboItem(T1 text, T2 value)
         {
             Text = text;
             Value = value;
