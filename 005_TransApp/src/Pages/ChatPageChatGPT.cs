@@ -528,10 +528,10 @@ namespace TransApp.View
             var content = msgInput.Text;
             msgInput.Text = "";
             var aswerblock =AddMessage(chatContent,"");
-            NewMethod(chatContent, aswerblock, content);
+            StreamAnswer(chatContent, aswerblock, content);
         }
 
-        private void NewMethod(TextBox chatContent, Block aswerblock, string text)
+        private void StreamAnswer(TextBox chatContent, Block aswerblock, string text)
         {
                 if (messages.Count==0)
                 {

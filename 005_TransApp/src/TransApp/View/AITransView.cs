@@ -1098,7 +1098,7 @@ namespace TransApp.View
             string text = msgInput.Text;
             msgInput.Text = "";
             chatContent.ScrollToEnd();
-            this.NewMethod(chatContent, answerTextBlock, text, aITransVM.SelectHeader.Prompts ?? "");
+            this.StreamAnswer(chatContent, answerTextBlock, text, aITransVM.SelectHeader.Prompts ?? "");
         }
 
         private async void UserReciveMsg(string text, string prompts)
@@ -1146,7 +1146,7 @@ namespace TransApp.View
         }
 
 
-        async void NewMethod(TextBox chatContent, Block aswerblock, string text, string prompts, Picture loading = null)
+        async void StreamAnswer(TextBox chatContent, Block aswerblock, string text, string prompts, Picture loading = null)
         {
             if (aITransVM.Messages.Count == 0)
             {
