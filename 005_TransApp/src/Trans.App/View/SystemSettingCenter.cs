@@ -810,6 +810,7 @@ new ElButton()
             {
                 var index = appListPanel.Children.FindIndex(p => (p.DataContext as AppItemVM)!.AppName == vm.AppName);
                 var appname = (e as DragEventArgs)!.Data.GetData(DataFormat.Text)!;
+                if (appname == null) return;
 
                 var itemVM = AppList.Find(p => p != null && p.AppName == appname.ToString());
 
