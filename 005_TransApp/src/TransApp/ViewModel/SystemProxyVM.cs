@@ -196,7 +196,7 @@ namespace TransApp.ViewModel
             {
                 return;
             }
-            if (Host == null)
+            if (Host == null || !Uri.TryCreate($"{ProxyProtocol}://{Host}:{Port}", UriKind.Absolute, out _))
             {
                
                 return;
