@@ -488,7 +488,7 @@ public sealed class SignalRestClient : IDisposable
             {
                 result = await transport.SendAsync(method.Method, path, json, ct);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 result = (-1, "");
             }
