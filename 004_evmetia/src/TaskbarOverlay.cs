@@ -17,9 +17,7 @@ namespace WelvoTecApp.OSX
         {
             string label = NormalizeBadgeLabel(desc);
             string logMessage = "SetOverlayIcon: " + desc;
-            var mainThread = Foundation.NSRunLoop.Main;
-
-            mainThread.InvokeOnMainThread(() =>
+            Foundation.NSRunLoop.Main.InvokeOnMainThread(() =>
             {
                 if (string.IsNullOrEmpty(label))
                 {
@@ -38,8 +36,7 @@ namespace WelvoTecApp.OSX
             {
                 if (settings.AuthorizationStatus != UNAuthorizationStatus.NotDetermined)
                 {
-                    var mainThread = Foundation.NSRunLoop.Main;
-                    mainThread.InvokeOnMainThread(() => SetBadgeLabel(label, logMessage));
+                    Foundation.NSRunLoop.Main.InvokeOnMainThread(() => SetBadgeLabel(label, logMessage));
                     return;
                 }
 
@@ -53,8 +50,7 @@ namespace WelvoTecApp.OSX
 
                     if (approved)
                     {
-                        var mainThread = Foundation.NSRunLoop.Main;
-                        mainThread.InvokeOnMainThread(() => SetBadgeLabel(label, logMessage));
+                        Foundation.NSRunLoop.Main.InvokeOnMainThread(() => SetBadgeLabel(label, logMessage));
                     }
                 });
             });
@@ -62,8 +58,7 @@ namespace WelvoTecApp.OSX
 
         public void Clear(Window window)
         {
-            var mainThread = Foundation.NSRunLoop.Main;
-            mainThread.InvokeOnMainThread(() => SetBadgeLabel(string.Empty, "ClearOverlayIcon"));
+            Foundation.NSRunLoop.Main.InvokeOnMainThread(() => SetBadgeLabel(string.Empty, "ClearOverlayIcon"));
         }
 
         private static void SetBadgeLabel(string label, string logMessage)

@@ -16,7 +16,7 @@ namespace TransApp.Core
         }
 
         //语音转文字：wav 发到 AI 网关
-        public static async Task<string> AudioToText1(string token, byte[] wav)
+        public static async Task<string> AudioToText(string token, byte[] wav)
         {
             var req = new HttpRequestMessage(HttpMethod.Post, OpenAiService.AiGateway + "/api/v1/audio");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

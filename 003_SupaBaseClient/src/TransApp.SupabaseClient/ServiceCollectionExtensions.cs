@@ -25,7 +25,7 @@ namespace TransApp.SupabaseClient
                 });
             }
 
-            var x = typeof(List<Models.QuickReplyModel>).GetConstructors();
+            _ = typeof(List<Models.QuickReplyModel>).GetConstructors();
 
             services.AddSingleton<Client>((ctx) =>
             {

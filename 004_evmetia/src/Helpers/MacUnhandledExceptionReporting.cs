@@ -19,7 +19,7 @@ namespace WelvoTecApp.OSX
         {
             try
             {
-                var SBClient = IocUtil.Instance.Resolve<Supabase.Client>();
+                var supabase = IocUtil.Instance.Resolve<Supabase.Client>();
                 var exInfo = new UserExceptionModel
                 {
                     message = ex.Message,
@@ -27,12 +27,12 @@ namespace WelvoTecApp.OSX
                     created_at = DateTime.UtcNow,
                     app_version = "1.2.6"
                 };
-                if (SBClient.Auth.CurrentUser != null)
+                if (supabase.Auth.CurrentUser != null)
                 {
-                    exInfo.user_id = SBClient.Auth.CurrentUser.Id;
-                    exInfo.user_name = SBClient.Auth.CurrentUser.Email;
+                    exInfo.user_id = supabase.Auth.CurrentUser.Id;
+                    exInfo.user_name = supabase.Auth.CurrentUser.Email;
                 }
-                await SBClient.From<UserExceptionModel>().Insert(exInfo);
+                await supabase.From<UserExceptionModel>().Insert(exInfo);
             }
             catch (Exception e)
             {

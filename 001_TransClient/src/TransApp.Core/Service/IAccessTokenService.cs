@@ -4,9 +4,9 @@ namespace TransApp.Core.Service
 {
     public interface IAccessTokenService
     {
-        string GetUuidByLastUpdateTime();
+        string GetIdByLastUpdateTime();
         AccessTokenModel GetAccessTokenModel(string UserName);
-        AccessTokenModel accessTokenModel(string uuid);
+        AccessTokenModel GetAccessTokenModelById(string id);
         List<AccessTokenModel> GetAccessTokenModelList();
         void AddAccessToken(AccessTokenModel model);
         void DeleteAccessToken(AccessTokenModel model);

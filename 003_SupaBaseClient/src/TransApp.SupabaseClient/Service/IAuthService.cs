@@ -11,7 +11,7 @@ namespace TransApp.SupabaseClient.Service
         Task<Session> SignIn(string email, string password);
         Task<bool> EmailSignUp(string email, string password);
         Task<bool> SignInWithOtp(string email);
-        Task<Session> EmailVerifyOTP(string phone, string otp);
+        Task<Session> EmailVerifyOTP(string email, string otp);
         Task<Session> RefreshSession(string accessToken, string refreshToken);
         Task<bool> ResetPasswordForEmail(string email);
         Task<User> GetUser(string accessToken);

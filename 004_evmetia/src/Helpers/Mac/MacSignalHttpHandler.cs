@@ -77,14 +77,14 @@ namespace WelvoTecApp.OSX.Helpers.Mac
             {
                 try
                 {
-                    var apple = await completion.Task.ConfigureAwait(false);
-                    var response = new HttpResponseMessage((HttpStatusCode)(int)apple.Item1.StatusCode)
+                    var completed = await completion.Task.ConfigureAwait(false);
+                    var response = new HttpResponseMessage((HttpStatusCode)(int)completed.Item1.StatusCode)
                     {
                         RequestMessage = request,
-                        Content = new ByteArrayContent(apple.Item2.ToArray())
+                        Content = new ByteArrayContent(completed.Item2.ToArray())
                     };
 
-                    var headersDictionary = apple.Item1.AllHeaderFields;
+                    var headersDictionary = completed.Item1.AllHeaderFields;
                     if (headersDictionary != null)
                     {
                         foreach (var key in headersDictionary.Keys)

@@ -1031,7 +1031,7 @@ namespace TransApp.View
                 await semaphore.WaitAsync();
                 byte[] wavBytes = CreateWav(pcmBytes, sampleRate);
 
-                string result = await TranslateHelper.AudioToText1(CurrentUserUtil.Instance.CurrentUser.AccessToken, wavBytes);
+                string result = await TranslateHelper.AudioToText(CurrentUserUtil.Instance.CurrentUser.AccessToken, wavBytes);
                 Console.WriteLine($"[识别完成 #{segmentId}] {result}");
                 return (segmentId, result ?? "");
             }

@@ -18,7 +18,7 @@ namespace TransApp.Core.Service.impl
             
         }
 
-        public string GetUuidByLastUpdateTime() 
+        public string GetIdByLastUpdateTime() 
         {
             if (repository.GetList().Count>0)
                 return repository.GetList().OrderByDescending(p => p.LastUpdateTime).First().ID;
@@ -28,9 +28,9 @@ namespace TransApp.Core.Service.impl
         {
             return repository.Find(p => p.UserName == UserName).FirstOrDefault();
         }
-        public AccessTokenModel accessTokenModel(string uuid) 
+        public AccessTokenModel GetAccessTokenModelById(string id) 
         {
-            return repository.FindByID(uuid);
+            return repository.FindByID(id);
 
         }
 

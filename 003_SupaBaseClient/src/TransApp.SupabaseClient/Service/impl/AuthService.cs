@@ -21,10 +21,9 @@ namespace TransApp.SupabaseClient.Service.impl
         public async Task<Session> SignIn(string email, string password)
         {
             string pattern = @"^[^@\s]+@[^@\s]+\.[^@\s]+$";
-            var session = System.Text.RegularExpressions.Regex.IsMatch(email, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            return System.Text.RegularExpressions.Regex.IsMatch(email, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase)
             ? await supabase.Auth.SignIn(email, password)
             :await supabase.Auth.SignIn($"{email}@local.app", password);
-            return session;
         }
 
         public async Task<bool> EmailSignUp(string email, string password)
@@ -43,16 +42,14 @@ namespace TransApp.SupabaseClient.Service.impl
             return true;
         }
 
-        public async Task<Session> EmailVerifyOTP(string phone, string otp)
+        public async Task<Session> EmailVerifyOTP(string email, string otp)
         {
-            var resSession = await supabase.Auth.VerifyOTP(phone, otp, EmailOtpType.Email);
-            return resSession!;
+            return (await supabase.Auth.VerifyOTP(email, otp, EmailOtpType.Email))!;
         }
 
         public async Task<Session> RefreshSession(string accessToken, string refreshToken)
         {
-            var session = await supabase.Auth.SetSession(accessToken, refreshToken,false);
-            return session;
+            return await supabase.Auth.SetSession(accessToken, refreshToken,false);
         }
 
         public async Task<bool> ResetPasswordForEmail(string email)
@@ -67,8 +64,7 @@ namespace TransApp.SupabaseClient.Service.impl
 
         public async Task<List<TransRouteModel>> GetRouteList()
         {
-            var TransRoute = await supabase.From<TransRouteModel>().Get();
-            return TransRoute.Models;
+            return (await supabase.From<TransRouteModel>().Get()).Models;
         }
 
 

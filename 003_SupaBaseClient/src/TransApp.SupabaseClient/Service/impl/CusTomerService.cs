@@ -42,8 +42,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Get()).Models;
             }
             else if (ConcatType == 1)
             {
@@ -61,8 +60,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Get()).Models;
             }
             else if (ConcatType == 2)
             {
@@ -80,8 +78,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Get()).Models;
             }
             return null;
         }
@@ -104,8 +101,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get()).Models;
             }
             else if (ConcatType == 1)
             {
@@ -123,8 +119,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get()).Models;
             }
             else if (ConcatType == 2)
             {
@@ -142,8 +137,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get();
-                return gg.Models;
+                return (await customerList.Order("id", Ordering.Descending).Range(offset, offsetEnd).Get()).Models;
             }
 
             return null;
@@ -168,8 +162,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
-                return gg;
+                return await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
             }
             else if (ConcatType == 1)
             {
@@ -187,8 +180,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
-                return gg;
+                return await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
             }
             else if (ConcatType == 2)
             {
@@ -206,8 +198,7 @@ namespace TransApp.SupabaseClient.Service.impl
                 {
                     customerList = customerList.Filter("email", Operator.Like, "%" + customerModel.Email + "%");
                 }
-                var gg = await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
-                return gg;
+                return await customerList.Order("id", Ordering.Descending).Count(CountType.Exact);
             }
             return 0;
         }
@@ -216,8 +207,8 @@ namespace TransApp.SupabaseClient.Service.impl
         {
 
             customerModel.UserId = this.supabase.Auth.CurrentUser!.Id;
-            var ss = await supabase.From<CustomerModel>().Insert(customerModel, new Supabase.Postgrest.QueryOptions { Returning = Supabase.Postgrest.QueryOptions.ReturnType.Representation });
-            return ss.Model!;
+            var response = await supabase.From<CustomerModel>().Insert(customerModel, new Supabase.Postgrest.QueryOptions { Returning = Supabase.Postgrest.QueryOptions.ReturnType.Representation });
+            return response.Model!;
         }
 
         public async void Update(CustomerModel customerModel)
@@ -230,15 +221,15 @@ namespace TransApp.SupabaseClient.Service.impl
             var customerModel = new CustomerModel();
             customerModel.Id = id;
 
-            var ss = await supabase.From<CustomerModel>().Delete(customerModel);
-            return ss.ResponseMessage.IsSuccessStatusCode;
+            var response = await supabase.From<CustomerModel>().Delete(customerModel);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         public async Task<bool> UpdateCus(CustomerModel customerModel)
         {
 
-            var ss = await supabase.From<CustomerModel>().Upsert(customerModel);
-            return ss.ResponseMessage.IsSuccessStatusCode;
+            var response = await supabase.From<CustomerModel>().Upsert(customerModel);
+            return response.ResponseMessage.IsSuccessStatusCode;
         }
 
         public async Task<List<GroupModel>> selectgroup(string timePeriod, string userid)

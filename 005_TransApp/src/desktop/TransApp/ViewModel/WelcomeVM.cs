@@ -66,11 +66,11 @@ namespace TransApp.ViewModel
 
                 LoadData(accessTokenModels);
 
-                userLogin = accessTokenService.GetUuidByLastUpdateTime();
+                userLogin = accessTokenService.GetIdByLastUpdateTime();
                 System.Console.WriteLine(userLogin);
                 if (userLogin != null)
                 {
-                    var accessTokenModel = accessTokenService.accessTokenModel(userLogin);
+                    var accessTokenModel = accessTokenService.GetAccessTokenModelById(userLogin);
                     if (accessTokenModel != null)
                     {
                         UserName = accessTokenModel.UserName;
@@ -117,7 +117,7 @@ namespace TransApp.ViewModel
                 var UserName = (string)newValue;
                 if (UserName != null)
                 {
-                    var accessTokenModel = accessTokenService.accessTokenModel(UserName);
+                    var accessTokenModel = accessTokenService.GetAccessTokenModelById(UserName);
                     if (accessTokenModel != null)
                     {
                         Password = accessTokenModel.Password;
@@ -266,7 +266,7 @@ namespace TransApp.ViewModel
 
                 var result = await authService.SignIn(UserName, Password);
 
-                var TokenModel = accessTokenService.accessTokenModel(UserName);
+                var TokenModel = accessTokenService.GetAccessTokenModelById(UserName);
 
                 if (RememberPassword)
                 {
@@ -638,7 +638,7 @@ namespace TransApp.ViewModel
             {
                 if (userLogin != null)
                 {
-                    var accessTokenModel = accessTokenService.accessTokenModel(userLogin);
+                    var accessTokenModel = accessTokenService.GetAccessTokenModelById(userLogin);
                     if (accessTokenModel != null)
                     {
                         if (accessTokenModel.AutoLogin == true)

@@ -2355,7 +2355,7 @@ namespace TransApp.View
                 await semaphore.WaitAsync();
                 // 创建WAV
                 var wavData = CreateWav(pcmBytes, sampleRate);
-                var result = await TranslateHelper.AudioToText1(CurrentUserUtil.Instance.CurrentUser.AccessToken, wavData);
+                var result = await TranslateHelper.AudioToText(CurrentUserUtil.Instance.CurrentUser.AccessToken, wavData);
                 Console.WriteLine($"[识别完成 #{segmentId}] {result}");
                 return (segmentId, result ?? "");
             }
