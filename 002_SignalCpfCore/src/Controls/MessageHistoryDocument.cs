@@ -114,7 +114,7 @@ namespace SignalCpf.Controls
                         MaxWidth = (FloatField)bodyWidth,
                         WordWarp = true,
                         TextAlignment = TextAlignment.Left,
-                        Background = new RoundedFill(message.BubbleBackground, 16),
+                        Background = new RoundedFill(message.BubbleBackground, UiMetrics.RadiusBubble),
                         Padding = new Thickness(9, 5, 9, 5),
                         Margin = new Thickness(16, 2, 16, 2),
                     };

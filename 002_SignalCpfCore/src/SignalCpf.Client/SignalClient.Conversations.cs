@@ -16,7 +16,7 @@ public sealed partial class SignalClient
     public async Task<Conversation> EnsureNoteToSelfAsync(CancellationToken cancellationToken = default)
     {
         var (account, _) = await RequireAccountAsync(cancellationToken);
-        await _store.EnsureContactInboxAsync(account.Aci, cancellationToken);
+        await _store.EnsureNoteToSelfAsync(account.Aci, cancellationToken);
         return await _store.GetConversationAsync(account.Aci, cancellationToken);
     }
 

@@ -173,7 +173,7 @@ public sealed partial class SignalClient
         await _credentials.SaveAsync(account, ct);
         _state.SetAccountAndProtocol(account, protocol);
         await _rest.UploadPreKeysAsync(new PreKeyUploadRequest { PreKeys = keys.PreKeys }, false, ct);
-        await _store.EnsureContactInboxAsync(account.Aci, ct);
+        await _store.EnsureNoteToSelfAsync(account.Aci, ct);
         if (primarySetUp is not null)
             await primarySetUp();
         var status = _credentials.ToAccountStatus(account);

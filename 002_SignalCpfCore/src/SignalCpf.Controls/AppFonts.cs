@@ -177,10 +177,10 @@ public static class AppFonts
             {
                 continue;
             }
-            IEnumerable<string> handle;
-            try { handle = Directory.EnumerateFiles(dir); }
+            IEnumerable<string> files;
+            try { files = Directory.EnumerateFiles(dir); }
             catch { continue; }
-            foreach (var path in handle)
+            foreach (var path in files)
             {
                 if (!seen.Add(path))
                 {

@@ -11,7 +11,7 @@ public class ConversationListItem : ListBoxItem
     protected override void InitializeComponent()
     {
         Width = "100%";
-        Height = 64;
+        Height = UiMetrics.ConversationRowHeight;
         Background = "Transparent";
 
         Children.Add(new Panel
@@ -22,17 +22,17 @@ public class ConversationListItem : ListBoxItem
             {
                 new Border
                 {
-                    Width = 44f, Height = 44f, MarginLeft = 12f, MarginTop = 10f, CornerRadius = "22",
+                    Width = UiMetrics.ConversationAvatarSize, Height = UiMetrics.ConversationAvatarSize, MarginLeft = 12f, MarginTop = 10f, CornerRadius = "22",
                     BorderStroke = (Stroke)"0", ClipToBounds = true,
                     Bindings = { { nameof(Border.Background), nameof(ConversationItemViewModel.Title), null, BindingMode.OneWay, a => AvatarPalette.BackgroundFor(a as string) } },
                     Child = new Panel
                     {
-                        Width = 44f, Height = 44f,
+                        Width = UiMetrics.ConversationAvatarSize, Height = UiMetrics.ConversationAvatarSize,
                         Children =
                         {
                             new TextBlock
                             {
-                                FontSize = 17f, FontStyle = FontStyles.Bold, MarginTop = 10f, Width = 44f,
+                                FontSize = 17f, FontStyle = FontStyles.Bold, MarginTop = 10f, Width = UiMetrics.ConversationAvatarSize,
                                 TextAlignment = TextAlignment.Center,
                                 Bindings =
                                 {
@@ -43,7 +43,7 @@ public class ConversationListItem : ListBoxItem
                             },
                             new Picture
                             {
-                                Width = 44f, Height = 44f, Stretch = Stretch.UniformToFill,
+                                Width = UiMetrics.ConversationAvatarSize, Height = UiMetrics.ConversationAvatarSize, Stretch = Stretch.UniformToFill,
                                 Bindings =
                                 {
                                     { nameof(Picture.Source), nameof(ConversationItemViewModel.AvatarImage), null, BindingMode.OneWay },

@@ -76,7 +76,7 @@ public static class EmojiSegmenter
         }
 
         var hasRegionalIndicator = false;
-        var hasCjkSpaceAdjacency = false;
+        var hasEmojiCodepoint = false;
         var hasZwj = false;
         var hasKeycap = false;
         foreach (var rune in element.EnumerateRunes())
@@ -98,7 +98,7 @@ public static class EmojiSegmenter
 
             if (IsEmojiCodepoint(v))
             {
-                hasCjkSpaceAdjacency = true;
+                hasEmojiCodepoint = true;
             }
         }
 
@@ -108,7 +108,7 @@ public static class EmojiSegmenter
         }
 
         // ZWJ 序列（👨‍👩‍👧）必须同时含 ZWJ 且含其它 Emoji 码位，不能只看 ZWJ。
-        if (hasZwj && hasCjkSpaceAdjacency)
+        if (hasZwj && hasEmojiCodepoint)
         {
             return true;
         }
@@ -118,7 +118,7 @@ public static class EmojiSegmenter
             return true;
         }
 
-        if (hasCjkSpaceAdjacency)
+        if (hasEmojiCodepoint)
         {
             return true;
         }

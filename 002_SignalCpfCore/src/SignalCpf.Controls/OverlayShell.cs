@@ -20,12 +20,12 @@ public static class OverlayShell
         // 没有遮罩、只有卡片。
         if (spec.Card is { } card && spec.Backdrop is null)
         {
-            var card3 = new Border();
-            card3.ZIndex = spec.ZIndex;
-            BindVisibility(card3, spec.VisibleProperty);
-            ApplyCard(card3, card);
-            card3.Child = BuildContent(spec.Title, spec.Content);
-            return card3;
+            var bareCard = new Border();
+            bareCard.ZIndex = spec.ZIndex;
+            BindVisibility(bareCard, spec.VisibleProperty);
+            ApplyCard(bareCard, card);
+            bareCard.Child = BuildContent(spec.Title, spec.Content);
+            return bareCard;
         }
 
         var root = new Panel { Width = "100%", Height = "100%" };

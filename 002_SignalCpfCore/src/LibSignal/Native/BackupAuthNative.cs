@@ -146,9 +146,9 @@ public static class BackupAuthNative
         byte[] uuidBytes;
         try { uuidBytes = SignalCpf.Core.Util.AciBytes.ToUuidBytes(aci); }
         catch { return null; }
-        var entropy = new byte[17];
-        entropy[0] = 0; // PREFIX_BACKUP_KEY
-        uuidBytes.CopyTo(entropy, 1);
+        var aci17 = new byte[17];
+        aci17[0] = 0; // PREFIX_BACKUP_KEY
+        uuidBytes.CopyTo(aci17, 1);
 
         var keyArr = backupKey.ToArray();
         var messageArr = presentation.ToArray();
@@ -160,7 +160,7 @@ public static class BackupAuthNative
             unsafe
             {
                 fixed (byte* keyPtr = keyArr)
-                fixed (byte* entropyPtr = entropy)
+                fixed (byte* entropyPtr = aci17)
                     LibSignalInterop.Check(DeriveEcKey(out keyPair, (nint)keyPtr, (nint)entropyPtr));
             }
             var keyPairConst = SignalConstPointer.From(keyPair);

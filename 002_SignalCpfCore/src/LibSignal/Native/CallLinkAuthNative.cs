@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using SignalCpf.Core.Util;
 
 namespace SignalCpf.LibSignal.Native;
 
@@ -67,7 +68,7 @@ public static class CallLinkAuthNative
     /// </summary>
     public static byte[]? TryDeriveSecretParams(ReadOnlySpan<byte> rootKey)
     {
-        if (!IsSupported || rootKey.Length != 16) return null;
+        if (!IsSupported || rootKey.Length != CallLinkUrl.RootKeyLength) return null;
         try
         {
             return LibSignalInterop.WithBorrowedBuffer(rootKey.ToArray(), buf =>

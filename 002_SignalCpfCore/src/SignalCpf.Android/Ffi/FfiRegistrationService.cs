@@ -229,13 +229,13 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
         LibSignalInterop.Check(FfiRegistrationNative.GetSession(out SignalMutPointer session, service));
         try
         {
-            SignalConstPointer value = SignalConstPointer.From(session);
-            LibSignalInterop.Check(FfiRegistrationNative.GetAllowedToRequestCode(out bool allowed, value));
-            LibSignalInterop.Check(FfiRegistrationNative.GetVerified(out bool verified, value));
-            LibSignalInterop.Check(FfiRegistrationNative.GetNextSmsSeconds(out uint nextSms, value));
-            LibSignalInterop.Check(FfiRegistrationNative.GetNextCallSeconds(out uint nextCall, value));
-            LibSignalInterop.Check(FfiRegistrationNative.GetNextVerificationAttemptSeconds(out uint nextAttempt, value));
-            LibSignalInterop.Check(FfiRegistrationNative.GetRequestedInformation(out SignalOwnedBuffer buffer, value));
+            SignalConstPointer sessionHandle = SignalConstPointer.From(session);
+            LibSignalInterop.Check(FfiRegistrationNative.GetAllowedToRequestCode(out bool allowed, sessionHandle));
+            LibSignalInterop.Check(FfiRegistrationNative.GetVerified(out bool verified, sessionHandle));
+            LibSignalInterop.Check(FfiRegistrationNative.GetNextSmsSeconds(out uint nextSms, sessionHandle));
+            LibSignalInterop.Check(FfiRegistrationNative.GetNextCallSeconds(out uint nextCall, sessionHandle));
+            LibSignalInterop.Check(FfiRegistrationNative.GetNextVerificationAttemptSeconds(out uint nextAttempt, sessionHandle));
+            LibSignalInterop.Check(FfiRegistrationNative.GetRequestedInformation(out SignalOwnedBuffer buffer, sessionHandle));
             byte[] raw = LibSignalInterop.TakeBuffer(ref buffer);
 
             return new VerificationSessionResponse
@@ -311,8 +311,7 @@ internal sealed class FfiRegistrationService : IAsyncDisposable
 
     private static byte[] Utf8Z(string value)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(value + "\0");
-        return bytes;
+        return Encoding.UTF8.GetBytes(value + "\0");
     }
 
     private void EnsureAlive()

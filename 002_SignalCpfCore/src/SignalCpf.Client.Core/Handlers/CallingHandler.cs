@@ -1038,7 +1038,7 @@ internal sealed class CallingHandler
         {
             GroupCallJoinInfo? info = await groupCall.JoinAsync(
                 iceServers,
-                (u, p, d, joinCt) => _joinGroup(new GroupCallJoinParams(session.ConversationId, u, p, d, session.CallLinkRootKey, session.CallLinkAdminPasskey), joinCt),
+                (iceUfrag, icePwd, dhePublicKey, joinCt) => _joinGroup(new GroupCallJoinParams(session.ConversationId, iceUfrag, icePwd, dhePublicKey, session.CallLinkRootKey, session.CallLinkAdminPasskey), joinCt),
                 ct,
                 session.Video,
                 session.IsCallLink);

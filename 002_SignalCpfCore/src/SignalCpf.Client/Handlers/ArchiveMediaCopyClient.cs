@@ -181,11 +181,11 @@ internal static class ArchiveMediaCopyClient
                         var flags = 0u;
                         if (att.IsVoiceMessage)
                         {
-                            flags = 1; // voice note
+                            flags = (uint)Belvevio.AttachmentPointer.Types.Flags.VoiceMessage;
                         }
                         else if (att.IsGif)
                         {
-                            flags = 8; // gif
+                            flags = (uint)Belvevio.AttachmentPointer.Types.Flags.Gif;
                         }
 
                         if (!locatorsByMessageId.TryGetValue(msg.Id, out var list))

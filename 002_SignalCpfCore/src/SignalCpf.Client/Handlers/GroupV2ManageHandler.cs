@@ -7,7 +7,6 @@ using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;
 using SignalCpf.Storage;
 
-using SignalApp = Belvevio;
 using static Belvevio.GroupChange.Types.Actions.Types;
 
 namespace SignalCpf.Client.Handlers;
@@ -76,7 +75,7 @@ internal sealed class GroupV2ManageHandler
         var access = await _messages.GetGroupAccessControlAsync(conversationId, ct);
         var description = await _messages.GetGroupDescriptionAsync(conversationId, ct);
         var link = await _messages.GetGroupInviteLinkStateAsync(conversationId, ct);
-        var inviteEnabled = link is { AddFromInviteLink: 1 } or { AddFromInviteLink: 3 };
+        var inviteEnabled = link is { AddFromInviteLink: (int)AccessControl.Types.AccessRequired.Any } or { AddFromInviteLink: (int)AccessControl.Types.AccessRequired.Administrator };
         string? inviteUrl = null;
         if (inviteEnabled && link is { } stored)
         {
@@ -96,11 +95,11 @@ internal sealed class GroupV2ManageHandler
             conv.Title,
             description,
             selfIsAdmin,
-            AttributesRestrictedToAdmins: access?.AttributesAccess == 3,
-            AddMembersRestrictedToAdmins: access?.MembersAccess == 3,
+            AttributesRestrictedToAdmins: access?.AttributesAccess == (int)AccessControl.Types.AccessRequired.Administrator,
+            AddMembersRestrictedToAdmins: access?.MembersAccess == (int)AccessControl.Types.AccessRequired.Administrator,
             members,
             inviteEnabled,
-            InviteLinkRequiresAdminApproval: link is { AddFromInviteLink: 3 },
+            InviteLinkRequiresAdminApproval: link is { AddFromInviteLink: (int)AccessControl.Types.AccessRequired.Administrator },
             inviteUrl,
             terminated,
             changeLog,
@@ -178,14 +177,14 @@ internal sealed class GroupV2ManageHandler
             actions.ModifyAttributesAccess = new GroupChange.Types.Actions.Types.ModifyAttributesAccessControlAction
             {
                 AttributesAccess = attributesAdminsOnly
-                    ? SignalApp.AccessControl.Types.AccessRequired.Administrator
-                    : SignalApp.AccessControl.Types.AccessRequired.Member,
+                    ? AccessControl.Types.AccessRequired.Administrator
+                    : AccessControl.Types.AccessRequired.Member,
             };
             actions.ModifyMemberAccess = new GroupChange.Types.Actions.Types.ModifyMembersAccessControlAction
             {
                 MembersAccess = addMembersAdminsOnly
-                    ? SignalApp.AccessControl.Types.AccessRequired.Administrator
-                    : SignalApp.AccessControl.Types.AccessRequired.Member,
+                    ? AccessControl.Types.AccessRequired.Administrator
+                    : AccessControl.Types.AccessRequired.Member,
             };
             return Task.CompletedTask;
         }, ct: ct);
@@ -224,9 +223,9 @@ internal sealed class GroupV2ManageHandler
                     var presentation = await _groups.CreateMemberPresentationAsync(aci, profileKey, secret, staging, ct);
                     actions.AddMembers.Add(new GroupChange.Types.Actions.Types.AddMemberAction
                     {
-                        Added = new SignalApp.Member
+                        Added = new Member
                         {
-                            Role = SignalApp.Member.Types.Role.Default,
+                            Role = Member.Types.Role.Default,
                             Presentation = ByteString.CopyFrom(presentation),
                         },
                     });
@@ -282,7 +281,7 @@ internal sealed class GroupV2ManageHandler
             actions.ModifyMemberRoles.Add(new GroupChange.Types.Actions.Types.ModifyMemberRoleAction
             {
                 UserId = ByteString.CopyFrom(enc),
-                Role = isAdmin ? SignalApp.Member.Types.Role.Administrator : SignalApp.Member.Types.Role.Default,
+                Role = isAdmin ? Member.Types.Role.Administrator : Member.Types.Role.Default,
             });
             return Task.CompletedTask;
         }, ct: ct);
@@ -309,10 +308,10 @@ internal sealed class GroupV2ManageHandler
         }
 
         var access = !enabled
-            ? SignalApp.AccessControl.Types.AccessRequired.Unsatisfiable
+            ? AccessControl.Types.AccessRequired.Unsatisfiable
             : requireAdminApproval
-                ? SignalApp.AccessControl.Types.AccessRequired.Administrator
-                : SignalApp.AccessControl.Types.AccessRequired.Any;
+                ? AccessControl.Types.AccessRequired.Administrator
+                : AccessControl.Types.AccessRequired.Any;
 
         return await CommitAsync(conversationId, (actions, _) =>
         {
@@ -335,7 +334,7 @@ internal sealed class GroupV2ManageHandler
     public async Task<GroupChangeResult> ResetInviteLinkAsync(string conversationId, CancellationToken ct = default)
     {
         var existing = await _messages.GetGroupInviteLinkStateAsync(conversationId, ct);
-        var requireApproval = existing is { AddFromInviteLink: 3 };
+        var requireApproval = existing is { AddFromInviteLink: (int)AccessControl.Types.AccessRequired.Administrator };
         return await SetInviteLinkAsync(conversationId, enabled: true, requireApproval, rotatePassword: true, ct: ct);
     }
 
@@ -441,7 +440,7 @@ internal sealed class GroupV2ManageHandler
         var (join, secret, _) = await FetchJoinInfoAsync(url, ct);
         var title = DecryptJoinTitle(secret, join) ?? "群组";
         var description = DecryptJoinDescription(secret, join);
-        var requestApproval = join.AddFromInviteLink == SignalApp.AccessControl.Types.AccessRequired.Administrator;
+        var requestApproval = join.AddFromInviteLink == AccessControl.Types.AccessRequired.Administrator;
         return new GroupJoinPreview(
             title,
             description,
@@ -484,7 +483,7 @@ internal sealed class GroupV2ManageHandler
 
         byte[]? raw = null;
         var revision = join.Version + 1;
-        var pending = join.AddFromInviteLink == SignalApp.AccessControl.Types.AccessRequired.Administrator
+        var pending = join.AddFromInviteLink == AccessControl.Types.AccessRequired.Administrator
                       || join.PendingAdminApproval;
 
         for (var attempt = 0; attempt < 2; attempt++)
@@ -493,7 +492,7 @@ internal sealed class GroupV2ManageHandler
             {
                 (join, secret, basicAuth) = await FetchJoinInfoAsync(url, ct);
                 revision = join.Version + 1;
-                pending = join.AddFromInviteLink == SignalApp.AccessControl.Types.AccessRequired.Administrator
+                pending = join.AddFromInviteLink == AccessControl.Types.AccessRequired.Administrator
                           || join.PendingAdminApproval;
             }
 
@@ -510,11 +509,11 @@ internal sealed class GroupV2ManageHandler
                 Version = revision,
             };
 
-            if (join.AddFromInviteLink == SignalApp.AccessControl.Types.AccessRequired.Administrator)
+            if (join.AddFromInviteLink == AccessControl.Types.AccessRequired.Administrator)
             {
                 actions.AddMembersPendingAdminApproval.Add(new GroupChange.Types.Actions.Types.AddMemberPendingAdminApprovalAction
                 {
-                    Added = new SignalApp.MemberPendingAdminApproval
+                    Added = new MemberPendingAdminApproval
                     {
                         Presentation = ByteString.CopyFrom(presentation),
                     },
@@ -525,9 +524,9 @@ internal sealed class GroupV2ManageHandler
             {
                 actions.AddMembers.Add(new GroupChange.Types.Actions.Types.AddMemberAction
                 {
-                    Added = new SignalApp.Member
+                    Added = new Member
                     {
-                        Role = SignalApp.Member.Types.Role.Default,
+                        Role = Member.Types.Role.Default,
                         Presentation = ByteString.CopyFrom(presentation),
                     },
                     JoinFromInviteLink = true,
@@ -561,9 +560,8 @@ internal sealed class GroupV2ManageHandler
         GroupChangeResult? change = null;
         if (!pending && raw is { Length: > 0 })
         {
-            var changeBytes = ExtractGroupChangeBytes(raw);
             change = new GroupChangeResult(
-                changeBytes,
+                ExtractGroupChangeBytes(raw),
                 revision,
                 RefreshBeforeFanOut: true,
                 Array.Empty<string>());
@@ -699,8 +697,7 @@ internal sealed class GroupV2ManageHandler
         var revision = 0u;
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var serverRev = await _messages.GetGroupRevisionAsync(conversationId, ct);
-            revision = serverRev + 1;
+            revision = await _messages.GetGroupRevisionAsync(conversationId, ct) + 1;
 
             var actions = new GroupChange.Types.Actions
             {
@@ -723,9 +720,8 @@ internal sealed class GroupV2ManageHandler
         if (raw is null || raw.Length == 0)
             throw new InvalidOperationException("群变更未被服务器接受。");
 
-        var changeBytes = ExtractGroupChangeBytes(raw);
         return new GroupChangeResult(
-            changeBytes,
+            ExtractGroupChangeBytes(raw),
             revision,
             refreshBeforeFanOut,
             extraDestinations ?? Array.Empty<string>());
@@ -745,7 +741,7 @@ internal sealed class GroupV2ManageHandler
 
         try
         {
-            var change = SignalApp.GroupChange.Parser.ParseFrom(raw);
+            var change = GroupChange.Parser.ParseFrom(raw);
             if (change.Actions.Length > 0 || change.ServerSignature.Length > 0)
                 return change.ToByteArray();
         }

@@ -278,8 +278,7 @@ public sealed class AccountWorkspace : IAsyncDisposable
 
     public void NotifyReady(MainViewModel viewModel)
     {
-        var session = FindOpen(viewModel);
-        SyncLabel(session);
+        SyncLabel(FindOpen(viewModel));
     }
 
     public void NotifyFocused(MainViewModel viewModel)
@@ -483,8 +482,8 @@ public sealed class AccountWorkspace : IAsyncDisposable
 
         if (_catalog.Accounts.Count == 0)
         {
-            _catalog.Accounts.Add(new AccountCatalogEntry { InstanceName = "default", UseLegacyRoot = true });
-            _catalog.ActiveInstanceName = "default";
+            _catalog.Accounts.Add(new AccountCatalogEntry { InstanceName = AccountCatalog.LegacyInstanceName, UseLegacyRoot = true });
+            _catalog.ActiveInstanceName = AccountCatalog.LegacyInstanceName;
             changed = true;
         }
 

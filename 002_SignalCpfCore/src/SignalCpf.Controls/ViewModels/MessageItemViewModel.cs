@@ -9,7 +9,7 @@ namespace SignalCpf.Controls.ViewModels;
 public sealed class MessageItemViewModel : ObservableObject, IMessageItemActions, IEmojiTextStyleSource, ISpoilerRevealTarget
 {
     /// <summary>投票选项按钮的宽（MessageListItem：气泡最宽 400，减去气泡、投票块与按钮各自左右的内边距）。</summary>
-    private const float PollOptionWidth = 400 - 18 - 16 - 16;
+    private const float PollOptionWidth = UiMetrics.MessageBubbleMaxWidth - 18 - 16 - 16;
 
     private readonly MainViewModel? _owner;
     private readonly HashSet<int> _revealedSpoilers = new();

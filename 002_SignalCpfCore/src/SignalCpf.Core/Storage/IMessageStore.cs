@@ -13,7 +13,7 @@ public interface IMessageStore
 
     Task<IReadOnlyList<Conversation>> ListConversationsAsync(int limit = 50, CancellationToken ct = default);
 
-    Task EnsureContactInboxAsync(string selfServiceId, CancellationToken ct = default);
+    Task EnsureNoteToSelfAsync(string selfServiceId, CancellationToken ct = default);
 
     Task<IReadOnlyList<ContactDirectoryEntry>> ListContactDirectoryAsync(CancellationToken ct = default);
 

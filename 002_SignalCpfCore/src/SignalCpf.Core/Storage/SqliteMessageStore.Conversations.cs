@@ -93,7 +93,7 @@ public sealed partial class SqliteMessageStore
     }
 
     /// <summary>确保“给自己的备忘”会话存在。</summary>
-    public Task EnsureContactInboxAsync(string selfServiceId, CancellationToken ct = default)
+    public Task EnsureNoteToSelfAsync(string selfServiceId, CancellationToken ct = default)
     {
         if (!string.IsNullOrWhiteSpace(selfServiceId))
         {

@@ -44,7 +44,7 @@ public sealed class DirectCallCoordinator
         if (Active is { } active)
         {
             if (active.CallId == callId && string.Equals(active.PeerServiceId, peerServiceId, StringComparison.OrdinalIgnoreCase))
-                return new DirectCallEffect(active, DirectCallSendKind.None, 0, null, false, DirectCallEndReason.LocalHangup);
+                return new DirectCallEffect(active, DirectCallSendKind.None, HangupNormal, null, false, DirectCallEndReason.LocalHangup);
             return new DirectCallEffect(active, DirectCallSendKind.Busy, HangupNormal, senderDeviceId <= 0 ? null : senderDeviceId,
                 false, DirectCallEndReason.LocalHangup, false, null, callId);
         }
@@ -226,7 +226,7 @@ public sealed class DirectCallCoordinator
     {
         if (!CanJoinGroup)
             return Idle("通话链接尚未接上");
-        if (rootKey == null || rootKey.Length != 16)
+        if (rootKey == null || rootKey.Length != CallLinkUrl.RootKeyLength)
             return Idle("通话链接无效");
         var conversationId = CallLinkUrl.TryConversationId(rootKey);
         if (string.IsNullOrWhiteSpace(conversationId))

@@ -76,7 +76,7 @@ internal sealed unsafe class RingRtcH264Codec : IDisposable
             var info = new FrameBsInfo();
             fixed (byte* p = i420)
             {
-                var picture = new SourcePicture { ColorFormat = VideoFormatI420, PicWidth = Width, PicHeight = Height, TimeStamp = _timestamp += 66 };
+                var picture = new SourcePicture { ColorFormat = VideoFormatI420, PicWidth = Width, PicHeight = Height, TimeStamp = _timestamp += RingRtcVideoIo.FrameIntervalMs };
                 picture.Stride[0] = Width; picture.Stride[1] = Width / 2; picture.Stride[2] = Width / 2;
                 picture.Data0 = (nint)p; picture.Data1 = (nint)(p + Width * Height); picture.Data2 = (nint)(p + Width * Height + quarter);
                 if (((delegate* unmanaged<nint, SourcePicture*, FrameBsInfo*, int>)Slot(_encoder, 4))(_encoder, &picture, &info) != 0) return [];

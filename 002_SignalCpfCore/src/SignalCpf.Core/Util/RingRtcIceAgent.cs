@@ -179,7 +179,7 @@ public sealed class RingRtcIceAgent : IDisposable
             try
             {
                 if (packet.Length >= 20 && packet[0] < 2) OnStun(packet, from);
-                else if (packet.Length >= 12 && packet[0] is >= 128 and < 192)
+                else if (packet.Length >= RingRtcRtp.HeaderSize && packet[0] is >= 128 and < 192)
                 {
                     bool known; lock (_gate) known = _validated.Contains(from);
                     if (known) MediaReceived?.Invoke(packet);

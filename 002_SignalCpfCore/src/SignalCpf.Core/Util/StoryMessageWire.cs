@@ -66,7 +66,7 @@ public static class StoryMessageWire
             TextAttachment = new TextAttachment
             {
                 TextStyle = StoryTextStyleWire.ToProto(textStyle),
-                TextForegroundColor = 0xFFFFFFFFu
+                TextForegroundColor = StorySend.DefaultForeground
             }
         };
         StoryBackgroundWire.Apply(story.TextAttachment, background);
@@ -153,7 +153,7 @@ public static class StoryMessageWire
                 : text.BackgroundCase == TextAttachment.BackgroundOneofCase.Gradient
                     ? GradientStart(text.Gradient)
                     : 0xFF1B1B1Bu;
-            var fg = text.TextForegroundColor != 0 ? text.TextForegroundColor : 0xFFFFFFFFu;
+            var fg = text.TextForegroundColor != 0 ? text.TextForegroundColor : StorySend.DefaultForeground;
             return new StoryView(
                 StoryViewKind.Text,
                 text.Text ?? "",

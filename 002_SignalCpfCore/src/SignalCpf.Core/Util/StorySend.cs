@@ -418,7 +418,7 @@ public static class StoryTextBackgroundWire {
     public static uint Foreground(SignalCpf.Core.Models.StoryTextBackground mode) => Normalize(mode) switch {
         SignalCpf.Core.Models.StoryTextBackground.Background => Black,
         SignalCpf.Core.Models.StoryTextBackground.Inverse => White,
-        _ => 0xFFFFFFFF
+        _ => StorySend.DefaultForeground
     };
 
     /// <summary>写入 textBackgroundColor；无底为 null（清除该字段）。</summary>

@@ -143,7 +143,7 @@ public class MessageListItem : Control
                         },
                         new StackPanel
                         {
-                            MaxWidth = 400,
+                            MaxWidth = UiMetrics.MessageBubbleMaxWidth,
                             Bindings =
                             {
                                 { "MarginLeft", "IsOutgoing", null, BindingMode.OneWay, a => (bool)a! ? "auto" : (object)8 },
@@ -162,7 +162,7 @@ public class MessageListItem : Control
                                         BorderStroke = "0",
                                         BorderFill = "Transparent",
                                         CornerRadius = "16",
-                                        MaxWidth = 400,
+                                        MaxWidth = UiMetrics.MessageBubbleMaxWidth,
                                         Padding = "9,5,9,5",
                                         Bindings =
                                         {
@@ -517,7 +517,7 @@ public class MessageListItem : Control
                                                             },
                                                             Children =
                                                             {
-                                                                TranslationLine.Create(400)
+                                                                TranslationLine.Create(UiMetrics.MessageBubbleMaxWidth)
                                                             }
                                                         },
                                                         new TextBlock

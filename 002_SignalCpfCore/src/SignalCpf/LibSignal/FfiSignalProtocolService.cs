@@ -111,7 +111,7 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
         => Locked(() =>
         {
             var (type, body, reg) = EncryptMessage(recipientServiceId, deviceId, plaintext);
-            return new EncryptedPayload(type == SignalCiphertextMessageType.PreKey ? 3 : 1, body, reg);
+            return new EncryptedPayload(type == SignalCiphertextMessageType.PreKey ? SignalEnvelopeType.PreKeyBundle : SignalEnvelopeType.Ciphertext, body, reg);
         }, ct);
 
     public Task<EncryptedPayload> EncryptAsync(string recipientServiceId, int deviceId, byte[] plaintext, byte[] senderCertificate,

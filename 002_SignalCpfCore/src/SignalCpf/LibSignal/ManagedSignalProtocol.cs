@@ -2,7 +2,9 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Math.EC.Rfc7748;
+using SignalCpf.LibSignal.Native;
 using SignalCpf.Net.Http;
+using SignalCpf.Protocol.Crypto;
 using SignalCpf.Storage;
 
 namespace SignalCpf.LibSignal;
@@ -103,7 +105,7 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
     public async Task<EncryptedPayload> EncryptAsync(string recipientServiceId, int deviceId, byte[] plaintext, CancellationToken ct = default)
     {
         var (type, body, reg) = await LockedAsync(() => EncryptMessageAsync(recipientServiceId, deviceId, plaintext, ct), ct);
-        return new EncryptedPayload(type == 3 ? 3 : 1, body, reg);
+        return new EncryptedPayload(type == SignalCiphertextMessageType.PreKey ? SignalEnvelopeType.PreKeyBundle : SignalEnvelopeType.Ciphertext, body, reg);
     }
 
     public Task<EncryptedPayload> EncryptAsync(string recipientServiceId, int deviceId, byte[] plaintext, byte[] senderCertificate,
@@ -112,7 +114,7 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
         {
             var (type, body, reg) = await EncryptMessageAsync(recipientServiceId, deviceId, plaintext, ct);
             var sealedBody = await SealAsync(recipientServiceId, senderCertificate, type, body, [], ct);
-            return new EncryptedPayload(6, sealedBody, reg);
+            return new EncryptedPayload(SignalEnvelopeType.UnidentifiedSender, sealedBody, reg);
         }, ct);
 
     // 返回 CiphertextMessageType（2 Whisper、3 PreKey）、消息字节与对方注册号
@@ -131,17 +133,17 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
 
         w.Bytes(session.EncryptWhisper(localPub, plaintext));
         await _store.SaveSessionAsync(address, session.ToArray(), ct);
-        return (session.Pending ? 3 : 2, w.ToArray(), (int)session.Reg);
+        return (session.Pending ? SignalCiphertextMessageType.PreKey : SignalCiphertextMessageType.Whisper, w.ToArray(), (int)session.Reg);
     }
 
     public Task<DecryptResult> DecryptAsync(string senderServiceId, int senderDeviceId, int envelopeType, byte[] ciphertext,
         CancellationToken ct = default)
         => LockedAsync(async () => envelopeType switch
         {
-            1 => new DecryptResult(await DecryptWhisperAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
-            3 => new DecryptResult(await DecryptPreKeyAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
-            6 => await UnsealAsync(ciphertext, ct),
-            7 => new DecryptResult(await GroupDecryptAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
+            SignalEnvelopeType.Ciphertext => new DecryptResult(await DecryptWhisperAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
+            SignalEnvelopeType.PreKeyBundle => new DecryptResult(await DecryptPreKeyAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
+            SignalEnvelopeType.UnidentifiedSender => await UnsealAsync(ciphertext, ct),
+            SignalEnvelopeType.SenderKey => new DecryptResult(await GroupDecryptAsync(senderServiceId, senderDeviceId, ciphertext, ct), senderServiceId, senderDeviceId),
             _ => throw new NotSupportedException("envelope type " + envelopeType),
         }, ct);
 
@@ -247,9 +249,9 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
 
         var plaintext = type switch
         {
-            2 => await DecryptWhisperAsync(name, device, message, ct),
-            3 => await DecryptPreKeyAsync(name, device, message, ct),
-            7 => await GroupDecryptAsync(name, device, message, ct),
+            SignalCiphertextMessageType.Whisper => await DecryptWhisperAsync(name, device, message, ct),
+            SignalCiphertextMessageType.PreKey => await DecryptPreKeyAsync(name, device, message, ct),
+            SignalCiphertextMessageType.SenderKey => await GroupDecryptAsync(name, device, message, ct),
             _ => throw new CryptographicException("unknown sealed message type"),
         };
         return new DecryptResult(plaintext, name, device);
@@ -340,8 +342,8 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
         => LockedAsync(async () =>
         {
             var session = Session.Read(await _store.LoadSessionAsync(Address(recipientServiceId, deviceId), ct));
-            var body = await SealAsync(recipientServiceId, senderCertificate, 7, senderKeyMessage, groupId ?? [], ct);
-            return new EncryptedPayload(6, body, (int)(session?.Reg ?? 0));
+            var body = await SealAsync(recipientServiceId, senderCertificate, SignalCiphertextMessageType.SenderKey, senderKeyMessage, groupId ?? [], ct);
+            return new EncryptedPayload(SignalEnvelopeType.UnidentifiedSender, body, (int)(session?.Reg ?? 0));
         }, ct);
 
     /// <summary>多收件人密封消息 = 0|count u32|每人 nameLen u16|name|device u32|reg u32|len u32|密封消息。</summary>
@@ -386,7 +388,7 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
     private static byte[] PublicOf(byte[] priv)
     {
         var pub = new byte[33];
-        pub[0] = 0x05;
+        pub[0] = Curve25519KeyPair.DjbType;
         X25519.ScalarMultBase(priv, 0, pub, 1);
         return pub;
     }
@@ -394,7 +396,7 @@ public sealed class ManagedSignalProtocol : ISignalProtocolService, IGroupSender
     private static byte[] Dh(byte[] priv, byte[] pub)
     {
         var shared = new byte[32];
-        if (pub.Length != 33 || pub[0] != 0x05 || !X25519.CalculateAgreement(priv, 0, pub, 1, shared, 0))
+        if (pub.Length != 33 || pub[0] != Curve25519KeyPair.DjbType || !X25519.CalculateAgreement(priv, 0, pub, 1, shared, 0))
             throw new CryptographicException("key agreement failed");
         return shared;
     }

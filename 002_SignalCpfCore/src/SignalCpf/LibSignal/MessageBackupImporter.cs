@@ -95,15 +95,15 @@ public static class MessageBackupImporter
             if (!chatConversations.TryGetValue(item.ChatId, out var conversationId)) continue;
             var parsed = ToMessage(item, conversationId, recipients, localAci);
             if (parsed is null) continue;
-            var (msg, tplist, medialist, preview) = parsed.Value;
+            var (msg, transitPointers, mediaAttachments, preview) = parsed.Value;
             await store.AddMessageAsync(msg, ct);
             imported++;
             // 反应：emoji 已是明文，照抄进库，原始作者名单（群聊“谁表的情”才对）
             await ImportReactionsAsync(store, msg.Id, item, recipients, localAci, ct);
 
-            foreach (var p in tplist)
+            foreach (var p in transitPointers)
                 transit.Add(new BackupTransitAttachment(parsed.Value.Message.Id, p));
-            foreach (var m in medialist)
+            foreach (var m in mediaAttachments)
                 media.Add(m with { MessageId = parsed.Value.Message.Id });
             if (!lastAt.TryGetValue(conversationId, out var cur) || msg.SentAtMs >= cur)
             {
@@ -231,14 +231,14 @@ public static class MessageBackupImporter
         var isOutgoing = item.DirectionalDetailsCase == ChatItem.DirectionalDetailsOneofCase.Outgoing;
 
         // 消息定时：删除时刻从 expireStartDate 起算，缺失时从发送时间起算。
-        long? viewOnceDeleteAtMs = null;
+        long? expireAtMs = null;
         var expirySeconds = 0;
         // 0 或缺字段：默认不过期。备份里的值是毫秒，本地存秒。
         if (item.HasExpiresInMs && item.ExpiresInMs > 0)
         {
             expirySeconds = (int)(item.ExpiresInMs / 1000UL);
             var start = item.HasExpireStartDate ? item.ExpireStartDate : item.DateSent;
-            viewOnceDeleteAtMs = (long)(start + item.ExpiresInMs);
+            expireAtMs = (long)(start + item.ExpiresInMs);
         }
 
         var mentions = ParseMentions(sm.Text);
@@ -262,7 +262,7 @@ public static class MessageBackupImporter
                 IsViewOnce: false,
                 EditedAtMs: EditedAt(item),
                 ExpireTimerSeconds: expirySeconds,
-                ExpireAtMs: viewOnceDeleteAtMs,
+                ExpireAtMs: expireAtMs,
                 Mentions: mentions,
                 LinkPreview: linkPreview,
                 SealedSenderIndicator: item.Incoming?.SealedSender ?? false,
@@ -313,13 +313,13 @@ public static class MessageBackupImporter
     {
         if (contact is null) return null;
         var name = contact.Name;
-        var json = ContactShare.JoinName(name?.GivenName, name?.FamilyName, name?.Nickname);
+        var displayName = ContactShare.JoinName(name?.GivenName, name?.FamilyName, name?.Nickname);
         string? phone = null;
         if (contact.Number.Count > 0 && !string.IsNullOrWhiteSpace(contact.Number[0].Value))
             phone = contact.Number[0].Value.Trim();
-        if (string.IsNullOrWhiteSpace(json) && phone is null) return null;
+        if (string.IsNullOrWhiteSpace(displayName) && phone is null) return null;
         // 头像不导入。
-        return new SharedContactInfo(json ?? phone!, phone, null);
+        return new SharedContactInfo(displayName ?? phone!, phone, null);
     }
 
     private static async Task ImportReactionsAsync(

@@ -50,7 +50,7 @@ public static class SvrSecret
     {
         masterKey = Array.Empty<byte>();
         aep = null;
-        if (data.Length != 64) return false;
+        if (data.Length != AccountEntropyPool.Length) return false;
         var s = Encoding.ASCII.GetString(data);
         if (!AccountEntropyPool.IsValid(s)) return false;
         masterKey = AccountEntropyPool.DeriveMasterKey(s);

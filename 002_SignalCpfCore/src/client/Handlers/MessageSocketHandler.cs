@@ -480,10 +480,10 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         if (!isGroup && contact?.DisplayName is { Length: > 0 })
             title = contact.DisplayName;
 
-        var now2 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var sentAt2 = (long)(data.Timestamp is not 0 ? data.Timestamp
+        var receivedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var sentAtMs = (long)(data.Timestamp is not 0 ? data.Timestamp
             : envelope.ClientTimestamp is not 0 ? envelope.ClientTimestamp
-            : (ulong)now2);
+            : (ulong)receivedAtMs);
         var msgId = Guid.NewGuid().ToString("N");
 
         var attachments = await PersistDataAttachmentsAsync(data, msgId, ct);
@@ -526,10 +526,10 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             preview = StoryReplyWire.FormatPreview(preview);
 
         var msg = new ChatMessage(
-            msgId, conversationId, sender!, body, sentAt2, now2,
+            msgId, conversationId, sender!, body, sentAtMs, receivedAtMs,
             IsOutgoing: false, MessageStatus.Delivered, attachments.Count == 0 ? null : attachments, quote,
             ExpireTimerSeconds: expireSeconds,
-            ExpireAtMs: ExpireAt(now2, expireSeconds),
+            ExpireAtMs: ExpireAt(receivedAtMs, expireSeconds),
             Mentions: mentions,
             LinkPreview: await LinkPreviewFetcher.PersistPreviewImageAsync(
                 data, msgId, LinkPreviewFetcher.FromProto(data), _rest, _options.DataDirectory, ct),
@@ -550,7 +550,7 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
                 msg, isGroup, senderName, contact?.Username, conversationId, mentions,
                 account.Aci, ct);
             _ = SendReceiptSafeAsync(sender!, ReceiptMessage.Types.Type.Delivery,
-                [(ulong)sentAt2], ct);
+                [(ulong)sentAtMs], ct);
             return;
         }
 
@@ -561,7 +561,7 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
             isGroup ? groupMasterKeyId : sender!,
             title,
             preview,
-            sentAt2,
+            sentAtMs,
             UnreadCount: 1,
             IsGroup: isGroup,
             IsArchived: false,
@@ -616,7 +616,7 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         }
 
         _ = SendReceiptSafeAsync(sender!, ReceiptMessage.Types.Type.Delivery,
-            [(ulong)sentAt2], ct);
+            [(ulong)sentAtMs], ct);
     }
 
     private async Task HandleSyncMessageAsync(SyncMessage sync, AccountCredentials account, CancellationToken ct)

@@ -51,7 +51,7 @@ internal sealed class RingRtcAudioIo : IDisposable
     {
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return StartSilent();
 
-        foreach (var rate in new[] { 48000, 16000 })
+        foreach (var rate in new[] { RingRtcOpusCodec.SampleRate, 16000 })
         {
             var io = new RingRtcAudioIo(rate);
             if (io.TryOpen()) return io;
@@ -64,8 +64,8 @@ internal sealed class RingRtcAudioIo : IDisposable
 
     private static RingRtcAudioIo StartSilent()
     {
-        var io = new RingRtcAudioIo(48000) { _running = true };
-        io._silence = new Timer(_ => { if (io._running) io.Captured?.Invoke(new short[960]); }, null, 20, 20);
+        var io = new RingRtcAudioIo(RingRtcOpusCodec.SampleRate) { _running = true };
+        io._silence = new Timer(_ => { if (io._running) io.Captured?.Invoke(new short[RingRtcOpusCodec.FrameSamples]); }, null, 20, 20);
         return io;
     }
 
@@ -75,7 +75,7 @@ internal sealed class RingRtcAudioIo : IDisposable
 
         // A device opened at 16 kHz gets 48 kHz frames (960 samples) downsampled 3x.
         short[] output = pcm;
-        if (_rate == 16000 && pcm.Length == 960)
+        if (_rate == 16000 && pcm.Length == RingRtcOpusCodec.FrameSamples)
             output = Downsample3(pcm.AsSpan());
 
         lock (_gate)

@@ -421,7 +421,7 @@ public static class CdsiNative
     {
         var box = new PromiseBox<T>();
         var gcHandle = GCHandle.Alloc(box);
-        var complete = (nint)Marshal.GetFunctionPointerForDelegate(CompleteCallback);
+        var complete = Marshal.GetFunctionPointerForDelegate(CompleteCallback);
         var context = GCHandle.ToIntPtr(gcHandle);
 
         ulong cancelId;

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using SignalCpf.Protocol.Crypto;
 namespace SignalCpf.LibSignal.Native;
 
 // Caching the result per (local, remote) pair is the caller's job.
@@ -43,9 +44,9 @@ public static class FingerprintNative
             byte[] scannable = [];
             try
             {
-                SignalOwnedBuffer out0 = default;
-                LibSignalInterop.Check(LibSignalNative.FingerprintScannableEncoding(out out0, SignalConstPointer.From(fingerprint)));
-                scannable = LibSignalInterop.TakeBuffer(ref out0);
+                SignalOwnedBuffer scannableBuffer = default;
+                LibSignalInterop.Check(LibSignalNative.FingerprintScannableEncoding(out scannableBuffer, SignalConstPointer.From(fingerprint)));
+                scannable = LibSignalInterop.TakeBuffer(ref scannableBuffer);
             }
             catch { /* optional */ }
 
@@ -71,7 +72,7 @@ public static class FingerprintNative
         if (key.Length == 32)
         {
             var result = new byte[33];
-            result[0] = 0x05;
+            result[0] = Curve25519KeyPair.DjbType;
             key.CopyTo(result.AsSpan(1));
             return result;
         }

@@ -121,9 +121,9 @@ public static class CallLinkUrl
             return null;
         }
 
-        var ikm = new byte[32];
+        var zeroSalt = new byte[32];
         var info = "20230501-Signal-CallLinkRootKey-RoomId"u8.ToArray();
-        return HKDF.DeriveKey(HashAlgorithmName.SHA256, rootKey, outputLength: 32, salt: ikm, info: info);
+        return HKDF.DeriveKey(HashAlgorithmName.SHA256, rootKey, outputLength: 32, salt: zeroSalt, info: info);
     }
 
     public static string? TryConversationId(byte[]? rootKey)

@@ -155,8 +155,8 @@ internal sealed partial class GroupV2SyncHandler
             ?? throw new InvalidOperationException("服务器未返回 ProfileKeyCredential：" + serviceId);
         var credential = GroupV2AuthNative.TryReceiveExpiringProfileKeyCredential(staging, context, response)
             ?? throw new InvalidOperationException("无法接收 ProfileKeyCredential：" + serviceId);
-        var pres = GroupV2AuthNative.TryCreateProfileKeyPresentation(staging, secret, credential);
-        return pres ?? throw new InvalidOperationException("无法创建成员 presentation：" + serviceId);
+        return GroupV2AuthNative.TryCreateProfileKeyPresentation(staging, secret, credential)
+            ?? throw new InvalidOperationException("无法创建成员 presentation：" + serviceId);
     }
 
     /// <summary>

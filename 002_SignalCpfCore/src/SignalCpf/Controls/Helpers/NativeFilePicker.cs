@@ -23,7 +23,7 @@ public static class NativeFilePicker
     public static string? PickOpenFile(string title, string filter)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        var buf = Marshal.AllocHGlobal(OfnPathMustExist); // room for 1024 chars
+        var buf = Marshal.AllocHGlobal(1024 * sizeof(char)); // room for 1024 chars
         try
         {
             // Start with an empty initial filename.
@@ -48,7 +48,7 @@ public static class NativeFilePicker
     public static string? PickSaveFile(string title, string filter, string? suggestedName, string? defaultExt)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        var buf = Marshal.AllocHGlobal(OfnPathMustExist); // room for 1024 chars
+        var buf = Marshal.AllocHGlobal(1024 * sizeof(char)); // room for 1024 chars
         try
         {
             // Zero the whole 1024-char wide buffer, then copy in the suggested filename.

@@ -76,7 +76,7 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
     public void ReceivedOffer(string remoteUserId, int remoteDeviceId, int localDeviceId, uint ageSec, ulong callId, int offerType, byte[] opaque, byte[] senderIdentityKey, byte[] receiverIdentityKey)
     {
         ThrowIfDisposed();
-        if (ageSec > 120) return;
+        if (ageSec > DirectCallCoordinator.StaleOfferSeconds) return;
         if (!RingRtcOpaque.TryDecodeV4(opaque, out var p) || p == null) return;
         var c = new Call
         {
@@ -125,7 +125,7 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
                 }
         }
     }
-    public void ReceivedHangup(string remoteUserId, int remoteDeviceId, ulong callId, int hangupType, int hangupDeviceId) => End(callId, hangupType == 3 ? "Busy" : "RemoteHangup");
+    public void ReceivedHangup(string remoteUserId, int remoteDeviceId, ulong callId, int hangupType, int hangupDeviceId) => End(callId, hangupType == DirectCallCoordinator.HangupBusy ? "Busy" : "RemoteHangup");
     public void ReceivedBusy(string remoteUserId, int remoteDeviceId, ulong callId) => End(callId, "Busy");
 
     public void Dispose()
@@ -216,7 +216,7 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
             {
                 try
                 {
-                    SendPcm(c, new short[960]);
+                    SendPcm(c, new short[RingRtcOpusCodec.FrameSamples]);
                     await Task.Delay(20, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) { break; }
@@ -228,7 +228,7 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
     {
         if (c.Muted)
         {
-            SendPcm(c, new short[960]);
+            SendPcm(c, new short[RingRtcOpusCodec.FrameSamples]);
             return;
         }
         SendPcm(c, pcm);
@@ -245,14 +245,14 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
     private void SendOpus(Call c, ReadOnlySpan<byte> opus)
     {
         RingRtcSrtpContext? srtp; ushort seq; uint ts, ssrc; bool marker;
-        lock (c.Gate) { srtp = c.SendSrtp; if (srtp == null) return; seq = c.Seq++; ts = c.Timestamp; c.Timestamp += 960; ssrc = c.Ssrc; marker = c.Marker; c.Marker = false; }
+        lock (c.Gate) { srtp = c.SendSrtp; if (srtp == null) return; seq = c.Seq++; ts = c.Timestamp; c.Timestamp += RingRtcOpusCodec.FrameSamples; ssrc = c.Ssrc; marker = c.Marker; c.Marker = false; }
         try { var pkt = RingRtcRtp.Build(seq, ts, ssrc, 102, opus, marker); c.Ice?.SendMedia(srtp.ProtectRtp(pkt)); } catch { }
     }
     private void OnVideoCaptured(Call c, RingRtcVideoFrame frame)
     {
         RingRtcH264Codec? h264; bool cameraMuted, sharing;
         lock (c.Gate) { h264 = c.H264; sharing = c.Sharing; cameraMuted = c.CameraMuted && !sharing; }
-        var sendFrame = cameraMuted ? new RingRtcVideoFrame(new byte[640 * 480 * 4], 640, 480, 640 * 4) : frame;
+        var sendFrame = cameraMuted ? new RingRtcVideoFrame(new byte[RingRtcVideoIo.Width * RingRtcVideoIo.Height * 4], RingRtcVideoIo.Width, RingRtcVideoIo.Height, RingRtcVideoIo.Width * 4) : frame;
         var localPreview = RingRtcVideoIo.ToJpeg(sendFrame.Bgra, sendFrame.Width, sendFrame.Height, sendFrame.Stride, 320);
         if (localPreview is { Length: > 0 } && ShouldEmitPreview(c, local: true)) VideoPreview?.Invoke(c.CallId, true, localPreview);
         if (h264 == null || !h264.CanEncode) return;
@@ -272,7 +272,7 @@ public sealed partial class RingRtcCsharpEngine : IRingRtcEngine, IDisposable
             try
             {
                 ushort seq; lock (c.Gate) seq = c.VideoSeq++;
-                var rtp = RingRtcRtp.Build(seq, ts, ssrc, 103, pkt, marker);
+                var rtp = RingRtcRtp.Build(seq, ts, ssrc, RingRtcOpaque.H264PayloadType, pkt, marker);
                 c.Ice?.SendMedia(srtp.ProtectRtp(rtp));
             }
             catch { }

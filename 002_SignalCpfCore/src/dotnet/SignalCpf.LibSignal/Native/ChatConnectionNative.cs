@@ -125,7 +125,7 @@ public static class ChatConnectionNative
     /// </summary>
     public static SignalConstPointer EnsureConnectionManager(SignalServerOptions options)
     {
-        var env = (byte)(options.Profile == SignalServerProfile.Staging ? 0 : 1);
+        var env = options.Profile == SignalServerProfile.Staging ? CdsiNative.EnvironmentStaging : CdsiNative.EnvironmentProduction;
 
         lock (Gate)
         {

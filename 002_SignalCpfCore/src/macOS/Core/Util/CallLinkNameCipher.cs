@@ -19,7 +19,7 @@ public static class CallLinkNameCipher
 
     public static byte[] DeriveKey(ReadOnlySpan<byte> rootKey)
     {
-        if (rootKey.Length != 16)
+        if (rootKey.Length != CallLinkUrl.RootKeyLength)
             throw new ArgumentException("Call-link root key must be 16 bytes", nameof(rootKey));
         return HKDF.DeriveKey(
             HashAlgorithmName.SHA256,
@@ -71,7 +71,7 @@ public static class CallLinkNameCipher
     public static string? TryDecrypt(ReadOnlySpan<byte> rootKey, ReadOnlySpan<byte> encrypted)
     {
         if (encrypted.IsEmpty) return "";
-        if (rootKey.Length != 16) return null;
+        if (rootKey.Length != CallLinkUrl.RootKeyLength) return null;
         if (encrypted.Length < 12 + 16) return null;
 
         var nonce = encrypted[..12];

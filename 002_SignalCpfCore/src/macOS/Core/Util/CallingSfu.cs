@@ -238,10 +238,10 @@ public static class CallingSfu
             string.IsNullOrWhiteSpace(dto.IcePwd) || string.IsNullOrWhiteSpace(dto.DhePublicKey))
             return null;
 
-        byte[] fingerprint;
-        try { fingerprint = Convert.FromHexString(dto.DhePublicKey.Trim()); }
+        byte[] serverDhePublicKey;
+        try { serverDhePublicKey = Convert.FromHexString(dto.DhePublicKey.Trim()); }
         catch (FormatException) { return null; }
-        if (fingerprint.Length != 32) return null;
+        if (serverDhePublicKey.Length != 32) return null;
 
         var endpoints = new List<System.Net.IPEndPoint>();
         if (dto.UdpAddresses is not null)
@@ -254,7 +254,7 @@ public static class CallingSfu
         }
 
         return new GroupCallJoinInfo(
-            dto.DemuxId, dto.IceUfrag, dto.IcePwd, fingerprint, endpoints,
+            dto.DemuxId, dto.IceUfrag, dto.IcePwd, serverDhePublicKey, endpoints,
             dto.ConferenceId,
             dto.ClientStatus ?? "");
     }

@@ -31,15 +31,15 @@ internal static class GroupChangeLogFormatter
 
     private static string Describe(GroupChange.Types.Actions actions)
     {
-        if (Has(actions, 28)) return "结束了群组";
+        if (Has(actions, GroupChange.Types.Actions.TerminateGroupFieldNumber)) return "结束了群组";
         if (actions.AddMembers.Count > 0) return "添加了成员";
         if (actions.DeleteMembers.Count > 0) return "移除了成员";
         if (actions.ModifyMemberRoles.Count > 0) return "更改了管理员";
         if (actions.ModifyMemberLabels.Count > 0) return "更改了成员标签";
-        if (Has(actions, 10)) return "更改了群名";
-        if (Has(actions, 20)) return "更改了描述";
-        if (Has(actions, 19) || Has(actions, 15)) return "更改了邀请链接";
-        if (Has(actions, 13) || Has(actions, 14)) return "更改了权限";
+        if (Has(actions, GroupChange.Types.Actions.ModifyTitleFieldNumber)) return "更改了群名";
+        if (Has(actions, GroupChange.Types.Actions.ModifyDescriptionFieldNumber)) return "更改了描述";
+        if (Has(actions, GroupChange.Types.Actions.ModifyInviteLinkPasswordFieldNumber) || Has(actions, GroupChange.Types.Actions.ModifyAddFromInviteLinkAccessFieldNumber)) return "更改了邀请链接";
+        if (Has(actions, GroupChange.Types.Actions.ModifyAttributesAccessFieldNumber) || Has(actions, GroupChange.Types.Actions.ModifyMemberAccessFieldNumber)) return "更改了权限";
         if (actions.AddMembersPendingAdminApproval.Count > 0) return "申请加入群组";
         if (actions.PromoteMembersPendingAdminApproval.Count > 0) return "批准了入群申请";
         return "更新了群组";
@@ -61,18 +61,18 @@ internal static class GroupChangeLogFormatter
             return "有人";
         }
 
-        ContactRecord? c = contacts.FirstOrDefault(x =>
+        ContactRecord? contact = contacts.FirstOrDefault(x =>
             string.Equals(x.ServiceId, aci, StringComparison.OrdinalIgnoreCase));
         if (string.Equals(aci, selfAci, StringComparison.OrdinalIgnoreCase))
         {
-            string? selfTag = SignalCpf.Core.Util.ConversationUsername.ForListRow(c?.Username, "你");
+            string? selfTag = SignalCpf.Core.Util.ConversationUsername.ForListRow(contact?.Username, "你");
             return selfTag == null ? "你" : $"你 {selfTag}";
         }
 
-        string? raw = c?.DisplayName;
-        if (string.IsNullOrWhiteSpace(raw)) raw = c?.Number;
-        string base0 = string.IsNullOrWhiteSpace(raw) ? "有人" : raw;
-        string? tag = SignalCpf.Core.Util.ConversationUsername.ForListRow(c?.Username, base0);
-        return tag == null ? base0 : $"{base0} {tag}";
+        string? raw = contact?.DisplayName;
+        if (string.IsNullOrWhiteSpace(raw)) raw = contact?.Number;
+        string displayName = string.IsNullOrWhiteSpace(raw) ? "有人" : raw;
+        string? tag = SignalCpf.Core.Util.ConversationUsername.ForListRow(contact?.Username, displayName);
+        return tag == null ? displayName : $"{displayName} {tag}";
     }
 }

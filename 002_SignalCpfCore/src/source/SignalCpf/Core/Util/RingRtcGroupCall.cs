@@ -21,7 +21,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
     private bool _marker = true, _videoMarker = true;
     // 加入时视频默认关闭
     private bool _cameraMuted = true;
-    private uint _sendFrame = 1;
+    private uint _sendFrame = RingRtcFrameCrypto.FirstFrameCounter;
     private readonly Dictionary<uint, RecvSecret> _recvSecrets = new();
     private byte[]? _sendSecret;
     private byte _sendRatchet;
@@ -80,11 +80,11 @@ internal sealed partial class RingRtcGroupCall : IDisposable
     {
         lock (_gate)
         {
-            if (_sendSecret is not { Length: 32 })
+            if (_sendSecret is not { Length: RingRtcFrameCrypto.SecretLength })
             {
-                _sendSecret = RandomNumberGenerator.GetBytes(32);
+                _sendSecret = RandomNumberGenerator.GetBytes(RingRtcFrameCrypto.SecretLength);
                 _sendRatchet = 0;
-                _sendFrame = 1;  // 新密钥 → 重置 frameCounter
+                _sendFrame = RingRtcFrameCrypto.FirstFrameCounter;  // 新密钥 → 重置 frameCounter
             }
             return _sendSecret;
         }
@@ -97,7 +97,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
     /// <summary>登记远端成员给本端加密的密钥（群环收到一枚密钥副本后调用）。</summary>
     public void AddReceiveSecret(uint demuxId, byte ratchet, ReadOnlySpan<byte> secret)
     {
-        if (demuxId == 0 || secret.Length != 32)
+        if (demuxId == 0 || secret.Length != RingRtcFrameCrypto.SecretLength)
             return;
         lock (_gate)
             _recvSecrets[demuxId] = new RecvSecret(ratchet, secret.ToArray());
@@ -186,8 +186,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         GroupCallJoinInfo info;
         try
         {
-            var joined = await join(ice.Ufrag, ice.Pwd, dhe.PublicKeyRaw, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("群通话加入失败");
-            info = joined;
+            info = await join(ice.Ufrag, ice.Pwd, dhe.PublicKeyRaw, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("群通话加入失败");
         }
         catch (OperationCanceledException) { Dispose(); throw; }
         catch { FailAndDispose("群通话加入失败"); return null; }
@@ -332,7 +331,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         EnsureHeartbeatPump();
         if (_audio != null) return;
         var ct = _mediaCts.Token;
-        _ = Task.Run(async () => { while (!ct.IsCancellationRequested) { try { SendPcm(new short[960]); await Task.Delay(20, ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; } catch { } } }, ct);
+        _ = Task.Run(async () => { while (!ct.IsCancellationRequested) { try { SendPcm(new short[RingRtcOpusCodec.FrameSamples]); await Task.Delay(20, ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; } catch { } } }, ct);
     }
 
     private void StartCamera()
@@ -351,7 +350,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         lock (_gate) { if (_disposed || !_sharing || _screenIo != null) { screen.Dispose(); return; } _screenIo = screen; }
     }
 
-    private void OnCaptured(short[] pcm) { bool muted; lock (_gate) muted = _muted; SendPcm(muted ? new short[960] : pcm); }
+    private void OnCaptured(short[] pcm) { bool muted; lock (_gate) muted = _muted; SendPcm(muted ? new short[RingRtcOpusCodec.FrameSamples] : pcm); }
     private void SendPcm(short[] pcm)
     {
         RingRtcOpusCodec? opus; bool muted;
@@ -371,7 +370,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         lock (_gate)
         {
             srtp = _sendSrtp; ice = _ice; if (srtp == null || ice == null || _disposed) return;
-            seq = _seq++; ts = _timestamp; _timestamp += 960; demux = _demuxId; marker = _marker; _marker = false;
+            seq = _seq++; ts = _timestamp; _timestamp += RingRtcOpusCodec.FrameSamples; demux = _demuxId; marker = _marker; _marker = false;
         }
         try
         { var rtp = RingRtcRtp.Build(seq, ts, demux, 102, opus, marker); ice.SendMedia(srtp.ProtectRtp(rtp)); }
@@ -383,7 +382,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
         RingRtcH264Codec? codec; bool black;
         lock (_gate) { codec = _h264; black = _cameraMuted && !_sharing; }
         // 摄像头关闭时预览显示 640×480 黑帧。
-        var preview = black ? new RingRtcVideoFrame(new byte[640 * 480 * 4], 640, 480, 640 * 4) : frame;
+        var preview = black ? new RingRtcVideoFrame(new byte[RingRtcVideoIo.Width * RingRtcVideoIo.Height * 4], RingRtcVideoIo.Width, RingRtcVideoIo.Height, RingRtcVideoIo.Width * 4) : frame;
         var jpeg = RingRtcVideoIo.ToJpeg(preview.Bgra, preview.Width, preview.Height, preview.Stride, 320);
         if (jpeg is { Length: > 0 } && ShouldEmitPreview(true)) VideoPreview?.Invoke(true, jpeg);
         if (codec is not { CanEncode: true }) return;
@@ -410,7 +409,7 @@ internal sealed partial class RingRtcGroupCall : IDisposable
             try
             {
                 ushort seq; lock (_gate) seq = _videoSeq++;
-                var rtp = RingRtcRtp.Build(seq, timestamp, demux, 103, packet, marker);
+                var rtp = RingRtcRtp.Build(seq, timestamp, demux, RingRtcOpaque.H264PayloadType, packet, marker);
                 ice.SendMedia(srtp.ProtectRtp(rtp));
             }
             catch { }
@@ -520,9 +519,9 @@ internal sealed partial class RingRtcGroupCall : IDisposable
             selfDemux = _demuxId;
             if (!_recvSecrets.TryGetValue(fromDemux, out recv)) return;
         }
-        if (body.Length < 21) return;
+        if (body.Length < RingRtcFrameCrypto.FooterLength) return;
         // 倒数第 21 字节是发送方的棘轮序号；本端最多向前推进 8 步追上。
-        sealedRatchet = body[body.Length - 21];
+        sealedRatchet = body[body.Length - RingRtcFrameCrypto.FooterLength];
         var secret = recv.Secret;
         var ratchet = recv.Ratchet;
         var advanced = 0;
