@@ -393,34 +393,34 @@ namespace CPF
         internal BindingCollection(CpfObject owner) { this.owner = owner; }
 
         public void Add(Binding binding) { List.Add(binding); binding.Attach(owner); }
-        public Binding Add(string propertyName, string sourcePropertyName) => AddB(new Binding(propertyName, sourcePropertyName, null, null, null, null));
-        public Binding Add(string propertyName, string sourcePropertyName, object source) => AddB(new Binding(propertyName, sourcePropertyName, source, null, null, null));
-        public Binding Add(string propertyName, string sourcePropertyName, object source, BindingMode bindingMode) => AddB(new Binding(propertyName, sourcePropertyName, source, bindingMode, null, null));
+        public Binding Add(string propertyName, string sourcePropertyName) => AddAndReturn(new Binding(propertyName, sourcePropertyName, null, null, null, null));
+        public Binding Add(string propertyName, string sourcePropertyName, object source) => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, null, null, null));
+        public Binding Add(string propertyName, string sourcePropertyName, object source, BindingMode bindingMode) => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, bindingMode, null, null));
         public Binding Add<TIn, TOut>(string propertyName, string sourcePropertyName, object source, BindingMode bindingMode, Func<TIn, TOut> convert, Func<TOut, TIn> convertBack = null)
-            => AddB(new Binding(propertyName, sourcePropertyName, source, bindingMode, Binding.Wrap(convert), Binding.Wrap(convertBack)));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, bindingMode, Binding.Wrap(convert), Binding.Wrap(convertBack)));
         public Binding Add<TIn, TOut>(string propertyName, string sourcePropertyName, Func<TIn, TOut> convert)
-            => AddB(new Binding(propertyName, sourcePropertyName, null, null, Binding.Wrap(convert), null));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, null, null, Binding.Wrap(convert), null));
         // 未标类型的转换 lambda：参数为 dynamic
         public Binding Add(string propertyName, string sourcePropertyName, Func<dynamic, object> convert)
-            => AddB(new Binding(propertyName, sourcePropertyName, null, null, Dyn(convert), null));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, null, null, Dyn(convert), null));
         public Binding Add(string propertyName, string sourcePropertyName, object source, Func<dynamic, object> convert)
-            => AddB(new Binding(propertyName, sourcePropertyName, source, null, Dyn(convert), null));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, null, Dyn(convert), null));
         public Binding Add(string propertyName, string sourcePropertyName, object source, BindingMode bindingMode, Func<dynamic, object> convert, Func<dynamic, object> convertBack = null,
             Action<Binding, object, Exception> sourceToTargetError = null, Action<Binding, object, Exception> targetToSourceError = null)
-            => AddB(new Binding(propertyName, sourcePropertyName, source, bindingMode, Dyn(convert), Dyn(convertBack)));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, bindingMode, Dyn(convert), Dyn(convertBack)));
         public Binding Add(string propertyName, string sourcePropertyName, object source, Func<dynamic, object> convert, Func<dynamic, object> convertBack,
             Action<Binding, object, Exception> sourceToTargetError, Action<Binding, object, Exception> targetToSourceError, object tag, BindingMode bindingMode)
-            => AddB(new Binding(propertyName, sourcePropertyName, source, bindingMode, Dyn(convert), Dyn(convertBack)));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, source, bindingMode, Dyn(convert), Dyn(convertBack)));
 
         // 不给源（用继承的 DataContext）只给模式的形式：{ "Prop", "Path", BindingMode.OneWay[, a => ...] }
         public Binding Add(string propertyName, string sourcePropertyName, BindingMode mode)
-            => AddB(new Binding(propertyName, sourcePropertyName, null, mode, null, null));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, null, mode, null, null));
         public Binding Add(string propertyName, string sourcePropertyName, BindingMode mode, Func<dynamic, object> convert)
-            => AddB(new Binding(propertyName, sourcePropertyName, null, mode, Dyn(convert), null));
+            => AddAndReturn(new Binding(propertyName, sourcePropertyName, null, mode, Dyn(convert), null));
 
         static Func<object, object> Dyn(Func<dynamic, object> f) => f == null ? null : v => f(v);
 
-        Binding AddB(Binding b) { Add(b); return b; }
+        Binding AddAndReturn(Binding b) { Add(b); return b; }
 
         internal void TargetChanged(string propertyName)
         {

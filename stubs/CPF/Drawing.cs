@@ -28,7 +28,7 @@ namespace CPF.Drawing
                 byte alpha = p.Length < 4 ? (byte)255 : p[3].Contains('.') ? (byte)Math.Round(double.Parse(p[3], CultureInfo.InvariantCulture) * 255) : byte.Parse(p[3]);
                 return new Color(byte.Parse(p[0]), byte.Parse(p[1]), byte.Parse(p[2]), alpha);
             }
-            if (!s.StartsWith("#")) return s.Equals("white", StringComparison.OrdinalIgnoreCase) ? White : s.Equals("transparent", StringComparison.OrdinalIgnoreCase) ? new Color(255, 255, 255, 0) : new Color(0, 0, 0);
+            if (!s.StartsWith("#")) return s.Equals("white", StringComparison.OrdinalIgnoreCase) ? White : s.Equals("transparent", StringComparison.OrdinalIgnoreCase) ? Transparent : new Color(0, 0, 0);
             var h = s[1..];
             if (h.Length == 3 || h.Length == 4) h = string.Concat(h.Select(c => $"{c}{c}"));
             byte at(int i) => byte.Parse(h.Substring(i, 2), NumberStyles.HexNumber);
@@ -355,7 +355,7 @@ namespace CPF.Documents
         public ViewFill Background { get; set; }
         public TextAlignment TextAlignment { get; set; }
         /// <summary>所在文档（沿 Parent 向上找）</summary>
-        public Document Document { get { for (var p = Parent; p != null; p = (p as IDocumentElement)?.Parent) if (p is Document d) return d; return null; } }
+        public Document Document { get { for (var p = Parent; p != null; p = p.Parent) if (p is Document d) return d; return null; } }
         /// <summary>排版位置与高度（替身不排版：0）</summary>
         public float Top { get; set; }
         public float Height { get; set; }

@@ -16,8 +16,8 @@ namespace CPF.Platform
         static (OperatingSystemType, RuntimePlatform, DrawingFactory)[] platforms;
 
         public static OperatingSystemType OperatingSystem { get; } =
-            OperatingSystem_() ;
-        static OperatingSystemType OperatingSystem_() => System.OperatingSystem.IsWindows() ? OperatingSystemType.Windows : System.OperatingSystem.IsMacOS() ? OperatingSystemType.OSX : OperatingSystemType.Linux;
+            DetectOperatingSystem() ;
+        static OperatingSystemType DetectOperatingSystem() => System.OperatingSystem.IsWindows() ? OperatingSystemType.Windows : System.OperatingSystem.IsMacOS() ? OperatingSystemType.OSX : OperatingSystemType.Linux;
 
         public static float BaseScale { get; set; } = 1;
         public static bool IsInitialized => platforms != null;

@@ -25,7 +25,7 @@ namespace SignalServer;
 
 public static class GroupRoutes
 {
-    private const string Proto = "application/x-protobuf";
+    private const string ProtobufContentType = "application/x-protobuf";
 
     public static void Map(WebApplication app, SignalStore store)
     {
@@ -97,7 +97,7 @@ public static class GroupRoutes
                 if (Load(store, pub) is not { } log) return Results.NotFound();
                 var state = log.GroupChanges_[^1].GroupState;
                 if (!state.Members.Any(m => m.UserId == me)) return Results.StatusCode(403);
-                return Results.Bytes(new GroupResponse { Group = state }.ToByteArray(), Proto);
+                return Results.Bytes(new GroupResponse { Group = state }.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -117,7 +117,7 @@ public static class GroupRoutes
                 var change = Signed(actions);
                 log.GroupChanges_.Add(new GroupChanges.Types.GroupChangeState { GroupChange = change, GroupState = state });
                 Save(store, pub, log);
-                return Results.Bytes(new GroupChangeResponse { GroupChange = change }.ToByteArray(), Proto);
+                return Results.Bytes(new GroupChangeResponse { GroupChange = change }.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -130,7 +130,7 @@ public static class GroupRoutes
                 if (!log.GroupChanges_[^1].GroupState.Members.Any(m => m.UserId == me)) return Results.StatusCode(403);
                 var page = new GroupChanges();
                 page.GroupChanges_.AddRange(log.GroupChanges_.Where(e => e.GroupState.Version >= from));
-                return Results.Bytes(page.ToByteArray(), Proto);
+                return Results.Bytes(page.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -155,7 +155,7 @@ public static class GroupRoutes
                     AddFromInviteLink = access,
                     Version = state.Version,
                     PendingAdminApproval = state.MembersPendingAdminApproval.Any(m => m.UserId == me),
-                }.ToByteArray(), Proto);
+                }.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -177,7 +177,7 @@ public static class GroupRoutes
                     Date = date,
                     Policy = Convert.ToBase64String(Encoding.UTF8.GetBytes(key)),
                     Signature = AvatarSignature(key),
-                }.ToByteArray(), Proto);
+                }.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -194,7 +194,7 @@ public static class GroupRoutes
                 var exp = (ulong)DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
                 var body = $"{opaque}:{Convert.ToHexString(gid).ToLowerInvariant()}:{exp}";
                 var mac = Convert.ToHexString(StandInCrypto.Mac(key, "GroupExternalCredential", Encoding.ASCII.GetBytes(body))).ToLowerInvariant();
-                return Results.Bytes(new ExternalGroupCredential { Token = body + ":" + mac }.ToByteArray(), Proto);
+                return Results.Bytes(new ExternalGroupCredential { Token = body + ":" + mac }.ToByteArray(), ProtobufContentType);
             }
         });
     }

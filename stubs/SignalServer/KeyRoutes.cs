@@ -2,6 +2,7 @@
 //   上传的签名预密钥 / Kyber 预密钥要有账号身份密钥的签名（signal_ffi 替身的签名，见 StandInCrypto），否则 422；
 //   取预密钥包时一次性预密钥与一次性 Kyber 预密钥各用掉一个（Kyber 用完了给最后手段的那个）。
 using SignalCpf.Net.Http;
+using SignalCpf.Protocol.Crypto;
 
 namespace SignalServer;
 
@@ -93,7 +94,7 @@ public static class KeyRoutes
 
     public static bool ValidIdentity(string? key)
     {
-        try { return key is not null && Convert.FromBase64String(key) is { Length: 33 } k && k[0] == 0x05; }
+        try { return key is not null && Convert.FromBase64String(key) is { Length: 33 } k && k[0] == Curve25519KeyPair.DjbType; }
         catch (FormatException) { return false; }
     }
 

@@ -182,7 +182,7 @@ public static class ProvisioningRoutes
         body = [.. body, .. HMACSHA256.HashData(keys[32..], body)];
         return new ProvisionEnvelope
         {
-            PublicKey = ByteString.CopyFrom([0x05, .. ephemeral.PublicKeyRaw]),
+            PublicKey = ByteString.CopyFrom([Curve25519KeyPair.DjbType, .. ephemeral.PublicKeyRaw]),
             Body = ByteString.CopyFrom(body),
         };
     }

@@ -241,7 +241,7 @@ public sealed class SignalStore
         var keys = new ServerKeys
         {
             PrivateKey = Convert.ToBase64String(pair.PrivateKey),
-            PublicKey = Convert.ToBase64String([0x05, .. pair.PublicKeyRaw]),
+            PublicKey = Convert.ToBase64String([Curve25519KeyPair.DjbType, .. pair.PublicKeyRaw]),
         };
         Write(file, keys);
         return keys;

@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Math.EC.Rfc7748;
 using SignalCpf.LibSignal.Native;
+using SignalCpf.Protocol.Crypto;
 
 namespace SignalServer;
 
@@ -19,7 +20,7 @@ public static class StandInCrypto
     public static byte[] PublicOf(byte[] privateKey)
     {
         var pub = new byte[33];
-        pub[0] = 0x05;
+        pub[0] = Curve25519KeyPair.DjbType;
         X25519.ScalarMultBase(privateKey, 0, pub, 1);
         return pub;
     }

@@ -18,7 +18,7 @@ namespace SignalServer;
 
 public static class StorageRoutes
 {
-    private const string Proto = "application/x-protobuf";
+    private const string ProtobufContentType = "application/x-protobuf";
 
     public static void Map(WebApplication app, SignalStore store)
     {
@@ -51,7 +51,7 @@ public static class StorageRoutes
             lock (gate)
             {
                 if (Dir(http) is not { } dir) return Results.Unauthorized();
-                return Manifest(dir) is { } manifest ? Results.Bytes(manifest.ToByteArray(), Proto) : Results.NoContent();
+                return Manifest(dir) is { } manifest ? Results.Bytes(manifest.ToByteArray(), ProtobufContentType) : Results.NoContent();
             }
         });
 
@@ -61,7 +61,7 @@ public static class StorageRoutes
             {
                 if (Dir(http) is not { } dir) return Results.Unauthorized();
                 return Manifest(dir) is { } manifest && (long)manifest.Version > version
-                    ? Results.Bytes(manifest.ToByteArray(), Proto)
+                    ? Results.Bytes(manifest.ToByteArray(), ProtobufContentType)
                     : Results.NoContent();
             }
         });
@@ -76,7 +76,7 @@ public static class StorageRoutes
                 foreach (var key in read.ReadKey)
                     if (File.Exists(ItemPath(dir, key)))
                         items.Items.Add(new StorageItem { Key = key, Value = ByteString.CopyFrom(File.ReadAllBytes(ItemPath(dir, key))) });
-                return Results.Bytes(items.ToByteArray(), Proto);
+                return Results.Bytes(items.ToByteArray(), ProtobufContentType);
             }
         });
 
@@ -96,7 +96,7 @@ public static class StorageRoutes
                     {
                         http.HttpContext.Response.StatusCode = 409;
                         await body.WriteAsync(conflict);
-                    }, Proto);
+                    }, ProtobufContentType);
                 }
                 if (write.ClearAll)
                     foreach (var file in Directory.GetFiles(Path.Combine(dir, "items"))) File.Delete(file);

@@ -71,7 +71,7 @@ public static class Svr2Routes
             try
             {
                 var ephemeral = Curve25519.GenerateKeyPair();
-                byte[] serverPub = [0x05, .. ephemeral.PublicKeyRaw];
+                byte[] serverPub = [Curve25519KeyPair.DjbType, .. ephemeral.PublicKeyRaw];
                 await SendAsync(ws, [0, .. serverPub], ctx.RequestAborted);
                 var hello = await ReceiveAsync(ws, ctx.RequestAborted);
                 if (hello.Length != 34 || hello[0] != 0) throw new CryptographicException("bad SVR2 initial request");

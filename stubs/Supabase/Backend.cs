@@ -82,7 +82,7 @@ namespace Supabase
         {
             if (row.TryGetValue("created_at", out var created) && (created.Type == JTokenType.Null || Store.Time(created).Year == 1))
             {
-                row["created_at"] = Store.Tok(DateTime.UtcNow);
+                row["created_at"] = Store.ToToken(DateTime.UtcNow);
             }
             if (table == "Customers" && string.IsNullOrEmpty((string)row["parentId"]))
             {

@@ -86,7 +86,7 @@ namespace Supabase
             }
         }
 
-        internal static JToken Tok(object value)
+        internal static JToken ToToken(object value)
         {
             return value == null ? JValue.CreateNull() : JsonConvert.DeserializeObject<JToken>(JsonConvert.SerializeObject(value, Settings), Settings);
         }

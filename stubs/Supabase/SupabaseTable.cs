@@ -32,7 +32,7 @@ namespace Supabase
 
         public IPostgrestTable<T> Filter(string columnName, Operator op, object criterion)
         {
-            var value = Store.Tok(criterion);
+            var value = Store.ToToken(criterion);
             conditions.Add(row => Store.Match(row[columnName], op, value));
             return this;
         }
@@ -67,7 +67,7 @@ namespace Supabase
         public IPostgrestTable<T> Set(Expression<Func<T, object>> keySelector, object value)
         {
             var body = keySelector.Body is UnaryExpression unary ? unary.Operand : keySelector.Body;
-            sets.Add((info.ColumnOf(((MemberExpression)body).Member), Store.Tok(value)));
+            sets.Add((info.ColumnOf(((MemberExpression)body).Member), Store.ToToken(value)));
             return this;
         }
 

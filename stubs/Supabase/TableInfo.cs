@@ -40,7 +40,7 @@ namespace Supabase
             var row = new JObject();
             foreach (var (prop, column) in columns)
             {
-                row[column] = Store.Tok(prop.GetValue(model));
+                row[column] = Store.ToToken(prop.GetValue(model));
             }
             return row;
         }

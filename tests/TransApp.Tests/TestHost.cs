@@ -14,16 +14,16 @@ public static class TestHost
     {
         Directory.CreateDirectory(Dir);
         // AI 网关与线路服务器的替身，本机随机端口
-        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        port.Start();
-        var portText = ((System.Net.IPEndPoint)port.LocalEndpoint).Port.ToString();
-        ServerUrl = "http://127.0.0.1:" + portText;
-        port.Stop();
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString();
+        ServerUrl = "http://127.0.0.1:" + port;
+        listener.Stop();
         Environment.SetEnvironmentVariable("TRANSAPP_AI_GATEWAY", ServerUrl);
         Environment.SetEnvironmentVariable("TRANSAPP_IPIFY_URL", ServerUrl + "/ip");
         Environment.SetEnvironmentVariable("SUPABASE_STORE_DIR", Path.Combine(Dir, "supabase"));
         var entry = System.Reflection.Assembly.Load("TransApp.Server").EntryPoint;
-        new Thread(() => entry.Invoke(null, new object[] { new[] { portText } })) { IsBackground = true }.Start();
+        new Thread(() => entry.Invoke(null, new object[] { new[] { port } })) { IsBackground = true }.Start();
         WaitForServer();
         var builder = IocUtil.Instance.Builder;
         builder.AddLiteDb(Path.Combine(Dir, "TransApp.db"));

@@ -75,7 +75,7 @@ namespace Supabase.Gotrue
             return Task.CompletedTask;
         }
 
-        public Task<Session> VerifyOTP(string email, string token, EmailOtpType eotpType)
+        public Task<Session> VerifyOTP(string email, string token, EmailOtpType type)
         {
             email = email?.Trim().ToLowerInvariant();
             var id = store.Write(Users, rows =>

@@ -12,7 +12,7 @@ namespace Supabase.Gotrue.Interfaces
         Task<TSession> SignUp(string email, string password);
         Task<TSession> SignIn(string email, string password);
         Task SignInWithOtp(SignInWithPasswordlessEmailOptions options);
-        Task<TSession> VerifyOTP(string email, string token, EmailOtpType eotpType);
+        Task<TSession> VerifyOTP(string email, string token, EmailOtpType type);
         Task<TSession> SetSession(string accessToken, string refreshToken, bool forceAccessTokenRefresh = false);
         Task<bool> ResetPasswordForEmail(string email);
         Task<TUser> GetUser(string jwt);

@@ -14,7 +14,7 @@ internal static class AppHost
         Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(TestHost.Dir, "tmp")).FullName);
         var main = typeof(WelvoTecApp.OSX.OSXPlatformOptions).Assembly.EntryPoint;
         new Thread(() => main.Invoke(null, new object[] { Array.Empty<string>() })) { IsBackground = true }.Start();
-        return (View.Login)WaitFor(() => Window.Windows.OfType<View.Login>().FirstOrDefault());
+        return WaitFor(() => Window.Windows.OfType<View.Login>().FirstOrDefault());
     });
 
     public static View.Login Login

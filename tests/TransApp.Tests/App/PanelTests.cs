@@ -17,7 +17,7 @@ public class PanelTests
 {
     static T Win<T>() where T : Window => AppHost.WaitFor(() => Window.Windows.OfType<T>().LastOrDefault());
 
-    static T Ui2<T>(Func<T> f) => Dispatcher.MainThread.Invoke(f);
+    static T On<T>(Func<T> f) => Dispatcher.MainThread.Invoke(f);
 
     // 不等待的点击（会弹出模态框的按钮）
     static void ClickLater(UIElement b) => Dispatcher.MainThread.BeginInvoke(() => b.RaiseEvent(new RoutedEventArgs(b), nameof(Button.Click)));
@@ -30,12 +30,12 @@ public class PanelTests
         var tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
 
         // 创建窗口不按“应用”就关掉：不加标签
-        var count = Ui2(() => tabs.Items.Count);
+        var count = On(() => tabs.Items.Count);
         AppHost.Click(Btn(chat, "创建智能体"));
         var cancelled = Win<View.OpenAiChatCreate>();
         AppHost.Ui(() => { cancelled.Find<ElSelect>().First().SelectedValue = "DeepSeek"; cancelled.Close(); });
         Thread.Sleep(200);
-        Assert.Equal(count, Ui2(() => tabs.Items.Count));
+        Assert.Equal(count, On(() => tabs.Items.Count));
 
         // 创建智能体：选模型、填名称与提示词，应用
         AppHost.Click(Btn(chat, "创建智能体"));
@@ -48,8 +48,8 @@ public class PanelTests
         });
         AppHost.Click(Btn(create, "应用"));
         var tab = AppHost.WaitFor(() => tabs.Items.Cast<ChatTabItem>().FirstOrDefault(t => (string)t.Header == "我的助手"));
-        var page = (View.ChatPageChatGPT)Ui2(() => tab.Content);
-        Assert.Equal("你是助手", Ui2(() => page.Prompts));
+        var page = (View.ChatPageChatGPT)On(() => tab.Content);
+        Assert.Equal("你是助手", On(() => page.Prompts));
 
         // 对话：流式回答逐块写入聊天内容
         AppHost.Ui(() => { tabs.SelectedItem = tab; AppHost.Named<TextBox>(page, "msgInput").Text = "你好"; });
@@ -59,7 +59,7 @@ public class PanelTests
         Assert.Equal("[我的助手] 你好", answer);
 
         // 编辑：改名后标签标题跟着变；导出为 json，再用导入新建一个
-        var menu = Ui2(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
+        var menu = On(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
         AppHost.Click(menu[0]);
         var edit = Win<View.OpenAiChatCreate>();
         AppHost.Ui(() => edit.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").Text = "新助手");
@@ -84,7 +84,7 @@ public class PanelTests
         AppHost.Ui(chat.Close);
         chat = OpenAgents(main);
         tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
-        Assert.Single(Ui2(() => tabs.Items.Cast<ChatTabItem>().Where(t => (string)t.Header == "新助手").ToList()));
+        Assert.Single(On(() => tabs.Items.Cast<ChatTabItem>().Where(t => (string)t.Header == "新助手").ToList()));
         AppHost.Ui(chat.Close);
     }
 
@@ -99,23 +99,23 @@ public class PanelTests
         var chat = OpenAgents(main);
         var tabs = AppHost.Named<ChatTabControl>(chat, "chatTabControl");
         var page = (View.ChatPageChatGPT)AppHost.WaitFor(() => tabs.Items.Cast<ChatTabItem>().FirstOrDefault(t => (string)t.Header == "内置")?.Content);
-        var menu = Ui2(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
-        Assert.Equal(Visibility.Collapsed, Ui2(() => menu[1].Visibility));
+        var menu = On(() => page.Find<ElButton>().First(b => b.ContextMenu != null).ContextMenu.Items.Cast<MenuItem>().ToList());
+        Assert.Equal(Visibility.Collapsed, On(() => menu[1].Visibility));
         AppHost.Click(menu[0]);
         var edit = Win<View.OpenAiChatCreate>();
-        var prompt = Ui2(() => edit.Find<TextBox>().First(t => t.GetType() == typeof(TextBox)));
-        Assert.Equal((true, '*', true, Visibility.Collapsed), Ui2(() => (prompt.IsReadOnly, prompt.PasswordChar, edit.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").IsReadOnly, Btn(edit, "导入").Visibility)));
+        var prompt = On(() => edit.Find<TextBox>().First(t => t.GetType() == typeof(TextBox)));
+        Assert.Equal((true, '*', true, Visibility.Collapsed), On(() => (prompt.IsReadOnly, prompt.PasswordChar, edit.Find<ElTextBox>().First(t => t.Placeholder == "请输入名称").IsReadOnly, Btn(edit, "导入").Visibility)));
         var unlock = Btn(edit, "显示提示词");
         ClickLater(unlock);
         Assert.Contains("请先输入密码", AppHost.CloseMessageBox());
         AppHost.Ui(() => AppHost.Named<ElTextBox>(edit, "Encryptedpwd").Text = "wrong");
         ClickLater(unlock);
         Assert.Contains("密码错误", AppHost.CloseMessageBox());
-        Assert.True(Ui2(() => prompt.IsReadOnly));
+        Assert.True(On(() => prompt.IsReadOnly));
         AppHost.Ui(() => AppHost.Named<ElTextBox>(edit, "Encryptedpwd").Text = "WelvoTec");
         AppHost.Click(unlock);
-        Assert.Equal((false, '\0'), Ui2(() => (prompt.IsReadOnly, prompt.PasswordChar)));
-        Assert.Equal("翻译规则", Ui2(() => prompt.Text));
+        Assert.Equal((false, '\0'), On(() => (prompt.IsReadOnly, prompt.PasswordChar)));
+        Assert.Equal("翻译规则", On(() => prompt.Text));
         AppHost.Ui(edit.Close);
         AppHost.Ui(chat.Close);
     }
@@ -131,7 +131,7 @@ public class PanelTests
     static void Confirm()
     {
         var box = Win<TransApp.Controls.MessageBox.MessageBoxImpl>();
-        AppHost.Click(Ui2(() => box.Find<ElButton>().First()));
+        AppHost.Click(On(() => box.Find<ElButton>().First()));
     }
 
     [Fact]
@@ -146,22 +146,22 @@ public class PanelTests
 
         Side(main, "快捷\r\n回复");
         var view = AppHost.WaitFor(() => main.Find<View.QuickReplyView>().FirstOrDefault(v => v.IsInitialized));
-        var list = Ui2(() => view.Find<ListBox>().First());
-        string Shown() => Ui2(() => string.Join(",", list.ItemElements.Select(e => ((ViewModel.QuickReplyItemVM)e.DataContext).Name).Where(n => n.EndsWith(tag)).Select(n => n[..^6]).OrderBy(n => n)));
+        var list = On(() => view.Find<ListBox>().First());
+        string Shown() => On(() => string.Join(",", list.ItemElements.Select(e => ((ViewModel.QuickReplyItemVM)e.DataContext).Name).Where(n => n.EndsWith(tag)).Select(n => n[..^6]).OrderBy(n => n)));
         // 公用模板（默认）
         AppHost.WaitFor(() => Shown() == "大家好" ? "" : null);
         // 个人模板：标签与标题过滤
         AppHost.Ui(() => view.Find<RadioButton>().First().IsChecked = true);
         AppHost.WaitFor(() => Shown() == "早安,退款" ? "" : null);
-        Assert.Equal(new[] { "售后" + tag, "问候" + tag }, Ui2(() => view.Find<ElSelect>().First().Items.Cast<string>().Where(l => l.EndsWith(tag)).OrderBy(l => l).ToArray()));
+        Assert.Equal(new[] { "售后" + tag, "问候" + tag }, On(() => view.Find<ElSelect>().First().Items.Cast<string>().Where(l => l.EndsWith(tag)).OrderBy(l => l).ToArray()));
         AppHost.Ui(() => view.Find<ElSelect>().First().SelectedValue = "售后" + tag);
         AppHost.WaitFor(() => Shown() == "退款" ? "" : null);
         AppHost.Ui(() => { view.Find<ElSelect>().First().SelectedValue = null; view.Find<ElTextBox>().First().Text = "早"; });
         AppHost.WaitFor(() => Shown() == "早安" ? "" : null);
 
         // 发送：内容粘贴进当前账户的输入框并发出
-        AppHost.Click(Ui2(() => list.ItemElements.First().Find<Button>().First(b => b.Name == "send")));
-        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        AppHost.Click(On(() => list.ItemElements.First().Find<Button>().First(b => b.Name == "send")));
+        var browser = On(() => app.Find<View.MyWebBrowser>().First());
         AppHost.WaitFor(() => { lock (browser.ExecutedScripts) return browser.ExecutedScripts.Contains("window.TransApp.SendWebMessage();") ? "" : null; });
         Assert.Contains("paste:早安内容" + tag, browser.Log);
     }
@@ -173,19 +173,19 @@ public class PanelTests
         var app = OpenApp(main);
         var contact = "粉丝" + Guid.NewGuid().ToString("N")[..6];
         // 页面脚本报告当前联系人
-        Ui2(() => app.Find<View.MyWebBrowser>().First()).InvokeJSFunction("TransAppCurrentInfo", contact);
+        On(() => app.Find<View.MyWebBrowser>().First()).InvokeJSFunction("TransAppCurrentInfo", contact);
         Side(main, "粉丝\r\n备注");
         var view = AppHost.WaitFor(() => main.Find<View.FanRemarkView>().FirstOrDefault(v => v.IsInitialized));
         var svc = IocUtil.Instance.Resolve<ICusTomerService>();
         CustomerModel Stored() => svc.GetCustomerModelByName(contact).GetAwaiter().GetResult();
         // 客户卡片：第一次打开时建立
         AppHost.WaitFor(() => Stored());
-        ElTextBox Box(string placeholder) => Ui2(() => view.Find<ElTextBox>().First(t => t.Placeholder == placeholder));
+        ElTextBox Box(string placeholder) => On(() => view.Find<ElTextBox>().First(t => t.Placeholder == placeholder));
 
         // 电话：保存并由国家码得出国家
         AppHost.Ui(() => Box("请输入电话").Text = "+81 90-1234-5678");
         AppHost.WaitFor(() => Stored() is { country: "日本", PhoneNumber: "+81 90-1234-5678" } ? "" : null);
-        Assert.Equal("日本", Ui2(() => Box("请输入国家").Text));
+        Assert.Equal("日本", On(() => Box("请输入国家").Text));
 
         // 备注名与性别（女）：客户中心里的客户卡片按同样的值显示，编辑保存后不变
         AppHost.Ui(() => { Box("请输入备注名").Text = "王姐"; view.Find<RadioButton>().First(r => (string)r.Content == "女").IsChecked = true; });
@@ -207,11 +207,11 @@ public class PanelTests
             AppHost.Ui(() => Box("请输入内容").Text = r);
             AppHost.Click(Btn(view, "添加备注"));
         }
-        var list = Ui2(() => view.Find<ListBox>().First());
-        AppHost.Click(Ui2(() => list.ItemElements[0].Find<FaButton>().First()));
+        var list = On(() => view.Find<ListBox>().First());
+        AppHost.Click(On(() => list.ItemElements[0].Find<FaButton>().First()));
         AppHost.Click(Btn(view, "保存"));
         AppHost.WaitFor(() => Stored().remakeDatas is { Count: 1 } d && d[0].Remake == "已报价" ? "" : null);
-        Assert.Equal(new[] { "已报价" }, Ui2(() => list.ItemElements.Select(e => e.Find<TextBlock>().First().Text).ToArray()));
+        Assert.Equal(new[] { "已报价" }, On(() => list.ItemElements.Select(e => e.Find<TextBlock>().First().Text).ToArray()));
     }
 
     [Fact]
@@ -232,7 +232,7 @@ public class PanelTests
         });
         ClickLater(Btn(view, "测试代理"));
         Assert.Contains("测试代理成功", AppHost.CloseMessageBox());
-        Assert.Equal("127.0.0.1", Ui2(() => view.Find<TextBlock>().Last().Text));
+        Assert.Equal("127.0.0.1", On(() => view.Find<TextBlock>().Last().Text));
         var stored = IocUtil.Instance.Resolve<TransApp.Core.Service.ISystemProxyService>().GetSystemProxy(TransApp.Utils.CurrentUserUtil.Instance.CurrentUser.userId, app.ID);
         Assert.Equal(("HTTP", "127.0.0.1", port, true), (stored.ProxyProtocol, stored.Host, stored.Port, stored.UseProxy));
         // 浏览器的代理设置
@@ -255,14 +255,14 @@ public class PanelTests
         // 开启（规则是全局的，先关掉）
         AppHost.Ui(() => { view.Find<ElSwitch>().First().IsChecked = false; view.Find<ElSwitch>().First().IsChecked = true; });
         Assert.True(svc.GetAutoReply().UseAutoReply);
-        Assert.Contains(Ui2(() => view.Find<TextBlock>().Select(t => t.Text).ToList()), t => t == "已开启");
+        Assert.Contains(On(() => view.Find<TextBlock>().Select(t => t.Text).ToList()), t => t == "已开启");
 
         // 添加规则与关键词，编辑
-        var list = Ui2(() => view.Find<ListBox>().First());
+        var list = On(() => view.Find<ListBox>().First());
         var before = svc.GetAutoReply().Datas.Count;
         AppHost.Click(Btn(view, "添加自动回复"));
         var rule = AppHost.WaitFor(() => list.ItemElements.Count == before + 1 ? list.ItemElements.Last() : null);
-        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "添加关键词")));
+        AppHost.Click(On(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "添加关键词")));
         var keyword = "价格" + Guid.NewGuid().ToString("N")[..6];
         AppHost.Ui(() =>
         {
@@ -274,7 +274,7 @@ public class PanelTests
         Assert.Equal(("稍后报价", false, keyword, true), (saved.Notes, saved.UseGroup, saved.Datas.Single().KeyWord, saved.Datas.Single().AllEquals));
 
         // 收到的新消息命中关键词：回复内容经页面发到那个聊天；全词匹配要整条相等，群消息要开了群聊
-        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        var browser = On(() => app.Find<View.MyWebBrowser>().First());
         string Reply(string id, string text, string chat, bool isGroup)
         {
             browser.InvokeJSFunction("GetMessageFromDB", id, text, chat, isGroup, false, false, false);
@@ -288,9 +288,9 @@ public class PanelTests
         Assert.Contains("Team", Reply(id + 4, "请问" + keyword, "Team", true));
 
         // 删除关键词，再删除规则
-        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除关键词")));
+        AppHost.Click(On(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除关键词")));
         Assert.Empty(svc.GetAutoReply().Datas.Last().Datas);
-        AppHost.Click(Ui2(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除规则")));
+        AppHost.Click(On(() => rule.Find<FaButton>().First(b => (string)b.ToolTip == "删除规则")));
         Assert.Equal(before, svc.GetAutoReply().Datas.Count);
     }
 
@@ -302,7 +302,7 @@ public class PanelTests
         Side(main, "群发\r\n消息");
         var view = AppHost.WaitFor(() => main.Find<View.GroupMessageView>().FirstOrDefault(v => v.IsInitialized));
         var vm = (ViewModel.GroupMessageVM)view.DataContext;
-        var browser = Ui2(() => app.Find<View.MyWebBrowser>().First());
+        var browser = On(() => app.Find<View.MyWebBrowser>().First());
         string Scripts() { lock (browser.ExecutedScripts) return string.Join("\n", browser.ExecutedScripts); }
 
         // 模板：另存 WhatsApp 与 Telegram 的模板，读出来没有联系人（第一列由用户填写）
@@ -312,7 +312,7 @@ public class PanelTests
         {
             var file = Path.Combine(TestHost.Dir, Guid.NewGuid() + ".xlsx");
             SaveFileDialog.NextResult = file;
-            AppHost.Click(Ui2(() => templates.Find<ElButton>().First(b => b.Find<TextBlock>().Any(t => t.Text == kind))));
+            AppHost.Click(On(() => templates.Find<ElButton>().First(b => b.Find<TextBlock>().Any(t => t.Text == kind))));
             AppHost.WaitFor(() => File.Exists(file) && new FileInfo(file).Length > 0 ? file : null);
             Assert.Empty(new TransApp.Core.Service.impl.ContractReader().WhatsAppReader(file));
         }
@@ -322,16 +322,16 @@ public class PanelTests
         OpenFileDialog.NextResult = new[] { Core.ContractReaderTests.WriteXlsx(new object[] { "+8613800000000" }, new object[] { "+8613900000000" }) };
         AppHost.Click(AppHost.Named<ElButton>(view, "importExcel"));
         AppHost.WaitFor(() => vm.ImportContacts.Count == 2 ? "" : null);
-        Assert.Equal("+8613800000000", Ui2(() => vm.ImportContacts[0]));
+        Assert.Equal("+8613800000000", On(() => vm.ImportContacts[0]));
         // 文字导入（中英文逗号）替换之前的
         AppHost.Ui(() => AppHost.Named<ElTextBox>(view, "inputContacts").Text = "alice,bob，carol");
         AppHost.Click(AppHost.Named<ElButton>(view, "importInput"));
-        Assert.Equal(new[] { "alice", "bob", "carol" }, Ui2(() => AppHost.Named<ListBox>(view, "importContacts").Items.Cast<string>().ToArray()));
+        Assert.Equal(new[] { "alice", "bob", "carol" }, On(() => AppHost.Named<ListBox>(view, "importContacts").Items.Cast<string>().ToArray()));
         // 获取账户的联系人：向页面要 allContacts
         AppHost.Click(AppHost.Named<ElButton>(view, "getContacts"));
         AppHost.WaitFor(() => Scripts().Contains("window.TransApp.allContacts();") ? "" : null);
         AppHost.Click(AppHost.Named<ElButton>(view, "selectAll"));
-        Assert.Equal(3, Ui2(() => AppHost.Named<ListBox>(view, "selectedContacts").Items.Count));
+        Assert.Equal(3, On(() => AppHost.Named<ListBox>(view, "selectedContacts").Items.Count));
 
         // 定时发送：内容与间隔来自输入框，逐个交给账户页面
         AppHost.Ui(() =>
@@ -366,10 +366,10 @@ public class PanelTests
 
     static int FreePort()
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         return port;
     }
 
@@ -380,7 +380,7 @@ public class PanelTests
         var wa = AppHost.WaitFor(() => main.Find<IconListBoxItemTemplate>().FirstOrDefault(i => (i.DataContext as ViewModel.AppItemVM)?.AppName == "WhatsApp"));
         AppHost.Ui(() => wa.RaiseEvent(new MouseButtonEventArgs(wa), nameof(UIElement.MouseDown)));
         AppHost.Click(AppHost.WaitFor(() => center.Find<ElButton>().FirstOrDefault(b => b.ToolTip as string == "添加" && b.IsInitialized)));
-        AppHost.Click(Ui2(() => Win<View.AddChatWindow>().Find<ElButton>().First()));
+        AppHost.Click(On(() => Win<View.AddChatWindow>().Find<ElButton>().First()));
         var entry = AppHost.WaitFor(() => center.Find<AppListItem>().FirstOrDefault());
         AppHost.Ui(() => entry.RaiseEvent(new MouseButtonEventArgs(entry), nameof(UIElement.MouseDown)));
         return AppHost.WaitFor(() => center.CurrentApp);
@@ -390,5 +390,5 @@ public class PanelTests
     static void Side(View.MainWindow main, string content) =>
         AppHost.Click(AppHost.WaitFor(() => main.Find<TopIconButton>().FirstOrDefault(b => (b.Content as string) == T.L(main, content))));
 
-    static ElButton Btn(UIElement root, string content) => Ui2(() => root.Find<ElButton>().First(b => (b.Content as string) == content));
+    static ElButton Btn(UIElement root, string content) => On(() => root.Find<ElButton>().First(b => (b.Content as string) == content));
 }

@@ -167,7 +167,7 @@ public class SignalTests
 
         // B 在列表顶栏点“+”：空号码在浮层里被拒；填 A 的号码（带 +86：B 的区号是 +49）点“开始聊天”，A 的会话打开
         Assert.True(On(() => a.TryGetCurrentUser(out var user) && user.ServiceId.Length > 0));
-        var aci = On(() => { a.TryGetCurrentUser(out var user); return user.ServiceId; });
+        var aAci = On(() => { a.TryGetCurrentUser(out var user); return user.ServiceId; });
         AppHost.Click(AppHost.WaitFor(() => viewB.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "+" })));
         var newChat = Bound<UIElement>(viewB, "IsNewChatOpen");
         Assert.Equal(Visibility.Visible, On(() => newChat.Visibility));
@@ -175,8 +175,8 @@ public class SignalTests
         AppHost.WaitFor(() => newChat.Find<TextBlock>().FirstOrDefault(t => t.Text == "请输入手机号码"));
         AppHost.Ui(() => Bound<TextBox>(newChat, "NewChatNumber").Text = "+86 " + numberA);
         Press(newChat, "开始聊天");
-        AppHost.WaitFor(() => b.SelectedConversation?.Id == aci && newChat.Visibility == Visibility.Collapsed ? "" : null, 30);
-        Assert.Contains(On(() => b.FilteredConversations), c => c.Id == aci);
+        AppHost.WaitFor(() => b.SelectedConversation?.Id == aAci && newChat.Visibility == Visibility.Collapsed ? "" : null, 30);
+        Assert.Contains(On(() => b.FilteredConversations), c => c.Id == aAci);
 
         // B 给 A 发（新会话）：撰写框输入、点发送；TransApp 的发送拦截先把正文译成发送语言
         Send(viewB, "你好");
@@ -254,7 +254,7 @@ public class SignalTests
         AppHost.WaitFor(() => replyAtB.IsDeleted && a.Messages.All(m => m.Id != reply.Id || m.IsDeleted) ? "" : null, 30);
         // “复制”：B 发来的投票复制出问题，已删除的消息什么也不复制
         var clientB = Client(b);
-        clientB.SendPollCreateAsync(aci, aci, "午饭？", ["面", "饭"], false).GetAwaiter().GetResult();
+        clientB.SendPollCreateAsync(aAci, aAci, "午饭？", ["面", "饭"], false).GetAwaiter().GetResult();
         Menu(viewA, AppHost.WaitFor(() => a.Messages.FirstOrDefault(m => m.HasPoll), 30).Id);
         Press(menu, "复制");
         Assert.Equal("午饭？", On(() => Clipboard.GetData(DataFormat.Text)));
@@ -327,7 +327,7 @@ public class SignalTests
         AppHost.WaitFor(() => b.SelectedConversation?.Id == group.Id && b.Conversations.Any(c => c.Id == group.Id) ? "" : null, 30);
 
         // 群里 B 打 "@Anna Berg …"：A 打开群，B 的气泡以 B 的名字开头、正文里是名字、下面有 A 的提及条；B 点自己气泡里的提及条，打开和 A 的会话
-        Assert.True(SpinWait.SpinUntil(() => clientB.ListConversationMembersAsync(group.Id).GetAwaiter().GetResult().Any(m => m.ServiceId == aci), 30000));
+        Assert.True(SpinWait.SpinUntil(() => clientB.ListConversationMembersAsync(group.Id).GetAwaiter().GetResult().Any(m => m.ServiceId == aAci), 30000));
         Send(viewB, "@Anna Berg bis morgen");
         var groupRow = AppHost.WaitFor(() => viewA.Find<ConversationListItem>().FirstOrDefault(r => r.IsInitialized && (r.DataContext as ConversationItemViewModel)?.Id == group.Id), 30);
         AppHost.Ui(() => groupRow.RaiseEvent(new CPF.Input.MouseButtonEventArgs(groupRow), nameof(UIElement.MouseDown)));
@@ -347,7 +347,7 @@ public class SignalTests
         AppHost.WaitFor(() => authors.Text == "Bruno Kahl" ? "" : null, 30);
         var own = Bubble(viewB, m => m.IsOutgoing && m.Body.EndsWith(" @Anna Berg bis morgen"));
         AppHost.Click(AppHost.WaitFor(() => own.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "@Anna Berg" })));
-        AppHost.WaitFor(() => b.SelectedConversation?.Id == aci ? "" : null, 30);
+        AppHost.WaitFor(() => b.SelectedConversation?.Id == aAci ? "" : null, 30);
         AppHost.Ui(() => a.SelectedConversation = a.Conversations.First(c => c.Id == bAci));
 
         // 设置页（“我”，Ctrl+,）：B 的客户端设的名字与头像显示出来

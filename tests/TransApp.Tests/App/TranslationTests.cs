@@ -20,7 +20,7 @@ public class TranslationTests
         AppHost.Ui(() => vm.CurrentAppType = wa);
         AppHost.Click(AppHost.WaitFor(() => center.Find<ElButton>().FirstOrDefault(b => b.ToolTip as string == "添加" && b.IsInitialized)));
         var add = AppHost.WaitFor(() => Window.Windows.OfType<AddChatWindow>().FirstOrDefault());
-        AppHost.Click(AppHost.Named<ElButton>(add, null) ?? null);
+        AppHost.Click(AppHost.Named<ElButton>(add, null));
         var app = AppHost.WaitFor(() => center.AppList.LastOrDefault());
         // 再点左侧的 WhatsApp：账户中心打开第一个账户
         AppHost.Ui(() => { vm.CurrentAppType = null; vm.CurrentAppType = wa; });
@@ -124,7 +124,7 @@ public class TranslationTests
         var deepl = AppHost.Named<TextBox>(confirm, "DeepLText");
         AppHost.WaitFor(() => AppHost.Named<TextBox>(confirm, "GeminiText").Text);
         Assert.Equal(("[日语] 谢谢", "[日语] 谢谢"), (deepl.Text, AppHost.Named<TextBox>(confirm, "GeminiText").Text));
-        AppHost.Click(Find<ElButton>((UIElement)deepl.Parent, b => (b.Content as string) == "发送"));
+        AppHost.Click(Find<ElButton>(deepl.Parent, b => (b.Content as string) == "发送"));
         AppHost.WaitFor(() => Scripts(app).Contains("window.TransApp.SendWebMessage();") ? "" : null);
         Assert.Contains("paste:[日语] 谢谢", Browser(app).Log);
         Assert.Contains("window.TransApp.ConfirmationMessage=" + System.Text.Json.JsonSerializer.Serialize("[日语] 谢谢") + ";", Scripts(app));

@@ -47,7 +47,7 @@ public class CallMediaTests
         {
             await receiver.AllArrived(sent.Count).WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(sent, receiver.Payloads.ToList(), new BytesComparer());
-            Assert.True(Correlation(Sine(hz, 25 * 960), receiver.Pcm.ToArray()) > 0.8);
+            Assert.True(Correlation(Sine(hz, 25 * RingRtcOpusCodec.FrameSamples), receiver.Pcm.ToArray()) > 0.8);
         }
     }
 
@@ -94,29 +94,29 @@ public class CallMediaTests
     private static List<byte[]> Send(RingRtcIceAgent ice, RingRtcSrtpContext srtp, uint ssrc, int hz)
     {
         using var opus = new RingRtcOpusCodec();
-        var pcm = Sine(hz, 25 * 960);
+        var pcm = Sine(hz, 25 * RingRtcOpusCodec.FrameSamples);
         var sent = new List<byte[]>();
         for (var i = 0; i < 25; i++)
         {
-            var packet = opus.Encode(pcm.AsSpan(i * 960, 960).ToArray());
+            var packet = opus.Encode(pcm.AsSpan(i * RingRtcOpusCodec.FrameSamples, RingRtcOpusCodec.FrameSamples).ToArray());
             sent.Add(packet);
-            ice.SendMedia(srtp.ProtectRtp(RingRtcRtp.Build((ushort)(100 + i), (uint)(i * 960), ssrc, 102, packet, i == 0)));
+            ice.SendMedia(srtp.ProtectRtp(RingRtcRtp.Build((ushort)(100 + i), (uint)(i * RingRtcOpusCodec.FrameSamples), ssrc, 102, packet, i == 0)));
             Thread.Sleep(2);
         }
         return sent;
     }
 
     private static short[] Sine(int hz, int samples)
-        => Enumerable.Range(0, samples).Select(i => (short)(8000 * Math.Sin(2 * Math.PI * hz * i / 48000.0))).ToArray();
+        => Enumerable.Range(0, samples).Select(i => (short)(8000 * Math.Sin(2 * Math.PI * hz * i / (double)RingRtcOpusCodec.SampleRate))).ToArray();
 
     /// <summary>解码结果与原波形在 0–960 个采样的延迟内的最大归一化相关（Opus 有编码延迟），略去头 5 帧。</summary>
     private static double Correlation(short[] sent, short[] decoded)
     {
         var best = 0.0;
-        for (var lag = 0; lag < 960; lag++)
+        for (var lag = 0; lag < RingRtcOpusCodec.FrameSamples; lag++)
         {
             double xy = 0, xx = 0, yy = 0;
-            for (var i = 5 * 960; i + lag < decoded.Length && i < sent.Length; i++)
+            for (var i = 5 * RingRtcOpusCodec.FrameSamples; i + lag < decoded.Length && i < sent.Length; i++)
             {
                 xy += sent[i] * (double)decoded[i + lag]; xx += sent[i] * (double)sent[i]; yy += decoded[i + lag] * (double)decoded[i + lag];
             }

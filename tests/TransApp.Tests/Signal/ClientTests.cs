@@ -14,7 +14,7 @@ public class ClientTests : SignalAccountsTest
     [Fact]
     public async Task PhoneRegistration_WrongCodeIsRefused_TheRightOneRegistersInTheInstanceFolder()
     {
-        Assert.Throws<ArgumentException>(() => SignalCpfApp.CreateIsolated("../other", _root));
+        Assert.Throws<ArgumentException>(() => SignalCpfApp.CreateIsolated("../other", Root));
         var number = NewNumber();
         var app = Open("alice");
         var session = await app.Client.StartPhoneRegistrationAsync(number);
@@ -28,7 +28,7 @@ public class ClientTests : SignalAccountsTest
         Assert.True(status.IsRegistered);
         Assert.Equal(number, status.Number);
         Assert.Equal(1, status.DeviceId);
-        var folder = Path.Combine(_root.DataDirectory, "instances", "alice");
+        var folder = Path.Combine(Root.DataDirectory, "instances", "alice");
         Assert.True(File.Exists(Path.Combine(folder, "credentials.bin")));
         Assert.True(File.Exists(Path.Combine(folder, "signalcpf.db")));
 
@@ -162,7 +162,7 @@ public class ClientTests : SignalAccountsTest
 
         // 这个会话里的一通未接来电：新行记为未看，到期时间按会话的 10 秒算；一条一秒后到期的动态
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        using var store = new SqliteMessageStore(Path.Combine(_root.DataDirectory, "instances", "alice"));
+        using var store = new SqliteMessageStore(Path.Combine(Root.DataDirectory, "instances", "alice"));
         await store.UpsertCallHistoryAsync(new CallHistoryItem(7, bobAci, bobAci, false, DirectCallMediaKind.Audio, false, DirectCallEndReason.Missed, now));
         var call = await store.GetCallHistoryAsync(7, bobAci);
         Assert.True(call.Unseen);

@@ -46,18 +46,18 @@ public class GroupCallTests : IDisposable
         foreach (var member in new[] { bob, carol })
             await SignalTestAccounts.WaitForAsync(() => member.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id), "member has the group");
 
-        var sessions = new[] { Watch(alice), Watch(bob), Watch(carol) };
+        var watchers = new[] { Watch(alice), Watch(bob), Watch(carol) };
         await Task.Delay(200);
         await alice.Client.StartDirectCallAsync(group.Id, false);
         // 发起者入会后在群里发 GroupCallUpdate：成员响铃，接听即入会
-        foreach (var (member, session) in new[] { (bob, sessions[1]), (carol, sessions[2]) })
+        foreach (var (member, session) in new[] { (bob, watchers[1]), (carol, watchers[2]) })
         {
             await SeenAsync(session, s => s is { IsGroup: true, Phase: DirectCallPhase.IncomingRinging }, "group call rings");
             await member.Client.AcceptIncomingCallAsync();
         }
 
         var demuxIds = new List<uint>();
-        foreach (var session in sessions)
+        foreach (var session in watchers)
         {
             var joined = await SeenAsync(session, s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 3 }, "connected with the other two");
             Assert.Equal(group.Id, joined.ConversationId);
@@ -68,11 +68,11 @@ public class GroupCallTests : IDisposable
         Assert.Equal(3, demuxIds.Distinct().Count());
         // 成员的心跳（用经 1:1 通话消息交换的媒体密钥加密）经 SFU 的 SRTP 转发到了 alice
         foreach (var demux in demuxIds.Skip(1))
-            await SignalTestAccounts.WaitForAsync(() => sessions[0](e => e is SidecarEvent.CallHeartbeat beat && beat.DemuxId == demux), e => e is not null, "heartbeat");
+            await SignalTestAccounts.WaitForAsync(() => watchers[0](e => e is SidecarEvent.CallHeartbeat beat && beat.DemuxId == demux), e => e is not null, "heartbeat");
 
         // 一人挂断：SFU 告知其余两人
         await carol.Client.HangupCallAsync();
-        await SeenAsync(sessions[0], s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2 }, "carol left");
+        await SeenAsync(watchers[0], s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2 }, "carol left");
         await alice.Client.HangupCallAsync();
         await bob.Client.HangupCallAsync();
     }
@@ -95,10 +95,10 @@ public class GroupCallTests : IDisposable
         // 没有管理员口令的人不能改
         await Assert.ThrowsAsync<KeyNotFoundException>(() => bob.Client.UpdateCallLinkAsync(id, "mine", false));
 
-        var session = Watch(bob);
+        var bobWatch = Watch(bob);
         await Task.Delay(200);
         await bob.Client.JoinCallLinkAsync(key);
-        await SeenAsync(session, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "bob in the call");
+        await SeenAsync(bobWatch, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "bob in the call");
         Assert.Equal(1, (await bob.Client.PeekCallLinkAsync(key))!.Value.DeviceCount);
 
         await alice.Client.UpdateCallLinkAsync(id, "Retro", true);
@@ -108,16 +108,16 @@ public class GroupCallTests : IDisposable
         await bob.Client.HangupCallAsync();
 
         // 要审批：建链的人带管理员口令直接入会，另一人先在等待室，放行后入会
-        var aliceSession = Watch(alice);
+        var aliceWatch = Watch(alice);
         await Task.Delay(200);
         await alice.Client.JoinCallLinkConversationAsync(id);
-        await SeenAsync(aliceSession, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "alice in the call");
+        await SeenAsync(aliceWatch, s => s is { IsCallLink: true, Phase: DirectCallPhase.Connected }, "alice in the call");
         await bob.Client.JoinCallLinkAsync(key);
-        var pending = await SeenAsync(aliceSession, s => s is { PendingJoiners.Count: 1 }, "bob waits for approval");
-        await SeenAsync(session, s => s is { WaitingForApproval: true }, "bob sees he waits");
+        var pending = await SeenAsync(aliceWatch, s => s is { PendingJoiners.Count: 1 }, "bob waits for approval");
+        await SeenAsync(bobWatch, s => s is { WaitingForApproval: true }, "bob sees he waits");
         await alice.Client.ApproveCallLinkJoinerAsync(pending.PendingJoiners![0].DemuxId);
-        await SeenAsync(aliceSession, s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2, PendingCount: 0 }, "bob admitted");
-        await SeenAsync(session, s => s is { Phase: DirectCallPhase.Connected, WaitingForApproval: false, ActiveJoiners.Count: 2 }, "bob in alice's call");
+        await SeenAsync(aliceWatch, s => s is { Phase: DirectCallPhase.Connected, ActiveJoiners.Count: 2, PendingCount: 0 }, "bob admitted");
+        await SeenAsync(bobWatch, s => s is { Phase: DirectCallPhase.Connected, WaitingForApproval: false, ActiveJoiners.Count: 2 }, "bob in alice's call");
         await bob.Client.HangupCallAsync();
         await alice.Client.HangupCallAsync();
 

@@ -36,7 +36,7 @@ public class MessageContentTests : SignalAccountsTest
     {
         var (alice, _, bob, bobAci) = await PairAsync();
         var aliceAci = (await alice.Client.GetAccountStatusAsync()).ServiceId!;
-        var dir = Path.Combine(_root.DataDirectory, "files");
+        var dir = Path.Combine(Root.DataDirectory, "files");
         Directory.CreateDirectory(dir);
         var report = RandomNumberGenerator.GetBytes(3000);
         var voice = RandomNumberGenerator.GetBytes(700);
@@ -204,17 +204,17 @@ public class MessageContentTests : SignalAccountsTest
             Assert.Equal((title, 2), (pack.Title, pack.Stickers.Count));
             return packHex;
         }
-        var hex = await InstallAsync("Cats");
+        var cats = await InstallAsync("Cats");
         var dogs = await InstallAsync("Dogs");
         // 新装的排在最前；上移 Cats 与 Dogs 换位，再上移已到顶不动
-        Assert.Equal([dogs, hex], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
-        await alice.Client.MoveStickerPackAsync(hex, -1);
-        await alice.Client.MoveStickerPackAsync(hex, -1);
-        Assert.Equal([hex, dogs], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
-        await alice.Client.SendStickerMessageAsync(bobAci, bobAci, hex, 1);
+        Assert.Equal([dogs, cats], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
+        await alice.Client.MoveStickerPackAsync(cats, -1);
+        await alice.Client.MoveStickerPackAsync(cats, -1);
+        Assert.Equal([cats, dogs], (await alice.Client.ListStickerPacksAsync()).Select(p => p.PackId));
+        await alice.Client.SendStickerMessageAsync(bobAci, bobAci, cats, 1);
         var sticker = await InboundAsync(bob, aliceAci, m => m.Attachments?.Any(a => a.IsSticker) == true, "sticker");
         var received = sticker.Attachments!.Single();
-        Assert.Equal((hex, 1), (received.StickerPackId, received.StickerId));
+        Assert.Equal((cats, 1), (received.StickerPackId, received.StickerId));
         Assert.Equal(art[1], File.ReadAllBytes(received.LocalPath));
 
         // 自己的名片带号码；只知道 ACI、没名字没号码的联系人分享不了

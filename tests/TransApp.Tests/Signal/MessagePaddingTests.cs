@@ -22,7 +22,7 @@ public class MessagePaddingTests
     {
         var badMark = new byte[] { 0x0A, 0x03, 0x41, 0x00, 0x00 };
         Assert.Same(badMark, MessagePadding.UnpadOrOriginal(badMark));
-        var allZero = new byte[160];
+        var allZero = new byte[MessagePadding.BlockSize];
         Assert.Same(allZero, MessagePadding.UnpadOrOriginal(allZero));
     }
 }

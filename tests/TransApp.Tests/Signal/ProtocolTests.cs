@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
 using SignalCpf.LibSignal;
+using SignalCpf.LibSignal.Native;
+using SignalCpf.Protocol.Crypto;
 using SignalCpf.Storage;
 using Xunit;
 
@@ -44,7 +46,7 @@ public class ProtocolTests : IDisposable
     private static byte[] CertificateOf(Party p, long expiresMs)
     {
         var signer = new byte[33];
-        signer[0] = 0x05;
+        signer[0] = Curve25519KeyPair.DjbType;
         RandomNumberGenerator.Fill(signer.AsSpan(1));
         var name = Encoding.UTF8.GetBytes(p.Account.Aci);
         var body = new byte[1 + 8 + 4 + 33 + 2 + name.Length + 33];
@@ -78,20 +80,20 @@ public class ProtocolTests : IDisposable
 
         await alice.Protocol.ProcessPreKeyBundleAsync(bob.Account.Aci, 1, BundleOf(bob));
         var first = await alice.Protocol.EncryptAsync(bob.Account.Aci, 1, "你好，Bob"u8.ToArray());
-        Assert.Equal(3, first.Type);
+        Assert.Equal(SignalEnvelopeType.PreKeyBundle, first.Type);
         Assert.Equal(bob.Keys.RegistrationId, first.RegistrationId);
         var received = await bob.Protocol.DecryptAsync(alice.Account.Aci, 1, first.Type, first.Ciphertext);
         Assert.Equal("你好，Bob", Encoding.UTF8.GetString(received.Plaintext));
         Assert.Equal(alice.Account.Aci, received.SenderServiceId);
 
         var reply = await bob.Protocol.EncryptAsync(alice.Account.Aci, 1, "hi Alice"u8.ToArray());
-        Assert.Equal(1, reply.Type);
+        Assert.Equal(SignalEnvelopeType.Ciphertext, reply.Type);
         Assert.Equal(alice.Keys.RegistrationId, reply.RegistrationId);
         Assert.Equal("hi Alice"u8.ToArray(), (await alice.Protocol.DecryptAsync(bob.Account.Aci, 1, reply.Type, reply.Ciphertext)).Plaintext);
 
         // 收到回复后 Alice 的会话不再待确认：之后发普通消息
         var next = await alice.Protocol.EncryptAsync(bob.Account.Aci, 1, "second"u8.ToArray());
-        Assert.Equal(1, next.Type);
+        Assert.Equal(SignalEnvelopeType.Ciphertext, next.Type);
         Assert.Equal("second"u8.ToArray(), (await bob.Protocol.DecryptAsync(alice.Account.Aci, 1, next.Type, next.Ciphertext)).Plaintext);
     }
 
@@ -103,7 +105,7 @@ public class ProtocolTests : IDisposable
         await alice.Protocol.ProcessPreKeyBundleAsync(bob.Account.Aci, 1, BundleOf(bob));
 
         var sealedFirst = await alice.Protocol.EncryptAsync(bob.Account.Aci, 1, "sealed hello"u8.ToArray(), Certificate(alice));
-        Assert.Equal(6, sealedFirst.Type);
+        Assert.Equal(SignalEnvelopeType.UnidentifiedSender, sealedFirst.Type);
         var opened = await bob.Protocol.DecryptAsync("", 1, sealedFirst.Type, sealedFirst.Ciphertext);
         Assert.Equal("sealed hello"u8.ToArray(), opened.Plaintext);
         Assert.Equal(alice.Account.Aci, opened.SenderServiceId);
@@ -150,15 +152,15 @@ public class ProtocolTests : IDisposable
             var sealedMessage = await sender.Protocol.EncryptAsync(receiver.Account.Aci, 1, "sealed"u8.ToArray(), Certificate(sender));
             var tamperedSealed = sealedMessage.Ciphertext.ToArray();
             tamperedSealed[40] ^= 1;
-            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, 6, tamperedSealed));
+            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, SignalEnvelopeType.UnidentifiedSender, tamperedSealed));
 
             var expired = await sender.Protocol.EncryptAsync(receiver.Account.Aci, 1, "late"u8.ToArray(),
                 CertificateOf(sender, DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeMilliseconds()));
-            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, 6, expired.Ciphertext));
+            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, SignalEnvelopeType.UnidentifiedSender, expired.Ciphertext));
 
             // 证书写的是接收方自己的身份，发送方拿不出它的私钥
             var borrowed = await sender.Protocol.EncryptAsync(receiver.Account.Aci, 1, "not me"u8.ToArray(), Certificate(receiver));
-            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, 6, borrowed.Ciphertext));
+            await Assert.ThrowsAnyAsync<Exception>(() => receiver.Protocol.DecryptAsync("", 1, SignalEnvelopeType.UnidentifiedSender, borrowed.Ciphertext));
         }
     }
 }

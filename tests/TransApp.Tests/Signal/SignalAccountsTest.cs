@@ -9,7 +9,7 @@ public abstract class SignalAccountsTest : IDisposable
 {
     private readonly SignalTestAccounts _accounts = new();
 
-    protected SignalServerOptions _root => _accounts.Root;
+    protected SignalServerOptions Root => _accounts.Root;
 
     public void Dispose() => _accounts.Dispose();
 

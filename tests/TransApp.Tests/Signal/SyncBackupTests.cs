@@ -31,14 +31,14 @@ public class SyncBackupTests : IDisposable
     public async Task StoragePush_FromAPrimaryRegisteredHere_ReachesItsLinkedDevice()
     {
         using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
-        var (phone, aci, _) = await accounts.RegisterAsync("phone");
+        var (phone, phoneAci, _) = await accounts.RegisterAsync("phone");
         await phone.Client.UpdateOwnProfileAsync("Carol", "", sharePhoneNumber: true, discoverableByPhoneNumber: false);
         var laptop = await accounts.LinkAsync("laptop", link => accounts.ProvisionAsync(link, "phone"));
         var own = await SignalTestAccounts.WaitForAsync(() => laptop.Client.GetOwnProfileAsync(), p => p.Name == "Carol", "the laptop shows the name set on the phone");
         Assert.Equal((false, false), (own.SharePhoneNumber, own.DiscoverableByPhoneNumber));
 
-        await phone.Client.SetConversationPinnedAsync(aci, true);
-        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aci && c.IsPinned), "the pin reaches the laptop");
+        await phone.Client.SetConversationPinnedAsync(phoneAci, true);
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == phoneAci && c.IsPinned), "the pin reaches the laptop");
     }
 
     // 置顶了 alice 的手机连着改三次（取消 alice、置顶 Note to Self、再置顶 alice）：推送一个接一个，笔记本上两个都置顶
@@ -46,20 +46,20 @@ public class SyncBackupTests : IDisposable
     public async Task PinsMadeQuicklyInARow_AllReachTheLinkedDevice()
     {
         using var accounts = new SignalTestAccounts(SignalServerProfile.Official);
-        var (phone, aci, _) = await accounts.RegisterAsync("phone");
+        var (phone, phoneAci, _) = await accounts.RegisterAsync("phone");
         var (alice, aliceAci, _) = await accounts.RegisterAsync("alice");
         var laptop = await accounts.LinkAsync("laptop", link => accounts.ProvisionAsync(link, "phone"));
-        await alice.Client.SendTextMessageAsync(aci, aci, "hi");
+        await alice.Client.SendTextMessageAsync(phoneAci, phoneAci, "hi");
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aliceAci), "the laptop has the chat with alice");
         await SignalTestAccounts.WaitForAsync(() => phone.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aliceAci), "the phone has the chat with alice");
         await phone.Client.SetConversationPinnedAsync(aliceAci, true);
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == aliceAci && c.IsPinned), "alice pinned on the laptop");
 
         await phone.Client.SetConversationPinnedAsync(aliceAci, false);
-        await phone.Client.SetConversationPinnedAsync(aci, true);
+        await phone.Client.SetConversationPinnedAsync(phoneAci, true);
         await phone.Client.SetConversationPinnedAsync(aliceAci, true);
         await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(),
-            l => l.Count(c => c.IsPinned && (c.Id == aci || c.Id == aliceAci)) == 2, "both pins reach the laptop");
+            l => l.Count(c => c.IsPinned && (c.Id == phoneAci || c.Id == aliceAci)) == 2, "both pins reach the laptop");
     }
 
     // 备份：bob（主设备）导出上传，删掉与 alice 的会话后从远程备份恢复，会话与消息回来
