@@ -398,7 +398,7 @@ namespace TransApp.View
         }
         private async void EditChat()
         {
-            var m = new OpenAiChatCreate();
+            var editWindow = new OpenAiChatCreate();
             openAiChatCreateVM.ID = ID;
             openAiChatCreateVM.Name = NameText;
             openAiChatCreateVM.Model = Model;
@@ -406,8 +406,8 @@ namespace TransApp.View
             openAiChatCreateVM.Encrypted = Encrypted;
             openAiChatCreateVM.Key = Key;
             openAiChatCreateVM.BuildIn = BuildIn;
-            m.DataContext = openAiChatCreateVM;
-            await m.ShowDialog(null);
+            editWindow.DataContext = openAiChatCreateVM;
+            await editWindow.ShowDialog(null);
             NameText = openAiChatCreateVM.Name;
             Model = openAiChatCreateVM.Model;
             Prompts = openAiChatCreateVM.Prompts;
@@ -574,13 +574,13 @@ namespace TransApp.View
                         modelText = "qwen-max";
                     }
                     StringBuilder sb = new StringBuilder();
-                    StringBuilder tmpsb = new StringBuilder();
+                    StringBuilder pendingText = new StringBuilder();
                     await foreach (var item in openAiChatVM.SendMsg(history, modelText, enumAppType.AI, NameText))
                     {
                         sb.Append(item);
                         if (item.Contains("```") && !item.Substring(item.LastIndexOf("```")).Contains("\n"))
                         {
-                            tmpsb.Append(item);
+                            pendingText.Append(item);
                         }
                         else
                         {
@@ -588,18 +588,18 @@ namespace TransApp.View
                             {
                                 if (item.Length < 3 || item.Length > 3 && item.Substring(item.Length - 3) != "```")
                                 {
-                                    tmpsb.Append(item);
+                                    pendingText.Append(item);
                                     continue;
                                 }
                             }
-                            if (tmpsb.Length > 0 && !item.Contains("\n"))
+                            if (pendingText.Length > 0 && !item.Contains("\n"))
                             {
-                                tmpsb.Append(item);
+                                pendingText.Append(item);
                             }
                             else
                             {
-                                tmpsb.Append(item);
-                                foreach (var line in Regex.Split(tmpsb.ToString(), "(?<=\n)"))
+                                pendingText.Append(item);
+                                foreach (var line in Regex.Split(pendingText.ToString(), "(?<=\n)"))
                                 {
                                     if (line.Contains("```"))
                                     {
@@ -625,7 +625,7 @@ namespace TransApp.View
                                         applyLine(line, aswerblock);
                                     }
                                 }
-                                tmpsb.Remove(0, tmpsb.Length);
+                                pendingText.Remove(0, pendingText.Length);
                                 Invoke(() =>
                                 {
                                     chatContent.ScrollToEnd();
@@ -633,9 +633,9 @@ namespace TransApp.View
                             }
                         }
                     }
-                    if (tmpsb.Length > 0)
+                    if (pendingText.Length > 0)
                     {
-                        var blocks = tmpsb.ToString().Split("```");
+                        var blocks = pendingText.ToString().Split("```");
                         for (int i = 0; i < blocks.Length; i++)
                         {
                             if (i != 0)
@@ -647,7 +647,7 @@ namespace TransApp.View
                                 applyLine(blocks[i].TrimEnd('\n'), aswerblock);
                             }
                         }
-                        tmpsb.Remove(0, tmpsb.Length);
+                        pendingText.Remove(0, pendingText.Length);
                         Invoke(() =>
                         {
                             chatContent.ScrollToEnd();

@@ -248,7 +248,7 @@ namespace TransApp.View
 
                                                  var source = (TransApp.ViewModel.SendAfterConfirmTransVM)DataContext;
                                                  source.IsLoading = true;
-                                                 var str = source.getString();
+                                                 var str = source.StartTranslations();
                                                  if (str != "")
                                                  {
                                                       source.IsLoading = false;
@@ -361,8 +361,8 @@ namespace TransApp.View
                         {
                             { "Click", (s, e) =>
                             {
-                                var textProperty_ = FindPresenterByName<TextBox>(textProperty);
-                                SendMsg(textProperty_, null);
+                                var resultBox = FindPresenterByName<TextBox>(textProperty);
+                                SendMsg(resultBox, null);
                                
                                 Close();
                             } }

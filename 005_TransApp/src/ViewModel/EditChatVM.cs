@@ -119,7 +119,7 @@ namespace TransApp.ViewModel
         public EditChatVM(string appid)
         {
             // 获取本地IP
-            GetPublicIPAsync();
+            GetLocalIP();
 
             //获取系统代理service
             systemProxyService = new SystemProxyService();
@@ -295,7 +295,7 @@ namespace TransApp.ViewModel
         /// <summary>
         /// 获取本地IP
         /// </summary>
-        public async void GetPublicIPAsync()
+        public async void GetLocalIP()
         {
             try
             {

@@ -48,7 +48,7 @@ namespace TransApp.ViewModel
             var groups = CurrentAppUtil.AppListItem(true);
             foreach (var item in groups)
             {
-                if (item.AppName == "未分组(系统)")
+                if (item.AppName == CurrentAppUtil.Ungrouped)
                     continue;
                 GroupNames.Add(item);
             }

@@ -166,7 +166,7 @@ namespace TransApp.ViewModel
             if (updateInfo?.TargetFullRelease != null)
             {
                 NewVersion = updateInfo.TargetFullRelease.Version.ToString();
-                DownLoadCount = (long)updateInfo.TargetFullRelease.Size;
+                DownLoadCount = updateInfo.TargetFullRelease.Size;
                 DownLoadRatio = "0%";
             }
         }
@@ -174,20 +174,20 @@ namespace TransApp.ViewModel
         {
             get
             {
-                var gameRoot = AppDomain.CurrentDomain.BaseDirectory;
+                var dataRoot = AppDomain.CurrentDomain.BaseDirectory;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                    gameRoot = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+                    dataRoot = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
                 }
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
-                    gameRoot = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/Library/Application Support";
+                    dataRoot = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile) + "/Library/Application Support";
                 }
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
                 {
-                    gameRoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".local/share");
+                    dataRoot = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".local/share");
                 }
-                return Path.Combine(gameRoot, "WelvoTec");
+                return Path.Combine(dataRoot, "WelvoTec");
             }
         }
 

@@ -478,7 +478,7 @@ namespace TransApp.View
                                                             var t = DataContext as BaseAppVM;
                                                             if(t != null)
                                                             {
-                                                                settingsPrivate.CreateTranslateSetting(t.ID,t.CurrentContact);
+                                                                settingsPrivate.GetTranslateSetting(t.ID,t.CurrentContact);
                                                                 settingsPrivate.Create(t.ID,t.CurrentContact);
                                                                 //刷新
                                                                 var x = t.CurrentContact;

@@ -683,7 +683,7 @@ new ElButton()
                                                             if(settingCenterVM.ClearTempFilesInRoaming())
                                                             {
                                                                 MessageBox.Show(T.L(this,"清理缓存完成"));
-                                                                settingCenterVM.GetTempFilesInRoaming();
+                                                                settingCenterVM.RefreshCacheSize();
                                                             }
                                                          }}
                                                      }
@@ -722,9 +722,9 @@ new ElButton()
 
                 return false;
             }
-            bool success1 = Version.TryParse(clientVersion, out var clientVer);
-            bool success2 = Version.TryParse(serverVersion, out var serverVer);
-            if (!success1 || !success2)
+            bool clientParsed = Version.TryParse(clientVersion, out var clientVer);
+            bool serverParsed = Version.TryParse(serverVersion, out var serverVer);
+            if (!clientParsed || !serverParsed)
             {
                 return false;
             }
@@ -739,7 +739,7 @@ new ElButton()
         {
             bool iswindow = Application.OperatingSystem == OperatingSystemType.Windows;
 
-            var sb = new Action<object?, object?>((s, e) =>
+            var startDrag = new Action<object?, object?>((s, e) =>
          {
              if (!(e is MouseButtonEventArgs arg && arg.LeftButton == MouseButtonState.Pressed))
                  return;
@@ -757,7 +757,7 @@ new ElButton()
             if (iswindow)
             {
                 img.Cursor = Cursors.SizeAll;
-                img.Commands.Add(nameof(UIElement.MouseDown), sb);
+                img.Commands.Add(nameof(UIElement.MouseDown), startDrag);
             }
             var text = new TextBlock()
             {
@@ -767,7 +767,7 @@ new ElButton()
             if (iswindow)
             {
                 text.Cursor = Cursors.SizeAll;
-                text.Commands.Add(nameof(UIElement.MouseDown), sb);
+                text.Commands.Add(nameof(UIElement.MouseDown), startDrag);
             }
             var controlBase = new Border()
             {

@@ -81,8 +81,8 @@ namespace TransApp.ViewModel
         {
 
             await getRoutes();
-            GetPublicIPAsync();
-            GetTempFilesInRoaming();
+            GetLocalIP();
+            RefreshCacheSize();
             string userId = CurrentUserUtil.Instance.CurrentUser.userId;
 
             SystemSettingModel systemSetting = this.systemSettingService.GetSystemSetting(userId);
@@ -432,21 +432,21 @@ namespace TransApp.ViewModel
 
             }
 
-            string fileName = Path.Combine(AppBuilder.Root, "LocalStorage");
-            CleanInvalidFolders(fileName);
+            string localStoragePath = Path.Combine(AppBuilder.Root, "LocalStorage");
+            CleanInvalidFolders(localStoragePath);
 
             return true;
         }
 
-        public void GetTempFilesInRoaming()
+        public void RefreshCacheSize()
         {
             Task.Run(() =>
             {
                 string localStorage = Path.Combine(AppBuilder.Root, "LocalStorage");
-                string[] id = GetAllFolderIdsFromLocalStorage(localStorage);
+                string[] folderIds = GetAllFolderIdsFromLocalStorage(localStorage);
 
                 long total = 0;
-                foreach (var folderId in id)
+                foreach (var folderId in folderIds)
                 {
                     string folderPath = Path.Combine(localStorage, folderId);
 
@@ -531,7 +531,7 @@ namespace TransApp.ViewModel
 
        
 
-        public async void GetPublicIPAsync()
+        public async void GetLocalIP()
         {
             try
             {

@@ -251,7 +251,7 @@ namespace TransApp.ViewModel
 
         }
 
-        public TranslateSettingModel CreateTranslateSetting(string appid, string currentUserName)
+        public TranslateSettingModel GetTranslateSetting(string appid, string currentUserName)
         {
             return translateService.GetTranslateSetting(appid, currentUserName);
         }

@@ -5,9 +5,9 @@ namespace TransApp.Utils;
 public class StreamParserUtil
 {
     private readonly StringBuilder _buffer = new StringBuilder();
-    private readonly StringBuilder sb = new StringBuilder();
+    private readonly StringBuilder _allContent = new StringBuilder();
 
-    public string BufferContent => sb.ToString();
+    public string AllContent => _allContent.ToString();
 
     public async IAsyncEnumerable<(string label, IAsyncEnumerable<char> code)> ParseAsync(IAsyncEnumerable<string> stream)
     {
@@ -15,7 +15,7 @@ public class StreamParserUtil
         {
             if (string.IsNullOrEmpty(chunk)) continue;
             _buffer.Append(chunk);
-            sb.Append(chunk);
+            _allContent.Append(chunk);
 
             foreach (var (label, code) in ProcessBuffer())
             {
@@ -28,7 +28,7 @@ public class StreamParserUtil
     public IEnumerable<(string label, string content)> Parse(string stream)
     {
         _buffer.Append(stream);
-        sb.Append(stream);
+        _allContent.Append(stream);
 
         foreach (var (label, content) in ProcessBuffer())
         {

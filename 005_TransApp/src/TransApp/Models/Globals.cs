@@ -42,8 +42,7 @@ namespace TransApp
                 }
                 Console.WriteLine(Globals.Instance.GlobalCultureName);
             }
-            var Builder = Core.Utils.IocUtil.Instance.Builder;
-            ((IServiceCollection)Builder).AddSupabase();
+            Core.Utils.IocUtil.Instance.Builder.AddSupabase();
 
             //default services
             Core.Utils.IocUtil.Instance.RegisterType<ViewModel.WelcomeVM>();

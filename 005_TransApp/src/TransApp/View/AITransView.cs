@@ -706,7 +706,7 @@ namespace TransApp.View
                         {
                             textBlock.Add(new IDocumentElement[]
                            {
-                            new Block(parser.BufferContent.ToString())
+                            new Block(parser.AllContent)
                             {
                                 Width = "97%",
                                 WordWarp = true,
@@ -778,23 +778,23 @@ namespace TransApp.View
 
         private Block AddRightMessage(TextBox chatContent, string str)
         {
-            var lb11 = new Block()
+            var timeBlock = new Block()
             {
                 TextAlignment = TextAlignment.Right,
                 Width = "100%",
             };
-            lb11.Add(DateTime.Now.ToString("yy-MM-dd HH:mm:ss"), 0);
+            timeBlock.Add(DateTime.Now.ToString("yy-MM-dd HH:mm:ss"), 0);
             chatContent.Document.Add(new IDocumentElement[]
             {
-                lb11
+                timeBlock
             });
 
-            var lb22 = new Block()
+            var messageBlock = new Block()
             {
                 TextAlignment = TextAlignment.Center,
                 Width = "100%",
             };
-            lb22.Add(new IDocumentElement[]
+            messageBlock.Add(new IDocumentElement[]
             {
                 new InlineUIContainer
                 {
@@ -810,7 +810,7 @@ namespace TransApp.View
                       }
                 }
             });
-            lb22.Add(new IDocumentElement[]
+            messageBlock.Add(new IDocumentElement[]
             {
                 new Block(str)
                 {
@@ -822,10 +822,10 @@ namespace TransApp.View
             });
             chatContent.Document.Add(new IDocumentElement[]
             {
-                lb22
+                messageBlock
             });
 
-            return lb11;
+            return timeBlock;
         }
 
         private void CancelAudioMsg(CpfObject obj, RoutedEventArgs eventArgs)
@@ -1303,7 +1303,7 @@ namespace TransApp.View
             {
                 aswerblock.Add(new IDocumentElement[]
                {
-                    new Block(parser.BufferContent.ToString())
+                    new Block(parser.AllContent)
                     {
                         Width = "97%",
                         WordWarp = true,
@@ -1319,10 +1319,10 @@ namespace TransApp.View
             }
 
             chatContent.ScrollToEnd();
-            Console.WriteLine("applyLine:" + parser.BufferContent.ToString());
+            Console.WriteLine("applyLine:" + parser.AllContent);
 
             aITransVM.Messages.Add(new message() { role = "user", content = text });
-            aITransVM.Messages.Add(new message() { role = "assistant", content = parser.BufferContent.ToString() });
+            aITransVM.Messages.Add(new message() { role = "assistant", content = parser.AllContent });
             if (AppCenter.CurrentApp != null)
             {
                 AppCenter.CurrentApp.SetMessage(builder.ToString(), originalText);

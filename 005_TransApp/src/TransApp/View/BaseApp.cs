@@ -208,9 +208,9 @@ namespace TransApp.View
             setting += "TranslateSend: " + (model.TranslateSend ? "true" : "false");
             setting += " });";
             webBrowser.ExecuteJavaScript(setting);
-            var ms = vm.GetUserTranslateSetting();
+            var userSettings = vm.GetUserTranslateSetting();
             StringBuilder sb = new StringBuilder();
-            foreach (var item in ms)
+            foreach (var item in userSettings)
             {
                 if (!string.IsNullOrEmpty(item.UserName))
                 {
@@ -390,7 +390,7 @@ namespace TransApp.View
         }
         [PropertyChanged(nameof(ID))]
         [PropertyChanged(nameof(DataContext))]
-        void SaveTranslationSettings(object newValue, object oldValue, PropertyMetadataAttribute attribute)
+        void SyncViewModelId(object newValue, object oldValue, PropertyMetadataAttribute attribute)
         {
             var vm = this.DataContext as BaseAppVM;
             if (vm != null)
@@ -442,12 +442,12 @@ namespace TransApp.View
                 return string.Empty;
 
             var r = await this.webBrowser.ExecuteJavaScriptAsync(jsFunc);
-            string strR = r == null ? "" : r.ToString();
+            string userName = r == null ? "" : r.ToString();
 
-            if (!(strR.Contains("error") || r == null))
+            if (!(userName.Contains("error") || r == null))
             {
                 FinishLoadedApp = true;
-                CurrentUser = strR;
+                CurrentUser = userName;
             }
             return this.CurrentUser;
         }
@@ -468,25 +468,25 @@ namespace TransApp.View
                 if (userName == null) {
                      if (value == "true" || value == "false")
                     {
-                        string jsFunc1 = $"window.TransApp.UserSettingsManager.setGlobalSettings({{ ";
-                        jsFunc1 += name + ": " + value;
-                        jsFunc1 += " });";
-                        this.webBrowser.ExecuteJavaScript(jsFunc1);
+                        string js = $"window.TransApp.UserSettingsManager.setGlobalSettings({{ ";
+                        js += name + ": " + value;
+                        js += " });";
+                        this.webBrowser.ExecuteJavaScript(js);
                     }
                     else
                     {
-                        string jsFunc1 = $"window.TransApp.UserSettingsManager.setGlobalSettings({{ ";
-                        jsFunc1 += name + ":'" + value + "'";
-                        jsFunc1 += " });";
+                        string js = $"window.TransApp.UserSettingsManager.setGlobalSettings({{ ";
+                        js += name + ":'" + value + "'";
+                        js += " });";
                         if(name == "color")
                         {
-                            jsFunc1 += "window.TransApp.updateOutgoingTextColor('" + value + "')";
+                            js += "window.TransApp.updateOutgoingTextColor('" + value + "')";
                         }
                         if(name == "fontSize")
                         {
-                            jsFunc1 += "window.TransApp.updateOutgoingTextFontSize('" + value + "px')";
+                            js += "window.TransApp.updateOutgoingTextFontSize('" + value + "px')";
                         }
-                        this.webBrowser.ExecuteJavaScript(jsFunc1);
+                        this.webBrowser.ExecuteJavaScript(js);
                     }
                 }
 
@@ -551,8 +551,8 @@ namespace TransApp.View
                     var r = await this.webBrowser.ExecuteJavaScriptAsync(jsFunc);
                     if (r != null)
                     {
-                        int.TryParse(r.ToString(), out int intorOut);
-                        UnreadMessageCount = r == null ? 0 : intorOut;
+                        int.TryParse(r.ToString(), out int count);
+                        UnreadMessageCount = r == null ? 0 : count;
                     }
 
                 }

@@ -32,15 +32,15 @@ namespace TransApp.View
                     {
                         nameof(Button.Click) , (s, e) =>
                         {
-                            var grid = CommandContext as TransApp.ViewModel.EditGroupWindowVM ??
+                            var groupVM = CommandContext as TransApp.ViewModel.EditGroupWindowVM ??
                                        (CPF.Controls.Window.Windows.FirstOrDefault(a => a is EditGroupWindow)?
                                            .DataContext as TransApp.ViewModel.EditGroupWindowVM);
-                            var tempDataApp = (Cell.DataContext as TransApp.ViewModel.BaseAppVM);
-                            if (grid==null)
+                            var appVM = (Cell.DataContext as TransApp.ViewModel.BaseAppVM);
+                            if (groupVM==null)
                             {
                                 return;
                             }
-                            grid.MoveAppUpInGroup(tempDataApp );
+                            groupVM.MoveAppUpInGroup(appVM );
                         }
                     }
                 }
@@ -55,15 +55,15 @@ namespace TransApp.View
                     {
                         nameof(Button.Click) , (s, e) =>
                         {
-                            var grid = CommandContext as TransApp.ViewModel.EditGroupWindowVM ??
+                            var groupVM = CommandContext as TransApp.ViewModel.EditGroupWindowVM ??
                                        (CPF.Controls.Window.Windows.FirstOrDefault(a => a is EditGroupWindow)?
                                            .DataContext as TransApp.ViewModel.EditGroupWindowVM);
-                            var tempDataApp = (Cell.DataContext as TransApp.ViewModel.BaseAppVM);
-                            if (grid==null)
+                            var appVM = (Cell.DataContext as TransApp.ViewModel.BaseAppVM);
+                            if (groupVM==null)
                             {
                                 return;
                             }
-                            grid.MoveAppDownInGroup(tempDataApp );
+                            groupVM.MoveAppDownInGroup(appVM );
                         }
                     }
                 }

@@ -87,7 +87,7 @@ namespace TransApp.View
                                     {Commands={{"Click",
                         (s,e)=>
                         {
-                            OnContentChange();
+                            OpenMainWindow();
                         }
                     }
                     }
@@ -349,7 +349,7 @@ namespace TransApp.View
             var logined = await welcomeVM.AutoLoginAsync();
             if (logined)
             {
-                OnContentChange();
+                OpenMainWindow();
             }
             T.InitCultureOnLoaded(this);
 
@@ -361,7 +361,7 @@ namespace TransApp.View
         }
 
         //页面内容切换
-        public void OnContentChange()
+        public void OpenMainWindow()
         {
             //从IoC容器解析主窗体视图模型
             var mainWindowVM = IocUtil.Instance.Resolve<MainWindowVM>();

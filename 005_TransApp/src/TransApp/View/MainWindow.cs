@@ -70,7 +70,7 @@ namespace TransApp.View
         {
             var vm = DataContext as MainWindowVM;
 
-            var bg2 = (ViewFill)"255,255,255,40";
+            var hoverBackground = (ViewFill)"255,255,255,40";
 
             Bindings.Add(nameof(UnreadAppCount), nameof(Globals.Instance.UnreadAppCount), Globals.Instance);
             Bindings.Add(nameof(DayMode), nameof(CurrentUserUtil.Instance.DayMode), CurrentUserUtil.Instance);
@@ -671,7 +671,7 @@ namespace TransApp.View
                                              {
                                                  new Trigger("IsMouseOver",Relation.Me,null)
                                                  {
-                                                     Setters={ { "Background", bg2 } }
+                                                     Setters={ { "Background", hoverBackground } }
                                                  }
                                              }
                                           },
@@ -711,7 +711,7 @@ namespace TransApp.View
                                              {
                                                  new Trigger("IsMouseOver",Relation.Me,null)
                                                  {
-                                                     Setters={ { "Background", bg2 } }
+                                                     Setters={ { "Background", hoverBackground } }
                                                  }
                                              }
                                           },
@@ -766,7 +766,7 @@ namespace TransApp.View
                                              {
                                                  new Trigger("IsMouseOver",Relation.Me,null)
                                                  {
-                                                     Setters={ { "Background", bg2 } }
+                                                     Setters={ { "Background", hoverBackground } }
                                                  }
                                              }
                                           },
@@ -817,7 +817,7 @@ namespace TransApp.View
                                              {
                                                  new Trigger("IsMouseOver",Relation.Me,null)
                                                  {
-                                                     Setters={ { "Background", bg2 } }
+                                                     Setters={ { "Background", hoverBackground } }
                                                  }
                                              }
                                           }
@@ -963,7 +963,7 @@ namespace TransApp.View
                                                                   var groupVM = new EditGroupWindowVM(vm);
                                                                   var window = new EditGroupWindow { DataContext= groupVM ,CommandContext= groupVM };
                                                                   window.ShowDialogSync();
-                                                                  if(appCenterView.CurrentAppType!=null &&appCenterView.CurrentAppType.AppName== "未分组(系统)")
+                                                                  if(appCenterView.CurrentAppType!=null &&appCenterView.CurrentAppType.AppName== TransApp.Utils.CurrentAppUtil.Ungrouped)
                                                                   {
                                                                       appCenterView.AppListHeader.Clear();
                                                                       foreach (var item in appCenterView.AppList)

@@ -211,7 +211,7 @@ namespace TransApp.View
 			T.InitCultureOnLoaded(this);
 		}
 
-		SystemProxyVM systemProxyVM=(IocUtil.Instance.Resolve<SystemProxyVM>() as SystemProxyVM);
+		SystemProxyVM systemProxyVM=IocUtil.Instance.Resolve<SystemProxyVM>();
         public ProxySettingsView ()
         {   
         }

@@ -487,13 +487,13 @@ namespace TransApp.ViewModel
 
             var line = new ChartLineData
             {
-                LineFill = Color.FromRgb((int)(byte)random.Next(0, 256)),
+                LineFill = Color.FromRgb(random.Next(0, 256)),
                 Name = "用户数据"
             };
             subUserData.Add(line);
             var col = new ChartBarData
             {
-                 Fill = Color.FromRgb((int)(byte)random.Next(0, 256)),
+                 Fill = Color.FromRgb(random.Next(0, 256)),
                 Name = "用户数据"
             };
             subUserDataCOl.Add(col);

@@ -40,7 +40,7 @@ namespace TransApp.ViewModel
 
         public void Init(BaseAppVM vm)
         {
-            GetPublicIPAsync();
+            GetLocalIP();
             if(vm == null)
             {
                 GetSystemWebProxy();
@@ -288,7 +288,7 @@ namespace TransApp.ViewModel
         /// 获取本机ip
         /// </summary>
 
-        public async void GetPublicIPAsync()
+        public async void GetLocalIP()
         {
             try
             {

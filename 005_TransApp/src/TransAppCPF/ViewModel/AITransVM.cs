@@ -12,7 +12,7 @@ namespace TransApp.ViewModel
        public AITransVM()
        {
            Messages = new Collection<message>();
-            Messages.CollectionChanged += NvCollectionChanged;
+            Messages.CollectionChanged += OnMessagesCollectionChanged;
             transServices = new AITransServices();
             openAiService = new OpenAiService();
             var openAiChatModels = openAiService.ListOpenAiChat(CurrentUserUtil.Instance.CurrentUser.userId);
@@ -27,7 +27,6 @@ namespace TransApp.ViewModel
             Header = new Collection<OpenAiChatCreateVM>();
             if (openAiChatModels.Count > 0)
             {
-                var q = 0;
                 foreach (var model in openAiChatModels)
                 {
                     if (model.Name == null) continue;
@@ -41,13 +40,12 @@ namespace TransApp.ViewModel
                     vm.Description = model.Description;
                     vm.BuildIn = model.BuildIn;
                     Header.Add(vm);
-                    q++;
                 }
 
-                var vm1 = Header.Find(x => x.BuildIn && x.Name == "中文-英语（美）");
-                if (vm1 != null)
+                var defaultHeader = Header.Find(x => x.BuildIn && x.Name == "中文-英语（美）");
+                if (defaultHeader != null)
                 {
-                    SelectHeader = vm1;
+                    SelectHeader = defaultHeader;
                 }
             }
         }
@@ -211,14 +209,14 @@ namespace TransApp.ViewModel
 
             if (attribute.PropertyName == nameof(Messages))
             {
-                if (oldValue is Collection<message> collection)
+                if (oldValue is Collection<message> oldMessages)
                 {
-                    collection.CollectionChanged -= NvCollectionChanged;
+                    oldMessages.CollectionChanged -= OnMessagesCollectionChanged;
                 }
 
-                if (newValue is Collection<message> collection1)
+                if (newValue is Collection<message> newMessages)
                 {// 添加新的内容
-                    collection1.CollectionChanged += NvCollectionChanged;
+                    newMessages.CollectionChanged += OnMessagesCollectionChanged;
                    
                 }
             }
@@ -230,7 +228,7 @@ namespace TransApp.ViewModel
             
         }
 
-        void NvCollectionChanged(object sender, CollectionChangedEventArgs<message> e)
+        void OnMessagesCollectionChanged(object sender, CollectionChangedEventArgs<message> e)
         {
             if (e.Action == CollectionChangedAction.Add && SelectHeader != null && SelectHeader.Prompts != e.NewItem.content)
             {

@@ -95,7 +95,7 @@ namespace TransApp.ViewModel
         /// <summary>
         /// 取消一键唤醒
         /// </summary>
-        public async void OneKeyClose()
+        public async void CancelOneKeyWake()
         {
             _cancelOneKeyWake = true;
             StatusText = "正在取消唤醒…";

@@ -152,7 +152,7 @@ namespace TransApp.ViewModel
         }
 
         [PropertyChangedAttribute(nameof(UseAutoReply))]
-        void SaveTranslationSettings(object newValue, object oldValue, PropertyMetadataAttribute attribute)
+        void SaveUseAutoReply(object newValue, object oldValue, PropertyMetadataAttribute attribute)
         {
             var model = autoReplyService.GetAutoReply();
             if (attribute.PropertyName == nameof(UseAutoReply))

@@ -36,7 +36,7 @@ namespace TransApp.ViewModel
             ChatList = new List<OpenAiChatCreateVM>();
         }
 
-        public string? getString()
+        public string? StartTranslations()
         {
             string? result = "";
             if (!YouDao && !DeepL && !Google && !Gpt5Mini && !Gemini)
@@ -87,11 +87,11 @@ namespace TransApp.ViewModel
 
 
 
-        private async Task<string> TryCompletion(string line)
+        private async Task<string> TryCompletion(string route)
         {
             try
             {
-                return await openAiChatVM.CompletionJson(line, enumAppType.AI, langTarget, Text);
+                return await openAiChatVM.CompletionJson(route, enumAppType.AI, langTarget, Text);
             }
             catch (Exception ex)
             {

@@ -187,7 +187,7 @@ namespace TransApp.View
                                             Commands =
                                             {
                                                 {"Click",  (s, e) => {
-                                                    (DataContext as AppWakeWindowVM).OneKeyClose();
+                                                    (DataContext as AppWakeWindowVM).CancelOneKeyWake();
                                                     Close();
                                                 }}
                                             }

@@ -93,12 +93,12 @@ namespace TransApp.ViewModel
                 return b.LastUpdateTime.CompareTo(a.LastUpdateTime);
             });
 
-            foreach (var amo in accessTokenModels)
+            foreach (var tokenModel in accessTokenModels)
             {
                 UserNameList.Add(new WelcomeItemVM
                 {
-                    UserName = amo.UserName,
-                    LastUpdateTime = amo.LastUpdateTime.ToString("yyyy-MM-dd HH:mm:ss")
+                    UserName = tokenModel.UserName,
+                    LastUpdateTime = tokenModel.LastUpdateTime.ToString("yyyy-MM-dd HH:mm:ss")
                 });
             }
         }
@@ -110,14 +110,14 @@ namespace TransApp.ViewModel
         }
 
         [PropertyChanged(nameof(UserName))]
-        private void SaveTranslationSettings(object newValue, object oldValue, PropertyMetadataAttribute attribute)
+        private void LoadSavedPassword(object newValue, object oldValue, PropertyMetadataAttribute attribute)
         {
             if (newValue != null && newValue is string)
             {
-                var UserName = (string)newValue;
-                if (UserName != null)
+                var userName = (string)newValue;
+                if (userName != null)
                 {
-                    var accessTokenModel = accessTokenService.GetAccessTokenModelById(UserName);
+                    var accessTokenModel = accessTokenService.GetAccessTokenModelById(userName);
                     if (accessTokenModel != null)
                     {
                         Password = accessTokenModel.Password;
@@ -650,10 +650,10 @@ namespace TransApp.ViewModel
                             if (!string.IsNullOrEmpty(accessToken))
                             {
 
-                                var Session = await IsTokenValidAsync(accessToken, accessTokenModel.RefreshToken);
-                                if (Session != null)
+                                var refreshedToken = await RefreshAccessTokenAsync(accessToken, accessTokenModel.RefreshToken);
+                                if (refreshedToken != null)
                                 {
-                                    accessTokenModel.AccessToken = Session;
+                                    accessTokenModel.AccessToken = refreshedToken;
                                     System.Console.WriteLine("Auto-login successful!");
 
                                     CurrentUserUtil.Instance.CurrentUser = accessTokenModel;
@@ -690,34 +690,34 @@ namespace TransApp.ViewModel
                                     var result = await authService.SignIn(accessTokenModel.UserName, accessTokenModel.Password);
                                     System.Console.WriteLine(result.RefreshToken);
 
-                                    AccessTokenModel accessTokenModel1 = new AccessTokenModel();
-                                    accessTokenModel1.ID = accessTokenModel.UserName;
-                                    accessTokenModel1.UserName = accessTokenModel.UserName;
-                                    accessTokenModel1.Password = accessTokenModel.Password;
-                                    accessTokenModel1.RememberPassword = accessTokenModel.RememberPassword;
-                                    accessTokenModel1.userId = result.User.Id;
-                                    accessTokenModel1.AccessToken = result.AccessToken;
-                                    accessTokenModel1.RefreshToken = result.RefreshToken;
+                                    AccessTokenModel signedInModel = new AccessTokenModel();
+                                    signedInModel.ID = accessTokenModel.UserName;
+                                    signedInModel.UserName = accessTokenModel.UserName;
+                                    signedInModel.Password = accessTokenModel.Password;
+                                    signedInModel.RememberPassword = accessTokenModel.RememberPassword;
+                                    signedInModel.userId = result.User.Id;
+                                    signedInModel.AccessToken = result.AccessToken;
+                                    signedInModel.RefreshToken = result.RefreshToken;
 
-                                    UserProfilesModel userProfilesModel = await userProfilesService.UserProfilesModelById(accessTokenModel1.userId);
+                                    UserProfilesModel userProfilesModel = await userProfilesService.UserProfilesModelById(signedInModel.userId);
                                     if (userProfilesModel != null)
                                     {
-                                        accessTokenModel1.parent = userProfilesModel.parent;
+                                        signedInModel.parent = userProfilesModel.parent;
                                     }
 
-                                    CurrentUserUtil.Instance.CurrentUser = accessTokenModel1;
-                                    accessTokenModel1.AutoLogin = accessTokenModel.AutoLogin;
+                                    CurrentUserUtil.Instance.CurrentUser = signedInModel;
+                                    signedInModel.AutoLogin = accessTokenModel.AutoLogin;
 
-                                    accessTokenService.UpdateAccessToken(accessTokenModel1);
+                                    accessTokenService.UpdateAccessToken(signedInModel);
 
-                                    var systemSettingModel = systemSettingService.GetSystemSetting(accessTokenModel1.userId);
+                                    var systemSettingModel = systemSettingService.GetSystemSetting(signedInModel.userId);
                                     if (systemSettingModel == null)
                                     {
                                         systemSettingModel = new SystemSettingModel();
                                         systemSettingModel.LandscapeMode = CurrentUserUtil.Instance.LandscapeMode;
                                         systemSettingModel.DayMode = CurrentUserUtil.Instance.DayMode;
-                                        systemSettingModel.ID = accessTokenModel1.userId;
-                                        systemSettingModel.UserId = accessTokenModel1.userId;
+                                        systemSettingModel.ID = signedInModel.userId;
+                                        systemSettingModel.UserId = signedInModel.userId;
                                         systemSettingModel.IsGroupView = CurrentUserUtil.Instance.IsGroupView;
                                         systemSettingService.AddSystemSetting(systemSettingModel);
                                     }
@@ -734,7 +734,7 @@ namespace TransApp.ViewModel
                                     }
                                     System.Console.WriteLine("Token expired or invalid. Please log in again.");
                                     // 更新用户最近登录信息
-                                    await UpdateUserClientInfoAsync(accessTokenModel1.userId);
+                                    await UpdateUserClientInfoAsync(signedInModel.userId);
 
                                     return true;
                                 }
@@ -788,7 +788,7 @@ namespace TransApp.ViewModel
             }
         }
 
-        public async Task<string> IsTokenValidAsync(string accessToken, string refreshToken)
+        public async Task<string> RefreshAccessTokenAsync(string accessToken, string refreshToken)
         {
             try
             {

@@ -166,9 +166,9 @@ namespace TransApp.View
                     translateHistoryAdd.Succeeded = false;
                 }
 
-                var sw = new StreamParserUtil();
+                var parser = new StreamParserUtil();
                 string sendtext = null;
-                foreach (var item in sw.Parse(sb.ToString()))
+                foreach (var item in parser.Parse(sb.ToString()))
                 {
                     string language = item.label;
                     string output = item.content;
@@ -1409,13 +1409,13 @@ namespace TransApp.View
             {
                 var VM = (MainWindowVM)DataContext;
 
-                BaseAppVM vmtmp = new BaseAppVM();
-                vmtmp.AppType = appType;
-                vmtmp.ID = model.ID;
-                vmtmp.CurrentUser = model.CurrentUser;
-                vmtmp.AppGroup = model.AppGroup;
-                vmtmp.AppName = model.AppName;
-                vmtmp.AppOrder = model.AppOrder;
+                BaseAppVM appVM = new BaseAppVM();
+                appVM.AppType = appType;
+                appVM.ID = model.ID;
+                appVM.CurrentUser = model.CurrentUser;
+                appVM.AppGroup = model.AppGroup;
+                appVM.AppName = model.AppName;
+                appVM.AppOrder = model.AppOrder;
 
                 App.AppFactory appFactory = new App.AppFactory();
                 BaseApp app = appFactory.CreateApp(appType, model.ID);
@@ -1423,8 +1423,8 @@ namespace TransApp.View
                 app.AppName = model.AppName;
                 app.CurrentUser = model.CurrentUser;
                 app.ProxyIP = model.ProxyIP;
-                app.DataContext = vmtmp;
-                app.CommandContext = vmtmp;//模拟绑定事件无法运行问题
+                app.DataContext = appVM;
+                app.CommandContext = appVM;//模拟绑定事件无法运行问题
 
                 if (CurrentAppType != null)
                 {
@@ -1445,18 +1445,18 @@ namespace TransApp.View
                     app.Visibility = Visibility.Collapsed;
                 }
 
-                vmtmp.CurrentUserChange -= OnCurrentUserChange;
-                vmtmp.CurrentUserChange += OnCurrentUserChange;
-                vmtmp.PlaceholderChanged -= OnPlaceholderChangede;
-                vmtmp.PlaceholderChanged += OnPlaceholderChangede;
-                vmtmp.TranslationSettingsChanged -= OnTranslationSettingsChanged;
-                vmtmp.TranslationSettingsChanged += OnTranslationSettingsChanged;
+                appVM.CurrentUserChange -= OnCurrentUserChange;
+                appVM.CurrentUserChange += OnCurrentUserChange;
+                appVM.PlaceholderChanged -= OnPlaceholderChangede;
+                appVM.PlaceholderChanged += OnPlaceholderChangede;
+                appVM.TranslationSettingsChanged -= OnTranslationSettingsChanged;
+                appVM.TranslationSettingsChanged += OnTranslationSettingsChanged;
 
                 AppList.Add(app);
 
                 CurrentAppUtil.GetImage(appType);
                 //把所有账户都加到数据源
-                VM.AppList.Add(vmtmp);
+                VM.AppList.Add(appVM);
 
                 AddPage(app);
             };
@@ -1491,7 +1491,7 @@ namespace TransApp.View
             }
             if (CurrentAppType != null)
             {
-                if (CurrentAppType.AppName == "未分组(系统)")
+                if (CurrentAppType.AppName == CurrentAppUtil.Ungrouped)
                 {
                     foreach (var p in AppList)
                     {
@@ -1561,7 +1561,7 @@ namespace TransApp.View
 
             if (CurrentAppType != null)
             {
-                if (CurrentAppType.AppName == "未分组(系统)")
+                if (CurrentAppType.AppName == CurrentAppUtil.Ungrouped)
                 {
                     foreach (var p in AppList)
                     {
@@ -1619,14 +1619,14 @@ namespace TransApp.View
             var VM = (MainWindowVM)this.DataContext;
             for (int i = start-1; i >= 0; i--)
             {
-                var BaseApp = VM.AppList[i];
-                if (BaseApp.AppType.ToString() == AppType)
+                var appVM = VM.AppList[i];
+                if (appVM.AppType.ToString() == AppType)
                 {
-                    BaseApp.AppOrder = start;
+                    appVM.AppOrder = start;
                     VM.AppList[start].AppOrder = i;
 
                     var s = AppList.Find(p => p.ID == VM.AppList[start].ID);
-                    var m = AppList.Find(p => p.ID == BaseApp.ID);
+                    var m = AppList.Find(p => p.ID == appVM.ID);
                     AppList[i] = s;
                     AppList[start] = m;
                     return;
@@ -1642,15 +1642,15 @@ namespace TransApp.View
             }
             for (int i = start+1; i < VM.AppList.Count; i++)
             {
-                var BaseApp = VM.AppList[i];
-                BaseApp.AppOrder = i;
-                if (BaseApp.AppType.ToString() == AppType)
+                var appVM = VM.AppList[i];
+                appVM.AppOrder = i;
+                if (appVM.AppType.ToString() == AppType)
                 {
-                    BaseApp.AppOrder = start;
+                    appVM.AppOrder = start;
                     VM.AppList[start].AppOrder = i;
 
                     var s = AppList.Find(p => p.ID == VM.AppList[start].ID);
-                    var m = AppList.Find(p => p.ID == BaseApp.ID);
+                    var m = AppList.Find(p => p.ID == appVM.ID);
                     AppList[i] = s;
                     AppList[start] = m;
 
@@ -1723,11 +1723,11 @@ namespace TransApp.View
             });
             for (int i = 0; i < VM.AppList.Count; i++)
             {
-                var BaseApp = VM.AppList[i];
-                BaseApp.AppOrder = i;
-                if (BaseApp.ID == id)
+                var appVM = VM.AppList[i];
+                appVM.AppOrder = i;
+                if (appVM.ID == id)
                 {
-                    ExchangeUp(BaseApp.AppType.ToString(), i);
+                    ExchangeUp(appVM.AppType.ToString(), i);
                 }
             }
             #endregion
@@ -1763,11 +1763,11 @@ namespace TransApp.View
 
             for (int i = VM.AppList.Count - 1; i >= 0; i--)
             {
-                var BaseApp = VM.AppList[i];
-                BaseApp.AppOrder = i;
-                if (BaseApp.ID == id)
+                var appVM = VM.AppList[i];
+                appVM.AppOrder = i;
+                if (appVM.ID == id)
                 {
-                    ExchangeDown(BaseApp.AppType.ToString(), i);
+                    ExchangeDown(appVM.AppType.ToString(), i);
                 }
             }
             #endregion

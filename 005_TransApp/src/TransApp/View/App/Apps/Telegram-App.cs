@@ -22,7 +22,7 @@ namespace TransApp.View.App
         {
             AppType = enumAppType.Telegram;
 
-            this.WebUrl = "https://web.telegram.org/a/";
+            this.WebUrl = WebUrlA;
             ResourceManager.GetText("res://TransApp/Resources/App/TelegramK.TransApp.Core.js", (coreJs) =>
             {
                 CoreJsK = coreJs;

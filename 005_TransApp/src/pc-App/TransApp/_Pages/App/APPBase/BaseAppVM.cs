@@ -502,8 +502,8 @@ namespace TransApp.ViewModel
                 if (enableTranslateBack)
                 {
                     sendTranslationRoute = "GPT-5 mini";
-                    var text2 = TranslateByAi(text, langTarget,sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                    model.TranslateTextBack = text2;
+                    var backTranslation = TranslateByAi(text, langTarget,sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                    model.TranslateTextBack = backTranslation;
                     translatedText = "译文：" + model.TranslateTextBack;
                 }
                 this.tmpMessage.Remove(text);
@@ -525,9 +525,9 @@ namespace TransApp.ViewModel
                     if (forceReload)
                     {
                         sendTranslationRoute = "GPT-5 mini";
-                        var translatedText2 = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                        translateHistory.TranslateTextBack = translatedText2;
-                        translatedText = "译文：" + translatedText2;
+                        var translation = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                        translateHistory.TranslateTextBack = translation;
+                        translatedText = "译文：" + translation;
                         translateService.UpdateTranslateHistory(translateHistory);
                     }
                     else if (enableTranslateBack)
@@ -537,9 +537,9 @@ namespace TransApp.ViewModel
                         else
                         {
                             sendTranslationRoute = "GPT-5 mini";
-                            var translatedText2 = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                            translateHistory.TranslateTextBack = translatedText2;
-                            translatedText = "译文：" + translatedText2;
+                            var translation = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                            translateHistory.TranslateTextBack = translation;
+                            translatedText = "译文：" + translation;
                             translateService.UpdateTranslateHistory(translateHistory);
                         }
                     }
@@ -549,9 +549,9 @@ namespace TransApp.ViewModel
                     if (forceReload)
                     {
                         sendTranslationRoute = "GPT-5 mini";
-                        var translatedText2 = TranslateByAi(translateHistory.Message, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                        translateHistory.TranslatedText = translatedText2;
-                        translatedText = "译文：" + translatedText2;
+                        var translation = TranslateByAi(translateHistory.Message, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                        translateHistory.TranslatedText = translation;
+                        translatedText = "译文：" + translation;
                         translateService.UpdateTranslateHistory(translateHistory);
                     }
                     else {
@@ -581,15 +581,15 @@ namespace TransApp.ViewModel
                         if (enableTranslateBack)
                         {
                             sendTranslationRoute = "GPT-5 mini";
-                            var text2 = TranslateByAi(text, langTarget,sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                            model.TranslateTextBack = text2;
+                            var backTranslation = TranslateByAi(text, langTarget,sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                            model.TranslateTextBack = backTranslation;
                             translatedText = "译文：" + model.TranslateTextBack;
                         }
                         else
                         {
                             sendTranslationRoute = GetTransRoute(sendTranslationRoute, aiTranslationRoute, true);
-                            var translatedText2 = TranslateByAi(text, sendLangTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                            model.TranslatedText = translatedText2;
+                            var translation = TranslateByAi(text, sendLangTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                            model.TranslatedText = translation;
                             translatedText = "原文：" + text;
                         }
                         
@@ -610,12 +610,12 @@ namespace TransApp.ViewModel
                     else
                     {
                         sendTranslationRoute = GetTransRoute(sendTranslationRoute, aiTranslationRoute, true);
-                        var translatedText2 = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                        model.TranslatedText = translatedText2;
-                        translatedText = "原文：" + translatedText2;
+                        var translation = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                        model.TranslatedText = translation;
+                        translatedText = "原文：" + translation;
                         if(enableTranslateBack)
                         {
-                            model.TranslateTextBack = translatedText2;
+                            model.TranslateTextBack = translation;
                             translatedText = "译文：" + model.TranslateTextBack;
                         }
                     }
@@ -639,9 +639,9 @@ namespace TransApp.ViewModel
                     {
 
                         sendTranslationRoute = GetTransRoute(sendTranslationRoute, aiTranslationRoute, false);
-                        var translatedText2 = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
-                        model.TranslatedText = translatedText2;
-                        translatedText = "译文：" + translatedText2;
+                        var translation = TranslateByAi(text, langTarget, sendTranslationRoute).ConfigureAwait(false).GetAwaiter().GetResult();
+                        model.TranslatedText = translation;
+                        translatedText = "译文：" + translation;
                     }
                 }
                 model.TranslationRoute = sendTranslationRoute;
@@ -676,8 +676,8 @@ namespace TransApp.ViewModel
         {
             string transRoute = sendTranslationRoute;
             var transRouteModel = transServices.GetAITrans(ID, CurrentContact);
-            var check = transRouteModel != null && (isSend ? transRouteModel.AITranslateSend : transRouteModel.AITranslateReceive);
-            if (check)
+            var useAiRoute = transRouteModel != null && (isSend ? transRouteModel.AITranslateSend : transRouteModel.AITranslateReceive);
+            if (useAiRoute)
             {
                 transRoute = aiTranslationRoute;
             }
