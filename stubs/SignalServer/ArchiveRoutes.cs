@@ -55,7 +55,7 @@ public static class ArchiveRoutes
             var backupId = presentation[1..17];
             var request = StandInCrypto.Mac(backupId, "BackupAuthRequest");
             var day = BinaryPrimitives.ReadInt64BigEndian(presentation.AsSpan(17));
-            var mac = StandInCrypto.Mac(StandInCrypto.ServerKey(), "BackupAuthCredential", request, presentation[17..25], presentation[25..26]);
+            var mac = StandInCrypto.Mac(CallingRoutes.ServerKey(), "BackupAuthCredential", request, presentation[17..25], presentation[25..26]);
             if (!CryptographicOperations.FixedTimeEquals(mac, presentation.AsSpan(26)) || day > DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
             var requestBase64 = Convert.ToBase64String([0, .. request]);
             var (aci, archive) = archives.FirstOrDefault(a => a.Value.Request == requestBase64);
@@ -95,7 +95,7 @@ public static class ArchiveRoutes
                 {
                     var time = new byte[8];
                     BinaryPrimitives.WriteInt64BigEndian(time, day);
-                    var mac = StandInCrypto.Mac(StandInCrypto.ServerKey(), "BackupAuthCredential", request, time, [Level]);
+                    var mac = StandInCrypto.Mac(CallingRoutes.ServerKey(), "BackupAuthCredential", request, time, [Level]);
                     credentials.Add(new BackupAuthCredentialDto { Credential = Convert.ToBase64String([0, .. request, .. time, Level, .. mac]), RedemptionTime = day });
                 }
                 return Results.Json(new BackupAuthCredentialsDto { Credentials = credentials, MediaCredentials = credentials });

@@ -332,7 +332,7 @@ public static class CallingRoutes
             && StandInCrypto.Mac(key, "CreateCallLinkPresentation", p[58..90], pub).AsSpan().SequenceEqual(p.AsSpan(90, 32));
     }
 
-    /// <summary>通话链接凭证的 K_srv：signal_ffi 替身对通话链接用的是 generic server public params（CallLinkAuthNative 的）。</summary>
+    /// <summary>通话链接与备份认证凭证的 K_srv：signal_ffi 替身对它们用的是 generic server public params（CallLinkAuthNative 的）。</summary>
     public static byte[] ServerKey()
     {
         var staging = (Environment.GetEnvironmentVariable("SIGNAL_SERVER_PROFILE") ?? "").Trim().Equals("staging", StringComparison.OrdinalIgnoreCase);

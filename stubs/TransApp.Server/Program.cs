@@ -114,11 +114,11 @@ app.MapPost("/api/User/CreateSubAccount", async (HttpRequest http, JsonObject re
     catch (Supabase.Gotrue.Exceptions.GotrueException e) { return Results.Text(e.Message, "application/json", statusCode: 400); }
 });
 
-app.MapPost("/api/User/ResetSubAccountPassword", async (HttpRequest http, string SubAccountId, string Password) =>
+app.MapPost("/api/User/ResetSubAccountPassword", async (HttpRequest http, string SubAccountId, JsonObject req) =>
 {
     var (_, sub, error) = await SubOf(http, SubAccountId);
     if (error != null) return error;
-    try { auth.SetPassword(sub.Id, Password); }
+    try { auth.SetPassword(sub.Id, (string)req["Password"]); }
     catch (Supabase.Gotrue.Exceptions.GotrueException e) { return Results.Text(e.Message, "application/json", statusCode: 400); }
     return Results.Json(new { id = sub.Id });
 });

@@ -281,7 +281,7 @@ public static class AppFonts
         IEnumerable<string> matches;
         try
         {
-            matches = Directory.EnumerateFiles(root, "PingFang.ttc", SearchOption.AllDirectories);
+            matches = Directory.EnumerateFiles(root, "PingFang.ttc", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true });
         }
         catch
         {

@@ -349,10 +349,11 @@ namespace TransApp.ViewModel
         /// <returns></returns>
         public async Task<string?> ResetSubAccountPassword(string id, string Password)
         {
-            var clientRoute = new RestClient(new RestClientOptions(Globals.RouteUrl + "/api/User/ResetSubAccountPassword?SubAccountId=" + id + "&Password=" + Uri.EscapeDataString(Password ?? string.Empty))
+            var clientRoute = new RestClient(new RestClientOptions(Globals.RouteUrl + "/api/User/ResetSubAccountPassword?SubAccountId=" + id)
             { RemoteCertificateValidationCallback = CertUtil.CreateRestSharpValidation() });
             var request = new RestRequest()
-                .AddHeader("Authorization", "Bearer " + supabase.Auth.CurrentSession.AccessToken);
+                .AddHeader("Authorization", "Bearer " + supabase.Auth.CurrentSession.AccessToken)
+                .AddStringBody(JsonConvert.SerializeObject(new Dictionary<string, string> { { "Password", Password ?? string.Empty } }), ContentType.Json);
             request.Method = Method.Post;
 
             var response = await clientRoute.ExecuteAsync(request);

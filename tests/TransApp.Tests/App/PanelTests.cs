@@ -148,12 +148,13 @@ public class PanelTests
         var view = AppHost.WaitFor(() => main.Find<View.QuickReplyView>().FirstOrDefault(v => v.IsInitialized));
         var list = On(() => view.Find<ListBox>().First());
         string Shown() => On(() => string.Join(",", list.ItemElements.Select(e => ((ViewModel.QuickReplyItemVM)e.DataContext).Name).Where(n => n.EndsWith(tag)).Select(n => n[..^6]).OrderBy(n => n)));
-        // 公用模板（默认）
-        AppHost.WaitFor(() => Shown() == "大家好" ? "" : null);
+        string Labels() => On(() => string.Join(",", view.Find<ElSelect>().First().Items.Cast<string>().Where(l => l.EndsWith(tag)).Select(l => l[..^6]).OrderBy(l => l)));
+        // 公用模板（默认），标签是公用模板的
+        AppHost.WaitFor(() => Shown() == "大家好" && Labels() == "问候" ? "" : null);
         // 个人模板：标签与标题过滤
         AppHost.Ui(() => view.Find<RadioButton>().First().IsChecked = true);
         AppHost.WaitFor(() => Shown() == "早安,退款" ? "" : null);
-        Assert.Equal(new[] { "售后" + tag, "问候" + tag }, On(() => view.Find<ElSelect>().First().Items.Cast<string>().Where(l => l.EndsWith(tag)).OrderBy(l => l).ToArray()));
+        Assert.Equal("售后,问候", Labels());
         AppHost.Ui(() => view.Find<ElSelect>().First().SelectedValue = "售后" + tag);
         AppHost.WaitFor(() => Shown() == "退款" ? "" : null);
         AppHost.Ui(() => { view.Find<ElSelect>().First().SelectedValue = null; view.Find<ElTextBox>().First().Text = "早"; });

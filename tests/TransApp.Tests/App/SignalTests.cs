@@ -348,7 +348,11 @@ public class SignalTests
         var own = Bubble(viewB, m => m.IsOutgoing && m.Body.EndsWith(" @Anna Berg bis morgen"));
         AppHost.Click(AppHost.WaitFor(() => own.Find<Button>().FirstOrDefault(x => x.Content is TextBlock { Text: "@Anna Berg" })));
         AppHost.WaitFor(() => b.SelectedConversation?.Id == aAci ? "" : null, 30);
+        // A 转发 B 的这条：换到和 B 的会话，撰写框里是转发的正文
+        Menu(viewA, mention.Id);
+        Press(menu, "转发");
         AppHost.Ui(() => a.SelectedConversation = a.Conversations.First(c => c.Id == bAci));
+        AppHost.WaitFor(() => a.ComposeText == mention.Body ? "" : null);
 
         // 设置页（“我”，Ctrl+,）：B 的客户端设的名字与头像显示出来
         Key(appB, Keys.OemComma, InputModifiers.Control);

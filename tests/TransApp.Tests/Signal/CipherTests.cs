@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using SignalCpf.LibSignal;
 using SignalCpf.Net.Crypto;
 using Xunit;
 
@@ -23,6 +24,18 @@ public class CipherTests
             AttachmentCipher.Decrypt(changed, enc.KeyMaterial, enc.PlaintextLength, enc.Digest));
         Assert.Contains("摘要", ex.Message);
         Assert.Throws<InvalidOperationException>(() => AttachmentCipher.Decrypt(changed, enc.KeyMaterial, enc.PlaintextLength));
+    }
+
+    [Fact]
+    public void XEd25519Signature_VerifiesWithTheCurve25519PublicKey_NotForAnotherMessage()
+    {
+        var privateKey = RandomNumberGenerator.GetBytes(32);
+        var publicKey = new byte[32];
+        Org.BouncyCastle.Math.EC.Rfc7748.X25519.ScalarMultBase(privateKey, 0, publicKey, 0);
+        var message = Encoding.UTF8.GetBytes("signed pre-key");
+        var signature = XEd25519.Sign(privateKey, message);
+        Assert.True(XEd25519.Verify(publicKey, message, signature));
+        Assert.False(XEd25519.Verify(publicKey, Encoding.UTF8.GetBytes("signed pre-kez"), signature));
     }
 
     [Fact]

@@ -48,6 +48,34 @@ public class GroupTests : IDisposable
         await bob.Client.SendTextMessageAsync(group.Id, group.ServiceId, "after");
         await WaitForMessageAsync(alice, group.Id, m => m.Body == "after", "bob's next text");
         Assert.False((await alice.Client.GetMessagesAsync(group.Id)).Single(m => m.Body == "keep").IsDeleted);
+
+        // bob 自己的名单把他记成管理员：他的删除作为管理员删除发出，alice 那边他不是管理员，消息还在
+        using (var bobStore = new SqliteMessageStore(Path.Combine(_accounts.Root.DataDirectory, "instances", "bob")))
+            await bobStore.ReplaceGroupMembersAsync(group.Id, [.. (await bobStore.ListGroupMembersDetailedAsync(group.Id)).Select(m => m with { IsAdministrator = true })],
+                await bobStore.GetGroupRevisionAsync(group.Id));
+        await alice.Client.SendTextMessageAsync(group.Id, group.ServiceId, "mine");
+        await bob.Client.DeleteMessageAsync(group.Id, (await WaitForMessageAsync(bob, group.Id, m => m.Body == "mine", "alice's second text at bob")).Id);
+        await bob.Client.SendTextMessageAsync(group.Id, group.ServiceId, "after admin delete");
+        await WaitForMessageAsync(alice, group.Id, m => m.Body == "after admin delete", "bob's text after his admin delete");
+        Assert.False((await alice.Client.GetMessagesAsync(group.Id)).Single(m => m.Body == "mine").IsDeleted);
+    }
+
+    // bob 在一台设备上读了群消息：已读同步让他关联的另一台设备上的这条也成为已读
+    [Fact]
+    public async Task GroupMessageRead_OnOneDevice_IsReadOnTheLinkedDevice()
+    {
+        var (alice, aliceAci, _) = await _accounts.RegisterAsync("alice");
+        var (bob, bobAci, _) = await _accounts.RegisterAsync("bob");
+        var laptop = await _accounts.LinkAsync("bob-laptop", link => _accounts.ProvisionAsync(link, "bob"));
+        await bob.Client.SendTextMessageAsync(aliceAci, aliceAci, "hi");
+        await SignalTestAccounts.WaitForAsync(() => alice.Client.ListConversationsAsync(), l => l.Any(c => c.Id == bobAci), "alice has bob's chat");
+        var group = await alice.Client.CreateGroupConversationAsync("Club", [bobAci]);
+        await SignalTestAccounts.WaitForAsync(() => laptop.Client.ListConversationsAsync(), l => l.Any(c => c.Id == group.Id), "bob's laptop has the group");
+        await alice.Client.SendTextMessageAsync(group.Id, group.ServiceId, "seen?");
+        var atBob = await WaitForMessageAsync(bob, group.Id, m => m.Body == "seen?", "the group text at bob");
+        await WaitForMessageAsync(laptop, group.Id, m => m.Body == "seen?", "the group text at bob's laptop");
+        await bob.Client.SendReadReceiptAsync(group.Id, atBob.Id);
+        await WaitForMessageAsync(laptop, group.Id, m => m.Body == "seen?" && m.Status == SignalCpf.Core.Models.MessageStatus.Read, "read on bob's laptop");
     }
 
     [Fact]

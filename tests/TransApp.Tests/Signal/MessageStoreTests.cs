@@ -1,10 +1,11 @@
 using SignalCpf.Core.Models;
+using SignalCpf.LibSignal;
 using SignalCpf.Storage;
 using Xunit;
 
 namespace TransApp.Tests.Signal;
 
-// 存储里别的测试走不到的规则：短搜索词、编辑后的索引、状态只往前、换了身份密钥
+// 存储里别的测试走不到的规则：短搜索词、编辑后的索引、状态只往前、换了身份密钥；改过的消息怎样导出到备份
 public class MessageStoreTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "signalcpf-store-" + Guid.NewGuid().ToString("N"));
@@ -52,5 +53,18 @@ public class MessageStoreTests : IDisposable
         Assert.Equal(new IdentityTrust(true, false), await store.GetIdentityTrustAsync("aci-1"));
         await store.SaveIdentityAsync("aci-1", [8, 8]);
         Assert.Equal(new IdentityTrust(false, true), await store.GetIdentityTrustAsync("aci-1"));
+    }
+
+    // 改过的消息导出时带一个修订项；修订项要有内容（存储只留当前正文）
+    [Fact]
+    public async Task BackupExport_AnEditedMessage_HasARevisionWithContent()
+    {
+        using var store = new SqliteMessageStore(_dir);
+        const string self = "b0b0b0b0-0000-4000-8000-000000000009";
+        await store.UpsertConversationAsync(new Conversation(self, self, "Note to Self", "", 1000, 0, false));
+        await store.AddMessageAsync(new ChatMessage("m1", self, self, "meet at 6", 1000, 1000, true, MessageStatus.Sent, EditedAtMs: 2000));
+        var (_, frames, _) = await MessageBackupExporter.ExportAsync(store, self, new byte[32]);
+        var revision = Assert.Single(frames.Single(f => f.ChatItem is not null).ChatItem.Revisions);
+        Assert.Equal("meet at 6", revision.StandardMessage.Text.Body);
     }
 }

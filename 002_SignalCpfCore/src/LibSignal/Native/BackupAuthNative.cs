@@ -58,14 +58,14 @@ public static class BackupAuthNative
 
     /// <summary>
     /// Finalises the credential from the request context and the server's
-    /// response, checked against the official server public params.
+    /// response, checked against the official generic server public params.
     /// </summary>
     public static byte[]? TryReceiveCredential(ReadOnlySpan<byte> requestContext, ReadOnlySpan<byte> responseBytes, ulong redemptionTime, bool staging)
     {
         if (!IsSupported || requestContext.IsEmpty || responseBytes.IsEmpty) return null;
         var ctx = requestContext.ToArray();
         var response = responseBytes.ToArray();
-        var server = GroupV2AuthNative.OfficialServerPublicParams(staging);
+        var server = CallLinkAuthNative.OfficialGenericServerPublicParams(staging);
         try
         {
             return LibSignalInterop.WithBorrowedBuffer(ctx, ctxBuf =>
@@ -84,7 +84,7 @@ public static class BackupAuthNative
     {
         if (!IsSupported || credential.IsEmpty) return null;
         var credBytes = credential.ToArray();
-        var server = GroupV2AuthNative.OfficialServerPublicParams(staging);
+        var server = CallLinkAuthNative.OfficialGenericServerPublicParams(staging);
         var randomness = RandomNumberGenerator.GetBytes(32);
         try
         {

@@ -96,8 +96,8 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
             {
                 LibSignalInterop.Check(PreKeyBundleNew(out b, (uint)bundle.RegistrationId, (uint)deviceId,
                     bundle.PreKeyId ?? NoId, preKey?.Const ?? default, bundle.SignedPreKeyId, signedKey.Const,
-                    Borrow(signedSig, bundle.SignedPreKeySignature.Length), identity.Const,
-                    bundle.KyberPreKeyId ?? NoId, kyberKey?.Const ?? default, Borrow(kyberSig, bundle.KyberPreKeySignature?.Length ?? 0)));
+                    SignalBorrowedBuffer.From(signedSig, bundle.SignedPreKeySignature.Length), identity.Const,
+                    bundle.KyberPreKeyId ?? NoId, kyberKey?.Const ?? default, SignalBorrowedBuffer.From(kyberSig, bundle.KyberPreKeySignature?.Length ?? 0)));
             }
 
             using var handle = new Owned(IntPtr.Zero, b, PreKeyBundleDestroy);
@@ -185,9 +185,9 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
         fixed (byte* m = message)
         fixed (byte* g = groupId)
         {
-            var cert = Borrow(c, certificate.Length);
-            var msg = Borrow(m, message.Length);
-            var group = Borrow(g, groupId.Length);
+            var cert = SignalBorrowedBuffer.From(c, certificate.Length);
+            var msg = SignalBorrowedBuffer.From(m, message.Length);
+            var group = SignalBorrowedBuffer.From(g, groupId.Length);
             WithStores((ids, _, _, _, _) =>
                 LibSignalInterop.Check(SealedSenderEncrypt(out result, address.Const, cert, (byte)type, msg, group, ids)));
         }
@@ -428,8 +428,6 @@ public sealed class FfiSignalProtocolService : ISignalProtocolService, IGroupSen
     }, ct);
 
     private static ulong NowMs() => (ulong)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-
-    private static unsafe SignalBorrowedBuffer Borrow(byte* data, int length) => new() { Base = (nint)data, Length = (nuint)length };
 
     private static byte[] Serialize(SerializeFn serialize, SignalConstPointer handle)
     {

@@ -465,13 +465,9 @@ public static class MessageBackupExporter
     private static void AddEditedRevision(ChatItem item, ChatMessage msg)
     {
         if (msg.EditedAtMs is not > 0L) return;
-        // An edited message records its earlier version as a revision ChatItem.
-        item.Revisions.Add(new ChatItem
-        {
-            ChatId = item.ChatId,
-            AuthorId = item.AuthorId,
-            DateSent = (ulong)Math.Max(0, msg.SentAtMs)
-        });
+        // An edited message records its earlier version as a revision ChatItem. The store keeps only the
+        // current content, so the revision carries that content (a revision without any is not a valid item).
+        item.Revisions.Add(item.Clone());
     }
 
     private static void AddLinkPreview(StandardMessage standard, SignalCpf.Core.Models.LinkPreview? preview)

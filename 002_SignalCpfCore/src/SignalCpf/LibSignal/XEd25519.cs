@@ -1,4 +1,5 @@
-using NSec.Cryptography;
+using System.Numerics;
+using System.Security.Cryptography;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using SignalCpf.Protocol.Crypto;
@@ -6,31 +7,76 @@ using SignalCpf.Protocol.Crypto;
 namespace SignalCpf.LibSignal;
 
 /// <summary>
-/// 基于 Curve25519 私钥的签名辅助：NSec 可用时走原生实现，否则回落到 BouncyCastle。
+/// 基于 Curve25519 私钥的签名辅助（XEdDSA）：签名在托管代码里算，核验走 BouncyCastle 的 Ed25519。
 /// </summary>
 public static class XEd25519
 {
-    /// <summary>用 Ed25519 对 32-byte 私钥 seed 管理态签名 message。</summary>
+    /// <summary>XEdDSA：直接以 Curve25519 私钥（钳位后的标量 a）签 message，签名可由对应的 Curve25519 公钥经 <see cref="Verify"/> 核验。
+    /// Edwards 公钥 A = aB 的符号位放在签名最后一字节的最高位（Verify 从那里取回）。</summary>
     public static byte[] Sign(ReadOnlySpan<byte> curve25519PrivateKey, ReadOnlySpan<byte> message)
     {
-        // 标准 Curve25519 -> Ed25519 种子：SHA-512(sk)[0..32]
-        var seed = System.Security.Cryptography.SHA512.HashData(curve25519PrivateKey)[..32];
-        if (!NSecAvailability.TryX25519(out _))
-            return SignManaged(seed, message);
-
-        using var key = Key.Import(SignatureAlgorithm.Ed25519, seed, KeyBlobFormat.RawPrivateKey,
-            new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextExport });
-        return SignatureAlgorithm.Ed25519.Sign(key, message);
+        var k = curve25519PrivateKey.ToArray();
+        k[0] &= 248;
+        k[31] &= 127;
+        k[31] |= 64;
+        var a = Scalar(k);
+        var publicKey = Encode(Multiply(a));
+        // r = hash1(k|M|Z) mod q，hash1 的前缀是 2^256 - 2（小端），Z 为 64 字节随机数
+        var prefix = Enumerable.Repeat((byte)0xFF, 32).ToArray();
+        prefix[0] = 0xFE;
+        var r = Scalar(SHA512.HashData(
+            [.. prefix, .. k, .. message, .. RandomNumberGenerator.GetBytes(64)]));
+        var R = Encode(Multiply(r));
+        var h = Scalar(SHA512.HashData([.. R, .. publicKey, .. message]));
+        var signature = new byte[64];
+        R.CopyTo(signature, 0);
+        ((r + h * a) % L).TryWriteBytes(signature.AsSpan(32), out _, isUnsigned: true, isBigEndian: false);
+        signature[63] |= (byte)(publicKey[31] & 0x80);
+        return signature;
     }
 
-    private static byte[] SignManaged(byte[] seed, ReadOnlySpan<byte> message)
+    private static readonly BigInteger P = BigInteger.Pow(2, 255) - 19;
+    private static readonly BigInteger L =
+        BigInteger.Pow(2, 252) + BigInteger.Parse("27742317777372353535851937790883648493");
+    private static readonly BigInteger EdD = (P - 121665) * Inverse(121666) % P;
+    private static readonly (BigInteger X, BigInteger Y) BasePoint =
+        (BigInteger.Parse("15112221349535400772501151409588531511454012693041857206046113283949847762202"), 4 * Inverse(5) % P);
+
+    private static BigInteger Inverse(BigInteger x) => BigInteger.ModPow(x, P - 2, P);
+
+    private static BigInteger Scalar(byte[] littleEndian) =>
+        new BigInteger(littleEndian, isUnsigned: true, isBigEndian: false) % L;
+
+    /// <summary>扭曲 Edwards 曲线 -x²+y²=1+dx²y² 上的（完备）加法。</summary>
+    private static (BigInteger X, BigInteger Y) Add(
+        (BigInteger X, BigInteger Y) p, (BigInteger X, BigInteger Y) q)
     {
-        var signer = new Ed25519Signer();
-        signer.Init(true, new Ed25519PrivateKeyParameters(seed, 0));
-        signer.BlockUpdate(message.ToArray(), 0, message.Length);
-        return signer.GenerateSignature();
+        var t = EdD * p.X % P * q.X % P * p.Y % P * q.Y % P;
+        var xDen = (1 + t) % P;
+        var yDen = (1 - t + P) % P;
+        var inv = Inverse(xDen * yDen % P);
+        return ((p.X * q.Y + p.Y * q.X) % P * yDen % P * inv % P, (p.Y * q.Y + p.X * q.X) % P * xDen % P * inv % P);
     }
 
+    /// <summary>nB（B 为基点）。</summary>
+    private static (BigInteger X, BigInteger Y) Multiply(BigInteger n)
+    {
+        (BigInteger X, BigInteger Y) result = (0, 1), addend = BasePoint;
+        for (; n > 0; n >>= 1, addend = Add(addend, addend))
+            if (!n.IsEven)
+                result = Add(result, addend);
+        return result;
+    }
+
+    /// <summary>点的 32 字节编码：y（小端），最高位为 x 的奇偶。</summary>
+    private static byte[] Encode((BigInteger X, BigInteger Y) point)
+    {
+        var bytes = new byte[32];
+        point.Y.TryWriteBytes(bytes, out _, isUnsigned: true, isBigEndian: false);
+        if (!point.X.IsEven)
+            bytes[31] |= 0x80;
+        return bytes;
+    }
 
     public static bool Verify(ReadOnlySpan<byte> curve25519PublicKeyRaw,
                               ReadOnlySpan<byte> message,

@@ -1170,6 +1170,11 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
     private async Task UpgradeIncomingStatusAsync(string conversationId, long sentAtMs, MessageStatus status, CancellationToken ct)
     {
         var matches = await _messages.FindMessagesByTimestampAsync(conversationId, sentAtMs, ct);
+        // 群消息存在群会话下：按作者在各个群里找
+        if (matches.Count == 0)
+            foreach (var group in (await _messages.ListConversationsAsync(int.MaxValue, ct)).Where(c => c.IsGroup))
+                matches = [.. matches, .. (await _messages.FindMessagesByTimestampAsync(group.Id, sentAtMs, ct))
+                    .Where(m => string.Equals(m.SenderServiceId, conversationId, StringComparison.OrdinalIgnoreCase))];
         foreach (var m in matches.Where(x => !x.IsOutgoing))
         {
             var updated = await _messages.TryUpgradeMessageStatusAsync(m.Id, status, ct);
@@ -1376,6 +1381,9 @@ internal sealed class MessageSocketHandler : IAsyncDisposable
         CancellationToken ct)
     {
         if (adminDelete.TargetSentTimestamp == 0)
+            return;
+        if (!(await _messages.ListGroupMembersDetailedAsync(conversationId, ct))
+                .Any(m => m.IsAdministrator && string.Equals(m.ServiceId, adminAci, StringComparison.OrdinalIgnoreCase)))
             return;
 
         var author = ResolveServiceId(null, adminDelete.TargetAuthorAciBinary);

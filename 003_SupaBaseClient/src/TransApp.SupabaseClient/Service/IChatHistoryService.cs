@@ -6,7 +6,7 @@ namespace TransApp.SupabaseClient.Service
 {
     public interface IChatHistoryService
     {
-        void AddChatHistory(ChatHistoryModel model);
+        Task AddChatHistory(ChatHistoryModel model);
         Task<List<UseTodayModel>> todayUse(string userId, string type);
     }
 }

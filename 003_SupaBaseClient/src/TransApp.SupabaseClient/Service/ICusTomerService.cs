@@ -11,7 +11,7 @@ namespace TransApp.SupabaseClient.Service
         Task<List<CustomerModel>> GetCustomerList(CustomerModel customerModel, int ConcatType, string userid, int offset, int offsetEnd);
         Task<int> GetCustomerCount(CustomerModel customerModel, int ConcatType, string userid);
         Task<CustomerModel> Insert(CustomerModel customerModel);
-        void Update(CustomerModel customerModel);
+        Task Update(CustomerModel customerModel);
         Task<bool> DeleteCus(int id);
         Task<bool> UpdateCus(CustomerModel customerModel);
         Task<List<GroupModel>> selectgroup(string timePeriod, string userid);

@@ -30,6 +30,8 @@ namespace TransApp.ViewModel
         [PropertyChanged(nameof(SelectName))]
         public async void GetQuickReplyList(object newValue,object oldValue, PropertyMetadataAttribute attribute)
         {
+            if (attribute.PropertyName == nameof(IsPublic))
+                Lables = (await quickReplyService.GetQuickReplyLable(CurrentUserUtil.Instance.CurrentUser.userId, IsPublic)).Select(p => p.label).Distinct().ToList();
             var list= await quickReplyService.GetQuickReplyList(CurrentUserUtil.Instance.CurrentUser.userId, IsPublic, SelectLable, SelectName);
             var quickReplyItemVMs = new List<QuickReplyItemVM>();
             foreach (var item in list)

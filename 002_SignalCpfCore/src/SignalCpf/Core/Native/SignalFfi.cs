@@ -31,20 +31,18 @@ public struct SignalBorrowedBuffer
     public nint Base;
     public nuint Length;
 
-    public static unsafe SignalBorrowedBuffer From(ReadOnlySpan<byte> data)
+    /// <summary>ptr 须由调用方固定（fixed 或 GCHandle），直到原生代码用完这个缓冲。</summary>
+    public static unsafe SignalBorrowedBuffer From(byte* ptr, int length)
     {
-        if (data.IsEmpty)
+        if (length == 0)
         {
             return new SignalBorrowedBuffer { Base = IntPtr.Zero, Length = 0 };
         }
 
-        fixed (byte* ptr = &data.GetPinnableReference())
+        return new SignalBorrowedBuffer
         {
-            return new SignalBorrowedBuffer
-            {
-                Base = (nint)ptr,
-                Length = (nuint)data.Length,
-            };
-        }
+            Base = (nint)ptr,
+            Length = (nuint)length,
+        };
     }
 }

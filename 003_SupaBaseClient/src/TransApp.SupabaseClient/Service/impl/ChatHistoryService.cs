@@ -15,7 +15,7 @@ namespace TransApp.SupabaseClient.Service.impl
             this.supabase = supabase;
         }
 
-        public async void AddChatHistory(ChatHistoryModel model)
+        public async Task AddChatHistory(ChatHistoryModel model)
         {
             await supabase.From<ChatHistoryModel>().Insert(model);
         }

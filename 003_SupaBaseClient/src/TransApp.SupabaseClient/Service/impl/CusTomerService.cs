@@ -211,7 +211,7 @@ namespace TransApp.SupabaseClient.Service.impl
             return response.Model!;
         }
 
-        public async void Update(CustomerModel customerModel)
+        public async Task Update(CustomerModel customerModel)
         {
             await supabase.From<CustomerModel>().Update(customerModel);
         }
