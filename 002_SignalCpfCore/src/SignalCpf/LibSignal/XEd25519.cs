@@ -21,7 +21,7 @@ public static class XEd25519
         k[31] |= 64;
         var a = Scalar(k);
         var publicKey = Encode(Multiply(a));
-        // r = hash1(k|M|Z) mod q，hash1 的前缀是 2^256 - 2（小端），Z 为 64 字节随机数
+        // r = hash1(k|M|Z) mod L（群的阶），hash1 的前缀是 2^256 - 2（小端），Z 为 64 字节随机数
         var prefix = Enumerable.Repeat((byte)0xFF, 32).ToArray();
         prefix[0] = 0xFE;
         var r = Scalar(SHA512.HashData(
